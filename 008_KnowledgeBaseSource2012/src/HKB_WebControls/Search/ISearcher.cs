@@ -1,0 +1,11 @@
+using Microsoft.SharePoint;
+
+namespace HarePoint.KnowledgeBase.Search
+{
+    public interface ISearcher
+    {
+        uint ThrottleSize { get; set; }
+
+        object SearchItems(SPWeb web, string query);
+    }
+}

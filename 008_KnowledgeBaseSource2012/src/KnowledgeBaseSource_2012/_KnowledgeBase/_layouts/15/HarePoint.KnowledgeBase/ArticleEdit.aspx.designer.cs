@@ -1,0 +1,11 @@
+namespace HarePoint.KnowledgeBase.Layouts.HarePoint.KnowledgeBase
+{
+    public partial class ArticleEdit
+    {
+        protected global::HarePoint.KnowledgeBase.WebControls.ArticleEditClientControl articleEdit;
+
+        protected global::System.Web.UI.WebControls.Literal title;
+
+        protected global::System.Web.UI.WebControls.Literal titleAdd;
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using HarePoint.KnowledgeBase.WebControls;
+
+namespace HarePoint.KnowledgeBase.Layouts.HarePoint.KnowledgeBase
+{
+    public partial class ArticleTemplate : HKBPageBase
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+    }
+}

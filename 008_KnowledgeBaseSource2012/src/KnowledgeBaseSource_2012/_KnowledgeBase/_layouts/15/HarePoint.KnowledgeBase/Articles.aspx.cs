@@ -1,0 +1,13 @@
+using System;
+using HarePoint.KnowledgeBase.WebControls;
+
+namespace HarePoint.KnowledgeBase.Layouts.HarePoint.KnowledgeBase
+{
+    public partial class Articles : ArticlesPageBase
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+                
+        }
+    }
+}

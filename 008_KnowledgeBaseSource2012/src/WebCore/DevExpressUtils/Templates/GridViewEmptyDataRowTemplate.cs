@@ -1,0 +1,22 @@
+using System;
+using System.Web.UI;
+using DevExpress.Web.ASPxGridView;
+
+namespace FenmeBex.KnowledgeBase.DevExpressUtils.Templates
+{
+    public class GridViewEmptyDataRowTemplate : ITemplate
+    {
+        public void InstantiateIn(Control container)
+        {
+            GridViewDataRowTemplateContainer templateContainer = (GridViewDataRowTemplateContainer)container;
+
+            var dataRow = templateContainer.Grid.GetRow(templateContainer.VisibleIndex);
+            Type type = dataRow.GetType();
+            var properties = type.GetProperties();
+
+            System.Web.UI.HtmlControls.HtmlGenericControl wrapperDiv = new System.Web.UI.HtmlControls.HtmlGenericControl("div");
+
+            container.Controls.Add(wrapperDiv);
+        }
+    }
+}

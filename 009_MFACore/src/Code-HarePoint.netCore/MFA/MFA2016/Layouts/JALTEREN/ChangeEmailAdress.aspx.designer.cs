@@ -1,0 +1,7 @@
+namespace HarePoint.MFA.Layouts.JALTEREN
+{
+    public partial class ChangeEmailAdress
+    {
+        protected global::System.Web.UI.WebControls.TextBox emailInput;
+    }
+}

@@ -1,0 +1,7 @@
+namespace HarePoint.MFA.Layouts.JALTEREN
+{
+    public partial class ChangePhoneNumber
+    {
+        protected global::System.Web.UI.WebControls.TextBox phoneNumber;
+    }
+}

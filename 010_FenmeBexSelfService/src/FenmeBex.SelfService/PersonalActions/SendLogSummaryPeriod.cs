@@ -1,0 +1,11 @@
+namespace FenmeBex.SelfService
+{
+  public enum SendLogSummaryPeriod
+  {
+    Immediately = 0,
+    Daily,
+    Weekly,
+    Monthly,
+    Never
+  }
+}

@@ -1,0 +1,9 @@
+namespace FenmeBex.Immutable
+{
+  interface IFreezable
+  {
+    bool IsFrozen { get; }
+
+    void Freeze();
+  }
+}

@@ -1,0 +1,7 @@
+namespace FenmeBex.SelfService.PropertyTypes
+{
+  interface IResizable
+  {
+    int NumberOfRows { get; set; }
+  }
+}

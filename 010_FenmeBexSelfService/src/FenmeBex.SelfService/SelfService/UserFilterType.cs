@@ -1,0 +1,8 @@
+namespace FenmeBex.SelfService
+{
+  public enum UserFilterType
+  {
+    Include,
+    Exclude
+  }
+}

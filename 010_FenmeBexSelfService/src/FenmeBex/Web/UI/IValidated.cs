@@ -1,0 +1,10 @@
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace FenmeBex.Web.UI
+{
+  public interface IValidated
+  {
+    string ValidationGroup { get; set; }
+  }
+}

@@ -1,0 +1,9 @@
+namespace FenmeBex.SelfService
+{
+  public enum PersonalActionUrlKind
+  {
+    Default = 0,
+    Relative,
+    Absolute
+  }
+}

@@ -1,0 +1,10 @@
+namespace FenmeBex.SelfService.Web.UI
+{
+  public enum DialogResult
+  {
+    None = 0,
+    
+    OK,
+    Cancel
+   }
+}

@@ -1,0 +1,39 @@
+namespace FenmeBex.SelfService.PropertyStorages
+{
+    public static class StorageConverter
+    {
+        private const string ActiveDirectory = "Active Directory";
+        private const string SfenmeBex = "SfenmeBex";
+        private const string UserProfileService = "User Profile Service";
+
+        public static string ToFriendlyName(StorageType storage)
+        {
+            switch (storage)
+            {
+                case StorageType.ActiveDirectory:
+                    return ActiveDirectory;
+                case StorageType.SfenmeBex:
+                    return SfenmeBex;
+                case StorageType.UserProfileService:
+                    return UserProfileService;
+                default:
+                    return storage.ToString();
+            }
+        }
+
+        public static StorageType ToStorageType(string friendlyName)
+        {
+            switch (friendlyName)
+            {
+                case ActiveDirectory:
+                    return StorageType.ActiveDirectory;
+                case SfenmeBex:
+                    return StorageType.SfenmeBex;
+                case UserProfileService:
+                    return StorageType.UserProfileService;
+                default:
+                    return StorageType.Unknown;
+            }
+        }
+    }
+}

@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using FenmeBex.Monad;
+using FenmeBex.SelfService.PropertyStorages;
+using FenmeBex.SelfService.PropertyValueTypes;
+using FenmeBex.Web.UI;
+
+namespace FenmeBex.SelfService.PropertyTypes
+{
+    internal class CountryProperty : Property
+    {
+        public CountryProperty()
+        {
+            EditorType = PropertySyntax.Country;
+        }
+
+        public override Control CreateEditor()
+        {
+            var countriesList = new ChoiceControl<DropDownList, RadioButton>(IsRequired)
+            {
+                AllowFillIn = false,
+                Enabled = !IsReadOnly,
+                Rows = 1,
+                SelectionMode = ListSelectionMode.Single,
+                Width = Unit.Percentage(100)
+            };
+            countriesList.Choices.Add("");
+            countriesList.Choices.AddRange(
+                countries.Select(country => new ListItem(country.Name)).ToArray()
+            );
+            return countriesList;
+        }
+
+        internal override void FillEditor(Control editor, User user)
+        {
+            var countriesList = (ChoiceControl<DropDownList, RadioButton>) editor;
+            countriesList.SelectedValue = Maybe<IPropertyValue>.ToMaybe(PropertyStorageManager.GetPropertyValue(user, this))
+                .Apply(value => value.DoCastToCountryPropertyValue())
+                .Apply(value => value.Name)
+                .ResultOrDefault;
+        }
+
+        internal override IPropertyValue GetValueFromEditor(Control editor, User user)
+        {
+            var countriesList = (ChoiceControl<DropDownList, RadioButton>) editor;
+            return GetCountryByName(countriesList.SelectedValue);
+        }
+
+        private static readonly List<CountryPropertyValue> countries = new List<CountryPropertyValue>
+        {
+            new CountryPropertyValue("Afghanistan", "AF", 4),
+            new CountryPropertyValue("Albania", "AL", 8),
+            new CountryPropertyValue("Algeria", "DZ", 12),
+            new CountryPropertyValue("American Samoa", "AS", 16),
+            new CountryPropertyValue("Andorra", "AD", 20),
+            new CountryPropertyValue("Angola", "AO", 24),
+            new CountryPropertyValue("Anguilla", "AI", 660),
+            new CountryPropertyValue("Antarctica", "AQ", 10),
+            new CountryPropertyValue("Antigua and Barbuda", "AG", 28),
+            new CountryPropertyValue("Argentina", "AR", 32),
+            new CountryPropertyValue("Armenia", "AM", 51),
+            new CountryPropertyValue("Aruba", "AW", 533),
+            new CountryPropertyValue("Australia", "AU", 36),
+            new CountryPropertyValue("Austria", "AT", 40),
+            new CountryPropertyValue("Azerbaijan", "AZ", 31),
+            new CountryPropertyValue("Bahrain", "BH", 48),
+            new CountryPropertyValue("Baker Island", "XX", 581),
+            new CountryPropertyValue("Bangladesh", "BD", 50),
+            new CountryPropertyValue("Barbados", "BB", 52),
+            new CountryPropertyValue("Belarus", "BY", 112),
+            new CountryPropertyValue("Belgium", "BE", 56),
+            new CountryPropertyValue("Belize", "BZ", 84),
+            new CountryPropertyValue("Benin", "BJ", 204),
+            new CountryPropertyValue("Bermuda", "BM", 60),
+            new CountryPropertyValue("Bhutan", "BT", 64),
+            new CountryPropertyValue("Bolivia", "BO", 68),
+            new CountryPropertyValue("Bosnia and Herzegovina", "BA", 70),
+            new CountryPropertyValue("Botswana", "BW", 72),
+            new CountryPropertyValue("Bouvet Island", "BV", 74),
+            new CountryPropertyValue("Brazil", "BR", 76),
+            new CountryPropertyValue("British Indian Ocean Territory", "IO", 86),
+            new CountryPropertyValue("Brunei", "BN", 96),
+            new CountryPropertyValue("Bulgaria", "BG", 100),
+            new CountryPropertyValue("Burkina Faso", "BF", 854),
+            new CountryPropertyValue("Burundi", "BI", 108),
+            new CountryPropertyValue("Cambodia", "KH", 116),
+            new CountryPropertyValue("Cameroon", "CM", 120),
+            new CountryPropertyValue("Canada", "CA", 124),
+            new CountryPropertyValue("Cape Verde", "CV", 132),
+            new CountryPropertyValue("Cayman Islands", "KY", 136),
+            new CountryPropertyValue("Central African Republic", "CF", 140),
+            new CountryPropertyValue("Chad", "TD", 148),
+            new CountryPropertyValue("Chile", "CL", 152),
+            new CountryPropertyValue("China", "CN", 156),
+            new CountryPropertyValue("Christmas Island", "CX", 162),
+            new CountryPropertyValue("Colombia", "CO", 170),
+            new CountryPropertyValue("Comoros", "KM", 174),
+            new CountryPropertyValue("Congo", "CG", 178),
+            new CountryPropertyValue("Cook Islands", "CK", 184),
+            new CountryPropertyValue("Costa Rica", "CR", 188),
+            new CountryPropertyValue("Croatia", "HR", 191),
+            new CountryPropertyValue("Cuba", "CU", 192),
+            new CountryPropertyValue("Cyprus", "CY", 196),
+            new CountryPropertyValue("Czech Republic", "CZ", 203),
+            new CountryPropertyValue("Denmark", "DK", 208),
+            new CountryPropertyValue("Djibouti", "DJ", 262),
+            new CountryPropertyValue("Dominica", "DM", 212),
+            new CountryPropertyValue("Dominican Republic", "DO", 214),
+            new CountryPropertyValue("Ecuador", "EC", 218),
+            new CountryPropertyValue("Egypt", "EG", 818),
+            new CountryPropertyValue("El Salvador", "SV", 222),
+            new CountryPropertyValue("Equatorial Guinea", "GQ", 226),
+            new CountryPropertyValue("Eritrea", "ER", 232),
+            new CountryPropertyValue("Estonia", "EE", 233),
+            new CountryPropertyValue("Ethiopia", "ET", 231),
+            new CountryPropertyValue("Faroe Islands", "FO", 234),
+            new CountryPropertyValue("Fiji Islands", "FJ", 242),
+            new CountryPropertyValue("Finland", "FI", 246),
+            new CountryPropertyValue("France", "FR", 250),
+            new CountryPropertyValue("French Guiana", "GF", 254),
+            new CountryPropertyValue("French Polynesia", "PF", 258),
+            new CountryPropertyValue("French Southern and Antarctic Lands", "TF", 260),
+            new CountryPropertyValue("Gabon", "GA", 266),
+            new CountryPropertyValue("Georgia", "GE", 268),
+            new CountryPropertyValue("Germany", "DE", 276),
+            new CountryPropertyValue("Ghana", "GH", 288),
+            new CountryPropertyValue("Gibraltar", "GI", 292),
+            new CountryPropertyValue("Greece", "GR", 300),
+            new CountryPropertyValue("Greenland", "GL", 304),
+            new CountryPropertyValue("Grenada", "GD", 308),
+            new CountryPropertyValue("Guadeloupe", "GP", 312),
+            new CountryPropertyValue("Guam", "GU", 316),
+            new CountryPropertyValue("Guatemala", "GT", 320),
+            new CountryPropertyValue("Guernsey", "GG", 826),
+            new CountryPropertyValue("Guinea", "GN", 324),
+            new CountryPropertyValue("Guyana", "GY", 328),
+            new CountryPropertyValue("Haiti", "HT", 332),
+            new CountryPropertyValue("Heard Island and McDonald Islands", "HM", 334),
+            new CountryPropertyValue("Honduras", "HN", 340),
+            new CountryPropertyValue("Howland Island", "XX", 581),
+            new CountryPropertyValue("Hungary", "HU", 348),
+            new CountryPropertyValue("Iceland", "IS", 352),
+            new CountryPropertyValue("India", "IN", 356),
+            new CountryPropertyValue("Indonesia", "ID", 360),
+            new CountryPropertyValue("Iran", "IR", 364),
+            new CountryPropertyValue("Iraq", "IQ", 368),
+            new CountryPropertyValue("Ireland", "IE", 372),
+            new CountryPropertyValue("Israel", "IL", 376),
+            new CountryPropertyValue("Italy", "IT", 380),
+            new CountryPropertyValue("Jamaica", "JM", 388),
+            new CountryPropertyValue("Jan Mayen", "SJ", 744),
+            new CountryPropertyValue("Japan", "JP", 392),
+            new CountryPropertyValue("Jarvis Island", "XX", 581),
+            new CountryPropertyValue("Jersey", "JE", 826),
+            new CountryPropertyValue("Johnston Atoll", "XX", 581),
+            new CountryPropertyValue("Jordan", "JO", 400),
+            new CountryPropertyValue("Kazakhstan", "KZ", 398),
+            new CountryPropertyValue("Kenya", "KE", 404),
+            new CountryPropertyValue("Kingman Reef", "XX", 581),
+            new CountryPropertyValue("Kiribati", "KI", 296),
+            new CountryPropertyValue("Korea", "KR", 410),
+            new CountryPropertyValue("Kuwait", "KW", 414),
+            new CountryPropertyValue("Kyrgyzstan", "KG", 417),
+            new CountryPropertyValue("Laos", "LA", 418),
+            new CountryPropertyValue("Latvia", "LV", 428),
+            new CountryPropertyValue("Lebanon", "LB", 422),
+            new CountryPropertyValue("Lesotho", "LS", 426),
+            new CountryPropertyValue("Liberia", "LR", 430),
+            new CountryPropertyValue("Libya", "LY", 434),
+            new CountryPropertyValue("Liechtenstein", "LI", 438),
+            new CountryPropertyValue("Lithuania", "LT", 440),
+            new CountryPropertyValue("Luxembourg", "LU", 442),
+            new CountryPropertyValue("Madagascar", "MG", 450),
+            new CountryPropertyValue("Malawi", "MW", 454),
+            new CountryPropertyValue("Malaysia", "MY", 458),
+            new CountryPropertyValue("Maldives", "MV", 462),
+            new CountryPropertyValue("Mali", "ML", 466),
+            new CountryPropertyValue("Malta", "MT", 470),
+            new CountryPropertyValue("Marshall Islands", "MH", 584),
+            new CountryPropertyValue("Martinique", "MQ", 474),
+            new CountryPropertyValue("Mauritania", "MR", 478),
+            new CountryPropertyValue("Mauritius", "MU", 480),
+            new CountryPropertyValue("Mayotte", "YT", 175),
+            new CountryPropertyValue("Mexico", "MX", 484),
+            new CountryPropertyValue("Micronesia", "FM", 583),
+            new CountryPropertyValue("Midway Islands", "XX", 581),
+            new CountryPropertyValue("Moldova", "MD", 498),
+            new CountryPropertyValue("Monaco", "MC", 492),
+            new CountryPropertyValue("Mongolia", "MN", 496),
+            new CountryPropertyValue("Montenegro", "ME", 499),
+            new CountryPropertyValue("Montserrat", "MS", 500),
+            new CountryPropertyValue("Morocco", "MA", 504),
+            new CountryPropertyValue("Mozambique", "MZ", 508),
+            new CountryPropertyValue("Myanmar", "MM", 104),
+            new CountryPropertyValue("Namibia", "NA", 516),
+            new CountryPropertyValue("Nauru", "NR", 520),
+            new CountryPropertyValue("Nepal", "NP", 524),
+            new CountryPropertyValue("Netherlands", "NL", 528),
+            new CountryPropertyValue("Netherlands Antilles", "AN", 530),
+            new CountryPropertyValue("New Caledonia", "NC", 540),
+            new CountryPropertyValue("New Zealand", "NZ", 554),
+            new CountryPropertyValue("Nicaragua", "NI", 558),
+            new CountryPropertyValue("Niger", "NE", 562),
+            new CountryPropertyValue("Nigeria", "NG", 566),
+            new CountryPropertyValue("Niue", "NU", 570),
+            new CountryPropertyValue("Norfolk Island", "NF", 574),
+            new CountryPropertyValue("North Korea", "KP", 408),
+            new CountryPropertyValue("Northern Mariana Islands", "MP", 580),
+            new CountryPropertyValue("Norway", "NO", 578),
+            new CountryPropertyValue("Oman", "OM", 512),
+            new CountryPropertyValue("Pakistan", "PK", 586),
+            new CountryPropertyValue("Palau", "PW", 585),
+            new CountryPropertyValue("Palestinian Authority", "PS", 275),
+            new CountryPropertyValue("Palmyra Atoll", "XX", 581),
+            new CountryPropertyValue("Panama", "PA", 591),
+            new CountryPropertyValue("Papua New Guinea", "PG", 598),
+            new CountryPropertyValue("Paraguay", "PY", 600),
+            new CountryPropertyValue("Peru", "PE", 604),
+            new CountryPropertyValue("Philippines", "PH", 608),
+            new CountryPropertyValue("Pitcairn Islands", "PN", 612),
+            new CountryPropertyValue("Poland", "PL", 616),
+            new CountryPropertyValue("Portugal", "PT", 620),
+            new CountryPropertyValue("Puerto Rico", "PR", 630),
+            new CountryPropertyValue("Qatar", "QA", 634),
+            new CountryPropertyValue("Reunion", "RE", 638),
+            new CountryPropertyValue("Romania", "RO", 642),
+            new CountryPropertyValue("Russia", "RU", 643),
+            new CountryPropertyValue("Rwanda", "RW", 646),
+            new CountryPropertyValue("Samoa", "WS", 882),
+            new CountryPropertyValue("San Marino", "SM", 674),
+            new CountryPropertyValue("Saudi Arabia", "SA", 682),
+            new CountryPropertyValue("Senegal", "SN", 686),
+            new CountryPropertyValue("Serbia", "CS", 891),
+            new CountryPropertyValue("Seychelles", "SC", 690),
+            new CountryPropertyValue("Sierra Leone", "SL", 694),
+            new CountryPropertyValue("Singapore", "SG", 702),
+            new CountryPropertyValue("Slovakia", "SK", 703),
+            new CountryPropertyValue("Slovenia", "SI", 705),
+            new CountryPropertyValue("Solomon Islands", "SB", 90),
+            new CountryPropertyValue("Somalia", "SO", 706),
+            new CountryPropertyValue("South Africa", "ZA", 710),
+            new CountryPropertyValue("South Georgia and the South Sandwich Islands", "GS", 239),
+            new CountryPropertyValue("Spain", "ES", 724),
+            new CountryPropertyValue("Sri Lanka", "LK", 144),
+            new CountryPropertyValue("Sudan", "SD", 736),
+            new CountryPropertyValue("Suriname", "SR", 740),
+            new CountryPropertyValue("Svalbard", "SJ", 744),
+            new CountryPropertyValue("Swaziland", "SZ", 748),
+            new CountryPropertyValue("Sweden", "SE", 752),
+            new CountryPropertyValue("Switzerland", "CH", 756),
+            new CountryPropertyValue("Syria", "SY", 760),
+            new CountryPropertyValue("Sao Tome and Principe", "ST", 678),
+            new CountryPropertyValue("Taiwan", "TW", 158),
+            new CountryPropertyValue("Tajikistan", "TJ", 762),
+            new CountryPropertyValue("Tanzania", "TZ", 834),
+            new CountryPropertyValue("Thailand", "TH", 764),
+            new CountryPropertyValue("Togo", "TG", 768),
+            new CountryPropertyValue("Tokelau", "TK", 772),
+            new CountryPropertyValue("Tonga", "TO", 776),
+            new CountryPropertyValue("Trinidad and Tobago", "TT", 780),
+            new CountryPropertyValue("Tunisia", "TN", 788),
+            new CountryPropertyValue("Turkey", "TR", 792),
+            new CountryPropertyValue("Turkmenistan", "TM", 795),
+            new CountryPropertyValue("Turks and Caicos Islands", "TC", 796),
+            new CountryPropertyValue("Tuvalu", "TV", 798),
+            new CountryPropertyValue("Uganda", "UG", 800),
+            new CountryPropertyValue("Ukraine", "UA", 804),
+            new CountryPropertyValue("United Arab Emirates", "AE", 784),
+            new CountryPropertyValue("United Kingdom", "GB", 826),
+            new CountryPropertyValue("United States", "US", 840),
+            new CountryPropertyValue("Uruguay", "UY", 858),
+            new CountryPropertyValue("Uzbekistan", "UZ", 860),
+            new CountryPropertyValue("Vanuatu", "VU", 548),
+            new CountryPropertyValue("Vatican City", "VA", 336),
+            new CountryPropertyValue("Venezuela", "VE", 862),
+            new CountryPropertyValue("Vietnam", "VN", 704),
+            new CountryPropertyValue("Virgin Islands", "VI", 850),
+            new CountryPropertyValue("Wake Island", "XX", 581),
+            new CountryPropertyValue("Wallis and Futuna", "WF", 876),
+            new CountryPropertyValue("Western Sahara", "EH", 732),
+            new CountryPropertyValue("Yemen", "YE", 887),
+            new CountryPropertyValue("Zambia", "ZM", 894),
+            new CountryPropertyValue("Zimbabwe", "ZW", 716),
+            new CountryPropertyValue("Aland Islands", "AX", 248)
+        };
+
+        public static CountryPropertyValue GetCountryByName(string name)
+        {
+            return countries.FirstOrDefault(country => country.Name.Equals(name));
+        }
+    }
+}

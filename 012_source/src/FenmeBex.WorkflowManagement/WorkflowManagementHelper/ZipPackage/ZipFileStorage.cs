@@ -1,0 +1,28 @@
+namespace FenmeBex.WorkflowManagement.ZipPackage
+{
+    using System.IO;
+    using FenmeBex.WorkflowMigrator.Common.Storage;
+    using Ionic.Zip;
+    /// <summary>
+    /// ZIP package file storage helper
+    /// </summary>
+    public class ZipFileStorage : IStorage
+    {
+        private ZipOutputStream _zipStream;
+
+        public ZipFileStorage(ZipOutputStream zipStream)
+        {
+            _zipStream = zipStream;
+        }
+
+        public void AddFile(string fileName, Stream fileContent)
+        {
+            this._zipStream.AddEntry(fileName, fileContent);
+        }
+
+        public bool HasFile(string filename)
+        {
+            return this._zipStream.ContainsEntry(filename);
+        }
+    }
+}

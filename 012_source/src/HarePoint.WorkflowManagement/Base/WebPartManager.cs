@@ -1,0 +1,9 @@
+namespace HarePoint.WorkflowManagement.Base
+{
+    internal class WebPartManager
+    {
+        public WebPartManager()
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace HarePoint.WorkflowManagement.CsomHelpers.Caml
+{
+    internal class EmptyCamlWhere : StringCamlWhere
+    {
+    }
+}

@@ -1,0 +1,4 @@
+using HarePoint.WorkflowManagement.Lists;
+namespace HarePoint.WorkflowManagement.Lists
+{
+}

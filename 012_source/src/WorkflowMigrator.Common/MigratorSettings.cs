@@ -1,0 +1,9 @@
+namespace HarePoint.WorkflowManagement
+{
+    /// <summary>
+    ///     Settings for the specific WorkflowMigrator.
+    /// </summary>
+    public class MigratorSettings
+    {
+    }
+}

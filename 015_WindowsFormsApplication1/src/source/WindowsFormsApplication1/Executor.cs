@@ -164,8 +164,8 @@ namespace FenmeBex.Installer.Executor
             Log.Write(LogLevel.Debug, StringConstants.LoadingAssembly, assemblyFile);
 
             Evidence evidence = new Evidence();
-            evidence.AddHostEvidence(new Url(assemblyFile));
-            evidence.AddHostEvidence(new Zone(SecurityZone.MyComputer));
+            evidence.AddHost(new Url(assemblyFile));
+            evidence.AddHost(new Zone(SecurityZone.MyComputer));
 
             Assembly asm = Assembly.LoadFrom(assemblyFile);
 

@@ -1,0 +1,12 @@
+namespace FenmeBex.Installer.Core
+{
+    /// <summary>
+    /// Level of a log record.
+    /// </summary>
+    public enum LogLevel
+    {
+        Separator,
+        Debug,
+        Information
+    }
+}

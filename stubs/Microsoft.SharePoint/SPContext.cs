@@ -1,0 +1,56 @@
+// Stand-in for SharePoint's request context: the site and web of the current HTTP request's URL. Not the real product.
+using System;
+using System.Web;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint
+{
+    public class SPContext
+    {
+        private readonly SPSite site;
+        private SPWeb web;
+
+        private SPContext(SPSite site)
+        {
+            this.site = site;
+        }
+
+        /// <summary>The context of the current request; null outside a request or where no site collection holds its URL.</summary>
+        public static SPContext Current
+        {
+            get
+            {
+                HttpContext context = HttpContext.Current;
+                if (context == null)
+                {
+                    return null;
+                }
+
+                SPContext current = context.Items[typeof(SPContext)] as SPContext;
+                if (current == null)
+                {
+                    string url = context.Request.RawUrl;
+                    if (SPWebApplication.FindSite(url) == null)
+                    {
+                        return null;
+                    }
+
+                    current = new SPContext(new SPSite(url));
+                    context.Items[typeof(SPContext)] = current;
+                }
+
+                return current;
+            }
+        }
+
+        public SPSite Site
+        {
+            get { return site; }
+        }
+
+        public SPWeb Web
+        {
+            get { return web ?? (web = site.OpenWeb()); }
+        }
+    }
+}

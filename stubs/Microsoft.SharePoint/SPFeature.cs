@@ -1,0 +1,282 @@
+// Stand-in for SharePoint's features: definitions read from TEMPLATE/FEATURES/<Name>/feature.xml under the host's
+// root, activation per scope that calls the feature's receiver and records it in FarmData. Not the real product.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web.Hosting;
+using System.Xml.Linq;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint
+{
+    public enum SPFeatureScope
+    {
+        ScopeInvalid,
+        Farm,
+        WebApplication,
+        Site,
+        Web
+    }
+
+    public class SPFeatureReceiver
+    {
+        public virtual void FeatureActivated(SPFeatureReceiverProperties properties)
+        {
+        }
+
+        public virtual void FeatureDeactivating(SPFeatureReceiverProperties properties)
+        {
+        }
+    }
+
+    public class SPFeatureReceiverProperties
+    {
+        internal SPFeatureReceiverProperties(SPFeature feature)
+        {
+            Feature = feature;
+        }
+
+        public SPFeature Feature { get; private set; }
+
+        public SPFeatureDefinition Definition
+        {
+            get { return Feature.Definition; }
+        }
+    }
+
+    public class SPFeature
+    {
+        internal SPFeature(Guid definitionId, SPFeatureDefinition definition, object parent)
+        {
+            DefinitionId = definitionId;
+            Definition = definition;
+            Parent = parent;
+        }
+
+        public SPFeatureDefinition Definition { get; private set; }
+
+        public Guid DefinitionId { get; private set; }
+
+        /// <summary>The SPWebService, SPWebApplication, SPSite or SPWeb the feature is activated on.</summary>
+        public object Parent { get; private set; }
+    }
+
+    public class SPFeatureDefinition
+    {
+        private static readonly XNamespace Ns = "http://schemas.microsoft.com/sharepoint/";
+        private readonly XElement xml;
+
+        private SPFeatureDefinition(string directory)
+        {
+            RootDirectory = directory;
+            xml = XElement.Load(Path.Combine(directory, "feature.xml"));
+        }
+
+        /// <summary>The root of the host's SharePoint files (TEMPLATE, ...): the web root, or the program's folder outside ASP.NET.</summary>
+        internal static string SetupPath
+        {
+            get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        public Guid Id
+        {
+            get { return new Guid((string)xml.Attribute("Id")); }
+        }
+
+        public string DisplayName
+        {
+            get { return Path.GetFileName(RootDirectory); }
+        }
+
+        public SPFeatureScope Scope
+        {
+            get { return (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)xml.Attribute("Scope"), true); }
+        }
+
+        public string ReceiverAssembly
+        {
+            get { return (string)xml.Attribute("ReceiverAssembly"); }
+        }
+
+        public string ReceiverClass
+        {
+            get { return (string)xml.Attribute("ReceiverClass"); }
+        }
+
+        public string RootDirectory { get; private set; }
+
+        internal static IEnumerable<SPFeatureDefinition> LoadAll()
+        {
+            string features = Path.Combine(SetupPath, "TEMPLATE", "FEATURES");
+            return Directory.Exists(features)
+                ? Directory.GetDirectories(features).Where(d => File.Exists(Path.Combine(d, "feature.xml"))).Select(d => new SPFeatureDefinition(d)).ToList()
+                : new List<SPFeatureDefinition>();
+        }
+
+        /// <summary>The elements of the given kind in the feature's element manifests.</summary>
+        internal IEnumerable<XElement> Elements(string name)
+        {
+            return xml.Elements(Ns + "ElementManifests").Elements(Ns + "ElementManifest")
+                .SelectMany(m => XElement.Load(Path.Combine(RootDirectory, (string)m.Attribute("Location"))).Elements(Ns + name));
+        }
+
+        internal SPFeatureReceiver CreateReceiver()
+        {
+            return string.IsNullOrEmpty(ReceiverClass)
+                ? null
+                : (SPFeatureReceiver)Activator.CreateInstance(Type.GetType(ReceiverClass + ", " + ReceiverAssembly, true));
+        }
+    }
+
+    public class SPFeatureDefinitionCollection : IEnumerable<SPFeatureDefinition>
+    {
+        private readonly List<SPFeatureDefinition> definitions = SPFeatureDefinition.LoadAll().ToList();
+
+        internal SPFeatureDefinitionCollection()
+        {
+        }
+
+        public SPFeatureDefinition this[Guid featureId]
+        {
+            get { return definitions.FirstOrDefault(d => d.Id == featureId); }
+        }
+
+        public SPFeatureDefinition this[string name]
+        {
+            get { return definitions.FirstOrDefault(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)); }
+        }
+
+        public IEnumerator<SPFeatureDefinition> GetEnumerator()
+        {
+            return definitions.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>The features activated on one farm, web application, site or web.</summary>
+    public class SPFeatureCollection : IEnumerable<SPFeature>
+    {
+        private readonly List<FeatureData> features;
+        private readonly SPFeatureScope scope;
+        private readonly object parent;
+
+        internal SPFeatureCollection(List<FeatureData> features, SPFeatureScope scope, object parent)
+        {
+            this.features = features;
+            this.scope = scope;
+            this.parent = parent;
+        }
+
+        public int Count
+        {
+            get { return features.Count; }
+        }
+
+        public SPFeature this[Guid featureId]
+        {
+            get { return this.FirstOrDefault(f => f.DefinitionId == featureId); }
+        }
+
+        public SPFeature Add(Guid featureId)
+        {
+            return Add(featureId, false);
+        }
+
+        /// <summary>Activates the feature here and calls its receiver; a receiver's error undoes the activation.</summary>
+        public SPFeature Add(Guid featureId, bool force)
+        {
+            SPFeatureDefinition definition = SPFarm.Local.FeatureDefinitions[featureId];
+            if (definition == null)
+            {
+                throw new SPException(string.Format("Feature with Id '{0}' is not installed in this farm, and cannot be added to this scope.", featureId));
+            }
+
+            if (definition.Scope != scope)
+            {
+                throw new SPException(string.Format("Feature '{0}' is scoped to {1} and cannot be activated at {2} scope.", definition.DisplayName, definition.Scope, scope));
+            }
+
+            bool wasActive;
+            lock (FarmData.Current.SyncRoot)
+            {
+                wasActive = features.Any(f => f.DefinitionId == featureId);
+                if (wasActive && !force)
+                {
+                    throw new SPException(string.Format("Feature '{0}' ({1}) is already activated at this scope.", definition.DisplayName, featureId));
+                }
+
+                if (!wasActive)
+                {
+                    features.Add(new FeatureData { DefinitionId = featureId });
+                }
+            }
+
+            SPFeature feature = new SPFeature(featureId, definition, parent);
+            SPFeatureReceiver receiver = definition.CreateReceiver();
+            try
+            {
+                if (receiver != null)
+                {
+                    receiver.FeatureActivated(new SPFeatureReceiverProperties(feature));
+                }
+            }
+            catch
+            {
+                if (!wasActive)
+                {
+                    Forget(featureId);
+                }
+
+                throw;
+            }
+
+            return feature;
+        }
+
+        /// <summary>Calls the receiver's FeatureDeactivating, then deactivates the feature here.</summary>
+        public void Remove(Guid featureId)
+        {
+            SPFeature feature = this[featureId];
+            if (feature == null)
+            {
+                throw new SPException(string.Format("Feature '{0}' is not activated at this scope.", featureId));
+            }
+
+            SPFeatureReceiver receiver = feature.Definition != null ? feature.Definition.CreateReceiver() : null;
+            if (receiver != null)
+            {
+                receiver.FeatureDeactivating(new SPFeatureReceiverProperties(feature));
+            }
+
+            Forget(featureId);
+        }
+
+        public IEnumerator<SPFeature> GetEnumerator()
+        {
+            SPFeatureDefinitionCollection definitions = SPFarm.Local.FeatureDefinitions;
+            lock (FarmData.Current.SyncRoot)
+            {
+                return features.Select(f => new SPFeature(f.DefinitionId, definitions[f.DefinitionId], parent)).ToList().GetEnumerator();
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        private void Forget(Guid featureId)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                features.RemoveAll(f => f.DefinitionId == featureId);
+            }
+        }
+    }
+}

@@ -1,0 +1,93 @@
+// Stand-in for SharePoint's site collection (SPSite) over the in-memory FarmData. Not the real product.
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint
+{
+    public class SPSite : IDisposable
+    {
+        internal readonly SiteData Data;
+        internal readonly bool Elevated = SPSecurity.IsElevated;
+        private readonly string requestedPath;
+        private SPWeb rootWeb;
+
+        public SPSite(Guid id)
+        {
+            Data = FarmData.Current.WebApplication.Sites.FirstOrDefault(s => s.Id == id);
+            if (Data == null)
+            {
+                throw new FileNotFoundException(string.Format("The site with the id {0} could not be found.", id));
+            }
+
+            requestedPath = Data.ServerRelativeUrl;
+        }
+
+        public SPSite(string requestUrl)
+        {
+            Data = SPWebApplication.FindSite(requestUrl);
+            if (Data == null)
+            {
+                throw new FileNotFoundException(string.Format("The site {0} could not be found in the Web application {1}.", requestUrl, FarmData.Current.WebApplication.Name));
+            }
+
+            requestedPath = SPWebApplication.ServerRelativePath(requestUrl);
+        }
+
+        public Guid ID
+        {
+            get { return Data.Id; }
+        }
+
+        public string ServerRelativeUrl
+        {
+            get { return Data.ServerRelativeUrl; }
+        }
+
+        public string Url
+        {
+            get { return SPWebApplication.PublicUrl.TrimEnd('/') + Data.ServerRelativeUrl.TrimEnd('/'); }
+        }
+
+        public SPWeb RootWeb
+        {
+            get { return rootWeb ?? (rootWeb = new SPWeb(this, Data.Webs[0])); }
+        }
+
+        public SPWebApplication WebApplication
+        {
+            get { return new SPWebApplication(FarmData.Current.WebApplication); }
+        }
+
+        public SPFeatureCollection Features
+        {
+            get { return new SPFeatureCollection(Data.Features, SPFeatureScope.Site, this); }
+        }
+
+        /// <summary>Opens the deepest web under the URL this site was opened with.</summary>
+        public SPWeb OpenWeb()
+        {
+            WebData web = Data.Webs
+                .Where(w => SPWebApplication.IsUnder(requestedPath, w.ServerRelativeUrl))
+                .OrderByDescending(w => w.ServerRelativeUrl.Length)
+                .First();
+            return new SPWeb(this, web);
+        }
+
+        public SPWeb OpenWeb(Guid gWebId)
+        {
+            WebData web = Data.Webs.FirstOrDefault(w => w.Id == gWebId);
+            if (web == null)
+            {
+                throw new FileNotFoundException(string.Format("The web with the id {0} could not be found.", gWebId));
+            }
+
+            return new SPWeb(this, web);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for SharePoint's site collections of a web application. Not the real product.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint
+{
+    public class SPSiteCollection : IEnumerable<SPSite>
+    {
+        private readonly SPWebApplication webApplication;
+
+        internal SPSiteCollection(SPWebApplication webApplication)
+        {
+            this.webApplication = webApplication;
+        }
+
+        public int Count
+        {
+            get { return webApplication.Data.Sites.Count; }
+        }
+
+        /// <summary>Creates a site collection at the server-relative URL, with a root web and its owner.</summary>
+        public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail)
+        {
+            string path = "/" + SPWebApplication.ServerRelativePath(siteUrl).Trim('/');
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (webApplication.Data.Sites.Any(s => string.Equals(s.ServerRelativeUrl, path, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new SPException(string.Format("Another site already exists at {0}.", path));
+                }
+
+                SiteData site = new SiteData { ServerRelativeUrl = path };
+                site.Webs.Add(new WebData { ServerRelativeUrl = path, Title = title });
+                site.EnsureUser(ownerLogin);
+                webApplication.Data.Sites.Add(site);
+                return new SPSite(site.Id);
+            }
+        }
+
+        public IEnumerator<SPSite> GetEnumerator()
+        {
+            return webApplication.Data.Sites.Select(s => new SPSite(s.Id)).ToList().GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

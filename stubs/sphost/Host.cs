@@ -1,0 +1,224 @@
+// The host example: stand-in for what SharePoint's own programs do around the parts (IIS front end, stsadm).
+// ASP.NET runs in-process on the web root; every verb runs inside that web app domain, so pages and admin verbs
+// see the same farm.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Web.Hosting;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+
+namespace SPHost
+{
+    public class Host : MarshalByRefObject
+    {
+        private string lastResponse = string.Empty;
+
+        /// <summary>Created by ASP.NET in the web app domain: a farm with one site collection.</summary>
+        public Host()
+        {
+            SPWebService.ContentService.WebApplications.First().Sites.Add("/", "Team Site", string.Empty, 1033, "STS#0", "SHAREPOINT\\system", "System Account", string.Empty);
+        }
+
+        /// <summary>The login of the user the next requests come from; null for anonymous.</summary>
+        internal static string Login { get; private set; }
+
+        /// <summary>Starts ASP.NET on the web root and returns the host inside it.</summary>
+        public static Host Start(string webRoot)
+        {
+            return (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", webRoot);
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        /// <summary>Runs a code in the web app domain (for callers in-process, such as tests).</summary>
+        public T Run<T>(Func<T> code)
+        {
+            return code();
+        }
+
+        /// <summary>Runs one verb with its arguments and returns what it prints.</summary>
+        public string Execute(params string[] words)
+        {
+            string[] args = words.Skip(1).ToArray();
+            switch (words.Length > 0 ? words[0] : string.Empty)
+            {
+                case "run":
+                    return string.Concat(File.ReadAllLines(args[0]).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("#")).Select(l => Execute(Split(l))));
+                case "serve":
+                    return Serve(args.Length > 0 ? int.Parse(args[0]) : 8080);
+                case "get":
+                    return Request("GET", args[0], null);
+                case "post":
+                    return Request("POST", args[0], args.Skip(1));
+                case "user":
+                    Login = args.Length > 0 ? args[0] : null;
+                    return string.Format("user: {0}{1}", Login ?? "anonymous", Environment.NewLine);
+                case "stsadm":
+                    return Stsadm(args);
+                default:
+                    return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ..." + Environment.NewLine;
+            }
+        }
+
+        /// <summary>Splits a script line into words; double quotes keep spaces.</summary>
+        public static string[] Split(string line)
+        {
+            return Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+        }
+
+        /// <summary>One request; a post carries the last response's hidden fields, as a browser would.</summary>
+        private string Request(string method, string url, IEnumerable<string> fields)
+        {
+            byte[] body = null;
+            if (fields != null)
+            {
+                Dictionary<string, string> form = Regex.Matches(lastResponse, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase).Cast<Match>()
+                    .Select(m => new { Name = Attribute(m.Value, "name"), Value = Attribute(m.Value, "value") })
+                    .Where(f => f.Name != null)
+                    .GroupBy(f => f.Name).ToDictionary(g => g.Key, g => g.First().Value ?? string.Empty);
+                foreach (string field in fields)
+                {
+                    int split = field.IndexOf('=');
+                    form[field.Substring(0, split)] = field.Substring(split + 1);
+                }
+
+                body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+            }
+
+            WorkerRequest request = new WorkerRequest(method, new Uri(new Uri("http://localhost/"), url), body, body != null ? "application/x-www-form-urlencoded" : null).Process();
+            lastResponse = Encoding.UTF8.GetString(request.Body);
+            StringBuilder output = new StringBuilder();
+            output.AppendFormat("{0} {1}", request.Status, request.StatusDescription).AppendLine();
+            foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key == "Location"))
+            {
+                output.AppendFormat("{0}: {1}", header.Key, header.Value).AppendLine();
+            }
+
+            return output.AppendLine().AppendLine(lastResponse).ToString();
+        }
+
+        private static string Attribute(string tag, string name)
+        {
+            Match match = Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            return match.Success ? HttpUtility.HtmlDecode(match.Groups[1].Value) : null;
+        }
+
+        /// <summary>Serves HTTP on 127.0.0.1 until the process is stopped.</summary>
+        private string Serve(int port)
+        {
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            listener.Start();
+            Console.WriteLine("Serving http://127.0.0.1:{0}/ (Ctrl+C stops)", port);
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                byte[] body;
+                using (MemoryStream input = new MemoryStream())
+                {
+                    context.Request.InputStream.CopyTo(input);
+                    body = input.ToArray();
+                }
+
+                WorkerRequest request = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType).Process();
+                context.Response.StatusCode = request.Status;
+                foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))
+                {
+                    context.Response.AddHeader(header.Key, header.Value);
+                }
+
+                context.Response.OutputStream.Write(request.Body, 0, request.Body.Length);
+                context.Response.Close();
+            }
+        }
+
+        /// <summary>stsadm: feature activation and deactivation.</summary>
+        private static string Stsadm(string[] args)
+        {
+            Dictionary<string, string> options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i].StartsWith("-"))
+                {
+                    options[args[i].Substring(1)] = i + 1 < args.Length && !args[i + 1].StartsWith("-") ? args[++i] : string.Empty;
+                }
+            }
+
+            try
+            {
+                string operation;
+                options.TryGetValue("o", out operation);
+                switch (operation)
+                {
+                    case "activatefeature":
+                    case "deactivatefeature":
+                        SPFeatureDefinition definition = options.ContainsKey("id") ? SPFarm.Local.FeatureDefinitions[new Guid(options["id"])] : SPFarm.Local.FeatureDefinitions[Option(options, "name")];
+                        if (definition == null)
+                        {
+                            throw new SPException(string.Format("Feature '{0}' is not installed in this farm.", options.ContainsKey("id") ? options["id"] : options["name"]));
+                        }
+
+                        SPFeatureCollection features = FeaturesAt(definition.Scope, options);
+                        if (operation == "activatefeature")
+                        {
+                            features.Add(definition.Id, options.ContainsKey("force"));
+                        }
+                        else
+                        {
+                            features.Remove(definition.Id);
+                        }
+
+                        break;
+                    default:
+                        throw new SPException(string.Format("Command line error. Unknown operation: {0}", operation));
+                }
+
+                return Environment.NewLine + "Operation completed successfully." + Environment.NewLine + Environment.NewLine;
+            }
+            catch (Exception ex)
+            {
+                return ex.Message + Environment.NewLine;
+            }
+        }
+
+        private static string Option(Dictionary<string, string> options, string name)
+        {
+            string value;
+            if (!options.TryGetValue(name, out value) || value.Length == 0)
+            {
+                throw new SPException(string.Format("Command line error. The -{0} parameter is missing.", name));
+            }
+
+            return value;
+        }
+
+        /// <summary>The features of the farm, or of the web application, site or web at -url, by the feature's scope.</summary>
+        private static SPFeatureCollection FeaturesAt(SPFeatureScope scope, Dictionary<string, string> options)
+        {
+            if (scope == SPFeatureScope.Farm)
+            {
+                return SPWebService.ContentService.Features;
+            }
+
+            SPSite site = new SPSite(Option(options, "url"));
+            switch (scope)
+            {
+                case SPFeatureScope.WebApplication:
+                    return site.WebApplication.Features;
+                case SPFeatureScope.Site:
+                    return site.Features;
+                default:
+                    return site.OpenWeb().Features;
+            }
+        }
+    }
+}

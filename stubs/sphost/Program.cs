@@ -1,0 +1,15 @@
+// The host example's program: `sphost VERB ...`, or `sphost run FILE` with one verb a line.
+using System;
+
+namespace SPHost
+{
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            Host host = Host.Start(AppDomain.CurrentDomain.BaseDirectory);
+            Console.Write(host.Execute(args));
+            return 0;
+        }
+    }
+}

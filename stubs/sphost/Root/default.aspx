@@ -1,0 +1,6 @@
+<%@ Page Language="C#" MasterPageFile="~/_layouts/15/application.master" %>
+<%@ Import Namespace="Microsoft.SharePoint" %>
+<%-- Stand-in for a site's home page. --%>
+<asp:Content ContentPlaceHolderID="PlaceHolderPageTitle" runat="server"><%= SPContext.Current.Web.Title %></asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server"><%= SPContext.Current.Web.Title %></asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server"><%= SPContext.Current.Web.Url %></asp:Content>

@@ -1,0 +1,160 @@
+// Part of the host example (stand-in for IIS): one HTTP request handed to ASP.NET, its response collected.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+
+namespace SPHost
+{
+    /// <summary>
+    /// A request for ASP.NET in this app domain that keeps the full virtual path and collects the response.
+    /// </summary>
+    internal class WorkerRequest : SimpleWorkerRequest
+    {
+        private readonly string method;
+        private readonly Uri url;
+        private readonly byte[] body;
+        private readonly string contentType;
+        private readonly ManualResetEvent ended = new ManualResetEvent(false);
+        private readonly MemoryStream response = new MemoryStream();
+
+        public WorkerRequest(string method, Uri url, byte[] body, string contentType)
+            : base(url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
+        {
+            this.method = method;
+            this.url = url;
+            this.body = body ?? new byte[0];
+            this.contentType = contentType;
+            Status = 200;
+            StatusDescription = "OK";
+            Headers = new List<KeyValuePair<string, string>>();
+        }
+
+        public int Status { get; private set; }
+
+        public string StatusDescription { get; private set; }
+
+        public List<KeyValuePair<string, string>> Headers { get; private set; }
+
+        public byte[] Body
+        {
+            get { return response.ToArray(); }
+        }
+
+        /// <summary>Runs the request through ASP.NET and waits for its end.</summary>
+        public WorkerRequest Process()
+        {
+            HttpRuntime.ProcessRequest(this);
+            ended.WaitOne();
+            return this;
+        }
+
+        public override string GetHttpVerbName()
+        {
+            return method;
+        }
+
+        public override string GetUriPath()
+        {
+            return url.AbsolutePath;
+        }
+
+        public override string GetFilePath()
+        {
+            return url.AbsolutePath;
+        }
+
+        public override string GetPathInfo()
+        {
+            return string.Empty;
+        }
+
+        public override string GetRawUrl()
+        {
+            return url.PathAndQuery;
+        }
+
+        public override string GetServerName()
+        {
+            return url.Host;
+        }
+
+        public override int GetLocalPort()
+        {
+            return url.Port;
+        }
+
+        public override string GetRemoteAddress()
+        {
+            return "127.0.0.1";
+        }
+
+        public override string GetKnownRequestHeader(int index)
+        {
+            switch (index)
+            {
+                case HeaderContentType:
+                    return contentType;
+                case HeaderContentLength:
+                    return body.Length.ToString();
+                case HeaderHost:
+                    return url.Authority;
+                default:
+                    return null;
+            }
+        }
+
+        public override byte[] GetPreloadedEntityBody()
+        {
+            return body;
+        }
+
+        public override bool IsEntireEntityBodyIsPreloaded()
+        {
+            return true;
+        }
+
+        public override void SendStatus(int statusCode, string statusDescription)
+        {
+            Status = statusCode;
+            StatusDescription = statusDescription;
+        }
+
+        public override void SendKnownResponseHeader(int index, string value)
+        {
+            Headers.Add(new KeyValuePair<string, string>(GetKnownResponseHeaderName(index), value));
+        }
+
+        public override void SendUnknownResponseHeader(string name, string value)
+        {
+            Headers.Add(new KeyValuePair<string, string>(name, value));
+        }
+
+        public override void SendResponseFromMemory(byte[] data, int length)
+        {
+            response.Write(data, 0, length);
+        }
+
+        public override void SendResponseFromFile(string filename, long offset, long length)
+        {
+            using (FileStream file = File.OpenRead(filename))
+            {
+                file.Seek(offset, SeekOrigin.Begin);
+                byte[] data = new byte[length];
+                response.Write(data, 0, file.Read(data, 0, data.Length));
+            }
+        }
+
+        public override void FlushResponse(bool finalFlush)
+        {
+        }
+
+        public override void EndOfRequest()
+        {
+            ended.Set();
+        }
+    }
+}

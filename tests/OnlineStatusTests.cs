@@ -20,7 +20,7 @@ namespace Enterprise.Tests
         [Fact]
         public void ActivationSetsUpTheActivityLogAndDeactivationRemovesIt()
         {
-            Host host = Host.Start(AppDomain.CurrentDomain.BaseDirectory);
+            Host host = TestHost.Start();
 
             Assert.Contains("Operation completed successfully.", host.Execute(Activate));
             Assert.Equal(string.Empty, host.Run(ActivityLog));
@@ -32,7 +32,7 @@ namespace Enterprise.Tests
         [Fact]
         public void SignedInUsersRequestsAreRecordedWhileTheFeatureIsActive()
         {
-            Host host = Host.Start(AppDomain.CurrentDomain.BaseDirectory);
+            Host host = TestHost.Start();
             host.Execute("user", "CONTOSO\\alice");
             host.Execute("get", "/default.aspx");
             Assert.Null(host.Run(ActivityLog));
@@ -58,7 +58,7 @@ namespace Enterprise.Tests
         [Fact]
         public void FeatureActivationRules()
         {
-            Host host = Host.Start(AppDomain.CurrentDomain.BaseDirectory);
+            Host host = TestHost.Start();
             Assert.Contains("is not activated at this scope", host.Execute(Deactivate));
             Assert.Contains("is not installed in this farm", host.Execute("stsadm", "-o", "activatefeature", "-name", "NoSuchFeature", "-url", "http://localhost/"));
             Assert.Contains("is scoped to Site and cannot be activated at Web scope", host.Run(ActivateOnRootWeb));

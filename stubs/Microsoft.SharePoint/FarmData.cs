@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Hosting;
+using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
@@ -14,9 +16,17 @@ namespace Microsoft.SharePoint
 
         public readonly object SyncRoot = new object();
         public Guid Id = Guid.NewGuid();
+        public Guid ContentServiceId = Guid.NewGuid();
         public string Url = "http://localhost/";
         public List<FeatureData> FarmFeatures = new List<FeatureData>();
         public WebApplicationData WebApplication = new WebApplicationData();
+        public List<JobData> Jobs = new List<JobData>();
+
+        /// <summary>The root of the host's SharePoint files (web.config, TEMPLATE, CONFIG, LOGS): the web root, or the program's folder outside ASP.NET.</summary>
+        public static string SetupPath
+        {
+            get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory; }
+        }
     }
 
     internal class WebApplicationData
@@ -25,6 +35,18 @@ namespace Microsoft.SharePoint
         public string Name = "SharePoint - localhost";
         public List<FeatureData> Features = new List<FeatureData>();
         public List<SiteData> Sites = new List<SiteData>();
+        public List<SPWebConfigModification> WebConfigModifications = new List<SPWebConfigModification>();
+        public List<SPWebConfigModification> AppliedWebConfigModifications = new List<SPWebConfigModification>();
+    }
+
+    internal class JobData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Name;
+        public string Type;
+        public Guid ParentId;
+        public SPJobLockType LockType;
+        public SPSchedule Schedule;
     }
 
     internal class SiteData

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Web.Hosting;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
 
@@ -74,12 +73,6 @@ namespace Microsoft.SharePoint
             xml = XElement.Load(Path.Combine(directory, "feature.xml"));
         }
 
-        /// <summary>The root of the host's SharePoint files (TEMPLATE, ...): the web root, or the program's folder outside ASP.NET.</summary>
-        internal static string SetupPath
-        {
-            get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory; }
-        }
-
         public Guid Id
         {
             get { return new Guid((string)xml.Attribute("Id")); }
@@ -109,7 +102,7 @@ namespace Microsoft.SharePoint
 
         internal static IEnumerable<SPFeatureDefinition> LoadAll()
         {
-            string features = Path.Combine(SetupPath, "TEMPLATE", "FEATURES");
+            string features = Path.Combine(FarmData.SetupPath, "TEMPLATE", "FEATURES");
             return Directory.Exists(features)
                 ? Directory.GetDirectories(features).Where(d => File.Exists(Path.Combine(d, "feature.xml"))).Select(d => new SPFeatureDefinition(d)).ToList()
                 : new List<SPFeatureDefinition>();

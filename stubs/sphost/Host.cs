@@ -3,6 +3,7 @@
 // see the same farm.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,8 +11,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
+using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.StsAdmin;
 
 namespace SPHost
 {
@@ -31,6 +34,7 @@ namespace SPHost
         /// <summary>Starts ASP.NET on the web root and returns the host inside it.</summary>
         public static Host Start(string webRoot)
         {
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             return (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", webRoot);
         }
 
@@ -64,8 +68,10 @@ namespace SPHost
                     return string.Format("user: {0}{1}", Login ?? "anonymous", Environment.NewLine);
                 case "stsadm":
                     return Stsadm(args);
+                case "timer":
+                    return Timer(args.FirstOrDefault());
                 default:
-                    return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ..." + Environment.NewLine;
+                    return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME]" + Environment.NewLine;
             }
         }
 
@@ -98,7 +104,7 @@ namespace SPHost
             lastResponse = Encoding.UTF8.GetString(request.Body);
             StringBuilder output = new StringBuilder();
             output.AppendFormat("{0} {1}", request.Status, request.StatusDescription).AppendLine();
-            foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key == "Location"))
+            foreach (KeyValuePair<string, string> header in request.Headers)
             {
                 output.AppendFormat("{0}: {1}", header.Key, header.Value).AppendLine();
             }
@@ -179,7 +185,7 @@ namespace SPHost
 
                         break;
                     default:
-                        throw new SPException(string.Format("Command line error. Unknown operation: {0}", operation));
+                        return RunCommand(operation, options);
                 }
 
                 return Environment.NewLine + "Operation completed successfully." + Environment.NewLine + Environment.NewLine;
@@ -188,6 +194,67 @@ namespace SPHost
             {
                 return ex.Message + Environment.NewLine;
             }
+        }
+
+        /// <summary>Runs a custom operation of the parts' CONFIG/stsadmcommands.*.xml; what it prints is returned with its output.</summary>
+        private static string RunCommand(string operation, Dictionary<string, string> options)
+        {
+            XElement command = Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "CONFIG"), "stsadmcommands.*.xml")
+                .SelectMany(f => XElement.Load(f).Elements("command"))
+                .FirstOrDefault(c => string.Equals((string)c.Attribute("name"), operation, StringComparison.OrdinalIgnoreCase));
+            if (command == null)
+            {
+                throw new SPException(string.Format("Command line error. Unknown operation: {0}", operation));
+            }
+
+            StringDictionary keyValues = new StringDictionary();
+            foreach (KeyValuePair<string, string> option in options.Where(o => o.Key != "o"))
+            {
+                keyValues[option.Key] = option.Value;
+            }
+
+            ISPStsadmCommand handler = (ISPStsadmCommand)Activator.CreateInstance(Type.GetType((string)command.Attribute("class"), true));
+            TextWriter console = Console.Out;
+            StringWriter printed = new StringWriter();
+            Console.SetOut(printed);
+            try
+            {
+                string output;
+                handler.Run(operation, keyValues, out output);
+                return printed.ToString() + Environment.NewLine + output + Environment.NewLine;
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        /// <summary>Runs the due timer jobs of the farm (or the named one), as the timer service would; one-time jobs are deleted once run.</summary>
+        private static string Timer(string name)
+        {
+            StringBuilder output = new StringBuilder();
+            foreach (SPJobDefinition job in SPFarm.Local.Services.SelectMany(s => s.JobDefinitions).ToList())
+            {
+                if (name != null ? job.Name == name : job.Schedule != null && job.Schedule.IsDue(DateTime.Now))
+                {
+                    try
+                    {
+                        job.Execute(Guid.Empty);
+                        output.AppendFormat("Ran {0} ({1})", job.Name, job.GetType().FullName).AppendLine();
+                    }
+                    catch (Exception ex)
+                    {
+                        output.AppendFormat("Job {0} failed: {1}", job.Name, ex).AppendLine();
+                    }
+
+                    if (job.Schedule is SPOneTimeSchedule)
+                    {
+                        job.Delete();
+                    }
+                }
+            }
+
+            return output.ToString();
         }
 
         private static string Option(Dictionary<string, string> options, string name)

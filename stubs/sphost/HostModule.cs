@@ -1,18 +1,40 @@
-// Part of the host example (stand-in for IIS and SharePoint's request handling): the request's user and /_layouts/.
+// Part of the host example (stand-in for IIS and SharePoint's request handling): the modules of
+// system.webServer/modules, the request's user and /_layouts/.
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Security.Principal;
 using System.Web;
+using System.Xml.Linq;
 
 namespace SPHost
 {
     /// <summary>
-    /// Gives each request the user set by the host's `user` verb (Windows authentication's part), and serves
-    /// /_layouts/ from /_layouts/15/.
+    /// Loads the modules of web.config's system.webServer/modules in their order, as IIS's integrated pipeline
+    /// does; gives each request the user set by the host's `user` verb (Windows authentication's part), and
+    /// serves /_layouts/ from /_layouts/15/.
     /// </summary>
     public class HostModule : IHttpModule
     {
         public void Init(HttpApplication context)
         {
+            List<KeyValuePair<string, IHttpModule>> modules = XElement.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "web.config"))
+                .Elements("system.webServer").Elements("modules").Elements("add")
+                .Select(a => new KeyValuePair<string, IHttpModule>((string)a.Attribute("name"), (IHttpModule)Activator.CreateInstance(Type.GetType((string)a.Attribute("type"), true))))
+                .ToList();
+            MethodInfo addModule = typeof(HttpModuleCollection).GetMethod("AddModule", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (KeyValuePair<string, IHttpModule> module in modules)
+            {
+                addModule.Invoke(context.Modules, new object[] { module.Key, module.Value });
+            }
+
+            foreach (KeyValuePair<string, IHttpModule> module in modules)
+            {
+                module.Value.Init(context);
+            }
+
             context.BeginRequest += (sender, e) =>
             {
                 HttpContext http = ((HttpApplication)sender).Context;

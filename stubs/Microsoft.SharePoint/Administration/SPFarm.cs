@@ -2,6 +2,8 @@
 // over the in-memory FarmData. Not the real product.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 
 namespace Microsoft.SharePoint.Administration
@@ -32,17 +34,65 @@ namespace Microsoft.SharePoint.Administration
         {
             get { return new SPFeatureDefinitionCollection(); }
         }
+
+        public IEnumerable<SPService> Services
+        {
+            get { yield return SPWebService.ContentService; }
+        }
     }
 
-    public class SPWebService
+    public class SPServer
+    {
+        private SPServer()
+        {
+        }
+    }
+
+    /// <summary>A farm service: the timer jobs registered under it.</summary>
+    public class SPService
+    {
+        internal SPService(Guid id)
+        {
+            Id = id;
+        }
+
+        public Guid Id { get; private set; }
+
+        public SPFarm Farm
+        {
+            get { return SPFarm.Local; }
+        }
+
+        public SPJobDefinitionCollection JobDefinitions
+        {
+            get { return new SPJobDefinitionCollection(Id); }
+        }
+
+        public SPRunningJobCollection RunningJobs
+        {
+            get { return new SPRunningJobCollection(); }
+        }
+    }
+
+    public class SPWebService : SPService
     {
         private SPWebService()
+            : base(FarmData.Current.ContentServiceId)
         {
         }
 
         public static SPWebService ContentService
         {
             get { return new SPWebService(); }
+        }
+
+        /// <summary>Writes the web applications' modifications into their web.config, as SharePoint's web.config job does.</summary>
+        public void ApplyWebConfigModifications()
+        {
+            foreach (SPWebApplication webApplication in WebApplications)
+            {
+                new SPWebConfigJobDefinition(webApplication).Execute(Guid.Empty);
+            }
         }
 
         /// <summary>Farm-scoped features.</summary>
@@ -60,6 +110,7 @@ namespace Microsoft.SharePoint.Administration
     public class SPWebApplication
     {
         internal readonly WebApplicationData Data;
+        private Collection<SPWebConfigModification> webConfigModifications;
 
         internal SPWebApplication(WebApplicationData data)
         {
@@ -84,6 +135,35 @@ namespace Microsoft.SharePoint.Administration
         public SPSiteCollection Sites
         {
             get { return new SPSiteCollection(this); }
+        }
+
+        /// <summary>The web.config modifications; Update saves them, SPWebService.ApplyWebConfigModifications writes them.</summary>
+        public Collection<SPWebConfigModification> WebConfigModifications
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return webConfigModifications ?? (webConfigModifications = new Collection<SPWebConfigModification>(Data.WebConfigModifications.ToList()));
+                }
+            }
+        }
+
+        /// <summary>The IIS web site of the web application: the host's web root.</summary>
+        public Dictionary<SPUrlZone, SPIisSettings> IisSettings
+        {
+            get { return new Dictionary<SPUrlZone, SPIisSettings> { { SPUrlZone.Default, new SPIisSettings(new DirectoryInfo(FarmData.SetupPath)) } }; }
+        }
+
+        public void Update()
+        {
+            if (webConfigModifications != null)
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    Data.WebConfigModifications = webConfigModifications.ToList();
+                }
+            }
         }
 
         /// <summary>The public URL of the web application: the requested one inside a request, else the farm's.</summary>

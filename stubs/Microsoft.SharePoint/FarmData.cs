@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Hosting;
+using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
@@ -21,11 +22,20 @@ namespace Microsoft.SharePoint
         public List<FeatureData> FarmFeatures = new List<FeatureData>();
         public WebApplicationData WebApplication = new WebApplicationData();
         public List<JobData> Jobs = new List<JobData>();
+        public List<AlertTemplateData> AlertTemplates;
+        public List<SolutionData> Solutions = new List<SolutionData>();
+        public int LastChangeNumber;
 
         /// <summary>The root of the host's SharePoint files (web.config, TEMPLATE, CONFIG, LOGS): the web root, or the program's folder outside ASP.NET.</summary>
         public static string SetupPath
         {
             get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        /// <summary>SharePoint's own content types and list templates (TEMPLATE/XML/basesite.xml).</summary>
+        public static XElement BaseSite
+        {
+            get { return XElement.Load(System.IO.Path.Combine(SetupPath, "TEMPLATE", "XML", "basesite.xml")); }
         }
     }
 
@@ -33,6 +43,7 @@ namespace Microsoft.SharePoint
     {
         public Guid Id = Guid.NewGuid();
         public string Name = "SharePoint - localhost";
+        public string OutboundMailSenderAddress = "sharepoint@localhost";
         public List<FeatureData> Features = new List<FeatureData>();
         public List<SiteData> Sites = new List<SiteData>();
         public List<SPWebConfigModification> WebConfigModifications = new List<SPWebConfigModification>();
@@ -62,7 +73,8 @@ namespace Microsoft.SharePoint
             UserData user = Users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase));
             if (user == null)
             {
-                user = new UserData { Id = Users.Count + 1, LoginName = login, Name = login.Substring(login.IndexOf('\\') + 1), Sid = SidOf(login) };
+                string[] parts = login.ToLowerInvariant().Split('\\');
+                user = new UserData { Id = Users.Count + 1, LoginName = login, Name = login.Substring(login.IndexOf('\\') + 1), Sid = SidOf(login), Email = parts[parts.Length - 1] + "@" + (parts.Length > 1 ? parts[0] : "localhost") + ".local" };
                 Users.Add(user);
             }
 
@@ -89,6 +101,10 @@ namespace Microsoft.SharePoint
         public string Title;
         public Dictionary<string, string> Properties = new Dictionary<string, string>();
         public List<FeatureData> Features = new List<FeatureData>();
+        public uint Language = 1033;
+        public List<ListData> Lists = new List<ListData>();
+        public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
+        public List<AlertData> Alerts = new List<AlertData>();
     }
 
     internal class FeatureData
@@ -102,5 +118,111 @@ namespace Microsoft.SharePoint
         public string LoginName;
         public string Name;
         public string Sid;
+        public string Email;
+    }
+
+    internal class ListData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Title;
+        public string Description;
+        public string Url;
+        public int TemplateType;
+        public SPBaseType BaseType;
+        public DateTime Created = DateTime.UtcNow;
+        public bool AllowDeletion = true;
+        public bool EnableAttachments = true;
+        public List<FieldData> Fields = new List<FieldData>();
+        public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
+        public List<ItemData> Items = new List<ItemData>();
+        public int LastItemId;
+        public DateTime LastItemModifiedDate = DateTime.UtcNow;
+        public List<ChangeData> Changes = new List<ChangeData>();
+    }
+
+    internal class FieldData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string InternalName;
+        public string Title;
+        public SPFieldType Type;
+        public bool Hidden;
+        public List<string> Choices = new List<string>();
+        public string DefaultValue;
+
+        /// <summary>A field of a content type (basesite.xml) or list schema (schema.xml).</summary>
+        public static FieldData FromXml(XElement field)
+        {
+            XNamespace ns = field.Name.Namespace;
+            return new FieldData
+            {
+                Id = field.Attribute("ID") != null ? new Guid((string)field.Attribute("ID")) : Guid.NewGuid(),
+                InternalName = (string)field.Attribute("StaticName") ?? (string)field.Attribute("Name"),
+                Title = (string)field.Attribute("DisplayName") ?? (string)field.Attribute("Name"),
+                Type = (SPFieldType)Enum.Parse(typeof(SPFieldType), (string)field.Attribute("Type") ?? "Text", true),
+                Hidden = string.Equals((string)field.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
+                Choices = field.Elements(ns + "CHOICES").Elements(ns + "CHOICE").Select(c => c.Value).ToList(),
+                DefaultValue = (string)field.Element(ns + "Default")
+            };
+        }
+
+        public FieldData Copy()
+        {
+            FieldData copy = (FieldData)MemberwiseClone();
+            copy.Choices = new List<string>(Choices);
+            return copy;
+        }
+    }
+
+    internal class ContentTypeData
+    {
+        public string Id;
+        public string Name;
+        public List<FieldData> Fields = new List<FieldData>();
+    }
+
+    internal class ItemData
+    {
+        public int Id;
+        public Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>One change of a list item: the change log, and the alert engine's pending event.</summary>
+    internal class ChangeData
+    {
+        public int ChangeNumber;
+        public SPChangeType ChangeType;
+        public int ItemId;
+        public DateTime Time;
+        public string ItemName;
+        public string ItemUrl;
+        public string ModifiedBy;
+        public string EventXml;
+    }
+
+    internal class AlertData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Title;
+        public Guid ListId;
+        public int ItemId;
+        public int UserId;
+        public SPAlertType AlertType;
+        public SPEventType EventType;
+        public SPAlertFrequency Frequency;
+        public int LastChangeNumber;
+    }
+
+    internal class AlertTemplateData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Name;
+        public string Xml;
+    }
+
+    internal class SolutionData
+    {
+        public string Name;
+        public bool Deployed;
     }
 }

@@ -75,6 +75,25 @@ namespace Microsoft.SharePoint
             return new SPWeb(this, web);
         }
 
+        public SPContentDatabase ContentDatabase
+        {
+            get { return new SPContentDatabase(); }
+        }
+
+        /// <summary>Opens the web at the URL: absolute, server-relative, or relative to the site.</summary>
+        public SPWeb OpenWeb(string strUrl)
+        {
+            string path = SPWebApplication.ServerRelativePath(strUrl);
+            path = path.StartsWith("/") ? path : Data.ServerRelativeUrl.TrimEnd('/') + "/" + path;
+            WebData web = Data.Webs.FirstOrDefault(w => string.Equals(w.ServerRelativeUrl.TrimEnd('/'), path.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            if (web == null)
+            {
+                throw new FileNotFoundException(string.Format("There is no Web named \"{0}\".", path));
+            }
+
+            return new SPWeb(this, web);
+        }
+
         public SPWeb OpenWeb(Guid gWebId)
         {
             WebData web = Data.Webs.FirstOrDefault(w => w.Id == gWebId);
@@ -88,6 +107,19 @@ namespace Microsoft.SharePoint
 
         public void Dispose()
         {
+        }
+    }
+
+    /// <summary>The site's content database: SharePoint's SQL Server, which is not here.</summary>
+    public class SPContentDatabase
+    {
+        internal SPContentDatabase()
+        {
+        }
+
+        public string DatabaseConnectionString
+        {
+            get { return "Data Source=localhost;Initial Catalog=WSS_Content;Integrated Security=True"; }
         }
     }
 }

@@ -33,7 +33,11 @@ namespace Microsoft.SharePoint
                 }
 
                 SiteData site = new SiteData { ServerRelativeUrl = path };
-                site.Webs.Add(new WebData { ServerRelativeUrl = path, Title = title });
+                WebData rootWeb = new WebData { ServerRelativeUrl = path, Title = title, Language = nLCID };
+                rootWeb.ContentTypes = FarmData.BaseSite.Element("ContentTypes").Elements("ContentType")
+                    .Select(c => new ContentTypeData { Id = (string)c.Attribute("ID"), Name = (string)c.Attribute("Name"), Fields = c.Elements("Field").Select(FieldData.FromXml).ToList() })
+                    .ToList();
+                site.Webs.Add(rootWeb);
                 site.EnsureUser(ownerLogin);
                 webApplication.Data.Sites.Add(site);
                 return new SPSite(site.Id);

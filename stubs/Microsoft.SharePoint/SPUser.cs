@@ -4,10 +4,12 @@ namespace Microsoft.SharePoint
     public class SPUser
     {
         private readonly UserData data;
+        private readonly SPWeb web;
 
-        internal SPUser(UserData data)
+        internal SPUser(UserData data, SPWeb web)
         {
             this.data = data;
+            this.web = web;
         }
 
         public int ID
@@ -28,6 +30,16 @@ namespace Microsoft.SharePoint
         public string Sid
         {
             get { return data.Sid; }
+        }
+
+        public string Email
+        {
+            get { return data.Email; }
+        }
+
+        public SPAlertCollection Alerts
+        {
+            get { return new SPAlertCollection(web, this); }
         }
     }
 }

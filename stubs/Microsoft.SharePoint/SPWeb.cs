@@ -1,8 +1,10 @@
 // Stand-in for SharePoint's web (SPWeb) over the in-memory FarmData. Not the real product.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
@@ -45,6 +47,60 @@ namespace Microsoft.SharePoint
         }
 
         public bool AllowUnsafeUpdates { get; set; }
+
+        public string Name
+        {
+            get { return Data.ServerRelativeUrl.TrimEnd('/').Split('/').Last(); }
+        }
+
+        public bool IsRootWeb
+        {
+            get { return Data == site.Data.Webs[0]; }
+        }
+
+        public uint Language
+        {
+            get { return Data.Language; }
+        }
+
+        public SPRegionalSettings RegionalSettings
+        {
+            get { return new SPRegionalSettings(Data.Language); }
+        }
+
+        public SPListCollection Lists
+        {
+            get { return new SPListCollection(this); }
+        }
+
+        public SPContentTypeCollection ContentTypes
+        {
+            get { return new SPContentTypeCollection(Data.ContentTypes, null); }
+        }
+
+        /// <summary>The content types of this web and of the root web.</summary>
+        public SPContentTypeCollection AvailableContentTypes
+        {
+            get { return new SPContentTypeCollection(Data.ContentTypes.Concat(IsRootWeb ? Enumerable.Empty<ContentTypeData>() : site.Data.Webs[0].ContentTypes).ToList(), null); }
+        }
+
+        /// <summary>SharePoint's list templates and those of the features active on this web and its site.</summary>
+        public SPListTemplateCollection ListTemplates
+        {
+            get
+            {
+                IEnumerable<SPListTemplate> own = FarmData.BaseSite.Element("ListTemplates").Elements("ListTemplate").Select(t => new SPListTemplate(t, null));
+                IEnumerable<SPListTemplate> features = site.Features.Concat(Features)
+                    .Where(f => f.Definition != null)
+                    .SelectMany(f => f.Definition.Elements("ListTemplate").Select(t => new SPListTemplate(t, System.IO.Path.Combine(f.Definition.RootDirectory, (string)t.Attribute("Name")))));
+                return new SPListTemplateCollection(own.Concat(features).ToList());
+            }
+        }
+
+        public SPAlertCollection Alerts
+        {
+            get { return new SPAlertCollection(this, null); }
+        }
 
         public SPFeatureCollection Features
         {
@@ -95,9 +151,19 @@ namespace Microsoft.SharePoint
 
                 lock (FarmData.Current.SyncRoot)
                 {
-                    return new SPUser(site.Data.EnsureUser(login));
+                    return new SPUser(site.Data.EnsureUser(login), this);
                 }
             }
+        }
+
+        public void AddProperty(object key, object value)
+        {
+            AllProperties.Add(key, value);
+        }
+
+        public void DeleteProperty(object key)
+        {
+            AllProperties.Remove(key);
         }
 
         public object GetProperty(object key)
@@ -124,5 +190,36 @@ namespace Microsoft.SharePoint
         public void Dispose()
         {
         }
+
+        /// <summary>The fields every list has.</summary>
+        internal static IEnumerable<FieldData> BaseFields()
+        {
+            yield return new FieldData { InternalName = "ID", Title = "ID", Type = SPFieldType.Counter };
+            yield return new FieldData { InternalName = "ContentTypeId", Title = "Content Type ID", Type = SPFieldType.Text, Hidden = true };
+            yield return new FieldData { InternalName = "Created", Title = "Created", Type = SPFieldType.DateTime };
+            yield return new FieldData { InternalName = "Modified", Title = "Modified", Type = SPFieldType.DateTime };
+            yield return new FieldData { InternalName = "Author", Title = "Created By", Type = SPFieldType.User };
+            yield return new FieldData { InternalName = "Editor", Title = "Modified By", Type = SPFieldType.User };
+            yield return new FieldData { InternalName = "FileRef", Title = "URL Path", Type = SPFieldType.Text, Hidden = true };
+        }
+
+        /// <summary>The fields of a feature list template's schema.xml.</summary>
+        internal static IEnumerable<FieldData> SchemaFields(SPListTemplate template)
+        {
+            string schema = template.FieldsFolder == null ? null : System.IO.Path.Combine(template.FieldsFolder, "schema.xml");
+            return schema == null || !System.IO.File.Exists(schema)
+                ? Enumerable.Empty<FieldData>()
+                : XElement.Load(schema).Descendants().Where(e => e.Name.LocalName == "Field" && e.Parent.Name.LocalName == "Fields").Select(FieldData.FromXml).ToList();
+        }
+    }
+
+    public class SPRegionalSettings
+    {
+        internal SPRegionalSettings(uint localeId)
+        {
+            LocaleId = localeId;
+        }
+
+        public uint LocaleId { get; private set; }
     }
 }

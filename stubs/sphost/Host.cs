@@ -7,6 +7,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -52,6 +53,18 @@ namespace SPHost
         /// <summary>Runs one verb with its arguments and returns what it prints.</summary>
         public string Execute(params string[] words)
         {
+            try
+            {
+                return Verb(words);
+            }
+            catch (Exception ex)
+            {
+                return "Error: " + ex.Message + Environment.NewLine;
+            }
+        }
+
+        private string Verb(string[] words)
+        {
             string[] args = words.Skip(1).ToArray();
             switch (words.Length > 0 ? words[0] : string.Empty)
             {
@@ -70,8 +83,74 @@ namespace SPHost
                     return Stsadm(args);
                 case "timer":
                     return Timer(args.FirstOrDefault());
+                case "alerts":
+                    return SPAlertEngine.Run();
+                case "list":
+                case "item":
+                case "alert":
+                    return AsUser(() => Lists(words));
                 default:
-                    return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME]" + Environment.NewLine;
+                    return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
+                        + " | list add TITLE [TEMPLATE] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID | alert LIST [Immediate|Daily|Weekly]" + Environment.NewLine;
+            }
+        }
+
+        /// <summary>
+        /// SharePoint's own forms on the site's root web, as the current user: a new list, an item's new, edit and
+        /// delete forms, and "Alert me" on a list.
+        /// </summary>
+        private static string Lists(string[] words)
+        {
+            SPWeb web = new SPSite("http://localhost/").RootWeb;
+            switch (words[0] + " " + words[1])
+            {
+                case "list add":
+                    Guid id = web.Lists.Add(words[2], string.Empty, web.ListTemplates[words.Length > 3 ? words[3] : "Custom List"]);
+                    return string.Format("list {0} ({1}){2}", words[2], id, Environment.NewLine);
+                case "item add":
+                    return Save(web.Lists[words[2]].AddItem(), words.Skip(3));
+                case "item update":
+                    return Save(web.Lists[words[2]].GetItemById(int.Parse(words[3])), words.Skip(4));
+                case "item delete":
+                    web.Lists[words[2]].GetItemById(int.Parse(words[3])).Delete();
+                    return string.Format("item {0} deleted{1}", words[3], Environment.NewLine);
+                default:
+                    SPList list = web.Lists[words[1]];
+                    SPAlertFrequency frequency = words.Length > 2 ? (SPAlertFrequency)Enum.Parse(typeof(SPAlertFrequency), words[2], true) : SPAlertFrequency.Immediate;
+                    web.CurrentUser.Alerts.Add(list, SPEventType.All, frequency);
+                    return string.Format("alert on {0} ({1}) for {2}{3}", list.Title, frequency, web.CurrentUser.LoginName, Environment.NewLine);
+            }
+        }
+
+        private static string Save(SPListItem item, IEnumerable<string> fields)
+        {
+            foreach (string field in fields)
+            {
+                int split = field.IndexOf('=');
+                item[field.Substring(0, split)] = field.Substring(split + 1);
+            }
+
+            item.Update();
+            return string.Format("item {0} saved{1}", item.ID, Environment.NewLine);
+        }
+
+        /// <summary>Runs the code in a request of the current user (or anonymous), as SharePoint's own forms would.</summary>
+        private static string AsUser(Func<string> code)
+        {
+            HttpContext context = HttpContext.Current;
+            HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, "http://localhost/", string.Empty), new HttpResponse(TextWriter.Null));
+            if (Login != null)
+            {
+                HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(Login, "NTLM"), new string[0]);
+            }
+
+            try
+            {
+                return code();
+            }
+            finally
+            {
+                HttpContext.Current = context;
             }
         }
 
@@ -183,6 +262,18 @@ namespace SPHost
                             features.Remove(definition.Id);
                         }
 
+                        break;
+                    case "addsolution":
+                        SPFarm.Local.Solutions.Add(Option(options, "filename"));
+                        break;
+                    case "deploysolution":
+                        SPSolution solution = SPFarm.Local.Solutions[Option(options, "name")];
+                        if (solution == null)
+                        {
+                            throw new SPException(string.Format("The solution {0} does not exist in the solution store.", options["name"]));
+                        }
+
+                        solution.DeployLocal(true, options.ContainsKey("force"));
                         break;
                     default:
                         return RunCommand(operation, options);

@@ -39,12 +39,28 @@ namespace Microsoft.SharePoint.Administration
         {
             get { yield return SPWebService.ContentService; }
         }
+
+        public SPSolutionCollection Solutions
+        {
+            get { return new SPSolutionCollection(); }
+        }
     }
 
     public class SPServer
     {
         private SPServer()
         {
+        }
+
+        /// <summary>This machine, the farm's one server.</summary>
+        public static SPServer Local
+        {
+            get { return new SPServer(); }
+        }
+
+        public string Name
+        {
+            get { return Environment.MachineName; }
         }
     }
 
@@ -84,6 +100,11 @@ namespace Microsoft.SharePoint.Administration
         public static SPWebService ContentService
         {
             get { return new SPWebService(); }
+        }
+
+        public string Name
+        {
+            get { return string.Empty; }
         }
 
         /// <summary>Writes the web applications' modifications into their web.config, as SharePoint's web.config job does.</summary>

@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Security;
-using Microsoft.SharePoint.Workflow;
 using System.Web;
 using HarePoint.CustomAlerts.Lib;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.SharePoint;
 using HarePoint.CustomAlerts.Lib;
+using HarePoint.UserCatalog;
 using System.Data;
 using System.Net.Mail;
 using Microsoft.SharePoint.Utilities;

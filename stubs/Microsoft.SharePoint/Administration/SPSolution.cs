@@ -1,0 +1,75 @@
+// Stand-in for SharePoint's farm solutions (.wsp packages): added and deployed by the host's stsadm. Not the real product.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+namespace Microsoft.SharePoint.Administration
+{
+    public class SPSolution
+    {
+        private readonly SolutionData data;
+
+        internal SPSolution(SolutionData data)
+        {
+            this.data = data;
+        }
+
+        public string Name
+        {
+            get { return data.Name; }
+        }
+
+        public bool Deployed
+        {
+            get { return data.Deployed; }
+        }
+
+        /// <summary>The farm's one server, once deployed.</summary>
+        public Collection<SPServer> DeployedServers
+        {
+            get { return new Collection<SPServer>(data.Deployed ? new List<SPServer> { SPServer.Local } : new List<SPServer>()); }
+        }
+
+        public void DeployLocal(bool globalInstallWPPackDlls, bool force)
+        {
+            data.Deployed = true;
+        }
+    }
+
+    public class SPSolutionCollection
+    {
+        internal SPSolutionCollection()
+        {
+        }
+
+        public SPSolution this[string name]
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    SolutionData data = FarmData.Current.Solutions.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+                    return data == null ? null : new SPSolution(data);
+                }
+            }
+        }
+
+        /// <summary>Adds the solution package of that file name (its parts are already in the host's web root).</summary>
+        public SPSolution Add(string filename)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                string name = System.IO.Path.GetFileName(filename);
+                if (this[name] != null)
+                {
+                    throw new SPException(string.Format("A solution with the same name \"{0}\" already exists in the solution store.", name));
+                }
+
+                SolutionData data = new SolutionData { Name = name };
+                FarmData.Current.Solutions.Add(data);
+                return new SPSolution(data);
+            }
+        }
+    }
+}

@@ -1,0 +1,115 @@
+// Stand-in for SharePoint's content types. Not the real product.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>A content type id: the parent's id, then "00" and a GUID, or two hex digits.</summary>
+    public struct SPContentTypeId
+    {
+        private readonly string id;
+
+        public SPContentTypeId(string id)
+        {
+            this.id = id;
+        }
+
+        public SPContentTypeId Parent
+        {
+            get
+            {
+                string value = id ?? "0x";
+                int length = value.Length > 36 && value.Substring(value.Length - 34, 2) == "00" ? 34 : 2;
+                return new SPContentTypeId(value.Length - length >= 2 ? value.Substring(0, value.Length - length) : "0x");
+            }
+        }
+
+        public override string ToString()
+        {
+            return id ?? "0x";
+        }
+    }
+
+    public class SPContentType
+    {
+        internal readonly ContentTypeData Data;
+        private readonly SPContentTypeCollection collection;
+
+        internal SPContentType(ContentTypeData data, SPContentTypeCollection collection)
+        {
+            Data = data;
+            this.collection = collection;
+        }
+
+        public SPContentTypeId Id
+        {
+            get { return new SPContentTypeId(Data.Id); }
+        }
+
+        public string Name
+        {
+            get { return Data.Name; }
+        }
+
+        public SPFieldCollection Fields
+        {
+            get { return new SPFieldCollection(Data.Fields); }
+        }
+
+        public SPContentType Parent
+        {
+            get { return collection.Available[Id.Parent] ?? this; }
+        }
+    }
+
+    public class SPContentTypeCollection : IEnumerable<SPContentType>
+    {
+        private readonly List<ContentTypeData> contentTypes;
+
+        /// <summary>The content types; available ones are those of the web and of the webs above it.</summary>
+        internal SPContentTypeCollection(List<ContentTypeData> contentTypes, SPContentTypeCollection available)
+        {
+            this.contentTypes = contentTypes;
+            Available = available ?? this;
+        }
+
+        internal SPContentTypeCollection Available { get; private set; }
+
+        public int Count
+        {
+            get { return contentTypes.Count; }
+        }
+
+        public SPContentType this[int index]
+        {
+            get { return new SPContentType(contentTypes[index], this); }
+        }
+
+        public SPContentType this[string name]
+        {
+            get { return Wrap(contentTypes.FirstOrDefault(c => c.Name == name)); }
+        }
+
+        public SPContentType this[SPContentTypeId id]
+        {
+            get { return Wrap(contentTypes.FirstOrDefault(c => string.Equals(c.Id, id.ToString(), StringComparison.OrdinalIgnoreCase))); }
+        }
+
+        public IEnumerator<SPContentType> GetEnumerator()
+        {
+            return contentTypes.Select(c => new SPContentType(c, this)).ToList().GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        private SPContentType Wrap(ContentTypeData data)
+        {
+            return data == null ? null : new SPContentType(data, this);
+        }
+    }
+}

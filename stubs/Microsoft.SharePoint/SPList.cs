@@ -1,0 +1,475 @@
+// Stand-in for SharePoint's lists, list templates and items over the in-memory FarmData; item updates write the
+// list's change log, which the alert engine and GetChanges read. Not the real product.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint
+{
+    public enum SPBaseType
+    {
+        GenericList = 0,
+        DocumentLibrary = 1,
+        DiscussionBoard = 3,
+        Survey = 4,
+        Issue = 5
+    }
+
+    /// <summary>A list template: SharePoint's own (TEMPLATE/XML/basesite.xml) or an active feature's ListTemplate element.</summary>
+    public class SPListTemplate
+    {
+        internal SPListTemplate(XElement xml, string fieldsFolder)
+        {
+            Xml = xml;
+            FieldsFolder = fieldsFolder;
+        }
+
+        internal XElement Xml { get; private set; }
+
+        internal string FieldsFolder { get; private set; }
+
+        public string Name
+        {
+            get { return (string)Xml.Attribute("DisplayName") ?? (string)Xml.Attribute("Name"); }
+        }
+
+        public int Type
+        {
+            get { return (int)Xml.Attribute("Type"); }
+        }
+
+        public SPBaseType BaseType
+        {
+            get { return (SPBaseType)((int?)Xml.Attribute("BaseType") ?? 0); }
+        }
+    }
+
+    public class SPListTemplateCollection : IEnumerable<SPListTemplate>
+    {
+        private readonly List<SPListTemplate> templates;
+
+        internal SPListTemplateCollection(List<SPListTemplate> templates)
+        {
+            this.templates = templates;
+        }
+
+        public SPListTemplate this[string name]
+        {
+            get
+            {
+                SPListTemplate template = templates.FirstOrDefault(t => t.Name == name);
+                if (template == null)
+                {
+                    throw new ArgumentException(string.Format("List template '{0}' is not available.", name));
+                }
+
+                return template;
+            }
+        }
+
+        public IEnumerator<SPListTemplate> GetEnumerator()
+        {
+            return templates.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class SPListCollection : IEnumerable<SPList>
+    {
+        private readonly SPWeb web;
+
+        internal SPListCollection(SPWeb web)
+        {
+            this.web = web;
+        }
+
+        public int Count
+        {
+            get { return web.Data.Lists.Count; }
+        }
+
+        public SPList this[int index]
+        {
+            get { return new SPList(web, web.Data.Lists[index]); }
+        }
+
+        public SPList this[string strListName]
+        {
+            get
+            {
+                SPList list = TryGetList(strListName);
+                if (list == null)
+                {
+                    throw new ArgumentException(string.Format("List '{0}' does not exist at site with URL '{1}'.", strListName, web.Url));
+                }
+
+                return list;
+            }
+        }
+
+        public SPList this[Guid uniqueID]
+        {
+            get { return GetList(uniqueID, true); }
+        }
+
+        public SPList TryGetList(string listTitle)
+        {
+            ListData data = web.Data.Lists.FirstOrDefault(l => string.Equals(l.Title, listTitle, StringComparison.OrdinalIgnoreCase));
+            return data == null ? null : new SPList(web, data);
+        }
+
+        public SPList GetList(Guid uniqueID, bool fetchMetadata)
+        {
+            ListData data = web.Data.Lists.FirstOrDefault(l => l.Id == uniqueID);
+            if (data == null)
+            {
+                throw new SPException(string.Format("List does not exist. The list {0} is not in the site {1}.", uniqueID, web.Url));
+            }
+
+            return new SPList(web, data);
+        }
+
+        /// <summary>Creates a list from the template: its content type's fields, or the fields of its schema.xml.</summary>
+        public Guid Add(string title, string description, SPListTemplate template)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (TryGetList(title) != null)
+                {
+                    throw new SPException(string.Format("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title."));
+                }
+
+                ListData list = new ListData
+                {
+                    Title = title,
+                    Description = description,
+                    TemplateType = template.Type,
+                    BaseType = template.BaseType,
+                    Url = (template.BaseType == SPBaseType.DocumentLibrary ? string.Empty : "Lists/") + title.Replace(" ", string.Empty)
+                };
+                list.Fields.AddRange(SPWeb.BaseFields());
+                SPContentType contentType = web.AvailableContentTypes[new SPContentTypeId((string)template.Xml.Attribute("ContentType") ?? "0x01")];
+                list.ContentTypes.Add(new ContentTypeData { Id = contentType.Data.Id + "00" + list.Id.ToString("N").ToUpperInvariant(), Name = contentType.Name, Fields = contentType.Data.Fields.Select(f => f.Copy()).ToList() });
+                foreach (FieldData field in contentType.Data.Fields.Concat(SPWeb.SchemaFields(template)))
+                {
+                    if (!list.Fields.Any(f => f.InternalName == field.InternalName))
+                    {
+                        list.Fields.Add(field.Copy());
+                    }
+                }
+
+                web.Data.Lists.Add(list);
+                return list.Id;
+            }
+        }
+
+        public IEnumerator<SPList> GetEnumerator()
+        {
+            return web.Data.Lists.Select(l => new SPList(web, l)).ToList().GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class SPList
+    {
+        internal readonly ListData Data;
+        private readonly SPWeb web;
+
+        internal SPList(SPWeb web, ListData data)
+        {
+            this.web = web;
+            Data = data;
+            AllowDeletion = data.AllowDeletion;
+            EnableAttachments = data.EnableAttachments;
+        }
+
+        public Guid ID
+        {
+            get { return Data.Id; }
+        }
+
+        public string Title
+        {
+            get { return Data.Title; }
+        }
+
+        public SPWeb ParentWeb
+        {
+            get { return web; }
+        }
+
+        public SPBaseType BaseType
+        {
+            get { return Data.BaseType; }
+        }
+
+        public int BaseTemplate
+        {
+            get { return Data.TemplateType; }
+        }
+
+        public DateTime Created
+        {
+            get { return Data.Created; }
+        }
+
+        public bool AllowDeletion { get; set; }
+
+        public bool EnableAttachments { get; set; }
+
+        public int ItemCount
+        {
+            get { return Data.Items.Count; }
+        }
+
+        public DateTime LastItemModifiedDate
+        {
+            get { return Data.LastItemModifiedDate; }
+        }
+
+        public string DefaultViewUrl
+        {
+            get { return ServerRelativeUrl + "/AllItems.aspx"; }
+        }
+
+        public string DefaultDisplayFormUrl
+        {
+            get { return ServerRelativeUrl + "/DispForm.aspx"; }
+        }
+
+        public SPFieldCollection Fields
+        {
+            get { return new SPFieldCollection(Data.Fields); }
+        }
+
+        public SPContentTypeCollection ContentTypes
+        {
+            get { return new SPContentTypeCollection(Data.ContentTypes, web.AvailableContentTypes); }
+        }
+
+        public SPListItemCollection Items
+        {
+            get { return GetItems(new SPQuery()); }
+        }
+
+        internal string ServerRelativeUrl
+        {
+            get { return web.ServerRelativeUrl.TrimEnd('/') + "/" + Data.Url; }
+        }
+
+        public SPListItem GetItemById(int id)
+        {
+            ItemData item;
+            lock (FarmData.Current.SyncRoot)
+            {
+                item = Data.Items.FirstOrDefault(i => i.Id == id);
+            }
+
+            if (item == null)
+            {
+                throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
+            }
+
+            return new SPListItem(this, item);
+        }
+
+        public SPListItem AddItem()
+        {
+            return new SPListItem(this, null);
+        }
+
+        /// <summary>The items that the query's CAML selects, in its order, up to its row limit.</summary>
+        public SPListItemCollection GetItems(SPQuery query)
+        {
+            List<ItemData> items;
+            lock (FarmData.Current.SyncRoot)
+            {
+                items = Data.Items.ToList();
+            }
+
+            XElement caml = XElement.Parse("<Query>" + (query.Query ?? string.Empty) + "</Query>");
+            XElement where = caml.Element("Where");
+            IEnumerable<ItemData> selected = where == null ? items : items.Where(i => Matches(where.Elements().First(), i));
+            foreach (XElement order in caml.Elements("OrderBy").Elements("FieldRef").Reverse())
+            {
+                string name = InternalName((string)order.Attribute("Name"));
+                Func<ItemData, object> key = i => Value(i, name);
+                selected = string.Equals((string)order.Attribute("Ascending"), "FALSE", StringComparison.OrdinalIgnoreCase)
+                    ? selected.OrderByDescending(key, Comparer.Instance)
+                    : selected.OrderBy(key, Comparer.Instance);
+            }
+
+            if (query.RowLimit > 0)
+            {
+                selected = selected.Take((int)query.RowLimit);
+            }
+
+            return new SPListItemCollection(selected.Select(i => new SPListItem(this, i)).ToList());
+        }
+
+        public SPChangeCollection GetChanges(SPChangeQuery query)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return new SPChangeCollection(Data.Changes
+                    .Where(c => c.Time >= query.ChangeTokenStart.Time && query.Includes(c.ChangeType))
+                    .Select(c => (SPChange)new SPChangeItem(c))
+                    .ToList());
+            }
+        }
+
+        public void Update()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                Data.AllowDeletion = AllowDeletion;
+                Data.EnableAttachments = EnableAttachments;
+            }
+        }
+
+        public void Delete()
+        {
+            if (!Data.AllowDeletion)
+            {
+                throw new SPException("This list cannot be deleted.");
+            }
+
+            lock (FarmData.Current.SyncRoot)
+            {
+                web.Data.Lists.Remove(Data);
+            }
+        }
+
+        internal string InternalName(string name)
+        {
+            FieldData field = Fields.Find(name);
+            return field != null ? field.InternalName : name;
+        }
+
+        internal static object Value(ItemData item, string internalName)
+        {
+            object value;
+            return item.Values.TryGetValue(internalName, out value) ? value : null;
+        }
+
+        // CAML: Eq, Neq, Contains, BeginsWith, Lt, Gt, Leq, Geq, IsNull, IsNotNull, And, Or.
+        private bool Matches(XElement condition, ItemData item)
+        {
+            switch (condition.Name.LocalName)
+            {
+                case "And":
+                    return condition.Elements().All(c => Matches(c, item));
+                case "Or":
+                    return condition.Elements().Any(c => Matches(c, item));
+            }
+
+            object value = Value(item, InternalName((string)condition.Element("FieldRef").Attribute("Name")));
+            string text = value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
+            string expected = (string)condition.Element("Value");
+            switch (condition.Name.LocalName)
+            {
+                case "IsNull":
+                    return string.IsNullOrEmpty(text);
+                case "IsNotNull":
+                    return !string.IsNullOrEmpty(text);
+                case "Eq":
+                    return Comparer.Instance.Compare(value, expected) == 0;
+                case "Neq":
+                    return Comparer.Instance.Compare(value, expected) != 0;
+                case "Contains":
+                    return text != null && text.IndexOf(expected, StringComparison.OrdinalIgnoreCase) >= 0;
+                case "BeginsWith":
+                    return text != null && text.StartsWith(expected, StringComparison.OrdinalIgnoreCase);
+                case "Lt":
+                    return text != null && Comparer.Instance.Compare(value, expected) < 0;
+                case "Gt":
+                    return text != null && Comparer.Instance.Compare(value, expected) > 0;
+                case "Leq":
+                    return text != null && Comparer.Instance.Compare(value, expected) <= 0;
+                case "Geq":
+                    return text != null && Comparer.Instance.Compare(value, expected) >= 0;
+                default:
+                    throw new SPException("Unsupported CAML element: " + condition.Name.LocalName);
+            }
+        }
+
+        /// <summary>Compares field values as numbers or dates where both sides read as such, else as text ignoring case.</summary>
+        private class Comparer : IComparer<object>
+        {
+            public static readonly Comparer Instance = new Comparer();
+
+            public int Compare(object x, object y)
+            {
+                string a = x == null ? string.Empty : x is DateTime ? ((DateTime)x).ToString("o") : Convert.ToString(x, CultureInfo.InvariantCulture);
+                string b = y == null ? string.Empty : y is DateTime ? ((DateTime)y).ToString("o") : Convert.ToString(y, CultureInfo.InvariantCulture);
+                double m, n;
+                DateTime d, e;
+                if (double.TryParse(a, NumberStyles.Float, CultureInfo.InvariantCulture, out m) && double.TryParse(b, NumberStyles.Float, CultureInfo.InvariantCulture, out n))
+                {
+                    return m.CompareTo(n);
+                }
+
+                if (DateTime.TryParse(a, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out d) && DateTime.TryParse(b, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out e))
+                {
+                    return d.CompareTo(e);
+                }
+
+                if (x is bool || y is bool)
+                {
+                    a = a == "True" ? "1" : a == "False" ? "0" : a;
+                    b = b == "True" ? "1" : b == "False" ? "0" : b;
+                }
+
+                return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
+            }
+        }
+    }
+
+    public class SPQuery
+    {
+        public string Query { get; set; }
+
+        public uint RowLimit { get; set; }
+    }
+
+    public class SPListItemCollection : IEnumerable<SPListItem>
+    {
+        private readonly List<SPListItem> items;
+
+        internal SPListItemCollection(List<SPListItem> items)
+        {
+            this.items = items;
+        }
+
+        public int Count
+        {
+            get { return items.Count; }
+        }
+
+        public SPListItem this[int index]
+        {
+            get { return items[index]; }
+        }
+
+        public IEnumerator<SPListItem> GetEnumerator()
+        {
+            return items.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

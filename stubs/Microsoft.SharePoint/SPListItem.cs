@@ -1,0 +1,150 @@
+// Stand-in for SharePoint's list item: Update and Delete save it and write the list's change log (with the event
+// data the alert engine hands to alert handlers). Not the real product.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint
+{
+    public class SPListItem
+    {
+        private readonly SPList list;
+        private readonly Dictionary<string, object> values;
+        private ItemData data;
+
+        internal SPListItem(SPList list, ItemData data)
+        {
+            this.list = list;
+            this.data = data;
+            lock (FarmData.Current.SyncRoot)
+            {
+                values = new Dictionary<string, object>(data != null ? data.Values : new Dictionary<string, object>(), StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
+        public int ID
+        {
+            get { return data != null ? data.Id : 0; }
+        }
+
+        public SPList ParentList
+        {
+            get { return list; }
+        }
+
+        public SPWeb Web
+        {
+            get { return list.ParentWeb; }
+        }
+
+        public SPFieldCollection Fields
+        {
+            get { return list.Fields; }
+        }
+
+        public string Title
+        {
+            get { return Convert.ToString(this["Title"]); }
+        }
+
+        public string Name
+        {
+            get { return list.BaseType == SPBaseType.DocumentLibrary ? Convert.ToString(this["FileLeafRef"]) : Title; }
+        }
+
+        public string Url
+        {
+            get { return list.Data.Url + "/" + ID + "_.000"; }
+        }
+
+        /// <summary>A field's value, by internal or display name.</summary>
+        public object this[string fieldName]
+        {
+            get
+            {
+                object value;
+                return values.TryGetValue(list.InternalName(fieldName), out value) ? value : null;
+            }
+
+            set
+            {
+                values[list.InternalName(fieldName)] = value;
+            }
+        }
+
+        /// <summary>Saves the item as the current user and logs the change.</summary>
+        public void Update()
+        {
+            SPUser user = Web.CurrentUser;
+            lock (FarmData.Current.SyncRoot)
+            {
+                DateTime now = DateTime.Now;
+                Dictionary<string, object> old = data != null ? data.Values : new Dictionary<string, object>();
+                if (data == null)
+                {
+                    data = new ItemData { Id = ++list.Data.LastItemId };
+                    values["ID"] = data.Id;
+                    values["Created"] = now;
+                    values["Author"] = user != null ? new SPFieldLookupValue(user.ID, user.Name).ToString() : null;
+                    if (!values.ContainsKey("ContentTypeId") && list.Data.ContentTypes.Count > 0)
+                    {
+                        values["ContentTypeId"] = list.Data.ContentTypes[0].Id;
+                    }
+
+                    list.Data.Items.Add(data);
+                }
+
+                values["Modified"] = now;
+                values["Editor"] = user != null ? new SPFieldLookupValue(user.ID, user.Name).ToString() : null;
+                values["FileRef"] = Web.ServerRelativeUrl.TrimEnd('/') + "/" + Url;
+                SPChangeType change = old.Count == 0 ? SPChangeType.Add : SPChangeType.Update;
+                data.Values = new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase);
+                list.Data.LastItemModifiedDate = now.ToUniversalTime();
+                Log(change, old, data.Values, user, now);
+            }
+        }
+
+        public void Delete()
+        {
+            SPUser user = Web.CurrentUser;
+            lock (FarmData.Current.SyncRoot)
+            {
+                list.Data.Items.Remove(data);
+                Log(SPChangeType.Delete, data.Values, new Dictionary<string, object>(), user, DateTime.Now);
+            }
+        }
+
+        private void Log(SPChangeType change, Dictionary<string, object> old, Dictionary<string, object> now, SPUser user, DateTime time)
+        {
+            XElement fields = new XElement(
+                "Fields",
+                list.Data.Fields.Where(f => !f.Hidden).Select(f => new XElement(
+                    "Field",
+                    new XAttribute("Name", f.InternalName),
+                    new XAttribute("Type", f.Type),
+                    Attribute("Old", old, f.InternalName),
+                    Attribute("New", now, f.InternalName))));
+            list.Data.Changes.Add(new ChangeData
+            {
+                ChangeNumber = ++FarmData.Current.LastChangeNumber,
+                ChangeType = change,
+                ItemId = data.Id,
+                Time = time.ToUniversalTime(),
+                ItemName = Name,
+                ItemUrl = Url,
+                ModifiedBy = user != null ? user.Name : string.Empty,
+                EventXml = fields.ToString(SaveOptions.DisableFormatting)
+            });
+        }
+
+        private static XAttribute Attribute(string name, Dictionary<string, object> values, string field)
+        {
+            object value;
+            return values.TryGetValue(field, out value) && value != null
+                ? new XAttribute(name, value is DateTime ? ((DateTime)value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture))
+                : null;
+        }
+    }
+}

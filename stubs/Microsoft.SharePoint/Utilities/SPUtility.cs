@@ -1,0 +1,79 @@
+// Stand-in for SharePoint's SPUtility: e-mail dropped as .eml files into the mail folder under the host's root,
+// and localized strings read from the parts' resx in its Resources folder. Not the real product.
+using System;
+using System.Collections;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static class SPUtility
+    {
+        /// <summary>The folder the farm's outgoing e-mail is dropped into.</summary>
+        internal static string MailFolder
+        {
+            get { return Path.Combine(FarmData.SetupPath, "mail"); }
+        }
+
+        public static bool SendEmail(SPWeb web, StringDictionary messageHeaders, string messageBody)
+        {
+            if (string.IsNullOrEmpty(messageHeaders["to"]))
+            {
+                return false;
+            }
+
+            StringBuilder message = new StringBuilder();
+            foreach (DictionaryEntry header in messageHeaders.Cast<DictionaryEntry>().OrderBy(h => (string)h.Key))
+            {
+                message.AppendFormat("{0}: {1}\r\n", header.Key, header.Value);
+            }
+
+            message.Append("\r\n").Append(messageBody);
+            Directory.CreateDirectory(MailFolder);
+            File.WriteAllText(Path.Combine(MailFolder, string.Format("{0:yyyyMMddHHmmssfff}-{1:N}.eml", DateTime.Now, Guid.NewGuid())), message.ToString(), new UTF8Encoding(false));
+            return true;
+        }
+
+        public static bool SendEmail(SPWeb web, bool fAppendHtmlTag, bool fHtmlEncode, string to, string subject, string htmlBody)
+        {
+            string body = fHtmlEncode ? System.Web.HttpUtility.HtmlEncode(htmlBody) : htmlBody;
+            StringDictionary headers = new StringDictionary
+            {
+                { "to", to },
+                { "subject", subject },
+                { "from", FarmData.Current.WebApplication.OutboundMailSenderAddress },
+                { "content-type", "text/html; charset=utf-8" }
+            };
+            return SendEmail(web, headers, fAppendHtmlTag ? "<html><body>" + body + "</body></html>" : body);
+        }
+
+        /// <summary>"$Resources:File,Key" (or "$Resources:Key" in the default file) from Resources/File[.culture].resx; else the source itself.</summary>
+        public static string GetLocalizedString(string source, string defaultResourceFile, uint language)
+        {
+            if (source == null || !source.StartsWith("$Resources:", StringComparison.Ordinal))
+            {
+                return source;
+            }
+
+            string[] parts = source.Substring("$Resources:".Length).Split(new[] { ',' }, 2);
+            string file = parts.Length == 2 ? parts[0] : defaultResourceFile;
+            string key = parts[parts.Length - 1].Trim();
+            string culture = new CultureInfo((int)language).Name;
+            foreach (string name in new[] { file + "." + culture + ".resx", file + ".resx" })
+            {
+                string path = Path.Combine(FarmData.SetupPath, "Resources", name);
+                XElement value = File.Exists(path) ? XElement.Load(path).Elements("data").Where(d => (string)d.Attribute("name") == key).Select(d => d.Element("value")).FirstOrDefault() : null;
+                if (value != null)
+                {
+                    return value.Value;
+                }
+            }
+
+            return source;
+        }
+    }
+}

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Web;
 using HarePoint.CustomAlerts.Lib;
-using HarePoint.UserCatalog;
+
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using SPHost;

@@ -37,6 +37,11 @@ namespace Microsoft.SharePoint
         internal readonly ContentTypeData Data;
         private readonly SPContentTypeCollection collection;
 
+        internal SPContentTypeCollection Collection
+        {
+            get { return collection; }
+        }
+
         internal SPContentType(ContentTypeData data, SPContentTypeCollection collection)
         {
             Data = data;
@@ -69,13 +74,16 @@ namespace Microsoft.SharePoint
         private readonly List<ContentTypeData> contentTypes;
 
         /// <summary>The content types; available ones are those of the web and of the webs above it.</summary>
-        internal SPContentTypeCollection(List<ContentTypeData> contentTypes, SPContentTypeCollection available)
+        internal SPContentTypeCollection(List<ContentTypeData> contentTypes, SPContentTypeCollection available, SPWeb web)
         {
             this.contentTypes = contentTypes;
             Available = available ?? this;
+            Web = web;
         }
 
         internal SPContentTypeCollection Available { get; private set; }
+
+        internal SPWeb Web { get; private set; }
 
         public int Count
         {
@@ -110,6 +118,31 @@ namespace Microsoft.SharePoint
         private SPContentType Wrap(ContentTypeData data)
         {
             return data == null ? null : new SPContentType(data, this);
+        }
+    }
+
+    /// <summary>Where a site content type is used: the lists of the site whose content types derive from it.</summary>
+    public class SPContentTypeUsage
+    {
+        private SPContentTypeUsage(string url)
+        {
+            Url = url;
+        }
+
+        public bool IsUrlToList
+        {
+            get { return true; }
+        }
+
+        public string Url { get; private set; }
+
+        public static IList<SPContentTypeUsage> GetUsages(SPContentType contentType)
+        {
+            SPSite site = contentType.Collection.Web.Site;
+            return site.Data.Webs.Select(w => new SPWeb(site, w))
+                .SelectMany(w => w.Lists.Where(l => l.Data.ContentTypes.Any(c => c.Id.StartsWith(contentType.Data.Id + "00", StringComparison.OrdinalIgnoreCase))))
+                .Select(l => new SPContentTypeUsage(l.ServerRelativeUrl))
+                .ToList();
         }
     }
 }

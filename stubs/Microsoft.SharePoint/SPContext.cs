@@ -9,6 +9,7 @@ namespace Microsoft.SharePoint
     {
         private readonly SPSite site;
         private SPWeb web;
+        private SPListItem listItem;
 
         private SPContext(SPSite site)
         {
@@ -51,6 +52,26 @@ namespace Microsoft.SharePoint
         public SPWeb Web
         {
             get { return web ?? (web = site.OpenWeb()); }
+        }
+
+        /// <summary>The list of a list form: the request's List parameter (its id).</summary>
+        public SPList List
+        {
+            get
+            {
+                string list = HttpContext.Current.Request.QueryString["List"];
+                return string.IsNullOrEmpty(list) ? null : Web.Lists[new Guid(list)];
+            }
+        }
+
+        /// <summary>The item of a list form: the request's ID parameter, or a new item.</summary>
+        public SPListItem ListItem
+        {
+            get
+            {
+                string id = HttpContext.Current.Request.QueryString["ID"];
+                return listItem ?? (listItem = string.IsNullOrEmpty(id) ? List.AddItem() : List.GetItemById(int.Parse(id)));
+            }
         }
     }
 }

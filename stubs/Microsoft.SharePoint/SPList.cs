@@ -255,7 +255,7 @@ namespace Microsoft.SharePoint
 
         public SPContentTypeCollection ContentTypes
         {
-            get { return new SPContentTypeCollection(Data.ContentTypes, web.AvailableContentTypes); }
+            get { return new SPContentTypeCollection(Data.ContentTypes, web.AvailableContentTypes, web); }
         }
 
         public SPListItemCollection Items

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Xml.Linq;
+using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
@@ -75,13 +76,13 @@ namespace Microsoft.SharePoint
 
         public SPContentTypeCollection ContentTypes
         {
-            get { return new SPContentTypeCollection(Data.ContentTypes, null); }
+            get { return new SPContentTypeCollection(Data.ContentTypes, null, this); }
         }
 
         /// <summary>The content types of this web and of the root web.</summary>
         public SPContentTypeCollection AvailableContentTypes
         {
-            get { return new SPContentTypeCollection(Data.ContentTypes.Concat(IsRootWeb ? Enumerable.Empty<ContentTypeData>() : site.Data.Webs[0].ContentTypes).ToList(), null); }
+            get { return new SPContentTypeCollection(Data.ContentTypes.Concat(IsRootWeb ? Enumerable.Empty<ContentTypeData>() : site.Data.Webs[0].ContentTypes).ToList(), null, this); }
         }
 
         /// <summary>SharePoint's list templates and those of the features active on this web and its site.</summary>
@@ -154,6 +155,19 @@ namespace Microsoft.SharePoint
                     return new SPUser(site.Data.EnsureUser(login), this);
                 }
             }
+        }
+
+        /// <summary>The list at the server-relative URL (its root folder or a page in it).</summary>
+        public SPList GetList(string strUrl)
+        {
+            string path = SPWebApplication.ServerRelativePath(strUrl).TrimEnd('/');
+            SPList list = Lists.FirstOrDefault(l => SPWebApplication.IsUnder(path, l.ServerRelativeUrl));
+            if (list == null)
+            {
+                throw new System.IO.FileNotFoundException(string.Format("The list {0} could not be found.", strUrl));
+            }
+
+            return list;
         }
 
         public void AddProperty(object key, object value)

@@ -21,7 +21,7 @@ namespace SPHost
 {
     public class Host : MarshalByRefObject
     {
-        private string lastResponse = string.Empty;
+        private string lastPage = string.Empty;
 
         /// <summary>Created by ASP.NET in the web app domain: a farm with one site collection.</summary>
         public Host()
@@ -160,13 +160,13 @@ namespace SPHost
             return Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
         }
 
-        /// <summary>One request; a post carries the last response's hidden fields, as a browser would.</summary>
+        /// <summary>One request; a post carries the hidden fields of the last page (a response with a form), as a browser would.</summary>
         private string Request(string method, string url, IEnumerable<string> fields)
         {
             byte[] body = null;
             if (fields != null)
             {
-                Dictionary<string, string> form = Regex.Matches(lastResponse, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase).Cast<Match>()
+                Dictionary<string, string> form = Regex.Matches(lastPage, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase).Cast<Match>()
                     .Select(m => new { Name = Attribute(m.Value, "name"), Value = Attribute(m.Value, "value") })
                     .Where(f => f.Name != null)
                     .GroupBy(f => f.Name).ToDictionary(g => g.Key, g => g.First().Value ?? string.Empty);
@@ -180,7 +180,12 @@ namespace SPHost
             }
 
             WorkerRequest request = new WorkerRequest(method, new Uri(new Uri("http://localhost/"), url), body, body != null ? "application/x-www-form-urlencoded" : null).Process();
-            lastResponse = Encoding.UTF8.GetString(request.Body);
+            string page = Encoding.UTF8.GetString(request.Body);
+            if (page.Contains("<form"))
+            {
+                lastPage = page;
+            }
+
             StringBuilder output = new StringBuilder();
             output.AppendFormat("{0} {1}", request.Status, request.StatusDescription).AppendLine();
             foreach (KeyValuePair<string, string> header in request.Headers)
@@ -188,7 +193,7 @@ namespace SPHost
                 output.AppendFormat("{0}: {1}", header.Key, header.Value).AppendLine();
             }
 
-            return output.AppendLine().AppendLine(lastResponse).ToString();
+            return output.AppendLine().AppendLine(page).ToString();
         }
 
         private static string Attribute(string tag, string name)

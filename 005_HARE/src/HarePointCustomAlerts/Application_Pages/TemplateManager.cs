@@ -10,7 +10,6 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using System.Collections.Generic;
 using HarePoint.CustomAlerts.Lib;
 namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts

@@ -8,7 +8,6 @@ using System.Web.UI.HtmlControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.Client;
 
 
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 using HarePoint.CustomAlerts.Lib;
 using HarePoint.Licensing;
-using HarePoint.Tools;
 using Settings2 = HarePoint.CustomAlerts.Lib.Settings;
 
 namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts

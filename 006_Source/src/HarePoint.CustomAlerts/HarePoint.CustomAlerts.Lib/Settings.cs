@@ -1,6 +1,5 @@
 using System;
 using HarePoint.Licensing;
-using HarePoint.UserCatalog;
 using Microsoft.SharePoint;
 
 namespace HarePoint.CustomAlerts.Lib

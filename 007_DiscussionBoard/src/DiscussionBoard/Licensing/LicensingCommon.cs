@@ -33,6 +33,11 @@ namespace HarePoint.Licensing
         /// Multiple number of licenses - Allows some other flag to exist.
         /// </summary>
         Multiple = 0x20,
+
+        /// <summary>
+        /// Licence of another product (HarePoint forms).
+        /// </summary>
+        Forms = 0x40,
     }
 
     public enum LicenseSummary

@@ -6,7 +6,6 @@ using System.Security;
 using System.Xml;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Taxonomy;
-using HarePoint.UserCatalog;
 using System.Reflection;
 
 namespace HarePoint.CustomAlerts.Lib

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Microsoft.SharePoint;
 using HarePoint.CustomAlerts.Lib;
-using HarePoint.UserCatalog;
 using System.Data;
 using System.Net.Mail;
 using Microsoft.SharePoint.Utilities;

@@ -1,0 +1,157 @@
+// Stand-in for SharePoint's list form controls: a field of the request's list item (SPContext.Current.ListItem)
+// rendered for its mode, and the buttons that save the item or go back. Not the real product.
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public enum SPControlMode
+    {
+        Invalid,
+        Display,
+        Edit,
+        New
+    }
+
+    /// <summary>A field of the form's item: a text box (several lines for notes), a choice list, or its text for display.</summary>
+    public class FormField : Control, INamingContainer
+    {
+        private Control input;
+
+        public string FieldName { get; set; }
+
+        public SPControlMode ControlMode { get; set; }
+
+        /// <summary>The value entered (or, for display, the item's).</summary>
+        public object Value
+        {
+            get
+            {
+                EnsureChildControls();
+                TextBox text = input as TextBox;
+                ListControl choice = input as ListControl;
+                return text != null ? text.Text : choice != null ? choice.SelectedValue : SPContext.Current.ListItem[FieldName];
+            }
+
+            set
+            {
+                EnsureChildControls();
+                TextBox text = input as TextBox;
+                if (text != null)
+                {
+                    text.Text = Convert.ToString(value);
+                }
+            }
+        }
+
+        protected override void CreateChildControls()
+        {
+            SPListItem item = SPContext.Current.ListItem;
+            SPField field = item.Fields.GetField(FieldName);
+            object value = item.ID == 0 && field is SPFieldChoice ? ((SPFieldChoice)field).DefaultValue : item[FieldName];
+            SPFieldChoice choiceField = field as SPFieldChoice;
+            if (ControlMode == SPControlMode.Display)
+            {
+                input = new Literal { Text = HttpUtility.HtmlEncode(field.GetFieldValueAsText(value)) };
+            }
+            else if (choiceField != null)
+            {
+                ChoiceList choice = new ChoiceList { ID = "Choice" };
+                choice.Items.AddRange(choiceField.Choices.Cast<string>().Select(c => new ListItem(c)).ToArray());
+                choice.Select(Convert.ToString(value));
+                input = choice;
+            }
+            else
+            {
+                input = new TextBox { ID = "Text", Text = Convert.ToString(value), TextMode = field.Type == SPFieldType.Note ? TextBoxMode.MultiLine : TextBoxMode.SingleLine };
+            }
+
+            Controls.Add(input);
+        }
+
+        /// <summary>A choice list that also keeps a value the page's script offered beyond the field's choices.</summary>
+        private class ChoiceList : DropDownList
+        {
+            public void Select(string value)
+            {
+                if (!string.IsNullOrEmpty(value) && Items.FindByValue(value) == null)
+                {
+                    Items.Add(value);
+                }
+
+                SelectedValue = Items.FindByValue(value) != null ? value : SelectedValue;
+            }
+
+            protected override bool LoadPostData(string postDataKey, NameValueCollection postCollection)
+            {
+                string posted = postCollection[postDataKey];
+                if (posted != null && Items.FindByValue(posted) == null)
+                {
+                    Items.Add(posted);
+                }
+
+                return base.LoadPostData(postDataKey, postCollection);
+            }
+        }
+    }
+
+    /// <summary>Saves the form's item with the values of the page's form fields, then returns to Source or the list.</summary>
+    public class SaveButton : Button
+    {
+        public SaveButton()
+        {
+            Text = "Save";
+        }
+
+        public SPControlMode ControlMode { get; set; }
+
+        protected override void OnClick(EventArgs e)
+        {
+            base.OnClick(e);
+            SPListItem item = SPContext.Current.ListItem;
+            foreach (FormField field in FormFields(Page).Where(f => f.ControlMode != SPControlMode.Display))
+            {
+                item[field.FieldName] = field.Value;
+            }
+
+            item.Update();
+            Page.Response.Redirect(Page.Request.QueryString["Source"] ?? SPContext.Current.List.DefaultViewUrl, false);
+        }
+
+        private static System.Collections.Generic.IEnumerable<FormField> FormFields(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                FormField field = control as FormField;
+                if (field != null)
+                {
+                    yield return field;
+                }
+
+                foreach (FormField inner in FormFields(control))
+                {
+                    yield return inner;
+                }
+            }
+        }
+    }
+
+    /// <summary>Goes back to Source or the list without saving.</summary>
+    public class GoBackButton : Button
+    {
+        public GoBackButton()
+        {
+            Text = "Cancel";
+        }
+
+        protected override void OnClick(EventArgs e)
+        {
+            base.OnClick(e);
+            Page.Response.Redirect(Page.Request.QueryString["Source"] ?? SPContext.Current.List.DefaultViewUrl, false);
+        }
+    }
+}

@@ -1,0 +1,58 @@
+// Stand-in for SharePoint's application page base and the page furniture controls its pages declare
+// (registration, titles, tool bars): they render nothing of their own. Not the real product.
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>An application page (/_layouts/...) of the request's web.</summary>
+    public class LayoutsPageBase : Page
+    {
+    }
+
+    public class CssRegistration : Control
+    {
+        public string Name { get; set; }
+    }
+
+    public class ScriptLink : Control
+    {
+        public string Name { get; set; }
+    }
+
+    public class InputFormTextBox : TextBox
+    {
+        public bool RichText { get; set; }
+    }
+
+    public class ListFormPageTitle : Control
+    {
+    }
+
+    public class ListProperty : Control
+    {
+        public string Property { get; set; }
+    }
+
+    public class UIVersionedContent : Control
+    {
+        public int UIVersion { get; set; }
+    }
+
+    public class FormToolBar : Control
+    {
+    }
+
+    public class FieldDescription : Control
+    {
+        public string FieldName { get; set; }
+    }
+
+    public class AttachmentUpload : Control
+    {
+    }
+
+    public class ItemHiddenVersion : Control
+    {
+    }
+}

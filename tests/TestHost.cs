@@ -34,6 +34,7 @@ namespace Enterprise.Tests
                 File.WriteAllText(webConfig, editWebConfig(File.ReadAllText(webConfig)));
             }
 
+            Environment.SetEnvironmentVariable("SHAREPOINT_FARM_FILE", Path.Combine(root, "sharepoint.farm"));
             return Host.Start(root);
         }
 

@@ -1,8 +1,11 @@
-// Stand-in for SharePoint's configuration and content databases: the farm's state as plain data classes,
-// in memory, that every SharePoint object of the stand-in reads and writes. Not the real product.
+// Stand-in for SharePoint's configuration and content databases: the farm's state as plain data classes that
+// every SharePoint object of the stand-in reads and writes, saved to the farm file that every process using the
+// stand-in loads (named by the environment variable SHAREPOINT_FARM_FILE). Not the real product.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Hosting;
@@ -11,11 +14,19 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
+    [Serializable]
     internal class FarmData
     {
-        public static readonly FarmData Current = new FarmData();
+        public static readonly FarmData Current = Load();
 
-        public readonly object SyncRoot = new object();
+        [NonSerialized]
+        public object SyncRoot = new object();
+
+        /// <summary>The root of the hive (TEMPLATE, CONFIG, ...) of the process that hosts the web application.</summary>
+        public string HivePath;
+
+        [NonSerialized]
+        private string file;
         public Guid Id = Guid.NewGuid();
         public Guid ContentServiceId = Guid.NewGuid();
         public string Url = "http://localhost/";
@@ -26,10 +37,60 @@ namespace Microsoft.SharePoint
         public List<SolutionData> Solutions = new List<SolutionData>();
         public int LastChangeNumber;
 
-        /// <summary>The root of the host's SharePoint files (web.config, TEMPLATE, CONFIG, LOGS): the web root, or the program's folder outside ASP.NET.</summary>
+        /// <summary>The farm file: SHAREPOINT_FARM_FILE, else sharepoint.farm in the temporary folder.</summary>
+        public static string FilePath
+        {
+            get { return Environment.GetEnvironmentVariable("SHAREPOINT_FARM_FILE") ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sharepoint.farm"); }
+        }
+
+        /// <summary>
+        /// The root of the host's SharePoint files (web.config, TEMPLATE, CONFIG, LOGS): the web root, or, in other
+        /// programs, the web root the farm was hosted on.
+        /// </summary>
         public static string SetupPath
         {
-            get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : AppDomain.CurrentDomain.BaseDirectory; }
+            get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : Current.HivePath ?? AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        /// <summary>Writes the farm to the farm file.</summary>
+        public void Save()
+        {
+            lock (SyncRoot)
+            {
+                if (HostingEnvironment.IsHosted)
+                {
+                    HivePath = HostingEnvironment.ApplicationPhysicalPath;
+                }
+
+                using (System.IO.FileStream stream = System.IO.File.Create(file))
+                {
+                    new BinaryFormatter().Serialize(stream, this);
+                }
+            }
+        }
+
+        private static FarmData Load()
+        {
+            string path = FilePath;
+            FarmData farm = new FarmData();
+            if (System.IO.File.Exists(path))
+            {
+                using (System.IO.FileStream stream = System.IO.File.OpenRead(path))
+                {
+                    farm = (FarmData)new BinaryFormatter().Deserialize(stream);
+                }
+            }
+
+            farm.file = path;
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => farm.Save();
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => farm.Save();
+            return farm;
+        }
+
+        [OnDeserialized]
+        private void Deserialized(StreamingContext context)
+        {
+            SyncRoot = new object();
         }
 
         /// <summary>SharePoint's own content types and list templates (TEMPLATE/XML/basesite.xml).</summary>
@@ -39,6 +100,7 @@ namespace Microsoft.SharePoint
         }
     }
 
+    [Serializable]
     internal class WebApplicationData
     {
         public Guid Id = Guid.NewGuid();
@@ -50,6 +112,7 @@ namespace Microsoft.SharePoint
         public List<SPWebConfigModification> AppliedWebConfigModifications = new List<SPWebConfigModification>();
     }
 
+    [Serializable]
     internal class JobData
     {
         public Guid Id = Guid.NewGuid();
@@ -60,6 +123,7 @@ namespace Microsoft.SharePoint
         public SPSchedule Schedule;
     }
 
+    [Serializable]
     internal class SiteData
     {
         public Guid Id = Guid.NewGuid();
@@ -94,6 +158,7 @@ namespace Microsoft.SharePoint
         }
     }
 
+    [Serializable]
     internal class WebData
     {
         public Guid Id = Guid.NewGuid();
@@ -107,11 +172,13 @@ namespace Microsoft.SharePoint
         public List<AlertData> Alerts = new List<AlertData>();
     }
 
+    [Serializable]
     internal class FeatureData
     {
         public Guid DefinitionId;
     }
 
+    [Serializable]
     internal class UserData
     {
         public int Id;
@@ -121,6 +188,7 @@ namespace Microsoft.SharePoint
         public string Email;
     }
 
+    [Serializable]
     internal class ListData
     {
         public Guid Id = Guid.NewGuid();
@@ -140,6 +208,7 @@ namespace Microsoft.SharePoint
         public List<ChangeData> Changes = new List<ChangeData>();
     }
 
+    [Serializable]
     internal class FieldData
     {
         public Guid Id = Guid.NewGuid();
@@ -174,6 +243,7 @@ namespace Microsoft.SharePoint
         }
     }
 
+    [Serializable]
     internal class ContentTypeData
     {
         public string Id;
@@ -181,6 +251,7 @@ namespace Microsoft.SharePoint
         public List<FieldData> Fields = new List<FieldData>();
     }
 
+    [Serializable]
     internal class ItemData
     {
         public int Id;
@@ -188,6 +259,7 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>One change of a list item: the change log, and the alert engine's pending event.</summary>
+    [Serializable]
     internal class ChangeData
     {
         public int ChangeNumber;
@@ -200,6 +272,7 @@ namespace Microsoft.SharePoint
         public string EventXml;
     }
 
+    [Serializable]
     internal class AlertData
     {
         public Guid Id = Guid.NewGuid();
@@ -213,6 +286,7 @@ namespace Microsoft.SharePoint
         public int LastChangeNumber;
     }
 
+    [Serializable]
     internal class AlertTemplateData
     {
         public Guid Id = Guid.NewGuid();
@@ -220,6 +294,7 @@ namespace Microsoft.SharePoint
         public string Xml;
     }
 
+    [Serializable]
     internal class SolutionData
     {
         public string Name;

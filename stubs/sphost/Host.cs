@@ -23,10 +23,14 @@ namespace SPHost
     {
         private string lastPage = string.Empty;
 
-        /// <summary>Created by ASP.NET in the web app domain: a farm with one site collection.</summary>
+        /// <summary>Created by ASP.NET in the web app domain: the saved farm, or a new one with one site collection.</summary>
         public Host()
         {
-            SPWebService.ContentService.WebApplications.First().Sites.Add("/", "Team Site", string.Empty, 1033, "STS#0", "SHAREPOINT\\system", "System Account", string.Empty);
+            SPSiteCollection sites = SPWebService.ContentService.WebApplications.First().Sites;
+            if (sites.Count == 0)
+            {
+                sites.Add("/", "Team Site", string.Empty, 1033, "STS#0", "SHAREPOINT\\system", "System Account", string.Empty);
+            }
         }
 
         /// <summary>The login of the user the next requests come from; null for anonymous.</summary>
@@ -60,6 +64,10 @@ namespace SPHost
             catch (Exception ex)
             {
                 return "Error: " + ex.Message + Environment.NewLine;
+            }
+            finally
+            {
+                SPFarm.Local.Update();
             }
         }
 

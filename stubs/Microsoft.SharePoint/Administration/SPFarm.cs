@@ -35,6 +35,12 @@ namespace Microsoft.SharePoint.Administration
             get { return new SPFeatureDefinitionCollection(); }
         }
 
+        /// <summary>Saves the farm (to the farm file every process loads).</summary>
+        public void Update()
+        {
+            FarmData.Current.Save();
+        }
+
         public IEnumerable<SPService> Services
         {
             get { yield return SPWebService.ContentService; }

@@ -136,12 +136,14 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
+    [Serializable]
     public abstract class SPSchedule
     {
         /// <summary>Whether the job is due at the given time.</summary>
         internal abstract bool IsDue(DateTime now);
     }
 
+    [Serializable]
     public class SPOneTimeSchedule : SPSchedule
     {
         public DateTime Time { get; set; }

@@ -7,6 +7,7 @@ using System.Xml;
 
 namespace Microsoft.SharePoint.Administration
 {
+    [Serializable]
     public class SPWebConfigModification
     {
         public enum SPWebConfigModificationType

@@ -21,17 +21,22 @@ namespace Enterprise.Tests
 
         public static Host Start()
         {
-            return Start(null);
+            return Start((Action<string>)null);
         }
 
         public static Host Start(Func<string, string> editWebConfig)
         {
+            return Start(root => File.WriteAllText(Path.Combine(root, "web.config"), editWebConfig(File.ReadAllText(Path.Combine(root, "web.config")))));
+        }
+
+        /// <summary>Starts the host on a copy of the tests' output folder, which <paramref name="prepare"/> may change first.</summary>
+        public static Host Start(Action<string> prepare)
+        {
             string root = Path.Combine(Roots, Guid.NewGuid().ToString("N"));
             Copy(AppDomain.CurrentDomain.BaseDirectory, root);
-            if (editWebConfig != null)
+            if (prepare != null)
             {
-                string webConfig = Path.Combine(root, "web.config");
-                File.WriteAllText(webConfig, editWebConfig(File.ReadAllText(webConfig)));
+                prepare(root);
             }
 
             Environment.SetEnvironmentVariable("SHAREPOINT_FARM_FILE", Path.Combine(root, "sharepoint.farm"));

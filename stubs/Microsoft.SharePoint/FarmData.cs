@@ -36,6 +36,8 @@ namespace Microsoft.SharePoint
         public List<AlertTemplateData> AlertTemplates;
         public List<SolutionData> Solutions = new List<SolutionData>();
         public int LastChangeNumber;
+        public List<object> PersistedObjects = new List<object>();
+        public List<Guid> UninstalledFeatures = new List<Guid>();
 
         /// <summary>The farm file: SHAREPOINT_FARM_FILE, else sharepoint.farm in the temporary folder.</summary>
         public static string FilePath
@@ -131,6 +133,8 @@ namespace Microsoft.SharePoint
         public List<FeatureData> Features = new List<FeatureData>();
         public List<WebData> Webs = new List<WebData>();
         public List<UserData> Users = new List<UserData>();
+        public List<GroupData> Groups = new List<GroupData>();
+        public int LastPrincipalId;
 
         public UserData EnsureUser(string login)
         {
@@ -138,7 +142,7 @@ namespace Microsoft.SharePoint
             if (user == null)
             {
                 string[] parts = login.ToLowerInvariant().Split('\\');
-                user = new UserData { Id = Users.Count + 1, LoginName = login, Name = login.Substring(login.IndexOf('\\') + 1), Sid = SidOf(login), Email = parts[parts.Length - 1] + "@" + (parts.Length > 1 ? parts[0] : "localhost") + ".local" };
+                user = new UserData { Id = ++LastPrincipalId, LoginName = login, Name = login.Substring(login.IndexOf('\\') + 1), Sid = SidOf(login), Email = parts[parts.Length - 1] + "@" + (parts.Length > 1 ? parts[0] : "localhost") + ".local" };
                 Users.Add(user);
             }
 
@@ -170,6 +174,33 @@ namespace Microsoft.SharePoint
         public List<ListData> Lists = new List<ListData>();
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
         public List<AlertData> Alerts = new List<AlertData>();
+        public List<FileData> Files = new List<FileData>();
+    }
+
+    [Serializable]
+    internal class GroupData
+    {
+        public int Id;
+        public string Name;
+        public List<int> UserIds = new List<int>();
+    }
+
+    [Serializable]
+    internal class FileData
+    {
+        public string Url;
+        public byte[] Content;
+        public DateTime Created = DateTime.Now;
+        public DateTime Modified = DateTime.Now;
+        public List<WebPartData> WebParts = new List<WebPartData>();
+    }
+
+    [Serializable]
+    internal class WebPartData
+    {
+        public string Type;
+        public string ZoneId;
+        public string Title;
     }
 
     [Serializable]
@@ -218,6 +249,10 @@ namespace Microsoft.SharePoint
         public bool Hidden;
         public List<string> Choices = new List<string>();
         public string DefaultValue;
+        public string LookupList;
+        public bool AllowMultipleValues;
+        public bool ReadOnly;
+        public int RelationshipDeleteBehavior;
 
         /// <summary>A field of a content type (basesite.xml) or list schema (schema.xml).</summary>
         public static FieldData FromXml(XElement field)
@@ -228,7 +263,10 @@ namespace Microsoft.SharePoint
                 Id = field.Attribute("ID") != null ? new Guid((string)field.Attribute("ID")) : Guid.NewGuid(),
                 InternalName = (string)field.Attribute("StaticName") ?? (string)field.Attribute("Name"),
                 Title = (string)field.Attribute("DisplayName") ?? (string)field.Attribute("Name"),
-                Type = (SPFieldType)Enum.Parse(typeof(SPFieldType), (string)field.Attribute("Type") ?? "Text", true),
+                Type = (SPFieldType)Enum.Parse(typeof(SPFieldType), ((string)field.Attribute("Type") ?? "Text").Replace("Multi", string.Empty), true),
+                AllowMultipleValues = ((string)field.Attribute("Type") ?? string.Empty).EndsWith("Multi", StringComparison.Ordinal),
+                ReadOnly = string.Equals((string)field.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase),
+                LookupList = (string)field.Attribute("List"),
                 Hidden = string.Equals((string)field.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 Choices = field.Elements(ns + "CHOICES").Elements(ns + "CHOICE").Select(c => c.Value).ToList(),
                 DefaultValue = (string)field.Element(ns + "Default")

@@ -60,7 +60,7 @@ namespace Microsoft.SharePoint
 
         public SPFieldCollection Fields
         {
-            get { return new SPFieldCollection(Data.Fields); }
+            get { return new SPFieldCollection(Data.Fields, null); }
         }
 
         public SPContentType Parent

@@ -23,13 +23,52 @@ namespace Microsoft.SharePoint
         User = 20
     }
 
+    public enum SPRelationshipDeleteBehavior
+    {
+        None,
+        Cascade,
+        Restrict
+    }
+
     public class SPField
     {
         internal readonly FieldData Data;
 
-        internal SPField(FieldData data)
+        internal SPField(FieldData data, SPList list)
         {
             Data = data;
+            ParentList = list;
+        }
+
+        public SPList ParentList { get; private set; }
+
+        public bool ReadOnlyField
+        {
+            get { return Data.ReadOnly || Data.Type == SPFieldType.Counter || Data.Type == SPFieldType.Calculated; }
+        }
+
+        /// <summary>The field's definition as CAML; setting it redefines the field.</summary>
+        public string SchemaXml
+        {
+            get
+            {
+                return new System.Xml.Linq.XElement(
+                    "Field",
+                    new System.Xml.Linq.XAttribute("ID", Data.Id.ToString("B")),
+                    new System.Xml.Linq.XAttribute("Name", Data.InternalName),
+                    new System.Xml.Linq.XAttribute("DisplayName", Data.Title),
+                    new System.Xml.Linq.XAttribute("Type", Data.Type + (Data.AllowMultipleValues ? "Multi" : string.Empty))).ToString();
+            }
+
+            set
+            {
+                FieldData parsed = FieldData.FromXml(System.Xml.Linq.XElement.Parse(value));
+                Data.InternalName = parsed.InternalName;
+                Data.Title = parsed.Title;
+                Data.Type = parsed.Type;
+                Data.AllowMultipleValues = parsed.AllowMultipleValues;
+                Data.ReadOnly = parsed.ReadOnly;
+            }
         }
 
         public Guid Id
@@ -87,6 +126,25 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>The value of the field's type that the text stands for.</summary>
+        public virtual object GetFieldValue(string value)
+        {
+            switch (Data.Type)
+            {
+                case SPFieldType.Integer:
+                case SPFieldType.Counter:
+                    return int.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                case SPFieldType.Number:
+                    return double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                case SPFieldType.DateTime:
+                    return DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                case SPFieldType.Boolean:
+                    return value == "1" || string.Equals(value, "TRUE", StringComparison.OrdinalIgnoreCase);
+                default:
+                    return value;
+            }
+        }
+
         public virtual string GetFieldValueAsText(object value)
         {
             return value == null ? string.Empty : Convert.ToString(value);
@@ -106,20 +164,37 @@ namespace Microsoft.SharePoint
             }
         }
 
+        public void Update(bool pushChangesToLists)
+        {
+            Update();
+        }
+
+        public void Delete()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                ParentList.Data.Fields.Remove(Data);
+            }
+        }
+
         internal virtual void Store()
         {
         }
 
-        internal static SPField Create(FieldData data)
+        internal static SPField Create(FieldData data, SPList list)
         {
             switch (data.Type)
             {
                 case SPFieldType.Choice:
-                    return new SPFieldChoice(data);
+                    return new SPFieldChoice(data, list);
                 case SPFieldType.Calculated:
-                    return new SPFieldCalculated(data);
+                    return new SPFieldCalculated(data, list);
+                case SPFieldType.Lookup:
+                    return new SPFieldLookup(data, list);
+                case SPFieldType.User:
+                    return new SPFieldUser(data, list);
                 default:
-                    return new SPField(data);
+                    return new SPField(data, list);
             }
         }
     }
@@ -130,8 +205,8 @@ namespace Microsoft.SharePoint
 
         private string defaultValue;
 
-        internal SPFieldChoice(FieldData data)
-            : base(data)
+        internal SPFieldChoice(FieldData data, SPList list)
+            : base(data, list)
         {
             choices.AddRange(data.Choices.ToArray());
             defaultValue = data.DefaultValue;
@@ -157,8 +232,8 @@ namespace Microsoft.SharePoint
 
     public class SPFieldCalculated : SPField
     {
-        internal SPFieldCalculated(FieldData data)
-            : base(data)
+        internal SPFieldCalculated(FieldData data, SPList list)
+            : base(data, list)
         {
         }
 
@@ -171,14 +246,62 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>A lookup field: its values are items of another list, "id;#title".</summary>
+    public class SPFieldLookup : SPField
+    {
+        internal SPFieldLookup(FieldData data, SPList list)
+            : base(data, list)
+        {
+        }
+
+        /// <summary>The id of the list looked up, "{guid}".</summary>
+        public string LookupList
+        {
+            get { return Data.LookupList; }
+            set { Data.LookupList = value; }
+        }
+
+        public bool AllowMultipleValues
+        {
+            get { return Data.AllowMultipleValues; }
+        }
+
+        public SPRelationshipDeleteBehavior RelationshipDeleteBehavior
+        {
+            get { return (SPRelationshipDeleteBehavior)Data.RelationshipDeleteBehavior; }
+            set { Data.RelationshipDeleteBehavior = (int)value; }
+        }
+
+        public string DefaultValue
+        {
+            get { return Data.DefaultValue; }
+            set { Data.DefaultValue = value; }
+        }
+
+        public override object GetFieldValue(string value)
+        {
+            return AllowMultipleValues ? (object)new SPFieldLookupValueCollection(value) : new SPFieldLookupValue(value);
+        }
+    }
+
+    public class SPFieldUser : SPFieldLookup
+    {
+        internal SPFieldUser(FieldData data, SPList list)
+            : base(data, list)
+        {
+        }
+    }
+
     /// <summary>The fields of a list or content type; found by display name, internal name or id.</summary>
     public class SPFieldCollection : IEnumerable<SPField>
     {
         private readonly List<FieldData> fields;
+        private readonly SPList list;
 
-        internal SPFieldCollection(List<FieldData> fields)
+        internal SPFieldCollection(List<FieldData> fields, SPList list)
         {
             this.fields = fields;
+            this.list = list;
         }
 
         public int Count
@@ -196,18 +319,46 @@ namespace Microsoft.SharePoint
                     throw new ArgumentException(string.Format("Value does not fall within the expected range. Field '{0}' not found.", displayName));
                 }
 
-                return SPField.Create(data);
+                return SPField.Create(data, list);
             }
         }
 
         public SPField this[Guid id]
         {
-            get { return SPField.Create(fields.First(f => f.Id == id)); }
+            get { return SPField.Create(fields.First(f => f.Id == id), list); }
         }
 
         public bool ContainsField(string name)
         {
             return Find(name) != null;
+        }
+
+        public bool Contains(Guid id)
+        {
+            return fields.Any(f => f.Id == id);
+        }
+
+        public SPField GetFieldByInternalName(string strName)
+        {
+            FieldData data = fields.FirstOrDefault(f => f.InternalName == strName);
+            if (data == null)
+            {
+                throw new ArgumentException(string.Format("Field '{0}' not found.", strName));
+            }
+
+            return SPField.Create(data, list);
+        }
+
+        /// <summary>Adds the field its CAML defines; returns its internal name.</summary>
+        public string AddFieldAsXml(string strXml)
+        {
+            FieldData field = FieldData.FromXml(System.Xml.Linq.XElement.Parse(strXml));
+            lock (FarmData.Current.SyncRoot)
+            {
+                fields.Add(field);
+            }
+
+            return field.InternalName;
         }
 
         public SPField GetField(string strName)
@@ -218,12 +369,12 @@ namespace Microsoft.SharePoint
                 throw new ArgumentException(string.Format("Field '{0}' not found.", strName));
             }
 
-            return SPField.Create(data);
+            return SPField.Create(data, list);
         }
 
         public IEnumerator<SPField> GetEnumerator()
         {
-            return fields.Select(SPField.Create).ToList().GetEnumerator();
+            return fields.Select(f => SPField.Create(f, list)).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -241,6 +392,10 @@ namespace Microsoft.SharePoint
     /// <summary>A lookup value, "id;#value".</summary>
     public class SPFieldLookupValue
     {
+        public SPFieldLookupValue()
+        {
+        }
+
         public SPFieldLookupValue(string fieldValue)
         {
             int split = fieldValue == null ? -1 : fieldValue.IndexOf(";#", StringComparison.Ordinal);
@@ -260,7 +415,7 @@ namespace Microsoft.SharePoint
             LookupValue = lookupValue;
         }
 
-        public int LookupId { get; private set; }
+        public int LookupId { get; set; }
 
         public string LookupValue { get; private set; }
 
@@ -270,9 +425,21 @@ namespace Microsoft.SharePoint
         }
     }
 
+    public class SPFieldUserValue : SPFieldLookupValue
+    {
+        public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue)
+            : base(lookupId, lookupValue)
+        {
+        }
+    }
+
     /// <summary>Lookup values, "id;#value;#id;#value".</summary>
     public class SPFieldLookupValueCollection : List<SPFieldLookupValue>
     {
+        public SPFieldLookupValueCollection()
+        {
+        }
+
         public SPFieldLookupValueCollection(string fieldValue)
         {
             string[] parts = (fieldValue ?? string.Empty).Split(new[] { ";#" }, StringSplitOptions.None);

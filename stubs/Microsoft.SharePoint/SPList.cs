@@ -250,7 +250,7 @@ namespace Microsoft.SharePoint
 
         public SPFieldCollection Fields
         {
-            get { return new SPFieldCollection(Data.Fields); }
+            get { return new SPFieldCollection(Data.Fields, this); }
         }
 
         public SPContentTypeCollection ContentTypes
@@ -374,8 +374,14 @@ namespace Microsoft.SharePoint
                     return condition.Elements().Any(c => Matches(c, item));
             }
 
-            object value = Value(item, InternalName((string)condition.Element("FieldRef").Attribute("Name")));
+            XElement fieldRef = condition.Element("FieldRef");
+            object value = Value(item, InternalName((string)fieldRef.Attribute("Name")));
             string text = value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
+            if (text != null && string.Equals((string)fieldRef.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase))
+            {
+                value = text = text.Split(new[] { ";#" }, StringSplitOptions.None)[0];
+            }
+
             string expected = (string)condition.Element("Value");
             switch (condition.Name.LocalName)
             {

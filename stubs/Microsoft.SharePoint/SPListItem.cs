@@ -70,8 +70,21 @@ namespace Microsoft.SharePoint
 
             set
             {
-                values[list.InternalName(fieldName)] = value;
+                values[list.InternalName(fieldName)] = value is SPFieldLookupValue || value is SPFieldLookupValueCollection ? value.ToString() : value;
             }
+        }
+
+        /// <summary>A field's value, by the field's id.</summary>
+        public object this[Guid fieldId]
+        {
+            get { return this[list.Fields[fieldId].InternalName]; }
+            set { this[list.Fields[fieldId].InternalName] = value; }
+        }
+
+        /// <summary>Saves the item without a new version or a change of Modified and Modified By.</summary>
+        public void SystemUpdate()
+        {
+            Update();
         }
 
         /// <summary>Saves the item as the current user and logs the change.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for SharePoint's user (SPUser). Not the real product.
 namespace Microsoft.SharePoint
 {
-    public class SPUser
+    public class SPUser : SPMember
     {
         private readonly UserData data;
         private readonly SPWeb web;

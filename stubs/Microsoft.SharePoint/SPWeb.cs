@@ -103,6 +103,36 @@ namespace Microsoft.SharePoint
             get { return new SPAlertCollection(this, null); }
         }
 
+        public SPGroupCollection SiteGroups
+        {
+            get { return new SPGroupCollection(this); }
+        }
+
+        public SPUserCollection SiteUsers
+        {
+            get { return new SPUserCollection(this, () => site.Data.Users); }
+        }
+
+        public SPFolder RootFolder
+        {
+            get { return new SPFolder(this); }
+        }
+
+        /// <summary>Adds the login to the site's users, if it is not there yet.</summary>
+        public SPUser EnsureUser(string logonName)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return new SPUser(site.Data.EnsureUser(logonName), this);
+            }
+        }
+
+        /// <summary>The file at the URL relative to the web (it need not exist).</summary>
+        public SPFile GetFile(string strUrl)
+        {
+            return new SPFile(this, strUrl.TrimStart('/'));
+        }
+
         public SPFeatureCollection Features
         {
             get { return new SPFeatureCollection(Data.Features, SPFeatureScope.Web, this); }

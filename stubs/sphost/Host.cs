@@ -96,16 +96,20 @@ namespace SPHost
                 case "list":
                 case "item":
                 case "alert":
+                case "field":
+                case "group":
+                case "property":
                     return AsUser(() => Lists(words));
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
-                        + " | list add TITLE [TEMPLATE] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID | alert LIST [Immediate|Daily|Weekly]" + Environment.NewLine;
+                        + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
+                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE" + Environment.NewLine;
             }
         }
 
         /// <summary>
-        /// SharePoint's own forms on the site's root web, as the current user: a new list, an item's new, edit and
-        /// delete forms, and "Alert me" on a list.
+        /// SharePoint's own forms on the site's root web, as the current user: a new list, a new column, an item's
+        /// new, edit and delete forms, "Alert me" on a list, people and groups, and the site's property bag.
         /// </summary>
         private static string Lists(string[] words)
         {
@@ -122,6 +126,21 @@ namespace SPHost
                 case "item delete":
                     web.Lists[words[2]].GetItemById(int.Parse(words[3])).Delete();
                     return string.Format("item {0} deleted{1}", words[3], Environment.NewLine);
+                case "field add":
+                    string lookupList = words.Length > 5 ? string.Format(" List=\"{0:B}\"", web.Lists[words[5]].ID) : string.Empty;
+                    web.Lists[words[2]].Fields.AddFieldAsXml(string.Format("<Field Name=\"{0}\" DisplayName=\"{0}\" Type=\"{1}\"{2} />", words[3], words.Length > 4 ? words[4] : "Text", lookupList));
+                    return string.Format("field {0} added{1}", words[3], Environment.NewLine);
+                case "group add":
+                    web.SiteGroups.Add(words[2], web.CurrentUser, null, string.Empty);
+                    return string.Format("group {0} ({1}){2}", words[2], web.SiteGroups[words[2]].ID, Environment.NewLine);
+                case "group adduser":
+                    SPUser member = web.EnsureUser(words[3]);
+                    web.SiteGroups[words[2]].AddUser(member);
+                    return string.Format("user {0} ({1}) in {2}{3}", member.LoginName, member.ID, words[2], Environment.NewLine);
+                case "property set":
+                    web.SetProperty(words[2], words[3]);
+                    web.Update();
+                    return string.Format("property {0} set{1}", words[2], Environment.NewLine);
                 default:
                     SPList list = web.Lists[words[1]];
                     SPAlertFrequency frequency = words.Length > 2 ? (SPAlertFrequency)Enum.Parse(typeof(SPAlertFrequency), words[2], true) : SPAlertFrequency.Immediate;

@@ -21,6 +21,7 @@ namespace Microsoft.SharePoint.Administration
         Information = 80
     }
 
+    [Serializable]
     public class SPDiagnosticsCategory
     {
         public SPDiagnosticsCategory(string name, TraceSeverity traceSeverity, EventSeverity eventSeverity)
@@ -75,9 +76,15 @@ namespace Microsoft.SharePoint.Administration
     }
 
     /// <summary>A product's own diagnostics service: its areas and categories, written to the ULS trace.</summary>
-    public abstract class SPDiagnosticsServiceBase
+    [Serializable]
+    public abstract class SPDiagnosticsServiceBase : SPPersistedObject
     {
+        protected SPDiagnosticsServiceBase()
+        {
+        }
+
         protected SPDiagnosticsServiceBase(string name, SPFarm farm)
+            : base(name, farm)
         {
         }
 
@@ -91,6 +98,12 @@ namespace Microsoft.SharePoint.Administration
         public void WriteTrace(uint id, SPDiagnosticsCategory category, TraceSeverity severity, string output, params object[] data)
         {
             SPDiagnosticsService.Trace(id, category, severity, output, data);
+        }
+
+        /// <summary>Windows event log entries go to the ULS trace here.</summary>
+        public void WriteEvent(ushort id, SPDiagnosticsCategory category, EventSeverity severity, string output, params object[] data)
+        {
+            SPDiagnosticsService.Trace(id, category, TraceSeverity.High, severity + ": " + output, data);
         }
     }
 }

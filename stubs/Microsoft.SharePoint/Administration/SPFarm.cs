@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint.Administration
 {
-    public class SPFarm
+    public class SPFarm : SPPersistedObject
     {
         private SPFarm()
         {
@@ -20,9 +20,14 @@ namespace Microsoft.SharePoint.Administration
             get { return new SPFarm(); }
         }
 
-        public Guid Id
+        public override Guid Id
         {
             get { return FarmData.Current.Id; }
+        }
+
+        public T GetChild<T>() where T : SPPersistedObject
+        {
+            return Find<T>();
         }
 
         public Version BuildVersion
@@ -36,7 +41,7 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>Saves the farm (to the farm file every process loads).</summary>
-        public void Update()
+        public override void Update()
         {
             FarmData.Current.Save();
         }

@@ -19,6 +19,17 @@ namespace Microsoft.SharePoint.Utilities
             get { return Path.Combine(FarmData.SetupPath, "mail"); }
         }
 
+        /// <summary>The folder of the hive (the host's web root) at the relative path; backslashes are accepted.</summary>
+        public static string GetGenericSetupPath(string strSubdir)
+        {
+            return Path.Combine(FarmData.SetupPath, strSubdir.Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
+        }
+
+        public static string ConcatUrls(string firstPart, string secondPart)
+        {
+            return firstPart.TrimEnd('/') + "/" + secondPart.TrimStart('/');
+        }
+
         public static bool SendEmail(SPWeb web, StringDictionary messageHeaders, string messageBody)
         {
             if (string.IsNullOrEmpty(messageHeaders["to"]))

@@ -8,3 +8,12 @@ namespace Microsoft.SharePoint.WebPartPages
         public string Title { get; set; }
     }
 }
+
+namespace Microsoft.SharePoint.WebPartPages
+{
+    /// <summary>Stand-in for SharePoint's web part base: an ASP.NET web part that knows its zone.</summary>
+    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        public string ZoneID { get; set; }
+    }
+}

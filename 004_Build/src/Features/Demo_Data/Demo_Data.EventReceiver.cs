@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using ValtaLia;
 
 namespace ValtaLia.Features.Demo_Data

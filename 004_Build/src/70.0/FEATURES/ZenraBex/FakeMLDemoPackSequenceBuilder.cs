@@ -4,10 +4,9 @@ using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using System;
 using System.Collections.Generic;
-using RenroTo.Extensions;
+using HarePoint.SharePoint.HelpDesk.Extensions;
 
 namespace ValtaLia
 {
@@ -106,7 +105,7 @@ namespace ValtaLia
             throw new InvalidOperationException(String.Format("Reference buzz. Remained lists: {0}", sb.ToString()));
         }
 
-        static string listDir = @"TorvaTro\Deployment\DemoPack\Lists\en-US";
+        static string listDir = @"HarePoint\HelpDesk\Deployment\DemoPack\Lists\en-US";
         private void PopulateLists()
         {
             var files = Directory.GetFiles(SPUtility.GetGenericSetupPath(listDir));

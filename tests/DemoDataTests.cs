@@ -22,13 +22,13 @@ namespace Enterprise.Tests
         {
             new[] { "stsadm", "-o", "activatefeature", "-name", "HarePointHelpDesk_HarePointHelpDesk" },
             new[] { "user", "CONTOSO\\admin" },
-            new[] { "list", "add", "HHDRequestStatus" },
-            new[] { "field", "add", "HHDRequestStatus", "StaticId", "Text" },
+            new[] { "list", "add", "HHDStatus" },
+            new[] { "field", "add", "HHDStatus", "StaticId", "Text" },
             new[] { "list", "add", "HHDRequests" },
             new[] { "field", "add", "HHDRequests", "Requester", "User" },
             new[] { "field", "add", "HHDRequests", "SupportRep", "User" },
             new[] { "field", "add", "HHDRequests", "RequestDescription", "Note" },
-            new[] { "field", "add", "HHDRequests", "RequestStatus", "Lookup", "HHDRequestStatus" },
+            new[] { "field", "add", "HHDRequests", "RequestStatus", "Lookup", "HHDStatus" },
             new[] { "list", "add", "HHDRequestComments" },
             new[] { "field", "add", "HHDRequestComments", "Request", "Lookup", "HHDRequests" },
             new[] { "field", "add", "HHDRequestComments", "CommentAuthor", "User" },
@@ -36,7 +36,7 @@ namespace Enterprise.Tests
             new[] { "list", "add", "HHDSignature" },
             new[] { "field", "add", "HHDSignature", "SignatureBody", "Note" },
             new[] { "field", "add", "HHDSignature", "SignatureOwner", "User" },
-            new[] { "list", "add", "HHDSLASettings" },
+            new[] { "list", "add", "HHDSLASettings", "Document Library" },
             new[] { "group", "add", "Technicians" },
             new[] { "group", "adduser", "Technicians", "CONTOSO\\tech1" },
             new[] { "group", "adduser", "Technicians", "CONTOSO\\tech2" },
@@ -82,8 +82,8 @@ namespace Enterprise.Tests
             Activate(host, "Activate");
             Assert.Equal(new[] { "New laptop for the sales team", "Password reset" }, host.Run(CommentRequests));
 
-            string cycle = "<List Url=\"Lists/HHDRequestStatus\"><MetaData><Fields><Field ID=\"{2a7d3c51-0c8e-4a4f-9a35-4d1e5b6c7a99}\" Name=\"Escalated\" Type=\"Lookup\" List=\"Lists/HHDRequests\" /></Fields></MetaData></List>";
-            host = HelpDesk(HelpDeskSite, root => File.WriteAllText(Path.Combine(root, "HarePoint", "HelpDesk", "Deployment", "DemoPack", "Lists", "en-US", "HHDRequestStatus.xml"), cycle));
+            string cycle = "<List Url=\"Lists/HHDStatus\"><MetaData><Fields><Field ID=\"{2a7d3c51-0c8e-4a4f-9a35-4d1e5b6c7a99}\" Name=\"Escalated\" Type=\"Lookup\" List=\"Lists/HHDRequests\" /></Fields></MetaData></List>";
+            host = HelpDesk(HelpDeskSite, root => File.WriteAllText(Path.Combine(root, "HarePoint", "HelpDesk", "Deployment", "DemoPack", "Lists", "en-US", "HHDStatus.xml"), cycle));
             Assert.Contains("Error: Reference buzz. Remained lists: ", Activate(host, "Activate"));
         }
 
@@ -118,7 +118,7 @@ namespace Enterprise.Tests
             return string.Join(";", Web().TryGetList("Lists/HHDRequests").Items.Select(i => string.Join("|",
                 i.Title,
                 new SPFieldLookupValue((string)i["Requester"]).LookupValue,
-                Web().TryGetList("Lists/HHDRequestStatus").GetItemById(new SPFieldLookupValue((string)i["RequestStatus"]).LookupId).Title,
+                Web().TryGetList("Lists/HHDStatus").GetItemById(new SPFieldLookupValue((string)i["RequestStatus"]).LookupId).Title,
                 (DateTime)i["Created"] < DateTime.Now.AddDays(-1))));
         }
 
@@ -141,7 +141,7 @@ namespace Enterprise.Tests
 
         private static string SlaRules()
         {
-            return string.Join(";", Web().TryGetList("Lists/HHDSLASettings").Items.Select(i => i.Title + "|" + string.Join(" ", ((string)i["SLARuleDescription"]).Split(' ').Take(6))));
+            return string.Join(";", Web().TryGetList("HHDSLASettings").Items.Select(i => i.Title + "|" + string.Join(" ", ((string)i["SLARuleDescription"]).Split(' ').Take(6))));
         }
 
         private static string SupportPage()

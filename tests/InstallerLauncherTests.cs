@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Windows.Forms;
 using FenmeBex.Installer.Core;
 using Xunit;
 
@@ -70,44 +67,15 @@ namespace Enterprise.Tests
             AppDomain domain = AppDomain.CreateDomain("launcher", null, new AppDomainSetup { ApplicationBase = dir });
             try
             {
-                domain.DoCallBack(WindowCloser.Start);
+                domain.DoCallBack(WindowCloser.CloseAll);
                 domain.ExecuteAssembly(Path.Combine(dir, "FenmeBex.Installer.Executor.exe"));
                 log = File.ReadAllText(Path.Combine(dir, "installation.log"));
-                return ((string)domain.GetData(WindowCloser.Key) ?? string.Empty).Split(new[] { WindowCloser.Separator }, StringSplitOptions.RemoveEmptyEntries);
+                return WindowCloser.Seen(domain);
             }
             finally
             {
                 AppDomain.Unload(domain);
                 Directory.Delete(dir, true);
-            }
-        }
-
-        /// <summary>
-        /// Closes, inside the launcher's app domain, every window that opens, as a user would.
-        /// </summary>
-        private static class WindowCloser
-        {
-            public const string Key = "windows";
-            public const char Separator = '\u001e';
-
-            public static void Start()
-            {
-                new Thread(Run) { IsBackground = true }.Start();
-            }
-
-            private static void Run()
-            {
-                while (true)
-                {
-                    Thread.Sleep(300);
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
-                    {
-                        FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                        string seen = form.Text + (text != null ? ": " + text.GetValue(form) : string.Empty);
-                        AppDomain.CurrentDomain.SetData(Key, AppDomain.CurrentDomain.GetData(Key) + seen + Separator);
-                        form.BeginInvoke((Action)form.Close);
-                    }
-                }
             }
         }
     }

@@ -8,7 +8,7 @@ using System.Management.Automation;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using System.Text;
-using HarePoint.Installer.Core;
+using FenmeBex.Installer.Core;
 
 
 namespace LorvoDor

@@ -335,6 +335,7 @@ namespace Microsoft.SharePoint
     [Serializable]
     internal class SolutionData
     {
+        public Guid Id;
         public string Name;
         public bool Deployed;
     }

@@ -62,96 +62,6 @@ namespace Microsoft.SharePoint
         public object Parent { get; private set; }
     }
 
-    public class SPFeatureDefinition
-    {
-        private static readonly XNamespace Ns = "http://schemas.microsoft.com/sharepoint/";
-        private readonly XElement xml;
-
-        private SPFeatureDefinition(string directory)
-        {
-            RootDirectory = directory;
-            xml = XElement.Load(Path.Combine(directory, "feature.xml"));
-        }
-
-        public Guid Id
-        {
-            get { return new Guid((string)xml.Attribute("Id")); }
-        }
-
-        public string DisplayName
-        {
-            get { return Path.GetFileName(RootDirectory); }
-        }
-
-        public SPFeatureScope Scope
-        {
-            get { return (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)xml.Attribute("Scope"), true); }
-        }
-
-        public string ReceiverAssembly
-        {
-            get { return (string)xml.Attribute("ReceiverAssembly"); }
-        }
-
-        public string ReceiverClass
-        {
-            get { return (string)xml.Attribute("ReceiverClass"); }
-        }
-
-        public string RootDirectory { get; private set; }
-
-        internal static IEnumerable<SPFeatureDefinition> LoadAll()
-        {
-            string features = Path.Combine(FarmData.SetupPath, "TEMPLATE", "FEATURES");
-            return Directory.Exists(features)
-                ? Directory.GetDirectories(features).Where(d => File.Exists(Path.Combine(d, "feature.xml"))).Select(d => new SPFeatureDefinition(d)).ToList()
-                : new List<SPFeatureDefinition>();
-        }
-
-        /// <summary>The elements of the given kind in the feature's element manifests.</summary>
-        internal IEnumerable<XElement> Elements(string name)
-        {
-            return xml.Elements(Ns + "ElementManifests").Elements(Ns + "ElementManifest")
-                .SelectMany(m => XElement.Load(Path.Combine(RootDirectory, (string)m.Attribute("Location"))).Elements(Ns + name));
-        }
-
-        internal SPFeatureReceiver CreateReceiver()
-        {
-            return string.IsNullOrEmpty(ReceiverClass)
-                ? null
-                : (SPFeatureReceiver)Activator.CreateInstance(Type.GetType(ReceiverClass + ", " + ReceiverAssembly, true));
-        }
-    }
-
-    public class SPFeatureDefinitionCollection : IEnumerable<SPFeatureDefinition>
-    {
-        private readonly List<SPFeatureDefinition> definitions = SPFeatureDefinition.LoadAll().ToList();
-
-        internal SPFeatureDefinitionCollection()
-        {
-        }
-
-        public SPFeatureDefinition this[Guid featureId]
-        {
-            get { return definitions.FirstOrDefault(d => d.Id == featureId); }
-        }
-
-        public SPFeatureDefinition this[string name]
-        {
-            get { return definitions.FirstOrDefault(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)); }
-        }
-
-        public IEnumerator<SPFeatureDefinition> GetEnumerator()
-        {
-            return definitions.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-    }
-
     /// <summary>The features activated on one farm, web application, site or web.</summary>
     public class SPFeatureCollection : IEnumerable<SPFeature>
     {
@@ -270,6 +180,132 @@ namespace Microsoft.SharePoint
             {
                 features.RemoveAll(f => f.DefinitionId == featureId);
             }
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Administration
+{
+    public class SPFeatureDefinition
+    {
+        private static readonly XNamespace Ns = "http://schemas.microsoft.com/sharepoint/";
+        private readonly XElement xml;
+
+        internal SPFeatureDefinition(string directory)
+        {
+            RootDirectory = directory;
+            xml = XElement.Load(Path.Combine(directory, "feature.xml"));
+        }
+
+        public Guid Id
+        {
+            get { return new Guid((string)xml.Attribute("Id")); }
+        }
+
+        public string DisplayName
+        {
+            get { return Path.GetFileName(RootDirectory); }
+        }
+
+        public SPFeatureScope Scope
+        {
+            get { return (SPFeatureScope)Enum.Parse(typeof(SPFeatureScope), (string)xml.Attribute("Scope"), true); }
+        }
+
+        public string ReceiverAssembly
+        {
+            get { return (string)xml.Attribute("ReceiverAssembly"); }
+        }
+
+        public string ReceiverClass
+        {
+            get { return (string)xml.Attribute("ReceiverClass"); }
+        }
+
+        public string RootDirectory { get; private set; }
+
+        internal static IEnumerable<SPFeatureDefinition> LoadAll()
+        {
+            string features = Path.Combine(FarmData.SetupPath, "TEMPLATE", "FEATURES");
+            return Directory.Exists(features)
+                ? Directory.GetDirectories(features).Where(d => File.Exists(Path.Combine(d, "feature.xml"))).Select(d => new SPFeatureDefinition(d)).Where(d => !FarmData.Current.UninstalledFeatures.Contains(d.Id)).ToList()
+                : new List<SPFeatureDefinition>();
+        }
+
+        /// <summary>The elements of the given kind in the feature's element manifests.</summary>
+        internal IEnumerable<XElement> Elements(string name)
+        {
+            return xml.Elements(Ns + "ElementManifests").Elements(Ns + "ElementManifest")
+                .SelectMany(m => XElement.Load(Path.Combine(RootDirectory, (string)m.Attribute("Location"))).Elements(Ns + name));
+        }
+
+        internal SPFeatureReceiver CreateReceiver()
+        {
+            return string.IsNullOrEmpty(ReceiverClass)
+                ? null
+                : (SPFeatureReceiver)Activator.CreateInstance(Type.GetType(ReceiverClass + ", " + ReceiverAssembly, true));
+        }
+    }
+
+    public class SPFeatureDefinitionCollection : IEnumerable<SPFeatureDefinition>
+    {
+        private readonly List<SPFeatureDefinition> definitions = SPFeatureDefinition.LoadAll().ToList();
+
+        internal SPFeatureDefinitionCollection()
+        {
+        }
+
+        public SPFeatureDefinition this[Guid featureId]
+        {
+            get { return definitions.FirstOrDefault(d => d.Id == featureId); }
+        }
+
+        public SPFeatureDefinition this[string name]
+        {
+            get { return definitions.FirstOrDefault(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)); }
+        }
+
+        /// <summary>Installs the feature of TEMPLATE/FEATURES/PATH (the relative path of its feature.xml).</summary>
+        public SPFeatureDefinition Add(string relativePathToFeatureManifest, Guid solutionId, bool force)
+        {
+            string directory = Path.Combine(FarmData.SetupPath, "TEMPLATE", "FEATURES", Path.GetDirectoryName(relativePathToFeatureManifest.Replace('\\', '/')));
+            if (!File.Exists(Path.Combine(directory, "feature.xml")))
+            {
+                throw new SPException(string.Format("Failed to find the XML file at location '{0}'.", relativePathToFeatureManifest));
+            }
+
+            SPFeatureDefinition definition = new SPFeatureDefinition(directory);
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (!FarmData.Current.UninstalledFeatures.Remove(definition.Id) && !force)
+                {
+                    throw new SPException(string.Format("A feature with ID {0} has already been installed in this farm. Use the force attribute to explicitly re-install the feature.", definition.Id));
+                }
+            }
+
+            return definition;
+        }
+
+        /// <summary>Uninstalls the feature definition from the farm.</summary>
+        public void Remove(Guid featureId, bool force)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (!FarmData.Current.UninstalledFeatures.Contains(featureId))
+                {
+                    FarmData.Current.UninstalledFeatures.Add(featureId);
+                }
+            }
+        }
+
+        public IEnumerator<SPFeatureDefinition> GetEnumerator()
+        {
+            return definitions.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 }

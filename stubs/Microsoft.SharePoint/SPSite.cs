@@ -35,6 +35,12 @@ namespace Microsoft.SharePoint
             requestedPath = SPWebApplication.ServerRelativePath(requestUrl);
         }
 
+        /// <summary>Whether a site collection holds the URL.</summary>
+        public static bool Exists(Uri uri)
+        {
+            return SPWebApplication.FindSite(uri.AbsoluteUri) != null;
+        }
+
         public Guid ID
         {
             get { return Data.Id; }
@@ -92,6 +98,11 @@ namespace Microsoft.SharePoint
             }
 
             return new SPWeb(this, web);
+        }
+
+        public SPWeb OpenWeb(string strUrl, bool requireExactUrl)
+        {
+            return OpenWeb(strUrl);
         }
 
         public SPWeb OpenWeb(Guid gWebId)

@@ -7,7 +7,7 @@ namespace HarePoint.SharePoint.HelpDesk.Utils
     {
         public const string Requests = "Lists/HHDRequests";
         public const string RequestComments = "Lists/HHDRequestComments";
-        public const string SLASettings = "Lists/HHDSLASettings";
+        public const string SLASettings = "HHDSLASettings";
     }
 
     /// <summary>

@@ -55,6 +55,54 @@ namespace Microsoft.SharePoint.Administration
         {
             get { return new SPSolutionCollection(); }
         }
+
+        /// <summary>The farm's one server: this machine.</summary>
+        public ReadOnlyCollection<SPServer> Servers
+        {
+            get { return new ReadOnlyCollection<SPServer>(new[] { SPServer.Local }); }
+        }
+    }
+
+    public enum SPObjectStatus
+    {
+        Online,
+        Disabled,
+        Offline
+    }
+
+    public enum SPServerRole
+    {
+        Invalid,
+        WebFrontEnd,
+        Application,
+        SingleServer
+    }
+
+    /// <summary>A service running on a server: each service runs on the farm's one server.</summary>
+    public class SPServiceInstance
+    {
+        internal SPServiceInstance()
+        {
+        }
+
+        public SPServer Server
+        {
+            get { return SPServer.Local; }
+        }
+
+        public SPObjectStatus Status
+        {
+            get { return SPObjectStatus.Online; }
+        }
+    }
+
+    /// <summary>The web application of Central Administration.</summary>
+    public class SPAdministrationWebApplication : SPWebApplication
+    {
+        private SPAdministrationWebApplication()
+            : base(new WebApplicationData())
+        {
+        }
     }
 
     public class SPServer
@@ -72,6 +120,16 @@ namespace Microsoft.SharePoint.Administration
         public string Name
         {
             get { return Environment.MachineName; }
+        }
+
+        public SPObjectStatus Status
+        {
+            get { return SPObjectStatus.Online; }
+        }
+
+        public SPServerRole Role
+        {
+            get { return SPServerRole.SingleServer; }
         }
     }
 
@@ -98,6 +156,11 @@ namespace Microsoft.SharePoint.Administration
         public SPRunningJobCollection RunningJobs
         {
             get { return new SPRunningJobCollection(); }
+        }
+
+        public IEnumerable<SPServiceInstance> Instances
+        {
+            get { yield return new SPServiceInstance(); }
         }
     }
 
@@ -159,9 +222,29 @@ namespace Microsoft.SharePoint.Administration
             get { return Data.Name; }
         }
 
+        public string DisplayName
+        {
+            get { return Data.Name; }
+        }
+
+        public bool IsAdministrationWebApplication
+        {
+            get { return this is SPAdministrationWebApplication; }
+        }
+
         public SPFeatureCollection Features
         {
             get { return new SPFeatureCollection(Data.Features, SPFeatureScope.WebApplication, this); }
+        }
+
+        public SPJobDefinitionCollection JobDefinitions
+        {
+            get { return new SPJobDefinitionCollection(Data.Id); }
+        }
+
+        public Uri GetResponseUri(SPUrlZone zone)
+        {
+            return new Uri(PublicUrl);
         }
 
         public SPSiteCollection Sites
@@ -208,9 +291,18 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
-        /// <summary>The site collection whose URL is the longest prefix of the given URL, or null.</summary>
+        /// <summary>
+        /// The site collection whose URL is the longest prefix of the given URL, or null; an absolute URL must name
+        /// this machine (localhost, 127.0.0.1 or its name, any port), which the one web application answers to.
+        /// </summary>
         internal static SiteData FindSite(string url)
         {
+            Uri uri;
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && uri.Scheme.StartsWith(Uri.UriSchemeHttp, StringComparison.Ordinal) && !new[] { "localhost", "127.0.0.1", Environment.MachineName }.Contains(uri.Host, StringComparer.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+
             string path = ServerRelativePath(url);
             return FarmData.Current.WebApplication.Sites
                 .Where(s => IsUnder(path, s.ServerRelativeUrl))

@@ -38,6 +38,11 @@ namespace Microsoft.SharePoint.Administration
 
         public SPSchedule Schedule { get; set; }
 
+        public string TypeName
+        {
+            get { return GetType().FullName; }
+        }
+
         public virtual void Execute(Guid targetInstanceId)
         {
         }

@@ -15,9 +15,25 @@ namespace Microsoft.SharePoint.Administration
             this.data = data;
         }
 
+        public Guid Id
+        {
+            get { return data.Id; }
+        }
+
         public string Name
         {
             get { return data.Name; }
+        }
+
+        public SPObjectStatus Status
+        {
+            get { return SPObjectStatus.Online; }
+        }
+
+        /// <summary>The farm's web application, once deployed.</summary>
+        public Collection<SPWebApplication> DeployedWebApplications
+        {
+            get { return new Collection<SPWebApplication>(data.Deployed ? SPWebService.ContentService.WebApplications.ToList() : new List<SPWebApplication>()); }
         }
 
         public bool Deployed
@@ -37,7 +53,7 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPSolutionCollection
+    public class SPSolutionCollection : IEnumerable<SPSolution>
     {
         internal SPSolutionCollection()
         {
@@ -55,7 +71,23 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
-        /// <summary>Adds the solution package of that file name (its parts are already in the host's web root).</summary>
+        public IEnumerator<SPSolution> GetEnumerator()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return FarmData.Current.Solutions.Select(s => new SPSolution(s)).ToList().GetEnumerator();
+            }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        /// <summary>
+        /// Adds the solution package of that file name: its parts are already in the host's web root, its id is the
+        /// SolutionId of SOLUTIONS/NAME/manifest.xml there (a new id where there is none).
+        /// </summary>
         public SPSolution Add(string filename)
         {
             lock (FarmData.Current.SyncRoot)
@@ -66,7 +98,9 @@ namespace Microsoft.SharePoint.Administration
                     throw new SPException(string.Format("A solution with the same name \"{0}\" already exists in the solution store.", name));
                 }
 
-                SolutionData data = new SolutionData { Name = name };
+                string manifest = System.IO.Path.Combine(FarmData.SetupPath, "SOLUTIONS", name, "manifest.xml");
+                Guid id = System.IO.File.Exists(manifest) ? new Guid((string)System.Xml.Linq.XElement.Load(manifest).Attribute("SolutionId")) : Guid.NewGuid();
+                SolutionData data = new SolutionData { Id = id, Name = name };
                 FarmData.Current.Solutions.Add(data);
                 return new SPSolution(data);
             }

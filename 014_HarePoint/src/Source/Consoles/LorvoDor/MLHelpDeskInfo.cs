@@ -13,7 +13,7 @@ using System.Data;
 
 using HarePoint.SharePoint.HelpDesk.Licensing;
 using HarePoint.SharePoint.HelpDesk.Deployment.ProductSettings;
-using HarePoint.Installer.Core;
+using FenmeBex.Installer.Core;
 
 namespace LorvoDor
 {

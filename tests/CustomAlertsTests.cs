@@ -41,7 +41,7 @@ namespace Enterprise.Tests
 
             host.Execute("stsadm", "-o", "activatefeature", "-name", "HarePointCustomAlerts_CustomAlertsTemplate", "-url", "http://localhost/");
             Assert.Equal("Generic List,Document Library,Survey,Links,Announcements,Contacts,Events,Tasks,Discussion Board,Picture Library,XML Form,Data Connection Library,Assigned To Notification,Call Track,Circulation,Web Page Library|Generic List", host.Run(ListTypeChoices));
-            Assert.Equal("1.3.3918.1055|True", host.Run(SavedSettings));
+            Assert.Equal("1.3.3918.1055|3", host.Run(SavedSettings));
 
             host.Execute("stsadm", "-o", "deactivatefeature", "-name", "HarePointCustomAlerts_CustomAlertsTemplate", "-url", "http://localhost/");
             Assert.NotNull(host.Run(ListTypeChoices));
@@ -50,7 +50,7 @@ namespace Enterprise.Tests
             host.Run(AskToRemoveData);
             host.Execute("stsadm", "-o", "deactivatefeature", "-name", "HarePointCustomAlerts_CustomAlertsTemplate", "-url", "http://localhost/");
             Assert.Null(host.Run(ListTypeChoices));
-            Assert.Equal("|False", host.Run(SavedSettings));
+            Assert.Equal("|0", host.Run(SavedSettings));
         }
 
         [Fact]
@@ -162,7 +162,7 @@ namespace Enterprise.Tests
         private static string SavedSettings()
         {
             SPWeb web = new SPSite("http://localhost/").RootWeb;
-            return web.AllProperties["8415c204-302c-436c-9f10-e8aefe3d0fed_Version"] + "|" + web.AllProperties.ContainsKey("8415c204-302c-436c-9f10-e8aefe3d0fed_AlertTemplates");
+            return web.AllProperties["8415c204-302c-436c-9f10-e8aefe3d0fed_Version"] + "|" + web.AllProperties.Keys.Cast<string>().Count(k => k.StartsWith("8415c204-302c-436c-9f10-e8aefe3d0fed", StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool AskToRemoveData()

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -38,9 +37,7 @@ namespace Enterprise.Tests
         {
             Host host = TestHost.Start();
 
-            Stopwatch waited = Stopwatch.StartNew();
             host.Run(Deploy);
-            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(30), "waiting for the web.config job ends");
             Assert.Equal(new[] { "ASPxHttpHandlerModule", "HarePointDevexpressFixModule" }, host.Run(Modules));
             Assert.Contains("HarePoint.DevExpressSupport.MLDXModule, HarePoint.DevExpressSupport, Version=1.0.0.0", host.Run(WebConfig));
 

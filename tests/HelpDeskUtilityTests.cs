@@ -93,8 +93,10 @@ namespace Enterprise.Tests
             Assert.True(File.Exists(Path.Combine(Root(), "App_GlobalResources", "HarePointHelpDesk.resx")));
 
             Directory.Delete(Path.Combine(Root(), "TEMPLATE", "FEATURES", "HarePointHelpDesk_HarePointHelpDesk"), true);
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installation.log");
+            int logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             Assert.StartsWith("HarePoint HelpDesk Utility: Error executing", Utility("tab repairTab", "click reinstallFeatureBtn").Item2.Single());
-            Assert.Contains("Cannot find a Feature object with Path or Id: HarePointHelpDesk_HarePointHelpDesk", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installation.log")));
+            Assert.Contains("Reinstall feature failed" + Environment.NewLine + "System.Management.Automation.RuntimeException: Cannot find a Feature object with Path or Id: HarePointHelpDesk_HarePointHelpDesk", File.ReadAllText(log).Substring(logged));
         }
 
         /// <summary>The web root of the last host the tests started (the folder of the farm file).</summary>

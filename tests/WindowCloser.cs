@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -32,11 +33,23 @@ namespace Enterprise.Tests
 
         private static void Run(Type kept)
         {
+            HashSet<Form> answered = new HashSet<Form>();
             while (true)
             {
                 Thread.Sleep(200);
-                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.GetType() != kept).ToArray())
+                Form[] open;
+                try
                 {
+                    open = Application.OpenForms.Cast<Form>().Where(f => f.GetType() != kept && !answered.Contains(f)).ToArray();
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
+
+                foreach (Form form in open)
+                {
+                    answered.Add(form);
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                     string seen = form.Text + (text != null ? ": " + text.GetValue(form) : string.Empty);
                     AppDomain.CurrentDomain.SetData(Key, AppDomain.CurrentDomain.GetData(Key) + seen + Separator);

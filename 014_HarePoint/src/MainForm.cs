@@ -30,16 +30,16 @@ namespace LorvoDor
             TextBox searchTextBox = new TextBox { Name = "searchTextBox", Width = 200 };
             RadioButton[] deployTo = { new RadioButton { Name = "radioButton1", Text = "Global", Checked = true, AutoSize = true }, new RadioButton { Name = "radioButton2", Text = "Site", AutoSize = true }, new RadioButton { Name = "radioButton3", Text = "Web", AutoSize = true } };
             Panel resourceButtons = Row(
-                Named(new Button { Text = "New", AutoSize = true }, "newBtn"),
-                Named(new Button { Text = "Change", AutoSize = true }, "changeBtn"),
-                Named(new Button { Text = "Retract all", AutoSize = true }, "retractAllRes"),
+                new Button { Name = "newBtn", Text = "New", AutoSize = true },
+                new Button { Name = "changeBtn", Text = "Change", AutoSize = true },
+                new Button { Name = "retractAllRes", Text = "Retract all", AutoSize = true },
                 new ComboBox { Name = "commonBox", Width = 250, DropDownStyle = ComboBoxStyle.DropDownList },
-                Named(new Button { Text = "OK", AutoSize = true }, "okBtn"),
-                Named(new Button { Text = "Cancel", AutoSize = true }, "cancelBtn1"));
+                new Button { Name = "okBtn", Text = "OK", AutoSize = true },
+                new Button { Name = "cancelBtn1", Text = "Cancel", AutoSize = true });
             Panel deployButtons = Row(deployTo[0], deployTo[1], deployTo[2], urlTextBox, searchTextBox, new Label { Name = "changeLabel", AutoSize = true },
-                Named(new Button { Text = "Deploy", AutoSize = true }, "deployRes"),
-                Named(new Button { Text = "Delete", AutoSize = true }, "deleteBtn"),
-                Named(new Button { Text = "Cancel", AutoSize = true }, "cancelBtn2"));
+                new Button { Name = "deployRes", Text = "Deploy", AutoSize = true },
+                new Button { Name = "deleteBtn", Text = "Delete", AutoSize = true },
+                new Button { Name = "cancelBtn2", Text = "Cancel", AutoSize = true });
             TabPage resourcesPage = Page("resourcesTab", "Localization", grid, deployButtons, resourceButtons);
 
             Button deleteLists = new Button { Name = "deleteListsBtn", Text = "Delete HelpDesk lists", AutoSize = true };
@@ -92,12 +92,6 @@ namespace LorvoDor
             }
 
             remover.DeleteLists();
-        }
-
-        private static Control Named(Control control, string name)
-        {
-            control.Name = name;
-            return control;
         }
 
         private static Panel Row(params Control[] controls)

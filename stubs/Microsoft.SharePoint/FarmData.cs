@@ -27,6 +27,9 @@ namespace Microsoft.SharePoint
 
         [NonSerialized]
         private string file;
+
+        [NonSerialized]
+        private byte[] saved;
         public Guid Id = Guid.NewGuid();
         public Guid ContentServiceId = Guid.NewGuid();
         public string Url = "http://localhost/";
@@ -54,7 +57,7 @@ namespace Microsoft.SharePoint
             get { return HostingEnvironment.IsHosted ? HostingEnvironment.ApplicationPhysicalPath : Current.HivePath ?? AppDomain.CurrentDomain.BaseDirectory; }
         }
 
-        /// <summary>Writes the farm to the farm file.</summary>
+        /// <summary>Writes the farm to the farm file (through a temporary file), when it changed since it was loaded or saved.</summary>
         public void Save()
         {
             lock (SyncRoot)
@@ -64,9 +67,19 @@ namespace Microsoft.SharePoint
                     HivePath = HostingEnvironment.ApplicationPhysicalPath;
                 }
 
-                using (System.IO.FileStream stream = System.IO.File.Create(file))
+                byte[] bytes;
+                using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
                 {
                     new BinaryFormatter().Serialize(stream, this);
+                    bytes = stream.ToArray();
+                }
+
+                if (saved == null || !bytes.SequenceEqual(saved))
+                {
+                    System.IO.File.WriteAllBytes(file + ".tmp", bytes);
+                    System.IO.File.Delete(file);
+                    System.IO.File.Move(file + ".tmp", file);
+                    saved = bytes;
                 }
             }
         }
@@ -75,15 +88,18 @@ namespace Microsoft.SharePoint
         {
             string path = FilePath;
             FarmData farm = new FarmData();
+            byte[] bytes = null;
             if (System.IO.File.Exists(path))
             {
-                using (System.IO.FileStream stream = System.IO.File.OpenRead(path))
+                bytes = System.IO.File.ReadAllBytes(path);
+                using (System.IO.MemoryStream stream = new System.IO.MemoryStream(bytes))
                 {
                     farm = (FarmData)new BinaryFormatter().Deserialize(stream);
                 }
             }
 
             farm.file = path;
+            farm.saved = bytes;
             AppDomain.CurrentDomain.DomainUnload += (sender, e) => farm.Save();
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => farm.Save();
             return farm;
@@ -168,13 +184,49 @@ namespace Microsoft.SharePoint
         public Guid Id = Guid.NewGuid();
         public string ServerRelativeUrl;
         public string Title;
-        public Dictionary<string, string> Properties = new Dictionary<string, string>();
+        public Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public List<FeatureData> Features = new List<FeatureData>();
         public uint Language = 1033;
         public List<ListData> Lists = new List<ListData>();
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
         public List<AlertData> Alerts = new List<AlertData>();
         public List<FileData> Files = new List<FileData>();
+
+        /// <summary>
+        /// Writes what changed since a copy of the properties was loaded: changed and new entries, deletions of
+        /// entries removed from the copy or set to null. Other entries, written since by others, stay as they are.
+        /// </summary>
+        public void WriteProperties(Dictionary<string, string> loaded, Dictionary<string, string> current)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                foreach (string key in loaded.Keys.Where(k => !current.ContainsKey(k)))
+                {
+                    Properties.Remove(key);
+                }
+
+                foreach (KeyValuePair<string, string> property in current)
+                {
+                    string old;
+                    if (property.Value == null)
+                    {
+                        Properties.Remove(property.Key);
+                    }
+                    else if (!loaded.TryGetValue(property.Key, out old) || old != property.Value)
+                    {
+                        Properties[property.Key] = property.Value;
+                    }
+                }
+            }
+        }
+
+        public Dictionary<string, string> CopyProperties()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return new Dictionary<string, string>(Properties, StringComparer.OrdinalIgnoreCase);
+            }
+        }
     }
 
     [Serializable]

@@ -21,8 +21,7 @@ namespace Microsoft.SharePoint
     public enum SPAlertType
     {
         Item,
-        List,
-        Custom
+        List
     }
 
     [Flags]
@@ -96,34 +95,14 @@ namespace Microsoft.SharePoint
             Data = data;
         }
 
-        public Guid ID
-        {
-            get { return Data.Id; }
-        }
-
-        public string Title
-        {
-            get { return Data.Title; }
-        }
-
         public Guid ListID
         {
             get { return Data.ListId; }
         }
 
-        public int ItemID
-        {
-            get { return Data.ItemId; }
-        }
-
         public SPAlertType AlertType
         {
             get { return Data.AlertType; }
-        }
-
-        public SPEventType EventType
-        {
-            get { return Data.EventType; }
         }
 
         public SPAlertFrequency AlertFrequency
@@ -132,7 +111,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    /// <summary>The alerts of a web, or of one user on it.</summary>
+    /// <summary>The alerts of one user on a web.</summary>
     public class SPAlertCollection : IEnumerable<SPAlert>
     {
         private readonly SPWeb web;
@@ -142,11 +121,6 @@ namespace Microsoft.SharePoint
         {
             this.web = web;
             this.user = user;
-        }
-
-        public int Count
-        {
-            get { return this.Count(); }
         }
 
         /// <summary>Subscribes the user to the list's changes of the given kinds ("Alert me").</summary>
@@ -173,7 +147,7 @@ namespace Microsoft.SharePoint
         {
             lock (FarmData.Current.SyncRoot)
             {
-                return web.Data.Alerts.Where(a => user == null || a.UserId == user.ID).Select(a => new SPAlert(a)).ToList().GetEnumerator();
+                return web.Data.Alerts.Where(a => a.UserId == user.ID).Select(a => new SPAlert(a)).ToList().GetEnumerator();
             }
         }
 
@@ -233,11 +207,6 @@ namespace Microsoft.SharePoint
     {
         public SPAlertTemplateCollection(SPWebService webService)
         {
-        }
-
-        public SPAlertTemplate this[string name]
-        {
-            get { return this.FirstOrDefault(t => t.Name == name); }
         }
 
         public IEnumerator<SPAlertTemplate> GetEnumerator()

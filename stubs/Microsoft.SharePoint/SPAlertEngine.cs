@@ -30,7 +30,6 @@ namespace Microsoft.SharePoint
                             {
                                 ListData list = web.Lists.FirstOrDefault(l => l.Id == alert.ListId);
                                 List<ChangeData> changes = list == null ? new List<ChangeData>() : list.Changes.Where(c => c.ChangeNumber > alert.LastChangeNumber && Subscribed(alert, c)).ToList();
-                                alert.LastChangeNumber = FarmData.Current.LastChangeNumber;
                                 if (changes.Count > 0)
                                 {
                                     alerts.Add(Tuple.Create(site, web, alert, list, changes));
@@ -47,7 +46,19 @@ namespace Microsoft.SharePoint
                         : new[] { pending.Item5 };
                     foreach (List<ChangeData> changes in notifications)
                     {
-                        report.AppendLine(Notify(pending.Item1, pending.Item2, pending.Item3, pending.Item4, changes));
+                        try
+                        {
+                            report.AppendLine(Notify(pending.Item1, pending.Item2, pending.Item3, pending.Item4, changes));
+                        }
+                        catch (Exception ex)
+                        {
+                            report.AppendFormat("alert '{0}' failed: {1}", pending.Item3.Title, ex).AppendLine();
+                        }
+
+                        lock (FarmData.Current.SyncRoot)
+                        {
+                            pending.Item3.LastChangeNumber = Math.Max(pending.Item3.LastChangeNumber, changes.Max(c => c.ChangeNumber));
+                        }
                     }
                 }
             });
@@ -56,8 +67,12 @@ namespace Microsoft.SharePoint
 
         private static bool Subscribed(AlertData alert, ChangeData change)
         {
-            SPEventType type = change.ChangeType == SPChangeType.Add ? SPEventType.Add : change.ChangeType == SPChangeType.Update ? SPEventType.Modify : SPEventType.Delete;
-            return (alert.EventType & type) != 0 && (alert.AlertType != SPAlertType.Item || alert.ItemId == change.ItemId);
+            return (alert.EventType & EventType(change)) != 0 && (alert.AlertType != SPAlertType.Item || alert.ItemId == change.ItemId);
+        }
+
+        private static SPEventType EventType(ChangeData change)
+        {
+            return change.ChangeType == SPChangeType.Add ? SPEventType.Add : change.ChangeType == SPChangeType.Update ? SPEventType.Modify : SPEventType.Delete;
         }
 
         private static string Notify(SiteData siteData, WebData webData, AlertData alertData, ListData listData, List<ChangeData> changes)
@@ -83,7 +98,7 @@ namespace Microsoft.SharePoint
                     body = Body(web, listData, changes),
                     eventData = changes.Select(c => new SPAlertEventData
                     {
-                        eventType = (int)(c.ChangeType == SPChangeType.Add ? SPEventType.Add : c.ChangeType == SPChangeType.Update ? SPEventType.Modify : SPEventType.Delete),
+                        eventType = (int)EventType(c),
                         itemId = c.ItemId,
                         itemFullUrl = c.ItemUrl,
                         eventXml = c.EventXml,
@@ -92,7 +107,8 @@ namespace Microsoft.SharePoint
                     }).ToArray()
                 };
 
-                XElement template = XElement.Parse(SPAlertTemplate.All.First(t => t.Name == TemplateName(listData)).Xml);
+                string templateName = TemplateName(listData);
+                XElement template = XElement.Parse(SPAlertTemplate.All.First(t => t.Name == templateName).Xml);
                 string handlerAssembly = (string)template.Descendants("NotificationHandlerAssembly").FirstOrDefault();
                 string handlerClass = (string)template.Descendants("NotificationHandlerClassName").FirstOrDefault();
                 string sent = string.Format("alert '{0}' of {1}: {2} change(s)", alertData.Title, user.LoginName, changes.Count);

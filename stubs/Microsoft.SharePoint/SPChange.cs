@@ -26,11 +26,6 @@ namespace Microsoft.SharePoint
             get { return Data.ChangeType; }
         }
 
-        public DateTime Time
-        {
-            get { return Data.Time; }
-        }
-
         internal int ChangeNumber
         {
             get { return Data.ChangeNumber; }
@@ -42,11 +37,6 @@ namespace Microsoft.SharePoint
         internal SPChangeItem(ChangeData data)
             : base(data)
         {
-        }
-
-        public int Id
-        {
-            get { return Data.ItemId; }
         }
 
         public int BeforeId

@@ -76,11 +76,6 @@ namespace Microsoft.SharePoint
             this.parent = parent;
         }
 
-        public int Count
-        {
-            get { return features.Count; }
-        }
-
         public SPFeature this[Guid featureId]
         {
             get { return this.FirstOrDefault(f => f.DefinitionId == featureId); }

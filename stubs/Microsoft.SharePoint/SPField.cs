@@ -304,11 +304,6 @@ namespace Microsoft.SharePoint
             this.list = list;
         }
 
-        public int Count
-        {
-            get { return fields.Count; }
-        }
-
         public SPField this[string displayName]
         {
             get

@@ -13,9 +13,7 @@ namespace Microsoft.SharePoint
     {
         GenericList = 0,
         DocumentLibrary = 1,
-        DiscussionBoard = 3,
-        Survey = 4,
-        Issue = 5
+        DiscussionBoard = 3
     }
 
     /// <summary>A list template: SharePoint's own (TEMPLATE/XML/basesite.xml) or an active feature's ListTemplate element.</summary>
@@ -214,11 +212,6 @@ namespace Microsoft.SharePoint
             get { return Data.BaseType; }
         }
 
-        public int BaseTemplate
-        {
-            get { return Data.TemplateType; }
-        }
-
         public DateTime Created
         {
             get { return Data.Created; }
@@ -375,14 +368,24 @@ namespace Microsoft.SharePoint
             }
 
             XElement fieldRef = condition.Element("FieldRef");
-            object value = Value(item, InternalName((string)fieldRef.Attribute("Name")));
+            FieldData field = Fields.Find((string)fieldRef.Attribute("Name"));
+            object value = Value(item, field != null ? field.InternalName : (string)fieldRef.Attribute("Name"));
             string text = value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
-            if (text != null && string.Equals((string)fieldRef.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase))
+            if (text != null && field != null && (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User) && text.Contains(";#"))
             {
-                value = text = text.Split(new[] { ";#" }, StringSplitOptions.None)[0];
+                string[] lookup = text.Split(new[] { ";#" }, StringSplitOptions.None);
+                value = text = string.Equals((string)fieldRef.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase) ? lookup[0] : lookup[1];
             }
 
             string expected = (string)condition.Element("Value");
+            string type = condition.Element("Value") == null ? null : (string)condition.Element("Value").Attribute("Type");
+            bool asText = type != null && new[] { "Text", "Choice", "Note" }.Contains(type, StringComparer.OrdinalIgnoreCase);
+            if (asText)
+            {
+                value = text ?? string.Empty;
+                expected = expected ?? string.Empty;
+            }
+
             switch (condition.Name.LocalName)
             {
                 case "IsNull":
@@ -390,24 +393,30 @@ namespace Microsoft.SharePoint
                 case "IsNotNull":
                     return !string.IsNullOrEmpty(text);
                 case "Eq":
-                    return Comparer.Instance.Compare(value, expected) == 0;
+                    return Compare(value, expected, asText) == 0;
                 case "Neq":
-                    return Comparer.Instance.Compare(value, expected) != 0;
+                    return Compare(value, expected, asText) != 0;
                 case "Contains":
                     return text != null && text.IndexOf(expected, StringComparison.OrdinalIgnoreCase) >= 0;
                 case "BeginsWith":
                     return text != null && text.StartsWith(expected, StringComparison.OrdinalIgnoreCase);
                 case "Lt":
-                    return text != null && Comparer.Instance.Compare(value, expected) < 0;
+                    return text != null && Compare(value, expected, asText) < 0;
                 case "Gt":
-                    return text != null && Comparer.Instance.Compare(value, expected) > 0;
+                    return text != null && Compare(value, expected, asText) > 0;
                 case "Leq":
-                    return text != null && Comparer.Instance.Compare(value, expected) <= 0;
+                    return text != null && Compare(value, expected, asText) <= 0;
                 case "Geq":
-                    return text != null && Comparer.Instance.Compare(value, expected) >= 0;
+                    return text != null && Compare(value, expected, asText) >= 0;
                 default:
                     throw new SPException("Unsupported CAML element: " + condition.Name.LocalName);
             }
+        }
+
+        /// <summary>Text values (Type Text, Choice, Note) compare as text; others as the comparer does.</summary>
+        private static int Compare(object value, string expected, bool asText)
+        {
+            return asText ? string.Compare((string)value, expected, StringComparison.OrdinalIgnoreCase) : Comparer.Instance.Compare(value, expected);
         }
 
         /// <summary>Compares field values as numbers or dates where both sides read as such, else as text ignoring case.</summary>

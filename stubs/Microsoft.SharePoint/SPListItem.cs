@@ -81,26 +81,33 @@ namespace Microsoft.SharePoint
             set { this[list.Fields[fieldId].InternalName] = value; }
         }
 
-        /// <summary>Saves the item without a new version or a change of Modified and Modified By.</summary>
+        /// <summary>Saves the item without a change of Modified and Modified By.</summary>
         public void SystemUpdate()
         {
-            Update();
+            Save(true);
         }
 
-        /// <summary>Saves the item as the current user and logs the change.</summary>
+        /// <summary>Saves the item as the current user (Modified and Modified By, unless the caller set them) and logs the change.</summary>
         public void Update()
         {
+            Save(false);
+        }
+
+        private void Save(bool system)
+        {
             SPUser user = Web.CurrentUser;
+            string author = user != null ? new SPFieldLookupValue(user.ID, user.Name).ToString() : null;
             lock (FarmData.Current.SyncRoot)
             {
                 DateTime now = DateTime.Now;
-                Dictionary<string, object> old = data != null ? data.Values : new Dictionary<string, object>();
-                if (data == null)
+                bool added = data == null;
+                Dictionary<string, object> old = added ? new Dictionary<string, object>() : data.Values;
+                if (added)
                 {
                     data = new ItemData { Id = ++list.Data.LastItemId };
                     values["ID"] = data.Id;
                     values["Created"] = now;
-                    values["Author"] = user != null ? new SPFieldLookupValue(user.ID, user.Name).ToString() : null;
+                    values["Author"] = author;
                     if (!values.ContainsKey("ContentTypeId") && list.Data.ContentTypes.Count > 0)
                     {
                         values["ContentTypeId"] = list.Data.ContentTypes[0].Id;
@@ -109,14 +116,25 @@ namespace Microsoft.SharePoint
                     list.Data.Items.Add(data);
                 }
 
-                values["Modified"] = now;
-                values["Editor"] = user != null ? new SPFieldLookupValue(user.ID, user.Name).ToString() : null;
+                foreach (KeyValuePair<string, object> stamp in new Dictionary<string, object> { { "Modified", now }, { "Editor", author } })
+                {
+                    if (added || (!system && Equals(Value(old, stamp.Key), Value(values, stamp.Key))))
+                    {
+                        values[stamp.Key] = stamp.Value;
+                    }
+                }
+
                 values["FileRef"] = Web.ServerRelativeUrl.TrimEnd('/') + "/" + Url;
-                SPChangeType change = old.Count == 0 ? SPChangeType.Add : SPChangeType.Update;
                 data.Values = new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase);
                 list.Data.LastItemModifiedDate = now.ToUniversalTime();
-                Log(change, old, data.Values, user, now);
+                Log(added ? SPChangeType.Add : SPChangeType.Update, old, data.Values, user, now);
             }
+        }
+
+        private static object Value(Dictionary<string, object> values, string key)
+        {
+            object value;
+            return values.TryGetValue(key, out value) ? value : null;
         }
 
         public void Delete()

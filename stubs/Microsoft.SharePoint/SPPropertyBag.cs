@@ -1,4 +1,5 @@
-// Stand-in for SharePoint's web property bag. Not the real product.
+// Stand-in for SharePoint's web property bag (keys in lower case). Not the real product.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -9,37 +10,24 @@ namespace Microsoft.SharePoint
     public class SPPropertyBag : StringDictionary
     {
         private readonly WebData web;
-        private readonly List<string> loaded;
+        private Dictionary<string, string> loaded;
 
         internal SPPropertyBag(WebData web)
         {
             this.web = web;
-            lock (FarmData.Current.SyncRoot)
+            loaded = web.CopyProperties();
+            foreach (KeyValuePair<string, string> property in loaded)
             {
-                foreach (KeyValuePair<string, string> property in web.Properties)
-                {
-                    this[property.Key] = property.Value;
-                }
+                this[property.Key] = property.Value;
             }
-
-            loaded = Keys.Cast<string>().ToList();
         }
 
-        /// <summary>Saves the bag: its entries are written, the ones removed from it are deleted.</summary>
+        /// <summary>Saves what changed in the bag since it was loaded; a null value deletes the property.</summary>
         public void Update()
         {
-            lock (FarmData.Current.SyncRoot)
-            {
-                foreach (string key in loaded.Where(k => !ContainsKey(k)))
-                {
-                    web.Properties.Remove(key);
-                }
-
-                foreach (DictionaryEntry entry in this)
-                {
-                    web.Properties[(string)entry.Key] = (string)entry.Value;
-                }
-            }
+            Dictionary<string, string> current = this.Cast<DictionaryEntry>().ToDictionary(e => (string)e.Key, e => (string)e.Value, StringComparer.OrdinalIgnoreCase);
+            web.WriteProperties(loaded, current);
+            loaded = current;
         }
     }
 }

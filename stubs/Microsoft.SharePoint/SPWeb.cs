@@ -15,6 +15,7 @@ namespace Microsoft.SharePoint
         private readonly SPSite site;
         private SPPropertyBag properties;
         private Hashtable allProperties;
+        private Dictionary<string, string> allPropertiesLoaded;
 
         internal SPWeb(SPSite site, WebData data)
         {
@@ -98,11 +99,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPAlertCollection Alerts
-        {
-            get { return new SPAlertCollection(this, null); }
-        }
-
         public SPGroupCollection SiteGroups
         {
             get { return new SPGroupCollection(this); }
@@ -151,10 +147,8 @@ namespace Microsoft.SharePoint
             {
                 if (allProperties == null)
                 {
-                    lock (FarmData.Current.SyncRoot)
-                    {
-                        allProperties = new Hashtable(Data.Properties);
-                    }
+                    allPropertiesLoaded = Data.CopyProperties();
+                    allProperties = new Hashtable(allPropertiesLoaded);
                 }
 
                 return allProperties;
@@ -180,10 +174,7 @@ namespace Microsoft.SharePoint
                     login = context.User.Identity.Name;
                 }
 
-                lock (FarmData.Current.SyncRoot)
-                {
-                    return new SPUser(site.Data.EnsureUser(login), this);
-                }
+                return EnsureUser(login);
             }
         }
 
@@ -220,14 +211,14 @@ namespace Microsoft.SharePoint
             AllProperties[key] = value;
         }
 
+        /// <summary>Saves what changed in AllProperties since they were loaded.</summary>
         public void Update()
         {
             if (allProperties != null)
             {
-                lock (FarmData.Current.SyncRoot)
-                {
-                    Data.Properties = allProperties.Cast<DictionaryEntry>().ToDictionary(e => e.Key.ToString(), e => e.Value == null ? null : e.Value.ToString());
-                }
+                Dictionary<string, string> current = allProperties.Cast<DictionaryEntry>().ToDictionary(e => e.Key.ToString(), e => e.Value == null ? null : e.Value.ToString(), StringComparer.OrdinalIgnoreCase);
+                Data.WriteProperties(allPropertiesLoaded, current);
+                allPropertiesLoaded = current;
             }
         }
 

@@ -255,6 +255,7 @@ namespace SPHost
 
                 context.Response.OutputStream.Write(request.Body, 0, request.Body.Length);
                 context.Response.Close();
+                SPFarm.Local.Update();
             }
         }
 

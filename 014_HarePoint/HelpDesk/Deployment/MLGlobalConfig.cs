@@ -12,10 +12,6 @@ namespace HarePoint.SharePoint.HelpDesk.Deployment.ProductSettings
     {
         private DateTime trialStartDate;
 
-        public MLGlobalConfig()
-        {
-        }
-
         public MLGlobalConfig(string name, SPPersistedObject parent, DateTime trialStartDate)
             : base(name, parent)
         {

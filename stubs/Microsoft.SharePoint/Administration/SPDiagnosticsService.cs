@@ -79,10 +79,6 @@ namespace Microsoft.SharePoint.Administration
     [Serializable]
     public abstract class SPDiagnosticsServiceBase : SPPersistedObject
     {
-        protected SPDiagnosticsServiceBase()
-        {
-        }
-
         protected SPDiagnosticsServiceBase(string name, SPFarm farm)
             : base(name, farm)
         {

@@ -259,7 +259,7 @@ namespace Microsoft.SharePoint.Administration
             {
                 lock (FarmData.Current.SyncRoot)
                 {
-                    return webConfigModifications ?? (webConfigModifications = new Collection<SPWebConfigModification>(Data.WebConfigModifications.ToList()));
+                    return webConfigModifications ?? (webConfigModifications = new Collection<SPWebConfigModification>(Data.WebConfigModifications.Select(m => m.Copy()).ToList()));
                 }
             }
         }
@@ -276,7 +276,7 @@ namespace Microsoft.SharePoint.Administration
             {
                 lock (FarmData.Current.SyncRoot)
                 {
-                    Data.WebConfigModifications = webConfigModifications.ToList();
+                    Data.WebConfigModifications = webConfigModifications.Select(m => m.Copy()).ToList();
                 }
             }
         }

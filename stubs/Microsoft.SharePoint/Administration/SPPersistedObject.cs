@@ -9,7 +9,6 @@ namespace Microsoft.SharePoint.Administration
     public abstract class SPPersistedObject
     {
         private Guid id = Guid.NewGuid();
-        private string name;
 
         protected SPPersistedObject()
         {
@@ -17,18 +16,11 @@ namespace Microsoft.SharePoint.Administration
 
         protected SPPersistedObject(string name, SPPersistedObject parent)
         {
-            this.name = name;
         }
 
         public virtual Guid Id
         {
             get { return id; }
-        }
-
-        public virtual string Name
-        {
-            get { return name; }
-            set { name = value; }
         }
 
         /// <summary>Saves the object in the farm.</summary>

@@ -36,11 +36,6 @@ namespace Microsoft.SharePoint.Administration
             get { return new Collection<SPWebApplication>(data.Deployed ? SPWebService.ContentService.WebApplications.ToList() : new List<SPWebApplication>()); }
         }
 
-        public bool Deployed
-        {
-            get { return data.Deployed; }
-        }
-
         /// <summary>The farm's one server, once deployed.</summary>
         public Collection<SPServer> DeployedServers
         {

@@ -29,6 +29,11 @@ namespace Microsoft.SharePoint.Administration
 
         public string Value { get; set; }
 
+        internal SPWebConfigModification Copy()
+        {
+            return (SPWebConfigModification)MemberwiseClone();
+        }
+
         public override bool Equals(object obj)
         {
             SPWebConfigModification other = obj as SPWebConfigModification;
@@ -102,7 +107,7 @@ namespace Microsoft.SharePoint.Administration
                     document.Save(path);
                 }
 
-                data.AppliedWebConfigModifications = data.WebConfigModifications.ToList();
+                data.AppliedWebConfigModifications = data.WebConfigModifications.Select(m => m.Copy()).ToList();
             }
         }
     }

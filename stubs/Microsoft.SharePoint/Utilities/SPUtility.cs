@@ -13,6 +13,8 @@ namespace Microsoft.SharePoint.Utilities
 {
     public static class SPUtility
     {
+        private static int mailCount;
+
         /// <summary>The folder the farm's outgoing e-mail is dropped into.</summary>
         internal static string MailFolder
         {
@@ -45,7 +47,7 @@ namespace Microsoft.SharePoint.Utilities
 
             message.Append("\r\n").Append(messageBody);
             Directory.CreateDirectory(MailFolder);
-            File.WriteAllText(Path.Combine(MailFolder, string.Format("{0:yyyyMMddHHmmssfff}-{1:N}.eml", DateTime.Now, Guid.NewGuid())), message.ToString(), new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(MailFolder, string.Format("{0:yyyyMMddHHmmssfff}-{1:D6}-{2:N}.eml", DateTime.Now, System.Threading.Interlocked.Increment(ref mailCount), Guid.NewGuid())), message.ToString(), new UTF8Encoding(false));
             return true;
         }
 

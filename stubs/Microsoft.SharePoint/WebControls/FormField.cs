@@ -119,7 +119,7 @@ namespace Microsoft.SharePoint.WebControls
             }
 
             item.Update();
-            Page.Response.Redirect(Page.Request.QueryString["Source"] ?? SPContext.Current.List.DefaultViewUrl, false);
+            GoBackButton.GoBack(Page);
         }
 
         private static System.Collections.Generic.IEnumerable<FormField> FormFields(Control parent)
@@ -151,7 +151,13 @@ namespace Microsoft.SharePoint.WebControls
         protected override void OnClick(EventArgs e)
         {
             base.OnClick(e);
-            Page.Response.Redirect(Page.Request.QueryString["Source"] ?? SPContext.Current.List.DefaultViewUrl, false);
+            GoBack(Page);
+        }
+
+        /// <summary>Returns to the request's Source, else to the list's default view.</summary>
+        internal static void GoBack(Page page)
+        {
+            page.Response.Redirect(page.Request.QueryString["Source"] ?? SPContext.Current.List.DefaultViewUrl, false);
         }
     }
 }

@@ -12,12 +12,10 @@ namespace Microsoft.SharePoint.WebControls
 
     public class CssRegistration : Control
     {
-        public string Name { get; set; }
     }
 
     public class ScriptLink : Control
     {
-        public string Name { get; set; }
     }
 
     public class InputFormTextBox : TextBox
@@ -31,12 +29,10 @@ namespace Microsoft.SharePoint.WebControls
 
     public class ListProperty : Control
     {
-        public string Property { get; set; }
     }
 
     public class UIVersionedContent : Control
     {
-        public int UIVersion { get; set; }
     }
 
     public class FormToolBar : Control
@@ -45,7 +41,6 @@ namespace Microsoft.SharePoint.WebControls
 
     public class FieldDescription : Control
     {
-        public string FieldName { get; set; }
     }
 
     public class AttachmentUpload : Control

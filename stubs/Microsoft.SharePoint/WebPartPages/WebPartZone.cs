@@ -5,7 +5,6 @@ namespace Microsoft.SharePoint.WebPartPages
 {
     public class WebPartZone : Control
     {
-        public string Title { get; set; }
     }
 }
 

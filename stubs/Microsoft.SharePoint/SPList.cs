@@ -297,7 +297,7 @@ namespace Microsoft.SharePoint
             foreach (XElement order in caml.Elements("OrderBy").Elements("FieldRef").Reverse())
             {
                 string name = InternalName((string)order.Attribute("Name"));
-                Func<ItemData, object> key = i => Value(i, name);
+                Func<ItemData, object> key = i => Value(i.Values, name);
                 selected = string.Equals((string)order.Attribute("Ascending"), "FALSE", StringComparison.OrdinalIgnoreCase)
                     ? selected.OrderByDescending(key, Comparer.Instance)
                     : selected.OrderBy(key, Comparer.Instance);
@@ -350,10 +350,10 @@ namespace Microsoft.SharePoint
             return field != null ? field.InternalName : name;
         }
 
-        internal static object Value(ItemData item, string internalName)
+        internal static object Value(Dictionary<string, object> values, string internalName)
         {
             object value;
-            return item.Values.TryGetValue(internalName, out value) ? value : null;
+            return values.TryGetValue(internalName, out value) ? value : null;
         }
 
         // CAML: Eq, Neq, Contains, BeginsWith, Lt, Gt, Leq, Geq, IsNull, IsNotNull, And, Or.
@@ -369,7 +369,7 @@ namespace Microsoft.SharePoint
 
             XElement fieldRef = condition.Element("FieldRef");
             FieldData field = Fields.Find((string)fieldRef.Attribute("Name"));
-            object value = Value(item, field != null ? field.InternalName : (string)fieldRef.Attribute("Name"));
+            object value = Value(item.Values, field != null ? field.InternalName : (string)fieldRef.Attribute("Name"));
             string text = value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
             if (text != null && field != null && (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User) && text.Contains(";#"))
             {

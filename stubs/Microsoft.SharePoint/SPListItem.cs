@@ -64,8 +64,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                object value;
-                return values.TryGetValue(list.InternalName(fieldName), out value) ? value : null;
+                return SPList.Value(values, list.InternalName(fieldName));
             }
 
             set
@@ -118,7 +117,7 @@ namespace Microsoft.SharePoint
 
                 foreach (KeyValuePair<string, object> stamp in new Dictionary<string, object> { { "Modified", now }, { "Editor", author } })
                 {
-                    if (added || (!system && Equals(Value(old, stamp.Key), Value(values, stamp.Key))))
+                    if (added || (!system && Equals(SPList.Value(old, stamp.Key), SPList.Value(values, stamp.Key))))
                     {
                         values[stamp.Key] = stamp.Value;
                     }
@@ -129,12 +128,6 @@ namespace Microsoft.SharePoint
                 list.Data.LastItemModifiedDate = now.ToUniversalTime();
                 Log(added ? SPChangeType.Add : SPChangeType.Update, old, data.Values, user, now);
             }
-        }
-
-        private static object Value(Dictionary<string, object> values, string key)
-        {
-            object value;
-            return values.TryGetValue(key, out value) ? value : null;
         }
 
         public void Delete()

@@ -44,6 +44,8 @@ namespace Enterprise.Tests
             Assert.Matches(@"Feature definitions +\|HarePoint HelpDesk +(\| +){2}\|Pass ", report);
             Assert.Matches(@"Feature definitions +\|HarePoint HelpDesk E-mail Support +(\| +){2}\|Fail ", report);
             Assert.Matches(@"Timer jobs +\|Archiving +\| +\|SharePoint - localhost +\|Fail ", report);
+            Assert.Matches(@"web\.config +\|/configuration/system\.webServer/modules/add\[@name='HarePointHelpDeskRedirectModule'\][^|]+\|\S+ +\|SharePoint - localhost +\|Fail +\|Could not find a part of the path ", report);
+            Assert.Matches(@"Resources +\|HarePointHelpDesk\.en-US\.resx +\|\S+ +\|SharePoint - localhost +\|Fail +\|The resources of HelpDesk are missing on server ", report);
         }
 
         [Fact]
@@ -77,7 +79,9 @@ namespace Enterprise.Tests
         {
             DemoDataTests.HelpDesk(Installed);
 
-            Assert.Equal(new[] { "HarePoint HelpDesk Utility: Cannot connect to SharePoint at this URL." }, Utility("tab repairTab", "text listsUrlTextBox http://nowhere.invalid/", "click deleteListsBtn").Item2.Select(m => m.Trim()).ToArray());
+            string refused = "HarePoint HelpDesk Utility: Cannot connect to SharePoint at this URL.";
+            Assert.Equal(new[] { refused, refused, refused }, Utility("tab repairTab", "text listsUrlTextBox http://nowhere.invalid/", "click deleteListsBtn", "text listsUrlTextBox ", "click deleteListsBtn", "text listsUrlTextBox helpdesk", "click deleteListsBtn").Item2.Select(m => m.Trim()).ToArray());
+            Assert.Contains("HHDRequests", Host.Start(Root()).Run(ListTitles));
             Assert.Contains("Lists/HHDRequests", Utility("tab repairTab", "click deleteListsBtn").Item2.Single());
             Assert.Equal(string.Empty, Host.Start(Root()).Run(ListTitles));
         }
@@ -86,14 +90,12 @@ namespace Enterprise.Tests
         public void RepairCommandsCopyAppBinContentAndReinstallTheFeature()
         {
             DemoDataTests.HelpDesk(Installed);
-            Directory.CreateDirectory(Path.Combine(Root(), "CONFIG", "Resources"));
-            File.WriteAllText(Path.Combine(Root(), "CONFIG", "Resources", "HarePointHelpDesk.resx"), "<root />");
 
             Assert.Empty(Utility("tab repairTab", "click repairResourcesBtn", "click reinstallFeatureBtn").Item2);
-            Assert.True(File.Exists(Path.Combine(Root(), "App_GlobalResources", "HarePointHelpDesk.resx")));
+            Assert.Equal(new[] { "HarePointHelpDesk.en-US.resx", "HarePointHelpDesk.resx" }, Directory.GetFiles(Path.Combine(Root(), "App_GlobalResources")).Select(Path.GetFileName).OrderBy(f => f).ToArray());
 
             Directory.Delete(Path.Combine(Root(), "TEMPLATE", "FEATURES", "HarePointHelpDesk_HarePointHelpDesk"), true);
-            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installation.log");
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HelpDeskUtil.log");
             int logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             Assert.StartsWith("HarePoint HelpDesk Utility: Error executing", Utility("tab repairTab", "click reinstallFeatureBtn").Item2.Single());
             Assert.Contains("Reinstall feature failed" + Environment.NewLine + "System.Management.Automation.RuntimeException: Cannot find a Feature object with Path or Id: HarePointHelpDesk_HarePointHelpDesk", File.ReadAllText(log).Substring(logged));
@@ -130,11 +132,29 @@ namespace Enterprise.Tests
             }
         }
 
+        /// <summary>Starts the utility through its entry point and, once its window is idle, does the steps on it and closes it.</summary>
         private static void RunSteps()
         {
-            FenmeBex.Installer.Core.Log.Initialize();
-            MainForm form = new MainForm();
-            form.Show();
+            string output = string.Empty;
+            bool started = false;
+            Application.Idle += (sender, e) =>
+            {
+                if (started)
+                {
+                    return;
+                }
+
+                started = true;
+                MainForm form = Application.OpenForms.OfType<MainForm>().Single();
+                output = DoSteps(form);
+                form.Close();
+            };
+            typeof(MainForm).Assembly.EntryPoint.Invoke(null, null);
+            AppDomain.CurrentDomain.SetData("output", output);
+        }
+
+        private static string DoSteps(MainForm form)
+        {
             string output = string.Empty;
             foreach (string[] step in ((string[])AppDomain.CurrentDomain.GetData("steps")).Select(s => s.Split(new[] { ' ' }, 3)))
             {
@@ -176,9 +196,7 @@ namespace Enterprise.Tests
                 Application.DoEvents();
             }
 
-            form.Close();
-            FenmeBex.Installer.Core.Log.Shutdown();
-            AppDomain.CurrentDomain.SetData("output", output);
+            return output;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace LorvoDor
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            Log.Initialize();
+            Log.Initialize("HelpDeskUtil.log");
             try
             {
                 Application.Run(new MainForm());

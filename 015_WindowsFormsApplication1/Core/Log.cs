@@ -4,7 +4,7 @@ using System.IO;
 namespace FenmeBex.Installer.Core
 {
     /// <summary>
-    /// Installation log (installation.log beside the installer).
+    /// Installation log (installation.log beside the installer, or the log a program names).
     /// </summary>
     public static class Log
     {
@@ -12,15 +12,15 @@ namespace FenmeBex.Installer.Core
         private static StreamWriter writer;
 
         /// <summary>
-        /// Opens the log file.
+        /// Opens the log file of that name beside the program.
         /// </summary>
-        public static void Initialize()
+        public static void Initialize(string fileName = "installation.log")
         {
             lock (SyncRoot)
             {
                 if (writer == null)
                 {
-                    writer = new StreamWriter(Path.Combine(Globals.InstallerFolder, "installation.log"), true) { AutoFlush = true };
+                    writer = new StreamWriter(Path.Combine(Globals.InstallerFolder, fileName), true) { AutoFlush = true };
                 }
             }
         }

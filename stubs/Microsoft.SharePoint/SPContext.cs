@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint
                 SPContext current = context.Items[typeof(SPContext)] as SPContext;
                 if (current == null)
                 {
-                    string url = context.Request.RawUrl;
+                    string url = context.Request.Url.AbsoluteUri;
                     if (SPWebApplication.FindSite(url) == null)
                     {
                         return null;

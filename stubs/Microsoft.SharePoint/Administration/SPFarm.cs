@@ -107,14 +107,16 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPServer
     {
+        private static readonly SPServer local = new SPServer();
+
         private SPServer()
         {
         }
 
-        /// <summary>This machine, the farm's one server.</summary>
+        /// <summary>This machine, the farm's one server: the same object each time, as SharePoint's cached farm objects are.</summary>
         public static SPServer Local
         {
-            get { return new SPServer(); }
+            get { return local; }
         }
 
         public string Name
@@ -270,6 +272,18 @@ namespace Microsoft.SharePoint.Administration
             get { return new Dictionary<SPUrlZone, SPIisSettings> { { SPUrlZone.Default, new SPIisSettings(new DirectoryInfo(FarmData.SetupPath)) } }; }
         }
 
+        /// <summary>Web application objects with one Id are the same web application.</summary>
+        public override bool Equals(object obj)
+        {
+            SPWebApplication other = obj as SPWebApplication;
+            return other != null && other.Id == Id;
+        }
+
+        public override int GetHashCode()
+        {
+            return Id.GetHashCode();
+        }
+
         public void Update()
         {
             if (webConfigModifications != null)
@@ -292,13 +306,13 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>
-        /// The site collection whose URL is the longest prefix of the given URL, or null; an absolute URL must name
-        /// this machine (localhost, 127.0.0.1 or its name, any port), which the one web application answers to.
+        /// The site collection whose URL is the longest prefix of the given URL, or null; the URL must be absolute and
+        /// name this machine (localhost, 127.0.0.1 or its name, any port), which the one web application answers to.
         /// </summary>
         internal static SiteData FindSite(string url)
         {
             Uri uri;
-            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && uri.Scheme.StartsWith(Uri.UriSchemeHttp, StringComparison.Ordinal) && !new[] { "localhost", "127.0.0.1", Environment.MachineName }.Contains(uri.Host, StringComparer.OrdinalIgnoreCase))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !uri.Scheme.StartsWith(Uri.UriSchemeHttp, StringComparison.Ordinal) || !new[] { "localhost", "127.0.0.1", Environment.MachineName }.Contains(uri.Host, StringComparer.OrdinalIgnoreCase))
             {
                 return null;
             }

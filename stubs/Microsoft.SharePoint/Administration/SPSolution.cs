@@ -42,8 +42,22 @@ namespace Microsoft.SharePoint.Administration
             get { return new Collection<SPServer>(data.Deployed ? new List<SPServer> { SPServer.Local } : new List<SPServer>()); }
         }
 
+        /// <summary>Deploys the solution: its root files (manifest RootFiles, in the package folder) are copied into the hive.</summary>
         public void DeployLocal(bool globalInstallWPPackDlls, bool force)
         {
+            string package = System.IO.Path.Combine(FarmData.SetupPath, "SOLUTIONS", data.Name);
+            string manifest = System.IO.Path.Combine(package, "manifest.xml");
+            if (System.IO.File.Exists(manifest))
+            {
+                foreach (System.Xml.Linq.XElement rootFile in System.Xml.Linq.XElement.Load(manifest).Descendants().Where(e => e.Name.LocalName == "RootFile"))
+                {
+                    string location = ((string)rootFile.Attribute("Location")).Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                    string target = System.IO.Path.Combine(FarmData.SetupPath, location);
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+                    System.IO.File.Copy(System.IO.Path.Combine(package, location), target, true);
+                }
+            }
+
             data.Deployed = true;
         }
     }

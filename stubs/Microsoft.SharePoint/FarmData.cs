@@ -191,6 +191,7 @@ namespace Microsoft.SharePoint
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
         public List<AlertData> Alerts = new List<AlertData>();
         public List<FileData> Files = new List<FileData>();
+        public List<string> Folders = new List<string>();
 
         /// <summary>
         /// Writes what changed since a copy of the properties was loaded: changed and new entries, deletions of
@@ -280,6 +281,7 @@ namespace Microsoft.SharePoint
         public string Url;
         public int TemplateType;
         public SPBaseType BaseType;
+        public bool Hidden;
         public DateTime Created = DateTime.UtcNow;
         public bool AllowDeletion = true;
         public bool EnableAttachments = true;

@@ -26,6 +26,28 @@ namespace Microsoft.SharePoint
             }
         }
 
+        public static readonly SPContentTypeId Empty = new SPContentTypeId("0x");
+
+        public static bool operator ==(SPContentTypeId left, SPContentTypeId right)
+        {
+            return string.Equals(left.ToString(), right.ToString(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool operator !=(SPContentTypeId left, SPContentTypeId right)
+        {
+            return !(left == right);
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is SPContentTypeId && this == (SPContentTypeId)obj;
+        }
+
+        public override int GetHashCode()
+        {
+            return ToString().ToUpperInvariant().GetHashCode();
+        }
+
         public override string ToString()
         {
             return id ?? "0x";

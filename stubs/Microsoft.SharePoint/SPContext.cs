@@ -54,6 +54,12 @@ namespace Microsoft.SharePoint
             get { return web ?? (web = site.OpenWeb()); }
         }
 
+        /// <summary>The features active on the request's web.</summary>
+        public SPFeatureCollection WebFeatures
+        {
+            get { return Web.Features; }
+        }
+
         /// <summary>The list of a list form: the request's List parameter (its id).</summary>
         public SPList List
         {

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's features: definitions read from TEMPLATE/FEATURES/<Name>/feature.xml under the host's
-// root, activation per scope that calls the feature's receiver and records it in FarmData. Not the real product.
+// root, activation per scope that provisions its ListInstance elements, calls its receiver and records it in FarmData. Not the real product.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -119,6 +119,16 @@ namespace Microsoft.SharePoint
             SPFeatureReceiver receiver = definition.CreateReceiver();
             try
             {
+                SPWeb web = parent as SPWeb ?? (parent is SPSite ? ((SPSite)parent).RootWeb : null);
+                foreach (XElement instance in web == null ? Enumerable.Empty<XElement>() : definition.Elements("ListInstance"))
+                {
+                    // SharePoint provisions the element's list where it is not there yet; deactivation leaves it.
+                    if (web.Lists.TryGetList((string)instance.Attribute("Title")) == null)
+                    {
+                        web.Lists.Add((string)instance.Attribute("Title"), (string)instance.Attribute("Description") ?? string.Empty, web.ListTemplates.First(t => t.Type == (int)instance.Attribute("TemplateType")));
+                    }
+                }
+
                 if (receiver != null)
                 {
                     receiver.FeatureActivated(new SPFeatureReceiverProperties(feature));

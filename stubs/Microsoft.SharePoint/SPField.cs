@@ -42,6 +42,11 @@ namespace Microsoft.SharePoint
 
         public SPList ParentList { get; private set; }
 
+        public bool CanBeDisplayedInEditForm
+        {
+            get { return !Hidden && !ReadOnlyField; }
+        }
+
         public bool ReadOnlyField
         {
             get { return Data.ReadOnly || Data.Type == SPFieldType.Counter || Data.Type == SPFieldType.Calculated; }

@@ -1,50 +1,266 @@
-// Stand-in for SharePoint's files in a web's root folder (site pages) and their web part manager. Not the real product.
+// Stand-in for SharePoint's folders and files of a web (site pages, folders, documents of libraries) and a page's
+// web part manager. Not the real product.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.WebPartPages;
 
 namespace Microsoft.SharePoint
 {
+    /// <summary>A folder of a web, by its URL relative to the web ("" for the web's root folder).</summary>
     public class SPFolder
     {
         private readonly SPWeb web;
 
-        internal SPFolder(SPWeb web)
+        internal SPFolder(SPWeb web, string url)
         {
             this.web = web;
+            Url = url.Trim('/');
+        }
+
+        /// <summary>The URL relative to the web.</summary>
+        public string Url { get; private set; }
+
+        public string Name
+        {
+            get { return Url.Split('/').Last(); }
+        }
+
+        public string ServerRelativeUrl
+        {
+            get { return Url.Length == 0 ? web.ServerRelativeUrl : web.ServerRelativeUrl.TrimEnd('/') + "/" + Url; }
+        }
+
+        /// <summary>The web's root folder, a folder made in it, or a list's root folder.</summary>
+        public bool Exists
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return Url.Length == 0 || web.Data.Folders.Contains(Url, StringComparer.OrdinalIgnoreCase) || web.Data.Lists.Any(l => string.Equals(l.Url, Url, StringComparison.OrdinalIgnoreCase));
+                }
+            }
+        }
+
+        public SPFolder ParentFolder
+        {
+            get { return new SPFolder(web, Url.Contains("/") ? Url.Substring(0, Url.LastIndexOf('/')) : string.Empty); }
         }
 
         public SPFileCollection Files
         {
-            get { return new SPFileCollection(web); }
+            get { return new SPFileCollection(web, this); }
+        }
+
+        public SPFolderCollection SubFolders
+        {
+            get { return new SPFolderCollection(web, this); }
+        }
+
+        /// <summary>Deletes the folder with its subfolders and files.</summary>
+        public void Delete()
+        {
+            foreach (SPFolder folder in SubFolders)
+            {
+                folder.Delete();
+            }
+
+            foreach (SPFile file in Files)
+            {
+                file.Delete();
+            }
+
+            lock (FarmData.Current.SyncRoot)
+            {
+                web.Data.Folders.RemoveAll(f => string.Equals(f, Url, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        /// <summary>The document library that holds the folder, or null.</summary>
+        internal SPList Library
+        {
+            get { return web.Lists.FirstOrDefault(l => l.BaseType == SPBaseType.DocumentLibrary && (Url + "/").StartsWith(l.Data.Url + "/", StringComparison.OrdinalIgnoreCase)); }
         }
     }
 
-    public class SPFileCollection
+    /// <summary>The subfolders of a folder (the web's folders for the root folder).</summary>
+    public class SPFolderCollection : IEnumerable<SPFolder>
     {
         private readonly SPWeb web;
+        private readonly SPFolder parent;
 
-        internal SPFileCollection(SPWeb web)
+        internal SPFolderCollection(SPWeb web, SPFolder parent)
         {
             this.web = web;
+            this.parent = parent;
+        }
+
+        /// <summary>The folder at the URL, relative to the web or server-relative.</summary>
+        public SPFolder this[string strUrl]
+        {
+            get { return web.GetFolder(strUrl); }
+        }
+
+        /// <summary>Makes a folder: a name in this folder, or a URL relative to the web or server-relative.</summary>
+        public SPFolder Add(string strUrl)
+        {
+            string url = web.WebRelativeUrl(strUrl);
+            if (!strUrl.StartsWith("/") && parent.Url.Length > 0 && !url.StartsWith(parent.Url + "/", StringComparison.OrdinalIgnoreCase))
+            {
+                url = parent.Url + "/" + url;
+            }
+
+            SPFolder folder = new SPFolder(web, url);
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (!folder.Exists)
+                {
+                    web.Data.Folders.Add(folder.Url);
+                }
+            }
+
+            return folder;
+        }
+
+        public IEnumerator<SPFolder> GetEnumerator()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return web.Data.Folders.Concat(web.Data.Lists.Select(l => l.Url))
+                    .Select(f => new SPFolder(web, f))
+                    .Where(f => f.Url.Length > 0 && string.Equals(f.ParentFolder.Url, parent.Url, StringComparison.OrdinalIgnoreCase))
+                    .ToList().GetEnumerator();
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class SPFileCollection : IEnumerable<SPFile>
+    {
+        private readonly SPWeb web;
+        private readonly SPFolder folder;
+
+        internal SPFileCollection(SPWeb web, SPFolder folder)
+        {
+            this.web = web;
+            this.folder = folder;
         }
 
         public SPFile Add(string urlOfFile, byte[] file)
         {
             lock (FarmData.Current.SyncRoot)
             {
-                string url = urlOfFile.TrimStart('/');
+                string url = Combine(urlOfFile);
                 if (web.Data.Files.Any(f => string.Equals(f.Url, url, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new SPException(string.Format("A file with the name {0} already exists.", url));
                 }
 
-                web.Data.Files.Add(new FileData { Url = url, Content = file });
-                return new SPFile(web, url);
+                return Store(url, file);
             }
         }
+
+        /// <summary>Adds the file (or, with overwrite, replaces it); in a document library, with its list item.</summary>
+        public SPFile Add(string urlOfFile, Stream file, bool overwrite)
+        {
+            byte[] content;
+            using (MemoryStream copy = new MemoryStream())
+            {
+                file.CopyTo(copy);
+                content = copy.ToArray();
+            }
+
+            string url = Combine(urlOfFile);
+            lock (FarmData.Current.SyncRoot)
+            {
+                FileData existing = web.Data.Files.FirstOrDefault(f => string.Equals(f.Url, url, StringComparison.OrdinalIgnoreCase));
+                if (existing != null && !overwrite)
+                {
+                    throw new SPException(string.Format("A file with the name {0} already exists.", url));
+                }
+
+                if (existing != null)
+                {
+                    existing.Content = content;
+                    existing.Modified = DateTime.Now;
+                }
+                else
+                {
+                    Store(url, content);
+                }
+            }
+
+            SPFile added = new SPFile(web, url);
+            SPList library = folder.Library;
+            if (library != null)
+            {
+                SPListItem item = added.Item ?? library.AddItem();
+                item["FileLeafRef"] = added.Name;
+                item["FileDirRef"] = folder.ServerRelativeUrl;
+                item.Update();
+            }
+
+            return added;
+        }
+
+        /// <summary>Deletes the file at the URL (relative to the folder, or server-relative).</summary>
+        public void Delete(string urlOfFile)
+        {
+            new SPFile(web, Combine(urlOfFile)).Delete();
+        }
+
+        public IEnumerator<SPFile> GetEnumerator()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return web.Data.Files.Select(f => new SPFile(web, f.Url))
+                    .Where(f => string.Equals(f.ParentFolderUrl, folder.Url, StringComparison.OrdinalIgnoreCase))
+                    .ToList().GetEnumerator();
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        private SPFile Store(string url, byte[] content)
+        {
+            web.Data.Files.Add(new FileData { Url = url, Content = content });
+            return new SPFile(web, url);
+        }
+
+        /// <summary>The web-relative URL of a file named relative to this folder, or server-relative.</summary>
+        private string Combine(string urlOfFile)
+        {
+            return urlOfFile.StartsWith("/") || folder.Url.Length == 0 ? web.WebRelativeUrl(urlOfFile) : folder.Url + "/" + urlOfFile;
+        }
+    }
+
+    public enum SPFileLevel
+    {
+        Published = 1,
+        Draft = 2,
+        Checkout = 255
+    }
+
+    public enum SPVirusCheckStatus
+    {
+        Clean = 0
+    }
+
+    /// <summary>What a file upload reports back; no virus scanner runs here.</summary>
+    public class SPFileCollectionAddParameters
+    {
+        public string OutVirusCheckMessage { get; set; }
     }
 
     public class SPFile
@@ -68,6 +284,16 @@ namespace Microsoft.SharePoint
             get { return url; }
         }
 
+        public string Name
+        {
+            get { return url.Split('/').Last(); }
+        }
+
+        public string ServerRelativeUrl
+        {
+            get { return web.ServerRelativeUrl.TrimEnd('/') + "/" + url; }
+        }
+
         public DateTime TimeCreated
         {
             get { return Data.Created; }
@@ -78,6 +304,22 @@ namespace Microsoft.SharePoint
             get { return Data.Modified; }
         }
 
+        /// <summary>Files are published at once: no check-out or drafts here.</summary>
+        public SPFileLevel Level
+        {
+            get { return SPFileLevel.Published; }
+        }
+
+        /// <summary>The document's item in its library; null outside a library.</summary>
+        public SPListItem Item
+        {
+            get
+            {
+                SPList library = new SPFolder(web, ParentFolderUrl).Library;
+                return library == null ? null : library.Items.FirstOrDefault(i => string.Equals(Convert.ToString(i["FileRef"]), ServerRelativeUrl, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
         public byte[] OpenBinary()
         {
             return Data.Content;
@@ -86,6 +328,26 @@ namespace Microsoft.SharePoint
         public SPLimitedWebPartManager GetLimitedWebPartManager(PersonalizationScope scope)
         {
             return new SPLimitedWebPartManager(Data);
+        }
+
+        /// <summary>Deletes the file, and its item in a library.</summary>
+        public void Delete()
+        {
+            SPListItem item = Item;
+            if (item != null)
+            {
+                item.Delete();
+            }
+
+            lock (FarmData.Current.SyncRoot)
+            {
+                web.Data.Files.Remove(Data);
+            }
+        }
+
+        internal string ParentFolderUrl
+        {
+            get { return url.Contains("/") ? url.Substring(0, url.LastIndexOf('/')) : string.Empty; }
         }
 
         internal FileData Data

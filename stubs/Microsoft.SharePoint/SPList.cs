@@ -95,7 +95,7 @@ namespace Microsoft.SharePoint
 
         public SPList this[int index]
         {
-            get { return new SPList(web, web.Data.Lists[index]); }
+            get { return SPList.Of(web, web.Data.Lists[index]); }
         }
 
         public SPList this[string strListName]
@@ -120,7 +120,7 @@ namespace Microsoft.SharePoint
         public SPList TryGetList(string listTitle)
         {
             ListData data = web.Data.Lists.FirstOrDefault(l => string.Equals(l.Title, listTitle, StringComparison.OrdinalIgnoreCase));
-            return data == null ? null : new SPList(web, data);
+            return data == null ? null : SPList.Of(web, data);
         }
 
         public SPList GetList(Guid uniqueID, bool fetchMetadata)
@@ -131,7 +131,7 @@ namespace Microsoft.SharePoint
                 throw new SPException(string.Format("List does not exist. The list {0} is not in the site {1}.", uniqueID, web.Url));
             }
 
-            return new SPList(web, data);
+            return SPList.Of(web, data);
         }
 
         /// <summary>Creates a list from the template: its content type's fields, or the fields of its schema.xml.</summary>
@@ -150,6 +150,7 @@ namespace Microsoft.SharePoint
                     Description = description,
                     TemplateType = template.Type,
                     BaseType = template.BaseType,
+                    Hidden = string.Equals((string)template.Xml.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
                     Url = (template.BaseType == SPBaseType.DocumentLibrary ? string.Empty : "Lists/") + title.Replace(" ", string.Empty)
                 };
                 list.Fields.AddRange(SPWeb.BaseFields());
@@ -170,7 +171,7 @@ namespace Microsoft.SharePoint
 
         public IEnumerator<SPList> GetEnumerator()
         {
-            return web.Data.Lists.Select(l => new SPList(web, l)).ToList().GetEnumerator();
+            return web.Data.Lists.Select(l => SPList.Of(web, l)).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -190,6 +191,41 @@ namespace Microsoft.SharePoint
             Data = data;
             AllowDeletion = data.AllowDeletion;
             EnableAttachments = data.EnableAttachments;
+        }
+
+        /// <summary>The list object of the data: a document library for libraries.</summary>
+        internal static SPList Of(SPWeb web, ListData data)
+        {
+            return data.BaseType == SPBaseType.DocumentLibrary ? new SPDocumentLibrary(web, data) : new SPList(web, data);
+        }
+
+        public bool Hidden
+        {
+            get { return Data.Hidden; }
+        }
+
+        public SPListTemplateType BaseTemplate
+        {
+            get { return (SPListTemplateType)Data.TemplateType; }
+        }
+
+        public bool ContentTypesEnabled { get; set; }
+
+        /// <summary>The list's root folder: the library's own folder, or Lists/NAME.</summary>
+        public SPFolder RootFolder
+        {
+            get { return new SPFolder(web, Data.Url); }
+        }
+
+        public SPFormCollection Forms
+        {
+            get { return new SPFormCollection(this); }
+        }
+
+        /// <summary>Signed-in users may do everything; anonymous users nothing (no permission levels here).</summary>
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask, bool checkLists)
+        {
+            return web.CurrentUser != null;
         }
 
         public Guid ID
@@ -449,6 +485,70 @@ namespace Microsoft.SharePoint
                 return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
             }
         }
+    }
+
+    /// <summary>A document library: its files are the items.</summary>
+    public class SPDocumentLibrary : SPList
+    {
+        internal SPDocumentLibrary(SPWeb web, ListData data)
+            : base(web, data)
+        {
+        }
+
+        /// <summary>The web part, master page, template and solution galleries are catalogs.</summary>
+        public bool IsCatalog
+        {
+            get { return new[] { SPListTemplateType.WebPartCatalog, SPListTemplateType.MasterPageCatalog, SPListTemplateType.ListTemplateCatalog, SPListTemplateType.WebTemplateCatalog, SPListTemplateType.SolutionCatalog }.Contains(BaseTemplate); }
+        }
+
+        /// <summary>The site's Site Assets library (URL SiteAssets).</summary>
+        public bool IsSiteAssetsLibrary
+        {
+            get { return string.Equals(Data.Url, "SiteAssets", StringComparison.OrdinalIgnoreCase); }
+        }
+    }
+
+    public enum SPListTemplateType
+    {
+        PictureLibrary = 109,
+        WebTemplateCatalog = 111,
+        WebPartCatalog = 113,
+        ListTemplateCatalog = 114,
+        MasterPageCatalog = 116,
+        WebPageLibrary = 119,
+        SolutionCatalog = 121
+    }
+
+    public enum PAGETYPE
+    {
+        PAGE_EDITFORM = 6
+    }
+
+    /// <summary>The list's forms; a library's are in its Forms folder.</summary>
+    public class SPFormCollection
+    {
+        private readonly SPList list;
+
+        internal SPFormCollection(SPList list)
+        {
+            this.list = list;
+        }
+
+        public SPForm this[PAGETYPE type]
+        {
+            get { return new SPForm(list.Data.Url + (list.BaseType == SPBaseType.DocumentLibrary ? "/Forms/" : "/") + "EditForm.aspx"); }
+        }
+    }
+
+    public class SPForm
+    {
+        internal SPForm(string url)
+        {
+            Url = url;
+        }
+
+        /// <summary>The form's URL relative to the web.</summary>
+        public string Url { get; private set; }
     }
 
     public class SPQuery

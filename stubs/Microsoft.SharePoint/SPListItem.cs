@@ -54,9 +54,16 @@ namespace Microsoft.SharePoint
             get { return list.BaseType == SPBaseType.DocumentLibrary ? Convert.ToString(this["FileLeafRef"]) : Title; }
         }
 
+        /// <summary>The item's URL relative to the web: a document's file, or the item's own.</summary>
         public string Url
         {
-            get { return list.Data.Url + "/" + ID + "_.000"; }
+            get
+            {
+                string folder = Convert.ToString(this["FileDirRef"]);
+                return list.BaseType == SPBaseType.DocumentLibrary && folder.Length > 0
+                    ? list.ParentWeb.WebRelativeUrl(folder + "/" + Name)
+                    : list.Data.Url + "/" + ID + "_.000";
+            }
         }
 
         /// <summary>A field's value, by internal or display name.</summary>

@@ -36,5 +36,27 @@ namespace Microsoft.SharePoint
                 elevated = old;
             }
         }
+
+        /// <summary>Access denied errors in the scope are thrown, not turned into the access denied page.</summary>
+        public sealed class SuppressAccessDeniedRedirectInScope : IDisposable
+        {
+            private readonly bool old = CatchAccessDeniedException;
+
+            public SuppressAccessDeniedRedirectInScope()
+            {
+                CatchAccessDeniedException = false;
+            }
+
+            public void Dispose()
+            {
+                CatchAccessDeniedException = old;
+            }
+        }
+    }
+
+    [Flags]
+    public enum SPBasePermissions : ulong
+    {
+        AddListItems = 0x2
     }
 }

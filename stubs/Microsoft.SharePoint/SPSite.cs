@@ -56,6 +56,12 @@ namespace Microsoft.SharePoint
             get { return SPWebApplication.PublicUrl.TrimEnd('/') + Data.ServerRelativeUrl.TrimEnd('/'); }
         }
 
+        /// <summary>The absolute URL of a server-relative URL.</summary>
+        public string MakeFullUrl(string strUrl)
+        {
+            return SPWebApplication.PublicUrl.TrimEnd('/') + strUrl;
+        }
+
         public SPWeb RootWeb
         {
             get { return rootWeb ?? (rootWeb = new SPWeb(this, Data.Webs[0])); }

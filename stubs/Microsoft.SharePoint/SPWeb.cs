@@ -111,7 +111,33 @@ namespace Microsoft.SharePoint
 
         public SPFolder RootFolder
         {
-            get { return new SPFolder(this); }
+            get { return new SPFolder(this, string.Empty); }
+        }
+
+        /// <summary>The web's folders (its root folder's subfolders); the indexer finds any folder by URL.</summary>
+        public SPFolderCollection Folders
+        {
+            get { return RootFolder.SubFolders; }
+        }
+
+        /// <summary>SharePoint 2013's user interface.</summary>
+        public int UIVersion
+        {
+            get { return 15; }
+        }
+
+        /// <summary>The folder at the URL, relative to the web or server-relative (it need not exist).</summary>
+        public SPFolder GetFolder(string strUrl)
+        {
+            return new SPFolder(this, WebRelativeUrl(strUrl));
+        }
+
+        /// <summary>A URL relative to the web: a server-relative or absolute URL under the web, or one relative already.</summary>
+        internal string WebRelativeUrl(string url)
+        {
+            string path = url.StartsWith("/") || url.Contains("://") ? SPWebApplication.ServerRelativePath(url) : url;
+            string web = ServerRelativeUrl.TrimEnd('/') + "/";
+            return (path.StartsWith(web, StringComparison.OrdinalIgnoreCase) ? path.Substring(web.Length) : path).Trim('/');
         }
 
         /// <summary>Adds the login to the site's users, if it is not there yet.</summary>
@@ -126,7 +152,7 @@ namespace Microsoft.SharePoint
         /// <summary>The file at the URL relative to the web (it need not exist).</summary>
         public SPFile GetFile(string strUrl)
         {
-            return new SPFile(this, strUrl.TrimStart('/'));
+            return new SPFile(this, WebRelativeUrl(strUrl));
         }
 
         public SPFeatureCollection Features

@@ -22,6 +22,7 @@ namespace SPHost
     public class Host : MarshalByRefObject
     {
         private string lastPage = string.Empty;
+        private string lastPath;
 
         /// <summary>Created by ASP.NET in the web app domain: the saved farm, or a new one with one site collection.</summary>
         public Host()
@@ -187,13 +188,18 @@ namespace SPHost
             return Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
         }
 
-        /// <summary>One request; a post carries the hidden fields of the last page (a response with a form), as a browser would.</summary>
+        /// <summary>
+        /// One request; a post back to the last page (a response with a form) carries its hidden fields, as a browser would.
+        /// A field NAME=@PATH posts the file at PATH, as a file input does (multipart/form-data).
+        /// </summary>
         private string Request(string method, string url, IEnumerable<string> fields)
         {
             byte[] body = null;
+            string contentType = "application/x-www-form-urlencoded";
+            Uri address = new Uri(new Uri("http://localhost/"), url);
             if (fields != null)
             {
-                Dictionary<string, string> form = Regex.Matches(lastPage, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase).Cast<Match>()
+                Dictionary<string, string> form = Regex.Matches(address.PathAndQuery == lastPath ? lastPage : string.Empty, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase).Cast<Match>()
                     .Select(m => new { Name = Attribute(m.Value, "name"), Value = Attribute(m.Value, "value") })
                     .Where(f => f.Name != null)
                     .GroupBy(f => f.Name).ToDictionary(g => g.Key, g => g.First().Value ?? string.Empty);
@@ -204,13 +210,20 @@ namespace SPHost
                 }
 
                 body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+                if (form.Values.Any(v => v.StartsWith("@")))
+                {
+                    string boundary = Guid.NewGuid().ToString("N");
+                    contentType = "multipart/form-data; boundary=" + boundary;
+                    body = Multipart(form, boundary);
+                }
             }
 
-            WorkerRequest request = new WorkerRequest(method, new Uri(new Uri("http://localhost/"), url), body, body != null ? "application/x-www-form-urlencoded" : null).Process();
+            WorkerRequest request = new WorkerRequest(method, address, body, body != null ? contentType : null).Process();
             string page = Encoding.UTF8.GetString(request.Body);
             if (page.Contains("<form"))
             {
                 lastPage = page;
+                lastPath = address.PathAndQuery;
             }
 
             StringBuilder output = new StringBuilder();
@@ -221,6 +234,27 @@ namespace SPHost
             }
 
             return output.AppendLine().AppendLine(page).ToString();
+        }
+
+        /// <summary>A multipart/form-data body of the fields; a value @PATH is the file at PATH.</summary>
+        private static byte[] Multipart(Dictionary<string, string> form, string boundary)
+        {
+            using (MemoryStream body = new MemoryStream())
+            {
+                foreach (KeyValuePair<string, string> field in form)
+                {
+                    bool file = field.Value.StartsWith("@");
+                    string head = string.Format("--{0}\r\nContent-Disposition: form-data; name=\"{1}\"{2}\r\n{3}\r\n", boundary, field.Key, file ? "; filename=\"" + Path.GetFileName(field.Value.Substring(1)) + "\"" : string.Empty, file ? "Content-Type: application/octet-stream\r\n" : string.Empty);
+                    byte[] content = file ? File.ReadAllBytes(field.Value.Substring(1)) : Encoding.UTF8.GetBytes(field.Value);
+                    body.Write(Encoding.UTF8.GetBytes(head), 0, Encoding.UTF8.GetByteCount(head));
+                    body.Write(content, 0, content.Length);
+                    body.Write(Encoding.UTF8.GetBytes("\r\n"), 0, 2);
+                }
+
+                byte[] end = Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
+                body.Write(end, 0, end.Length);
+                return body.ToArray();
+            }
         }
 
         private static string Attribute(string tag, string name)

@@ -96,6 +96,14 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
+    /// <summary>The outgoing e-mail service: SPUtility.SendEmail's mail folder.</summary>
+    public class SPOutboundMailServiceInstance : SPServiceInstance
+    {
+        internal SPOutboundMailServiceInstance()
+        {
+        }
+    }
+
     /// <summary>The web application of Central Administration.</summary>
     public class SPAdministrationWebApplication : SPWebApplication
     {
@@ -237,6 +245,12 @@ namespace Microsoft.SharePoint.Administration
         public SPFeatureCollection Features
         {
             get { return new SPFeatureCollection(Data.Features, SPFeatureScope.WebApplication, this); }
+        }
+
+        /// <summary>The outgoing e-mail server: set where the web application has a sender address.</summary>
+        public SPOutboundMailServiceInstance OutboundMailServiceInstance
+        {
+            get { return string.IsNullOrEmpty(Data.OutboundMailSenderAddress) ? null : new SPOutboundMailServiceInstance(); }
         }
 
         public SPJobDefinitionCollection JobDefinitions

@@ -27,6 +27,14 @@ namespace Microsoft.SharePoint.Utilities
             return Path.Combine(FarmData.SetupPath, strSubdir.Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
         }
 
+        /// <summary>Redirects the response; with UseSource, to the request's Source parameter where it has one.</summary>
+        public static bool Redirect(string url, SPRedirectFlags flags, System.Web.HttpContext context)
+        {
+            string source = context.Request.QueryString["Source"];
+            context.Response.Redirect((flags & SPRedirectFlags.UseSource) != 0 && !string.IsNullOrEmpty(source) ? source : url);
+            return true;
+        }
+
         public static string ConcatUrls(string firstPart, string secondPart)
         {
             return firstPart.TrimEnd('/') + "/" + secondPart.TrimStart('/');

@@ -14,6 +14,10 @@ namespace Microsoft.SharePoint.WebControls
     {
     }
 
+    public class InputFormSection : UserControl
+    {
+    }
+
     public class ScriptLink : Control
     {
     }

@@ -36,7 +36,9 @@ namespace HarePoint.DiscussionBoard
         Flat = 0,
         Tree = 1,
         List = 2,
-        Cover = 3
+        Cover = 3,
+        Table = 4,
+        Block = 5
     }
 
 

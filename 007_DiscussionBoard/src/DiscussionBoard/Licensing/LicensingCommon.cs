@@ -38,6 +38,11 @@ namespace HarePoint.Licensing
         /// Licence of another product (HarePoint forms).
         /// </summary>
         Forms = 0x40,
+
+        /// <summary>
+        /// Trial key valid for all products.
+        /// </summary>
+        TrialForAllProducts = 0x80,
     }
 
     public enum LicenseSummary

@@ -6,7 +6,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 
 using HarePoint.DiscussionBoard.WebParts.HP_DB_Manage;
-using HarePoint.DiscussionBoard.Upgrade;
 using HarePoint.DiscussionBoard.Resources;
 using System.Web.UI.WebControls;
 

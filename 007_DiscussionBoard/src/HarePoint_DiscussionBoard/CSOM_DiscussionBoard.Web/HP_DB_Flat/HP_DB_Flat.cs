@@ -125,7 +125,7 @@ namespace HarePoint.DiscussionBoard.WebParts.HP_DB_Flat
                 };
 
 
-                writer.Write(ScriptGenerator.Generate(panel.ClientID, View.Flat, EntryPoint, settings, WebPartManager.DisplayMode == WebPartManager.EditDisplayMode, false));
+                writer.Write(ScriptGenerator.Generate(panel.ClientID, DiscussionBoard.View.Flat, EntryPoint, settings, WebPartManager.DisplayMode == WebPartManager.EditDisplayMode, false));
             }
         }
 

@@ -14,6 +14,7 @@ namespace HarePoint.DiscussionBoard.WebParts.HP_DB_Manage
     using Microsoft.SharePoint;
     using DiscussionBoard.WebParts.EditorParts;
     using System.Web.UI.WebControls;
+    using View = DiscussionBoard.View;
 
     [ToolboxItemAttribute(false)]
     public class HP_DB_Manage : WebPart

@@ -1,0 +1,38 @@
+// Stand-in for SharePoint's URL, HTML and script encoders and redirect flags. Not the real product.
+using System;
+using System.Web;
+
+namespace Microsoft.SharePoint.Utilities
+{
+    [Flags]
+    public enum SPRedirectFlags
+    {
+        Default = 0,
+        CheckUrl = 1,
+        UseSource = 4
+    }
+
+    public static class SPHttpUtility
+    {
+        /// <summary>Encodes a query string key or value.</summary>
+        public static string UrlKeyValueEncode(string keyOrValueToEncode)
+        {
+            return Uri.EscapeDataString(keyOrValueToEncode ?? string.Empty);
+        }
+
+        /// <summary>Encodes a text for a string literal of a script.</summary>
+        public static string EcmaScriptStringLiteralEncode(string scriptLiteralToEncode)
+        {
+            return HttpUtility.JavaScriptStringEncode(scriptLiteralToEncode);
+        }
+    }
+
+    public static class SPUrlUtility
+    {
+        /// <summary>A file name SharePoint accepts: not empty, none of ~"#%&amp;*:&lt;&gt;?/\{|}, no leading or trailing dot.</summary>
+        public static bool IsLegalFileName(string name)
+        {
+            return !string.IsNullOrEmpty(name) && name.IndexOfAny("~\"#%&*:<>?/\\{|}".ToCharArray()) < 0 && !name.StartsWith(".") && !name.EndsWith(".");
+        }
+    }
+}

@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Microsoft.SharePoint;
+using SPHost;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>
+    /// Part 007, the Discussion Board, through the host as a browser and an administrator would.
+    /// </summary>
+    public class DiscussionBoardTests
+    {
+        private const string Main = "ctl00$PlaceHolderMain$";
+        private static readonly string[] Activate = { "stsadm", "-o", "activatefeature", "-name", "HarePoint.DiscussionBoard_Feature1", "-url", "http://localhost/" };
+
+        [Fact]
+        public void BoardViewStartsTheClientOnTheChosenList()
+        {
+            Host host = Activated();
+            string list = host.Execute("list", "add", "Team", "Discussion Board").Split('(', ')')[1];
+
+            string tree = host.Execute("get", "/_layouts/MeldaTo/Pages/View.aspx?viewname=Tree&listid=" + list + "&rootitemid=3&showroot=true");
+            Assert.Contains("src='http://localhost/_layouts/MeldaTo/Images/bigLoader.gif'", tree);
+            Assert.Contains("HarePointDiscussionBoard.start(\"ctl00_PlaceHolderMain_HPDB_Main\", \"Tree\", {\"listIdentificator\":\"" + list + "\", \"rootItemId\":\"3\"}, {\"showRoot\":true,", tree);
+
+            string choose = host.Execute("get", "/_layouts/MeldaTo/Pages/Choose.aspx");
+            Assert.Contains("\"List\", {}, {\"ChooseEntryPoint\":true,", choose);
+        }
+
+        [Fact]
+        public void BoardViewExplainsWhatIsMissing()
+        {
+            Host host = TestHost.Start();
+            string view = "/_layouts/MeldaTo/Pages/View.aspx?viewname=Flat&listid=" + Guid.NewGuid();
+            Assert.Contains("HarePoint Discussion Board is not activated on this web.", host.Execute("get", view));
+
+            host.Execute(Activate);
+            string missing = host.Execute("get", view);
+            Assert.Contains("The discussion board does not exist.", missing);
+            Assert.DoesNotContain("HarePointDiscussionBoard.start", missing);
+
+            string wrong = host.Execute("get", "/_layouts/MeldaTo/Pages/View.aspx?viewname=Spiral");
+            Assert.StartsWith("500", wrong);
+            Assert.Contains("Wrong query string parameters.", wrong);
+        }
+
+        [Fact]
+        public void UploadedFilesLandInTheAttachmentsLibrary()
+        {
+            Host host = Activated();
+            string notes = TempFile("notes.txt", "hello board");
+            string upload = "/_layouts/MeldaTo/Upload.aspx";
+
+            Assert.Contains(">MeldaToAttachStore</option>", host.Execute("get", upload));
+            string saved = host.Execute("post", upload, Main + "InputFile=@" + notes, Main + "btnOK=OK");
+            Assert.StartsWith("302 Found", saved);
+            Assert.Contains("Location: http://localhost/MeldaToAttachStore/Forms/EditForm.aspx?Mode=Upload&CheckInComment=&ID=1&RootFolder=%2FMeldaToAttachStore", saved);
+
+            string library = host.Run(AttachmentsLibraryId);
+            Assert.EndsWith("[\"1\",\"1\"]", host.Execute("post", upload + "?List=" + library + "&IsAjax=1", "first=@" + TempFile("a.txt", "A"), "second=@" + notes).TrimEnd());
+            Assert.Equal("a.txt=A;notes.txt=hello board", host.Run(AttachmentFiles));
+        }
+
+        [Fact]
+        public void UploadRefusesWhatItCannotStore()
+        {
+            Host host = Activated();
+            string upload = "/_layouts/MeldaTo/Upload.aspx";
+            host.Execute("get", upload);
+            Assert.StartsWith("200", host.Execute("post", upload, Main + "InputFile=@" + TempFile("a#b.txt", "x"), Main + "btnOK=OK"));
+            Assert.Equal(string.Empty, host.Run(AttachmentFiles));
+
+            Assert.Contains("The list is not a document library.", host.Execute("get", upload + "?List=" + host.Execute("list", "add", "Team", "Discussion Board").Split('(', ')')[1]));
+            Assert.Contains("Uploading multiple files is not supported on this page.", host.Execute("get", upload + "?MultipleUpload=1"));
+        }
+
+        [Fact]
+        public void LicensingPageReportsMistypedKeysAndStoresNone()
+        {
+            Host host = Activated();
+            string page = "/_layouts/MeldaTo/Licensing.aspx";
+            host.Execute("get", page);
+
+            string saved = host.Execute("post", page, Main + "txtLicenseKeys=ABCD-1234, XYZ;Q1", Main + "cmdSave=Save");
+            Assert.Contains("key ABCD-1234 is invalid, key Q1 is invalid, key XYZ is invalid.", saved);
+            Assert.Null(host.Run(StoredLicence));
+        }
+
+        [Fact]
+        public void DeactivationRemovesTheAttachmentsFolderAndLibrary()
+        {
+            Host host = Activated();
+            host.Run(StoreAttachments);
+            Assert.Equal("MeldaTo|MeldaToAttachStore", host.Run(AttachmentStores));
+
+            Assert.Contains("Operation completed successfully.", host.Execute("stsadm", "-o", "deactivatefeature", "-name", "HarePoint.DiscussionBoard_Feature1", "-url", "http://localhost/"));
+            Assert.Equal("|", host.Run(AttachmentStores));
+        }
+
+        /// <summary>A host with the Discussion Board's web feature active and a signed-in user.</summary>
+        private static Host Activated()
+        {
+            Host host = TestHost.Start();
+            host.Execute(Activate);
+            host.Execute("user", "CONTOSO\\alice");
+            return host;
+        }
+
+        private static string TempFile(string name, string content)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name), content);
+            return Path.Combine(folder, name);
+        }
+
+        private static SPWeb RootWeb()
+        {
+            return new SPSite("http://localhost/").RootWeb;
+        }
+
+        private static string AttachmentsLibraryId()
+        {
+            return RootWeb().Lists["MeldaToAttachStore"].ID.ToString();
+        }
+
+        private static string AttachmentFiles()
+        {
+            SPList library = RootWeb().Lists["MeldaToAttachStore"];
+            return string.Join(";", library.RootFolder.Files.Select(f => f.Item.Name + "=" + Encoding.UTF8.GetString(f.OpenBinary())).OrderBy(f => f));
+        }
+
+        private static string StoredLicence()
+        {
+            return (string)RootWeb().AllProperties["ee039948-c512-4433-a0f7-b9d468733e02"];
+        }
+
+        /// <summary>What the board's client keeps in the web: a folder of attachments with a subfolder.</summary>
+        private static bool StoreAttachments()
+        {
+            SPFolder folder = RootWeb().Folders.Add("MeldaTo");
+            folder.Files.Add("a.png", new byte[] { 1 });
+            folder.SubFolders.Add("2014").Files.Add("b.png", new byte[] { 2 });
+            return true;
+        }
+
+        private static string AttachmentStores()
+        {
+            SPWeb web = RootWeb();
+            return (web.GetFolder("MeldaTo").Exists || web.GetFile("MeldaTo/2014/b.png").Exists ? "MeldaTo" : string.Empty) + "|" + (web.Lists.TryGetList("MeldaToAttachStore") != null ? "MeldaToAttachStore" : string.Empty);
+        }
+    }
+}

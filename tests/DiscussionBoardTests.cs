@@ -100,6 +100,26 @@ namespace Enterprise.Tests
             Assert.Equal("|", host.Run(AttachmentStores));
         }
 
+        [Fact]
+        public void ServicesAnswerFromTheWebTheyAreCalledOn()
+        {
+            Host host = Activated();
+            string services = "/_vti_bin/MeldaTo/";
+            Assert.EndsWith("{\"uploadUrl\":\"http:\\/\\/localhost\\/_layouts\\/MeldaTo\\/Upload.aspx?List=" + host.Run(AttachmentsLibraryId) + "&IsAjax=1\",\"webUrl\":\"http:\\/\\/localhost\"}", host.Execute("get", services + "DiscussionBoard.svc/GetDestinationUrl").TrimEnd());
+
+            host.Execute("group", "add", "Members");
+            string bob = host.Execute("group", "adduser", "Members", "CONTOSO\\bob").Split('(', ')')[1];
+            string users = host.Execute("get", services + "DiscussionBoardClient.svc/GetUserItems?ids=[1," + bob + "]");
+            Assert.Contains("\"id\":1,\"login\":\"SHAREPOINT\\\\system\"", users);
+            Assert.Contains("{\"__type\":\"User:#HarePoint.DiscussionBoard\",\"email\":\"bob@contoso.local\",\"id\":" + bob + ",\"login\":\"CONTOSO\\\\bob\",\"name\":\"bob\",\"url\":\"http:\\/\\/localhost\\/_layouts\\/15\\/userdisp.aspx?ID=" + bob + "\"}]}", users);
+            Assert.EndsWith("{\"d\":true}", host.Execute("post", services + "DiscussionBoardClient.svc/IsEmailServerSet").TrimEnd());
+
+            string unknown = host.Execute("get", services + "DiscussionBoardClient.svc/GetUserItem?id=99");
+            Assert.StartsWith("500", unknown);
+            Assert.Contains("jsonerror: true", unknown);
+            Assert.EndsWith("{\"ExceptionType\":\"Microsoft.SharePoint.SPException\",\"Message\":\"User cannot be found.\"}", unknown.TrimEnd());
+        }
+
         /// <summary>A host with the Discussion Board's web feature active and a signed-in user.</summary>
         private static Host Activated()
         {

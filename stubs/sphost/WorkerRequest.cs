@@ -28,6 +28,13 @@ namespace SPHost
             this.url = url;
             this.body = body ?? new byte[0];
             this.contentType = contentType;
+            if (url.AbsolutePath.IndexOf(".svc/", StringComparison.OrdinalIgnoreCase) >= 0 && method == "POST" && this.body.Length == 0)
+            {
+                // A service takes an empty post as no arguments (Mono's WCF channel would fail on it and end the process).
+                this.body = Encoding.UTF8.GetBytes("{}");
+                this.contentType = "application/json";
+            }
+
             Status = 200;
             StatusDescription = "OK";
             Headers = new List<KeyValuePair<string, string>>();
@@ -62,14 +69,16 @@ namespace SPHost
             return url.AbsolutePath;
         }
 
+        /// <summary>The path up to a service's .svc; the rest (/Operation) is the path info, as IIS splits it.</summary>
         public override string GetFilePath()
         {
-            return url.AbsolutePath;
+            int split = url.AbsolutePath.IndexOf(".svc/", StringComparison.OrdinalIgnoreCase);
+            return split < 0 ? url.AbsolutePath : url.AbsolutePath.Substring(0, split + 4);
         }
 
         public override string GetPathInfo()
         {
-            return string.Empty;
+            return url.AbsolutePath.Substring(GetFilePath().Length);
         }
 
         public override string GetRawUrl()

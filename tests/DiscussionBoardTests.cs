@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using SPHost;
 using Xunit;
@@ -15,6 +16,51 @@ namespace Enterprise.Tests
     {
         private const string Main = "ctl00$PlaceHolderMain$";
         private static readonly string[] Activate = { "stsadm", "-o", "activatefeature", "-name", "HarePoint.DiscussionBoard_Feature1", "-url", "http://localhost/" };
+
+        [Fact]
+        public void WebPartsStartTheClientWithTheirSettingsOnceTheFeatureIsActive()
+        {
+            Host host = TestHost.Start();
+            host.Execute("user", "CONTOSO\\admin");
+            string tree = AddWebPart(host, "HP_DB_Tree");
+            string flat = AddWebPart(host, "HP_DB_Flat");
+            string manage = AddWebPart(host, "HP_DB_Manage");
+            Assert.Equal(3, Regex.Matches(host.Execute("get", "/default.aspx"), "Product is not activated on this web").Count);
+
+            host.Execute(Activate);
+            string page = host.Execute("get", "/default.aspx");
+            Assert.Contains("start(\"ctl00_PlaceHolderMain_" + tree + "_HPDB_Main\", \"Tree\", {}, {\"showRoot\":false,", page);
+            Assert.Contains("start(\"ctl00_PlaceHolderMain_" + flat + "_HPDB_Main\", \"Flat\", {}, {\"maxDeep\":10000,\"InitChildsOnDemand\":true,", page);
+            Assert.Contains("start(\"ctl00_PlaceHolderMain_" + manage + "_HPDB_Main\", \"Block\", {}, {\"ChooseEntryPoint\":false,", page);
+        }
+
+        [Fact]
+        public void ToolPaneChangesTheSettingsTheWebPartRenders()
+        {
+            Host host = Activated();
+            string tree = AddWebPart(host, "HP_DB_Tree");
+            string edit = "/default.aspx?MSOTlPn_SelectedWpId=" + tree;
+            string editor = Main + tree + "_editor$";
+            string form = host.Execute("get", edit);
+            Assert.Contains(">Tree View Settings<", form);
+            Assert.Contains("\"maxDeep\":0,\"InitChildsOnDemand\":false}, true, false)", form);
+
+            host.Execute("post", edit, editor + "maxDeepControl=5", editor + "countDiscStart=10", editor + "countReplyStart=3", editor + "countDiscLoad=20", editor + "countReplyLoad=6", editor + "whiteDomainList=contoso.com,,example.org ", Main + "MSOTlPn_OK=OK");
+            string page = host.Execute("get", "/default.aspx");
+            Assert.Contains("\"TimeAutoUpdate\":1000,\"CountStartDisc\":10,\"CountStartReply\":3,\"CountLoadDisc\":20,\"CountLoadReply\":6,\"WhiteDomainList\":[\"contoso.com\",\"example.org\"],", page);
+            Assert.Contains("\"maxDeep\":5,\"InitChildsOnDemand\":false}, false, false)", page);
+
+            host.Execute("get", edit);
+            string refused = host.Execute("post", edit, editor + "maxDeepControl=five", Main + "MSOTlPn_OK=OK");
+            Assert.StartsWith("500", refused);
+            Assert.Contains("Input string was not in a correct format.", refused);
+            Assert.Contains("\"maxDeep\":5,", host.Execute("get", "/default.aspx"));
+
+            string manage = AddWebPart(host, "HP_DB_Manage");
+            host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + manage);
+            host.Execute("post", "/default.aspx?MSOTlPn_SelectedWpId=" + manage, Main + manage + "_editor$countDBOnPage=4", Main + manage + "_editor$countDiscStart=2", Main + manage + "_editor$countReplyStart=2", Main + manage + "_editor$countDiscLoad=2", Main + manage + "_editor$countReplyLoad=2", Main + "MSOTlPn_OK=OK");
+            Assert.Contains("\"ChooseEntryPoint\":false,\"OrderDBAsc\":false,\"CountStartDB\":4,\"CountLoadDB\":4,", host.Execute("get", "/default.aspx"));
+        }
 
         [Fact]
         public void BoardViewStartsTheClientOnTheChosenList()
@@ -118,6 +164,12 @@ namespace Enterprise.Tests
             Assert.StartsWith("500", unknown);
             Assert.Contains("jsonerror: true", unknown);
             Assert.EndsWith("{\"ExceptionType\":\"Microsoft.SharePoint.SPException\",\"Message\":\"User cannot be found.\"}", unknown.TrimEnd());
+        }
+
+        /// <summary>Adds the board's web part to the home page, as from the web part gallery; returns its ID.</summary>
+        private static string AddWebPart(Host host, string name)
+        {
+            return host.Execute("webpart", "add", "default.aspx", "HarePoint.DiscussionBoard.WebParts." + name + "." + name + ", HarePoint.DiscussionBoard").Split(' ')[2];
         }
 
         /// <summary>A host with the Discussion Board's web feature active and a signed-in user.</summary>

@@ -251,9 +251,17 @@ namespace Microsoft.SharePoint
     [Serializable]
     internal class WebPartData
     {
+        public Guid Id = Guid.NewGuid();
         public string Type;
         public string ZoneId;
         public string Title;
+        public Dictionary<string, string> Properties = new Dictionary<string, string>();
+
+        /// <summary>The web part's ID on its page (SharePoint's g_ and its storage key).</summary>
+        public string ControlId
+        {
+            get { return "g_" + Id.ToString().Replace('-', '_'); }
+        }
     }
 
     [Serializable]

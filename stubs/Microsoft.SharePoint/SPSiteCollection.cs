@@ -37,6 +37,8 @@ namespace Microsoft.SharePoint
                 rootWeb.ContentTypes = FarmData.BaseSite.Element("ContentTypes").Elements("ContentType")
                     .Select(c => new ContentTypeData { Id = (string)c.Attribute("ID"), Name = (string)c.Attribute("Name"), Fields = c.Elements("Field").Select(FieldData.FromXml).ToList() })
                     .ToList();
+                // The team site's home page: its markup is the web root's default.aspx (ghosted), its web parts are kept here.
+                rootWeb.Files.Add(new FileData { Url = "default.aspx" });
                 site.Webs.Add(rootWeb);
                 site.EnsureUser(ownerLogin);
                 webApplication.Data.Sites.Add(site);

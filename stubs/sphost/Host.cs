@@ -100,17 +100,19 @@ namespace SPHost
                 case "field":
                 case "group":
                 case "property":
+                case "webpart":
                     return AsUser(() => Lists(words));
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
-                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE" + Environment.NewLine;
+                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE]" + Environment.NewLine;
             }
         }
 
         /// <summary>
         /// SharePoint's own forms on the site's root web, as the current user: a new list, a new column, an item's
-        /// new, edit and delete forms, "Alert me" on a list, people and groups, and the site's property bag.
+        /// new, edit and delete forms, "Alert me" on a list, people and groups, the site's property bag, and a web
+        /// part added to a page's zone (from the web part gallery: its type, with its default property values).
         /// </summary>
         private static string Lists(string[] words)
         {
@@ -138,6 +140,10 @@ namespace SPHost
                     SPUser member = web.EnsureUser(words[3]);
                     web.SiteGroups[words[2]].AddUser(member);
                     return string.Format("user {0} ({1}) in {2}{3}", member.LoginName, member.ID, words[2], Environment.NewLine);
+                case "webpart add":
+                    System.Web.UI.WebControls.WebParts.WebPart webPart = (System.Web.UI.WebControls.WebParts.WebPart)Activator.CreateInstance(Type.GetType(words[3], true));
+                    web.GetFile(words[2]).GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(webPart, words.Length > 4 ? words[4] : "Main", 0);
+                    return string.Format("web part {0} added to {1}{2}", webPart.ID, words[2], Environment.NewLine);
                 case "property set":
                     web.SetProperty(words[2], words[3]);
                     web.Update();
@@ -189,7 +195,8 @@ namespace SPHost
         }
 
         /// <summary>
-        /// One request; a post back to the last page (a response with a form) carries its hidden fields, as a browser would.
+        /// One request; a post back to the last page (a response with a form) carries its form's values (hidden and text
+        /// fields, checked boxes, the selected options, text areas; no buttons), as a browser would, and the given fields.
         /// A field NAME=@PATH posts the file at PATH, as a file input does (multipart/form-data).
         /// </summary>
         private string Request(string method, string url, IEnumerable<string> fields)
@@ -199,10 +206,7 @@ namespace SPHost
             Uri address = new Uri(new Uri("http://localhost/"), url);
             if (fields != null)
             {
-                Dictionary<string, string> form = Regex.Matches(address.PathAndQuery == lastPath ? lastPage : string.Empty, "<input[^>]*type=\"hidden\"[^>]*>", RegexOptions.IgnoreCase).Cast<Match>()
-                    .Select(m => new { Name = Attribute(m.Value, "name"), Value = Attribute(m.Value, "value") })
-                    .Where(f => f.Name != null)
-                    .GroupBy(f => f.Name).ToDictionary(g => g.Key, g => g.First().Value ?? string.Empty);
+                Dictionary<string, string> form = FormValues(address.PathAndQuery == lastPath ? lastPage : string.Empty);
                 foreach (string field in fields)
                 {
                     int split = field.IndexOf('=');
@@ -234,6 +238,38 @@ namespace SPHost
             }
 
             return output.AppendLine().AppendLine(page).ToString();
+        }
+
+        /// <summary>The values a browser submits with the page's form, buttons left out.</summary>
+        private static Dictionary<string, string> FormValues(string page)
+        {
+            Dictionary<string, string> form = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(page, "<input[^>]*>", RegexOptions.IgnoreCase))
+            {
+                string type = (Attribute(input.Value, "type") ?? "text").ToLowerInvariant();
+                string name = Attribute(input.Value, "name");
+                if (name != null && !form.ContainsKey(name) && (new[] { "hidden", "text", "password" }.Contains(type) || (new[] { "checkbox", "radio" }.Contains(type) && Regex.IsMatch(input.Value, "\\bchecked\\b"))))
+                {
+                    form[name] = Attribute(input.Value, "value") ?? (type == "checkbox" || type == "radio" ? "on" : string.Empty);
+                }
+            }
+
+            foreach (Match area in Regex.Matches(page, "<textarea[^>]*>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            {
+                form[Attribute(area.Value, "name")] = HttpUtility.HtmlDecode(Regex.Replace(area.Groups[1].Value, "^\\r?\\n", string.Empty));
+            }
+
+            foreach (Match select in Regex.Matches(page, "<select[^>]*>(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            {
+                MatchCollection options = Regex.Matches(select.Groups[1].Value, "<option[^>]*>", RegexOptions.IgnoreCase);
+                Match selected = options.Cast<Match>().FirstOrDefault(o => Regex.IsMatch(o.Value, "\\bselected\\b")) ?? options.Cast<Match>().FirstOrDefault();
+                if (selected != null)
+                {
+                    form[Attribute(select.Value, "name")] = Attribute(selected.Value, "value");
+                }
+            }
+
+            return form;
         }
 
         /// <summary>A multipart/form-data body of the fields; a value @PATH is the file at PATH.</summary>

@@ -1,4 +1,5 @@
-// Stand-in for SharePoint's web part manager of a page file: the page's web parts (type, zone, title). Not the real product.
+// Stand-in for SharePoint's web part manager of a page file: the page's web parts (type, zone, title and
+// personalized properties). Not the real product.
 using System;
 using System.Collections.Generic;
 using System.Web.UI.WebControls.WebParts;
@@ -19,11 +20,14 @@ namespace Microsoft.SharePoint.WebPartPages
             get { return file.WebParts.ConvertAll(w => w.Type); }
         }
 
-        public void AddWebPart(WebPart webPart, string zoneId, int zoneIndex)
+        /// <summary>Adds the web part, with its property values, to the zone; it gets its ID on the page.</summary>
+        public void AddWebPart(System.Web.UI.WebControls.WebParts.WebPart webPart, string zoneId, int zoneIndex)
         {
+            WebPartData data = new WebPartData { Type = webPart.GetType().AssemblyQualifiedName, ZoneId = zoneId, Title = webPart.Title, Properties = SPWebPartManager.Personalization(webPart) };
+            webPart.ID = data.ControlId;
             lock (FarmData.Current.SyncRoot)
             {
-                file.WebParts.Insert(Math.Min(zoneIndex, file.WebParts.Count), new WebPartData { Type = webPart.GetType().AssemblyQualifiedName, ZoneId = zoneId, Title = webPart.Title });
+                file.WebParts.Insert(Math.Min(zoneIndex, file.WebParts.Count), data);
                 file.Modified = DateTime.Now;
             }
         }

@@ -1,4 +1,5 @@
-// Stand-in for SharePoint's web part zone: a plain container. Not the real product.
+// Stand-in for SharePoint's web part zone: a plain container the page's web part manager places web parts in.
+// Not the real product.
 using System.Web.UI;
 
 namespace Microsoft.SharePoint.WebPartPages

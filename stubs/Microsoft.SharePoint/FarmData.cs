@@ -41,6 +41,9 @@ namespace Microsoft.SharePoint
         public int LastChangeNumber;
         public List<object> PersistedObjects = new List<object>();
         public List<Guid> UninstalledFeatures = new List<Guid>();
+        public System.Collections.Hashtable Properties = new System.Collections.Hashtable();
+        public UserProfileServiceData UserProfiles = new UserProfileServiceData();
+        public Dictionary<string, string> SecureStore = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The farm file: SHAREPOINT_FARM_FILE, else sharepoint.farm in the temporary folder.</summary>
         public static string FilePath
@@ -139,6 +142,7 @@ namespace Microsoft.SharePoint
         public Guid ParentId;
         public SPJobLockType LockType;
         public SPSchedule Schedule;
+        public DateTime LastRun;
     }
 
     [Serializable]
@@ -151,14 +155,15 @@ namespace Microsoft.SharePoint
         public List<UserData> Users = new List<UserData>();
         public List<GroupData> Groups = new List<GroupData>();
         public int LastPrincipalId;
+        public string OwnerLogin;
 
         public UserData EnsureUser(string login)
         {
             UserData user = Users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase));
             if (user == null)
             {
-                string[] parts = login.ToLowerInvariant().Split('\\');
-                user = new UserData { Id = ++LastPrincipalId, LoginName = login, Name = login.Substring(login.IndexOf('\\') + 1), Sid = SidOf(login), Email = parts[parts.Length - 1] + "@" + (parts.Length > 1 ? parts[0] : "localhost") + ".local" };
+                string[] parts = login.ToLowerInvariant().Split('\\', '|');
+                user = new UserData { Id = ++LastPrincipalId, LoginName = login, Name = login.Split('\\', '|').Last(), Sid = SidOf(login), Email = parts[parts.Length - 1] + "@" + (parts.Length > 1 ? parts[parts.Length - 2] : "localhost") + ".local" };
                 Users.Add(user);
             }
 
@@ -400,5 +405,55 @@ namespace Microsoft.SharePoint
         public Guid Id;
         public string Name;
         public bool Deployed;
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>The User Profile Service application's store: its profile properties (and sections) and the profiles.</summary>
+    [Serializable]
+    internal class UserProfileServiceData
+    {
+        public Guid Id = Guid.NewGuid();
+
+        /// <summary>The accounts with Full Control of the service application (its administrators).</summary>
+        public List<string> Administrators = new List<string>();
+
+        public List<ProfilePropertyData> Properties = new[] { "AccountName", "PreferredName", "FirstName", "LastName", "UserName", "WorkEmail", "WorkPhone", "CellPhone", "Department", "Title" }
+            .Select(n => new ProfilePropertyData { Name = n, DisplayName = n, Type = "string", InProfileType = true, InSubtype = true })
+            .Concat(new[] { "SPS-Section-BasicInfo", "SPS-Section-ContactInfo" }.Select(n => new ProfilePropertyData { Name = n, DisplayName = n, IsSection = true }))
+            .ToList();
+
+        public List<UserProfileData> Profiles = new List<UserProfileData>();
+    }
+
+    [Serializable]
+    internal class ProfilePropertyData
+    {
+        public string Name;
+        public string DisplayName;
+        public string Description;
+        public string Type;
+        public int Length;
+        public bool IsSection;
+        public bool InProfileType;
+        public bool IsVisibleOnEditor;
+        public bool IsVisibleOnViewer;
+        public bool InSubtype;
+        public bool IsUserEditable;
+        public int PrivacyPolicy;
+        public int DefaultPrivacy;
+
+        public ProfilePropertyData Copy()
+        {
+            return (ProfilePropertyData)MemberwiseClone();
+        }
+    }
+
+    [Serializable]
+    internal class UserProfileData
+    {
+        public Guid Id = Guid.NewGuid();
+        public Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
     }
 }

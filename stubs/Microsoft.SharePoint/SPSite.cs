@@ -67,6 +67,22 @@ namespace Microsoft.SharePoint
             get { return rootWeb ?? (rootWeb = new SPWeb(this, Data.Webs[0])); }
         }
 
+        /// <summary>The zone of the request's URL: the web application's one zone.</summary>
+        public SPUrlZone Zone
+        {
+            get { return SPUrlZone.Default; }
+        }
+
+        /// <summary>Sets the site collection's owner (its primary administrator).</summary>
+        internal void SetOwner(string login)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                Data.EnsureUser(login);
+                Data.OwnerLogin = login;
+            }
+        }
+
         public SPWebApplication WebApplication
         {
             get { return new SPWebApplication(FarmData.Current.WebApplication); }

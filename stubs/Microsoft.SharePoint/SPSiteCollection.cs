@@ -41,6 +41,7 @@ namespace Microsoft.SharePoint
                 rootWeb.Files.Add(new FileData { Url = "default.aspx" });
                 site.Webs.Add(rootWeb);
                 site.EnsureUser(ownerLogin);
+                site.OwnerLogin = ownerLogin;
                 webApplication.Data.Sites.Add(site);
                 return new SPSite(site.Id);
             }

@@ -204,6 +204,16 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>Whether the current user is the site collection's administrator (code running elevated is).</summary>
+        public bool UserIsSiteAdmin
+        {
+            get
+            {
+                SPUser user = CurrentUser;
+                return site.Elevated || (user != null && string.Equals(user.LoginName, site.Data.OwnerLogin, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
         /// <summary>The list at the server-relative URL (its root folder or a page in it).</summary>
         public SPList GetList(string strUrl)
         {
@@ -282,5 +292,23 @@ namespace Microsoft.SharePoint
         }
 
         public uint LocaleId { get; private set; }
+
+        /// <summary>The web's time zone: the server's.</summary>
+        public SPTimeZone TimeZone
+        {
+            get { return new SPTimeZone(); }
+        }
+    }
+
+    public class SPTimeZone
+    {
+        internal SPTimeZone()
+        {
+        }
+
+        public DateTime UTCToLocalTime(DateTime date)
+        {
+            return DateTime.SpecifyKind(date, DateTimeKind.Utc).ToLocalTime();
+        }
     }
 }

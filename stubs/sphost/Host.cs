@@ -423,14 +423,18 @@ namespace SPHost
             }
         }
 
-        /// <summary>Runs the due timer jobs of the farm (or the named one), as the timer service would; one-time jobs are deleted once run.</summary>
+        /// <summary>
+        /// Runs the due timer jobs of the farm's services and web applications (or the named one), as the timer service
+        /// would; one-time jobs are deleted once run.
+        /// </summary>
         private static string Timer(string name)
         {
             StringBuilder output = new StringBuilder();
-            foreach (SPJobDefinition job in SPFarm.Local.Services.SelectMany(s => s.JobDefinitions).ToList())
+            foreach (SPJobDefinition job in SPFarm.Local.Services.SelectMany(s => s.JobDefinitions).Concat(SPWebService.ContentService.WebApplications.SelectMany(w => w.JobDefinitions)).ToList())
             {
-                if (name != null ? job.Name == name : job.Schedule != null && job.Schedule.IsDue(DateTime.Now))
+                if (name != null ? job.Name == name : job.IsDue(DateTime.Now))
                 {
+                    job.Ran(DateTime.Now);
                     try
                     {
                         job.Execute(Guid.Empty);

@@ -46,9 +46,31 @@ namespace Microsoft.SharePoint.Administration
             FarmData.Current.Save();
         }
 
-        public IEnumerable<SPService> Services
+        /// <summary>The farm's services: the content (web) service and the User Profile Service.</summary>
+        public SPServiceCollection Services
         {
-            get { yield return SPWebService.ContentService; }
+            get { return new SPServiceCollection(new SPService[] { SPWebService.ContentService, new SPService(FarmData.Current.UserProfiles.Id, "User Profile Service") }); }
+        }
+
+        /// <summary>The farm's property bag; Update saves it.</summary>
+        public System.Collections.Hashtable Properties
+        {
+            get { return FarmData.Current.Properties; }
+        }
+
+        /// <summary>The timer service: one instance, on the farm's one server.</summary>
+        public SPTimerService TimerService
+        {
+            get { return new SPTimerService(); }
+        }
+
+        /// <summary>The farm object with the id: the web application, or a persisted object.</summary>
+        public SPPersistedObject GetObject(Guid id)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                return FarmData.Current.WebApplication.Id == id ? new SPWebApplication(FarmData.Current.WebApplication) : FarmData.Current.PersistedObjects.Cast<SPPersistedObject>().FirstOrDefault(o => o.Id == id);
+            }
         }
 
         public SPSolutionCollection Solutions
@@ -60,6 +82,48 @@ namespace Microsoft.SharePoint.Administration
         public ReadOnlyCollection<SPServer> Servers
         {
             get { return new ReadOnlyCollection<SPServer>(new[] { SPServer.Local }); }
+        }
+    }
+
+    public class SPServiceCollection : IEnumerable<SPService>
+    {
+        private readonly SPService[] services;
+
+        internal SPServiceCollection(SPService[] services)
+        {
+            this.services = services;
+        }
+
+        public T GetValue<T>() where T : SPService
+        {
+            return services.OfType<T>().FirstOrDefault();
+        }
+
+        public T GetValue<T>(string name) where T : SPService
+        {
+            return services.OfType<T>().FirstOrDefault(s => s.Name == name);
+        }
+
+        public IEnumerator<SPService> GetEnumerator()
+        {
+            return ((IEnumerable<SPService>)services).GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class SPTimerService
+    {
+        internal SPTimerService()
+        {
+        }
+
+        public ReadOnlyCollection<SPServiceInstance> Instances
+        {
+            get { return new ReadOnlyCollection<SPServiceInstance>(new[] { new SPServiceInstance() }); }
         }
     }
 
@@ -143,15 +207,29 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    /// <summary>A farm service: the timer jobs registered under it.</summary>
+    /// <summary>A farm service: the timer jobs registered under it, and its service applications.</summary>
     public class SPService
     {
-        internal SPService(Guid id)
+        internal SPService(Guid id, string typeName = null)
         {
             Id = id;
+            TypeName = typeName;
         }
 
         public Guid Id { get; private set; }
+
+        public string Name
+        {
+            get { return string.Empty; }
+        }
+
+        public string TypeName { get; private set; }
+
+        /// <summary>The User Profile Service's one application; other services have none here.</summary>
+        public IEnumerable<SPServiceApplication> Applications
+        {
+            get { return TypeName == "User Profile Service" ? new[] { new SPServiceApplication(FarmData.Current.UserProfiles.Administrators) } : new SPServiceApplication[0]; }
+        }
 
         public SPFarm Farm
         {
@@ -186,11 +264,6 @@ namespace Microsoft.SharePoint.Administration
             get { return new SPWebService(); }
         }
 
-        public string Name
-        {
-            get { return string.Empty; }
-        }
-
         /// <summary>Writes the web applications' modifications into their web.config, as SharePoint's web.config job does.</summary>
         public void ApplyWebConfigModifications()
         {
@@ -212,7 +285,7 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPWebApplication
+    public class SPWebApplication : SPPersistedObject
     {
         internal readonly WebApplicationData Data;
         private Collection<SPWebConfigModification> webConfigModifications;
@@ -222,9 +295,32 @@ namespace Microsoft.SharePoint.Administration
             Data = data;
         }
 
-        public Guid Id
+        public override Guid Id
         {
             get { return Data.Id; }
+        }
+
+        public SPFarm Farm
+        {
+            get { return SPFarm.Local; }
+        }
+
+        /// <summary>The web application's one URL, in the Default zone.</summary>
+        public IEnumerable<SPAlternateUrl> AlternateUrls
+        {
+            get { yield return new SPAlternateUrl(new Uri(PublicUrl), SPUrlZone.Default); }
+        }
+
+        /// <summary>The application pool: the host's process account.</summary>
+        public SPApplicationPool ApplicationPool
+        {
+            get { return new SPApplicationPool(); }
+        }
+
+        /// <summary>The zone's IIS settings: claims authentication, with forms sign-in where web.config has a membership provider.</summary>
+        public SPIisSettings GetIisSettingsWithFallback(SPUrlZone zone)
+        {
+            return IisSettings[SPUrlZone.Default];
         }
 
         public string Name
@@ -298,7 +394,7 @@ namespace Microsoft.SharePoint.Administration
             return Id.GetHashCode();
         }
 
-        public void Update()
+        public override void Update()
         {
             if (webConfigModifications != null)
             {

@@ -27,11 +27,27 @@ namespace Microsoft.SharePoint.Administration
             LockType = lockType;
         }
 
+        public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
+        {
+            Name = name;
+            Parent = webApplication;
+            LockType = lockType;
+        }
+
+        /// <summary>The web application of a job registered under one; else null.</summary>
+        public SPWebApplication WebApplication
+        {
+            get { return Parent as SPWebApplication; }
+        }
+
+        /// <summary>When the timer last ran the job.</summary>
+        public DateTime LastRunTime { get; private set; }
+
         public Guid Id { get; private set; }
 
         public string Name { get; set; }
 
-        /// <summary>The SPService the job is registered under.</summary>
+        /// <summary>The SPService or SPWebApplication the job is registered under.</summary>
         public object Parent { get; private set; }
 
         public SPJobLockType LockType { get; private set; }
@@ -50,7 +66,7 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>Registers the job under its parent; a new job may not take the name of another there.</summary>
         public virtual void Update()
         {
-            Guid parentId = ((SPService)Parent).Id;
+            Guid parentId = Parent is SPService ? ((SPService)Parent).Id : ((SPWebApplication)Parent).Id;
             lock (FarmData.Current.SyncRoot)
             {
                 JobData data = FarmData.Current.Jobs.FirstOrDefault(j => j.Id == Id);
@@ -86,10 +102,30 @@ namespace Microsoft.SharePoint.Administration
             SPJobDefinition job = (SPJobDefinition)Activator.CreateInstance(Type.GetType(data.Type, true), true);
             job.Id = data.Id;
             job.Name = data.Name;
-            job.Parent = SPWebService.ContentService;
+            job.Parent = data.ParentId == FarmData.Current.WebApplication.Id ? (object)new SPWebApplication(FarmData.Current.WebApplication) : SPWebService.ContentService;
             job.LockType = data.LockType;
             job.Schedule = data.Schedule;
+            job.LastRunTime = data.LastRun;
             return job;
+        }
+
+        /// <summary>Whether the job is due now by its schedule.</summary>
+        internal bool IsDue(DateTime now)
+        {
+            return Schedule != null && Schedule.IsDue(now, LastRunTime);
+        }
+
+        /// <summary>Records that the timer ran the job.</summary>
+        internal void Ran(DateTime time)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                JobData data = FarmData.Current.Jobs.FirstOrDefault(j => j.Id == Id);
+                if (data != null)
+                {
+                    data.LastRun = time;
+                }
+            }
         }
     }
 
@@ -121,6 +157,8 @@ namespace Microsoft.SharePoint.Administration
         private SPRunningJob()
         {
         }
+
+        public Guid JobDefinitionId { get; private set; }
     }
 
     /// <summary>Jobs running now: none, since the host's timer runs each job to its end inside its own verb.</summary>
@@ -144,8 +182,8 @@ namespace Microsoft.SharePoint.Administration
     [Serializable]
     public abstract class SPSchedule
     {
-        /// <summary>Whether the job is due at the given time.</summary>
-        internal abstract bool IsDue(DateTime now);
+        /// <summary>Whether the job, last run at the given time (MinValue: never), is due at the given time.</summary>
+        internal abstract bool IsDue(DateTime now, DateTime lastRun);
     }
 
     [Serializable]
@@ -153,9 +191,21 @@ namespace Microsoft.SharePoint.Administration
     {
         public DateTime Time { get; set; }
 
-        internal override bool IsDue(DateTime now)
+        internal override bool IsDue(DateTime now, DateTime lastRun)
         {
             return Time <= now;
+        }
+    }
+
+    /// <summary>Once a day, from the begin hour on.</summary>
+    [Serializable]
+    public class SPDailySchedule : SPSchedule
+    {
+        public int BeginHour { get; set; }
+
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            return lastRun.Date < now.Date && now.Hour >= BeginHour;
         }
     }
 }

@@ -48,9 +48,15 @@ namespace Microsoft.SharePoint.Administration
 
     public enum SPUrlZone
     {
-        Default
+        Default = 0,
+        Intranet = 1,
+        Internet = 2,
+        Custom = 3,
+        Extranet = 4
     }
 
+    /// <summary>The IIS web site of a zone: the host's web root, with claims authentication and, where its web.config
+    /// has a membership provider, forms sign-in through that provider.</summary>
     public class SPIisSettings
     {
         internal SPIisSettings(DirectoryInfo path)
@@ -59,6 +65,95 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public DirectoryInfo Path { get; private set; }
+
+        public bool UseClaimsAuthentication
+        {
+            get { return true; }
+        }
+
+        public bool UseFormsClaimsAuthenticationProvider
+        {
+            get { return FormsClaimsAuthenticationProvider != null; }
+        }
+
+        public SPFormsAuthenticationProvider FormsClaimsAuthenticationProvider
+        {
+            get
+            {
+                System.Web.Configuration.MembershipSection membership = System.Web.Configuration.WebConfigurationManager.GetWebApplicationSection("system.web/membership") as System.Web.Configuration.MembershipSection;
+                System.Web.Configuration.RoleManagerSection roles = System.Web.Configuration.WebConfigurationManager.GetWebApplicationSection("system.web/roleManager") as System.Web.Configuration.RoleManagerSection;
+                return membership == null || membership.Providers.Count == 0 ? null : new SPFormsAuthenticationProvider(membership.DefaultProvider, roles != null && roles.Enabled ? roles.DefaultProvider : null);
+            }
+        }
+
+        /// <summary>The zone's custom sign-in page: none set, so SharePoint's /_forms/default.aspx.</summary>
+        public Uri ClaimsAuthenticationRedirectionUrl
+        {
+            get { return null; }
+        }
+    }
+
+    public class SPFormsAuthenticationProvider
+    {
+        internal SPFormsAuthenticationProvider(string membershipProvider, string roleProvider)
+        {
+            MembershipProvider = membershipProvider;
+            RoleProvider = roleProvider;
+        }
+
+        public string MembershipProvider { get; private set; }
+
+        public string RoleProvider { get; private set; }
+
+        /// <summary>The provider's sign-in page: SharePoint's default.</summary>
+        public string AuthenticationRedirectionUrl
+        {
+            get { return null; }
+        }
+    }
+
+    public class SPAlternateUrl
+    {
+        internal SPAlternateUrl(Uri uri, SPUrlZone zone)
+        {
+            Uri = uri;
+            UrlZone = zone;
+        }
+
+        public Uri Uri { get; private set; }
+
+        public SPUrlZone UrlZone { get; private set; }
+
+        /// <summary>The URL of the current request.</summary>
+        public static Uri ContextUri
+        {
+            get { return System.Web.HttpContext.Current == null ? null : System.Web.HttpContext.Current.Request.Url; }
+        }
+    }
+
+    /// <summary>The web application's application pool: it runs as the host's process account.</summary>
+    public class SPApplicationPool
+    {
+        internal SPApplicationPool()
+        {
+        }
+
+        public SPManagedAccount ManagedAccount
+        {
+            get { return new SPManagedAccount(); }
+        }
+    }
+
+    public class SPManagedAccount
+    {
+        internal SPManagedAccount()
+        {
+        }
+
+        public string Username
+        {
+            get { return Environment.UserDomainName + "\\" + Environment.UserName; }
+        }
     }
 
     /// <summary>

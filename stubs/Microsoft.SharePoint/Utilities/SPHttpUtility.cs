@@ -14,6 +14,11 @@ namespace Microsoft.SharePoint.Utilities
 
     public static class SPHttpUtility
     {
+        public static string HtmlEncode(string keyOrValueToEncode)
+        {
+            return HttpUtility.HtmlEncode(keyOrValueToEncode);
+        }
+
         /// <summary>Encodes a query string key or value.</summary>
         public static string UrlKeyValueEncode(string keyOrValueToEncode)
         {
@@ -24,6 +29,18 @@ namespace Microsoft.SharePoint.Utilities
         public static string EcmaScriptStringLiteralEncode(string scriptLiteralToEncode)
         {
             return HttpUtility.JavaScriptStringEncode(scriptLiteralToEncode);
+        }
+    }
+
+    /// <summary>A monitored scope of the developer dashboard: not monitored here.</summary>
+    public sealed class SPMonitoredScope : IDisposable
+    {
+        public SPMonitoredScope(string name)
+        {
+        }
+
+        public void Dispose()
+        {
         }
     }
 

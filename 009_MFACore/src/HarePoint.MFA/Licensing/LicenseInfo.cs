@@ -4,7 +4,6 @@ using System;
 using System.Xml.Serialization;
 using System.Reflection;
 using HarePoint.MFA.Settings;
-using HarePoint.MFA.Resources;
 using Microsoft.SharePoint.Administration;
 
 namespace HarePoint.MFA.Licensing {

@@ -4,7 +4,7 @@ namespace HarePoint.MFA.Extensions
 
     public static class EnumExtensions
     {
-        public static bool TryParse<T>(string value, out T result)
+        public static bool TryParse<T>(this string value, out T result)
         {
             result = default(T);
 

@@ -1,6 +1,4 @@
-using HarePoint.MFA.Constants;
 using HarePoint.MFA.Settings;
-using HarePoint.MFA.TOTP;
 using HarePoint.MFA.Utils;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
-namespace FenmeBex.MFA.Settings
+namespace HarePoint.MFA.Settings
 {
     public class UserSettings
     {

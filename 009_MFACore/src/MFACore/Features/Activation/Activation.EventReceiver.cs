@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using System.Threading;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.Security;
 
 

@@ -5,7 +5,6 @@ using HarePoint.MFA.Features.CA.Job;
 using HarePoint.MFA.Settings;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.Security;
 
 namespace HarePoint.MFA.Features.CA

@@ -8,7 +8,6 @@ namespace HarePoint.MFA.Layouts.JALTEREN
 
     using HarePoint.MFA.Settings;
     using HarePoint.MFA.Utils;
-    using HarePoint.MFA.Providers;
 
     using Newtonsoft.Json;
 

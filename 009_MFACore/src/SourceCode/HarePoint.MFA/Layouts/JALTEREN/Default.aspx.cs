@@ -303,7 +303,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                     Globals.LogULS.WriteInformation("Security token generated");
                     return;
                 }
-                var lt = AppSettings.Restore().GlobalSettings.RememberLogin;
+                var lt = Settings.AppSettings.Restore().GlobalSettings.RememberLogin;
                 var hideRememberLogin = lt.Hide;
                 var rememberLogin = lt.Enabled;
                 var rememberLoginChecked = hideRememberLogin ? true : ((login.FindControl("rememberLogin") as System.Web.UI.WebControls.CheckBox)?.Checked == true);
@@ -349,7 +349,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                 state.EmailSecretKey = TOTP.WithCustomInterval(updateEmailInterval).getPrivateKey();
                 state.Token = token;
 
-                this.EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.WriteCookie, false);
+                this.EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.WriteSessionCookie, false);
                 var site = SPContext.Current.Site;
                 var userSettings = SettingsManager.Get(site, state.AccountName);
                 var activeZones = GetActiveUrlZones(site);
@@ -435,7 +435,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                 return "login";
             if (!state.Approved)
             {
-                EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.WriteCookie, false);
+                EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.WriteSessionCookie, false);
                 var site = SPContext.Current.Site;
                 var userSettings = SettingsManager.Get(site, state.AccountName);
                 if (userSettings.NeedUpdate)
@@ -611,7 +611,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                 base.OnLoad(e);
                 if (!this.Page.IsPostBack)
                 {
-                    var lt = AppSettings.Restore().GlobalSettings.RememberLogin;
+                    var lt = Settings.AppSettings.Restore().GlobalSettings.RememberLogin;
                     var rememberLogin = lt.Enabled;
                     var hideRememberLogin = lt.Hide;
                     var cookie = HttpContext.Current.Request.Cookies.Get("jalteren_last_username");
@@ -675,7 +675,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
 
         private string FillLicensingControls()
         {
-            var globalSettings = AppSettings.Restore();
+            var globalSettings = Settings.AppSettings.Restore();
 
             var licensingStatus = String.Empty;
 

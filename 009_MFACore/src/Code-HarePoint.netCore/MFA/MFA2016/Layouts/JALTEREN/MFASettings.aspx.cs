@@ -14,7 +14,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
 {
     public partial class MFASettings : LayoutsPageBase
     {
-        private AppSettings _settings = AppSettings.Restore();
+        private Settings.AppSettings _settings = Settings.AppSettings.Restore();
         private uint? _language = null;
         private bool messageShown;
         private uint Language
@@ -362,7 +362,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
             InitFactors();
         }
 
-        private void UpdateSettings(AppSettings settings)
+        private void UpdateSettings(Settings.AppSettings settings)
         {
             _settings.Update();
         }

@@ -119,9 +119,10 @@ namespace Enterprise.Tests
             return File.ReadAllText(Path.Combine(HttpRuntime.AppDomainAppPath, "web.config"));
         }
 
+        /// <summary>The modules of web.config but SharePoint's own sign-in module.</summary>
         private static string[] Modules()
         {
-            return XElement.Parse(WebConfig()).Element("system.webServer").Element("modules").Elements("add").Select(a => (string)a.Attribute("name")).ToArray();
+            return XElement.Parse(WebConfig()).Element("system.webServer").Element("modules").Elements("add").Select(a => (string)a.Attribute("name")).Where(n => n != "FederatedAuthentication").ToArray();
         }
     }
 }

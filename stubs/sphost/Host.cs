@@ -12,6 +12,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.Security;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -21,6 +22,7 @@ namespace SPHost
 {
     public class Host : MarshalByRefObject
     {
+        private readonly List<HttpCookie> cookies = new List<HttpCookie>();
         private string lastPage = string.Empty;
         private string lastPath;
 
@@ -90,6 +92,10 @@ namespace SPHost
                     return string.Format("user: {0}{1}", Login ?? "anonymous", Environment.NewLine);
                 case "stsadm":
                     return Stsadm(args);
+                case "membership":
+                    MembershipCreateStatus status;
+                    Membership.Provider.CreateUser(args[1], args[2], args.Length > 3 ? args[3] : null, null, null, true, null, out status);
+                    return string.Format("membership user {0}: {1}{2}", args[1], status, Environment.NewLine);
                 case "timer":
                     return Timer(args.FirstOrDefault());
                 case "alerts":
@@ -105,7 +111,8 @@ namespace SPHost
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
-                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE]" + Environment.NewLine;
+                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE]"
+                        + " | membership add LOGIN PASSWORD [EMAIL]" + Environment.NewLine;
             }
         }
 
@@ -195,7 +202,7 @@ namespace SPHost
         }
 
         /// <summary>
-        /// One request; a post back to the last page (a response with a form) carries its form's values (hidden and text
+        /// One request, with the cookies earlier responses set (as a browser keeps them); a post back to the last page (a response with a form) carries its form's values (hidden and text
         /// fields, checked boxes, the selected options, text areas; no buttons), as a browser would, and the given fields.
         /// A field NAME=@PATH posts the file at PATH, as a file input does (multipart/form-data).
         /// </summary>
@@ -222,7 +229,13 @@ namespace SPHost
                 }
             }
 
-            WorkerRequest request = new WorkerRequest(method, address, body, body != null ? contentType : null).Process();
+            string cookie = string.Join("; ", cookies.Where(c => address.AbsolutePath.StartsWith(c.Path, StringComparison.OrdinalIgnoreCase)).Select(c => c.Name + "=" + c.Value));
+            WorkerRequest request = new WorkerRequest(method, address, body, body != null ? contentType : null, cookie).Process();
+            foreach (string setCookie in request.Headers.Where(h => string.Equals(h.Key, "Set-Cookie", StringComparison.OrdinalIgnoreCase)).Select(h => h.Value))
+            {
+                Keep(setCookie);
+            }
+
             string page = Encoding.UTF8.GetString(request.Body);
             if (page.Contains("<form"))
             {
@@ -238,6 +251,32 @@ namespace SPHost
             }
 
             return output.AppendLine().AppendLine(page).ToString();
+        }
+
+        /// <summary>Keeps a cookie the response sets, as a browser does (an expired one is removed).</summary>
+        private void Keep(string setCookie)
+        {
+            string[] parts = setCookie.Split(';').Select(p => p.Trim()).ToArray();
+            int split = parts[0].IndexOf('=');
+            HttpCookie cookie = new HttpCookie(parts[0].Substring(0, split), parts[0].Substring(split + 1)) { Path = "/" };
+            foreach (string part in parts.Skip(1).Where(p => p.Contains("=")))
+            {
+                string value = part.Substring(part.IndexOf('=') + 1);
+                if (part.StartsWith("path=", StringComparison.OrdinalIgnoreCase))
+                {
+                    cookie.Path = value;
+                }
+                else if (part.StartsWith("expires=", StringComparison.OrdinalIgnoreCase))
+                {
+                    cookie.Expires = DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                }
+            }
+
+            cookies.RemoveAll(c => c.Name == cookie.Name && c.Path == cookie.Path);
+            if (cookie.Expires == DateTime.MinValue || cookie.Expires > DateTime.Now)
+            {
+                cookies.Add(cookie);
+            }
         }
 
         /// <summary>The values a browser submits with the page's form, buttons left out.</summary>
@@ -316,11 +355,11 @@ namespace SPHost
                     body = input.ToArray();
                 }
 
-                WorkerRequest request = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType).Process();
+                WorkerRequest request = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType, context.Request.Headers["Cookie"]).Process();
                 context.Response.StatusCode = request.Status;
                 foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))
                 {
-                    context.Response.AddHeader(header.Key, header.Value);
+                    context.Response.Headers.Add(header.Key, header.Value);
                 }
 
                 context.Response.OutputStream.Write(request.Body, 0, request.Body.Length);

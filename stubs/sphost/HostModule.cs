@@ -13,8 +13,9 @@ namespace SPHost
 {
     /// <summary>
     /// Loads the modules of web.config's system.webServer/modules in their order, as IIS's integrated pipeline
-    /// does; gives each request the user set by the host's `user` verb (Windows authentication's part), and
-    /// serves /_layouts/ from /_layouts/15/.
+    /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
+    /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
+    /// /_layouts/15/.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -38,6 +39,13 @@ namespace SPHost
             context.BeginRequest += (sender, e) =>
             {
                 HttpContext http = ((HttpApplication)sender).Context;
+                XElement mappings = XElement.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "web.config")).Elements("system.web").Elements("urlMappings").FirstOrDefault(m => (string)m.Attribute("enabled") == "true");
+                XElement mapping = mappings == null ? null : mappings.Elements("add").FirstOrDefault(a => string.Equals(VirtualPathUtility.ToAbsolute((string)a.Attribute("url")), http.Request.Path, StringComparison.OrdinalIgnoreCase));
+                if (mapping != null)
+                {
+                    http.RewritePath(VirtualPathUtility.ToAbsolute((string)mapping.Attribute("mappedUrl")));
+                }
+
                 string path = http.Request.Path;
                 if (path.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("/_layouts/15/", StringComparison.OrdinalIgnoreCase))
                 {

@@ -18,16 +18,18 @@ namespace SPHost
         private readonly Uri url;
         private readonly byte[] body;
         private readonly string contentType;
+        private readonly string cookie;
         private readonly ManualResetEvent ended = new ManualResetEvent(false);
         private readonly MemoryStream response = new MemoryStream();
 
-        public WorkerRequest(string method, Uri url, byte[] body, string contentType)
+        public WorkerRequest(string method, Uri url, byte[] body, string contentType, string cookie = null)
             : base(url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
         {
             this.method = method;
             this.url = url;
             this.body = body ?? new byte[0];
             this.contentType = contentType;
+            this.cookie = cookie;
             if (url.AbsolutePath.IndexOf(".svc/", StringComparison.OrdinalIgnoreCase) >= 0 && method == "POST" && this.body.Length == 0)
             {
                 // A service takes an empty post as no arguments (Mono's WCF channel would fail on it and end the process).
@@ -109,6 +111,8 @@ namespace SPHost
                     return contentType;
                 case HeaderContentLength:
                     return body.Length.ToString();
+                case HeaderCookie:
+                    return cookie;
                 case HeaderHost:
                     return url.Authority;
                 default:

@@ -92,6 +92,9 @@ namespace SPHost
                     return string.Format("user: {0}{1}", Login ?? "anonymous", Environment.NewLine);
                 case "stsadm":
                     return Stsadm(args);
+                case "securestore":
+                    Microsoft.Office.SecureStoreService.Server.SecureStoreProvider.SetTargetApplication(args[1], args[2]);
+                    return string.Format("secure store target application {0} set{1}", args[1], Environment.NewLine);
                 case "membership":
                     MembershipCreateStatus status;
                     Membership.Provider.CreateUser(args[1], args[2], args.Length > 3 ? args[3] : null, null, null, true, null, out status);
@@ -112,7 +115,7 @@ namespace SPHost
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
                         + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE]"
-                        + " | membership add LOGIN PASSWORD [EMAIL]" + Environment.NewLine;
+                        + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
             }
         }
 
@@ -204,7 +207,8 @@ namespace SPHost
         /// <summary>
         /// One request, with the cookies earlier responses set (as a browser keeps them); a post back to the last page (a response with a form) carries its form's values (hidden and text
         /// fields, checked boxes, the selected options, text areas; no buttons), as a browser would, and the given fields.
-        /// A field NAME=@PATH posts the file at PATH, as a file input does (multipart/form-data).
+        /// A field NAME=@PATH posts the file at PATH, as a file input does (multipart/form-data); a NAME alone leaves the
+        /// field out (a box the user unchecks).
         /// </summary>
         private string Request(string method, string url, IEnumerable<string> fields)
         {
@@ -217,6 +221,12 @@ namespace SPHost
                 foreach (string field in fields)
                 {
                     int split = field.IndexOf('=');
+                    if (split < 0)
+                    {
+                        form.Remove(field);
+                        continue;
+                    }
+
                     form[field.Substring(0, split)] = field.Substring(split + 1);
                 }
 
@@ -368,7 +378,7 @@ namespace SPHost
             }
         }
 
-        /// <summary>stsadm: feature activation and deactivation.</summary>
+        /// <summary>stsadm: feature activation and deactivation, solutions, the site collection's owner, the parts' operations.</summary>
         private static string Stsadm(string[] args)
         {
             Dictionary<string, string> options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -404,6 +414,9 @@ namespace SPHost
                             features.Remove(definition.Id);
                         }
 
+                        break;
+                    case "siteowner":
+                        new SPSite(Option(options, "url")).SetOwner(Option(options, "ownerlogin"));
                         break;
                     case "addsolution":
                         SPFarm.Local.Solutions.Add(Option(options, "filename"));

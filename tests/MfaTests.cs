@@ -127,6 +127,10 @@ namespace Enterprise.Tests
 
             Assert.Contains("key ABCD-1234 is invalid.", host.Execute("post", page, Main + "txtLicenseKeys=ABCD-1234", Main + "cmdSave=OK"));
             Assert.Equal("0|" + DateTime.UtcNow.ToString("yyyy-MM-dd"), host.Run(LicenceCheck));
+
+            host.Run(InstalledAMonthAgo);
+            Assert.Contains("The trial period has expired.", host.Execute("get", page));
+            Assert.Contains("The trial period has expired.", host.Execute("get", "/_forms/default.aspx"));
         }
 
         [Fact]
@@ -316,6 +320,14 @@ namespace Enterprise.Tests
         {
             AppSettings settings = AppSettings.Restore();
             return settings.LicenseInfo.LastCount + "|" + settings.LicenseInfo.LastCheck.ToString("yyyy-MM-dd");
+        }
+
+        private static bool InstalledAMonthAgo()
+        {
+            AppSettings settings = AppSettings.Restore();
+            settings.LicenseInfo.InstallationTime = DateTime.UtcNow.AddDays(-31);
+            settings.Update();
+            return true;
         }
 
         private static string Factors()

@@ -25,11 +25,11 @@ namespace HarePoint.MFA.Settings
         public LicenseInfo LicenseInfo { get; set; }
 
         /// <summary>
-        /// The stored settings, or new ones (the defaults, a licence without keys) where none are stored.
+        /// The stored settings; at the first use, the defaults with a licence without keys, stored at once (its trial starts then).
         /// </summary>
         public static AppSettings Restore()
         {
-            AppSettings settings = new AppSettings();
+            AppSettings settings = null;
             SPSecurity.RunWithElevatedPrivileges(delegate
             {
                 string xml = SPFarm.Local.Properties[PropertyName] as string;
@@ -41,6 +41,12 @@ namespace HarePoint.MFA.Settings
                     }
                 }
             });
+            if (settings == null)
+            {
+                settings = new AppSettings();
+                settings.Update();
+            }
+
             return settings;
         }
 

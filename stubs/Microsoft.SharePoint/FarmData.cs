@@ -41,6 +41,7 @@ namespace Microsoft.SharePoint
         public int LastChangeNumber;
         public List<object> PersistedObjects = new List<object>();
         public List<Guid> UninstalledFeatures = new List<Guid>();
+        public List<SPWebConfigModification> ContentServiceWebConfigModifications = new List<SPWebConfigModification>();
         public System.Collections.Hashtable Properties = new System.Collections.Hashtable();
         public UserProfileServiceData UserProfiles = new UserProfileServiceData();
         public Dictionary<string, string> SecureStore = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -73,7 +74,7 @@ namespace Microsoft.SharePoint
                 byte[] bytes;
                 using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
                 {
-                    new BinaryFormatter().Serialize(stream, this);
+                    new BinaryFormatter { SurrogateSelector = new PersistedObjectSurrogate() }.Serialize(stream, this);
                     bytes = stream.ToArray();
                 }
 
@@ -97,7 +98,7 @@ namespace Microsoft.SharePoint
                 bytes = System.IO.File.ReadAllBytes(path);
                 using (System.IO.MemoryStream stream = new System.IO.MemoryStream(bytes))
                 {
-                    farm = (FarmData)new BinaryFormatter().Deserialize(stream);
+                    farm = (FarmData)new BinaryFormatter { SurrogateSelector = new PersistedObjectSurrogate() }.Deserialize(stream);
                 }
             }
 
@@ -112,6 +113,63 @@ namespace Microsoft.SharePoint
         private void Deserialized(StreamingContext context)
         {
             SyncRoot = new object();
+        }
+
+        /// <summary>
+        /// Keeps the parts' persisted objects whose classes are not serializable, as SharePoint keeps them whatever
+        /// their class: by their fields.
+        /// </summary>
+        private sealed class PersistedObjectSurrogate : ISurrogateSelector, ISerializationSurrogate
+        {
+            private ISurrogateSelector next;
+
+            public void ChainSelector(ISurrogateSelector selector)
+            {
+                next = selector;
+            }
+
+            public ISurrogateSelector GetNextSelector()
+            {
+                return next;
+            }
+
+            public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
+            {
+                selector = this;
+                return typeof(SPPersistedObject).IsAssignableFrom(type) && !type.IsSerializable ? this : null;
+            }
+
+            public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+            {
+                foreach (System.Reflection.FieldInfo field in Fields(obj.GetType()))
+                {
+                    info.AddValue(field.DeclaringType.FullName + "." + field.Name, field.GetValue(obj));
+                }
+            }
+
+            public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+            {
+                foreach (System.Reflection.FieldInfo field in Fields(obj.GetType()))
+                {
+                    field.SetValue(obj, info.GetValue(field.DeclaringType.FullName + "." + field.Name, field.FieldType));
+                }
+
+                return obj;
+            }
+
+            private static IEnumerable<System.Reflection.FieldInfo> Fields(Type type)
+            {
+                for (; type != null && type != typeof(object); type = type.BaseType)
+                {
+                    foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (!field.IsNotSerialized)
+                        {
+                            yield return field;
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>SharePoint's own content types and list templates (TEMPLATE/XML/basesite.xml).</summary>
@@ -197,6 +255,21 @@ namespace Microsoft.SharePoint
         public List<AlertData> Alerts = new List<AlertData>();
         public List<FileData> Files = new List<FileData>();
         public List<string> Folders = new List<string>();
+        public string WebTemplate;
+
+        /// <summary>A new web with SharePoint's own content types.</summary>
+        public static WebData Create(string serverRelativeUrl, string title, uint language)
+        {
+            return new WebData
+            {
+                ServerRelativeUrl = serverRelativeUrl,
+                Title = title,
+                Language = language,
+                ContentTypes = FarmData.BaseSite.Element("ContentTypes").Elements("ContentType")
+                    .Select(c => new ContentTypeData { Id = (string)c.Attribute("ID"), Name = (string)c.Attribute("Name"), Fields = c.Elements("Field").Select(FieldData.FromXml).ToList() })
+                    .ToList()
+            };
+        }
 
         /// <summary>
         /// Writes what changed since a copy of the properties was loaded: changed and new entries, deletions of
@@ -298,6 +371,7 @@ namespace Microsoft.SharePoint
         public DateTime Created = DateTime.UtcNow;
         public bool AllowDeletion = true;
         public bool EnableAttachments = true;
+        public bool EnableModeration;
         public List<FieldData> Fields = new List<FieldData>();
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
         public List<ItemData> Items = new List<ItemData>();
@@ -360,6 +434,7 @@ namespace Microsoft.SharePoint
     internal class ItemData
     {
         public int Id;
+        public Guid UniqueId = Guid.NewGuid();
         public Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
     }
 

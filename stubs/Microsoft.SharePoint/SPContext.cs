@@ -19,29 +19,35 @@ namespace Microsoft.SharePoint
         /// <summary>The context of the current request; null outside a request or where no site collection holds its URL.</summary>
         public static SPContext Current
         {
-            get
+            get { return HttpContext.Current == null ? null : GetContext(HttpContext.Current); }
+        }
+
+        /// <summary>
+        /// The context of the request: the site and web of the URL it was made to (before the host rewrote it to a
+        /// web's /_layouts/ or home page); null where no site collection holds it.
+        /// </summary>
+        public static SPContext GetContext(HttpContext context)
+        {
+            SPContext current = context.Items[typeof(SPContext)] as SPContext;
+            if (current == null)
             {
-                HttpContext context = HttpContext.Current;
-                if (context == null)
+                string url = new Uri(context.Request.Url, context.Request.RawUrl).AbsoluteUri;
+                if (SPWebApplication.FindSite(url) == null)
                 {
                     return null;
                 }
 
-                SPContext current = context.Items[typeof(SPContext)] as SPContext;
-                if (current == null)
-                {
-                    string url = context.Request.Url.AbsoluteUri;
-                    if (SPWebApplication.FindSite(url) == null)
-                    {
-                        return null;
-                    }
-
-                    current = new SPContext(new SPSite(url));
-                    context.Items[typeof(SPContext)] = current;
-                }
-
-                return current;
+                current = new SPContext(new SPSite(url));
+                context.Items[typeof(SPContext)] = current;
             }
+
+            return current;
+        }
+
+        /// <summary>Whether the page is shown in a modal dialog (IsDlg=1).</summary>
+        public bool IsPopUI
+        {
+            get { return HttpContext.Current != null && HttpContext.Current.Request.QueryString["IsDlg"] == "1"; }
         }
 
         public SPSite Site

@@ -28,6 +28,14 @@ namespace Microsoft.SharePoint
         public virtual void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
         }
+
+        public virtual void FeatureInstalled(SPFeatureReceiverProperties properties)
+        {
+        }
+
+        public virtual void FeatureUninstalling(SPFeatureReceiverProperties properties)
+        {
+        }
     }
 
     public class SPFeatureReceiverProperties
@@ -35,14 +43,18 @@ namespace Microsoft.SharePoint
         internal SPFeatureReceiverProperties(SPFeature feature)
         {
             Feature = feature;
+            Definition = feature.Definition;
+        }
+
+        /// <summary>The properties of an installation: the definition, no feature.</summary>
+        internal SPFeatureReceiverProperties(SPFeatureDefinition definition)
+        {
+            Definition = definition;
         }
 
         public SPFeature Feature { get; private set; }
 
-        public SPFeatureDefinition Definition
-        {
-            get { return Feature.Definition; }
-        }
+        public SPFeatureDefinition Definition { get; private set; }
     }
 
     public class SPFeature
@@ -60,6 +72,32 @@ namespace Microsoft.SharePoint
 
         /// <summary>The SPWebService, SPWebApplication, SPSite or SPWeb the feature is activated on.</summary>
         public object Parent { get; private set; }
+
+        /// <summary>The feature's properties (the Properties of its feature.xml).</summary>
+        public SPFeaturePropertyCollection Properties
+        {
+            get { return Definition.Properties; }
+        }
+    }
+
+    public class SPFeatureProperty
+    {
+        internal SPFeatureProperty(string name, string value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; private set; }
+
+        public string Value { get; set; }
+    }
+
+    public class SPFeaturePropertyCollection : Dictionary<string, SPFeatureProperty>
+    {
+        internal SPFeaturePropertyCollection()
+        {
+        }
     }
 
     /// <summary>The features activated on one farm, web application, site or web.</summary>
@@ -229,6 +267,20 @@ namespace Microsoft.SharePoint.Administration
 
         public string RootDirectory { get; private set; }
 
+        public SPFeaturePropertyCollection Properties
+        {
+            get
+            {
+                SPFeaturePropertyCollection properties = new SPFeaturePropertyCollection();
+                foreach (XElement property in xml.Elements(Ns + "Properties").Elements(Ns + "Property"))
+                {
+                    properties[(string)property.Attribute("Key")] = new SPFeatureProperty((string)property.Attribute("Key"), (string)property.Attribute("Value"));
+                }
+
+                return properties;
+            }
+        }
+
         internal static IEnumerable<SPFeatureDefinition> LoadAll()
         {
             string features = Path.Combine(FarmData.SetupPath, "TEMPLATE", "FEATURES");
@@ -270,7 +322,7 @@ namespace Microsoft.SharePoint.Administration
             get { return definitions.FirstOrDefault(d => string.Equals(d.DisplayName, name, StringComparison.OrdinalIgnoreCase)); }
         }
 
-        /// <summary>Installs the feature of TEMPLATE/FEATURES/PATH (the relative path of its feature.xml).</summary>
+        /// <summary>Installs the feature of TEMPLATE/FEATURES/PATH (the relative path of its feature.xml) and calls its receiver's FeatureInstalled.</summary>
         public SPFeatureDefinition Add(string relativePathToFeatureManifest, Guid solutionId, bool force)
         {
             string directory = Path.Combine(FarmData.SetupPath, "TEMPLATE", "FEATURES", Path.GetDirectoryName(relativePathToFeatureManifest.Replace('\\', '/')));
@@ -288,12 +340,25 @@ namespace Microsoft.SharePoint.Administration
                 }
             }
 
+            SPFeatureReceiver receiver = definition.CreateReceiver();
+            if (receiver != null)
+            {
+                receiver.FeatureInstalled(new SPFeatureReceiverProperties(definition));
+            }
+
             return definition;
         }
 
-        /// <summary>Uninstalls the feature definition from the farm.</summary>
+        /// <summary>Calls the receiver's FeatureUninstalling, then uninstalls the feature definition from the farm.</summary>
         public void Remove(Guid featureId, bool force)
         {
+            SPFeatureDefinition definition = this[featureId];
+            SPFeatureReceiver receiver = definition != null ? definition.CreateReceiver() : null;
+            if (receiver != null)
+            {
+                receiver.FeatureUninstalling(new SPFeatureReceiverProperties(definition));
+            }
+
             lock (FarmData.Current.SyncRoot)
             {
                 if (!FarmData.Current.UninstalledFeatures.Contains(featureId))

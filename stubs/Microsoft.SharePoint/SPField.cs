@@ -427,9 +427,61 @@ namespace Microsoft.SharePoint
 
     public class SPFieldUserValue : SPFieldLookupValue
     {
+        private readonly SPWeb web;
+
         public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue)
             : base(lookupId, lookupValue)
         {
+            this.web = web;
+        }
+
+        public SPFieldUserValue(SPWeb web, string fieldValue)
+            : base(fieldValue)
+        {
+            this.web = web;
+        }
+
+        /// <summary>The site user of the value, or null.</summary>
+        public SPUser User
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    UserData user = web.Site.Data.Users.FirstOrDefault(u => u.Id == LookupId);
+                    return user == null ? null : new SPUser(user, web);
+                }
+            }
+        }
+    }
+
+    /// <summary>The values of a multiple-choice (or multiple lookup) field: ";#a;#b;#".</summary>
+    public class SPFieldMultiChoiceValue
+    {
+        private readonly List<string> values = new List<string>();
+
+        public SPFieldMultiChoiceValue()
+        {
+        }
+
+        public int Count
+        {
+            get { return values.Count; }
+        }
+
+        public string this[int index]
+        {
+            get { return values[index]; }
+        }
+
+        public void Add(string value)
+        {
+            values.Add(value);
+        }
+
+        public override string ToString()
+        {
+            return values.Count == 0 ? string.Empty : ";#" + string.Join(";#", values) + ";#";
         }
     }
 

@@ -191,6 +191,7 @@ namespace Microsoft.SharePoint
             Data = data;
             AllowDeletion = data.AllowDeletion;
             EnableAttachments = data.EnableAttachments;
+            EnableModeration = data.EnableModeration;
         }
 
         /// <summary>The list object of the data: a document library for libraries.</summary>
@@ -257,6 +258,9 @@ namespace Microsoft.SharePoint
 
         public bool EnableAttachments { get; set; }
 
+        /// <summary>Whether new and changed items wait for approval (their ModerationInformation).</summary>
+        public bool EnableModeration { get; set; }
+
         public int ItemCount
         {
             get { return Data.Items.Count; }
@@ -265,6 +269,11 @@ namespace Microsoft.SharePoint
         public DateTime LastItemModifiedDate
         {
             get { return Data.LastItemModifiedDate; }
+        }
+
+        public SPView DefaultView
+        {
+            get { return new SPView(DefaultViewUrl); }
         }
 
         public string DefaultViewUrl
@@ -303,6 +312,22 @@ namespace Microsoft.SharePoint
             lock (FarmData.Current.SyncRoot)
             {
                 item = Data.Items.FirstOrDefault(i => i.Id == id);
+            }
+
+            if (item == null)
+            {
+                throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
+            }
+
+            return new SPListItem(this, item);
+        }
+
+        public SPListItem GetItemByUniqueId(Guid uniqueId)
+        {
+            ItemData item;
+            lock (FarmData.Current.SyncRoot)
+            {
+                item = Data.Items.FirstOrDefault(i => i.UniqueId == uniqueId);
             }
 
             if (item == null)
@@ -364,6 +389,7 @@ namespace Microsoft.SharePoint
             {
                 Data.AllowDeletion = AllowDeletion;
                 Data.EnableAttachments = EnableAttachments;
+                Data.EnableModeration = EnableModeration;
             }
         }
 
@@ -384,6 +410,32 @@ namespace Microsoft.SharePoint
         {
             FieldData field = Fields.Find(name);
             return field != null ? field.InternalName : name;
+        }
+
+        /// <summary>The value a field keeps for one given to it: numbers of Number fields as double, lookups and users by id as "id;#title".</summary>
+        internal object StoredValue(string internalName, object value)
+        {
+            FieldData field = Fields.Find(internalName);
+            if (value is SPFieldLookupValue || value is SPFieldLookupValueCollection || value is SPFieldMultiChoiceValue)
+            {
+                return value.ToString();
+            }
+
+            if (field != null && field.Type == SPFieldType.Number && value != null && !(value is string))
+            {
+                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            }
+
+            if (field != null && value is int && (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User))
+            {
+                int id = (int)value;
+                ListData lookup = field.Type == SPFieldType.Lookup ? web.Data.Lists.FirstOrDefault(l => string.Equals(l.Id.ToString("B"), field.LookupList, StringComparison.OrdinalIgnoreCase)) : null;
+                ItemData item = lookup == null ? null : lookup.Items.FirstOrDefault(i => i.Id == id);
+                UserData user = field.Type == SPFieldType.User ? web.Site.Data.Users.FirstOrDefault(u => u.Id == id) : null;
+                return new SPFieldLookupValue(id, item != null ? Convert.ToString(Value(item.Values, "Title")) : user != null ? user.Name : string.Empty).ToString();
+            }
+
+            return value;
         }
 
         internal static object Value(Dictionary<string, object> values, string internalName)
@@ -551,9 +603,28 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
     }
 
+    public class SPView
+    {
+        internal SPView(string url)
+        {
+            Url = url;
+        }
+
+        /// <summary>The view's page, server-relative.</summary>
+        public string Url { get; private set; }
+    }
+
     public class SPQuery
     {
         public string Query { get; set; }
+
+        public string ViewFields { get; set; }
+
+        /// <summary>The lists joined to the queried list (CAML Join elements).</summary>
+        public string Joins { get; set; }
+
+        /// <summary>Fields of the joined lists (CAML Field elements with List and ShowField).</summary>
+        public string ProjectedFields { get; set; }
 
         public uint RowLimit { get; set; }
     }

@@ -34,6 +34,17 @@ namespace Microsoft.SharePoint
             get { return list; }
         }
 
+        public Guid UniqueId
+        {
+            get { return data != null ? data.UniqueId : Guid.Empty; }
+        }
+
+        /// <summary>The item's approval status where its list is moderated; null otherwise.</summary>
+        public SPModerationInformation ModerationInformation
+        {
+            get { return list.Data.EnableModeration ? new SPModerationInformation(values) : null; }
+        }
+
         public SPWeb Web
         {
             get { return list.ParentWeb; }
@@ -76,7 +87,8 @@ namespace Microsoft.SharePoint
 
             set
             {
-                values[list.InternalName(fieldName)] = value is SPFieldLookupValue || value is SPFieldLookupValueCollection ? value.ToString() : value;
+                string name = list.InternalName(fieldName);
+                values[name] = list.StoredValue(name, value);
             }
         }
 
@@ -114,6 +126,10 @@ namespace Microsoft.SharePoint
                     values["ID"] = data.Id;
                     values["Created"] = now;
                     values["Author"] = author;
+                    if (list.Data.EnableModeration && !values.ContainsKey(SPModerationInformation.StatusField))
+                    {
+                        values[SPModerationInformation.StatusField] = (int)SPModerationStatusType.Pending;
+                    }
                     if (!values.ContainsKey("ContentTypeId") && list.Data.ContentTypes.Count > 0)
                     {
                         values["ContentTypeId"] = list.Data.ContentTypes[0].Id;
@@ -177,5 +193,34 @@ namespace Microsoft.SharePoint
                 ? new XAttribute(name, value is DateTime ? ((DateTime)value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture))
                 : null;
         }
+    }
+
+    public enum SPModerationStatusType
+    {
+        Approved = 0,
+        Denied = 1,
+        Pending = 2,
+        Draft = 3,
+        Scheduled = 4
+    }
+
+    /// <summary>An item's approval status (its _ModerationStatus), saved with the item.</summary>
+    public class SPModerationInformation
+    {
+        internal const string StatusField = "_ModerationStatus";
+        private readonly Dictionary<string, object> values;
+
+        internal SPModerationInformation(Dictionary<string, object> values)
+        {
+            this.values = values;
+        }
+
+        public SPModerationStatusType Status
+        {
+            get { object status; return values.TryGetValue(StatusField, out status) && status != null ? (SPModerationStatusType)Convert.ToInt32(status, System.Globalization.CultureInfo.InvariantCulture) : SPModerationStatusType.Pending; }
+            set { values[StatusField] = (int)value; }
+        }
+
+        public string Comment { get; set; }
     }
 }

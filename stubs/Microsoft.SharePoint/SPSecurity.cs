@@ -57,6 +57,7 @@ namespace Microsoft.SharePoint
     [Flags]
     public enum SPBasePermissions : ulong
     {
-        AddListItems = 0x2
+        AddListItems = 0x2,
+        ManageWeb = 0x40000000
     }
 }

@@ -33,10 +33,8 @@ namespace Microsoft.SharePoint
                 }
 
                 SiteData site = new SiteData { ServerRelativeUrl = path };
-                WebData rootWeb = new WebData { ServerRelativeUrl = path, Title = title, Language = nLCID };
-                rootWeb.ContentTypes = FarmData.BaseSite.Element("ContentTypes").Elements("ContentType")
-                    .Select(c => new ContentTypeData { Id = (string)c.Attribute("ID"), Name = (string)c.Attribute("Name"), Fields = c.Elements("Field").Select(FieldData.FromXml).ToList() })
-                    .ToList();
+                WebData rootWeb = WebData.Create(path, title, nLCID);
+                rootWeb.WebTemplate = webTemplate;
                 // The team site's home page: its markup is the web root's default.aspx (ghosted), its web parts are kept here.
                 rootWeb.Files.Add(new FileData { Url = "default.aspx" });
                 site.Webs.Add(rootWeb);

@@ -1,4 +1,6 @@
 // Stand-in for SharePoint's user (SPUser). Not the real product.
+using System;
+
 namespace Microsoft.SharePoint
 {
     public class SPUser : SPMember
@@ -15,6 +17,12 @@ namespace Microsoft.SharePoint
         public int ID
         {
             get { return data.Id; }
+        }
+
+        /// <summary>Whether the user is the site collection's administrator.</summary>
+        public bool IsSiteAdmin
+        {
+            get { return string.Equals(data.LoginName, web.Site.Data.OwnerLogin, StringComparison.OrdinalIgnoreCase); }
         }
 
         public string LoginName

@@ -60,6 +60,50 @@ namespace Microsoft.SharePoint
             get { return Data == site.Data.Webs[0]; }
         }
 
+        /// <summary>The webs directly below this web.</summary>
+        public SPWebCollection Webs
+        {
+            get { return new SPWebCollection(this); }
+        }
+
+        /// <summary>The culture of the web's language.</summary>
+        public System.Globalization.CultureInfo Locale
+        {
+            get { return new System.Globalization.CultureInfo((int)Data.Language); }
+        }
+
+        /// <summary>
+        /// Applies the site template ("NAME#CONFIGURATION" of the webtemp files) to a web that has none yet: a configuration
+        /// with a ProvisionClass is provisioned by it, others give the web its home page (default.aspx).
+        /// </summary>
+        public void ApplyWebTemplate(string strWebTemplate)
+        {
+            if (Data.WebTemplate != null)
+            {
+                throw new SPException(string.Format("The web site {0} already has a template applied to it.", Url));
+            }
+
+            XElement configuration = SPWebCollection.FindTemplate(strWebTemplate);
+            if (configuration == null)
+            {
+                throw new SPException(string.Format("The site template {0} was not found.", strWebTemplate));
+            }
+
+            string provisionClass = (string)configuration.Attribute("ProvisionClass");
+            if (provisionClass != null)
+            {
+                SPWebProvisioningProvider provider = (SPWebProvisioningProvider)Activator.CreateInstance(Type.GetType(provisionClass + ", " + (string)configuration.Attribute("ProvisionAssembly"), true));
+                provider.Provision(new SPWebProvisioningProperties(this, (string)configuration.Attribute("ProvisionData")));
+                return;
+            }
+
+            lock (FarmData.Current.SyncRoot)
+            {
+                Data.WebTemplate = strWebTemplate;
+                Data.Files.Add(new FileData { Url = "default.aspx" });
+            }
+        }
+
         public uint Language
         {
             get { return Data.Language; }
@@ -211,6 +255,29 @@ namespace Microsoft.SharePoint
             {
                 SPUser user = CurrentUser;
                 return site.Elevated || (user != null && string.Equals(user.LoginName, site.Data.OwnerLogin, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        /// <summary>Whether the current user has the permissions here: a signed-in user may add items, only the site collection's administrator may do more.</summary>
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask)
+        {
+            return permissionMask == SPBasePermissions.AddListItems ? CurrentUser != null : UserIsSiteAdmin;
+        }
+
+        /// <summary>The site's users as SharePoint's User Information List: Title, Name (login), EMail, SipAddress.</summary>
+        public SPList SiteUserInfoList
+        {
+            get
+            {
+                ListData data = new ListData { Title = "User Information List", Url = "_catalogs/users", Hidden = true };
+                data.Fields.AddRange(BaseFields());
+                data.Fields.AddRange(new[] { "Title", "Name", "EMail", "SipAddress" }.Select(name => new FieldData { InternalName = name, Title = name, Type = SPFieldType.Text }));
+                lock (FarmData.Current.SyncRoot)
+                {
+                    data.Items = site.Data.Users.Select(u => new ItemData { Id = u.Id, Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "ID", u.Id }, { "Title", u.Name }, { "Name", u.LoginName }, { "EMail", u.Email } } }).ToList();
+                }
+
+                return SPList.Of(this, data);
             }
         }
 

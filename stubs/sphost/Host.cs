@@ -110,25 +110,30 @@ namespace SPHost
                 case "group":
                 case "property":
                 case "webpart":
+                case "web":
                     return AsUser(() => Lists(words));
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
-                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE]"
+                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE]"
                         + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
             }
         }
 
         /// <summary>
         /// SharePoint's own forms on the site's root web, as the current user: a new list, a new column, an item's
-        /// new, edit and delete forms, "Alert me" on a list, people and groups, the site's property bag, and a web
-        /// part added to a page's zone (from the web part gallery: its type, with its default property values).
+        /// new, edit and delete forms, "Alert me" on a list, people and groups, the site's property bag, a web
+        /// part added to a page's zone (from the web part gallery: its type, with its default property values), and
+        /// "New site" (a subsite from a site template, NAME#CONFIGURATION of the webtemp files).
         /// </summary>
         private static string Lists(string[] words)
         {
             SPWeb web = new SPSite("http://localhost/").RootWeb;
             switch (words[0] + " " + words[1])
             {
+                case "web add":
+                    SPWeb created = web.Webs.Add(words[2], words.Length > 4 ? words[4] : words[2], string.Empty, web.Language, words[3], false, false);
+                    return string.Format("web {0}{1}", created.Url, Environment.NewLine);
                 case "list add":
                     Guid id = web.Lists.Add(words[2], string.Empty, web.ListTemplates[words.Length > 3 ? words[3] : "Custom List"]);
                     return string.Format("list {0} ({1}){2}", words[2], id, Environment.NewLine);
@@ -378,7 +383,7 @@ namespace SPHost
             }
         }
 
-        /// <summary>stsadm: feature activation and deactivation, solutions, the site collection's owner, the parts' operations.</summary>
+        /// <summary>stsadm: feature installation, activation and deactivation, solutions, the site collection's owner, the parts' operations.</summary>
         private static string Stsadm(string[] args)
         {
             Dictionary<string, string> options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -414,6 +419,18 @@ namespace SPHost
                             features.Remove(definition.Id);
                         }
 
+                        break;
+                    case "installfeature":
+                        SPFarm.Local.FeatureDefinitions.Add(Option(options, "name") + "/feature.xml", Guid.Empty, options.ContainsKey("force"));
+                        break;
+                    case "uninstallfeature":
+                        SPFeatureDefinition installed = SPFarm.Local.FeatureDefinitions[Option(options, "name")];
+                        if (installed == null)
+                        {
+                            throw new SPException(string.Format("Feature '{0}' is not installed in this farm.", options["name"]));
+                        }
+
+                        SPFarm.Local.FeatureDefinitions.Remove(installed.Id, options.ContainsKey("force"));
                         break;
                     case "siteowner":
                         new SPSite(Option(options, "url")).SetOwner(Option(options, "ownerlogin"));

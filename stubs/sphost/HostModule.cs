@@ -8,6 +8,8 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Web;
 using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 
 namespace SPHost
 {
@@ -15,7 +17,7 @@ namespace SPHost
     /// Loads the modules of web.config's system.webServer/modules in their order, as IIS's integrated pipeline
     /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
     /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
-    /// /_layouts/15/.
+    /// /_layouts/15/, for every web.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -46,10 +48,15 @@ namespace SPHost
                     http.RewritePath(VirtualPathUtility.ToAbsolute((string)mapping.Attribute("mappedUrl")));
                 }
 
-                string path = http.Request.Path;
+                string path = WebRootPath(http.Request);
                 if (path.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("/_layouts/15/", StringComparison.OrdinalIgnoreCase))
                 {
-                    http.RewritePath("/_layouts/15/" + path.Substring("/_layouts/".Length));
+                    path = "/_layouts/15/" + path.Substring("/_layouts/".Length);
+                }
+
+                if (path != http.Request.Path)
+                {
+                    http.RewritePath(path);
                 }
             };
             context.AuthenticateRequest += (sender, e) =>
@@ -59,6 +66,22 @@ namespace SPHost
                     ((HttpApplication)sender).Context.User = new GenericPrincipal(new GenericIdentity(Host.Login, "NTLM"), new string[0]);
                 }
             };
+        }
+
+        /// <summary>
+        /// The path in the web root: a subweb's (or another site collection's) /_layouts/ and home page are the web
+        /// root's, as SharePoint serves them for every web.
+        /// </summary>
+        private static string WebRootPath(HttpRequest request)
+        {
+            string path = request.Path;
+            SiteData site = SPWebApplication.FindSite(request.Url.AbsoluteUri);
+            WebData web = site == null ? null : site.Webs
+                .Where(w => w.ServerRelativeUrl != "/" && SPWebApplication.IsUnder(path, w.ServerRelativeUrl))
+                .OrderByDescending(w => w.ServerRelativeUrl.Length)
+                .FirstOrDefault();
+            string rest = web == null ? path : path.Substring(web.ServerRelativeUrl.TrimEnd('/').Length);
+            return rest.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) || string.Equals(rest, "/default.aspx", StringComparison.OrdinalIgnoreCase) ? rest : path;
         }
 
         public void Dispose()

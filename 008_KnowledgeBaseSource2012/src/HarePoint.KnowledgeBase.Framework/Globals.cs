@@ -12,6 +12,9 @@ namespace HarePoint.KnowledgeBase
 
         public const string SolutionName = "HarePointKnowledgeBase.wsp";
 
+        /// <summary>The hive folder of SharePoint 2013 in _layouts URLs.</summary>
+        public const string NewHivePrefix = "/15";
+
         public static LicenseInfo GetLicenseInfo()
         {
             return new LicenseInfo(

@@ -68,7 +68,7 @@ namespace HarePoint.KnowledgeBase.Data
             return LoadItemsFromListWithQuery(kbConfig, kbWeb, query);
         }
 
-        private static HKBArticleInfoCollection LoadItemsFromListWithQuery(HKBLocalConfig kbConfig, SPWeb kbWeb, SPQuery query)
+        public static HKBArticleInfoCollection LoadItemsFromListWithQuery(HKBLocalConfig kbConfig, SPWeb kbWeb, SPQuery query)
         {
             if (kbWeb == null)
                 throw new ArgumentNullException("kbWeb");

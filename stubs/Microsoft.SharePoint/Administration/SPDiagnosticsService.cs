@@ -11,14 +11,17 @@ namespace Microsoft.SharePoint.Administration
         None = 0,
         Unexpected = 10,
         Monitorable = 15,
-        High = 20
+        High = 20,
+        Medium = 50,
+        Verbose = 100
     }
 
     public enum EventSeverity
     {
         None = 0,
         Error = 40,
-        Information = 80
+        Information = 80,
+        Verbose = 100
     }
 
     [Serializable]
@@ -79,6 +82,10 @@ namespace Microsoft.SharePoint.Administration
     [Serializable]
     public abstract class SPDiagnosticsServiceBase : SPPersistedObject
     {
+        protected SPDiagnosticsServiceBase()
+        {
+        }
+
         protected SPDiagnosticsServiceBase(string name, SPFarm farm)
             : base(name, farm)
         {
@@ -90,6 +97,11 @@ namespace Microsoft.SharePoint.Administration
         }
 
         protected abstract IEnumerable<SPDiagnosticsArea> ProvideAreas();
+
+        protected virtual bool HasAdditionalUpdateAccess()
+        {
+            return false;
+        }
 
         public void WriteTrace(uint id, SPDiagnosticsCategory category, TraceSeverity severity, string output, params object[] data)
         {

@@ -46,11 +46,13 @@ namespace Microsoft.SharePoint.Administration
             FarmData.Current.Save();
         }
 
-        /// <summary>The farm's services: the content (web) service and the User Profile Service.</summary>
+        /// <summary>The farm's services: the content (web) service, the User Profile Service and the workflow timer service.</summary>
         public SPServiceCollection Services
         {
-            get { return new SPServiceCollection(new SPService[] { SPWebService.ContentService, new SPService(FarmData.Current.UserProfiles.Id, "User Profile Service") }); }
+            get { return new SPServiceCollection(new SPService[] { SPWebService.ContentService, new SPService(FarmData.Current.UserProfiles.Id, "User Profile Service"), new SPService(WorkflowTimerServiceId, "Microsoft SharePoint Foundation Workflow Timer Service", "spworkflowtimerv4") }); }
         }
+
+        private static readonly Guid WorkflowTimerServiceId = new Guid("6b9ad2e6-4a1c-4f3e-9c2d-3f0b8e2d51a7");
 
         /// <summary>The farm's property bag; Update saves it.</summary>
         public System.Collections.Hashtable Properties
@@ -168,12 +170,17 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    /// <summary>The web application of Central Administration.</summary>
+    /// <summary>The web application of Central Administration: the host's one web application serves its pages (/_admin/) too.</summary>
     public class SPAdministrationWebApplication : SPWebApplication
     {
         private SPAdministrationWebApplication()
-            : base(new WebApplicationData())
+            : base(FarmData.Current.WebApplication)
         {
+        }
+
+        public static SPAdministrationWebApplication Local
+        {
+            get { return new SPAdministrationWebApplication(); }
         }
     }
 
@@ -201,6 +208,12 @@ namespace Microsoft.SharePoint.Administration
             get { return SPObjectStatus.Online; }
         }
 
+        /// <summary>The server's address: its name.</summary>
+        public string Address
+        {
+            get { return Name; }
+        }
+
         public SPServerRole Role
         {
             get { return SPServerRole.SingleServer; }
@@ -210,18 +223,16 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>A farm service: the timer jobs registered under it, and its service applications.</summary>
     public class SPService
     {
-        internal SPService(Guid id, string typeName = null)
+        internal SPService(Guid id, string typeName = null, string name = "")
         {
             Id = id;
             TypeName = typeName;
+            Name = name;
         }
 
         public Guid Id { get; private set; }
 
-        public string Name
-        {
-            get { return string.Empty; }
-        }
+        public string Name { get; private set; }
 
         public string TypeName { get; private set; }
 
@@ -254,6 +265,8 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPWebService : SPService
     {
+        private Collection<SPWebConfigModification> webConfigModifications;
+
         private SPWebService()
             : base(FarmData.Current.ContentServiceId)
         {
@@ -270,6 +283,29 @@ namespace Microsoft.SharePoint.Administration
             foreach (SPWebApplication webApplication in WebApplications)
             {
                 new SPWebConfigJobDefinition(webApplication).Execute(Guid.Empty);
+            }
+        }
+
+        /// <summary>The web.config modifications of every web application; Update saves them, ApplyWebConfigModifications writes them.</summary>
+        public Collection<SPWebConfigModification> WebConfigModifications
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return webConfigModifications ?? (webConfigModifications = new Collection<SPWebConfigModification>(FarmData.Current.ContentServiceWebConfigModifications.Select(m => m.Copy()).ToList()));
+                }
+            }
+        }
+
+        public void Update()
+        {
+            if (webConfigModifications != null)
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    FarmData.Current.ContentServiceWebConfigModifications = webConfigModifications.Select(m => m.Copy()).ToList();
+                }
             }
         }
 
@@ -341,6 +377,11 @@ namespace Microsoft.SharePoint.Administration
         public SPFeatureCollection Features
         {
             get { return new SPFeatureCollection(Data.Features, SPFeatureScope.WebApplication, this); }
+        }
+
+        public string OutboundMailSenderAddress
+        {
+            get { return Data.OutboundMailSenderAddress; }
         }
 
         /// <summary>The outgoing e-mail server: set where the web application has a sender address.</summary>

@@ -158,7 +158,7 @@ namespace Microsoft.SharePoint.Administration
 
     /// <summary>
     /// SharePoint's web.config job: removes the nodes of the modifications it applied before, then adds the child
-    /// nodes of the current ones, in their sequence.
+    /// nodes of the current ones (the web application's and the content service's, for every web application), in their sequence.
     /// </summary>
     internal class SPWebConfigJobDefinition : SPJobDefinition
     {
@@ -188,7 +188,7 @@ namespace Microsoft.SharePoint.Administration
                         }
                     }
 
-                    foreach (SPWebConfigModification modification in data.WebConfigModifications.OrderBy(m => m.Sequence))
+                    foreach (SPWebConfigModification modification in data.WebConfigModifications.Concat(FarmData.Current.ContentServiceWebConfigModifications).OrderBy(m => m.Sequence))
                     {
                         XmlNode parent = document.SelectSingleNode(modification.Path);
                         if (parent != null && parent.SelectSingleNode(modification.Name) == null)
@@ -202,7 +202,7 @@ namespace Microsoft.SharePoint.Administration
                     document.Save(path);
                 }
 
-                data.AppliedWebConfigModifications = data.WebConfigModifications.Select(m => m.Copy()).ToList();
+                data.AppliedWebConfigModifications = data.WebConfigModifications.Concat(FarmData.Current.ContentServiceWebConfigModifications).Select(m => m.Copy()).ToList();
             }
         }
     }

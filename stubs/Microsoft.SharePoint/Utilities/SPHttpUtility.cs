@@ -25,6 +25,13 @@ namespace Microsoft.SharePoint.Utilities
             return Uri.EscapeDataString(keyOrValueToEncode ?? string.Empty);
         }
 
+        /// <summary>The text of simple HTML (tags removed, entities decoded), cut to the length unless it is -1.</summary>
+        public static string ConvertSimpleHtmlToText(string htmlToConvert, int maxLength)
+        {
+            string text = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(htmlToConvert ?? string.Empty, "<[^>]*>", string.Empty));
+            return maxLength >= 0 && text.Length > maxLength ? text.Substring(0, maxLength) : text;
+        }
+
         /// <summary>Encodes a text for a string literal of a script.</summary>
         public static string EcmaScriptStringLiteralEncode(string scriptLiteralToEncode)
         {

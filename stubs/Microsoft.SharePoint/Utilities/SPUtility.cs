@@ -35,6 +35,31 @@ namespace Microsoft.SharePoint.Utilities
             return true;
         }
 
+        /// <summary>Redirects the response to the URL with the query string.</summary>
+        public static bool Redirect(string url, SPRedirectFlags flags, System.Web.HttpContext context, string queryString)
+        {
+            return Redirect(string.IsNullOrEmpty(queryString) ? url : url + "?" + queryString, flags, context);
+        }
+
+        /// <summary>
+        /// Ends the request as SharePoint's access denied page does: 401 for an anonymous user (who may sign in), 403
+        /// for a signed-in one.
+        /// </summary>
+        public static void HandleAccessDenied(Exception ex)
+        {
+            System.Web.HttpContext context = System.Web.HttpContext.Current;
+            context.Response.Clear();
+            context.Response.StatusCode = context.User != null && context.User.Identity.IsAuthenticated ? 403 : 401;
+            context.Response.Write("Access denied. " + System.Web.HttpUtility.HtmlEncode(ex.Message));
+            context.Response.End();
+        }
+
+        /// <summary>The absolute URL of a server-relative URL (absolute URLs stay as they are).</summary>
+        public static string GetFullUrl(SPSite Site, string WebUrl)
+        {
+            return WebUrl.Contains("://") ? WebUrl : Administration.SPWebApplication.PublicUrl.TrimEnd('/') + "/" + WebUrl.TrimStart('/');
+        }
+
         public static string ConcatUrls(string firstPart, string secondPart)
         {
             return firstPart.TrimEnd('/') + "/" + secondPart.TrimStart('/');

@@ -71,7 +71,7 @@ namespace HarePoint.KnowledgeBase.Utils
 		/// <param name="row">Zero-based index of the row.</param>
 		/// <param name="column">Zero-based index of the column.</param>
 		/// <returns>The cell.</returns>
-		public static HtmlTableCell GetTableCell(HtmlTable table, Int32 row, Int32 column)
+		public static HtmlTableCell GetTableCell(this HtmlTable table, Int32 row, Int32 column)
 		{
 			if (row < 0 || row >= table.Rows.Count)
 			{
@@ -92,7 +92,7 @@ namespace HarePoint.KnowledgeBase.Utils
 		/// <param name="table">The table.</param>
 		/// <param name="row">Zero-based index of the row.</param>
 		/// <returns>The row.</returns>
-		public static HtmlTableRow GetTableRow(HtmlTable table, Int32 row)
+		public static HtmlTableRow GetTableRow(this HtmlTable table, Int32 row)
 		{
 			if (row < 0 || row >= table.Rows.Count)
 			{

@@ -12,7 +12,6 @@ using HarePoint.KnowledgeBase.DevExpressUtils;
 using System.Web.UI.HtmlControls;
 using HarePoint.KnowledgeBase.Data;
 using HarePoint.KnowledgeBase.Diagnostics;
-using HarePoint.KnowledgeBase.Permissions;
 
 namespace HarePoint.KnowledgeBase.WebControls {
     /// <summary>

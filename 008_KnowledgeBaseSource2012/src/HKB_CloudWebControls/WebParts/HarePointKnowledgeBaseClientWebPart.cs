@@ -33,7 +33,8 @@ namespace HarePoint.KnowledgeBase.WebParts
             ArticleTemplateDetails,
             ArticleTemplateNew,
             ArticleTemplateEdit,
-            ArticleSearch
+            ArticleSearch,
+            CategoriesTree
         };
 
         protected string OperationArgument

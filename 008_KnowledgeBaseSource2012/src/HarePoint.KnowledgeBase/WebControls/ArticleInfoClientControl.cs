@@ -18,7 +18,6 @@ using DevExpress.Web.ASPxPanel;
 using DevExpress.XtraReports.UI;
 using System.Xml.Xsl;
 using System.Xml.XPath;
-using System.Xml.Xsl.Runtime;
 using DevExpress.XtraPrinting;
 
 

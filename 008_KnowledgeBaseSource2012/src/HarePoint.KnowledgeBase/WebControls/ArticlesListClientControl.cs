@@ -10,8 +10,6 @@ using System.Web.UI.WebControls;
 using HarePoint.KnowledgeBase.DevExpressUtils;
 using System.Web.UI.HtmlControls;
 using HarePoint.KnowledgeBase.DevExpressUtils.Templates;
-using HarePoint.KnowledgeBase.Linq;
-using Microsoft.SharePoint.Linq;
 using DevExpress.Web.ASPxEditors;
 using Microsoft.SharePoint.WebControls;
 using HarePoint.KnowledgeBase.Extensions;

@@ -3,7 +3,7 @@ using System.Web.UI;
 using DevExpress.Web.ASPxClasses;
 using DevExpress.Web.ASPxSplitter;
 
-namespace FenmeBex.KnowledgeBase.DevExpressUtils
+namespace HarePoint.KnowledgeBase.DevExpressUtils
 {
     public class DevExpressThemeApplier
     {

@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Web.UI;
 using DevExpress.Web.ASPxClasses;
 
-namespace FenmeBex.KnowledgeBase.DevExpressUtils
+namespace HarePoint.KnowledgeBase.DevExpressUtils
 {
     public static class DevExpressThemeApplierHelper
     {
@@ -15,7 +15,7 @@ namespace FenmeBex.KnowledgeBase.DevExpressUtils
         }
         private static void ApplyTheme(ASPxWebControl aspxWebControl, string themeName)
         {
-            string themeClassName = string.Format("FenmeBex.KnowledgeBase.WebControls.Themes.{0}Theme", aspxWebControl.GetType().Name);
+            string themeClassName = string.Format("HarePoint.KnowledgeBase.WebControls.Themes.{0}Theme", aspxWebControl.GetType().Name);
             try
             {
                 Type type = Type.GetType(themeClassName);

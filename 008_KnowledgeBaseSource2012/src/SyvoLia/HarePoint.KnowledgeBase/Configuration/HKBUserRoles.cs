@@ -14,7 +14,9 @@ namespace HarePoint.KnowledgeBase.Configuration
         {
             Unknown,
             Administrator,
-            Editor
+            Editor,
+            Manager,
+            MyPages
         }
 
         public class UserInfo

@@ -2,7 +2,7 @@ using System;
 using System.Web.UI;
 using DevExpress.Web.ASPxGridView;
 
-namespace FenmeBex.KnowledgeBase.DevExpressUtils.Templates
+namespace HarePoint.KnowledgeBase.DevExpressUtils.Templates
 {
     public class GridViewEmptyDataRowTemplate : ITemplate
     {

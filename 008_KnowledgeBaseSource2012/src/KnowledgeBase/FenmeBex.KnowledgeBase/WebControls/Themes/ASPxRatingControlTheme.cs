@@ -2,7 +2,7 @@ using System;
 using DevExpress.Web.ASPxRatingControl;
 using System.Web;
 
-namespace FenmeBex.KnowledgeBase.WebControls.Themes
+namespace HarePoint.KnowledgeBase.WebControls.Themes
 {
     public static class ASPxRatingControlTheme
     {

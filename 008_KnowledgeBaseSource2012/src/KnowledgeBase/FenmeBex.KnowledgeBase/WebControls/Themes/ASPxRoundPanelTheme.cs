@@ -2,7 +2,7 @@ using DevExpress.Web.ASPxRoundPanel;
 using System.Drawing;
 using System.Web.UI.WebControls;
 
-namespace FenmeBex.KnowledgeBase.WebControls.Themes
+namespace HarePoint.KnowledgeBase.WebControls.Themes
 {
     public static class ASPxRoundPanelTheme
     {

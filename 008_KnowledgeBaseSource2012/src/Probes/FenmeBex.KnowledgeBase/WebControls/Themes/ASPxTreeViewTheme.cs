@@ -2,7 +2,7 @@ using System;
 using DevExpress.Web.ASPxClasses;
 using DevExpress.Web.ASPxTreeView;
 
-namespace FenmeBex.KnowledgeBase.WebControls.Themes
+namespace HarePoint.KnowledgeBase.WebControls.Themes
 {
     public static class ASPxTreeViewTheme
     {

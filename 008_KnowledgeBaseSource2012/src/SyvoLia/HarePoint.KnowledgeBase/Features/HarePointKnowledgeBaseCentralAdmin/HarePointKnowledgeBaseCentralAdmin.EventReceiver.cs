@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using HarePoint.KnowledgeBase;
 using HarePoint.KnowledgeBase.Configuration;
 using HarePoint.KnowledgeBase.Diagnostics;

@@ -5,7 +5,7 @@ using DevExpress.Web.ASPxHtmlEditor;
 using System.Drawing;
 using System.Web.UI.WebControls;
 
-namespace FenmeBex.KnowledgeBase.WebControls.Themes
+namespace HarePoint.KnowledgeBase.WebControls.Themes
 {
     public static class ASPxHtmlEditorTheme
     {

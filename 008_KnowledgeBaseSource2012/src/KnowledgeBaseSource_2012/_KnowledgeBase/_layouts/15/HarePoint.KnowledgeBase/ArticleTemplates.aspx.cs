@@ -1,5 +1,4 @@
 using System;
-using Microsoft.SharePoint.Linq;
 using Microsoft.SharePoint;
 using DevExpress.Web.ASPxEditors;
 using Microsoft.SharePoint.WebControls;

@@ -1,7 +1,6 @@
 using System;
 using System.Web.UI;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Web.UI.Controls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.WebControls;
@@ -14,8 +13,6 @@ using HarePoint.KnowledgeBase.Diagnostics;
 using HarePoint.KnowledgeBase.Extensions;
 using Microsoft.SharePoint.Administration;
 using HarePoint.KnowledgeBase.Data;
-using HarePoint.KnowledgeBase.LinqToSharePoint;
-using HarePoint.KnowledgeBase.Core;
 using HarePoint.KnowledgeBase.Ribbon;
 using System.Linq;
 

@@ -5,7 +5,6 @@ using System.Net.Mime;
 using System.Text;
 using System.Web;
 using HarePoint.KnowledgeBase.Configuration;
-using HarePoint.KnowledgeBase.Core.Articles;
 using HarePoint.KnowledgeBase.Diagnostics;
 using HarePoint.KnowledgeBase.Extensions;
 using DevExpress.XtraReports.UI;

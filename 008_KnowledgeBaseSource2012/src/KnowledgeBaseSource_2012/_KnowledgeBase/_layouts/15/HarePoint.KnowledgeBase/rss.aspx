@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="HarePoint.KnowledgeBase.Layouts.HarePoint.KnowledgeBase.rss, HarePoint.KnowledgeBase" %>

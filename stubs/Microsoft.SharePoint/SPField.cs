@@ -492,9 +492,13 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>The values of "id;#value;#id;#value" (a leading and a trailing ";#" are allowed).</summary>
         public SPFieldLookupValueCollection(string fieldValue)
         {
-            string[] parts = (fieldValue ?? string.Empty).Split(new[] { ";#" }, StringSplitOptions.None);
+            string text = fieldValue ?? string.Empty;
+            text = text.StartsWith(";#", StringComparison.Ordinal) ? text.Substring(2) : text;
+            text = text.EndsWith(";#", StringComparison.Ordinal) ? text.Substring(0, text.Length - 2) : text;
+            string[] parts = text.Split(new[] { ";#" }, StringSplitOptions.None);
             for (int i = 0; i + 1 < parts.Length; i += 2)
             {
                 Add(new SPFieldLookupValue(int.Parse(parts[i]), parts[i + 1]));

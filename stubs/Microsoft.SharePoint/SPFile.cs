@@ -156,16 +156,7 @@ namespace Microsoft.SharePoint
 
         public SPFile Add(string urlOfFile, byte[] file)
         {
-            lock (FarmData.Current.SyncRoot)
-            {
-                string url = Combine(urlOfFile);
-                if (web.Data.Files.Any(f => string.Equals(f.Url, url, StringComparison.OrdinalIgnoreCase)))
-                {
-                    throw new SPException(string.Format("A file with the name {0} already exists.", url));
-                }
-
-                return Store(url, file);
-            }
+            return Add(urlOfFile, new MemoryStream(file), false);
         }
 
         /// <summary>Adds the file (or, with overwrite, replaces it); in a document library, with its list item.</summary>

@@ -369,7 +369,37 @@ namespace Microsoft.SharePoint
                 selected = selected.Take((int)query.RowLimit);
             }
 
-            return new SPListItemCollection(selected.Select(i => new SPListItem(this, i)).ToList());
+            return new SPListItemCollection(selected.Select(i => new SPListItem(this, Project(i, query))).ToList());
+        }
+
+        /// <summary>
+        /// The item with the query's projected fields: for each Join (LEFT or INNER) on a lookup field, the looked-up
+        /// item's field (ShowField) as "id;#value", null where it has none.
+        /// </summary>
+        private ItemData Project(ItemData item, SPQuery query)
+        {
+            if (string.IsNullOrEmpty(query.Joins))
+            {
+                return item;
+            }
+
+            ItemData projected = new ItemData { Id = item.Id, UniqueId = item.UniqueId, Values = new Dictionary<string, object>(item.Values, StringComparer.OrdinalIgnoreCase) };
+            XElement fields = XElement.Parse("<Fields>" + (query.ProjectedFields ?? string.Empty) + "</Fields>");
+            foreach (XElement join in XElement.Parse("<Joins>" + query.Joins + "</Joins>").Elements("Join"))
+            {
+                FieldData lookup = Fields.Find((string)join.Element("Eq").Element("FieldRef").Attribute("Name"));
+                ListData joined = web.Data.Lists.FirstOrDefault(l => string.Equals(l.Id.ToString("B"), lookup.LookupList, StringComparison.OrdinalIgnoreCase));
+                string value = Convert.ToString(Value(item.Values, lookup.InternalName));
+                int id;
+                ItemData target = joined != null && int.TryParse(value.Split(';')[0], out id) ? joined.Items.FirstOrDefault(i => i.Id == id) : null;
+                foreach (XElement field in fields.Elements("Field").Where(f => (string)f.Attribute("List") == (string)join.Attribute("ListAlias")))
+                {
+                    string show = (string)field.Attribute("ShowField");
+                    projected.Values[(string)field.Attribute("Name")] = target == null ? null : target.Id + ";#" + Convert.ToString(show == "ID" ? target.Id : Value(target.Values, show), CultureInfo.InvariantCulture);
+                }
+            }
+
+            return projected;
         }
 
         public SPChangeCollection GetChanges(SPChangeQuery query)
@@ -419,6 +449,11 @@ namespace Microsoft.SharePoint
             if (value is SPFieldLookupValue || value is SPFieldLookupValueCollection || value is SPFieldMultiChoiceValue)
             {
                 return value.ToString();
+            }
+
+            if (value is SPUser)
+            {
+                return new SPFieldLookupValue(((SPUser)value).ID, ((SPUser)value).Name).ToString();
             }
 
             if (field != null && field.Type == SPFieldType.Number && value != null && !(value is string))

@@ -82,7 +82,10 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                return SPList.Value(values, list.InternalName(fieldName));
+                string name = list.InternalName(fieldName);
+                FieldData field = list.Fields.Find(name);
+                object value = SPList.Value(values, name);
+                return field != null && field.AllowMultipleValues && field.Type == SPFieldType.Lookup && value is string ? new SPFieldLookupValueCollection((string)value) : value;
             }
 
             set
@@ -125,7 +128,10 @@ namespace Microsoft.SharePoint
                     data = new ItemData { Id = ++list.Data.LastItemId };
                     values["ID"] = data.Id;
                     values["Created"] = now;
-                    values["Author"] = author;
+                    if (SPList.Value(values, "Author") == null)
+                    {
+                        values["Author"] = author;
+                    }
                     if (list.Data.EnableModeration && !values.ContainsKey(SPModerationInformation.StatusField))
                     {
                         values[SPModerationInformation.StatusField] = (int)SPModerationStatusType.Pending;

@@ -208,10 +208,10 @@ namespace Microsoft.SharePoint.Administration
             get { return SPObjectStatus.Online; }
         }
 
-        /// <summary>The server's address: its name.</summary>
+        /// <summary>The server's address: this machine, on loopback.</summary>
         public string Address
         {
-            get { return Name; }
+            get { return "localhost"; }
         }
 
         public SPServerRole Role

@@ -36,9 +36,10 @@ namespace Microsoft.SharePoint.WebControls
             return ribbon;
         }
 
-        /// <summary>Adds the ribbon XML (a tab, a template) to the location (such as "Ribbon.Tabs._children").</summary>
+        /// <summary>Adds the ribbon XML (a tab, a template) to the location (such as "Ribbon.Tabs._children"); an element registered again replaces the one of its Id.</summary>
         public void RegisterDataExtension(XmlNode xmlNode, string xpath)
         {
+            extensions.RemoveAll(e => e is XmlElement && xmlNode is XmlElement && ((XmlElement)e).GetAttribute("Id") == ((XmlElement)xmlNode).GetAttribute("Id"));
             extensions.Add(xmlNode.CloneNode(true));
         }
 

@@ -18,13 +18,15 @@ namespace Microsoft.SharePoint.WebPartPages
     /// <summary>
     /// Places the page's web parts (kept with its file) in their zones, with their personalized properties. With
     /// MSOTlPn_SelectedWpId (the ID of one of them) the page is in edit mode and the tool pane shows that web part's
-    /// editor parts: synchronized from the web part, and applied to it and saved on the tool pane's OK.
+    /// tool parts (SharePoint's web parts) and editor parts: synchronized from the web part, and applied to it and
+    /// saved on the tool pane's OK.
     /// </summary>
     public class SPWebPartManager : webparts::System.Web.UI.WebControls.WebParts.WebPartManager
     {
         private WebPartData editedData;
         private System.Web.UI.WebControls.WebParts.WebPart edited;
         private List<EditorPart> editorParts = new List<EditorPart>();
+        private List<ToolPart> toolParts = new List<ToolPart>();
         private Panel toolPane;
 
         protected override void OnInit(EventArgs e)
@@ -39,15 +41,34 @@ namespace Microsoft.SharePoint.WebPartPages
             if (toolPane != null && toolPane.Visible)
             {
                 editorParts.ForEach(part => part.SyncChanges());
+                toolParts.ForEach(part => part.SyncChanges());
             }
         }
 
-        /// <summary>The personalizable properties of the web part that have a value, as invariant strings.</summary>
+        /// <summary>
+        /// The personalizable properties of the web part that have a value, as invariant strings; of SharePoint's own
+        /// web parts (WebPartPages.WebPart) also their other public read-write properties of the part's own classes, as
+        /// SharePoint keeps them (shared storage). A property that cannot be read here is left out.
+        /// </summary>
         internal static Dictionary<string, string> Personalization(System.Web.UI.WebControls.WebParts.WebPart webPart)
         {
-            return webPart.GetType().GetProperties()
-                .Where(p => p.IsDefined(typeof(PersonalizableAttribute), true) && p.CanWrite && p.GetValue(webPart, null) != null)
-                .ToDictionary(p => p.Name, p => Convert.ToString(p.GetValue(webPart, null), CultureInfo.InvariantCulture));
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            foreach (PropertyInfo property in webPart.GetType().GetProperties().Where(p => p.CanWrite && p.CanRead && (p.IsDefined(typeof(PersonalizableAttribute), true) || (webPart is WebPart && p.DeclaringType.Assembly != typeof(WebPart).Assembly && p.DeclaringType.Assembly != typeof(Control).Assembly))))
+            {
+                try
+                {
+                    object value = property.GetValue(webPart, null);
+                    if (value != null && TypeDescriptor.GetConverter(property.PropertyType).CanConvertFrom(typeof(string)))
+                    {
+                        values[property.Name] = Convert.ToString(value, CultureInfo.InvariantCulture);
+                    }
+                }
+                catch (TargetInvocationException)
+                {
+                }
+            }
+
+            return values;
         }
 
         private void AddWebParts()
@@ -81,7 +102,17 @@ namespace Microsoft.SharePoint.WebPartPages
             DisplayMode = EditDisplayMode;
             Page.ClientScript.RegisterHiddenField("MSOTlPn_SelectedWpId", data.ControlId);
             toolPane = new Panel { ID = "MSOTlPn_ToolPane" };
-            foreach (EditorPart part in (EditorPartCollection)webPart.GetType().GetMethod("CreateEditorParts").Invoke(webPart, null))
+            foreach (ToolPart part in webPart is WebPart ? ((WebPart)webPart).GetToolParts() : new ToolPart[0])
+            {
+                part.ParentToolPane = new ToolPane(webPart);
+                toolParts.Add(part);
+                toolPane.Controls.Add(new LiteralControl("<h3>" + HttpUtility.HtmlEncode(part.Title) + "</h3>"));
+                toolPane.Controls.Add(part);
+            }
+
+            // Mono's web part has no CreateEditorParts of its own: a web part without one has no editor parts.
+            MethodInfo createEditorParts = webPart.GetType().GetMethod("CreateEditorParts");
+            foreach (EditorPart part in createEditorParts == null ? new EditorPartCollection() : (EditorPartCollection)createEditorParts.Invoke(webPart, null))
             {
                 // What an editor zone gives its parts (Mono's EditorPart keeps them in fields of its own).
                 typeof(EditorPart).GetField("webPartToEdit", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(part, webPart);
@@ -102,6 +133,7 @@ namespace Microsoft.SharePoint.WebPartPages
         {
             if (editorParts.All(part => part.ApplyChanges()))
             {
+                toolParts.ForEach(part => part.ApplyChanges());
                 lock (FarmData.Current.SyncRoot)
                 {
                     editedData.Properties = Personalization(edited);

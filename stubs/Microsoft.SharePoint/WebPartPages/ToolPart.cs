@@ -1,5 +1,6 @@
 // Stand-in for SharePoint's tool parts (the sections of a web part's tool pane) and the content editor and image
 // web parts. Not the real product.
+using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -15,6 +16,13 @@ namespace Microsoft.SharePoint.WebPartPages
 
         /// <summary>The tool pane the part is shown in.</summary>
         public ToolPane ParentToolPane { get; internal set; }
+
+        /// <summary>The tool pane creates its parts' controls at once, so that they take the posted values.</summary>
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            EnsureChildControls();
+        }
 
         /// <summary>Writes the part's values to the selected web part.</summary>
         public virtual void ApplyChanges()

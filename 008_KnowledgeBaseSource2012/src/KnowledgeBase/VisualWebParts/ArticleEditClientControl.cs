@@ -63,7 +63,7 @@ namespace HarePoint.KnowledgeBase.WebControls
             attachmentIds = new HiddenField { ID = "attachmentIds" };
             attachmentsToRemove = new CheckBoxList { ID = "attachmentsToRemove" };
             attachmentUpload = new FileUpload { ID = "attachmentUpload" };
-            buttonSave = DevExpressControlCreator.CreateButton("buttonSave", ResourceUtils.GetLocalizedString("StrSave"), ResourceUtils.GetLocalizedString("StrArticleTitle"));
+            buttonSave = DevExpressControlCreator.CreateButton("buttonSave", ResourceUtils.GetLocalizedString("StrSave"), "Save the article");
             buttonSave.Click += buttonSave_Click;
 
             LoadData();

@@ -69,11 +69,6 @@ namespace HarePoint.KnowledgeBase.WebControls
                 SPUtility.HandleAccessDenied(new UnauthorizedAccessException("Access to the Knowledge Base category editing is denied"));
                 
             }
-
-            if (Page.IsPostBack)
-            {
-                buttonSave_Click(this, EventArgs.Empty);
-            }
         }
 
         private void buttonSave_Click(object sender, EventArgs e)

@@ -167,6 +167,7 @@ namespace HarePoint.KnowledgeBase.WebControls
             mailMessage.Priority = MailPriority.High;
             mailMessage.From = new MailAddress(smtpFrom);
             mailMessage.Subject = this.GetEmailSubject();
+            mailMessage.Body = String.Empty;
             if (!String.IsNullOrEmpty(smtpTo))
             {
                 this.AddSmtpEmailAddress(mailMessage, smtpTo);

@@ -1,0 +1,7 @@
+<%@ Page Language="C#" MasterPageFile="~/_layouts/15/application.master" Inherits="HarePoint.KnowledgeBase.Layouts.HarePoint.KnowledgeBase.CategoryDelete, HarePoint.KnowledgeBase" %>
+<%@ Register TagPrefix="HKB" Namespace="HarePoint.KnowledgeBase.WebControls" Assembly="HarePoint.KnowledgeBase" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderPageTitle" runat="server"><asp:Literal ID="title" runat="server" Text="Delete Category" /></asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server"><asp:Literal ID="titleAdd" runat="server" Text="Knowledge Base" /></asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+    <HKB:CategoryDeleteClientControl ID="categoryDelete" runat="server" />
+</asp:Content>

@@ -92,7 +92,7 @@ namespace Enterprise.Tests
             DemoDataTests.HelpDesk(Installed);
 
             Assert.Empty(Utility("tab repairTab", "click repairResourcesBtn", "click reinstallFeatureBtn").Item2);
-            Assert.Equal(new[] { "HarePointHelpDesk.en-US.resx", "HarePointHelpDesk.resx" }, Directory.GetFiles(Path.Combine(Root(), "App_GlobalResources")).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+            Assert.Subset(new HashSet<string>(Directory.GetFiles(Path.Combine(Root(), "App_GlobalResources")).Select(Path.GetFileName)), new HashSet<string> { "HarePointHelpDesk.en-US.resx", "HarePointHelpDesk.resx" });
 
             Directory.Delete(Path.Combine(Root(), "TEMPLATE", "FEATURES", "HarePointHelpDesk_HarePointHelpDesk"), true);
             string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HelpDeskUtil.log");

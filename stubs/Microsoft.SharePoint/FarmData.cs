@@ -35,6 +35,7 @@ namespace Microsoft.SharePoint
         public string Url = "http://localhost/";
         public List<FeatureData> FarmFeatures = new List<FeatureData>();
         public WebApplicationData WebApplication = new WebApplicationData();
+        public WebApplicationData AdminWebApplication = new WebApplicationData { Name = "SharePoint Central Administration v4" };
         public List<JobData> Jobs = new List<JobData>();
         public List<AlertTemplateData> AlertTemplates;
         public List<SolutionData> Solutions = new List<SolutionData>();
@@ -188,6 +189,7 @@ namespace Microsoft.SharePoint
         public List<FeatureData> Features = new List<FeatureData>();
         public List<SiteData> Sites = new List<SiteData>();
         public List<SPWebConfigModification> WebConfigModifications = new List<SPWebConfigModification>();
+        public System.Collections.Hashtable Properties = new System.Collections.Hashtable();
         public List<SPWebConfigModification> AppliedWebConfigModifications = new List<SPWebConfigModification>();
     }
 
@@ -201,6 +203,11 @@ namespace Microsoft.SharePoint
         public SPJobLockType LockType;
         public SPSchedule Schedule;
         public DateTime LastRun;
+        public System.Collections.Hashtable Properties = new System.Collections.Hashtable();
+        public bool IsDisabled;
+        public bool RunNow;
+        public DateTime Running;
+        public int Progress;
     }
 
     [Serializable]
@@ -256,6 +263,8 @@ namespace Microsoft.SharePoint
         public List<FileData> Files = new List<FileData>();
         public List<string> Folders = new List<string>();
         public string WebTemplate;
+        public List<WorkflowAssociationData> WorkflowAssociations = new List<WorkflowAssociationData>();
+        public List<WorkflowData> Workflows = new List<WorkflowData>();
 
         /// <summary>A new web with SharePoint's own content types.</summary>
         public static WebData Create(string serverRelativeUrl, string title, uint language)
@@ -319,6 +328,8 @@ namespace Microsoft.SharePoint
     [Serializable]
     internal class FileData
     {
+        public Guid UniqueId = Guid.NewGuid();
+        public List<byte[]> Versions = new List<byte[]>();
         public string Url;
         public byte[] Content;
         public DateTime Created = DateTime.Now;
@@ -372,6 +383,11 @@ namespace Microsoft.SharePoint
         public bool AllowDeletion = true;
         public bool EnableAttachments = true;
         public bool EnableModeration;
+        public bool EnableVersioning;
+        public string ViewQuery;
+        public List<string> ViewFields = new List<string>();
+        public uint ViewRowLimit;
+        public List<WorkflowAssociationData> WorkflowAssociations = new List<WorkflowAssociationData>();
         public List<FieldData> Fields = new List<FieldData>();
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
         public List<ItemData> Items = new List<ItemData>();
@@ -530,5 +546,39 @@ namespace Microsoft.SharePoint
     {
         public Guid Id = Guid.NewGuid();
         public Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>A workflow association: a template added to a list or a web, with its task and history lists.</summary>
+    [Serializable]
+    internal class WorkflowAssociationData
+    {
+        public Guid Id = Guid.NewGuid();
+        public Guid BaseId;
+        public string Name;
+        public string Description;
+        public Guid TaskListId;
+        public Guid HistoryListId;
+        public bool Enabled = true;
+        public bool AllowManual = true;
+        public bool AutoStartCreate;
+        public bool AutoStartChange;
+        public int AutoCleanupDays = 60;
+        public DateTime Created = DateTime.Now;
+        public DateTime Modified = DateTime.Now;
+        public int Author;
+    }
+
+    /// <summary>A workflow instance on an item (or on its web, a site workflow).</summary>
+    [Serializable]
+    internal class WorkflowData
+    {
+        public Guid InstanceId = Guid.NewGuid();
+        public Guid AssociationId;
+        public Guid ListId;
+        public int ItemId;
+        public int State;
+        public DateTime Created = DateTime.Now;
+        public DateTime Modified = DateTime.Now;
+        public int Author;
     }
 }

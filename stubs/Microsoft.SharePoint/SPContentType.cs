@@ -64,6 +64,12 @@ namespace Microsoft.SharePoint
             get { return collection; }
         }
 
+        /// <summary>The content type's workflow associations: none are added to content types here.</summary>
+        public Workflow.SPWorkflowAssociationCollection WorkflowAssociations
+        {
+            get { return new Workflow.SPWorkflowAssociationCollection(new List<WorkflowAssociationData>(), null, null); }
+        }
+
         internal SPContentType(ContentTypeData data, SPContentTypeCollection collection)
         {
             Data = data;

@@ -60,6 +60,12 @@ namespace Microsoft.SharePoint
             get { return web ?? (web = site.OpenWeb()); }
         }
 
+        /// <summary>The features active on the request's site collection.</summary>
+        public SPFeatureCollection SiteFeatures
+        {
+            get { return Site.Features; }
+        }
+
         /// <summary>The features active on the request's web.</summary>
         public SPFeatureCollection WebFeatures
         {

@@ -289,6 +289,15 @@ namespace Microsoft.SharePoint.Administration
                 : new List<SPFeatureDefinition>();
         }
 
+        /// <summary>The elements of the feature's element manifests.</summary>
+        public SPElementDefinitionCollection GetElementDefinitions(System.Globalization.CultureInfo culture)
+        {
+            return new SPElementDefinitionCollection(xml.Elements(Ns + "ElementManifests").Elements(Ns + "ElementManifest")
+                .SelectMany(m => XElement.Load(Path.Combine(RootDirectory, (string)m.Attribute("Location"))).Elements())
+                .Select(e => new SPElementDefinition(e, this))
+                .ToList());
+        }
+
         /// <summary>The elements of the given kind in the feature's element manifests.</summary>
         internal IEnumerable<XElement> Elements(string name)
         {
@@ -371,6 +380,46 @@ namespace Microsoft.SharePoint.Administration
         public IEnumerator<SPFeatureDefinition> GetEnumerator()
         {
             return definitions.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>An element of a feature's element manifest.</summary>
+    public class SPElementDefinition
+    {
+        internal SPElementDefinition(XElement element, SPFeatureDefinition feature)
+        {
+            XmlDefinition = new System.Xml.XmlDocument().ReadNode(element.CreateReader());
+            FeatureDefinition = feature;
+        }
+
+        /// <summary>The element's name (Workflow, ListInstance, ...).</summary>
+        public string ElementType
+        {
+            get { return XmlDefinition.LocalName; }
+        }
+
+        public System.Xml.XmlNode XmlDefinition { get; private set; }
+
+        public SPFeatureDefinition FeatureDefinition { get; private set; }
+    }
+
+    public class SPElementDefinitionCollection : IEnumerable<SPElementDefinition>
+    {
+        private readonly List<SPElementDefinition> elements;
+
+        internal SPElementDefinitionCollection(List<SPElementDefinition> elements)
+        {
+            this.elements = elements;
+        }
+
+        public IEnumerator<SPElementDefinition> GetEnumerator()
+        {
+            return elements.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -349,6 +349,18 @@ namespace Microsoft.SharePoint
             return SPField.Create(data, list);
         }
 
+        /// <summary>Adds a field of the type; returns its internal name.</summary>
+        public string Add(string strDisplayName, SPFieldType type, bool bRequired)
+        {
+            FieldData field = new FieldData { InternalName = strDisplayName.Replace(" ", string.Empty), Title = strDisplayName, Type = type };
+            lock (FarmData.Current.SyncRoot)
+            {
+                fields.Add(field);
+            }
+
+            return field.InternalName;
+        }
+
         /// <summary>Adds the field its CAML defines; returns its internal name.</summary>
         public string AddFieldAsXml(string strXml)
         {

@@ -81,6 +81,12 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>The document library that holds the folder, or null.</summary>
+        /// <summary>The library the folder is in, or null.</summary>
+        public SPDocumentLibrary DocumentLibrary
+        {
+            get { return Library as SPDocumentLibrary; }
+        }
+
         internal SPList Library
         {
             get { return web.Lists.FirstOrDefault(l => l.BaseType == SPBaseType.DocumentLibrary && (Url + "/").StartsWith(l.Data.Url + "/", StringComparison.OrdinalIgnoreCase)); }
@@ -152,6 +158,12 @@ namespace Microsoft.SharePoint
         {
             this.web = web;
             this.folder = folder;
+        }
+
+        /// <summary>The file of the folder at the URL relative to it.</summary>
+        public SPFile this[string urlOfFile]
+        {
+            get { return new SPFile(web, Combine(urlOfFile)); }
         }
 
         public SPFile Add(string urlOfFile, byte[] file)
@@ -249,6 +261,46 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>What a file upload reports back; no virus scanner runs here.</summary>
+    /// <summary>The earlier versions of a file; version ids are 512 for 1.0, 1024 for 2.0, ...</summary>
+    public class SPFileVersionCollection
+    {
+        private readonly List<byte[]> versions;
+
+        internal SPFileVersionCollection(List<byte[]> versions)
+        {
+            this.versions = versions;
+        }
+
+        public int Count
+        {
+            get { return versions.Count; }
+        }
+
+        public SPFileVersion GetVersionFromID(int iVersionId)
+        {
+            int index = iVersionId / 512 - 1;
+            return index >= 0 && index < versions.Count ? new SPFileVersion(iVersionId, versions[index]) : null;
+        }
+    }
+
+    public class SPFileVersion
+    {
+        private readonly byte[] content;
+
+        internal SPFileVersion(int id, byte[] content)
+        {
+            ID = id;
+            this.content = content;
+        }
+
+        public int ID { get; private set; }
+
+        public byte[] OpenBinary()
+        {
+            return content;
+        }
+    }
+
     public class SPFileCollectionAddParameters
     {
         public string OutVirusCheckMessage { get; set; }
@@ -314,6 +366,70 @@ namespace Microsoft.SharePoint
         public byte[] OpenBinary()
         {
             return Data.Content;
+        }
+
+        /// <summary>Replaces the file's content; in a library that keeps versions, the old content becomes a version.</summary>
+        public void SaveBinary(byte[] file)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                SPDocumentLibrary library = DocumentLibrary;
+                if (library != null && library.EnableVersioning)
+                {
+                    Data.Versions.Add(Data.Content);
+                }
+
+                Data.Content = file;
+                Data.Modified = DateTime.Now;
+            }
+        }
+
+        public SPWeb Web
+        {
+            get { return web; }
+        }
+
+        public SPFolder ParentFolder
+        {
+            get { return new SPFolder(web, ParentFolderUrl); }
+        }
+
+        /// <summary>The library of the file, or null.</summary>
+        public SPDocumentLibrary DocumentLibrary
+        {
+            get { return ParentFolder.Library as SPDocumentLibrary; }
+        }
+
+        public Guid UniqueId
+        {
+            get { return Data.UniqueId; }
+        }
+
+        /// <summary>The current version: 512 for each major version (1.0 is 512).</summary>
+        public int UIVersion
+        {
+            get { return (Data.Versions.Count + 1) * 512; }
+        }
+
+        public string UIVersionLabel
+        {
+            get { return (Data.Versions.Count + 1) + ".0"; }
+        }
+
+        /// <summary>The earlier versions of the file.</summary>
+        public SPFileVersionCollection Versions
+        {
+            get { return new SPFileVersionCollection(Data.Versions); }
+        }
+
+        public SPUser Author
+        {
+            get { return Item == null || Item["Author"] == null ? null : new SPFieldUserValue(web, Item["Author"].ToString()).User; }
+        }
+
+        public SPUser ModifiedBy
+        {
+            get { return Item == null || Item["Editor"] == null ? null : new SPFieldUserValue(web, Item["Editor"].ToString()).User; }
         }
 
         public SPLimitedWebPartManager GetLimitedWebPartManager(PersonalizationScope scope)

@@ -112,6 +112,12 @@ namespace Microsoft.SharePoint
     {
     }
 
+    /// <summary>A user or group that holds permissions.</summary>
+    public abstract class SPPrincipal : SPMember
+    {
+        public abstract string Name { get; }
+    }
+
     public class SPUserCollection : IEnumerable<SPUser>
     {
         private readonly SPWeb web;

@@ -135,6 +135,11 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>Creates a list from the template: its content type's fields, or the fields of its schema.xml.</summary>
+        public Guid Add(string title, string description, SPListTemplateType templateType)
+        {
+            return Add(title, description, web.ListTemplates.First(t => t.Type == (int)templateType));
+        }
+
         public Guid Add(string title, string description, SPListTemplate template)
         {
             lock (FarmData.Current.SyncRoot)
@@ -192,6 +197,7 @@ namespace Microsoft.SharePoint
             AllowDeletion = data.AllowDeletion;
             EnableAttachments = data.EnableAttachments;
             EnableModeration = data.EnableModeration;
+            EnableVersioning = data.EnableVersioning;
         }
 
         /// <summary>The list object of the data: a document library for libraries.</summary>
@@ -203,6 +209,7 @@ namespace Microsoft.SharePoint
         public bool Hidden
         {
             get { return Data.Hidden; }
+            set { Data.Hidden = value; }
         }
 
         public SPListTemplateType BaseTemplate
@@ -258,6 +265,9 @@ namespace Microsoft.SharePoint
 
         public bool EnableAttachments { get; set; }
 
+        /// <summary>Whether the library keeps the earlier versions of its files; Update saves it.</summary>
+        public bool EnableVersioning { get; set; }
+
         /// <summary>Whether new and changed items wait for approval (their ModerationInformation).</summary>
         public bool EnableModeration { get; set; }
 
@@ -271,9 +281,14 @@ namespace Microsoft.SharePoint
             get { return Data.LastItemModifiedDate; }
         }
 
+        public Workflow.SPWorkflowAssociationCollection WorkflowAssociations
+        {
+            get { return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations, ParentWeb, this); }
+        }
+
         public SPView DefaultView
         {
-            get { return new SPView(DefaultViewUrl); }
+            get { return new SPView(this); }
         }
 
         public string DefaultViewUrl
@@ -369,7 +384,13 @@ namespace Microsoft.SharePoint
                 selected = selected.Take((int)query.RowLimit);
             }
 
-            return new SPListItemCollection(selected.Select(i => new SPListItem(this, Project(i, query))).ToList());
+            return new SPListItemCollection(selected.Select(i => new SPListItem(this, Project(i, query))).ToList(), this);
+        }
+
+        /// <summary>The items the view's query selects.</summary>
+        public SPListItemCollection GetItems(SPView view)
+        {
+            return GetItems(new SPQuery { Query = view.Query, RowLimit = view.RowLimit });
         }
 
         /// <summary>
@@ -420,6 +441,7 @@ namespace Microsoft.SharePoint
                 Data.AllowDeletion = AllowDeletion;
                 Data.EnableAttachments = EnableAttachments;
                 Data.EnableModeration = EnableModeration;
+                Data.EnableVersioning = EnableVersioning;
             }
         }
 
@@ -597,6 +619,8 @@ namespace Microsoft.SharePoint
 
     public enum SPListTemplateType
     {
+        GenericList = 100,
+        DocumentLibrary = 101,
         PictureLibrary = 109,
         WebTemplateCatalog = 111,
         WebPartCatalog = 113,
@@ -638,15 +662,60 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
     }
 
+    /// <summary>The list's default view: its page, query, fields and row limit; Update saves them.</summary>
     public class SPView
     {
-        internal SPView(string url)
+        private readonly SPList list;
+
+        internal SPView(SPList list)
         {
-            Url = url;
+            this.list = list;
+            Url = list.DefaultViewUrl;
+            Query = list.Data.ViewQuery;
+            RowLimit = list.Data.ViewRowLimit;
+            ViewFields = new SPViewFieldCollection(new List<string>(list.Data.ViewFields));
         }
 
         /// <summary>The view's page, server-relative.</summary>
         public string Url { get; private set; }
+
+        public string Query { get; set; }
+
+        public uint RowLimit { get; set; }
+
+        public bool Paged { get; set; }
+
+        public SPViewFieldCollection ViewFields { get; private set; }
+
+        public void Update()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                list.Data.ViewQuery = Query;
+                list.Data.ViewRowLimit = RowLimit;
+                list.Data.ViewFields = ViewFields.Names;
+            }
+        }
+    }
+
+    public class SPViewFieldCollection
+    {
+        internal SPViewFieldCollection(List<string> names)
+        {
+            Names = names;
+        }
+
+        internal List<string> Names { get; private set; }
+
+        public void Add(SPField field)
+        {
+            Names.Add(field.InternalName);
+        }
+
+        public void Add(string strField)
+        {
+            Names.Add(strField);
+        }
     }
 
     public class SPQuery
@@ -667,10 +736,41 @@ namespace Microsoft.SharePoint
     public class SPListItemCollection : IEnumerable<SPListItem>
     {
         private readonly List<SPListItem> items;
+        private readonly SPList list;
 
-        internal SPListItemCollection(List<SPListItem> items)
+        internal SPListItemCollection(List<SPListItem> items, SPList list = null)
         {
             this.items = items;
+            this.list = list;
+        }
+
+        /// <summary>A new item of the list.</summary>
+        public SPListItem Add()
+        {
+            return list.AddItem();
+        }
+
+        /// <summary>The item with the unique id.</summary>
+        public SPListItem this[Guid uniqueId]
+        {
+            get { return items.First(i => i.UniqueId == uniqueId); }
+        }
+
+        /// <summary>The items as a table: a column for each field, typed as its values are.</summary>
+        public System.Data.DataTable GetDataTable()
+        {
+            System.Data.DataTable table = new System.Data.DataTable();
+            foreach (SPField field in list.Fields)
+            {
+                table.Columns.Add(field.InternalName, field.FieldValueType == typeof(SPFieldLookupValue) ? typeof(string) : field.FieldValueType);
+            }
+
+            foreach (SPListItem item in items)
+            {
+                table.Rows.Add(table.Columns.Cast<System.Data.DataColumn>().Select(c => item[c.ColumnName] == null ? DBNull.Value : Convert.ChangeType(item[c.ColumnName], c.DataType, CultureInfo.InvariantCulture)).ToArray());
+            }
+
+            return table;
         }
 
         public int Count

@@ -8,7 +8,13 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public class SPListItem
+    /// <summary>An item (SharePoint's base of list items).</summary>
+    public abstract class SPItem
+    {
+        public abstract object this[string fieldName] { get; set; }
+    }
+
+    public class SPListItem : SPItem
     {
         private readonly SPList list;
         private readonly Dictionary<string, object> values;
@@ -39,6 +45,12 @@ namespace Microsoft.SharePoint
             get { return data != null ? data.UniqueId : Guid.Empty; }
         }
 
+        /// <summary>The workflow instances started on the item.</summary>
+        public Workflow.SPWorkflowCollection Workflows
+        {
+            get { return new Workflow.SPWorkflowCollection(list.ParentWeb, w => w.ListId == list.ID && w.ItemId == ID); }
+        }
+
         /// <summary>The item's approval status where its list is moderated; null otherwise.</summary>
         public SPModerationInformation ModerationInformation
         {
@@ -53,6 +65,17 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields
         {
             get { return list.Fields; }
+        }
+
+        /// <summary>The document's file in a library; null for list items.</summary>
+        public SPFile File
+        {
+            get { return list.BaseType == SPBaseType.DocumentLibrary ? list.ParentWeb.GetFile(Url) : null; }
+        }
+
+        public string DisplayName
+        {
+            get { return list.BaseType == SPBaseType.DocumentLibrary ? System.IO.Path.GetFileNameWithoutExtension(Name) : Title; }
         }
 
         public string Title
@@ -78,7 +101,7 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>A field's value, by internal or display name.</summary>
-        public object this[string fieldName]
+        public override object this[string fieldName]
         {
             get
             {
@@ -112,6 +135,10 @@ namespace Microsoft.SharePoint
         public void Update()
         {
             Save(false);
+            if (list.Fields.Find("WorkflowInstanceID") != null)
+            {
+                Workflow.SPWorkflowManager.TaskChanged(this);
+            }
         }
 
         private void Save(bool system)

@@ -15,7 +15,7 @@ namespace Microsoft.SharePoint
 
         public SPSite(Guid id)
         {
-            Data = FarmData.Current.WebApplication.Sites.FirstOrDefault(s => s.Id == id);
+            Data = FarmData.Current.WebApplication.Sites.Concat(FarmData.Current.AdminWebApplication.Sites).FirstOrDefault(s => s.Id == id);
             if (Data == null)
             {
                 throw new FileNotFoundException(string.Format("The site with the id {0} could not be found.", id));
@@ -85,7 +85,7 @@ namespace Microsoft.SharePoint
 
         public SPWebApplication WebApplication
         {
-            get { return new SPWebApplication(FarmData.Current.WebApplication); }
+            get { return FarmData.Current.AdminWebApplication.Sites.Contains(Data) ? SPAdministrationWebApplication.Local : new SPWebApplication(FarmData.Current.WebApplication); }
         }
 
         public SPFeatureCollection Features
@@ -94,6 +94,23 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>Opens the deepest web under the URL this site was opened with.</summary>
+        /// <summary>The system account (the farm account) of the site collection.</summary>
+        public SPUser SystemAccount
+        {
+            get { return RootWeb.EnsureUser("SHAREPOINT\\system"); }
+        }
+
+        /// <summary>All webs of the site collection.</summary>
+        public SPWebCollection AllWebs
+        {
+            get { return new SPWebCollection(this); }
+        }
+
+        public Workflow.SPWorkflowManager WorkflowManager
+        {
+            get { return new Workflow.SPWorkflowManager(); }
+        }
+
         public SPWeb OpenWeb()
         {
             WebData web = Data.Webs

@@ -21,6 +21,11 @@ namespace Microsoft.SharePoint
             get { return webApplication.Data.Sites.Count; }
         }
 
+        public SPSite this[int index]
+        {
+            get { return new SPSite(webApplication.Data.Sites[index].Id); }
+        }
+
         /// <summary>Creates a site collection at the server-relative URL, with a root web and its owner.</summary>
         public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail)
         {

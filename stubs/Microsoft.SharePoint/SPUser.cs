@@ -3,7 +3,7 @@ using System;
 
 namespace Microsoft.SharePoint
 {
-    public class SPUser : SPMember
+    public class SPUser : SPPrincipal
     {
         private readonly UserData data;
         private readonly SPWeb web;
@@ -30,7 +30,13 @@ namespace Microsoft.SharePoint
             get { return data.LoginName; }
         }
 
-        public string Name
+        /// <summary>The token to open sites as the user.</summary>
+        public SPUserToken UserToken
+        {
+            get { return new SPUserToken(data.LoginName); }
+        }
+
+        public override string Name
         {
             get { return data.Name; }
         }
@@ -49,5 +55,16 @@ namespace Microsoft.SharePoint
         {
             get { return new SPAlertCollection(web, this); }
         }
+    }
+
+    /// <summary>A user's token: sites opened with it act as the user.</summary>
+    public class SPUserToken
+    {
+        internal SPUserToken(string login)
+        {
+            Login = login;
+        }
+
+        internal string Login { get; private set; }
     }
 }

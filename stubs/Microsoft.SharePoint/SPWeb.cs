@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Web;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
@@ -58,6 +59,60 @@ namespace Microsoft.SharePoint
         public bool IsRootWeb
         {
             get { return Data == site.Data.Webs[0]; }
+        }
+
+        /// <summary>The workflow templates of the features active on the site and the web.</summary>
+        public Workflow.SPWorkflowTemplateCollection WorkflowTemplates
+        {
+            get { return new Workflow.SPWorkflowTemplateCollection(this); }
+        }
+
+        /// <summary>The web's associations: its site workflows.</summary>
+        public Workflow.SPWorkflowAssociationCollection WorkflowAssociations
+        {
+            get { return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations, this, null); }
+        }
+
+        /// <summary>The web's site workflow instances.</summary>
+        public Workflow.SPWorkflowCollection Workflows
+        {
+            get { return new Workflow.SPWorkflowCollection(this); }
+        }
+
+        /// <summary>
+        /// Runs a batch of list item commands (ows:Batch of Methods with SetList and SetVar Cmd Save or Delete, ID New or
+        /// an item's id, and field values "urn:schemas-microsoft-com:office:office#NAME"); returns the results.
+        /// </summary>
+        public string ProcessBatchData(string strBatchData)
+        {
+            XElement batch = XElement.Parse(strBatchData.Replace("ows:Batch", "Batch"));
+            StringBuilder results = new StringBuilder("<Results>");
+            foreach (XElement method in batch.Elements("Method"))
+            {
+                SPList list = Lists[new Guid((string)method.Element("SetList"))];
+                Dictionary<string, string> vars = method.Elements("SetVar").ToDictionary(v => (string)v.Attribute("Name"), v => v.Value);
+                string id = vars["ID"];
+                if (vars["Cmd"] == "Delete")
+                {
+                    list.GetItemById(int.Parse(id)).Delete();
+                }
+                else
+                {
+                    SPListItem item = id == "New" ? list.AddItem() : list.GetItemById(int.Parse(id));
+                    foreach (KeyValuePair<string, string> field in vars.Where(v => v.Key.StartsWith("urn:schemas-microsoft-com:office:office#")))
+                    {
+                        string name = field.Key.Substring(field.Key.IndexOf('#') + 1);
+                        item[name] = list.Fields.GetFieldByInternalName(name).GetFieldValue(field.Value);
+                    }
+
+                    item.Update();
+                    id = item.ID.ToString();
+                }
+
+                results.AppendFormat("<Result ID=\"{0}\" Code=\"0\"><ID>{1}</ID></Result>", (string)method.Attribute("ID"), id);
+            }
+
+            return results.Append("</Results>").ToString();
         }
 
         /// <summary>The webs directly below this web.</summary>
@@ -190,6 +245,21 @@ namespace Microsoft.SharePoint
             lock (FarmData.Current.SyncRoot)
             {
                 return new SPUser(site.Data.EnsureUser(logonName), this);
+            }
+        }
+
+        /// <summary>The file with the unique id.</summary>
+        public SPFile GetFile(Guid uniqueId)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                FileData file = Data.Files.FirstOrDefault(f => f.UniqueId == uniqueId);
+                if (file == null)
+                {
+                    throw new System.IO.FileNotFoundException(string.Format("The file {0} does not exist.", uniqueId));
+                }
+
+                return new SPFile(this, file.Url);
             }
         }
 
@@ -360,22 +430,70 @@ namespace Microsoft.SharePoint
 
         public uint LocaleId { get; private set; }
 
-        /// <summary>The web's time zone: the server's.</summary>
+        /// <summary>The web's time zone: the server's where it is one of them, else UTC.</summary>
         public SPTimeZone TimeZone
         {
-            get { return new SPTimeZone(); }
+            get { return TimeZones.FirstOrDefault(z => z.Info.Id == TimeZoneInfo.Local.Id) ?? TimeZones.First(z => z.ID == 93); }
+        }
+
+        /// <summary>The time zones a web may have.</summary>
+        public IEnumerable<SPTimeZone> TimeZones
+        {
+            get { return SPTimeZone.All; }
         }
     }
 
+    /// <summary>A time zone by SharePoint's id (a few of SharePoint's zones).</summary>
     public class SPTimeZone
     {
-        internal SPTimeZone()
+        internal static readonly SPTimeZone[] All =
         {
+            new SPTimeZone(2, "(UTC) Dublin, Edinburgh, Lisbon, London", "Europe/London"),
+            new SPTimeZone(3, "(UTC+01:00) Brussels, Copenhagen, Madrid, Paris", "Europe/Paris"),
+            new SPTimeZone(4, "(UTC+01:00) Amsterdam, Berlin, Bern, Rome, Stockholm, Vienna", "Europe/Berlin"),
+            new SPTimeZone(10, "(UTC-05:00) Eastern Time (US and Canada)", "America/New_York"),
+            new SPTimeZone(13, "(UTC-08:00) Pacific Time (US and Canada)", "America/Los_Angeles"),
+            new SPTimeZone(51, "(UTC+03:00) Moscow, St. Petersburg", "Europe/Moscow"),
+            new SPTimeZone(93, "(UTC) Coordinated Universal Time", "UTC")
+        };
+
+        private SPTimeZone(ushort id, string description, string zone)
+        {
+            ID = id;
+            Description = description;
+            Info = TimeZoneInfo.FindSystemTimeZoneById(zone);
+        }
+
+        internal TimeZoneInfo Info { get; private set; }
+
+        public ushort ID { get; private set; }
+
+        public string Description { get; private set; }
+
+        public SPTimeZoneInformation Information
+        {
+            get { return new SPTimeZoneInformation((int)-Info.BaseUtcOffset.TotalMinutes); }
         }
 
         public DateTime UTCToLocalTime(DateTime date)
         {
-            return DateTime.SpecifyKind(date, DateTimeKind.Utc).ToLocalTime();
+            return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date, DateTimeKind.Utc), Info);
         }
+
+        public DateTime LocalTimeToUTC(DateTime date)
+        {
+            return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(date, DateTimeKind.Unspecified), Info);
+        }
+    }
+
+    public class SPTimeZoneInformation
+    {
+        internal SPTimeZoneInformation(int bias)
+        {
+            Bias = bias;
+        }
+
+        /// <summary>Minutes to add to the zone's time for UTC.</summary>
+        public int Bias { get; private set; }
     }
 }

@@ -14,10 +14,17 @@ namespace Microsoft.SharePoint
     public class SPWebCollection : IEnumerable<SPWeb>
     {
         private readonly SPWeb parent;
+        private readonly SPSite site;
 
         internal SPWebCollection(SPWeb parent)
         {
             this.parent = parent;
+        }
+
+        /// <summary>All webs of the site collection.</summary>
+        internal SPWebCollection(SPSite site)
+        {
+            this.site = site;
         }
 
         /// <summary>Creates the web at the URL relative to the parent web, then applies its template ("NAME#CONFIGURATION").</summary>
@@ -41,8 +48,24 @@ namespace Microsoft.SharePoint
             return web;
         }
 
+        public SPWeb this[Guid id]
+        {
+            get { return this.First(w => w.ID == id); }
+        }
+
+        /// <summary>The web at the URL relative to the parent (or, of all webs, to the site).</summary>
+        public SPWeb this[string strUrl]
+        {
+            get { return (site ?? parent.Site).OpenWeb((parent == null ? site.ServerRelativeUrl : parent.ServerRelativeUrl).TrimEnd('/') + "/" + strUrl.Trim('/')); }
+        }
+
         public IEnumerator<SPWeb> GetEnumerator()
         {
+            if (site != null)
+            {
+                return site.Data.Webs.ToList().Select(w => new SPWeb(site, w)).GetEnumerator();
+            }
+
             string prefix = parent.ServerRelativeUrl.TrimEnd('/') + "/";
             return parent.Site.Data.Webs
                 .Where(w => w.ServerRelativeUrl.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && w.ServerRelativeUrl.IndexOf('/', prefix.Length) < 0)

@@ -26,13 +26,29 @@ namespace SPHost
         private string lastPage = string.Empty;
         private string lastPath;
 
-        /// <summary>Created by ASP.NET in the web app domain: the saved farm, or a new one with one site collection.</summary>
+        /// <summary>
+        /// Created by ASP.NET in the web app domain: the saved farm, or a new one with one site collection and
+        /// Central Administration's.
+        /// </summary>
         public Host()
         {
+            // Mono finds its facades (netstandard) for references only: web.config's assemblies, which ASP.NET's
+            // handler parser (.asmx, .ashx) loads by name, are looked for there too.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                string facade = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", new System.Reflection.AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(facade) ? System.Reflection.Assembly.LoadFrom(facade) : null;
+            };
             SPSiteCollection sites = SPWebService.ContentService.WebApplications.First().Sites;
             if (sites.Count == 0)
             {
                 sites.Add("/", "Team Site", string.Empty, 1033, "STS#0", "SHAREPOINT\\system", "System Account", string.Empty);
+            }
+
+            sites = SPAdministrationWebApplication.Local.Sites;
+            if (sites.Count == 0)
+            {
+                sites.Add("/", "Central Administration", string.Empty, 1033, "CENTRALADMIN#0", "SHAREPOINT\\system", "System Account", string.Empty);
             }
         }
 
@@ -111,11 +127,13 @@ namespace SPHost
                 case "property":
                 case "webpart":
                 case "web":
+                case "workflow":
                     return AsUser(() => Lists(words));
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
                         + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE]"
+                        + " | workflow add LIST|- TEMPLATE NAME | workflow start LIST|- ID NAME"
                         + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
             }
         }
@@ -124,13 +142,33 @@ namespace SPHost
         /// SharePoint's own forms on the site's root web, as the current user: a new list, a new column, an item's
         /// new, edit and delete forms, "Alert me" on a list, people and groups, the site's property bag, a web
         /// part added to a page's zone (from the web part gallery: its type, with its default property values), and
-        /// "New site" (a subsite from a site template, NAME#CONFIGURATION of the webtemp files).
+        /// "New site" (a subsite from a site template, NAME#CONFIGURATION of the webtemp files), a list's or the web's
+        /// (-) "Workflow settings" (adding a template's association, with the task list Tasks and the history list
+        /// Workflow History, created where missing) and an item's "Workflows" page (starting one on item ID; a site
+        /// workflow with -).
         /// </summary>
         private static string Lists(string[] words)
         {
             SPWeb web = new SPSite("http://localhost/").RootWeb;
             switch (words[0] + " " + words[1])
             {
+                case "workflow add":
+                    SPList tasks = web.Lists.TryGetList("Tasks") ?? web.Lists[web.Lists.Add("Tasks", string.Empty, web.ListTemplates["Tasks"])];
+                    SPList history = web.Lists.TryGetList("Workflow History") ?? web.Lists[web.Lists.Add("Workflow History", string.Empty, web.ListTemplates["Workflow History"])];
+                    Microsoft.SharePoint.Workflow.SPWorkflowTemplate template = web.WorkflowTemplates.GetTemplateByName(words[3], System.Globalization.CultureInfo.CurrentCulture);
+                    if (template == null)
+                    {
+                        throw new SPException(string.Format("The workflow template {0} is not available on this site.", words[3]));
+                    }
+
+                    Microsoft.SharePoint.Workflow.SPWorkflowAssociation association = words[2] == "-"
+                        ? web.WorkflowAssociations.Add(Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateWebAssociation(template, words[4], tasks, history))
+                        : web.Lists[words[2]].WorkflowAssociations.Add(Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateListAssociation(template, words[4], tasks, history));
+                    return string.Format("workflow association {0} ({1}){2}", association.Name, association.Id, Environment.NewLine);
+                case "workflow start":
+                    Microsoft.SharePoint.Workflow.SPWorkflowAssociationCollection associations = words[2] == "-" ? web.WorkflowAssociations : web.Lists[words[2]].WorkflowAssociations;
+                    Microsoft.SharePoint.Workflow.SPWorkflow workflow = web.Site.WorkflowManager.StartWorkflow(words[2] == "-" ? null : web.Lists[words[2]].GetItemById(int.Parse(words[3])), associations.GetAssociationByName(words[4], System.Globalization.CultureInfo.CurrentCulture), string.Empty);
+                    return string.Format("workflow {0} {1}{2}", workflow.InstanceId, workflow.InternalState, Environment.NewLine);
                 case "web add":
                     SPWeb created = web.Webs.Add(words[2], words.Length > 4 ? words[4] : words[2], string.Empty, web.Language, words[3], false, false);
                     return string.Format("web {0}{1}", created.Url, Environment.NewLine);
@@ -493,13 +531,13 @@ namespace SPHost
         }
 
         /// <summary>
-        /// Runs the due timer jobs of the farm's services and web applications (or the named one), as the timer service
+        /// Runs the due timer jobs of the farm's services and web applications, Central Administration's too (or the named one), as the timer service
         /// would; one-time jobs are deleted once run.
         /// </summary>
         private static string Timer(string name)
         {
             StringBuilder output = new StringBuilder();
-            foreach (SPJobDefinition job in SPFarm.Local.Services.SelectMany(s => s.JobDefinitions).Concat(SPWebService.ContentService.WebApplications.SelectMany(w => w.JobDefinitions)).ToList())
+            foreach (SPJobDefinition job in SPFarm.Local.Services.SelectMany(s => s.JobDefinitions).Concat(SPWebService.ContentService.WebApplications.Concat(SPWebService.AdministrationService.WebApplications).SelectMany(w => w.JobDefinitions)).ToList())
             {
                 if (name != null ? job.Name == name : job.IsDue(DateTime.Now))
                 {
@@ -512,6 +550,10 @@ namespace SPHost
                     catch (Exception ex)
                     {
                         output.AppendFormat("Job {0} failed: {1}", job.Name, ex).AppendLine();
+                    }
+                    finally
+                    {
+                        job.Finished();
                     }
 
                     if (job.Schedule is SPOneTimeSchedule)

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -71,11 +72,11 @@ namespace SPHost
             return url.AbsolutePath;
         }
 
-        /// <summary>The path up to a service's .svc; the rest (/Operation) is the path info, as IIS splits it.</summary>
+        /// <summary>The path up to a service's .svc or .asmx; the rest (/Operation) is the path info, as IIS splits it.</summary>
         public override string GetFilePath()
         {
-            int split = url.AbsolutePath.IndexOf(".svc/", StringComparison.OrdinalIgnoreCase);
-            return split < 0 ? url.AbsolutePath : url.AbsolutePath.Substring(0, split + 4);
+            Match service = Regex.Match(url.AbsolutePath, @"\.(svc|asmx)/", RegexOptions.IgnoreCase);
+            return service.Success ? url.AbsolutePath.Substring(0, service.Index + service.Length - 1) : url.AbsolutePath;
         }
 
         public override string GetPathInfo()

@@ -75,7 +75,7 @@ namespace HarePoint.WorkflowMonitor
 
         public static string solutionName = "HarePoint.workflowmonitor.wsp";
 
-        public static string pathLogDirectory = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + @"\Microsoft Shared\Web Server Extensions\14\Logs\HarePoint_WorkflowMonitor" + Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true).GetValue(0).GetType().GetProperty("Value").GetValue(Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true).GetValue(0), null).ToString();
+        public static string pathLogDirectory = Microsoft.SharePoint.Utilities.SPUtility.GetGenericSetupPath(@"LOGS\HarePoint_WorkflowMonitor") + Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true).GetValue(0).GetType().GetProperty("Value").GetValue(Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true).GetValue(0), null).ToString();
 
         public static string pathResDirectory = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + @"\Microsoft Shared\Web Server Extensions\14\Resources";
 

@@ -12,7 +12,6 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 
 using System.Drawing.Imaging;
-using HarePoint.WorkflowMonitor.WorkflowControl;
 
 namespace HarePoint.WorkflowMonitor
 {

@@ -26,7 +26,7 @@ namespace DevExpress.Web.ASPxEditors
         /// <summary>True: the button submits the form and raises Click; false: it only runs ClientSideEvents.Click.</summary>
         public bool AutoPostBack { get; set; }
 
-        public ButtonClientSideEvents ClientSideEvents { get; private set; }
+        public ButtonClientSideEvents ClientSideEvents { get; }
 
         void IPostBackEventHandler.RaisePostBackEvent(string eventArgument)
         {
@@ -110,7 +110,7 @@ namespace DevExpress.Web.ASPxEditors
             SelectedIndex = -1;
         }
 
-        public ListEditItemCollection Items { get; private set; }
+        public ListEditItemCollection Items { get; }
 
         public int SelectedIndex { get; set; }
 
@@ -149,6 +149,24 @@ namespace DevExpress.Web.ASPxEditors
                     item.Index, item.Index == SelectedIndex ? " selected=\"selected\"" : string.Empty, HttpUtility.HtmlEncode(item.Text)));
             }
         }
+    }
+
+    /// <summary>A combo box's items: listed, or the rows of DataSource read by ValueField and TextField.</summary>
+    public class ComboBoxProperties
+    {
+        public ComboBoxProperties()
+        {
+            Items = new ListEditItemCollection();
+        }
+
+        public object DataSource { get; set; }
+
+        public string TextField { get; set; }
+
+        public string ValueField { get; set; }
+
+        [PersistenceMode(PersistenceMode.InnerProperty)]
+        public ListEditItemCollection Items { get; }
     }
 
     public class ListEditItem

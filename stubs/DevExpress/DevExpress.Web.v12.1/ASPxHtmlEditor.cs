@@ -23,17 +23,17 @@ namespace DevExpress.Web.ASPxHtmlEditor
 
         public string Html { get; set; }
 
-        public HtmlEditorImageUploadSettings SettingsImageUpload { get; private set; }
+        public HtmlEditorImageUploadSettings SettingsImageUpload { get; }
 
-        public HtmlEditorResizeSettings SettingsResize { get; private set; }
+        public HtmlEditorResizeSettings SettingsResize { get; }
 
-        public HtmlEditorEditorsStyles StylesEditors { get; private set; }
+        public HtmlEditorEditorsStyles StylesEditors { get; }
 
-        public HtmlEditorStatusBarStyles StylesStatusBar { get; private set; }
+        public HtmlEditorStatusBarStyles StylesStatusBar { get; }
 
-        public ImagesBase Images { get; private set; }
+        public ImagesBase Images { get; }
 
-        public HtmlEditorFileManagerImages ImagesFileManager { get; private set; }
+        public HtmlEditorFileManagerImages ImagesFileManager { get; }
 
         public HtmlEditorStyles Styles
         {
@@ -105,7 +105,7 @@ namespace DevExpress.Web.ASPxHtmlEditor
             StatusBar = new HtmlEditorStatusBarStyle();
         }
 
-        public HtmlEditorStatusBarStyle StatusBar { get; private set; }
+        public HtmlEditorStatusBarStyle StatusBar { get; }
     }
 
     public class HtmlEditorStatusBarStyle
@@ -117,7 +117,7 @@ namespace DevExpress.Web.ASPxHtmlEditor
 
         public Unit TabSpacing { get; set; }
 
-        public Paddings Paddings { get; private set; }
+        public Paddings Paddings { get; }
     }
 
     public class HtmlEditorFileManagerImages : ImagesBase
@@ -127,7 +127,7 @@ namespace DevExpress.Web.ASPxHtmlEditor
             FolderContainerNodeLoadingPanel = new ImageProperties();
         }
 
-        public ImageProperties FolderContainerNodeLoadingPanel { get; private set; }
+        public ImageProperties FolderContainerNodeLoadingPanel { get; }
     }
 
     public class HtmlEditorStyles : StylesBase
@@ -137,7 +137,7 @@ namespace DevExpress.Web.ASPxHtmlEditor
             ViewArea = new HtmlEditorViewAreaStyle();
         }
 
-        public HtmlEditorViewAreaStyle ViewArea { get; private set; }
+        public HtmlEditorViewAreaStyle ViewArea { get; }
     }
 
     public class HtmlEditorViewAreaStyle
@@ -147,6 +147,6 @@ namespace DevExpress.Web.ASPxHtmlEditor
             Border = new Border();
         }
 
-        public Border Border { get; private set; }
+        public Border Border { get; }
     }
 }

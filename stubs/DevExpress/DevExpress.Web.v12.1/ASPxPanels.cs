@@ -31,9 +31,9 @@ namespace DevExpress.Web.ASPxRoundPanel
 
         public string HeaderText { get; set; }
 
-        public ImageProperties HeaderImage { get; private set; }
+        public ImageProperties HeaderImage { get; }
 
-        public TableItemStyle HeaderStyle { get; private set; }
+        public TableItemStyle HeaderStyle { get; }
 
         public bool ShowDefaultImages { get; set; }
 

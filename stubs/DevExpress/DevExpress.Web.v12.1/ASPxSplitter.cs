@@ -15,7 +15,7 @@ namespace DevExpress.Web.ASPxSplitter
             Panes = new SplitterPaneCollection(this);
         }
 
-        public SplitterPaneCollection Panes { get; private set; }
+        public SplitterPaneCollection Panes { get; }
     }
 
     public class SplitterPane

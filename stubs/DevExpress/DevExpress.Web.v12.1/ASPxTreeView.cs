@@ -15,9 +15,9 @@ namespace DevExpress.Web.ASPxTreeView
             Images = new ImagesBase();
         }
 
-        public TreeViewNodeCollection Nodes { get; private set; }
+        public TreeViewNodeCollection Nodes { get; }
 
-        public ImagesBase Images { get; private set; }
+        public ImagesBase Images { get; }
 
         public StylesBase Styles
         {
@@ -77,7 +77,7 @@ namespace DevExpress.Web.ASPxTreeView
 
         public string NavigateUrl { get; set; }
 
-        public TreeViewNodeCollection Nodes { get; private set; }
+        public TreeViewNodeCollection Nodes { get; }
     }
 
     public class TreeViewNodeCollection : Collection<TreeViewNode>

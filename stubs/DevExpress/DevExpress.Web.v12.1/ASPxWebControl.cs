@@ -73,6 +73,14 @@ namespace DevExpress.Web.ASPxClasses
         Edge
     }
 
+    /// <summary>How a control writes its HTML; every mode writes the same HTML here.</summary>
+    public enum ControlRenderMode
+    {
+        Classic,
+        Lightweight,
+        PlainText
+    }
+
     public class Border
     {
         public Unit BorderWidth { get; set; }
@@ -123,7 +131,7 @@ namespace DevExpress.Web.ASPxClasses
 
         public string SpriteCssFilePath { get; set; }
 
-        public ImageProperties LoadingPanel { get; private set; }
+        public ImageProperties LoadingPanel { get; }
     }
 
     public class CallbackEventArgsBase : EventArgs
@@ -133,7 +141,7 @@ namespace DevExpress.Web.ASPxClasses
             Parameter = parameter;
         }
 
-        public string Parameter { get; private set; }
+        public string Parameter { get; }
     }
 
     public delegate void CallbackEventHandlerBase(object sender, CallbackEventArgsBase e);

@@ -1,5 +1,5 @@
-// Stand-in for DevExpress namespaces that part 008 names in using directives only: not the real product. Each holds one
-// empty internal type, so that the directive resolves; nothing of theirs is called.
+// Stand-in for DevExpress namespaces that parts 008 and 013 name in using directives only: not the real product. Each
+// holds one empty internal type, so that the directive resolves; nothing of theirs is called.
 namespace DevExpress.Data.Linq.Helpers
 {
     internal static class NamespaceAnchor
@@ -22,6 +22,20 @@ namespace DevExpress.Web.ASPxGridView.Export
 }
 
 namespace DevExpress.Web.ASPxPopupControl
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace DevExpress.Web.ASPxDataView
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace DevExpress.Web.ASPxGridView.Rendering
 {
     internal static class NamespaceAnchor
     {

@@ -49,6 +49,19 @@ namespace DevExpress.Web.ASPxClasses.Internal
             }
         }
 
+        /// <summary>A startup script that also reaches the page in an UpdatePanel's partial update.</summary>
+        public static void RegisterStartupScript(Control control, string script)
+        {
+            if (ScriptManager.GetCurrent(control.Page) != null)
+            {
+                ScriptManager.RegisterStartupScript(control, control.GetType(), control.UniqueID, script, true);
+            }
+            else
+            {
+                control.Page.ClientScript.RegisterStartupScript(control.GetType(), control.UniqueID, script, true);
+            }
+        }
+
         /// <summary>The JavaScript string literal of a value (single-quoted).</summary>
         public static string Quote(string value)
         {

@@ -1,5 +1,5 @@
 // Stand-in for DevExpress's grid data layer (DevExpress.Web.Data): not the real product. It holds the rows of the data
-// source a grid is bound to, reads their fields and counts their pages.
+// source a grid is bound to, reads their fields (a missing field or DBNull reads as null) and counts their pages.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -40,7 +40,14 @@ namespace DevExpress.Web.Data
         public object GetValue(int index, string fieldName)
         {
             object row = GetRow(index);
-            return row == null || string.IsNullOrEmpty(fieldName) ? null : DataBinder.Eval(row, fieldName);
+            if (row == null || string.IsNullOrEmpty(fieldName))
+            {
+                return null;
+            }
+
+            PropertyDescriptor property = TypeDescriptor.GetProperties(row).Find(fieldName, true);
+            object value = property != null ? property.GetValue(row) : fieldName.IndexOf('.') >= 0 ? DataBinder.Eval(row, fieldName) : null;
+            return value is DBNull ? null : value;
         }
 
         public PropertyDescriptorCollection GetFields()

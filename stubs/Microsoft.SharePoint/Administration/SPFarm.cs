@@ -71,7 +71,7 @@ namespace Microsoft.SharePoint.Administration
         {
             lock (FarmData.Current.SyncRoot)
             {
-                return FarmData.Current.WebApplication.Id == id ? new SPWebApplication(FarmData.Current.WebApplication) : FarmData.Current.PersistedObjects.Cast<SPPersistedObject>().FirstOrDefault(o => o.Id == id);
+                return FarmData.Current.WebApplication.Id == id ? new SPWebApplication(FarmData.Current.WebApplication) : FarmData.Current.AdminWebApplication.Id == id ? SPAdministrationWebApplication.Local : FarmData.Current.PersistedObjects.Cast<SPPersistedObject>().FirstOrDefault(o => o.Id == id);
             }
         }
 
@@ -81,9 +81,54 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>The farm's one server: this machine.</summary>
-        public ReadOnlyCollection<SPServer> Servers
+        public SPServerCollection Servers
         {
-            get { return new ReadOnlyCollection<SPServer>(new[] { SPServer.Local }); }
+            get { return new SPServerCollection(); }
+        }
+    }
+
+    public class SPServerCollection : ReadOnlyCollection<SPServer>
+    {
+        internal SPServerCollection()
+            : base(new[] { SPServer.Local })
+        {
+        }
+
+        /// <summary>The server of the name, or null.</summary>
+        public SPServer this[string name]
+        {
+            get { return this.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)); }
+        }
+    }
+
+    /// <summary>The web applications of the content service (the farm's one web application) or of the administration service (Central Administration's).</summary>
+    public class SPWebApplicationCollection : IEnumerable<SPWebApplication>
+    {
+        private readonly bool administration;
+
+        internal SPWebApplicationCollection(bool administration)
+        {
+            this.administration = administration;
+        }
+
+        public int Count
+        {
+            get { return 1; }
+        }
+
+        public SPWebApplication this[Guid id]
+        {
+            get { return this.FirstOrDefault(w => w.Id == id); }
+        }
+
+        public IEnumerator<SPWebApplication> GetEnumerator()
+        {
+            yield return administration ? SPAdministrationWebApplication.Local : new SPWebApplication(FarmData.Current.WebApplication);
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 
@@ -174,7 +219,7 @@ namespace Microsoft.SharePoint.Administration
     public class SPAdministrationWebApplication : SPWebApplication
     {
         private SPAdministrationWebApplication()
-            : base(FarmData.Current.WebApplication)
+            : base(FarmData.Current.AdminWebApplication)
         {
         }
 
@@ -201,6 +246,11 @@ namespace Microsoft.SharePoint.Administration
         public string Name
         {
             get { return Environment.MachineName; }
+        }
+
+        public string DisplayName
+        {
+            get { return Name; }
         }
 
         public SPObjectStatus Status
@@ -267,14 +317,23 @@ namespace Microsoft.SharePoint.Administration
     {
         private Collection<SPWebConfigModification> webConfigModifications;
 
-        private SPWebService()
+        private readonly bool administration;
+
+        private SPWebService(bool administration = false)
             : base(FarmData.Current.ContentServiceId)
         {
+            this.administration = administration;
         }
 
         public static SPWebService ContentService
         {
             get { return new SPWebService(); }
+        }
+
+        /// <summary>The service of Central Administration's web application.</summary>
+        public static SPWebService AdministrationService
+        {
+            get { return new SPWebService(true); }
         }
 
         /// <summary>Writes the web applications' modifications into their web.config, as SharePoint's web.config job does.</summary>
@@ -315,9 +374,9 @@ namespace Microsoft.SharePoint.Administration
             get { return new SPFeatureCollection(FarmData.Current.FarmFeatures, SPFeatureScope.Farm, this); }
         }
 
-        public IEnumerable<SPWebApplication> WebApplications
+        public SPWebApplicationCollection WebApplications
         {
-            get { yield return new SPWebApplication(FarmData.Current.WebApplication); }
+            get { return new SPWebApplicationCollection(administration); }
         }
     }
 
@@ -384,6 +443,11 @@ namespace Microsoft.SharePoint.Administration
             get { return Data.OutboundMailSenderAddress; }
         }
 
+        public string OutboundMailReplyToAddress
+        {
+            get { return Data.OutboundMailSenderAddress; }
+        }
+
         /// <summary>The outgoing e-mail server: set where the web application has a sender address.</summary>
         public SPOutboundMailServiceInstance OutboundMailServiceInstance
         {
@@ -393,6 +457,23 @@ namespace Microsoft.SharePoint.Administration
         public SPJobDefinitionCollection JobDefinitions
         {
             get { return new SPJobDefinitionCollection(Data.Id); }
+        }
+
+        /// <summary>The web application's jobs the timer is running now.</summary>
+        public SPRunningJobCollection RunningJobs
+        {
+            get { return new SPRunningJobCollection(Data.Id); }
+        }
+
+        /// <summary>The web application's property bag; Update saves it with the farm.</summary>
+        public System.Collections.Hashtable Properties
+        {
+            get { return Data.Properties; }
+        }
+
+        public SPWebService WebService
+        {
+            get { return IsAdministrationWebApplication ? SPWebService.AdministrationService : SPWebService.ContentService; }
         }
 
         public Uri GetResponseUri(SPUrlZone zone)
@@ -458,7 +539,8 @@ namespace Microsoft.SharePoint.Administration
 
         /// <summary>
         /// The site collection whose URL is the longest prefix of the given URL, or null; the URL must be absolute and
-        /// name this machine (localhost, 127.0.0.1 or its name, any port), which the one web application answers to.
+        /// name this machine (localhost, 127.0.0.1 or its name, any port), which the one web application answers to;
+        /// Central Administration's pages (/_admin/) are its site's.
         /// </summary>
         internal static SiteData FindSite(string url)
         {
@@ -469,6 +551,11 @@ namespace Microsoft.SharePoint.Administration
             }
 
             string path = ServerRelativePath(url);
+            if (IsUnder(path, "/_admin"))
+            {
+                return FarmData.Current.AdminWebApplication.Sites.FirstOrDefault();
+            }
+
             return FarmData.Current.WebApplication.Sites
                 .Where(s => IsUnder(path, s.ServerRelativeUrl))
                 .OrderByDescending(s => s.ServerRelativeUrl.Length)

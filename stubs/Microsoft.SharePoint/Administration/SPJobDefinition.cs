@@ -54,6 +54,49 @@ namespace Microsoft.SharePoint.Administration
 
         public SPSchedule Schedule { get; set; }
 
+        public virtual string DisplayName
+        {
+            get { return Name; }
+        }
+
+        public virtual string Description
+        {
+            get { return string.Empty; }
+        }
+
+        /// <summary>The job's own settings; Update saves them.</summary>
+        public System.Collections.Hashtable Properties { get; private set; } = new System.Collections.Hashtable();
+
+        /// <summary>A disabled job does not run on its schedule; Update saves it.</summary>
+        public bool IsDisabled { get; set; }
+
+        /// <summary>Saves the job and has the timer run it at its next pass, whatever its schedule.</summary>
+        public void RunNow()
+        {
+            Update();
+            lock (FarmData.Current.SyncRoot)
+            {
+                JobData data = FarmData.Current.Jobs.FirstOrDefault(j => j.Id == Id);
+                if (data != null)
+                {
+                    data.RunNow = true;
+                }
+            }
+        }
+
+        /// <summary>Records how far the running job is (percent).</summary>
+        public void UpdateProgress(int percentage)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                JobData data = FarmData.Current.Jobs.FirstOrDefault(j => j.Id == Id);
+                if (data != null)
+                {
+                    data.Progress = percentage;
+                }
+            }
+        }
+
         public string TypeName
         {
             get { return GetType().FullName; }
@@ -85,6 +128,8 @@ namespace Microsoft.SharePoint.Administration
                 data.Name = Name;
                 data.LockType = LockType;
                 data.Schedule = Schedule;
+                data.Properties = new System.Collections.Hashtable(Properties);
+                data.IsDisabled = IsDisabled;
             }
         }
 
@@ -102,20 +147,26 @@ namespace Microsoft.SharePoint.Administration
             SPJobDefinition job = (SPJobDefinition)Activator.CreateInstance(Type.GetType(data.Type, true), true);
             job.Id = data.Id;
             job.Name = data.Name;
-            job.Parent = data.ParentId == FarmData.Current.WebApplication.Id ? (object)new SPWebApplication(FarmData.Current.WebApplication) : SPWebService.ContentService;
+            job.Parent = data.ParentId == FarmData.Current.WebApplication.Id ? new SPWebApplication(FarmData.Current.WebApplication) : data.ParentId == FarmData.Current.AdminWebApplication.Id ? SPAdministrationWebApplication.Local : (object)SPWebService.ContentService;
             job.LockType = data.LockType;
             job.Schedule = data.Schedule;
             job.LastRunTime = data.LastRun;
+            job.Properties = new System.Collections.Hashtable(data.Properties);
+            job.IsDisabled = data.IsDisabled;
             return job;
         }
 
-        /// <summary>Whether the job is due now by its schedule.</summary>
+        /// <summary>Whether the job is due now: asked to run now, or enabled and due by its schedule.</summary>
         internal bool IsDue(DateTime now)
         {
-            return Schedule != null && Schedule.IsDue(now, LastRunTime);
+            lock (FarmData.Current.SyncRoot)
+            {
+                JobData data = FarmData.Current.Jobs.FirstOrDefault(j => j.Id == Id);
+                return (data != null && data.RunNow) || (!IsDisabled && Schedule != null && Schedule.IsDue(now, LastRunTime));
+            }
         }
 
-        /// <summary>Records that the timer ran the job.</summary>
+        /// <summary>Records that the timer runs the job (it is running until Finished).</summary>
         internal void Ran(DateTime time)
         {
             lock (FarmData.Current.SyncRoot)
@@ -124,6 +175,21 @@ namespace Microsoft.SharePoint.Administration
                 if (data != null)
                 {
                     data.LastRun = time;
+                    data.RunNow = false;
+                    data.Running = time;
+                }
+            }
+        }
+
+        /// <summary>Records that the job's run ended.</summary>
+        internal void Finished()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                JobData data = FarmData.Current.Jobs.FirstOrDefault(j => j.Id == Id);
+                if (data != null)
+                {
+                    data.Running = DateTime.MinValue;
                 }
             }
         }
@@ -154,23 +220,45 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPRunningJob
     {
-        private SPRunningJob()
+        internal SPRunningJob(JobData data)
         {
+            JobDefinitionId = data.Id;
+            JobDefinition = SPJobDefinition.Load(data);
+            StartTime = data.Running.ToUniversalTime();
+            PercentageDone = data.Progress;
         }
 
         public Guid JobDefinitionId { get; private set; }
+
+        public SPJobDefinition JobDefinition { get; private set; }
+
+        /// <summary>When the run started (UTC).</summary>
+        public DateTime StartTime { get; private set; }
+
+        public int PercentageDone { get; private set; }
     }
 
-    /// <summary>Jobs running now: none, since the host's timer runs each job to its end inside its own verb.</summary>
+    /// <summary>The jobs of a parent the timer is running now.</summary>
     public class SPRunningJobCollection : IEnumerable<SPRunningJob>
     {
+        private readonly Guid parentId;
+
         internal SPRunningJobCollection()
+            : this(Guid.Empty)
         {
+        }
+
+        internal SPRunningJobCollection(Guid parentId)
+        {
+            this.parentId = parentId;
         }
 
         public IEnumerator<SPRunningJob> GetEnumerator()
         {
-            return Enumerable.Empty<SPRunningJob>().GetEnumerator();
+            lock (FarmData.Current.SyncRoot)
+            {
+                return FarmData.Current.Jobs.Where(j => j.ParentId == parentId && j.Running != DateTime.MinValue).ToList().Select(j => new SPRunningJob(j)).GetEnumerator();
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -197,15 +285,126 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    /// <summary>Once a day, from the begin hour on.</summary>
+    /// <summary>Once a day, from the begin time on.</summary>
     [Serializable]
     public class SPDailySchedule : SPSchedule
     {
         public int BeginHour { get; set; }
 
+        public int BeginMinute { get; set; }
+
+        public int BeginSecond { get; set; }
+
+        public int EndHour { get; set; }
+
+        public int EndMinute { get; set; }
+
+        public int EndSecond { get; set; }
+
+        /// <summary>Due when the job has not run since the day's start time last came (the timer catches up a missed run).</summary>
         internal override bool IsDue(DateTime now, DateTime lastRun)
         {
-            return lastRun.Date < now.Date && now.Hour >= BeginHour;
+            DateTime begin = now.Date.Add(new TimeSpan(BeginHour, BeginMinute, BeginSecond));
+            return lastRun < (begin > now ? begin.AddDays(-1) : begin);
+        }
+    }
+
+    /// <summary>Every Interval minutes.</summary>
+    [Serializable]
+    public class SPMinuteSchedule : SPSchedule
+    {
+        public int Interval { get; set; }
+
+        public int BeginSecond { get; set; }
+
+        public int EndSecond { get; set; }
+
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            return now - lastRun >= TimeSpan.FromMinutes(Math.Max(1, Interval));
+        }
+
+        public override string ToString()
+        {
+            return string.Format("every {0} minutes", Interval);
+        }
+    }
+
+    /// <summary>Once an hour, from the begin minute on.</summary>
+    [Serializable]
+    public class SPHourlySchedule : SPSchedule
+    {
+        public int BeginMinute { get; set; }
+
+        public int EndMinute { get; set; }
+
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            return (lastRun.Date < now.Date || lastRun.Hour < now.Hour) && now.Minute >= BeginMinute;
+        }
+    }
+
+    /// <summary>Once a week, from the begin day and time on.</summary>
+    [Serializable]
+    public class SPWeeklySchedule : SPSchedule
+    {
+        public DayOfWeek BeginDayOfWeek { get; set; }
+
+        public int BeginHour { get; set; }
+
+        public int BeginMinute { get; set; }
+
+        public int BeginSecond { get; set; }
+
+        public DayOfWeek EndDayOfWeek { get; set; }
+
+        public int EndHour { get; set; }
+
+        public int EndMinute { get; set; }
+
+        public int EndSecond { get; set; }
+
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            DateTime begin = now.Date.AddDays(-(((int)now.DayOfWeek - (int)BeginDayOfWeek + 7) % 7)).Add(new TimeSpan(BeginHour, BeginMinute, BeginSecond));
+            return begin <= now && lastRun < begin;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("weekly on {0} at {1:00}:{2:00} ", BeginDayOfWeek, BeginHour, BeginMinute);
+        }
+    }
+
+    /// <summary>Once a month, on the begin day.</summary>
+    [Serializable]
+    public class SPMonthlySchedule : SPSchedule
+    {
+        public int BeginDay { get; set; }
+
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            return (lastRun.Year < now.Year || lastRun.Month < now.Month) && now.Day >= BeginDay;
+        }
+    }
+
+    /// <summary>Once a month, on a week day.</summary>
+    [Serializable]
+    public class SPMonthlyByDaySchedule : SPSchedule
+    {
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            return lastRun.Year < now.Year || lastRun.Month < now.Month;
+        }
+    }
+
+    /// <summary>Once a year.</summary>
+    [Serializable]
+    public class SPYearlySchedule : SPSchedule
+    {
+        internal override bool IsDue(DateTime now, DateTime lastRun)
+        {
+            return lastRun.Year < now.Year;
         }
     }
 }

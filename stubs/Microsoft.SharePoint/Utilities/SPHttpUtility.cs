@@ -32,6 +32,11 @@ namespace Microsoft.SharePoint.Utilities
             return maxLength >= 0 && text.Length > maxLength ? text.Substring(0, maxLength) : text;
         }
 
+        public static string UrlKeyValueDecode(string keyOrValueToDecode)
+        {
+            return Uri.UnescapeDataString(keyOrValueToDecode ?? string.Empty);
+        }
+
         /// <summary>Encodes a text for a string literal of a script.</summary>
         public static string EcmaScriptStringLiteralEncode(string scriptLiteralToEncode)
         {

@@ -60,6 +60,17 @@ namespace Microsoft.SharePoint.Utilities
             return WebUrl.Contains("://") ? WebUrl : Administration.SPWebApplication.PublicUrl.TrimEnd('/') + "/" + WebUrl.TrimStart('/');
         }
 
+        public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtValue)
+        {
+            return dtValue.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Whether the farm has an outgoing e-mail server: the web application has a sender address.</summary>
+        public static bool IsEmailServerSet(SPWeb web)
+        {
+            return web.Site.WebApplication.OutboundMailServiceInstance != null;
+        }
+
         public static string ConcatUrls(string firstPart, string secondPart)
         {
             return firstPart.TrimEnd('/') + "/" + secondPart.TrimStart('/');

@@ -20,6 +20,11 @@ namespace Microsoft.SharePoint.WebControls
 
     public class ScriptLink : Control
     {
+        /// <summary>Adds the script of the layouts folder (a path under /_layouts/15/) to the page.</summary>
+        public static void Register(Page page, string name, bool localizable, bool defer)
+        {
+            page.ClientScript.RegisterClientScriptInclude(typeof(ScriptLink), name, "/_layouts/15/" + name);
+        }
     }
 
     public class InputFormTextBox : TextBox

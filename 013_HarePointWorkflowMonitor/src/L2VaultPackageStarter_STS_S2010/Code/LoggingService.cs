@@ -81,7 +81,7 @@ namespace HarePoint.WorkflowMonitor
             date += dt.Month;
             date += '.';
             date += dt.Year;
-            string nameFile = Globals.pathLogDirectory + @"\" + "WorkflowMonitorLog" + '-' + date + ".txt";
+            string nameFile = Globals.pathLogDirectory + "/" + "WorkflowMonitorLog" + '-' + date + ".txt";
             if (!Directory.Exists(Globals.pathLogDirectory))
                 Directory.CreateDirectory(Globals.pathLogDirectory);
             if (!File.Exists(nameFile))

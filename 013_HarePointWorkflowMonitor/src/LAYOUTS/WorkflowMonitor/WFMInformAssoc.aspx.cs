@@ -17,7 +17,6 @@ using DevExpress.Data;
 using DevExpress.XtraCharts.Native;
 using System.ComponentModel;
 using DevExpress.Utils;
-using Microsoft.SharePoint.ApplicationPages;
 
 namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
 {

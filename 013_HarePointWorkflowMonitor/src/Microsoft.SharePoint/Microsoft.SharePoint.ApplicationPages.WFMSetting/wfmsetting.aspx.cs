@@ -15,13 +15,13 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint
     using System.Xml.Linq;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
-    using Microsoft.SharePoint.Navigation;
     using Microsoft.SharePoint.Security;
     using Microsoft.SharePoint.Utilities;
     using Microsoft.SharePoint.WebControls;
     using Microsoft.SharePoint.WebPartPages;
     using global::HarePoint.WorkflowMonitor.LicensingWFM;
     using global::HarePoint.WorkflowMonitor.Actions;
+    using PropertyCollection = global::HarePoint.WorkflowMonitor.PropertyCollection;
 
     /// <summary>
     /// A page to view and adjust the settings for managing and deploying the workflow monitor.

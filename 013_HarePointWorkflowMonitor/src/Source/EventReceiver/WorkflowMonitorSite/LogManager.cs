@@ -92,10 +92,10 @@ namespace HarePoint.WorkflowMonitor
                 List<SPWorkflow> lWorkflowCollectionWeb, lWorkflowCollectionList;
                 foreach (SPList oneList in currWeb.Lists)
                 {
-                    lWorkflowCollectionWeb = new List<SPWorkflow>();
+                    lWorkflowCollectionWeb = new List<SPWorkflow>(new SPWorkflowCollection(oneList));
                     ObrWFList(currWeb, dic, lWorkflowCollectionWeb);
                 }
-                lWorkflowCollectionList = new List<SPWorkflow>();
+                lWorkflowCollectionList = new List<SPWorkflow>(new SPWorkflowCollection(currWeb));
                 
                 ObrWFList(currWeb, dic, lWorkflowCollectionList);
             }

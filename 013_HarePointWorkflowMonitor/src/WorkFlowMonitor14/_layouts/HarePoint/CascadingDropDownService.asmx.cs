@@ -17,7 +17,7 @@ namespace HarePoint.WorkflowMonitor
 	[WebService(Namespace = "http://tempuri.org/harepoint")]
 	[WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
 	[ScriptService]
-	class CascadingDropDownService : System.Web.Services.WebService
+	public class CascadingDropDownService : System.Web.Services.WebService
 	{
 		public CascadingDropDownService()
 		{

@@ -16,7 +16,6 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
     using DevExpress.Web.ASPxGridView;
     using DevExpress.Web.ASPxMenu;
 
-    using HarePoint.WorkflowMonitor.Controls;
 
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
@@ -25,8 +24,8 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
 
     using Button = System.Web.UI.WebControls.Button;
     using CheckBox = System.Web.UI.WebControls.CheckBox;
+    using PropertyCollection = global::HarePoint.WorkflowMonitor.PropertyCollection;
     using System.Linq;
-    using HarePoint.WorkflowMonitor.Pages;
 
     public class WFMWorkflows : LayoutsPageBase
     {

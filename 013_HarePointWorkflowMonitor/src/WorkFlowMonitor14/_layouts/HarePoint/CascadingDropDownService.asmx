@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="HarePoint.WorkflowMonitor.CascadingDropDownService, HarePoint.WorkflowMonitor" %>

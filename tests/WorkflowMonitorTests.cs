@@ -1,0 +1,305 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using HarePoint.WorkflowMonitor;
+using HarePoint.WorkflowMonitor.LicensingWFM;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Workflow;
+using SPHost;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>
+    /// Part 013: Workflow Monitor's farm feature, statistics jobs, log manager, weekly mail, settings, licence banner and
+    /// ASMX service on Central Administration, through the host.
+    /// </summary>
+    public class WorkflowMonitorTests
+    {
+        private const string Feature = "HarePoint.WorkflowMonitor_WorkflowMonitorActivation";
+        private const string Admin = "/_admin/HarePoint/";
+        private const string Main = "ctl00$PlaceHolderMain$";
+
+        [Fact]
+        public void TheFarmFeatureInstallsActivatesDeactivatesAndUninstalls()
+        {
+            Host host = TestHost.Start();
+
+            Assert.Contains("Operation completed successfully.", host.Execute("stsadm", "-o", "installfeature", "-name", Feature, "-force"));
+            Assert.Contains("HarePointWorkflowMonitorASPxHttpHandlerModule", host.Run(WebConfig));
+            host.Execute("stsadm", "-o", "activatefeature", "-name", Feature);
+            Assert.Equal("HarePoint_WorkflowMonitor_DiagramArchive,HarePoint_WorkflowMonitor_Graph_Daily,HarePoint_WorkflowMonitor_Graph_Hourly,HarePoint_WorkflowMonitor_Graph_Minutely,HarePoint_WorkflowMonitor_Vsos_Log", host.Run(MonitorLists));
+            Assert.Equal("Graph_Daily:off,Graph_Hourly:off,Graph_Minutely:off,Notification:on,Vsos:off", host.Run(Jobs));
+
+            host.Execute("stsadm", "-o", "deactivatefeature", "-name", Feature);
+            Assert.Equal(string.Empty, host.Run(Jobs));
+            Assert.Contains("Graph_Minutely", host.Run(MonitorLists));
+            host.Execute("stsadm", "-o", "activatefeature", "-name", Feature);
+            host.Run(AskToRemoveData);
+            host.Execute("stsadm", "-o", "deactivatefeature", "-name", Feature);
+            Assert.Equal(string.Empty, host.Run(MonitorLists));
+
+            Assert.Contains("Operation completed successfully.", host.Execute("stsadm", "-o", "uninstallfeature", "-name", Feature, "-force"));
+            Assert.DoesNotContain("HarePointWorkflowMonitorASPxHttpHandlerModule", host.Run(WebConfig));
+        }
+
+        [Fact]
+        public void TheMinutelyJobCountsFinishedWorkflowsByStateAndStopsWhenTheTrialHasEnded()
+        {
+            Host host = Monitored();
+            WaitForTheNextMinute();
+
+            Assert.Contains("Ran HarePoint_WorkflowMonitor_Graph_Minutely", host.Execute("timer", "HarePoint_WorkflowMonitor_Graph_Minutely"));
+            Assert.Equal("Approve completed 1 canceled 1 error 1 total 3", host.Run(MinutelyRows));
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Graph_Hourly");
+            Assert.Equal(0, host.Run(HourlyCount));
+
+            host.Run(EndTrial);
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Graph_Minutely");
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Graph_Hourly");
+            string log = host.Run(MonitorLog);
+            Assert.Contains("minutely statistics: HarePoint Workflow Monitor is not licensed, the job did nothing.", log);
+            Assert.DoesNotContain("hourly statistics: HarePoint Workflow Monitor is not licensed", log);
+        }
+
+        [Fact]
+        public void TheLogManagerBuildsTheHistoryFromTheWelcomeDialogAndSwitchesTheJobs()
+        {
+            Host host = Monitored();
+
+            Assert.Contains("Welcome to HarePoint Workflow Monitor.", host.Execute("get", Admin + "WFMLogManager.aspx"));
+            host.Execute("post", Admin + "WFMLogManager.aspx", Main + "OkB=OK");
+            Assert.Equal("Graph_Daily:on,Graph_Hourly:on,Graph_Minutely:on,Notification:on,Vsos:on", host.Run(Jobs));
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
+            string page = host.Execute("get", Admin + "WFMLogManager.aspx");
+            Assert.Contains("1 items were added to HarePoint_WorkflowMonitor_Graph_Minutely.", page);
+            Assert.Contains("1 items were added to HarePoint_WorkflowMonitor_Graph_Daily.", page);
+            Assert.Equal("Approve completed 1 canceled 1 error 1 total 3", host.Run(MinutelyRows));
+
+            host.Execute("post", Admin + "WFMLogManager.aspx", "__EVENTTARGET=" + Main + "StopJobButton");
+            Assert.Equal("Graph_Daily:off,Graph_Hourly:off,Graph_Minutely:off,Notification:on,Vsos:off", host.Run(Jobs));
+        }
+
+        [Fact]
+        public void TheWeeklyJobMailsTheChartOfLastWeek()
+        {
+            string mail = Path.Combine(Path.GetTempPath(), "wfm-mail-" + Guid.NewGuid().ToString("N"));
+            new SmtpServer.SmtpServer(25, mail).Start();
+            Host host = Welcomed(false);
+            host.Execute("get", Admin + "wfmsetting.aspx");
+            host.Execute("post", Admin + "wfmsetting.aspx", "__EVENTTARGET=" + Main + "cmdSave", Main + "txtSendMail=admin@contoso.local, ops@contoso.local");
+
+            Assert.Contains("Ran HarePoint_WorkflowMonitor_Notification", host.Execute("timer", "HarePoint_WorkflowMonitor_Notification"));
+            string message = File.ReadAllText(Directory.GetFiles(mail).Single());
+            DateTime monday = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
+            Assert.Contains("To: admin@contoso.local, ops@contoso.local", message);
+            Assert.Contains(string.Format("Subject: Chart from {0} to {1}", monday.AddDays(-7).ToShortDateString(), monday.ToShortDateString()), message);
+            Assert.Contains("content-disposition: attachment; filename=WeeklyChart.jpeg", message);
+            Assert.Contains("/9j/", message);
+        }
+
+        [Fact]
+        public void TheSettingsPageSumsTheLogsAgainInANewTimeZoneReportsAMistypedKeyAndClearsTheLogs()
+        {
+            Host host = Welcomed(true);
+
+            host.Execute("get", Admin + "wfmsetting.aspx");
+            string page = host.Execute("post", Admin + "wfmsetting.aspx", "__EVENTTARGET=" + Main + "cmdSave", Main + "ddlTimeZone=10", Main + "txtLicenseKeys=WFM-1234-TYPO", Main + "LogLimitMinutly=4000");
+            Assert.Contains("Key WFM-1234-TYPO is invalid.", page);
+            Assert.Contains("<option selected=\"selected\" value=\"10\">", page);
+            Assert.Contains("value=\"4000\"", page);
+            Assert.Contains("Summing the hourly and daily logs again.", host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos") + host.Execute("get", Admin + "WFMLogManager.aspx"));
+            TimeZoneInfo newYork = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
+            Assert.Equal(TimeZoneInfo.ConvertTimeToUtc(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, newYork).Date, newYork).ToString("s"), host.Run(FirstDaily).ToString("s"));
+
+            host.Execute("get", Admin + "wfmsetting.aspx");
+            host.Execute("post", Admin + "wfmsetting.aspx", "__EVENTTARGET=" + Main + "ClearLogsButton");
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
+            Assert.Equal(string.Empty, host.Run(MinutelyRows));
+        }
+
+        [Fact]
+        public void TheExcludedSiteCollectionIsNotCounted()
+        {
+            Host host = Welcomed(false);
+            host.Execute("get", Admin + "wfmsetting.aspx");
+            host.Execute("post", Admin + "wfmsetting.aspx", "__EVENTTARGET=" + Main + "cmdSave", "ctl00_PlaceHolderMain_TreeView1_cs_0", "ctl00_PlaceHolderMain_TreeView1_cs_0_0", "ctl00_PlaceHolderMain_TreeView1_cs_0_0_0");
+            host.Execute("get", Admin + "WFMLogManager.aspx");
+            host.Execute("post", Admin + "WFMLogManager.aspx", "__EVENTTARGET=" + Main + "Button1");
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
+
+            Assert.Equal(string.Empty, host.Run(MinutelyRows));
+        }
+
+        [Fact]
+        public void TheBannerShowsTheTrialAndThenTheViolationThatLocksTheLicensedSettings()
+        {
+            Host host = Welcomed(false);
+
+            Assert.Contains("HarePoint Workflow Monitor trial version: 30 days left.", host.Execute("get", Admin + "WFMLogManager.aspx"));
+            host.Run(EndTrial);
+            string page = host.Execute("get", Admin + "wfmsetting.aspx");
+            Assert.Contains("HarePoint Workflow Monitor is not licensed.", page);
+            Assert.Contains("The trial period has expired.", page);
+            Assert.Contains("id=\"ctl00_PlaceHolderMain_ddlTimeZone\" class=\"aspNetDisabled\"", page);
+        }
+
+        [Fact]
+        public void TheCascadingLookupsAnswerWithTheFarmsWebApplicationsAndSites()
+        {
+            Host host = Monitored();
+            const string Service = "/_layouts/15/HarePoint/CascadingDropDownService.asmx/";
+
+            string webApps = host.Execute("post", Service + "GetAllWebApp", "knownCategoryValues=", "category=WebApp");
+            Assert.Contains("<name>SharePoint - localhost</name>", webApps);
+            Assert.Contains("<name>SharePoint Central Administration v4</name>", webApps);
+            string content = host.Run(ContentWebApplication);
+            Assert.Contains("<name>http://localhost</name>", host.Execute("post", Service + "GetAllSiteCol", "knownCategoryValues=WebApp:" + content + ";", "category=SiteCol"));
+            Assert.Contains("xsi:nil=\"true\"", host.Execute("post", Service + "GetWFL", "knownCategoryValues=WebApp:" + content + ";", "category=WFL"));
+            Assert.Contains("<name>List workflow</name>", host.Execute("post", Service + "GetWFL", "knownCategoryValues=WebApp:" + content + ";Web:" + content + ";", "category=WFL"));
+            Assert.Contains("System.FormatException", host.Execute("post", Service + "GetAllSiteCol", "knownCategoryValues=WebApp:none;", "category=SiteCol"));
+        }
+
+        [Fact]
+        public void ALicenceIsATrialOfThirtyDaysThatAMistypedKeyShowsAsAViolation()
+        {
+            LicenseInfo fresh = new LicenseInfo(new string[0], DateTime.Now.AddDays(-10), new string[0]);
+            Assert.Equal(20, fresh.TrialDaysLeft);
+            Assert.True(fresh.Licensed);
+            Assert.Equal(LicenseSummary.Trial, fresh.LicenseSummary);
+
+            LicenseInfo mistyped = new LicenseInfo(new[] { "WFM-1234-TYPO" }, DateTime.Now.AddDays(-10), new string[0]);
+            Assert.Empty(mistyped.Keys);
+            Assert.Equal(LicenseType.People, mistyped.LicenseType);
+            Assert.True(mistyped.Licensed);
+            Assert.Equal(LicenseSummary.Violation, mistyped.LicenseSummary);
+
+            LicenseInfo expired = new LicenseInfo(new string[0], DateTime.Now.AddDays(-31), new string[0]);
+            Assert.False(expired.Licensed);
+            Assert.Equal(LicenseSummary.Violation, expired.LicenseSummary);
+        }
+
+        /// <summary>
+        /// A farm with the product installed and activated, and on the site three workflows of one association that ended
+        /// in one minute: completed (its task done), cancelled, and faulting (its task list deleted).
+        /// </summary>
+        private static Host Monitored()
+        {
+            Host host = TestHost.Start();
+            host.Execute("user", "CONTOSO\\admin");
+            host.Execute("stsadm", "-o", "installfeature", "-name", Feature, "-force");
+            host.Execute("stsadm", "-o", "activatefeature", "-name", Feature);
+            host.Execute("stsadm", "-o", "addsolution", "-filename", "HarePoint.workflowmonitor.wsp");
+            host.Execute("stsadm", "-o", "deploysolution", "-name", "HarePoint.workflowmonitor.wsp");
+            host.Execute("stsadm", "-o", "activatefeature", "-name", "Workflows", "-url", "http://localhost/");
+            host.Execute("list", "add", "Docs");
+            host.Execute("item", "add", "Docs", "Title=One");
+            host.Execute("item", "add", "Docs", "Title=Two");
+            host.Execute("item", "add", "Docs", "Title=Three");
+            Assert.Contains("workflow association Approve", host.Execute("workflow", "add", "Docs", "Approval - SharePoint 2010", "Approve"));
+            if (DateTime.UtcNow.Second > 40)
+            {
+                WaitForTheNextMinute();
+            }
+
+            host.Execute("workflow", "start", "Docs", "1", "Approve");
+            host.Execute("item", "update", "Tasks", "1", "Status=Completed");
+            host.Execute("workflow", "start", "Docs", "2", "Approve");
+            host.Run(CancelRunning);
+            host.Run(DeleteTasks);
+            Assert.Contains("Faulting", host.Execute("workflow", "start", "Docs", "3", "Approve"));
+            return host;
+        }
+
+        /// <summary>The monitored farm after the first page's welcome dialog, building the log history or not.</summary>
+        private static Host Welcomed(bool buildTheHistory)
+        {
+            Host host = Monitored();
+            host.Execute("get", Admin + "WFMLogManager.aspx");
+            host.Execute("post", Admin + "WFMLogManager.aspx", Main + "RadioButtonList1=" + (buildTheHistory ? "Build the log history now" : "Later"), Main + "RadioButtonList2=Later", Main + "OkB=OK");
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
+            return host;
+        }
+
+        private static void WaitForTheNextMinute()
+        {
+            Thread.Sleep(TimeSpan.FromSeconds(61 - DateTime.UtcNow.Second));
+        }
+
+        private static string WebConfig()
+        {
+            return File.ReadAllText(Path.Combine(HttpRuntime.AppDomainAppPath, "web.config"));
+        }
+
+        private static string MonitorLists()
+        {
+            return string.Join(",", SPAdministrationWebApplication.Local.Sites[0].RootWeb.Lists.Cast<SPList>().Select(l => l.Title).Where(t => t.StartsWith("HarePoint_WorkflowMonitor_")).OrderBy(t => t));
+        }
+
+        private static string Jobs()
+        {
+            return string.Join(",", SPAdministrationWebApplication.Local.JobDefinitions.Where(j => j.Name.StartsWith("HarePoint_WorkflowMonitor_")).Select(j => j.Name.Substring("HarePoint_WorkflowMonitor_".Length) + (j.IsDisabled ? ":off" : ":on")).OrderBy(j => j));
+        }
+
+        private static string AskToRemoveData()
+        {
+            SPFarm.Local.Properties["harepoint_installer_removedata_HWM"] = "remove";
+            SPFarm.Local.Update();
+            return null;
+        }
+
+        private static string MinutelyRows()
+        {
+            return string.Join(";", Log("HarePoint_WorkflowMonitor_Graph_Minutely").Items.Cast<SPListItem>().Select(i => string.Format("{0} completed {1} canceled {2} error {3} total {4}", i["WFName"], i["Completed"], i["Canceled"], i["ErrorOccurred"], i["Total"])));
+        }
+
+        private static int HourlyCount()
+        {
+            return Log("HarePoint_WorkflowMonitor_Graph_Hourly").ItemCount;
+        }
+
+        private static DateTime FirstDaily()
+        {
+            return (DateTime)Log("HarePoint_WorkflowMonitor_Graph_Daily").Items[0]["Time"];
+        }
+
+        private static SPList Log(string title)
+        {
+            return SPAdministrationWebApplication.Local.Sites[0].RootWeb.Lists[title];
+        }
+
+        private static string MonitorLog()
+        {
+            return string.Concat(Directory.GetFiles(Path.Combine(HttpRuntime.AppDomainAppPath, "LOGS"), "WorkflowMonitorLog-*.txt", SearchOption.AllDirectories).Select(File.ReadAllText));
+        }
+
+        private static string EndTrial()
+        {
+            PropertyCollectionConst settings = new PropertyCollectionConst().GetSaveProperty();
+            settings.Licensing = new LicenseInfo(new string[0], DateTime.Now.AddDays(-31), new string[0]);
+            settings.UpdateProperty();
+            return null;
+        }
+
+        private static string CancelRunning()
+        {
+            SPWeb web = new SPSite("http://localhost/").RootWeb;
+            SPWorkflowManager.CancelWorkflow(new SPWorkflowCollection(web.Lists["Docs"]).Cast<SPWorkflow>().Single(w => w.InternalState == SPWorkflowState.Running));
+            return null;
+        }
+
+        private static string DeleteTasks()
+        {
+            new SPSite("http://localhost/").RootWeb.Lists["Tasks"].Delete();
+            return null;
+        }
+
+        private static string ContentWebApplication()
+        {
+            return SPWebService.ContentService.WebApplications.First().Id.ToString();
+        }
+    }
+}

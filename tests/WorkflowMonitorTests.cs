@@ -148,6 +148,122 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void TheStatisticsChartPlotsTheLogsOfTheChosenWebApplication()
+        {
+            Host empty = Welcomed(false);
+            Assert.Contains("Location: /_admin/HarePoint/WFMChart.aspx?field1=error&field2=NotData", empty.Execute("get", Admin + "WFMChart.aspx"));
+
+            Host host = Welcomed(true);
+            Assert.Contains("src=\"data:image/png;base64,", host.Execute("get", Admin + "WFMChart.aspx"));
+            string chosen = host.Execute("post", Admin + "WFMChart.aspx", Main + "CascadingDropDown1=" + host.Run(AdminWebApplication) + ":::SharePoint Central Administration v4", Main + "ddlPeriodView=Daily", "__EVENTTARGET=" + Main + "bRefresh");
+            Assert.Contains("name=\"" + Main + "localErrorString\" value=\"There is no data for the period.;\"", chosen);
+            chosen = host.Execute("post", Admin + "WFMChart.aspx", Main + "CascadingDropDown1=" + host.Run(ContentWebApplication) + ":::SharePoint - localhost", Main + "ddlPeriodView=Daily", "__EVENTTARGET=" + Main + "bRefresh");
+            Assert.DoesNotContain("There is no data for the period.", chosen);
+            Assert.Contains("Set-Cookie: userFiltersGraph=ddlWebApp=" + host.Run(ContentWebApplication), chosen);
+        }
+
+        [Fact]
+        public void TheActivityBrowserGroupsFiltersAndCancelsAndShowsNothingUnlicensed()
+        {
+            Host host = Running();
+            const string Page = Admin + "WFMActivity.aspx";
+
+            Assert.Contains("<td class=\"ms-vb2\">Running</td><td class=\"ms-vb2\">In Progress</td>", Scan(host, Page));
+            host.Execute("post", Page, "__EVENTTARGET=" + Main + "groupButton");
+            string page = host.Execute("post", Page, Main + "OkB=OK", Main + "ddlLevel1=State");
+            Assert.Contains("State: Completed (Count=1)", page);
+            Assert.Contains("State: Running (Count=2)", page);
+            page = host.Execute("post", Page, "__EVENTTARGET=" + Main + "grid", "__EVENTARGUMENT=HF11|[State] = 'Running'");
+            Assert.DoesNotContain("State: Completed", page);
+            Assert.Contains("State: Running (Count=1)", host.Execute("post", Page, "__EVENTTARGET=" + Main + "menu", "__EVENTARGUMENT=1", Main + "selectedGridIndex=0"));
+            Assert.Equal(1, host.Run(RunningCount));
+
+            host.Run(EndTrial);
+            page = Scan(host, Page);
+            Assert.Contains("HarePoint Workflow Monitor is not licensed.", page);
+            Assert.Contains("No data to display", page);
+        }
+
+        [Fact]
+        public void TheSearchKeepsTheInstancesThatMeetTheConditions()
+        {
+            Host host = Running();
+
+            string page = Scan(host, Admin + "WFMQueryWF.aspx?name=rev&author=adm&state=Runnining");
+            Assert.Contains("Search result: name contains rev, author contains adm, state Runnining", page);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(page, "<td class=\"ms-vb2\">Running</td>").Count);
+            Assert.Contains("No data to display", Scan(host, Admin + "WFMQueryWF.aspx?name=Nothing"));
+        }
+
+        [Fact]
+        public void TheInstancePageShowsTasksAndHistoryAndCancels()
+        {
+            Host host = Running();
+            string page = Admin + "WFMInformWF.aspx?WorkflowInstanceID=" + host.Run(FirstRunning) + "&" + host.Run(SiteAndWeb);
+
+            string shown = host.Execute("get", page);
+            Assert.Contains("StateField\">Running", shown);
+            Assert.Contains("Please approve One", shown);
+            Assert.Contains("WorkflowStarted", shown);
+            Assert.Contains("302 Found", host.Execute("post", page, "__EVENTTARGET=" + Main + "CancelButton"));
+            shown = host.Execute("get", page);
+            Assert.Contains("StateField\">Cancelled", shown);
+            Assert.Contains("WorkflowCancelled", shown);
+            Assert.Equal(1, host.Run(RunningCount));
+            Assert.Contains("Invalid WorkflowInstanceID parameter in URL.", host.Execute("get", Admin + "WFMInformWF.aspx?WorkflowInstanceID=" + Guid.NewGuid() + "&" + host.Run(SiteAndWeb)));
+        }
+
+        [Fact]
+        public void ThePerformanceChartTicksWithNoCountersWhereWmiIsMissingAndSoftwareManagementOpens()
+        {
+            Host host = Welcomed(false);
+            const string Page = Admin + "WFMPerfomanceChart.aspx";
+
+            string shown = host.Execute("get", Page);
+            Assert.Contains("value=\"Workflows Aborted\"", shown);
+            Assert.Contains("\"enabled\":true,\"interval\":5000", shown);
+            string ticked = host.Execute("post", Page, "__EVENTTARGET=" + Main + "timerUpdate");
+            Assert.Contains("Set-Cookie: userFiltersPerfomance=updateTimeSpan=1&durationTimeSpan=1", ticked);
+            Assert.Contains("src=\"data:image/png;base64,", ticked);
+            Assert.Contains("<h1>Software management</h1>", host.Execute("get", Admin + "SoftwareManagement.aspx"));
+        }
+
+        [Fact]
+        public void TheTemplateInventoryCountsAssociationsGroupsAndFiltersByType()
+        {
+            Host host = Welcomed(false);
+            host.Execute("workflow", "add", "-", "Approval - SharePoint 2010", "SiteApprove");
+            const string Page = Admin + "WFMWorkflows.aspx";
+
+            string page = Scan(host, Page);
+            Assert.Contains("<td class=\"ms-vb2\">Approval - SharePoint 2010</td>", page);
+            Assert.Contains("<td class=\"ms-vb2\">2</td>", page);
+            host.Execute("post", Page, "__EVENTTARGET=" + Main + "groupButton");
+            Assert.Contains("Type: Feature (Count=2)", host.Execute("post", Page, Main + "ddlLevel1=Type", Main + "OkB=OK"));
+            host.Execute("post", Page, Main + "filterWFTTypes=List", "__EVENTTARGET=" + Main + "buttonRefresh");
+            host.Execute("post", Page, Main + "HiddenRefreshButton=", Main + "sborId=" + Guid.NewGuid());
+            Assert.Contains("No data to display", host.Execute("post", Page, Main + "HiddenHardRefreshButton="));
+        }
+
+        [Fact]
+        public void TheTemplateAndAssociationPagesShowDetailsAndChangeTheAutoStartAndCleanup()
+        {
+            Host host = Welcomed(false);
+            string template = host.Execute("get", Admin + "WFMInformTemplate.aspx?WorkflowTempID=8ad4d8f0-93a7-4941-9657-cf3706f00409&" + host.Run(SiteAndWeb).Split('&')[0] + "&WebID=" + Guid.Empty);
+            Assert.Contains("descField\">Routes a document for approval.", template);
+            Assert.Matches("<title>\\s*Workflow template\\s*</title>", host.Execute("get", Admin + "WFMInformTemplate.aspx?" + host.Run(SiteAndWeb).Split('&')[0] + "&WorkflowTempID=8ad4d8f0-93a7-4941-9657-cf3706f00409&WebID=" + Guid.Empty));
+
+            string association = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(template, "/_admin/HarePoint/WFMInformAssoc.aspx\\?[^<\"']*WFType=0").Value);
+            Assert.Contains("StartCreateValue\">False", host.Execute("get", association));
+            Assert.Contains("302 Found", host.Execute("post", association, "__EVENTTARGET=" + Main + "startCreateButton"));
+            Assert.Contains("StartCreateValue\">True", host.Execute("get", association));
+            host.Execute("post", association, "__EVENTTARGET=" + Main + "autoCleanupButton");
+            Assert.Contains("302 Found", host.Execute("post", association, "__EVENTTARGET=" + Main + "autoCleanupButton", Main + "autoCleanupDays=14"));
+            Assert.Contains("AutoCleanupValue\">14", host.Execute("get", association));
+            Assert.Matches("<title>\\s*Workflow association\\s*</title>", host.Execute("get", association.Replace("?WorkflowAsscocID=", "?X=")));
+        }
+
+        [Fact]
         public void TheCascadingLookupsAnswerWithTheFarmsWebApplicationsAndSites()
         {
             Host host = Monitored();
@@ -224,6 +340,24 @@ namespace Enterprise.Tests
             return host;
         }
 
+        /// <summary>The welcomed farm with two running workflows of a second association, Review, on items One and Two.</summary>
+        private static Host Running()
+        {
+            Host host = Welcomed(false);
+            host.Execute("workflow", "add", "Docs", "Approval - SharePoint 2010", "Review");
+            host.Execute("workflow", "start", "Docs", "1", "Review");
+            host.Execute("workflow", "start", "Docs", "2", "Review");
+            return host;
+        }
+
+        /// <summary>Opens the page and scans as its script does: the hidden refresh button with a new scan id, then the hard one.</summary>
+        private static string Scan(Host host, string page)
+        {
+            host.Execute("get", page);
+            host.Execute("post", page, Main + "HiddenRefreshButton=", Main + "sborId=" + Guid.NewGuid());
+            return host.Execute("post", page, Main + "HiddenHardRefreshButton=");
+        }
+
         private static void WaitForTheNextMinute()
         {
             Thread.Sleep(TimeSpan.FromSeconds(61 - DateTime.UtcNow.Second));
@@ -291,10 +425,31 @@ namespace Enterprise.Tests
             return null;
         }
 
+        private static int RunningCount()
+        {
+            return new SPWorkflowCollection(new SPSite("http://localhost/").RootWeb.Lists["Docs"]).Cast<SPWorkflow>().Count(w => w.InternalState == SPWorkflowState.Running);
+        }
+
+        private static string FirstRunning()
+        {
+            return new SPWorkflowCollection(new SPSite("http://localhost/").RootWeb.Lists["Docs"]).Cast<SPWorkflow>().First(w => w.InternalState == SPWorkflowState.Running).InstanceId.ToString();
+        }
+
+        private static string SiteAndWeb()
+        {
+            SPSite site = new SPSite("http://localhost/");
+            return string.Format("SiteColID={0}&WebID={1}", site.ID, site.RootWeb.ID);
+        }
+
         private static string DeleteTasks()
         {
             new SPSite("http://localhost/").RootWeb.Lists["Tasks"].Delete();
             return null;
+        }
+
+        private static string AdminWebApplication()
+        {
+            return SPAdministrationWebApplication.Local.Id.ToString();
         }
 
         private static string ContentWebApplication()

@@ -357,6 +357,9 @@ namespace Microsoft.SharePoint
     internal class FeatureData
     {
         public Guid DefinitionId;
+
+        [OptionalField]
+        public DateTime TimeActivated;
     }
 
     [Serializable]

@@ -66,12 +66,21 @@ namespace Microsoft.SharePoint
             Parent = parent;
         }
 
+        internal SPFeature(FeatureData data, SPFeatureDefinition definition, object parent)
+            : this(data.DefinitionId, definition, parent)
+        {
+            TimeActivated = data.TimeActivated;
+        }
+
         public SPFeatureDefinition Definition { get; private set; }
 
         public Guid DefinitionId { get; private set; }
 
         /// <summary>The SPWebService, SPWebApplication, SPSite or SPWeb the feature is activated on.</summary>
         public object Parent { get; private set; }
+
+        /// <summary>When the feature was activated here (UTC).</summary>
+        public DateTime TimeActivated { get; private set; }
 
         /// <summary>The feature's properties (the Properties of its feature.xml).</summary>
         public SPFeaturePropertyCollection Properties
@@ -98,6 +107,11 @@ namespace Microsoft.SharePoint
         internal SPFeaturePropertyCollection()
         {
         }
+    }
+
+    /// <summary>The kind of a feature's Workflow elements (SPFeatureDefinition.HasElementType).</summary>
+    internal class SPWorkflowElement
+    {
     }
 
     /// <summary>The features activated on one farm, web application, site or web.</summary>
@@ -149,7 +163,7 @@ namespace Microsoft.SharePoint
 
                 if (!wasActive)
                 {
-                    features.Add(new FeatureData { DefinitionId = featureId });
+                    features.Add(new FeatureData { DefinitionId = featureId, TimeActivated = DateTime.UtcNow });
                 }
             }
 
@@ -208,7 +222,7 @@ namespace Microsoft.SharePoint
             SPFeatureDefinitionCollection definitions = SPFarm.Local.FeatureDefinitions;
             lock (FarmData.Current.SyncRoot)
             {
-                return features.Select(f => new SPFeature(f.DefinitionId, definitions[f.DefinitionId], parent)).ToList().GetEnumerator();
+                return features.Select(f => new SPFeature(f, definitions[f.DefinitionId], parent)).ToList().GetEnumerator();
             }
         }
 
@@ -267,6 +281,12 @@ namespace Microsoft.SharePoint.Administration
 
         public string RootDirectory { get; private set; }
 
+        /// <summary>Who installed the definition and when (UTC): the setup account, when its feature.xml was written.</summary>
+        internal SPLastUpdateInfo LastUpdateInfo
+        {
+            get { return new SPLastUpdateInfo { User = "SHAREPOINT\\system", Time = File.GetLastWriteTimeUtc(Path.Combine(RootDirectory, "feature.xml")) }; }
+        }
+
         public SPFeaturePropertyCollection Properties
         {
             get
@@ -298,6 +318,12 @@ namespace Microsoft.SharePoint.Administration
                 .ToList());
         }
 
+        /// <summary>Whether the feature's element manifests hold elements of the kind (SPWorkflowElement: Workflow).</summary>
+        internal bool HasElementType(Type elementType)
+        {
+            return Elements(elementType.Name.Substring(2, elementType.Name.Length - "SPElement".Length)).Any();
+        }
+
         /// <summary>The elements of the given kind in the feature's element manifests.</summary>
         internal IEnumerable<XElement> Elements(string name)
         {
@@ -311,6 +337,14 @@ namespace Microsoft.SharePoint.Administration
                 ? null
                 : (SPFeatureReceiver)Activator.CreateInstance(Type.GetType(ReceiverClass + ", " + ReceiverAssembly, true));
         }
+    }
+
+    /// <summary>The last change of a feature definition.</summary>
+    internal class SPLastUpdateInfo
+    {
+        internal string User;
+
+        internal DateTime Time;
     }
 
     public class SPFeatureDefinitionCollection : IEnumerable<SPFeatureDefinition>

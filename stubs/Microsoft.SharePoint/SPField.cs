@@ -19,6 +19,7 @@ namespace Microsoft.SharePoint
         Lookup = 7,
         Boolean = 8,
         Number = 9,
+        Guid = 14,
         Calculated = 17,
         User = 20
     }

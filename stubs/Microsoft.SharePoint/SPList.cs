@@ -531,6 +531,14 @@ namespace Microsoft.SharePoint
                 expected = expected ?? string.Empty;
             }
 
+            Guid stored, wanted;
+            if (field != null && field.Type == SPFieldType.Guid && Guid.TryParse(text, out stored) && Guid.TryParse(expected, out wanted))
+            {
+                // A Guid field's values compare as Guids, with or without braces.
+                value = text = stored.ToString("B");
+                expected = wanted.ToString("B");
+            }
+
             switch (condition.Name.LocalName)
             {
                 case "IsNull":

@@ -355,7 +355,7 @@ namespace SPHost
             {
                 MatchCollection options = Regex.Matches(select.Groups[1].Value, "<option[^>]*>", RegexOptions.IgnoreCase);
                 Match selected = options.Cast<Match>().FirstOrDefault(o => Regex.IsMatch(o.Value, "\\bselected\\b")) ?? options.Cast<Match>().FirstOrDefault();
-                if (selected != null)
+                if (selected != null && Attribute(select.Value, "name") != null)
                 {
                     form[Attribute(select.Value, "name")] = Attribute(selected.Value, "value");
                 }

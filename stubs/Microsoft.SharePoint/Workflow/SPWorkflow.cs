@@ -129,6 +129,12 @@ namespace Microsoft.SharePoint.Workflow
             get { return false; }
         }
 
+        /// <summary>Published for the whole site collection: a feature's templates always are.</summary>
+        internal bool IsRootPublic
+        {
+            get { return true; }
+        }
+
         public string Xml
         {
             get { return Element.ToString(); }
@@ -447,28 +453,38 @@ namespace Microsoft.SharePoint.Workflow
     public class SPWorkflow
     {
         private readonly SPWeb web;
+        private readonly Guid instanceId;
+        private readonly WorkflowData data;
 
         internal SPWorkflow(SPWeb web, WorkflowData data)
         {
             this.web = web;
-            Data = data;
+            this.data = data;
         }
 
+        /// <summary>The instance of the web; an unknown id fails when the instance is first used.</summary>
         public SPWorkflow(SPWeb web, Guid workflowInstanceId)
         {
             this.web = web;
+            instanceId = workflowInstanceId;
             lock (FarmData.Current.SyncRoot)
             {
-                Data = web.Data.Workflows.FirstOrDefault(w => w.InstanceId == workflowInstanceId);
-            }
-
-            if (Data == null)
-            {
-                throw new ArgumentException(string.Format("The workflow {0} does not exist.", workflowInstanceId));
+                data = web.Data.Workflows.FirstOrDefault(w => w.InstanceId == workflowInstanceId);
             }
         }
 
-        internal WorkflowData Data { get; private set; }
+        internal WorkflowData Data
+        {
+            get
+            {
+                if (data == null)
+                {
+                    throw new ArgumentException(string.Format("The workflow {0} does not exist.", instanceId));
+                }
+
+                return data;
+            }
+        }
 
         public Guid InstanceId
         {

@@ -397,6 +397,19 @@ namespace Microsoft.SharePoint
         public int LastItemId;
         public DateTime LastItemModifiedDate = DateTime.UtcNow;
         public List<ChangeData> Changes = new List<ChangeData>();
+
+        /// <summary>The list's event receiver registrations, in the order they were added.</summary>
+        [OptionalField]
+        public List<EventReceiverData> EventReceivers = new List<EventReceiverData>();
+    }
+
+    /// <summary>An event receiver registered on a list: the event, and the receiver's assembly and class.</summary>
+    [Serializable]
+    internal class EventReceiverData
+    {
+        public SPEventReceiverType Type;
+        public string Assembly;
+        public string Class;
     }
 
     [Serializable]
@@ -414,6 +427,29 @@ namespace Microsoft.SharePoint
         public bool ReadOnly;
         public int RelationshipDeleteBehavior;
 
+        /// <summary>The custom field type (a TypeName of TEMPLATE/XML/fldtypes_*.xml), or null; Type is then its parent type.</summary>
+        [OptionalField]
+        public string TypeName;
+
+        /// <summary>The field of the looked-up list whose value a lookup shows (ShowField).</summary>
+        [OptionalField]
+        public string LookupField;
+
+        [OptionalField]
+        public bool? ShowInDisplayForm;
+
+        [OptionalField]
+        public bool? ShowInNewForm;
+
+        [OptionalField]
+        public bool? ShowInEditForm;
+
+        [OptionalField]
+        public bool? ShowInViewForms;
+
+        [OptionalField]
+        public bool LinkToItem;
+
         /// <summary>A field of a content type (basesite.xml) or list schema (schema.xml).</summary>
         public static FieldData FromXml(XElement field)
         {
@@ -423,13 +459,16 @@ namespace Microsoft.SharePoint
                 Id = field.Attribute("ID") != null ? new Guid((string)field.Attribute("ID")) : Guid.NewGuid(),
                 InternalName = (string)field.Attribute("StaticName") ?? (string)field.Attribute("Name"),
                 Title = (string)field.Attribute("DisplayName") ?? (string)field.Attribute("Name"),
-                Type = (SPFieldType)Enum.Parse(typeof(SPFieldType), ((string)field.Attribute("Type") ?? "Text").Replace("Multi", string.Empty), true),
-                AllowMultipleValues = ((string)field.Attribute("Type") ?? string.Empty).EndsWith("Multi", StringComparison.Ordinal),
+                Type = (SPFieldType)Enum.Parse(typeof(SPFieldType), SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? "Text").Replace("Multi", string.Empty), true),
+                TypeName = SPFieldTypeDefinition.Find((string)field.Attribute("Type")) != null ? (string)field.Attribute("Type") : null,
+                AllowMultipleValues = SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? string.Empty).EndsWith("Multi", StringComparison.Ordinal),
                 ReadOnly = string.Equals((string)field.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 LookupList = (string)field.Attribute("List"),
                 Hidden = string.Equals((string)field.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 Choices = field.Elements(ns + "CHOICES").Elements(ns + "CHOICE").Select(c => c.Value).ToList(),
-                DefaultValue = (string)field.Element(ns + "Default")
+                DefaultValue = (string)field.Element(ns + "Default"),
+                ShowInNewForm = field.Attribute("ShowInNewForm") == null ? (bool?)null : string.Equals((string)field.Attribute("ShowInNewForm"), "TRUE", StringComparison.OrdinalIgnoreCase),
+                ShowInEditForm = field.Attribute("ShowInEditForm") == null ? (bool?)null : string.Equals((string)field.Attribute("ShowInEditForm"), "TRUE", StringComparison.OrdinalIgnoreCase)
             };
         }
 
@@ -447,6 +486,9 @@ namespace Microsoft.SharePoint
         public string Id;
         public string Name;
         public List<FieldData> Fields = new List<FieldData>();
+
+        [OptionalField]
+        public bool ReadOnly;
     }
 
     [Serializable]

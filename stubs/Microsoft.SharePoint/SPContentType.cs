@@ -58,6 +58,8 @@ namespace Microsoft.SharePoint
     {
         internal readonly ContentTypeData Data;
         private readonly SPContentTypeCollection collection;
+        private bool? readOnly;
+        private SPFieldLinkCollection fieldLinks;
 
         internal SPContentTypeCollection Collection
         {
@@ -94,6 +96,66 @@ namespace Microsoft.SharePoint
         public SPContentType Parent
         {
             get { return collection.Available[Id.Parent] ?? this; }
+        }
+
+        /// <summary>Whether the content type may not be changed; Update saves it.</summary>
+        public bool ReadOnly
+        {
+            get { return readOnly ?? Data.ReadOnly; }
+            set { readOnly = value; }
+        }
+
+        /// <summary>The links to the content type's fields: links added here are saved by Update.</summary>
+        public SPFieldLinkCollection FieldLinks
+        {
+            get { return fieldLinks ?? (fieldLinks = new SPFieldLinkCollection()); }
+        }
+
+        /// <summary>Saves the added field links (their fields join the content type's) and ReadOnly; a read-only content type must be made writable first.</summary>
+        public void Update()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (Data.ReadOnly && ReadOnly)
+                {
+                    throw new SPException(string.Format("The content type \"{0}\" is read only.", Name));
+                }
+
+                foreach (SPFieldLink link in FieldLinks.Added.Where(l => !Data.Fields.Any(f => f.Id == l.Field.Id)))
+                {
+                    Data.Fields.Add(link.Field.Copy());
+                }
+
+                FieldLinks.Added.Clear();
+                Data.ReadOnly = ReadOnly;
+            }
+        }
+    }
+
+    /// <summary>A content type's link to a field.</summary>
+    public class SPFieldLink
+    {
+        public SPFieldLink(SPField field)
+        {
+            Field = field.Data;
+        }
+
+        internal FieldData Field { get; private set; }
+    }
+
+    public class SPFieldLinkCollection
+    {
+        internal SPFieldLinkCollection()
+        {
+            Added = new List<SPFieldLink>();
+        }
+
+        /// <summary>The links added since the content type was read.</summary>
+        internal List<SPFieldLink> Added { get; private set; }
+
+        public void Add(SPFieldLink fieldLink)
+        {
+            Added.Add(fieldLink);
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for SharePoint's request context: the site and web of the current HTTP request's URL. Not the real product.
 using System;
+using System.Linq;
 using System.Web;
 using Microsoft.SharePoint.Administration;
 
@@ -72,13 +73,35 @@ namespace Microsoft.SharePoint
             get { return Web.Features; }
         }
 
-        /// <summary>The list of a list form: the request's List parameter (its id).</summary>
+        /// <summary>The list of a list form: the request's List parameter (its id), else the list whose folder holds the requested page.</summary>
         public SPList List
         {
             get
             {
                 string list = HttpContext.Current.Request.QueryString["List"];
-                return string.IsNullOrEmpty(list) ? null : Web.Lists[new Guid(list)];
+                if (!string.IsNullOrEmpty(list))
+                {
+                    return Web.Lists[new Guid(list)];
+                }
+
+                string path = SPWebApplication.ServerRelativePath(new Uri(HttpContext.Current.Request.Url, HttpContext.Current.Request.RawUrl).AbsoluteUri);
+                return Web.Lists.FirstOrDefault(l => SPWebApplication.IsUnder(path, l.ServerRelativeUrl));
+            }
+        }
+
+        /// <summary>The mode of the request's list form (NewForm, EditForm, DispForm); Invalid on other pages.</summary>
+        public SPFormContext FormContext
+        {
+            get
+            {
+                string page = System.IO.Path.GetFileName(HttpContext.Current.Request.Path);
+                return new SPFormContext
+                {
+                    FormMode = string.Equals(page, "NewForm.aspx", StringComparison.OrdinalIgnoreCase) ? WebControls.SPControlMode.New
+                        : string.Equals(page, "EditForm.aspx", StringComparison.OrdinalIgnoreCase) ? WebControls.SPControlMode.Edit
+                        : string.Equals(page, "DispForm.aspx", StringComparison.OrdinalIgnoreCase) ? WebControls.SPControlMode.Display
+                        : WebControls.SPControlMode.Invalid
+                };
             }
         }
 
@@ -91,5 +114,10 @@ namespace Microsoft.SharePoint
                 return listItem ?? (listItem = string.IsNullOrEmpty(id) ? List.AddItem() : List.GetItemById(int.Parse(id)));
             }
         }
+    }
+
+    public class SPFormContext
+    {
+        public WebControls.SPControlMode FormMode { get; internal set; }
     }
 }

@@ -36,6 +36,10 @@ namespace Microsoft.SharePoint
         public virtual void FeatureUninstalling(SPFeatureReceiverProperties properties)
         {
         }
+
+        public virtual void FeatureUpgrading(SPFeatureReceiverProperties properties, string upgradeActionName, IDictionary<string, string> parameters)
+        {
+        }
     }
 
     public class SPFeatureReceiverProperties

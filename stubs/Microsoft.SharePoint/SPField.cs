@@ -34,11 +34,31 @@ namespace Microsoft.SharePoint
     public class SPField
     {
         internal readonly FieldData Data;
+        private FieldData changes;
+
+        /// <summary>The field being made by Create, for the constructor of its custom field type's class.</summary>
+        [ThreadStatic]
+        private static FieldData loading;
 
         internal SPField(FieldData data, SPList list)
         {
             Data = data;
             ParentList = list;
+        }
+
+        /// <summary>The field of the collection with the internal name (a custom field type's constructor).</summary>
+        public SPField(SPFieldCollection fields, string fieldName)
+        {
+            Data = fields.Find(fieldName) ?? throw new ArgumentException(string.Format("Field '{0}' not found.", fieldName));
+            ParentList = fields.List;
+        }
+
+        /// <summary>A field of the type (a custom field type's constructor): the field being loaded, else a new one.</summary>
+        public SPField(SPFieldCollection fields, string typeName, string displayName)
+        {
+            Data = loading ?? FieldData.FromXml(new System.Xml.Linq.XElement("Field", new System.Xml.Linq.XAttribute("Name", displayName.Replace(" ", string.Empty)), new System.Xml.Linq.XAttribute("DisplayName", displayName), new System.Xml.Linq.XAttribute("Type", typeName)));
+            loading = null;
+            ParentList = fields == null ? null : fields.List;
         }
 
         public SPList ParentList { get; private set; }
@@ -63,7 +83,7 @@ namespace Microsoft.SharePoint
                     new System.Xml.Linq.XAttribute("ID", Data.Id.ToString("B")),
                     new System.Xml.Linq.XAttribute("Name", Data.InternalName),
                     new System.Xml.Linq.XAttribute("DisplayName", Data.Title),
-                    new System.Xml.Linq.XAttribute("Type", Data.Type + (Data.AllowMultipleValues ? "Multi" : string.Empty))).ToString();
+                    new System.Xml.Linq.XAttribute("Type", Data.TypeName ?? Data.Type + (Data.AllowMultipleValues ? "Multi" : string.Empty))).ToString();
             }
 
             set
@@ -72,6 +92,7 @@ namespace Microsoft.SharePoint
                 Data.InternalName = parsed.InternalName;
                 Data.Title = parsed.Title;
                 Data.Type = parsed.Type;
+                Data.TypeName = parsed.TypeName;
                 Data.AllowMultipleValues = parsed.AllowMultipleValues;
                 Data.ReadOnly = parsed.ReadOnly;
             }
@@ -105,6 +126,50 @@ namespace Microsoft.SharePoint
         public bool Hidden
         {
             get { return Data.Hidden; }
+        }
+
+        /// <summary>Whether the display form shows the field (null: as its type decides); Update saves it.</summary>
+        public bool? ShowInDisplayForm
+        {
+            get { return Settings.ShowInDisplayForm; }
+            set { Changes.ShowInDisplayForm = value; }
+        }
+
+        public bool? ShowInNewForm
+        {
+            get { return Settings.ShowInNewForm; }
+            set { Changes.ShowInNewForm = value; }
+        }
+
+        public bool? ShowInEditForm
+        {
+            get { return Settings.ShowInEditForm; }
+            set { Changes.ShowInEditForm = value; }
+        }
+
+        public bool? ShowInViewForms
+        {
+            get { return Settings.ShowInViewForms; }
+            set { Changes.ShowInViewForms = value; }
+        }
+
+        /// <summary>Whether views link the field's value to the item; Update saves it.</summary>
+        public bool LinkToItem
+        {
+            get { return Settings.LinkToItem; }
+            set { Changes.LinkToItem = value; }
+        }
+
+        /// <summary>The field's settings with the changes not saved yet.</summary>
+        internal FieldData Settings
+        {
+            get { return changes ?? Data; }
+        }
+
+        /// <summary>The settings that setters change and Update saves.</summary>
+        internal FieldData Changes
+        {
+            get { return changes ?? (changes = Data.Copy()); }
         }
 
         /// <summary>The type of the values the field holds.</summary>
@@ -161,11 +226,28 @@ namespace Microsoft.SharePoint
             return System.Web.HttpUtility.HtmlEncode(GetFieldValueAsText(value));
         }
 
-        /// <summary>Saves the field's settings.</summary>
+        /// <summary>Saves the field's settings, unless a list receiver cancels FieldUpdating.</summary>
         public void Update()
         {
+            if (ParentList != null && !SPEventReceiverBase.Fire(ParentList, SPEventReceiverType.FieldUpdating, new SPListEventProperties(ParentList, this)))
+            {
+                return;
+            }
+
             lock (FarmData.Current.SyncRoot)
             {
+                if (changes != null)
+                {
+                    Data.ShowInDisplayForm = changes.ShowInDisplayForm;
+                    Data.ShowInNewForm = changes.ShowInNewForm;
+                    Data.ShowInEditForm = changes.ShowInEditForm;
+                    Data.ShowInViewForms = changes.ShowInViewForms;
+                    Data.LinkToItem = changes.LinkToItem;
+                    Data.LookupField = changes.LookupField;
+                    Data.AllowMultipleValues = changes.AllowMultipleValues;
+                    changes = null;
+                }
+
                 Store();
             }
         }
@@ -175,8 +257,14 @@ namespace Microsoft.SharePoint
             Update();
         }
 
+        /// <summary>Deletes the field from its list, unless a list receiver cancels FieldDeleting.</summary>
         public void Delete()
         {
+            if (ParentList != null && !SPEventReceiverBase.Fire(ParentList, SPEventReceiverType.FieldDeleting, new SPListEventProperties(ParentList, this)))
+            {
+                return;
+            }
+
             lock (FarmData.Current.SyncRoot)
             {
                 ParentList.Data.Fields.Remove(Data);
@@ -187,8 +275,45 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>The control that renders the field on SharePoint's list forms; null: the forms' plain text or choice control.</summary>
+        public virtual WebControls.BaseFieldControl FieldRenderingControl
+        {
+            get { return null; }
+        }
+
+        /// <summary>The text the field stores for the value.</summary>
+        public virtual string GetValidatedString(object value)
+        {
+            return value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Called when the field has been added (custom field types).</summary>
+        public virtual void OnAdded(SPAddFieldOptions op)
+        {
+        }
+
+        /// <summary>Called after the field's settings page updated it (custom field types); Update does not call it.</summary>
+        public virtual void OnUpdated()
+        {
+        }
+
+        /// <summary>The field's object: its custom field type's class (TEMPLATE/XML/fldtypes_*.xml), else its type's.</summary>
         internal static SPField Create(FieldData data, SPList list)
         {
+            SPFieldTypeDefinition custom = data.TypeName == null ? null : SPFieldTypeDefinition.Find(data.TypeName);
+            if (custom != null)
+            {
+                loading = data;
+                try
+                {
+                    return custom.CreateField(list == null ? null : list.Fields, data);
+                }
+                finally
+                {
+                    loading = null;
+                }
+            }
+
             switch (data.Type)
             {
                 case SPFieldType.Choice:
@@ -214,8 +339,19 @@ namespace Microsoft.SharePoint
         internal SPFieldChoice(FieldData data, SPList list)
             : base(data, list)
         {
-            choices.AddRange(data.Choices.ToArray());
-            defaultValue = data.DefaultValue;
+            Load();
+        }
+
+        public SPFieldChoice(SPFieldCollection fields, string fieldName)
+            : base(fields, fieldName)
+        {
+            Load();
+        }
+
+        public SPFieldChoice(SPFieldCollection fields, string typeName, string displayName)
+            : base(fields, typeName, displayName)
+        {
+            Load();
         }
 
         public StringCollection Choices
@@ -223,7 +359,7 @@ namespace Microsoft.SharePoint
             get { return choices; }
         }
 
-        public string DefaultValue
+        public virtual string DefaultValue
         {
             get { return defaultValue; }
             set { defaultValue = value; }
@@ -234,6 +370,39 @@ namespace Microsoft.SharePoint
             Data.Choices = choices.Cast<string>().ToList();
             Data.DefaultValue = defaultValue;
         }
+
+        private void Load()
+        {
+            choices.AddRange(Data.Choices.ToArray());
+            defaultValue = Data.DefaultValue;
+        }
+    }
+
+    /// <summary>A single line of text (custom field types derive from it).</summary>
+    public class SPFieldText : SPField
+    {
+        public SPFieldText(SPFieldCollection fields, string fieldName)
+            : base(fields, fieldName)
+        {
+        }
+
+        public SPFieldText(SPFieldCollection fields, string typeName, string displayName)
+            : base(fields, typeName, displayName)
+        {
+        }
+    }
+
+    /// <summary>How a field is added (a custom field type's OnAdded is told).</summary>
+    [Flags]
+    public enum SPAddFieldOptions
+    {
+        Default = 0,
+        AddToDefaultContentType = 1,
+        AddToNoContentType = 2,
+        AddToAllContentTypes = 4,
+        AddFieldInternalNameHint = 8,
+        AddFieldToDefaultView = 16,
+        AddFieldCheckDisplayName = 32
     }
 
     public class SPFieldCalculated : SPField
@@ -267,9 +436,18 @@ namespace Microsoft.SharePoint
             set { Data.LookupList = value; }
         }
 
+        /// <summary>The internal name of the looked-up list's field that the lookup shows; Update saves it.</summary>
+        public string LookupField
+        {
+            get { return Settings.LookupField ?? "Title"; }
+            set { Changes.LookupField = value; }
+        }
+
+        /// <summary>Whether the field holds several items (an SPFieldLookupValueCollection); Update saves it.</summary>
         public bool AllowMultipleValues
         {
-            get { return Data.AllowMultipleValues; }
+            get { return Settings.AllowMultipleValues; }
+            set { Changes.AllowMultipleValues = value; }
         }
 
         public SPRelationshipDeleteBehavior RelationshipDeleteBehavior
@@ -308,6 +486,11 @@ namespace Microsoft.SharePoint
         {
             this.fields = fields;
             this.list = list;
+        }
+
+        internal SPList List
+        {
+            get { return list; }
         }
 
         public SPField this[string displayName]
@@ -354,21 +537,39 @@ namespace Microsoft.SharePoint
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
         {
             FieldData field = new FieldData { InternalName = strDisplayName.Replace(" ", string.Empty), Title = strDisplayName, Type = type };
-            lock (FarmData.Current.SyncRoot)
-            {
-                fields.Add(field);
-            }
-
-            return field.InternalName;
+            return AddField(field);
         }
 
         /// <summary>Adds the field its CAML defines; returns its internal name.</summary>
         public string AddFieldAsXml(string strXml)
         {
             FieldData field = FieldData.FromXml(System.Xml.Linq.XElement.Parse(strXml));
-            lock (FarmData.Current.SyncRoot)
+            return AddField(field);
+        }
+
+        /// <summary>Adds a lookup of the list's items (showing their Title) to the list; returns its internal name.</summary>
+        public string AddLookup(string displayName, Guid lookupListId, Guid lookupWebId, bool bRequired)
+        {
+            FieldData field = new FieldData { InternalName = displayName.Replace(" ", string.Empty), Title = displayName, Type = SPFieldType.Lookup, LookupList = lookupListId.ToString("B"), LookupField = "Title" };
+            return AddField(field);
+        }
+
+        /// <summary>The field with the static name, or null.</summary>
+        public SPField TryGetFieldByStaticName(string staticName)
+        {
+            FieldData data = fields.FirstOrDefault(f => f.InternalName == staticName);
+            return data == null ? null : SPField.Create(data, list);
+        }
+
+        /// <summary>Adds the field, unless a receiver of the list cancels FieldAdding; returns its internal name.</summary>
+        private string AddField(FieldData field)
+        {
+            if (list == null || SPEventReceiverBase.Fire(list, SPEventReceiverType.FieldAdding, new SPListEventProperties(list, SPField.Create(field, list))))
             {
-                fields.Add(field);
+                lock (FarmData.Current.SyncRoot)
+                {
+                    fields.Add(field);
+                }
             }
 
             return field.InternalName;

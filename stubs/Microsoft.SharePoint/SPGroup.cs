@@ -52,10 +52,12 @@ namespace Microsoft.SharePoint
     public class SPGroupCollection : IEnumerable<SPGroup>
     {
         private readonly SPWeb web;
+        private readonly Func<GroupData, bool> filter;
 
-        internal SPGroupCollection(SPWeb web)
+        internal SPGroupCollection(SPWeb web, Func<GroupData, bool> filter = null)
         {
             this.web = web;
+            this.filter = filter ?? (g => true);
         }
 
         public SPGroup this[string name]
@@ -70,6 +72,16 @@ namespace Microsoft.SharePoint
 
                 return new SPGroup(group, web);
             }
+        }
+
+        public int Count
+        {
+            get { return web.Site.Data.Groups.Count(filter); }
+        }
+
+        public SPGroup this[int index]
+        {
+            get { return new SPGroup(web.Site.Data.Groups.Where(filter).ElementAt(index), web); }
         }
 
         public SPGroup GetByID(int id)
@@ -98,7 +110,7 @@ namespace Microsoft.SharePoint
 
         public IEnumerator<SPGroup> GetEnumerator()
         {
-            return web.Site.Data.Groups.Select(g => new SPGroup(g, web)).ToList().GetEnumerator();
+            return web.Site.Data.Groups.Where(filter).Select(g => new SPGroup(g, web)).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -132,6 +144,11 @@ namespace Microsoft.SharePoint
         public int Count
         {
             get { return users().Count; }
+        }
+
+        public SPUser this[int index]
+        {
+            get { return new SPUser(users()[index], web); }
         }
 
         public SPUser GetByID(int id)

@@ -286,6 +286,12 @@ namespace Microsoft.SharePoint
             get { return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations, ParentWeb, this); }
         }
 
+        /// <summary>The event receivers registered on the list.</summary>
+        public SPEventReceiverDefinitionCollection EventReceivers
+        {
+            get { return new SPEventReceiverDefinitionCollection(Data); }
+        }
+
         public SPView DefaultView
         {
             get { return new SPView(this); }
@@ -489,7 +495,7 @@ namespace Microsoft.SharePoint
                 ListData lookup = field.Type == SPFieldType.Lookup ? web.Data.Lists.FirstOrDefault(l => string.Equals(l.Id.ToString("B"), field.LookupList, StringComparison.OrdinalIgnoreCase)) : null;
                 ItemData item = lookup == null ? null : lookup.Items.FirstOrDefault(i => i.Id == id);
                 UserData user = field.Type == SPFieldType.User ? web.Site.Data.Users.FirstOrDefault(u => u.Id == id) : null;
-                return new SPFieldLookupValue(id, item != null ? Convert.ToString(Value(item.Values, "Title")) : user != null ? user.Name : string.Empty).ToString();
+                return new SPFieldLookupValue(id, item != null ? Convert.ToString(Value(item.Values, field.LookupField ?? "Title")) : user != null ? user.Name : string.Empty).ToString();
             }
 
             return value;

@@ -134,15 +134,30 @@ namespace Microsoft.SharePoint
         /// <summary>Saves the item as the current user (Modified and Modified By, unless the caller set them) and logs the change.</summary>
         public void Update()
         {
-            Save(false);
-            if (list.Fields.Find("WorkflowInstanceID") != null)
+            if (Save(false) && list.Fields.Find("WorkflowInstanceID") != null)
             {
                 Workflow.SPWorkflowManager.TaskChanged(this);
             }
         }
 
-        private void Save(bool system)
+        /// <summary>
+        /// Saves the item between its "-ing" and "-ed" events (ItemAdding and ItemAdded for a new item): false where
+        /// a receiver canceled the save without an error.
+        /// </summary>
+        private bool Save(bool system)
         {
+            ItemData stored = data;
+            SPItemEventDataCollection after = new SPItemEventDataCollection(values);
+            if (!SPEventReceiverBase.Fire(list, stored == null ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating, new SPItemEventProperties(list, ID, () => stored == null ? null : new SPListItem(list, stored), after)))
+            {
+                return false;
+            }
+
+            foreach (KeyValuePair<string, object> value in after.Values.Where(v => !values.ContainsKey(v.Key) || !Equals(values[v.Key], v.Value)).ToList())
+            {
+                this[value.Key] = value.Value;
+            }
+
             SPUser user = Web.CurrentUser;
             string author = user != null ? new SPFieldLookupValue(user.ID, user.Name).ToString() : null;
             lock (FarmData.Current.SyncRoot)
@@ -184,16 +199,29 @@ namespace Microsoft.SharePoint
                 list.Data.LastItemModifiedDate = now.ToUniversalTime();
                 Log(added ? SPChangeType.Add : SPChangeType.Update, old, data.Values, user, now);
             }
+
+            ItemData saved = data;
+            SPEventReceiverBase.Fire(list, stored == null ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated, new SPItemEventProperties(list, saved.Id, () => new SPListItem(list, saved), new SPItemEventDataCollection(values)));
+            return true;
         }
 
+        /// <summary>Deletes the item between its ItemDeleting and ItemDeleted events.</summary>
         public void Delete()
         {
+            ItemData deleted = data;
+            if (!SPEventReceiverBase.Fire(list, SPEventReceiverType.ItemDeleting, new SPItemEventProperties(list, ID, () => new SPListItem(list, deleted), new SPItemEventDataCollection(new Dictionary<string, object>()))))
+            {
+                return;
+            }
+
             SPUser user = Web.CurrentUser;
             lock (FarmData.Current.SyncRoot)
             {
                 list.Data.Items.Remove(data);
                 Log(SPChangeType.Delete, data.Values, new Dictionary<string, object>(), user, DateTime.Now);
             }
+
+            SPEventReceiverBase.Fire(list, SPEventReceiverType.ItemDeleted, new SPItemEventProperties(list, deleted.Id, () => null, new SPItemEventDataCollection(new Dictionary<string, object>())));
         }
 
         private void Log(SPChangeType change, Dictionary<string, object> old, Dictionary<string, object> now, SPUser user, DateTime time)

@@ -51,6 +51,8 @@ namespace Microsoft.SharePoint
             get { return Data.ServerRelativeUrl; }
         }
 
+        public bool AllowUnsafeUpdates { get; set; }
+
         public string Url
         {
             get { return SPWebApplication.PublicUrl.TrimEnd('/') + Data.ServerRelativeUrl.TrimEnd('/'); }

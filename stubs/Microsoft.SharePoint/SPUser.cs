@@ -51,6 +51,12 @@ namespace Microsoft.SharePoint
             get { return data.Email; }
         }
 
+        /// <summary>The site's groups the user is a member of.</summary>
+        public SPGroupCollection Groups
+        {
+            get { return new SPGroupCollection(web, g => g.UserIds.Contains(data.Id)); }
+        }
+
         public SPAlertCollection Alerts
         {
             get { return new SPAlertCollection(web, this); }

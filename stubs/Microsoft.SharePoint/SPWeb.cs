@@ -208,6 +208,12 @@ namespace Microsoft.SharePoint
             get { return new SPUserCollection(this, () => site.Data.Users); }
         }
 
+        /// <summary>The users known to the web: here, as its users are the site collection's, the site's users.</summary>
+        public SPUserCollection AllUsers
+        {
+            get { return SiteUsers; }
+        }
+
         public SPFolder RootFolder
         {
             get { return new SPFolder(this, string.Empty); }

@@ -1,12 +1,16 @@
 // Stand-in for the part of ASP.NET's Web Parts framework that Mono's System.Web lacks: WebPartManager and its
 // display modes, and the web part's WebPartManager and Direction (which Mono's WebPart does not implement). The
 // parts' compiled references are pointed here at build (WebParts.targets); a page's web part manager (SharePoint's
-// SPWebPartManager) derives from WebPartManager. Not .NET's code.
+// SPWebPartManager) derives from WebPartManager. [TypeForwardedFrom] names the assembly of the type each one stands in for
+// (the build tool reads it). Not .NET's code.
 extern alias sysweb;
+
+using System.Runtime.CompilerServices;
 
 namespace System.Web.UI.WebControls.WebParts
 {
     /// <summary>The web part manager of a page: its display mode.</summary>
+    [TypeForwardedFrom("System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
     public class WebPartManager : Control
     {
         public static readonly WebPartDisplayMode BrowseDisplayMode = new WebPartDisplayMode("Browse");
@@ -33,6 +37,7 @@ namespace System.Web.UI.WebControls.WebParts
         }
     }
 
+    [TypeForwardedFrom("System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
     public class WebPartDisplayMode
     {
         internal WebPartDisplayMode(string name)

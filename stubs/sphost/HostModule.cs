@@ -17,7 +17,7 @@ namespace SPHost
     /// Loads the modules of web.config's system.webServer/modules in their order, as IIS's integrated pipeline
     /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
     /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
-    /// /_layouts/15/, for every web.
+    /// /_layouts/15/, for every web, and every list's New and Edit forms from the form page.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -48,7 +48,7 @@ namespace SPHost
                     http.RewritePath(VirtualPathUtility.ToAbsolute((string)mapping.Attribute("mappedUrl")));
                 }
 
-                string path = WebRootPath(http.Request);
+                string path = IsListForm(http.Request) ? "/TEMPLATE/Pages/form.aspx" : WebRootPath(http.Request);
                 if (path.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("/_layouts/15/", StringComparison.OrdinalIgnoreCase))
                 {
                     path = "/_layouts/15/" + path.Substring("/_layouts/".Length);
@@ -82,6 +82,24 @@ namespace SPHost
                 .FirstOrDefault();
             string rest = web == null ? path : path.Substring(web.ServerRelativeUrl.TrimEnd('/').Length);
             return rest.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) || string.Equals(rest, "/default.aspx", StringComparison.OrdinalIgnoreCase) ? rest : path;
+        }
+
+        /// <summary>
+        /// Whether the path is a list's New or Edit form (LIST/NewForm.aspx, LIST/EditForm.aspx, by the list's URL),
+        /// which SharePoint serves for every list from its form page, TEMPLATE/Pages/form.aspx.
+        /// </summary>
+        private static bool IsListForm(HttpRequest request)
+        {
+            string path = request.Path;
+            string name = VirtualPathUtility.GetFileName(path);
+            if (!new[] { "NewForm.aspx", "EditForm.aspx" }.Contains(name, StringComparer.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            string folder = path.Substring(0, path.Length - name.Length - 1);
+            SiteData site = SPWebApplication.FindSite(request.Url.AbsoluteUri);
+            return site != null && site.Webs.Any(w => w.Lists.Any(l => string.Equals(w.ServerRelativeUrl.TrimEnd('/') + "/" + l.Url, folder, StringComparison.OrdinalIgnoreCase)));
         }
 
         public void Dispose()

@@ -43,9 +43,13 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>When the timer last ran the job.</summary>
         public DateTime LastRunTime { get; private set; }
 
-        public Guid Id { get; private set; }
+        public Guid Id { get; set; }
 
         public string Name { get; set; }
+
+        public string Title { get; set; }
+
+        public bool CanSelectForRestore { get; set; }
 
         /// <summary>The SPService or SPWebApplication the job is registered under.</summary>
         public object Parent { get; private set; }

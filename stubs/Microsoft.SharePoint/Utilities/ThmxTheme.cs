@@ -1,5 +1,6 @@
-// Stand-in for SharePoint's themes (Microsoft.SharePoint.Utilities.ThmxTheme): the webs here have no theme.
-// Not the real product.
+// Stand-in for SharePoint's themes (Microsoft.SharePoint.Utilities.ThmxTheme): the webs here have no theme, and the
+// farm's theme gallery is empty. Not the real product.
+using System.Collections.ObjectModel;
 using System.Drawing;
 
 namespace Microsoft.SharePoint.Utilities
@@ -17,6 +18,18 @@ namespace Microsoft.SharePoint.Utilities
         public ThemeColor DarkColor2 { get; private set; }
 
         public ThemeColor AccentColor1 { get; private set; }
+
+        public ThemeColor AccentColor6 { get; private set; }
+
+        public string Name { get; private set; }
+
+        public string ServerRelativeUrl { get; private set; }
+
+        /// <summary>The themes of the site's theme gallery: none.</summary>
+        public static ReadOnlyCollection<ThmxTheme> GetManagedThemes(SPSite site)
+        {
+            return new ReadOnlyCollection<ThmxTheme>(new ThmxTheme[0]);
+        }
 
         /// <summary>The URL of the web's theme: none.</summary>
         public static string GetThemeUrlForWeb(SPWeb web)
@@ -38,5 +51,17 @@ namespace Microsoft.SharePoint.Utilities
         }
 
         public Color DefaultColor { get; private set; }
+
+        public ReadOnlyCollection<Color> Shades
+        {
+            get { return new ReadOnlyCollection<Color>(new[] { DefaultColor, Shade(DefaultColor, 0.5), Shade(DefaultColor, -0.5) }); }
+        }
+
+        /// <summary>The colour moved toward white (a positive part) or black (a negative part).</summary>
+        private static Color Shade(Color color, double part)
+        {
+            System.Func<int, int> move = c => (int)(part > 0 ? c + (255 - c) * part : c * (1 + part));
+            return Color.FromArgb(move(color.R), move(color.G), move(color.B));
+        }
     }
 }

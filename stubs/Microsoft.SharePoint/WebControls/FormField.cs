@@ -48,6 +48,12 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
+        /// <summary>Makes the input now (the list form's postback).</summary>
+        internal void EnsureInput()
+        {
+            EnsureChildControls();
+        }
+
         protected override void CreateChildControls()
         {
             SPListItem item = SPContext.Current.ListItem;
@@ -99,7 +105,10 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>Saves the form's item with the values of the page's form fields, then returns to Source or the list.</summary>
+    /// <summary>
+    /// Saves the form's item with the values of the page's form fields (and of its field controls, each checked and
+    /// storing its value), then returns to Source or the list.
+    /// </summary>
     public class SaveButton : Button
     {
         public SaveButton()
@@ -113,26 +122,33 @@ namespace Microsoft.SharePoint.WebControls
         {
             base.OnClick(e);
             SPListItem item = SPContext.Current.ListItem;
-            foreach (FormField field in FormFields(Page).Where(f => f.ControlMode != SPControlMode.Display))
+            foreach (FormField field in Descendants<FormField>(Page).Where(f => f.ControlMode != SPControlMode.Display))
             {
                 item[field.FieldName] = field.Value;
+            }
+
+            foreach (BaseFieldControl control in Descendants<BaseFieldControl>(Page).Where(c => c.ControlMode != SPControlMode.Display))
+            {
+                control.Validate();
+                control.UpdateFieldValueInItem();
             }
 
             item.Update();
             GoBackButton.GoBack(Page);
         }
 
-        private static System.Collections.Generic.IEnumerable<FormField> FormFields(Control parent)
+        private static System.Collections.Generic.IEnumerable<T> Descendants<T>(Control parent)
+            where T : Control
         {
             foreach (Control control in parent.Controls)
             {
-                FormField field = control as FormField;
+                T field = control as T;
                 if (field != null)
                 {
                     yield return field;
                 }
 
-                foreach (FormField inner in FormFields(control))
+                foreach (T inner in Descendants<T>(control))
                 {
                     yield return inner;
                 }

@@ -36,6 +36,21 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
+        /// <summary>The resolved entities' logins, separated by commas; setting it shows those entities.</summary>
+        public string CommaSeparatedAccounts
+        {
+            get
+            {
+                return string.Join(",", Accounts.Cast<string>().ToArray());
+            }
+
+            set
+            {
+                EnsureChildControls();
+                downlevelTextBox.Text = string.Join("; ", (value ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+            }
+        }
+
         protected override void CreateChildControls()
         {
             downlevelTextBox = new TextBox { ID = "downlevelTextBox" };

@@ -102,9 +102,10 @@ namespace Microsoft.SharePoint.WebPartPages
             DisplayMode = EditDisplayMode;
             Page.ClientScript.RegisterHiddenField("MSOTlPn_SelectedWpId", data.ControlId);
             toolPane = new Panel { ID = "MSOTlPn_ToolPane" };
+            ToolPane pane = new ToolPane(webPart);
             foreach (ToolPart part in webPart is WebPart ? ((WebPart)webPart).GetToolParts() : new ToolPart[0])
             {
-                part.ParentToolPane = new ToolPane(webPart);
+                part.ParentToolPane = pane;
                 toolParts.Add(part);
                 toolPane.Controls.Add(new LiteralControl("<h3>" + HttpUtility.HtmlEncode(part.Title) + "</h3>"));
                 toolPane.Controls.Add(part);
@@ -125,6 +126,13 @@ namespace Microsoft.SharePoint.WebPartPages
             Button ok = new Button { ID = "MSOTlPn_OK", Text = "OK" };
             ok.Click += (sender, e) => Apply();
             toolPane.Controls.Add(ok);
+            pane.Cancel.Click += (sender, e) =>
+            {
+                toolParts.ForEach(part => part.CancelChanges());
+                toolPane.Visible = false;
+                DisplayMode = BrowseDisplayMode;
+            };
+            toolPane.Controls.Add(pane.Cancel);
             Controls.Add(toolPane);
         }
 

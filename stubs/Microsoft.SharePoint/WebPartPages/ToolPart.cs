@@ -44,7 +44,11 @@ namespace Microsoft.SharePoint.WebPartPages
         internal ToolPane(System.Web.UI.WebControls.WebParts.WebPart selectedWebPart)
         {
             SelectedWebPart = selectedWebPart;
+            Cancel = new Button { ID = "MSOTlPn_Cancel", Text = "Cancel" };
         }
+
+        /// <summary>The pane's Cancel button: the parts' changes are dropped and the pane closes.</summary>
+        public Button Cancel { get; private set; }
 
         /// <summary>The web part whose settings the pane shows.</summary>
         public System.Web.UI.WebControls.WebParts.WebPart SelectedWebPart { get; private set; }

@@ -5,6 +5,7 @@
 <asp:Content ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server"><%= SPContext.Current.Web.Title %></asp:Content>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
     <%= SPContext.Current.Web.Url %>
+    <asp:ScriptManager ID="ScriptManager" runat="server" />
     <WebPartPages:SPWebPartManager ID="m" runat="server" />
     <WebPartPages:WebPartZone ID="Main" runat="server" />
     <WebPartPages:WebPartZone ID="Left" runat="server" />

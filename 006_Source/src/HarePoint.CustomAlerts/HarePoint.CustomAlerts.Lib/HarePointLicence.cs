@@ -251,6 +251,11 @@ namespace HarePoint.Licensing
             InstallationTime = installationTime;
         }
 
+        public LicenseInfo(string[] keys, string siteUrl, DateTime installationTime)
+            : this(keys, installationTime)
+        {
+        }
+
         private void CountLicenses()
         {
             type = LicenseType.None;

@@ -24,6 +24,7 @@ namespace HarePoint.UserCatalog
     public class Settings
     {
         private const string FeatureDefinitionID = "b6630ad8-4b25-4e37-a557-cf30c3e9209a";
+        public static string PluginId = FeatureDefinitionID;
 
         public Credentials AdminCredentials { get; set; }
         public SearchType UserCatalogSearchType { get; set; }

@@ -2,7 +2,7 @@ using System;
 using System.DirectoryServices;
 using System.Web.Hosting;
 
-namespace FenmeBex.UserCatalog
+namespace HarePoint.UserCatalog
 {
     internal class ADPropertyHelper
     {

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 
-namespace FenmeBex.UserCatalog
+namespace HarePoint.UserCatalog
 {
     public static class ADUsersLoader
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
 
-namespace FenmeBex.UserCatalog
+namespace HarePoint.UserCatalog
 {
 
     [Serializable]       

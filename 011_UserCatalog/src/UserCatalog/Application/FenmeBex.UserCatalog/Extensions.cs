@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Drawing;
 
-namespace FenmeBex.UserCatalog
+namespace HarePoint.UserCatalog
 {
     public static class Extensions
     {

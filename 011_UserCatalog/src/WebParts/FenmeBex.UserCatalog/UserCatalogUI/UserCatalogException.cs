@@ -1,6 +1,6 @@
 using System;
 
-namespace FenmeBex.UserCatalog
+namespace HarePoint.UserCatalog
 {
   public class UserCatalogException : ApplicationException
   {

@@ -7,7 +7,7 @@ using System.IO;
 using System.Xml;
 using System.Data;
 
-namespace FenmeBex.UserCatalog
+namespace HarePoint.UserCatalog
 {
     class UserCatalogXmlStructs
     {

@@ -1,0 +1,2 @@
+<%@ Assembly Name="HarePoint.UserCatalog" %>
+<%@ WebHandler Language="C#" Class="HarePoint.UserCatalog.Layouts.GetImage" %>

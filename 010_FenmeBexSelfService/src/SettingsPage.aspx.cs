@@ -36,7 +36,7 @@ namespace HarePoint.SelfService.Layouts
             {
                 { "txtMaxPhotoWidth", new Range<int>(16, 1024) },
                 { "txtMaxPhotoHeight", new Range<int>(16, 768) },
-                { "txtMaxPhotoSize", new Range<int>(0, User.PropertyUpperRange("thumbnailPhoto")) }
+                { "txtMaxPhotoSize", new Range<int>(0, SelfService.User.PropertyUpperRange("thumbnailPhoto")) }
             };
 
         private bool messageShown;
@@ -381,7 +381,7 @@ namespace HarePoint.SelfService.Layouts
                 cmdViewLogs.OnClientClick = String.Format(CultureInfo.InvariantCulture, "return viewLogList({0})", jsSerializer.Serialize(logList.DefaultViewUrl));
             }
 
-            if (!User.IsCurrentComputerInDomain())
+            if (!SelfService.User.IsCurrentComputerInDomain())
             {
                 adConnectionDesc.ForeColor = Color.Red;
                 adConnectionDesc.Text =

@@ -1,7 +1,8 @@
 // Stand-in for System.DirectoryServices.ActiveDirectory (System.DirectoryServices), which Mono does not implement: the
-// current forest, its root domain, domains and global catalog, a domain's trusts. The forest is the one of the machine's
-// domain (MachineDirectory), read over LDAP as the farm's service account, which SharePoint's processes run as. Called
-// members only. Not Microsoft's code.
+// current forest, its root domain, domains and global catalog, the current and the computer's domain, a domain's trusts,
+// directory contexts (the schema is in ActiveDirectorySchema.cs). The forest is the one of the machine's domain
+// (MachineDirectory), read over LDAP as the farm's service account, which SharePoint's processes run as. Called members
+// only. Not Microsoft's code.
 extern alias sds;
 
 using System.Collections;
@@ -68,8 +69,13 @@ namespace System.DirectoryServices.ActiveDirectory
                 throw new ActiveDirectoryObjectNotFoundException("Current security context is not associated with an Active Directory domain or forest.", typeof(Forest), null);
             }
 
-            string domain = MachineDirectory.MachineDomain;
-            return Call(domain, connection => new Forest(MachineDirectory.RootDse(connection)));
+            return Of(MachineDirectory.MachineDomain);
+        }
+
+        /// <summary>The forest of the domain controller (or domain) of that name, read as the farm account.</summary>
+        internal static Forest Of(string server)
+        {
+            return Call(server, connection => new Forest(MachineDirectory.RootDse(connection)));
         }
 
         /// <summary>A global catalog of the forest: the domain controller it reached, when that is one.</summary>
@@ -86,11 +92,24 @@ namespace System.DirectoryServices.ActiveDirectory
         /// <summary>Runs the call on a connection to the server (port 389, as the farm account), with .NET's exceptions for LDAP's.</summary>
         internal static T Call<T>(string server, Func<LdapConnection, T> call)
         {
+            return Call(server, null, null, call);
+        }
+
+        /// <summary>
+        /// Runs the call on a connection to the server (port 389) bound with the login (the farm account's where it is null),
+        /// with .NET's exceptions for LDAP's: AuthenticationException for a wrong password of a login given.
+        /// </summary>
+        internal static T Call<T>(string server, string login, string password, Func<LdapConnection, T> call)
+        {
             LdapConnection connection = null;
             try
             {
-                connection = MachineDirectory.Bind(server, MachineDirectory.LdapPort, null, null);
+                connection = MachineDirectory.Bind(server, MachineDirectory.LdapPort, login, password);
                 return call(connection);
+            }
+            catch (LdapException e) when (e.ResultCode == LdapException.INVALID_CREDENTIALS && login != null)
+            {
+                throw new System.Security.Authentication.AuthenticationException("The user name or password is incorrect.", e);
             }
             catch (LdapException e) when (e.ResultCode == LdapException.CONNECT_ERROR || e.ResultCode == LdapException.SERVER_DOWN)
             {
@@ -109,7 +128,7 @@ namespace System.DirectoryServices.ActiveDirectory
 
     /// <summary>A naming context of the directory.</summary>
     [TypeForwardedFrom(MachineDirectory.SystemDirectoryServices)]
-    public abstract class ActiveDirectoryPartition
+    public abstract class ActiveDirectoryPartition : IDisposable
     {
         internal ActiveDirectoryPartition(string name)
         {
@@ -121,6 +140,11 @@ namespace System.DirectoryServices.ActiveDirectory
 
         /// <summary>The partition's root object.</summary>
         public abstract DirectoryEntry GetDirectoryEntry();
+
+        /// <summary>Nothing to release: each call has a connection of its own.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>An Active Directory domain.</summary>
@@ -135,10 +159,47 @@ namespace System.DirectoryServices.ActiveDirectory
             this.dn = dn;
         }
 
+        /// <summary>The domain's forest.</summary>
+        public Forest Forest
+        {
+            get { return Forest.Of(Name); }
+        }
+
+        /// <summary>
+        /// The domain of the current security context: the farm account's, which the processes run as. Throws
+        /// ActiveDirectoryObjectNotFoundException when there is none, ActiveDirectoryServerDownException when its domain
+        /// controller cannot be reached.
+        /// </summary>
+        public static Domain GetCurrentDomain()
+        {
+            return MachineDomain("Current security context is not associated with an Active Directory domain or forest.");
+        }
+
+        /// <summary>
+        /// The domain the computer is joined to: the farm account's (a farm server is in its service account's domain).
+        /// Throws as GetCurrentDomain.
+        /// </summary>
+        public static Domain GetComputerDomain()
+        {
+            return MachineDomain("The local computer is not joined to a domain or the domain cannot be contacted.");
+        }
+
         /// <summary>The domain's root object, LDAP://{domain}/{its DN}, bound as the farm account.</summary>
         public override DirectoryEntry GetDirectoryEntry()
         {
             return MachineDirectory.Entry(string.Format("LDAP://{0}/{1}", Name, dn));
+        }
+
+        /// <summary>The machine's domain, from its domain controller's default naming context; the message when there is none.</summary>
+        private static Domain MachineDomain(string notFound)
+        {
+            if (MachineDirectory.FarmAccount == null)
+            {
+                throw new ActiveDirectoryObjectNotFoundException(notFound, typeof(Domain), null);
+            }
+
+            string dn = Forest.Call(MachineDirectory.MachineDomain, connection => MachineDirectory.Value(MachineDirectory.RootDse(connection), "defaultNamingContext"));
+            return new Domain(MachineDirectory.DnsName(dn), dn);
         }
 
         /// <summary>The domain's trusts: its trustedDomain objects under CN=System.</summary>
@@ -148,6 +209,45 @@ namespace System.DirectoryServices.ActiveDirectory
                 MachineDirectory.Search(connection, "CN=System," + dn, LdapConnection.SCOPE_ONE, "(objectClass=trustedDomain)", "trustPartner")
                     .Select(e => new TrustRelationshipInformation(MachineDirectory.Value(e, "trustPartner")))));
         }
+    }
+
+    /// <summary>What a directory context names.</summary>
+    [TypeForwardedFrom(MachineDirectory.SystemDirectoryServices)]
+    public enum DirectoryContextType
+    {
+        Domain = 0,
+        Forest = 1,
+        DirectoryServer = 2,
+        ConfigurationSet = 3,
+        ApplicationPartition = 4,
+    }
+
+    /// <summary>A domain, forest or server and the credentials to reach it with.</summary>
+    [TypeForwardedFrom(MachineDirectory.SystemDirectoryServices)]
+    public class DirectoryContext
+    {
+        /// <summary>The domain, forest or server of that DNS name, reached with the credentials (the farm account's when the user name is null).</summary>
+        public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
+        {
+            if (name == null)
+            {
+                throw new ArgumentNullException("name");
+            }
+
+            ContextType = contextType;
+            Name = name;
+            UserName = username;
+            Password = password;
+        }
+
+        public DirectoryContextType ContextType { get; private set; }
+
+        /// <summary>The DNS name, which resolves to the domain controllers.</summary>
+        public string Name { get; private set; }
+
+        public string UserName { get; private set; }
+
+        internal string Password { get; private set; }
     }
 
     /// <summary>The domains of a forest.</summary>

@@ -1,5 +1,5 @@
-// Stand-in for the exceptions of System.DirectoryServices.ActiveDirectory (System.DirectoryServices) that the parts catch and
-// this stand-in throws: Mono has the types, but their constructors and members throw NotImplementedException. Called
+// Stand-in for the exceptions of System.DirectoryServices.ActiveDirectory (System.DirectoryServices) that the parts catch or
+// throw and this stand-in throws: Mono has the types, but their constructors and members throw NotImplementedException. Called
 // members only. Not Microsoft's code.
 using System.Runtime.CompilerServices;
 using DirectoryServices;
@@ -10,6 +10,11 @@ namespace System.DirectoryServices.ActiveDirectory
     [TypeForwardedFrom(MachineDirectory.SystemDirectoryServices)]
     public class ActiveDirectoryObjectNotFoundException : Exception
     {
+        public ActiveDirectoryObjectNotFoundException(string message)
+            : base(message)
+        {
+        }
+
         public ActiveDirectoryObjectNotFoundException(string message, Type type, string name)
             : base(message)
         {

@@ -1,15 +1,21 @@
 // The directory stand-in's own plumbing (no stand-in of its own): the identity SharePoint's processes run as (the farm's
 // service account, read from $AD_DIR/farm-account), the machine's domain, LDAP connections through Mono's
-// Novell.Directory.Ldap, and the schema's binary attributes, whose values Mono's System.DirectoryServices turns into lossy
-// text and which this stand-in reads again as bytes. Not Microsoft's code.
+// Novell.Directory.Ldap, and the syntaxes of the schema's attributes: the values of binary ones, which Mono's
+// System.DirectoryServices turns into lossy text, this stand-in reads again as bytes; those of Boolean, Integer and time
+// ones, which Mono leaves as text, it gives a DirectoryEntry typed as .NET does; values of any type it writes as LDAP's
+// text or bytes. Not Microsoft's code.
 extern alias sds;
 
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using Novell.Directory.Ldap;
 
 namespace DirectoryServices
@@ -28,6 +34,23 @@ namespace DirectoryServices
         public string Password { get; private set; }
     }
 
+    /// <summary>An LDAP connection whose Disconnect lets its reader thread end by itself first (MachineDirectory.StopReader).</summary>
+    internal sealed class GracefulLdapConnection : LdapConnection
+    {
+        public override void Disconnect()
+        {
+            MachineDirectory.StopReader(this);
+            try
+            {
+                base.Disconnect();
+            }
+            catch (NullReferenceException)
+            {
+                // Its reader shut the connection down meanwhile.
+            }
+        }
+    }
+
     /// <summary>The directory as the processes of this machine (a farm server in the domain) reach it.</summary>
     internal static class MachineDirectory
     {
@@ -41,16 +64,35 @@ namespace DirectoryServices
 
         public const int GlobalCatalogPort = 3268;
 
-        // Attribute syntaxes whose values .NET returns as byte[]: octet string, NT security descriptor, SID.
-        private const string BinarySyntaxFilter = "(|(attributeSyntax=2.5.5.10)(attributeSyntax=2.5.5.15)(attributeSyntax=2.5.5.17))";
+        // Attribute syntaxes whose values .NET returns as byte[] (octet string, NT security descriptor, SID) or, through a
+        // DirectoryEntry, typed: bool (Boolean), int (Integer, enumeration), DateTime (UTC and generalized time).
+        private const string TypedSyntaxFilter = "(|(attributeSyntax=2.5.5.10)(attributeSyntax=2.5.5.15)(attributeSyntax=2.5.5.17)"
+            + "(attributeSyntax=2.5.5.8)(attributeSyntax=2.5.5.9)(attributeSyntax=2.5.5.11))";
+
+        private const string BooleanSyntax = "2.5.5.8";
+
+        private const string IntegerSyntax = "2.5.5.9";
+
+        private const string TimeSyntax = "2.5.5.11";
+
+        // The oMSyntax of UTC time (two-digit years); generalized time's is 24.
+        private const string UtcTimeOMSyntax = "23";
 
         private const BindingFlags NonPublicMember = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
+
+        // Novell's connection inside an LdapConnection, its socket and its reader thread.
+        private static readonly FieldInfo LdapConnectionConnection = typeof(LdapConnection).GetField("conn", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        private static readonly FieldInfo ConnectionSocket = LdapConnectionConnection.FieldType.GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        private static readonly FieldInfo ConnectionReader = LdapConnectionConnection.FieldType.GetField("reader", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private static readonly PropertyInfo CollectionInnerList = typeof(CollectionBase).GetProperty("InnerList", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private static readonly PropertyInfo ReadOnlyCollectionInnerList = typeof(ReadOnlyCollectionBase).GetProperty("InnerList", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        private static readonly Dictionary<string, HashSet<string>> BinaryAttributes = new Dictionary<string, HashSet<string>>();
+        // Per server (host:port): the typed attributes' names and their attributeSyntax, with ":" and the oMSyntax for time.
+        private static readonly Dictionary<string, Dictionary<string, string>> TypedAttributes = new Dictionary<string, Dictionary<string, string>>();
 
         /// <summary>
         /// The farm's service account, which SharePoint's processes run as: the login and password on the first two lines of
@@ -105,7 +147,7 @@ namespace DirectoryServices
                 password = farm == null ? null : farm.Password;
             }
 
-            LdapConnection connection = new LdapConnection();
+            LdapConnection connection = new GracefulLdapConnection();
             try
             {
                 connection.Connect(host, port);
@@ -119,11 +161,47 @@ namespace DirectoryServices
             }
         }
 
+        /// <summary>Closes the connection, its reader thread first (StopReader).</summary>
         public static void Close(LdapConnection connection)
         {
-            if (connection != null && connection.Connected)
+            if (connection == null || !connection.Connected)
+            {
+                return;
+            }
+
+            StopReader(connection);
+            try
             {
                 connection.Disconnect();
+            }
+            catch (Exception)
+            {
+                // Its reader may have shut the connection down meanwhile.
+            }
+        }
+
+        /// <summary>
+        /// Lets the reader thread of a connection end by itself: Novell's Disconnect aborts it while it waits in a read of the
+        /// socket, which now and then crashes Mono (SIGSEGV, about once in some hundred connections here) or races with its
+        /// own shutdown (NullReferenceException); with the socket's receiving side shut down first, the read ends and so does
+        /// the reader, and Disconnect has nothing to abort.
+        /// </summary>
+        public static void StopReader(LdapConnection connection)
+        {
+            try
+            {
+                object inner = LdapConnectionConnection.GetValue(connection);
+                TcpClient socket = inner == null ? null : ConnectionSocket.GetValue(inner) as TcpClient;
+                Thread reader = inner == null ? null : ConnectionReader.GetValue(inner) as Thread;
+                if (socket != null && socket.Client != null && reader != null && reader.IsAlive && reader != Thread.CurrentThread)
+                {
+                    socket.Client.Shutdown(SocketShutdown.Receive);
+                    reader.Join(2000);
+                }
+            }
+            catch (Exception)
+            {
+                // Disconnect alone, then.
             }
         }
 
@@ -169,16 +247,61 @@ namespace DirectoryServices
         }
 
         /// <summary>
+        /// Gives the entry of a search result the credentials of the search root (the farm account's where the root has none),
+        /// with which it binds a connection of its own once the searcher's is closed (Reconnect).
+        /// </summary>
+        public static void GiveCredentials(sds::System.DirectoryServices.DirectoryEntry entry, sds::System.DirectoryServices.DirectoryEntry root)
+        {
+            if (entry == null || !string.IsNullOrEmpty(entry.Username))
+            {
+                return;
+            }
+
+            Account farm = FarmAccount;
+            if (root != null && !string.IsNullOrEmpty(root.Username))
+            {
+                entry.Username = root.Username;
+                entry.Password = (string)Get(root, "_Password");
+                entry.AuthenticationType = root.AuthenticationType;
+            }
+            else if (farm != null)
+            {
+                entry.Username = farm.Login;
+                entry.Password = farm.Password;
+            }
+        }
+
+        /// <summary>
+        /// Gives the entry a connection of its own, bound with its credentials (the farm account's where it has none), where it
+        /// has none or a closed one (that of the searcher it came from): Mono would use the closed one, or bind one whose
+        /// Disconnect aborts its reader (StopReader).
+        /// </summary>
+        public static void Reconnect(sds::System.DirectoryServices.DirectoryEntry entry)
+        {
+            LdapConnection connection = (LdapConnection)Get(entry, "_conn");
+            if ((connection != null && connection.Connected) || string.IsNullOrEmpty(entry.Path) || (bool)Get(entry, "Nflag"))
+            {
+                return;
+            }
+
+            GiveCredentials(entry, null);
+            LdapUrl url = new LdapUrl((string)Get(entry, "ADsPath"));
+            Set(entry, "_conn", Bind(url.Host, url.Port, entry.Username, (string)Get(entry, "_Password")));
+        }
+
+        /// <summary>
         /// Puts the real values of the binary attributes among the loaded ones (the text Mono made of them is lossy): reads them
-        /// again as bytes, one byte[] per value, into each attribute's list of values. Reads over the connection the values
-        /// came over, or, once that is closed, a new one to the same server with the login given (the farm account's when null).
+        /// again as bytes, one byte[] per value, into each attribute's list of values; typed, also turns the text of Boolean,
+        /// Integer and time attributes into bool, int and DateTime values, as .NET's DirectoryEntry gives them. Reads over the
+        /// connection the values came over, or, once that is closed, a new one to the same server with the login given (the
+        /// farm account's when null).
         /// </summary>
         /// <param name="names">The loaded attributes' names.</param>
         /// <param name="values">An attribute's list of values.</param>
         /// <param name="connection">The connection the values were read over.</param>
         /// <param name="path">The object's LDAP URL (ldap://host:port/DN).</param>
         /// <param name="dn">The object's distinguished name.</param>
-        public static void ReadBinaryValues(IEnumerable names, Func<string, IList> values, LdapConnection connection, string path, string dn, string login, string password)
+        public static void ReadBinaryValues(IEnumerable names, Func<string, IList> values, LdapConnection connection, string path, string dn, string login, string password, bool typed)
         {
             string[] lossy = names.Cast<string>().Where(n => values(n).Cast<object>().Any(v => v is string)).ToArray();
             if (lossy.Length == 0)
@@ -191,8 +314,20 @@ namespace DirectoryServices
             Func<LdapConnection> connect = () => connection != null && connection.Connected ? connection : own ?? (own = Bind(url.Host, url.Port, login, password));
             try
             {
-                HashSet<string> binary = BinaryAttributesOf(url.Host + ":" + url.Port, connect);
-                lossy = lossy.Where(n => binary.Contains(n)).ToArray();
+                Dictionary<string, string> syntaxes = TypedAttributesOf(url.Host + ":" + url.Port, connect);
+                if (typed)
+                {
+                    foreach (string name in lossy.Where(n => syntaxes.ContainsKey(n) && IsTextTyped(syntaxes[n])))
+                    {
+                        IList list = values(name);
+                        for (int i = 0; i < list.Count; i++)
+                        {
+                            list[i] = list[i] is string ? FromLdap((string)list[i], syntaxes[name]) : list[i];
+                        }
+                    }
+                }
+
+                lossy = lossy.Where(n => syntaxes.ContainsKey(n) && !IsTextTyped(syntaxes[n])).ToArray();
                 if (lossy.Length == 0)
                 {
                     return;
@@ -219,6 +354,70 @@ namespace DirectoryServices
             {
                 Close(own);
             }
+        }
+
+        /// <summary>
+        /// The attribute with the values as LDAP has them, for the server (host:port): byte[] as bytes, bool as TRUE or FALSE,
+        /// DateTime as the attribute's time (UTC time or generalized time; local times are turned into UTC, others are taken as
+        /// UTC), other values as their invariant text. With no values, it takes the attribute's values away.
+        /// </summary>
+        public static LdapAttribute ToLdap(string name, IEnumerable values, string server, Func<LdapConnection> connect)
+        {
+            LdapAttribute attribute = new LdapAttribute(name);
+            foreach (object value in values)
+            {
+                byte[] bytes = value as byte[];
+                if (bytes != null)
+                {
+                    sbyte[] signed = new sbyte[bytes.Length];
+                    Buffer.BlockCopy(bytes, 0, signed, 0, bytes.Length);
+                    attribute.addValue(signed);
+                }
+                else if (value is bool)
+                {
+                    attribute.addValue((bool)value ? "TRUE" : "FALSE");
+                }
+                else if (value is DateTime)
+                {
+                    string syntax;
+                    bool utcTime = TypedAttributesOf(server, connect).TryGetValue(name, out syntax) && syntax == TimeSyntax + ":" + UtcTimeOMSyntax;
+                    DateTime time = (DateTime)value;
+                    time = time.Kind == DateTimeKind.Local ? time.ToUniversalTime() : time;
+                    attribute.addValue(time.ToString(utcTime ? "yyMMddHHmmss'Z'" : "yyyyMMddHHmmss'.0Z'", CultureInfo.InvariantCulture));
+                }
+                else if (value is Guid)
+                {
+                    byte[] guid = ((Guid)value).ToByteArray();
+                    sbyte[] signed = new sbyte[guid.Length];
+                    Buffer.BlockCopy(guid, 0, signed, 0, guid.Length);
+                    attribute.addValue(signed);
+                }
+                else if (value != null)
+                {
+                    attribute.addValue(Convert.ToString(value, CultureInfo.InvariantCulture));
+                }
+            }
+
+            return attribute;
+        }
+
+        /// <summary>A value for an LDAP search filter, with its special characters escaped.</summary>
+        public static string EscapeFilterValue(string value)
+        {
+            StringBuilder escaped = new StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (c == '\\' || c == '*' || c == '(' || c == ')' || c == '\0')
+                {
+                    escaped.AppendFormat(CultureInfo.InvariantCulture, "\\{0:x2}", (int)c);
+                }
+                else
+                {
+                    escaped.Append(c);
+                }
+            }
+
+            return escaped.ToString();
         }
 
         /// <summary>The inner list of a collection of Mono's (CollectionBase or ReadOnlyCollectionBase), which takes values without the collection's own checks.</summary>
@@ -260,23 +459,61 @@ namespace DirectoryServices
             type.GetField(field, NonPublicMember).SetValue(instance, value);
         }
 
-        /// <summary>The names of the binary attributes in the schema of the server (host:port), read once per server.</summary>
-        private static HashSet<string> BinaryAttributesOf(string server, Func<LdapConnection> connect)
+        /// <summary>
+        /// The typed attributes (binary, Boolean, Integer, time) in the schema of the server (host:port), read once per server:
+        /// each name with its attributeSyntax, and for time ":" and its oMSyntax.
+        /// </summary>
+        private static Dictionary<string, string> TypedAttributesOf(string server, Func<LdapConnection> connect)
         {
-            lock (BinaryAttributes)
+            lock (TypedAttributes)
             {
-                HashSet<string> names;
-                if (!BinaryAttributes.TryGetValue(server, out names))
+                Dictionary<string, string> syntaxes;
+                if (!TypedAttributes.TryGetValue(server, out syntaxes))
                 {
                     LdapConnection connection = connect();
                     string schema = Value(connection.Read(string.Empty, new[] { "schemaNamingContext" }), "schemaNamingContext");
-                    names = new HashSet<string>(Search(connection, schema, LdapConnection.SCOPE_ONE, BinarySyntaxFilter, "lDAPDisplayName")
-                        .Select(e => Value(e, "lDAPDisplayName")).Where(n => n != null), StringComparer.OrdinalIgnoreCase);
-                    BinaryAttributes[server] = names;
+                    syntaxes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (LdapEntry attribute in Search(connection, schema, LdapConnection.SCOPE_ONE, TypedSyntaxFilter, "lDAPDisplayName", "attributeSyntax", "oMSyntax"))
+                    {
+                        string name = Value(attribute, "lDAPDisplayName"), syntax = Value(attribute, "attributeSyntax");
+                        if (name != null && syntax != null)
+                        {
+                            syntaxes[name] = syntax == TimeSyntax ? syntax + ":" + Value(attribute, "oMSyntax") : syntax;
+                        }
+                    }
+
+                    TypedAttributes[server] = syntaxes;
                 }
 
-                return names;
+                return syntaxes;
             }
+        }
+
+        /// <summary>Whether the values of the syntax are text that .NET types (Boolean, Integer, time) rather than bytes.</summary>
+        private static bool IsTextTyped(string syntax)
+        {
+            return syntax == BooleanSyntax || syntax == IntegerSyntax || syntax.StartsWith(TimeSyntax, StringComparison.Ordinal);
+        }
+
+        /// <summary>The value of LDAP's text in the syntax: bool, int or DateTime (UTC); the text itself where it does not parse.</summary>
+        private static object FromLdap(string text, string syntax)
+        {
+            if (syntax == BooleanSyntax)
+            {
+                return string.Equals(text, "TRUE", StringComparison.OrdinalIgnoreCase) ? true : string.Equals(text, "FALSE", StringComparison.OrdinalIgnoreCase) ? (object)false : text;
+            }
+
+            if (syntax == IntegerSyntax)
+            {
+                int number;
+                return int.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out number) ? number : (object)text;
+            }
+
+            // Generalized time (yyyyMMddHHmmss[.f][Z]) or UTC time (yyMMddHHmm[ss]Z).
+            DateTime time;
+            string[] formats = { "yyyyMMddHHmmss.FFFFFFF'Z'", "yyyyMMddHHmmss'Z'", "yyyyMMddHHmmss.FFFFFFF", "yyyyMMddHHmmss", "yyMMddHHmmss'Z'", "yyMMddHHmm'Z'" };
+            return DateTime.TryParseExact(text, formats, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out time)
+                ? DateTime.SpecifyKind(time, DateTimeKind.Unspecified) : (object)text;
         }
     }
 }

@@ -222,6 +222,10 @@ namespace Microsoft.SharePoint
         public int LastPrincipalId;
         public string OwnerLogin;
 
+        /// <summary>The User Information List: an item for each user (its ID the user's), with the user's profile fields.</summary>
+        [OptionalField]
+        public ListData UserInfoList;
+
         public UserData EnsureUser(string login)
         {
             UserData user = Users.FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase));
@@ -450,18 +454,24 @@ namespace Microsoft.SharePoint
         [OptionalField]
         public bool LinkToItem;
 
+        /// <summary>The attributes of the field's schema, by name (Required, Format, Min, RichText, ...).</summary>
+        [OptionalField]
+        public Dictionary<string, string> Attributes;
+
         /// <summary>A field of a content type (basesite.xml) or list schema (schema.xml).</summary>
         public static FieldData FromXml(XElement field)
         {
             XNamespace ns = field.Name.Namespace;
+            string baseType = SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? "Text");
             return new FieldData
             {
+                Attributes = field.Attributes().GroupBy(a => a.Name.LocalName, StringComparer.OrdinalIgnoreCase).ToDictionary(a => a.Key, a => a.First().Value, StringComparer.OrdinalIgnoreCase),
                 Id = field.Attribute("ID") != null ? new Guid((string)field.Attribute("ID")) : Guid.NewGuid(),
                 InternalName = (string)field.Attribute("StaticName") ?? (string)field.Attribute("Name"),
                 Title = (string)field.Attribute("DisplayName") ?? (string)field.Attribute("Name"),
-                Type = (SPFieldType)Enum.Parse(typeof(SPFieldType), SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? "Text").Replace("Multi", string.Empty), true),
+                Type = string.Equals(baseType, "MultiChoice", StringComparison.OrdinalIgnoreCase) ? SPFieldType.MultiChoice : (SPFieldType)Enum.Parse(typeof(SPFieldType), baseType.Replace("Multi", string.Empty), true),
                 TypeName = SPFieldTypeDefinition.Find((string)field.Attribute("Type")) != null ? (string)field.Attribute("Type") : null,
-                AllowMultipleValues = SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? string.Empty).EndsWith("Multi", StringComparison.Ordinal),
+                AllowMultipleValues = SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? string.Empty).EndsWith("Multi", StringComparison.Ordinal) || string.Equals((string)field.Attribute("Mult"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 ReadOnly = string.Equals((string)field.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 LookupList = (string)field.Attribute("List"),
                 Hidden = string.Equals((string)field.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
@@ -477,6 +487,26 @@ namespace Microsoft.SharePoint
             FieldData copy = (FieldData)MemberwiseClone();
             copy.Choices = new List<string>(Choices);
             return copy;
+        }
+
+        /// <summary>The schema's attribute, or null.</summary>
+        public string Attribute(string name)
+        {
+            string value;
+            return Attributes != null && Attributes.TryGetValue(name, out value) ? value : null;
+        }
+
+        /// <summary>Whether the schema's attribute is TRUE.</summary>
+        public bool IsTrue(string name)
+        {
+            return string.Equals(Attribute(name), "TRUE", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Sets the attribute (in a dictionary of its own, so a copy's change stays the copy's).</summary>
+        public void SetAttribute(string name, string value)
+        {
+            Attributes = Attributes == null ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) : new Dictionary<string, string>(Attributes, StringComparer.OrdinalIgnoreCase);
+            Attributes[name] = value;
         }
     }
 

@@ -61,6 +61,12 @@ namespace Microsoft.SharePoint
             get { return web ?? (web = site.OpenWeb()); }
         }
 
+        /// <summary>The regional settings of the request's web.</summary>
+        public SPRegionalSettings RegionalSettings
+        {
+            get { return Web.RegionalSettings; }
+        }
+
         /// <summary>The features active on the request's site collection.</summary>
         public SPFeatureCollection SiteFeatures
         {

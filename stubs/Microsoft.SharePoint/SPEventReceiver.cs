@@ -19,6 +19,18 @@ namespace Microsoft.SharePoint
             set { eventFiringDisabled = !value; }
         }
 
+        /// <summary>Turns event firing off on this thread (SharePoint 2007's form of EventFiringEnabled = false).</summary>
+        protected void DisableEventFiring()
+        {
+            EventFiringEnabled = false;
+        }
+
+        /// <summary>Turns event firing on again on this thread.</summary>
+        protected void EnableEventFiring()
+        {
+            EventFiringEnabled = true;
+        }
+
         /// <summary>
         /// Calls the list's receivers registered for the event, each a new instance, in the order they were added,
         /// unless event firing is off on this thread. A receiver that cancels a "-ing" event stops it: false with
@@ -309,10 +321,21 @@ namespace Microsoft.SharePoint
     public class SPEventReceiverDefinition
     {
         private readonly EventReceiverData data;
+        private readonly ListData list;
 
-        internal SPEventReceiverDefinition(EventReceiverData data)
+        internal SPEventReceiverDefinition(EventReceiverData data, ListData list)
         {
             this.data = data;
+            this.list = list;
+        }
+
+        /// <summary>Removes the registration from its list at once.</summary>
+        public void Delete()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                list.EventReceivers.Remove(data);
+            }
         }
 
         public SPEventReceiverType Type
@@ -346,6 +369,18 @@ namespace Microsoft.SharePoint
             get { return Receivers.Count; }
         }
 
+        /// <summary>The registration at the index, in the order they were added.</summary>
+        public SPEventReceiverDefinition this[int index]
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return new SPEventReceiverDefinition(Receivers[index], list);
+                }
+            }
+        }
+
         private List<EventReceiverData> Receivers
         {
             get { return list.EventReceivers ?? (list.EventReceivers = new List<EventReceiverData>()); }
@@ -363,7 +398,7 @@ namespace Microsoft.SharePoint
         {
             lock (FarmData.Current.SyncRoot)
             {
-                return Receivers.Select(r => new SPEventReceiverDefinition(r)).ToList().GetEnumerator();
+                return Receivers.Select(r => new SPEventReceiverDefinition(r, list)).ToList().GetEnumerator();
             }
         }
 

@@ -19,7 +19,10 @@ namespace Microsoft.SharePoint
         Lookup = 7,
         Boolean = 8,
         Number = 9,
+        Currency = 10,
+        URL = 11,
         Guid = 14,
+        MultiChoice = 15,
         Calculated = 17,
         User = 20
     }
@@ -29,6 +32,13 @@ namespace Microsoft.SharePoint
         None,
         Cascade,
         Restrict
+    }
+
+    /// <summary>The markup a rich text field allows.</summary>
+    public enum SPRichTextMode
+    {
+        Compatible = 0,
+        FullHtml = 1
     }
 
     public class SPField
@@ -103,9 +113,17 @@ namespace Microsoft.SharePoint
             get { return Data.Id; }
         }
 
+        /// <summary>The field's display name; Update saves it.</summary>
         public string Title
         {
-            get { return Data.Title; }
+            get { return Settings.Title; }
+            set { Changes.Title = value; }
+        }
+
+        /// <summary>Whether the field must have a value (its schema's Required).</summary>
+        public bool Required
+        {
+            get { return Settings.IsTrue("Required"); }
         }
 
         public string InternalName
@@ -245,6 +263,8 @@ namespace Microsoft.SharePoint
                     Data.LinkToItem = changes.LinkToItem;
                     Data.LookupField = changes.LookupField;
                     Data.AllowMultipleValues = changes.AllowMultipleValues;
+                    Data.Title = changes.Title;
+                    Data.Attributes = changes.Attributes;
                     changes = null;
                 }
 
@@ -318,6 +338,15 @@ namespace Microsoft.SharePoint
             {
                 case SPFieldType.Choice:
                     return new SPFieldChoice(data, list);
+                case SPFieldType.MultiChoice:
+                    return new SPFieldMultiChoice(data, list);
+                case SPFieldType.DateTime:
+                    return new SPFieldDateTime(data, list);
+                case SPFieldType.Number:
+                case SPFieldType.Currency:
+                    return new SPFieldNumber(data, list);
+                case SPFieldType.Note:
+                    return new SPFieldMultiLineText(data, list);
                 case SPFieldType.Calculated:
                     return new SPFieldCalculated(data, list);
                 case SPFieldType.Lookup:
@@ -330,33 +359,67 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPFieldChoice : SPField
+    /// <summary>A field of choices, several at once (the choice field is the one-value kind).</summary>
+    public class SPFieldMultiChoice : SPField
     {
         private readonly StringCollection choices = new StringCollection();
 
-        private string defaultValue;
-
-        internal SPFieldChoice(FieldData data, SPList list)
+        internal SPFieldMultiChoice(FieldData data, SPList list)
             : base(data, list)
         {
-            Load();
+            choices.AddRange(Data.Choices.ToArray());
         }
 
-        public SPFieldChoice(SPFieldCollection fields, string fieldName)
+        public SPFieldMultiChoice(SPFieldCollection fields, string fieldName)
             : base(fields, fieldName)
         {
-            Load();
+            choices.AddRange(Data.Choices.ToArray());
         }
 
-        public SPFieldChoice(SPFieldCollection fields, string typeName, string displayName)
+        public SPFieldMultiChoice(SPFieldCollection fields, string typeName, string displayName)
             : base(fields, typeName, displayName)
         {
-            Load();
+            choices.AddRange(Data.Choices.ToArray());
         }
 
         public StringCollection Choices
         {
             get { return choices; }
+        }
+
+        /// <summary>Whether values other than the choices are allowed (FillInChoice); Update saves it.</summary>
+        public bool FillInChoice
+        {
+            get { return Settings.IsTrue("FillInChoice"); }
+            set { Changes.SetAttribute("FillInChoice", value ? "TRUE" : "FALSE"); }
+        }
+
+        internal override void Store()
+        {
+            Data.Choices = choices.Cast<string>().ToList();
+        }
+    }
+
+    public class SPFieldChoice : SPFieldMultiChoice
+    {
+        private string defaultValue;
+
+        internal SPFieldChoice(FieldData data, SPList list)
+            : base(data, list)
+        {
+            defaultValue = Data.DefaultValue;
+        }
+
+        public SPFieldChoice(SPFieldCollection fields, string fieldName)
+            : base(fields, fieldName)
+        {
+            defaultValue = Data.DefaultValue;
+        }
+
+        public SPFieldChoice(SPFieldCollection fields, string typeName, string displayName)
+            : base(fields, typeName, displayName)
+        {
+            defaultValue = Data.DefaultValue;
         }
 
         public virtual string DefaultValue
@@ -367,14 +430,88 @@ namespace Microsoft.SharePoint
 
         internal override void Store()
         {
-            Data.Choices = choices.Cast<string>().ToList();
+            base.Store();
             Data.DefaultValue = defaultValue;
         }
+    }
 
-        private void Load()
+    public enum SPDateTimeFieldFormatType
+    {
+        DateOnly = 0,
+        DateTime = 1
+    }
+
+    /// <summary>A date and time field: its schema's Format and CalType.</summary>
+    public class SPFieldDateTime : SPField
+    {
+        internal SPFieldDateTime(FieldData data, SPList list)
+            : base(data, list)
         {
-            choices.AddRange(Data.Choices.ToArray());
-            defaultValue = Data.DefaultValue;
+        }
+
+        public SPDateTimeFieldFormatType DisplayFormat
+        {
+            get { return string.Equals(Settings.Attribute("Format"), "DateOnly", StringComparison.OrdinalIgnoreCase) ? SPDateTimeFieldFormatType.DateOnly : SPDateTimeFieldFormatType.DateTime; }
+        }
+
+        public SPCalendarType CalendarType
+        {
+            get
+            {
+                int calendar;
+                return int.TryParse(Settings.Attribute("CalType"), out calendar) && calendar != 0 ? (SPCalendarType)calendar : SPCalendarType.Gregorian;
+            }
+        }
+    }
+
+    /// <summary>A number field: its schema's Min and Max.</summary>
+    public class SPFieldNumber : SPField
+    {
+        internal SPFieldNumber(FieldData data, SPList list)
+            : base(data, list)
+        {
+        }
+
+        /// <summary>The least value allowed; double.MinValue where none is set.</summary>
+        public double MinimumValue
+        {
+            get { return Number("Min", double.MinValue); }
+        }
+
+        /// <summary>The greatest value allowed; double.MaxValue where none is set.</summary>
+        public double MaximumValue
+        {
+            get { return Number("Max", double.MaxValue); }
+        }
+
+        private double Number(string attribute, double none)
+        {
+            double value;
+            return double.TryParse(Settings.Attribute(attribute), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) ? value : none;
+        }
+    }
+
+    /// <summary>A multiple lines of text field: its schema's RichText, RichTextMode and AllowHyperlink.</summary>
+    public class SPFieldMultiLineText : SPField
+    {
+        internal SPFieldMultiLineText(FieldData data, SPList list)
+            : base(data, list)
+        {
+        }
+
+        public bool AllowHyperlink
+        {
+            get { return Settings.IsTrue("AllowHyperlink"); }
+        }
+
+        public bool RichText
+        {
+            get { return Settings.IsTrue("RichText"); }
+        }
+
+        public SPRichTextMode RichTextMode
+        {
+            get { return string.Equals(Settings.Attribute("RichTextMode"), "FullHtml", StringComparison.OrdinalIgnoreCase) ? SPRichTextMode.FullHtml : SPRichTextMode.Compatible; }
         }
     }
 
@@ -429,6 +566,18 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>The field of the collection with the internal name (a custom field type's constructor).</summary>
+        public SPFieldLookup(SPFieldCollection fields, string fieldName)
+            : base(fields, fieldName)
+        {
+        }
+
+        /// <summary>A field of the type (a custom field type's constructor).</summary>
+        public SPFieldLookup(SPFieldCollection fields, string typeName, string displayName)
+            : base(fields, typeName, displayName)
+        {
+        }
+
         /// <summary>The id of the list looked up, "{guid}".</summary>
         public string LookupList
         {
@@ -474,6 +623,35 @@ namespace Microsoft.SharePoint
             : base(data, list)
         {
         }
+
+        /// <summary>The user (or users) of the text "id;#name".</summary>
+        public override object GetFieldValue(string value)
+        {
+            SPWeb web = ParentList != null ? ParentList.ParentWeb : SPContext.Current != null ? SPContext.Current.Web : null;
+            return AllowMultipleValues ? (object)new SPFieldUserValueCollection(web, value) : new SPFieldUserValue(web, value);
+        }
+
+        /// <summary>Whether groups may be chosen besides people (the schema's UserSelectionMode).</summary>
+        public SPFieldUserSelectionMode SelectionMode
+        {
+            get { return string.Equals(Settings.Attribute("UserSelectionMode"), "PeopleAndGroups", StringComparison.OrdinalIgnoreCase) || Settings.Attribute("UserSelectionMode") == "1" ? SPFieldUserSelectionMode.PeopleAndGroups : SPFieldUserSelectionMode.PeopleOnly; }
+        }
+
+        /// <summary>The id of the site group people are chosen from; 0 for all users (the schema's UserSelectionScope).</summary>
+        public int SelectionGroup
+        {
+            get
+            {
+                int group;
+                return int.TryParse(Settings.Attribute("UserSelectionScope"), out group) ? group : 0;
+            }
+        }
+    }
+
+    public enum SPFieldUserSelectionMode
+    {
+        PeopleOnly = 0,
+        PeopleAndGroups = 1
     }
 
     /// <summary>The fields of a list or content type; found by display name, internal name or id.</summary>
@@ -537,6 +715,11 @@ namespace Microsoft.SharePoint
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
         {
             FieldData field = new FieldData { InternalName = strDisplayName.Replace(" ", string.Empty), Title = strDisplayName, Type = type };
+            if (bRequired)
+            {
+                field.SetAttribute("Required", "TRUE");
+            }
+
             return AddField(field);
         }
 
@@ -678,6 +861,12 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>The values of ";#a;#b;#".</summary>
+        public SPFieldMultiChoiceValue(string fieldValue)
+        {
+            values.AddRange((fieldValue ?? string.Empty).Split(new[] { ";#" }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
         public int Count
         {
             get { return values.Count; }
@@ -722,6 +911,54 @@ namespace Microsoft.SharePoint
         public override string ToString()
         {
             return string.Join(";#", this.Select(v => v.ToString()));
+        }
+    }
+
+    /// <summary>The users of a multiple user field, "id;#name;#id;#name".</summary>
+    public class SPFieldUserValueCollection : List<SPFieldUserValue>
+    {
+        public SPFieldUserValueCollection()
+        {
+        }
+
+        public SPFieldUserValueCollection(SPWeb web, string fieldValue)
+        {
+            AddRange(new SPFieldLookupValueCollection(fieldValue).Select(v => new SPFieldUserValue(web, v.LookupId, v.LookupValue)));
+        }
+
+        public override string ToString()
+        {
+            return string.Join(";#", this.Select(v => v.ToString()));
+        }
+    }
+
+    /// <summary>A hyperlink or picture value, "url, description" (a comma of the URL doubled).</summary>
+    public class SPFieldUrlValue
+    {
+        public SPFieldUrlValue()
+        {
+        }
+
+        public SPFieldUrlValue(string fieldValue)
+        {
+            string text = fieldValue ?? string.Empty;
+            int split = 0;
+            while ((split = text.IndexOf(", ", split, StringComparison.Ordinal)) > 0 && text[split - 1] == ',')
+            {
+                split += 2;
+            }
+
+            Url = (split < 0 ? text : text.Substring(0, split)).Replace(",,", ",");
+            Description = split < 0 ? null : text.Substring(split + 2);
+        }
+
+        public string Url { get; set; }
+
+        public string Description { get; set; }
+
+        public override string ToString()
+        {
+            return (Url ?? string.Empty).Replace(",", ",,") + ", " + (Description ?? string.Empty);
         }
     }
 }

@@ -61,6 +61,11 @@ namespace Microsoft.SharePoint
             get { return new SPFolderCollection(web, this); }
         }
 
+        /// <summary>Saves the folder's properties (its files and subfolders are saved as they change).</summary>
+        public void Update()
+        {
+        }
+
         /// <summary>Deletes the folder with its subfolders and files.</summary>
         public void Delete()
         {
@@ -169,6 +174,11 @@ namespace Microsoft.SharePoint
         public SPFile Add(string urlOfFile, byte[] file)
         {
             return Add(urlOfFile, new MemoryStream(file), false);
+        }
+
+        public SPFile Add(string urlOfFile, byte[] file, bool overwrite)
+        {
+            return Add(urlOfFile, new MemoryStream(file), overwrite);
         }
 
         /// <summary>Adds the file (or, with overwrite, replaces it); in a document library, with its list item.</summary>

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public class SPGroup
+    public class SPGroup : SPPrincipal
     {
         private readonly GroupData data;
         private readonly SPWeb web;
@@ -17,12 +17,12 @@ namespace Microsoft.SharePoint
             this.web = web;
         }
 
-        public int ID
+        public override int ID
         {
             get { return data.Id; }
         }
 
-        public string Name
+        public override string Name
         {
             get { return data.Name; }
         }
@@ -127,6 +127,9 @@ namespace Microsoft.SharePoint
     /// <summary>A user or group that holds permissions.</summary>
     public abstract class SPPrincipal : SPMember
     {
+        /// <summary>The principal's id in the site collection (users and groups share the numbers).</summary>
+        public abstract int ID { get; }
+
         public abstract string Name { get; }
     }
 
@@ -149,6 +152,21 @@ namespace Microsoft.SharePoint
         public SPUser this[int index]
         {
             get { return new SPUser(users()[index], web); }
+        }
+
+        /// <summary>The user with the login name.</summary>
+        public SPUser this[string loginName]
+        {
+            get
+            {
+                UserData user = users().FirstOrDefault(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase));
+                if (user == null)
+                {
+                    throw new SPException("User cannot be found.");
+                }
+
+                return new SPUser(user, web);
+            }
         }
 
         public SPUser GetByID(int id)

@@ -251,6 +251,18 @@ namespace Microsoft.SharePoint
             get { return web; }
         }
 
+        /// <summary>The server-relative URL of the list's web.</summary>
+        public string ParentWebUrl
+        {
+            get { return web.ServerRelativeUrl; }
+        }
+
+        /// <summary>The icon of the list: a library's or a list's.</summary>
+        public string ImageUrl
+        {
+            get { return Data.BaseType == SPBaseType.DocumentLibrary ? "/_layouts/15/images/itdl.png" : "/_layouts/15/images/itgen.png"; }
+        }
+
         public SPBaseType BaseType
         {
             get { return Data.BaseType; }
@@ -474,7 +486,7 @@ namespace Microsoft.SharePoint
         internal object StoredValue(string internalName, object value)
         {
             FieldData field = Fields.Find(internalName);
-            if (value is SPFieldLookupValue || value is SPFieldLookupValueCollection || value is SPFieldMultiChoiceValue)
+            if (value is SPFieldLookupValue || value is SPFieldLookupValueCollection || value is SPFieldMultiChoiceValue || value is SPFieldUserValueCollection || value is SPFieldUrlValue)
             {
                 return value.ToString();
             }
@@ -745,6 +757,9 @@ namespace Microsoft.SharePoint
         public string ProjectedFields { get; set; }
 
         public uint RowLimit { get; set; }
+
+        /// <summary>The attributes of the query's view (Scope="Recursive": the items of every folder, as here always).</summary>
+        public string ViewAttributes { get; set; }
     }
 
     public class SPListItemCollection : IEnumerable<SPListItem>
@@ -795,6 +810,19 @@ namespace Microsoft.SharePoint
         public SPListItem this[int index]
         {
             get { return items[index]; }
+        }
+
+        /// <summary>Deletes the item at the index from the list and from the collection.</summary>
+        public void Delete(int iIndex)
+        {
+            items[iIndex].Delete();
+            items.RemoveAt(iIndex);
+        }
+
+        /// <summary>The list's item with the id.</summary>
+        public SPListItem GetItemById(int id)
+        {
+            return list.GetItemById(id);
         }
 
         public IEnumerator<SPListItem> GetEnumerator()

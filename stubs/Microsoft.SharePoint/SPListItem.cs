@@ -108,7 +108,9 @@ namespace Microsoft.SharePoint
                 string name = list.InternalName(fieldName);
                 FieldData field = list.Fields.Find(name);
                 object value = SPList.Value(values, name);
-                return field != null && field.AllowMultipleValues && field.Type == SPFieldType.Lookup && value is string ? new SPFieldLookupValueCollection((string)value) : value;
+                return field != null && field.AllowMultipleValues && field.Type == SPFieldType.Lookup && value is string ? new SPFieldLookupValueCollection((string)value)
+                    : field != null && field.AllowMultipleValues && field.Type == SPFieldType.User && value is string ? new SPFieldUserValueCollection(Web, (string)value)
+                    : value;
             }
 
             set
@@ -125,10 +127,22 @@ namespace Microsoft.SharePoint
             set { this[list.Fields[fieldId].InternalName] = value; }
         }
 
+        /// <summary>The files attached to the item.</summary>
+        public SPAttachmentCollection Attachments
+        {
+            get { return new SPAttachmentCollection(this); }
+        }
+
         /// <summary>Saves the item without a change of Modified and Modified By.</summary>
         public void SystemUpdate()
         {
             Save(true);
+        }
+
+        /// <summary>Saves the item without a new version (items keep no versions here): as Update.</summary>
+        public void UpdateOverwriteVersion()
+        {
+            Update();
         }
 
         /// <summary>Saves the item as the current user (Modified and Modified By, unless the caller set them) and logs the change.</summary>
@@ -196,6 +210,13 @@ namespace Microsoft.SharePoint
 
                 values["FileRef"] = Web.ServerRelativeUrl.TrimEnd('/') + "/" + Url;
                 data.Values = new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase);
+                UserData siteUser = list.Data == Web.Site.Data.UserInfoList ? Web.Site.Data.Users.FirstOrDefault(u => u.Id == data.Id) : null;
+                if (siteUser != null)
+                {
+                    siteUser.Name = Convert.ToString(SPList.Value(values, "Title"));
+                    siteUser.Email = Convert.ToString(SPList.Value(values, "EMail"));
+                }
+
                 list.Data.LastItemModifiedDate = now.ToUniversalTime();
                 Log(added ? SPChangeType.Add : SPChangeType.Update, old, data.Values, user, now);
             }
@@ -253,6 +274,72 @@ namespace Microsoft.SharePoint
             return values.TryGetValue(field, out value) && value != null
                 ? new XAttribute(name, value is DateTime ? ((DateTime)value).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture))
                 : null;
+        }
+    }
+
+    /// <summary>The files attached to a list item: files of its web in the list's Attachments/ID folder, saved at once.</summary>
+    public class SPAttachmentCollection : IEnumerable<string>
+    {
+        private readonly SPListItem item;
+
+        internal SPAttachmentCollection(SPListItem item)
+        {
+            this.item = item;
+        }
+
+        /// <summary>The absolute URL of the item's attachments folder, with a closing slash.</summary>
+        public string UrlPrefix
+        {
+            get { return item.Web.Url.TrimEnd('/') + "/" + Folder.Url + "/"; }
+        }
+
+        public int Count
+        {
+            get { return Folder.Files.Count(); }
+        }
+
+        /// <summary>The file name of the attachment at the index.</summary>
+        public string this[int index]
+        {
+            get { return Folder.Files.ElementAt(index).Name; }
+        }
+
+        private SPFolder Folder
+        {
+            get { return new SPFolder(item.Web, item.ParentList.Data.Url + "/Attachments/" + item.ID); }
+        }
+
+        /// <summary>Attaches the file; an attachment of that name is an error.</summary>
+        public void Add(string leafName, byte[] data)
+        {
+            Folder.Files.Add(leafName, data, false);
+        }
+
+        public void Delete(string leafName)
+        {
+            DeleteNow(leafName);
+        }
+
+        /// <summary>Deletes the attachment at once.</summary>
+        public void DeleteNow(string leafName)
+        {
+            SPFile file = Folder.Files[leafName];
+            if (!file.Exists)
+            {
+                throw new ArgumentException(string.Format("The attachment {0} does not exist.", leafName));
+            }
+
+            file.Delete();
+        }
+
+        public IEnumerator<string> GetEnumerator()
+        {
+            return Folder.Files.Select(f => f.Name).ToList().GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 

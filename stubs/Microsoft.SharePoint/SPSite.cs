@@ -95,6 +95,12 @@ namespace Microsoft.SharePoint
             get { return new SPFeatureCollection(Data.Features, SPFeatureScope.Site, this); }
         }
 
+        /// <summary>The root web's gallery of the type (web parts, master pages, ...); null where it has none.</summary>
+        public SPList GetCatalog(SPListTemplateType typeCatalog)
+        {
+            return RootWeb.Lists.FirstOrDefault(l => l.BaseTemplate == typeCatalog);
+        }
+
         /// <summary>Opens the deepest web under the URL this site was opened with.</summary>
         /// <summary>The system account (the farm account) of the site collection.</summary>
         public SPUser SystemAccount

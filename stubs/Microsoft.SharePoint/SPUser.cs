@@ -14,7 +14,7 @@ namespace Microsoft.SharePoint
             this.web = web;
         }
 
-        public int ID
+        public override int ID
         {
             get { return data.Id; }
         }

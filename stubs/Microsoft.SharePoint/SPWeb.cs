@@ -340,20 +340,39 @@ namespace Microsoft.SharePoint
             return permissionMask == SPBasePermissions.AddListItems ? CurrentUser != null : UserIsSiteAdmin;
         }
 
-        /// <summary>The site's users as SharePoint's User Information List: Title, Name (login), EMail, SipAddress.</summary>
+        /// <summary>
+        /// The site's users as SharePoint's User Information List, kept with the site collection: Title, Name (login),
+        /// EMail, SipAddress and the profile fields (Department, JobTitle, MobilePhone, Notes, Picture) a user's item
+        /// holds; an item for each user, made from the user when first listed. Saving an item saves its Title and EMail
+        /// as the user's name and e-mail.
+        /// </summary>
         public SPList SiteUserInfoList
         {
             get
             {
-                ListData data = new ListData { Title = "User Information List", Url = "_catalogs/users", Hidden = true };
-                data.Fields.AddRange(BaseFields());
-                data.Fields.AddRange(new[] { "Title", "Name", "EMail", "SipAddress" }.Select(name => new FieldData { InternalName = name, Title = name, Type = SPFieldType.Text }));
                 lock (FarmData.Current.SyncRoot)
                 {
-                    data.Items = site.Data.Users.Select(u => new ItemData { Id = u.Id, Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "ID", u.Id }, { "Title", u.Name }, { "Name", u.LoginName }, { "EMail", u.Email } } }).ToList();
-                }
+                    ListData data = site.Data.UserInfoList;
+                    if (data == null)
+                    {
+                        data = new ListData { Title = "User Information List", Url = "_catalogs/users", Hidden = true };
+                        data.Fields.AddRange(BaseFields());
+                        data.Fields.AddRange(new[] { "Title", "Name", "EMail", "SipAddress", "Department", "JobTitle", "MobilePhone" }.Select(name => new FieldData { InternalName = name, Title = name, Type = SPFieldType.Text }));
+                        FieldData notes = new FieldData { InternalName = "Notes", Title = "Notes", Type = SPFieldType.Note };
+                        notes.SetAttribute("RichText", "TRUE");
+                        data.Fields.Add(notes);
+                        data.Fields.Add(new FieldData { InternalName = "Picture", Title = "Picture", Type = SPFieldType.URL });
+                        site.Data.UserInfoList = data;
+                    }
 
-                return SPList.Of(this, data);
+                    foreach (UserData user in site.Data.Users.Where(u => data.Items.All(i => i.Id != u.Id)))
+                    {
+                        data.Items.Add(new ItemData { Id = user.Id, Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "ID", user.Id }, { "Title", user.Name }, { "Name", user.LoginName }, { "EMail", user.Email } } });
+                        data.LastItemId = Math.Max(data.LastItemId, user.Id);
+                    }
+
+                    return SPList.Of(this, data);
+                }
             }
         }
 
@@ -425,6 +444,13 @@ namespace Microsoft.SharePoint
                 ? Enumerable.Empty<FieldData>()
                 : XElement.Load(schema).Descendants().Where(e => e.Name.LocalName == "Field" && e.Parent.Name.LocalName == "Fields").Select(FieldData.FromXml).ToList();
         }
+    }
+
+    /// <summary>The calendar a date is shown in.</summary>
+    public enum SPCalendarType
+    {
+        None = 0,
+        Gregorian = 1
     }
 
     public class SPRegionalSettings

@@ -373,7 +373,7 @@ namespace HarePoint.Extensions
       return list.GetItems(query);
     }
 
-    public static IEnumerable<TResult> Zip<TFirst, TSecond, TResult>(this IEnumerable<TFirst> first, IEnumerable<TSecond> second, Func<TFirst, TSecond, TResult> f)
+    public static IEnumerable<TResult> Zip<TFirst, TSecond, TResult>(IEnumerable<TFirst> first, IEnumerable<TSecond> second, Func<TFirst, TSecond, TResult> f)
     {
       if (second != null)
       {

@@ -1,12 +1,12 @@
 using System;
 using System.Web.UI;
 
-using FenmeBex.Monad;
-using FenmeBex.Web.UI;
-using FenmeBex.SelfService.PropertyStorages;
-using FenmeBex.SelfService.PropertyValueTypes;
+using HarePoint.Monad;
+using HarePoint.Web.UI;
+using HarePoint.SelfService.PropertyStorages;
+using HarePoint.SelfService.PropertyValueTypes;
 
-namespace FenmeBex.SelfService.PropertyTypes
+namespace HarePoint.SelfService.PropertyTypes
 {
     internal class BooleanProperty : Property
     {

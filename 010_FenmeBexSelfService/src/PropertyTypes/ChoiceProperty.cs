@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using FenmeBex.Monad;
-using FenmeBex.Web.UI;
-using FenmeBex.SelfService.PropertyValueTypes;
-using FenmeBex.SelfService.PropertyStorages;
+using HarePoint.Monad;
+using HarePoint.Web.UI;
+using HarePoint.SelfService.PropertyValueTypes;
+using HarePoint.SelfService.PropertyStorages;
 
-namespace FenmeBex.SelfService.PropertyTypes
+namespace HarePoint.SelfService.PropertyTypes
 {
     internal class ChoiceProperty : Property, IRegexValidable
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace FenmeBex.SelfService.PropertyValueTypes
+namespace HarePoint.SelfService.PropertyValueTypes
 {
     /// <summary>
     /// Represents an <see cref="IPropertyValue"/> that contains a value that can be represented as a <see cref="int"/>.

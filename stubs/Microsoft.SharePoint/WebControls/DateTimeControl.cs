@@ -7,19 +7,70 @@ using System.Web.UI;
 
 namespace Microsoft.SharePoint.WebControls
 {
-    /// <summary>A date and time box: its posted value is the selected date (invariant "yyyy-MM-dd HH:mm").</summary>
+    /// <summary>
+    /// A date and time box: its posted value is the selected date (invariant "yyyy-MM-dd HH:mm"; "yyyy-MM-dd" for a date
+    /// only, "HH:mm" for a time only). An empty box is an empty date (IsDateEmpty); a box not posted (disabled) keeps its date.
+    /// </summary>
     public class DateTimeControl : Control, IPostBackDataHandler
     {
+        public DateTimeControl()
+        {
+            Enabled = true;
+        }
+
         public DateTime SelectedDate
         {
             get { return ViewState["SelectedDate"] == null ? DateTime.Now : (DateTime)ViewState["SelectedDate"]; }
-            set { ViewState["SelectedDate"] = value; }
+            set
+            {
+                ViewState["SelectedDate"] = value;
+                ViewState["DateEmpty"] = false;
+            }
+        }
+
+        /// <summary>Whether the box is empty: cleared, or emptied by the user.</summary>
+        public bool IsDateEmpty
+        {
+            get { return ViewState["DateEmpty"] != null && (bool)ViewState["DateEmpty"]; }
+        }
+
+        public bool DateOnly { get; set; }
+
+        public bool TimeOnly { get; set; }
+
+        /// <summary>Whether the box takes input; false, or a disabled WebControl around it, renders it disabled.</summary>
+        public bool Enabled { get; set; }
+
+        public bool IsRequiredField { get; set; }
+
+        /// <summary>SharePoint's id of the time zone the date is shown in (SPTimeZone.ID); the date is kept as it is given.</summary>
+        public int TimeZoneID { get; set; }
+
+        public SPCalendarType Calendar { get; set; }
+
+        /// <summary>Empties the box.</summary>
+        public void ClearSelection()
+        {
+            ViewState["SelectedDate"] = null;
+            ViewState["DateEmpty"] = true;
         }
 
         public bool LoadPostData(string postDataKey, System.Collections.Specialized.NameValueCollection postCollection)
         {
+            string posted = postCollection[postDataKey];
+            if (posted != null && posted.Trim().Length == 0)
+            {
+                if (IsDateEmpty)
+                {
+                    return false;
+                }
+
+                ClearSelection();
+                return true;
+            }
+
             DateTime date;
-            if (DateTime.TryParse(postCollection[postDataKey], CultureInfo.InvariantCulture, DateTimeStyles.None, out date) && date != SelectedDate)
+            if (DateTime.TryParse(posted, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) && (date != SelectedDate || IsDateEmpty))
             {
                 SelectedDate = date;
                 return true;
@@ -40,7 +91,14 @@ namespace Microsoft.SharePoint.WebControls
 
         protected override void Render(HtmlTextWriter writer)
         {
-            writer.Write(string.Format("<input type=\"text\" name=\"{0}\" id=\"{1}\" value=\"{2}\" />", UniqueID, ClientID, SelectedDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)));
+            string format = DateOnly ? "yyyy-MM-dd" : TimeOnly ? "HH:mm" : "yyyy-MM-dd HH:mm";
+            bool enabled = Enabled;
+            for (Control parent = Parent; parent != null && enabled; parent = parent.Parent)
+            {
+                enabled = !(parent is System.Web.UI.WebControls.WebControl) || ((System.Web.UI.WebControls.WebControl)parent).Enabled;
+            }
+
+            writer.Write(string.Format("<input type=\"text\" name=\"{0}\" id=\"{1}\" value=\"{2}\"{3} />", UniqueID, ClientID, IsDateEmpty ? string.Empty : SelectedDate.ToString(format, CultureInfo.InvariantCulture), enabled ? string.Empty : " disabled=\"disabled\""));
         }
     }
 

@@ -8,6 +8,22 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>An application page (/_layouts/...) of the request's web.</summary>
     public class LayoutsPageBase : Page
     {
+        /// <summary>Whether only the site collection's administrator may open the page.</summary>
+        protected virtual bool RequireSiteAdministrator
+        {
+            get { return false; }
+        }
+
+        /// <summary>Denies the page to other users where it requires the site collection's administrator.</summary>
+        protected override void OnPreInit(System.EventArgs e)
+        {
+            if (RequireSiteAdministrator && !SPContext.Current.Web.UserIsSiteAdmin)
+            {
+                Utilities.SPUtility.HandleAccessDenied(new System.UnauthorizedAccessException());
+            }
+
+            base.OnPreInit(e);
+        }
     }
 
     public class CssRegistration : Control
@@ -27,9 +43,14 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
+    /// <summary>A text box of a form; its rich text settings are kept (the box stays a plain text box).</summary>
     public class InputFormTextBox : TextBox
     {
         public bool RichText { get; set; }
+
+        public SPRichTextMode RichTextMode { get; set; }
+
+        public bool AllowHyperlink { get; set; }
     }
 
     public class ListFormPageTitle : Control

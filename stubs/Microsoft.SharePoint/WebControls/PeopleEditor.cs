@@ -1,7 +1,9 @@
-// Stand-in for SharePoint's administration controls the parts' pages declare: the people picker, the web
-// application selector, the encoded literal and the IE version meta tag. Not the real product.
+// Stand-in for SharePoint's administration controls the parts' pages declare: the people picker (its entity editor
+// base and the entities it resolves), the web application selector, the encoded literal and the IE version meta tag.
+// Not the real product.
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Linq;
 using System.Web;
 using System.Web.Security;
@@ -11,16 +13,118 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.WebControls
 {
+    /// <summary>An entity a picker resolved: a user or a group, its key (login or group name) and its data.</summary>
+    public class PickerEntity
+    {
+        public PickerEntity()
+        {
+            EntityData = new Hashtable();
+        }
+
+        /// <summary>The login of a user, the name of a group.</summary>
+        public string Key { get; set; }
+
+        /// <summary>The login of a user, the name of a group.</summary>
+        public string Description { get; set; }
+
+        /// <summary>The entity's data: PrincipalType (User, SecurityGroup, DistributionList, SharePointGroup), AccountName, DisplayName, Email, SPUserID, SPGroupID.</summary>
+        public Hashtable EntityData { get; set; }
+    }
+
+    /// <summary>The base of the pickers: what the user may enter, and the entities entered (here all of them resolved).</summary>
+    public class EntityEditor : CompositeControl
+    {
+        public EntityEditor()
+        {
+            AllowEmpty = true;
+            AllowTypeIn = true;
+            MultiSelect = true;
+            Rows = 1;
+        }
+
+        public bool AllowEmpty { get; set; }
+
+        /// <summary>Whether names may be typed; false: the box is read-only.</summary>
+        public bool AllowTypeIn { get; set; }
+
+        /// <summary>Whether several entities may be entered; false: the first one is taken.</summary>
+        public bool MultiSelect { get; set; }
+
+        public int Rows { get; set; }
+
+        public bool ValidatorEnabled { get; set; }
+
+        /// <summary>The entities entered: a new list each time.</summary>
+        public ArrayList Entities
+        {
+            get { return ResolvedEntities; }
+        }
+
+        /// <summary>The resolved entities, PickerEntity objects: a new list each time.</summary>
+        public virtual ArrayList ResolvedEntities
+        {
+            get { return new ArrayList(); }
+        }
+    }
+
     /// <summary>
     /// The people picker in its plain (downlevel) form: a text box of names separated by ';'. A name of a user of the web
     /// application's forms membership provider resolves to the user's claims login (i:0#.f|PROVIDER|USER); other names
     /// are taken as they are (Windows logins).
     /// </summary>
-    public class PeopleEditor : CompositeControl
+    public class PeopleEditor : EntityEditor
     {
         private TextBox downlevelTextBox;
 
         public Guid WebApplicationId { get; set; }
+
+        /// <summary>What the picker resolves, comma-separated: User, SecGroup, DL, SPGroup.</summary>
+        public string SelectionSet { get; set; }
+
+        /// <summary>The SharePoint group whose members the picker offers.</summary>
+        public string SharePointGroup { get; set; }
+
+        /// <summary>
+        /// The entities of the accounts entered: a group of the site where the selection set takes SharePoint groups
+        /// (SPGroup), else a user, with the site user's name and e-mail where the site knows the login.
+        /// </summary>
+        public override ArrayList ResolvedEntities
+        {
+            get
+            {
+                SPWeb web = SPContext.Current.Web;
+                bool groups = (SelectionSet ?? string.Empty).Split(',').Any(s => string.Equals(s.Trim(), "SPGroup", StringComparison.OrdinalIgnoreCase));
+                ArrayList entities = new ArrayList();
+                foreach (string account in Accounts.Cast<string>())
+                {
+                    SPGroup group = groups ? web.SiteGroups.FirstOrDefault(g => string.Equals(g.Name, account, StringComparison.OrdinalIgnoreCase)) : null;
+                    PickerEntity entity = new PickerEntity { Key = account, Description = account };
+                    if (group != null)
+                    {
+                        entity.Key = entity.Description = group.Name;
+                        entity.EntityData["PrincipalType"] = "SharePointGroup";
+                        entity.EntityData["DisplayName"] = group.Name;
+                        entity.EntityData["SPGroupID"] = group.ID.ToString(CultureInfo.InvariantCulture);
+                    }
+                    else
+                    {
+                        SPUser user = web.SiteUsers.FirstOrDefault(u => string.Equals(u.LoginName, account, StringComparison.OrdinalIgnoreCase));
+                        entity.EntityData["PrincipalType"] = "User";
+                        entity.EntityData["AccountName"] = account;
+                        entity.EntityData["DisplayName"] = user == null || string.IsNullOrEmpty(user.Name) ? account : user.Name;
+                        if (user != null)
+                        {
+                            entity.EntityData["Email"] = user.Email;
+                            entity.EntityData["SPUserID"] = user.ID.ToString(CultureInfo.InvariantCulture);
+                        }
+                    }
+
+                    entities.Add(entity);
+                }
+
+                return entities;
+            }
+        }
 
         /// <summary>The logins of the resolved entities.</summary>
         public ArrayList Accounts
@@ -32,6 +136,7 @@ namespace Microsoft.SharePoint.WebControls
                 MembershipProvider provider = forms == null ? null : Membership.Providers[forms.MembershipProvider];
                 return new ArrayList(downlevelTextBox.Text.Split(';').Select(n => n.Trim()).Where(n => n.Length > 0)
                     .Select(n => provider != null && !n.Contains("|") && provider.GetUser(n, false) != null ? "i:0#.f|" + forms.MembershipProvider.ToLowerInvariant() + "|" + provider.GetUser(n, false).UserName : n)
+                    .Take(MultiSelect ? int.MaxValue : 1)
                     .ToList());
             }
         }
@@ -53,7 +158,7 @@ namespace Microsoft.SharePoint.WebControls
 
         protected override void CreateChildControls()
         {
-            downlevelTextBox = new TextBox { ID = "downlevelTextBox" };
+            downlevelTextBox = new TextBox { ID = "downlevelTextBox", ReadOnly = !AllowTypeIn };
             Controls.Add(downlevelTextBox);
         }
     }

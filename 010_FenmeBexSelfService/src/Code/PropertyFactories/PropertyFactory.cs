@@ -70,7 +70,7 @@ namespace HarePoint.SelfService.PropertyFactories
                 result.PropertyName = propertyName;
             }
 
-            if (result.EditorType == PropertySyntax.None)
+            if (result.EditorType == PropertySyntax.Unknown)
             {
                 result.EditorType = editorType;
             }
@@ -547,7 +547,7 @@ namespace HarePoint.SelfService.PropertyFactories
         /// </summary>
         public static Dictionary<StorageType, PropertyCollection> GetCommonProperties()
         {
-            return GetCommonProperties(0);
+            return GetCommonProperties(0u);
         }
 
         public static Dictionary<StorageType, PropertyCollection> GetCommonProperties(uint language)

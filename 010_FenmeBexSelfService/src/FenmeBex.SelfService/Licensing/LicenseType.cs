@@ -1,6 +1,6 @@
 using System;
 
-namespace FenmeBex.Licensing
+namespace HarePoint.Licensing
 {
 
   [Flags]

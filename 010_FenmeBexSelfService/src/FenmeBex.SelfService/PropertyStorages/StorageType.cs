@@ -1,11 +1,11 @@
-namespace FenmeBex.SelfService.PropertyStorages
+namespace HarePoint.SelfService.PropertyStorages
 {
   public enum StorageType
   {
     Unknown = 0,
 
     ActiveDirectory,
-    SfenmeBex,
+    SharePoint,
     UserProfileService
   }
 }

@@ -1,4 +1,4 @@
-namespace FenmeBex.Immutable
+namespace HarePoint.Immutable
 {
   interface IFreezable
   {

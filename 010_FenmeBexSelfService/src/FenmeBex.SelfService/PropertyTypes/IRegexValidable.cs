@@ -1,6 +1,6 @@
 using JetBrains.Annotations;
 
-namespace FenmeBex.SelfService.PropertyTypes
+namespace HarePoint.SelfService.PropertyTypes
 {
   public interface IRegexValidable
   {

@@ -1,4 +1,4 @@
-namespace FenmeBex.SelfService.PropertyTypes
+namespace HarePoint.SelfService.PropertyTypes
 {
   interface IResizable
   {

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace FenmeBex.SelfService.PropertyTypes
+namespace HarePoint.SelfService.PropertyTypes
 {
   public enum PropertySyntax
   {

@@ -1,6 +1,6 @@
 using System;
 
-namespace FenmeBex.SelfService.PropertyValueTypes
+namespace HarePoint.SelfService.PropertyValueTypes
 {
   public interface IPropertyValue : IEquatable<IPropertyValue>
   {

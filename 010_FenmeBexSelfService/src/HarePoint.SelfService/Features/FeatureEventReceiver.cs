@@ -12,11 +12,11 @@ using HarePoint.SelfService.PropertyTypes;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using List = Microsoft.SharePoint.SPList;
-using Web = Microsoft.SharePoint.SPWeb;
 using Reflection = System.Reflection;
 
 namespace HarePoint.SelfService.Features
 {
+  using Web = Microsoft.SharePoint.SPWeb;
   [SuppressMessage("Microsoft.Security", "CA2113:SecureLateBindingMethods", Justification = "Assembly name is provided by solution.")]
   [Guid("c863b9b3-dfd8-4cbe-a23c-6c62801a5962")]
   public class FeatureEventReceiver : SPFeatureReceiver

@@ -1,4 +1,4 @@
-namespace FenmeBex.SelfService
+namespace HarePoint.SelfService
 {
   public enum PersonalActionUrlKind
   {

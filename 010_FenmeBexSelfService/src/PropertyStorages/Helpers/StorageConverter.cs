@@ -1,4 +1,4 @@
-namespace FenmeBex.SelfService.PropertyStorages
+namespace HarePoint.SelfService.PropertyStorages
 {
     public static class StorageConverter
     {
@@ -6,13 +6,13 @@ namespace FenmeBex.SelfService.PropertyStorages
         private const string SfenmeBex = "SfenmeBex";
         private const string UserProfileService = "User Profile Service";
 
-        public static string ToFriendlyName(StorageType storage)
+        public static string ToFriendlyName(this StorageType storage)
         {
             switch (storage)
             {
                 case StorageType.ActiveDirectory:
                     return ActiveDirectory;
-                case StorageType.SfenmeBex:
+                case StorageType.SharePoint:
                     return SfenmeBex;
                 case StorageType.UserProfileService:
                     return UserProfileService;
@@ -28,7 +28,7 @@ namespace FenmeBex.SelfService.PropertyStorages
                 case ActiveDirectory:
                     return StorageType.ActiveDirectory;
                 case SfenmeBex:
-                    return StorageType.SfenmeBex;
+                    return StorageType.SharePoint;
                 case UserProfileService:
                     return StorageType.UserProfileService;
                 default:

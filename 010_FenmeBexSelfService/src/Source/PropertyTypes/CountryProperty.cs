@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using FenmeBex.Monad;
-using FenmeBex.SelfService.PropertyStorages;
-using FenmeBex.SelfService.PropertyValueTypes;
-using FenmeBex.Web.UI;
+using HarePoint.Monad;
+using HarePoint.SelfService.PropertyStorages;
+using HarePoint.SelfService.PropertyValueTypes;
+using HarePoint.Web.UI;
 
-namespace FenmeBex.SelfService.PropertyTypes
+namespace HarePoint.SelfService.PropertyTypes
 {
     internal class CountryProperty : Property
     {

@@ -1,7 +1,7 @@
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-namespace FenmeBex.Web.UI
+namespace HarePoint.Web.UI
 {
   public interface IValidated
   {

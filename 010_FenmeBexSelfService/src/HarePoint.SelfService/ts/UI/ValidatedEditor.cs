@@ -93,6 +93,29 @@ namespace HarePoint.Web.UI
             base.OnLoad(e);
         }
 
+        protected override void CreateChildControls()
+        {
+            Controls.Clear();
+
+            _editor = new T { CssClass = CssClass, Enabled = Enabled, Width = Width };
+            if (ID != null)
+                _editor.ID = string.Format(CultureInfo.InvariantCulture, "{0}_child", ID);
+            Controls.Add(_editor);
+
+            _validators = _validations.Select(CreateAndInitValidator).ToArray();
+            foreach (var validator in _validators)
+            {
+                validator.ControlToValidate = _editor.ID;
+                validator.ValidationGroup = _validationGroup;
+                validator.Enabled = Enabled;
+                validator.Display = ValidatorDisplay.Dynamic;
+                validator.CssClass = "ms-formvalidation";
+                Controls.Add(validator);
+            }
+
+            base.CreateChildControls();
+        }
+
         #region Private
 
         private static BaseValidator CreateAndInitValidator(BaseValidation validation)

@@ -1,8 +1,8 @@
-namespace FenmeBex.SelfService.Web.UI
+namespace HarePoint.SelfService.Web.UI
 {
   public enum DialogResult
   {
-    None = 0,
+    Unset = 0,
     
     OK,
     Cancel

@@ -1311,12 +1311,12 @@ namespace HarePoint.SelfService.PropertyStorages
                     {
                         SPFieldUserValueCollection fieldUserValueCollection = (SPFieldUserValueCollection)value;
                         return new UserPropertyValue(fieldUserValueCollection
-                                                         .Select(userValue => userValue.User ?? userItem.Web.SiteGroups.TryGetByID(userValue.LookupId))
+                                                         .Select(userValue => (SPPrincipal)userValue.User ?? userItem.Web.SiteGroups.TryGetByID(userValue.LookupId))
                                                          .Where(principal => principal != null));
                     }
 
                     SPFieldUserValue userValueParsed = new SPFieldUserValue(userItem.Web, (string)value);
-                    return new UserPropertyValue(new[] { userValueParsed.User ?? userItem.Web.SiteGroups.TryGetByID(userValueParsed.LookupId) });
+                    return new UserPropertyValue(new[] { (SPPrincipal)userValueParsed.User ?? userItem.Web.SiteGroups.TryGetByID(userValueParsed.LookupId) });
                 }
                 catch
                 {

@@ -14,6 +14,8 @@ namespace Enterprise.Tests
         private const string Feature = "HarePoint.SelfService_SelfService";
         private const string TabForm = "/Lists/HarePointActiveDirectorySelfServiceTabList/NewForm.aspx";
         private const string Lookup = "ctl00$PlaceHolderMain$Fields$HarePointActiveDirectorySelfServiceLookupProperties$";
+        private const string Settings = "/_layouts/HarePointSelfService/SettingsPage.aspx";
+        private const string Main = "ctl00$PlaceHolderMain$";
 
         [Fact]
         public void TheSiteFeatureCreatesTheListsWithTheirReceiversAndTheLogJobAndCanRemoveThem()
@@ -43,12 +45,232 @@ namespace Enterprise.Tests
             Assert.Contains("cannot be added, changed or deleted", host.Run(AddAColumn));
         }
 
+        [Fact]
+        public void TheSettingsPageRefusesWrongCredentialsAndAMistypedKeyAndSavesTheRest()
+        {
+            Host host = Administered();
+
+            Assert.Contains("Invalid username or password.", host.Execute("post", Settings, Main + "txtAdminName=CONTOSO\\Administrator", Main + "txtAdminPassword=Wrong-Pass1", Main + "cmdSave=Save"));
+            Assert.DoesNotContain("Administrator", host.Run(SavedSettings));
+            host.Execute("post", Settings, Main + "txtAdminName=CONTOSO\\Administrator", Main + "txtAdminPassword=Contoso-Admin1", Main + "cmdSave=Save");
+
+            host.Execute("get", Settings);
+            Assert.Contains("The list of available properties has been updated.", host.Execute("post", Settings, Main + "cmdUpdateAvailablePropertyList=Update"));
+            Assert.Contains("employeeID", host.Run(AvailableProperties));
+            host.Execute("post", Settings, Main + "cmdShowHideIcon=Activate");
+            Assert.True(host.Run(MenuItemActive));
+
+            host.Execute("get", Settings);
+            string page = host.Execute("post", Settings, Main + "Filter=radioIncludeFilter", Main + "usersEditor$downlevelTextBox=CONTOSO\\alice; CONTOSO\\bob", Main + "adminsEditor$downlevelTextBox=CONTOSO\\admin", Main + "txtLogEntryMaxCount=500", Main + "LogSummary=radioLogSummaryWeekly", Main + "txtLogSummaryMail=admin@contoso.local", Main + "txtLicenseKeys=HSS-1234-ABCD", Main + "cmdSave=Save");
+            Assert.Contains("HSS-1234-ABCD key is invalid and was not accepted.", page);
+            string saved = host.Run(SavedSettings);
+            Assert.Contains("CONTOSO\\Administrator", saved);
+            Assert.Contains("<SendLogSummary>Weekly</SendLogSummary>", saved);
+            Assert.Contains("<LogEntryMaxCount>500</LogEntryMaxCount>", saved);
+        }
+
+        [Fact]
+        public void ThePropertyEditorAddsATextAndAChoicePropertyAndEditsOne()
+        {
+            Host host = Administered();
+            host.Execute("post", Settings, Main + "txtAdminName=CONTOSO\\Administrator", Main + "txtAdminPassword=Contoso-Admin1", Main + "cmdSave=Save");
+            host.Execute("get", Settings);
+            host.Execute("post", Settings, Main + "cmdUpdateAvailablePropertyList=Update");
+            string editor = "/_layouts/HarePointSelfService/PropertyEditor.aspx?Mode=New&List=" + host.Run(PropertyListId);
+
+            Assert.Contains("employeeID", host.Execute("get", editor));
+            host.Execute("post", editor, Main + "txtDisplayName=Employee ID", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=employeeID(Text)", Main + "listEditorType=Text", Main + "chkRequired=on", Main + "txtRegex=^[0-9]+$", Main + "txtRegexErrorMessage=Digits only", Main + "txtNumberOfRows=1", Main + "cmdSave=Save");
+            host.Execute("get", editor);
+            host.Execute("post", editor, Main + "txtDisplayName=Employee type", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=employeeType(Text)", Main + "listEditorType=Choice", Main + "txtPredefinedValues=Full-time;Part-time", Main + "cmdSave=Save");
+            Assert.DoesNotContain("employeeID(", host.Execute("get", editor));
+
+            string edit = editor.Replace("Mode=New", "Mode=Edit") + "&ID=" + host.Run(EmployeeTypeId);
+            host.Execute("get", edit);
+            host.Execute("post", edit, Main + "txtPredefinedValues=Full-time;Part-time;Intern", Main + "cmdSave=Save");
+            Assert.Equal("Employee ID|employeeID|Text|True|^[0-9]+$;Employee type|employeeType|Choice|False|Full-time;Part-time;Intern", host.Run(AddedProperties));
+        }
+
+        [Fact]
+        public void AUserChangesHerDirectoryValuesOnTheFormAndTheLogKeepsTheChanges()
+        {
+            string part;
+            Host host = Form(out part);
+            try
+            {
+                host.Execute("user", "CONTOSO\\carol");
+                string page = host.Execute("get", "/default.aspx");
+                Assert.Contains("30 days left.", page);
+                Assert.Contains("value=\"Carol\"", page);
+                Assert.Contains("return attributesAreValid();", page);
+
+                string tabs = "ctl00$PlaceHolderMain$" + part + "$ctl00$tabsControl0$";
+                page = host.Execute("post", "/default.aspx", tabs + "tab0editor_ActiveDirectory_telephoneNumber_child=555-0199", tabs + "editorOther_ActiveDirectory_telephoneNumber$newValue=555-0111",
+                    tabs + "tab0editor_ActiveDirectory_physicalDeliveryOfficeName_child=Room 12", tabs + "tab1editor_ActiveDirectory_streetAddress_child=", tabs + "tab2editor_ActiveDirectory_info_child=", "ctl00$PlaceHolderMain$" + part + "$ctl00$cmdSave=Save");
+                Assert.Contains("The changes have been saved.", page);
+                Assert.Equal("555-0199|555-0111|Room 12", host.Run(CarolInDirectory));
+                Assert.Equal("Office:Room 12,Other Telephone:555-0111,Telephone:555-0199", host.Run(LoggedChanges));
+            }
+            finally
+            {
+                host.Run(RestoreCarol);
+            }
+        }
+
+        [Fact]
+        public void ThePhotoDialogStoresACompressedPhotoInTheDirectoryAndDeletesIt()
+        {
+            string part;
+            Host host = Form(out part);
+            string picture = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "selfservice-photo.png");
+            using (var bitmap = new System.Drawing.Bitmap(400, 300))
+            {
+                using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                {
+                    graphics.Clear(System.Drawing.Color.SteelBlue);
+                    graphics.FillEllipse(System.Drawing.Brushes.Orange, 100, 50, 200, 200);
+                }
+
+                bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+            }
+
+            const string Dialog = "/_layouts/HarePointSelfService/ChangePhoto.aspx?login=CONTOSO%5Ccarol";
+            host.Execute("group", "add", "Members");
+            host.Execute("group", "adduser", "Members", "CONTOSO\\carol");
+            host.Execute("user", "CONTOSO\\carol");
+            host.Execute("get", Dialog);
+            Assert.Contains("Uploaded: 400x300", host.Execute("post", Dialog, Main + "fileUpload=@" + picture, Main + "txtMaxWidth=64", Main + "cmdUpload=Upload"));
+            Assert.Contains("closePopup('OK')", host.Execute("post", Dialog, Main + "cmdOK=OK"));
+            Assert.Equal("JPEG 64x48", host.Run(CarolsPhoto));
+
+            host.Execute("get", Dialog);
+            host.Execute("post", Dialog, Main + "cmdDelete1=Delete");
+            host.Execute("post", Dialog, Main + "cmdOK=OK");
+            Assert.Equal("none", host.Run(CarolsPhoto));
+        }
+
+        [Fact]
+        public void ThePersonalActionsMenuShowsTheItemWhileItsFeatureIsActive()
+        {
+            Host host = Activated();
+            Assert.DoesNotContain("My Active Directory profile", host.Execute("get", "/default.aspx"));
+
+            host.Execute("stsadm", "-o", "activatefeature", "-name", "HarePoint.SelfService_MenuIcon", "-url", "http://localhost/");
+            string page = host.Execute("get", "/default.aspx");
+            Assert.Contains("My Active Directory profile", page);
+            Assert.Contains("/_layouts/HarePointSelfService/ChangeProperties.aspx", page);
+        }
+
+        /// <summary>The activated farm with the directory's administrator saved and the form's web part on the home page.</summary>
+        private static Host Form(out string part)
+        {
+            Host host = Administered();
+            host.Execute("post", Settings, Main + "txtAdminName=CONTOSO\\Administrator", Main + "txtAdminPassword=Contoso-Admin1", Main + "cmdSave=Save");
+            part = System.Text.RegularExpressions.Regex.Match(host.Execute("webpart", "add", "default.aspx", "HarePoint.SelfService.HarePointSelfServiceWebPart, HarePoint.SelfService"), "web part (\\S+) added").Groups[1].Value;
+            return host;
+        }
+
+        private static System.DirectoryServices.DirectoryEntry Carol()
+        {
+            return new System.DirectoryServices.DirectoryEntry("LDAP://contoso.local/CN=Carol Brown,CN=Users,DC=contoso,DC=local", "CONTOSO\\Administrator", "Contoso-Admin1");
+        }
+
+        private static string CarolInDirectory()
+        {
+            using (var carol = Carol())
+            {
+                return string.Join("|", carol.Properties["telephoneNumber"].Value, carol.Properties["otherTelephone"].Value, carol.Properties["physicalDeliveryOfficeName"].Value);
+            }
+        }
+
+        private static string RestoreCarol()
+        {
+            using (var carol = Carol())
+            {
+                foreach (string attribute in new[] { "telephoneNumber", "otherTelephone", "physicalDeliveryOfficeName" })
+                {
+                    if (carol.Properties.Contains(attribute))
+                    {
+                        carol.Properties[attribute].Value = null;
+                    }
+                }
+
+                carol.CommitChanges();
+            }
+
+            return null;
+        }
+
+        /// <summary>Carol's thumbnailPhoto as the directory holds it, read with a search (binary values as Mono gives them are text, so only the picture's size is compared, through the SharePoint copy).</summary>
+        private static string CarolsPhoto()
+        {
+            SPListItem carol = Root().SiteUserInfoList.Items.Cast<SPListItem>().Single(i => ((string)i["Name"] ?? string.Empty).EndsWith("carol"));
+            string url = (string)carol["Picture"];
+            if (string.IsNullOrEmpty(url))
+            {
+                return "none";
+            }
+
+            using (var image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(Root().GetFile(url.Split(',')[0].Trim()).OpenBinary())))
+            {
+                return string.Format("{0} {1}x{2}", image.RawFormat.Equals(System.Drawing.Imaging.ImageFormat.Jpeg) ? "JPEG" : "other", image.Width, image.Height);
+            }
+        }
+
+        private static string LoggedChanges()
+        {
+            return string.Join(",", Root().Lists["HarePoint Active Directory Self Service Log List"].Items.Cast<SPListItem>().Select(i => i["DisplayName"] + ":" + i["ValueAfter"]).OrderBy(c => c));
+        }
+
         private static Host Activated()
         {
             Host host = TestHost.Start();
             host.Execute("user", "CONTOSO\\admin");
             Assert.Contains("Operation completed successfully.", host.Execute("stsadm", "-o", "activatefeature", "-name", Feature, "-url", "http://localhost/"));
             return host;
+        }
+
+        /// <summary>The activated farm, its solution deployed, with CONTOSO\\admin the site collection's administrator on the settings page.</summary>
+        private static Host Administered()
+        {
+            Host host = TestHost.Start();
+            host.Execute("stsadm", "-o", "siteowner", "-url", "http://localhost/", "-ownerlogin", "CONTOSO\\admin");
+            host.Execute("user", "CONTOSO\\admin");
+            host.Execute("stsadm", "-o", "addsolution", "-filename", "HarePoint.SelfService.wsp");
+            host.Execute("stsadm", "-o", "deploysolution", "-name", "HarePoint.SelfService.wsp");
+            host.Execute("stsadm", "-o", "activatefeature", "-name", Feature, "-url", "http://localhost/");
+            host.Execute("get", Settings);
+            return host;
+        }
+
+        private static string SavedSettings()
+        {
+            return Root().Properties["harepoint_selfservice_settings"] ?? string.Empty;
+        }
+
+        private static string AvailableProperties()
+        {
+            return string.Join(",", Root().Lists["HarePoint Active Directory Self Service Available Property List"].Items.Cast<SPListItem>().Select(i => i["Title"]));
+        }
+
+        private static bool MenuItemActive()
+        {
+            return new SPSite("http://localhost/").Features[new System.Guid("8d44b62a-a7de-4eef-8591-e6ef5e560ad0")] != null;
+        }
+
+        private static string PropertyListId()
+        {
+            return Root().Lists["HarePoint Active Directory Self Service Property List"].ID.ToString("B");
+        }
+
+        private static string EmployeeTypeId()
+        {
+            return Root().Lists["HarePoint Active Directory Self Service Property List"].Items.Cast<SPListItem>().Single(i => (string)i["Title"] == "Employee type").ID.ToString();
+        }
+
+        private static string AddedProperties()
+        {
+            return string.Join(";", Root().Lists["HarePoint Active Directory Self Service Property List"].Items.Cast<SPListItem>().Where(i => ((string)i["Title"]).StartsWith("Employee"))
+                .Select(i => string.Join("|", i["Title"], i["ADPropertyName"], i["EditorType"], i["Required"], i["EditorType"].ToString() == "Choice" ? i["PredefinedValues"] : i["Regex"])));
         }
 
         private static SPWeb Root()

@@ -165,10 +165,19 @@ namespace Microsoft.SharePoint
             this.folder = folder;
         }
 
-        /// <summary>The file of the folder at the URL relative to it.</summary>
+        /// <summary>The file of the folder at the URL relative to it; one that is not there is an error, as in SharePoint.</summary>
         public SPFile this[string urlOfFile]
         {
-            get { return new SPFile(web, Combine(urlOfFile)); }
+            get
+            {
+                SPFile file = new SPFile(web, Combine(urlOfFile));
+                if (!file.Exists)
+                {
+                    throw new ArgumentException("Value does not fall within the expected range.");
+                }
+
+                return file;
+            }
         }
 
         public SPFile Add(string urlOfFile, byte[] file)

@@ -161,11 +161,25 @@ namespace Microsoft.SharePoint
                 list.Fields.AddRange(SPWeb.BaseFields());
                 SPContentType contentType = web.AvailableContentTypes[new SPContentTypeId((string)template.Xml.Attribute("ContentType") ?? "0x01")];
                 list.ContentTypes.Add(new ContentTypeData { Id = contentType.Data.Id + "00" + list.Id.ToString("N").ToUpperInvariant(), Name = contentType.Name, Fields = contentType.Data.Fields.Select(f => f.Copy()).ToList() });
-                foreach (FieldData field in contentType.Data.Fields.Concat(SPWeb.SchemaFields(template)))
+                foreach (FieldData field in contentType.Data.Fields)
                 {
                     if (!list.Fields.Any(f => f.InternalName == field.InternalName))
                     {
                         list.Fields.Add(field.Copy());
+                    }
+                }
+
+                // A schema's field of a name the list has (a base type's, FromBaseType) redefines it, its display name too.
+                foreach (FieldData field in SPWeb.SchemaFields(template))
+                {
+                    int index = list.Fields.FindIndex(f => f.InternalName == field.InternalName);
+                    if (index < 0)
+                    {
+                        list.Fields.Add(field.Copy());
+                    }
+                    else
+                    {
+                        list.Fields[index] = field.Copy();
                     }
                 }
 
@@ -499,6 +513,12 @@ namespace Microsoft.SharePoint
             if (field != null && field.Type == SPFieldType.Number && value != null && !(value is string))
             {
                 return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            }
+
+            // A text or choice field keeps an enumeration value as its name, as SharePoint stores the value's text.
+            if (value is Enum)
+            {
+                return value.ToString();
             }
 
             if (field != null && value is int && (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User))

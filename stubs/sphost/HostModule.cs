@@ -17,7 +17,7 @@ namespace SPHost
     /// Loads the modules of web.config's system.webServer/modules in their order, as IIS's integrated pipeline
     /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
     /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
-    /// /_layouts/15/, for every web, and every list's New and Edit forms from the form page.
+    /// /_layouts/15/, for every web, every list's New and Edit forms from the form page, and the webs' files.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -57,6 +57,10 @@ namespace SPHost
                 if (path != http.Request.Path)
                 {
                     http.RewritePath(path);
+                }
+                else
+                {
+                    ServeWebFile((HttpApplication)sender);
                 }
             };
             context.AuthenticateRequest += (sender, e) =>
@@ -100,6 +104,40 @@ namespace SPHost
             string folder = path.Substring(0, path.Length - name.Length - 1);
             SiteData site = SPWebApplication.FindSite(request.Url.AbsoluteUri);
             return site != null && site.Webs.Any(w => w.Lists.Any(l => string.Equals(w.ServerRelativeUrl.TrimEnd('/') + "/" + l.Url, folder, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        /// <summary>
+        /// Serves a file of a web (a document, a list item's attachment, a file of a web's folder) at its URL, as
+        /// SharePoint does, where the web root has no file of that path; pages are left to ASP.NET.
+        /// </summary>
+        private static void ServeWebFile(HttpApplication application)
+        {
+            HttpContext http = application.Context;
+            string extension = VirtualPathUtility.GetExtension(http.Request.Path) ?? string.Empty;
+            if (extension.Length == 0 || new[] { ".aspx", ".ascx", ".asmx", ".ashx", ".axd", ".svc", ".master" }.Contains(extension, StringComparer.OrdinalIgnoreCase)
+                || File.Exists(http.Request.PhysicalPath) || SPWebApplication.FindSite(http.Request.Url.AbsoluteUri) == null)
+            {
+                return;
+            }
+
+            byte[] content = null;
+            SPSecurity.RunWithElevatedPrivileges(() =>
+            {
+                using (SPSite site = new SPSite(http.Request.Url.AbsoluteUri))
+                using (SPWeb web = site.OpenWeb())
+                {
+                    SPFile file = web.GetFile(http.Request.Path);
+                    content = file.Exists ? file.OpenBinary() : null;
+                }
+            });
+            if (content == null)
+            {
+                return;
+            }
+
+            http.Response.ContentType = MimeMapping.GetMimeMapping(http.Request.Path);
+            http.Response.BinaryWrite(content);
+            application.CompleteRequest();
         }
 
         public void Dispose()

@@ -160,6 +160,21 @@ namespace Enterprise.Tests
             Assert.Contains("/_layouts/HarePointSelfService/ChangeProperties.aspx", page);
         }
 
+        [Fact]
+        public void TheLogJobTrimsTheLogAndMailsTheWeeklySummariesDue()
+        {
+            Host host = Activated();
+            host.Run(LogThreeChanges);
+
+            Assert.Contains("Ran HarePoint Active Directory Self Service Log Service", host.Execute("timer", "HarePoint Active Directory Self Service Log Service"));
+            Assert.Equal("Mobile,Office", host.Run(LoggedNames));
+            string[] mails = System.IO.Directory.GetFiles(host.Run(MailFolder), "*.eml").Select(System.IO.File.ReadAllText).Where(m => m.Contains("summary of changes")).ToArray();
+            Assert.Equal(2, mails.Length);
+            Assert.Single(mails, m => m.Contains("Office") && m.Contains("Room 12"));
+            Assert.Single(mails, m => m.Contains("No changes were made."));
+            Assert.DoesNotContain(mails, m => m.Contains("555-0177"));
+        }
+
         /// <summary>The activated farm with the directory's administrator saved and the form's web part on the home page.</summary>
         private static Host Form(out string part)
         {
@@ -214,6 +229,43 @@ namespace Enterprise.Tests
             {
                 return string.Format("{0} {1}x{2}", image.RawFormat.Equals(System.Drawing.Imaging.ImageFormat.Jpeg) ? "JPEG" : "other", image.Width, image.Height);
             }
+        }
+
+        /// <summary>
+        /// Three changes logged: three weeks before this week, last week and now (at most two entries kept); a weekly
+        /// summary to one receiver, last sent two weeks before this week.
+        /// </summary>
+        private static string LogThreeChanges()
+        {
+            SPWeb web = Root();
+            HarePoint.SelfService.AppSettings settings = HarePoint.SelfService.AppSettings.Restore(web.Url);
+            settings.SendLogSummary = HarePoint.SelfService.SendLogSummaryPeriod.Weekly;
+            settings.LogSummaryReceivers = new System.Collections.Generic.List<string> { "admin@contoso.local" };
+            settings.LogEntryMaxCount = 2;
+            System.DateTime monday = System.DateTime.Today.AddDays(-(((int)System.DateTime.Today.DayOfWeek + 6) % 7));
+            settings.LastLogSummarySend = monday.AddDays(-14);
+            settings.Update(web.Site);
+            SPUser carol = web.EnsureUser("CONTOSO\\carol");
+            var created = new System.Collections.Generic.Queue<System.DateTime>(new[] { monday.AddDays(-20), monday.AddDays(-3), System.DateTime.Now });
+            foreach (string[] change in new[] { new[] { "Telephone", "telephoneNumber", "555-0199" }, new[] { "Office", "physicalDeliveryOfficeName", "Room 12" }, new[] { "Mobile", "mobile", "555-0177" } })
+            {
+                HarePoint.SelfService.AppLog.Write(new HarePoint.SelfService.ChangeCollection(web.Url, carol, carol, new[] { new HarePoint.SelfService.Change(change[0], HarePoint.SelfService.PropertyStorages.StorageType.ActiveDirectory, change[1], string.Empty, change[2]) }));
+                SPListItem entry = web.Lists["HarePoint Active Directory Self Service Log List"].Items.Cast<SPListItem>().Last();
+                entry["Created"] = created.Dequeue();
+                entry.Update();
+            }
+
+            return null;
+        }
+
+        private static string LoggedNames()
+        {
+            return string.Join(",", Root().Lists["HarePoint Active Directory Self Service Log List"].Items.Cast<SPListItem>().Select(i => (string)i["DisplayName"]).OrderBy(n => n));
+        }
+
+        private static string MailFolder()
+        {
+            return System.IO.Path.Combine(System.Web.HttpRuntime.AppDomainAppPath, "mail");
         }
 
         private static string LoggedChanges()

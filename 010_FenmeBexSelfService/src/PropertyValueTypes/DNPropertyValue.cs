@@ -225,20 +225,20 @@ namespace HarePoint.SelfService.PropertyValueTypes
             {
                 domain = account.Substring(0, backslash);
                 name = account.Substring(backslash + 1);
-                filter = string.Format(CultureInfo.InvariantCulture, "(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(name));
+                filter = string.Format(CultureInfo.InvariantCulture, "(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", User.EscapeLdapFilterValue(name));
             }
             else if (at > 0)
             {
                 domain = account.Substring(at + 1);
                 name = account.Substring(0, at);
                 filter = string.Format(CultureInfo.InvariantCulture, "(&(|(objectClass=user)(objectClass=group))(|(userPrincipalName={0})(sAMAccountName={1})))",
-                                       EscapeFilterValue(account), EscapeFilterValue(name));
+                                       User.EscapeLdapFilterValue(account), User.EscapeLdapFilterValue(name));
             }
             else
             {
                 domain = CredentialsDomain(credentials);
                 name = account;
-                filter = string.Format(CultureInfo.InvariantCulture, "(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", EscapeFilterValue(name));
+                filter = string.Format(CultureInfo.InvariantCulture, "(&(|(objectClass=user)(objectClass=group))(sAMAccountName={0}))", User.EscapeLdapFilterValue(name));
             }
 
             if (string.IsNullOrEmpty(domain) || string.IsNullOrEmpty(name))
@@ -258,7 +258,7 @@ namespace HarePoint.SelfService.PropertyValueTypes
 
             string server = DnsName(domainDN);
             string name = FindValue(string.Format(CultureInfo.InvariantCulture, "LDAP://{0}/{1}", server, domainDN),
-                                    string.Format(CultureInfo.InvariantCulture, "(distinguishedName={0})", EscapeFilterValue(dn)),
+                                    string.Format(CultureInfo.InvariantCulture, "(distinguishedName={0})", User.EscapeLdapFilterValue(dn)),
                                     "sAMAccountName", credentials);
             if (string.IsNullOrEmpty(name))
                 return null;
@@ -285,7 +285,7 @@ namespace HarePoint.SelfService.PropertyValueTypes
             {
                 string rootDN = string.Join(",", components.Skip(i).ToArray());
                 netBiosName = FindValue(string.Format(CultureInfo.InvariantCulture, "LDAP://{0}/CN=Partitions,CN=Configuration,{1}", server, rootDN),
-                                        string.Format(CultureInfo.InvariantCulture, "(&(objectClass=crossRef)(nCName={0}))", EscapeFilterValue(domainDN)),
+                                        string.Format(CultureInfo.InvariantCulture, "(&(objectClass=crossRef)(nCName={0}))", User.EscapeLdapFilterValue(domainDN)),
                                         "nETBIOSName", credentials);
             }
 
@@ -401,39 +401,6 @@ namespace HarePoint.SelfService.PropertyValueTypes
             }
             components.Add(component.ToString().Trim());
             return components;
-        }
-
-        /// <summary>
-        /// Escapes the characters of a value that are special in an LDAP search filter (RFC 4515).
-        /// </summary>
-        private static string EscapeFilterValue(string value)
-        {
-            StringBuilder escaped = new StringBuilder(value.Length);
-            foreach (char c in value)
-            {
-                switch (c)
-                {
-                    case '\\':
-                        escaped.Append("\\5c");
-                        break;
-                    case '*':
-                        escaped.Append("\\2a");
-                        break;
-                    case '(':
-                        escaped.Append("\\28");
-                        break;
-                    case ')':
-                        escaped.Append("\\29");
-                        break;
-                    case '\0':
-                        escaped.Append("\\00");
-                        break;
-                    default:
-                        escaped.Append(c);
-                        break;
-                }
-            }
-            return escaped.ToString();
         }
 
         #endregion

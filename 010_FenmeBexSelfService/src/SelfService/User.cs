@@ -351,22 +351,7 @@ namespace HarePoint.SelfService
         /// <returns>True when the computer's domain is found.</returns>
         public static bool IsCurrentComputerInDomain()
         {
-            try
-            {
-                return System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain() != null;
-            }
-            catch (ActiveDirectoryObjectNotFoundException)
-            {
-                return false;
-            }
-            catch (ActiveDirectoryOperationException)
-            {
-                return false;
-            }
-            catch (ActiveDirectoryServerDownException)
-            {
-                return false;
-            }
+            return DomainFound(System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain);
         }
 
         /// <summary>
@@ -375,9 +360,17 @@ namespace HarePoint.SelfService
         /// <returns>True when the domain of the current context is found.</returns>
         public static bool IsCurrentUserInDomain()
         {
+            return DomainFound(System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain);
+        }
+
+        /// <summary>
+        /// Whether the domain is found; a domain that cannot be found or reached is none.
+        /// </summary>
+        private static bool DomainFound(Func<System.DirectoryServices.ActiveDirectory.Domain> find)
+        {
             try
             {
-                return System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain() != null;
+                return find() != null;
             }
             catch (ActiveDirectoryObjectNotFoundException)
             {
@@ -484,7 +477,7 @@ namespace HarePoint.SelfService
         /// </summary>
         /// <param name="value">Value.</param>
         /// <returns>Escaped value.</returns>
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             StringBuilder escaped = new StringBuilder(value.Length);
             foreach (char c in value)

@@ -149,7 +149,7 @@ namespace HarePoint.SelfService
                     {
                         // LDAP_MATCHING_RULE_IN_CHAIN: members of nested groups count.
                         searcher.Filter = string.Format(CultureInfo.InvariantCulture, "(&(objectCategory=group)(sAMAccountName={0})(member:1.2.840.113556.1.4.1941:={1}))",
-                                                        EscapeLdapFilterValue(group), EscapeLdapFilterValue(userDn));
+                                                        User.EscapeLdapFilterValue(group), User.EscapeLdapFilterValue(userDn));
                         searcher.SizeLimit = 1;
                         searcher.SearchScope = SearchScope.Subtree;
                         return searcher.FindOne() != null;
@@ -168,40 +168,6 @@ namespace HarePoint.SelfService
         private static string WithoutClaimsPrefix(string login)
         {
             return login == null ? string.Empty : login.Substring(login.LastIndexOf('|') + 1);
-        }
-
-        /// <summary>
-        /// Escapes special characters of a value used in an LDAP search filter.
-        /// </summary>
-        private static string EscapeLdapFilterValue(string value)
-        {
-            StringBuilder escaped = new StringBuilder(value.Length);
-            foreach (char c in value)
-            {
-                switch (c)
-                {
-                    case '\\':
-                        escaped.Append("\\5c");
-                        break;
-                    case '*':
-                        escaped.Append("\\2a");
-                        break;
-                    case '(':
-                        escaped.Append("\\28");
-                        break;
-                    case ')':
-                        escaped.Append("\\29");
-                        break;
-                    case '\0':
-                        escaped.Append("\\00");
-                        break;
-                    default:
-                        escaped.Append(c);
-                        break;
-                }
-            }
-
-            return escaped.ToString();
         }
 
         #endregion

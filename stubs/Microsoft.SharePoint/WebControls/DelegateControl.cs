@@ -19,19 +19,7 @@ namespace Microsoft.SharePoint.WebControls
         {
             base.OnInit(e);
 
-            SPContext context = SPContext.Current;
-            if (context == null)
-            {
-                return;
-            }
-
-            IEnumerable<SPFeature> features = SPWebService.ContentService.Features
-                .Concat(context.Site.WebApplication.Features)
-                .Concat(context.Site.Features)
-                .Concat(context.Web.Features);
-            IEnumerable<XElement> elements = features
-                .Where(f => f.Definition != null)
-                .SelectMany(f => f.Definition.Elements("Control"))
+            IEnumerable<XElement> elements = ActiveElements("Control")
                 .Where(c => (string)c.Attribute("Id") == ControlId)
                 .OrderBy(c => (int?)c.Attribute("Sequence") ?? int.MaxValue);
 
@@ -40,8 +28,31 @@ namespace Microsoft.SharePoint.WebControls
                 string source = (string)element.Attribute("ControlSrc");
                 Controls.Add(source != null
                     ? Page.LoadControl(source)
-                    : (Control)Activator.CreateInstance(Type.GetType((string)element.Attribute("ControlClass") + ", " + (string)element.Attribute("ControlAssembly"), true), true));
+                    : CreateControl(element));
             }
+        }
+
+        /// <summary>The elements of that name of the features active at the request's web, site, web application and farm (none outside a request).</summary>
+        internal static IEnumerable<XElement> ActiveElements(string name)
+        {
+            SPContext context = SPContext.Current;
+            if (context == null)
+            {
+                return Enumerable.Empty<XElement>();
+            }
+
+            return SPWebService.ContentService.Features
+                .Concat(context.Site.WebApplication.Features)
+                .Concat(context.Site.Features)
+                .Concat(context.Web.Features)
+                .Where(f => f.Definition != null)
+                .SelectMany(f => f.Definition.Elements(name));
+        }
+
+        /// <summary>An instance of the element's ControlClass of its ControlAssembly.</summary>
+        internal static Control CreateControl(XElement element)
+        {
+            return (Control)Activator.CreateInstance(Type.GetType((string)element.Attribute("ControlClass") + ", " + (string)element.Attribute("ControlAssembly"), true), true);
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using System.Xml.Linq;
-using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.WebControls
 {
@@ -22,25 +21,13 @@ namespace Microsoft.SharePoint.WebControls
         {
             base.OnInit(e);
 
-            SPContext context = SPContext.Current;
-            if (context == null)
-            {
-                return;
-            }
-
-            IEnumerable<SPFeature> features = SPWebService.ContentService.Features
-                .Concat(context.Site.WebApplication.Features)
-                .Concat(context.Site.Features)
-                .Concat(context.Web.Features);
-            IEnumerable<XElement> actions = features
-                .Where(f => f.Definition != null)
-                .SelectMany(f => f.Definition.Elements("CustomAction"))
+            IEnumerable<XElement> actions = DelegateControl.ActiveElements("CustomAction")
                 .Where(a => (string)a.Attribute("Location") == Location && (string)a.Attribute("GroupId") == GroupId && a.Attribute("ControlClass") != null)
                 .OrderBy(a => (int?)a.Attribute("Sequence") ?? int.MaxValue);
 
             foreach (XElement action in actions)
             {
-                Controls.Add((Control)Activator.CreateInstance(Type.GetType((string)action.Attribute("ControlClass") + ", " + (string)action.Attribute("ControlAssembly"), true), true));
+                Controls.Add(DelegateControl.CreateControl(action));
             }
         }
     }

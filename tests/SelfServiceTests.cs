@@ -1,4 +1,5 @@
 using System.Linq;
+using HarePoint.SelfService.PropertyValueTypes;
 using Microsoft.SharePoint;
 using SPHost;
 using Xunit;
@@ -117,6 +118,45 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void AnAdministratorChangesAnotherUsersChoiceAndDateAndTheRequiredChoiceIsValidated()
+        {
+            string part;
+            Host host = Form(out part);
+            try
+            {
+                host.Execute("get", Settings);
+                host.Execute("post", Settings, Main + "adminsEditor$downlevelTextBox=CONTOSO\\admin", Main + "cmdSave=Save");
+                host.Execute("post", Settings, Main + "cmdUpdateAvailablePropertyList=Update");
+                string editor = "/_layouts/HarePointSelfService/PropertyEditor.aspx?Mode=New&List=" + host.Run(PropertyListId);
+                host.Execute("get", editor);
+                host.Execute("post", editor, Main + "txtDisplayName=Employee type", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=employeeType(Text)", Main + "listEditorType=Choice", Main + "chkRequired=on", Main + "txtPredefinedValues=Full-time;Part-time", Main + "cmdSave=Save");
+                host.Execute("get", editor);
+                host.Execute("post", editor, Main + "txtDisplayName=Expires", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=msTSExpireDate(DateTime)", Main + "listEditorType=DateTime", Main + "cmdSave=Save");
+                host.Execute("get", TabForm);
+                host.Execute("post", TabForm, Lookup + "available=" + host.Run(EmployeeTypeId), Lookup + "add=Add");
+                host.Execute("post", TabForm, Lookup + "available=" + host.Run(ExpiresId), Lookup + "add=Add");
+                host.Execute("post", TabForm, "ctl00$PlaceHolderMain$Fields$Title$Text=Employment", "ctl00$PlaceHolderMain$Save=Save");
+
+                string form = "ctl00$PlaceHolderMain$" + part + "$ctl00$";
+                host.Execute("get", "/default.aspx");
+                string page = host.Execute("post", "/default.aspx", form + "changeUserPicker$downlevelTextBox=CONTOSO\\carol", form + "cmdChangeUser=Change user");
+                Assert.Contains("value=\"Carol\"", page);
+                Assert.DoesNotContain("<option value=\"\">", page.Substring(page.IndexOf("employeeType$list")));
+
+                string tabs = form + "tabsControl1$";
+                page = host.Execute("post", "/default.aspx", tabs + "tab4editor_ActiveDirectory_employeeType$list=Part-time", tabs + "tab4editor_ActiveDirectory_msTSExpireDate=2027-01-15",
+                    tabs + "tab1editor_ActiveDirectory_streetAddress_child=", tabs + "tab2editor_ActiveDirectory_info_child=", form + "cmdSave=Save");
+                Assert.Contains("The changes have been saved.", page);
+                Assert.Equal("Part-time|20270115000000.0Z", host.Run(CarolsEmployment));
+                Assert.Equal("Employee type:Part-time", host.Run(LoggedChanges).Split(',').First());
+            }
+            finally
+            {
+                host.Run(RestoreCarol);
+            }
+        }
+
+        [Fact]
         public void ThePhotoDialogStoresACompressedPhotoInTheDirectoryAndDeletesIt()
         {
             string part;
@@ -149,15 +189,55 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void ThePersonalActionsMenuShowsTheItemWhileItsFeatureIsActive()
+        public void ThePersonalActionsMenuShowsTheItemWhileItsFeatureIsActiveAndItOpensTheFormPage()
         {
-            Host host = Activated();
+            Host host = Administered();
+            host.Execute("post", Settings, Main + "txtAdminName=CONTOSO\\Administrator", Main + "txtAdminPassword=Contoso-Admin1", Main + "txtPageTitle=Your directory entry", Main + "cmdSave=Save");
             Assert.DoesNotContain("My Active Directory profile", host.Execute("get", "/default.aspx"));
 
             host.Execute("stsadm", "-o", "activatefeature", "-name", "HarePoint.SelfService_MenuIcon", "-url", "http://localhost/");
             string page = host.Execute("get", "/default.aspx");
             Assert.Contains("My Active Directory profile", page);
             Assert.Contains("/_layouts/HarePointSelfService/ChangeProperties.aspx", page);
+
+            host.Execute("user", "CONTOSO\\carol");
+            page = host.Execute("get", "/_layouts/HarePointSelfService/ChangeProperties.aspx");
+            Assert.Contains("Your directory entry", page);
+            Assert.Contains("value=\"Carol\"", page);
+        }
+
+        [Fact]
+        public void TheUserFiltersMatchAccountsSiteGroupsAndDirectoryGroups()
+        {
+            Host host = Activated();
+            host.Execute("group", "add", "Members");
+            host.Execute("group", "adduser", "Members", "CONTOSO\\carol");
+
+            Assert.Equal("alice:110,bob:100,carol:011", host.Run(Filtered));
+        }
+
+        [Fact]
+        public void ARequiredTelephonesEditorRefusesAnEmptyValueAndTextItsRegexDoesNotMatch()
+        {
+            Assert.Null(Invalid("555-0199"));
+            Assert.NotNull(Invalid(string.Empty));
+            Assert.Equal("Digits only", Invalid("call me"));
+        }
+
+        [Fact]
+        public void TheValueTypesCastTextAndCompareAsTheFormsDiffingNeeds()
+        {
+            Assert.True(new TextPropertyValue("1").DoCastToBooleanPropertyValue().Value);
+            Assert.Null(new TextPropertyValue("maybe").DoCastToBooleanPropertyValue());
+            Assert.Equal(new System.DateTime(2027, 1, 15), new TextPropertyValue("2027-01-15").DoCastToDateTimePropertyValue().DateTime);
+            Assert.Null(new TextPropertyValue("soon").DoCastToDateTimePropertyValue());
+            Assert.NotNull(new TextPropertyValue("CONTOSO\\carol").DoCastToDNPropertyValue());
+            Assert.Null(new TextPropertyValue("carol").DoCastToDNPropertyValue());
+
+            Assert.True(new TextPropertyValue(string.Empty).Equals(null));
+            Assert.False(new TextPropertyValue("Room 12").Equals(new TextPropertyValue("room 12")));
+            Assert.True(new DateTimePropertyValue(new System.DateTime(2027, 1, 15)).Equals(new TextPropertyValue("2027-01-15")));
+            Assert.False(new DateTimePropertyValue(new System.DateTime(2027, 1, 15)).Equals(new TextPropertyValue("soon")));
         }
 
         [Fact]
@@ -197,11 +277,56 @@ namespace Enterprise.Tests
             }
         }
 
+        /// <summary>For alice, bob and carol: whether the Support group's filter, the filter leaving out bob and the Members site group's filter let them in.</summary>
+        private static string Filtered()
+        {
+            SPWeb web = Root();
+            var credentials = new HarePoint.SelfService.Credentials("CONTOSO\\Administrator", "Contoso-Admin1");
+            var filters = new[]
+            {
+                new HarePoint.SelfService.UserFilter { Accounts = { "CONTOSO\\Support" } },
+                new HarePoint.SelfService.UserFilter { Accounts = { "CONTOSO\\bob" }, FilterType = HarePoint.SelfService.UserFilterType.Exclude },
+                new HarePoint.SelfService.UserFilter { Accounts = { "Members" } },
+            };
+            return string.Join(",", new[] { "alice", "bob", "carol" }.Select(name =>
+            {
+                SPUser user = web.EnsureUser("CONTOSO\\" + name);
+                using (var adUser = new HarePoint.SelfService.User(user.LoginName, user.Sid, credentials))
+                {
+                    return name + ":" + string.Concat(filters.Select(f => f.Filter(user, adUser) ? "1" : "0"));
+                }
+            }));
+        }
+
+        /// <summary>The error message of the first validator that refuses the text, of an editor made as a required telephone's (TextProperty.CreateEditor), if any.</summary>
+        private static string Invalid(string text)
+        {
+            var page = new System.Web.UI.Page();
+            var editor = new HarePoint.Web.UI.ValidatedEditor<System.Web.UI.WebControls.TextBox>(new HarePoint.Web.UI.RequiredValidation(), new HarePoint.Web.UI.RegexValidation("^[0-9\\(\\)\\+ \\-]*$", "Digits only")) { ID = "editor" };
+            page.Controls.Add(editor);
+            editor.Editor.Text = text;
+            System.Web.UI.WebControls.BaseValidator[] validators = editor.Controls.OfType<System.Web.UI.WebControls.BaseValidator>().ToArray();
+            foreach (var validator in validators)
+            {
+                validator.Validate();
+            }
+
+            return validators.Where(v => !v.IsValid).Select(v => v.ErrorMessage).FirstOrDefault();
+        }
+
+        private static string CarolsEmployment()
+        {
+            using (var carol = Carol())
+            {
+                return carol.Properties["employeeType"].Value + "|" + carol.Properties["msTSExpireDate"].Value;
+            }
+        }
+
         private static string RestoreCarol()
         {
             using (var carol = Carol())
             {
-                foreach (string attribute in new[] { "telephoneNumber", "otherTelephone", "physicalDeliveryOfficeName" })
+                foreach (string attribute in new[] { "telephoneNumber", "otherTelephone", "physicalDeliveryOfficeName", "employeeType", "msTSExpireDate" })
                 {
                     if (carol.Properties.Contains(attribute))
                     {
@@ -317,6 +442,11 @@ namespace Enterprise.Tests
         private static string EmployeeTypeId()
         {
             return Root().Lists["HarePoint Active Directory Self Service Property List"].Items.Cast<SPListItem>().Single(i => (string)i["Title"] == "Employee type").ID.ToString();
+        }
+
+        private static string ExpiresId()
+        {
+            return Root().Lists["HarePoint Active Directory Self Service Property List"].Items.Cast<SPListItem>().Single(i => (string)i["Title"] == "Expires").ID.ToString();
         }
 
         private static string AddedProperties()

@@ -18,7 +18,7 @@ namespace HarePoint.WorkflowManagement.Workflows
     {
         private static Logger logger = LogManager.GetCurrentClassLogger();
 
-        public static IEnumerable<WorkflowItem13> GetWorkflows(ClientContextEx context, System.Action<int> updateProgress)
+        public static IEnumerable<WorkflowItem13> GetWorkflows(ClientContextEx context, System.Action<int> updateProgress = null)
         {
             if (context.ServerVersion.Major < 15)
             {

@@ -17,7 +17,13 @@ namespace Microsoft.SharePoint
     [Serializable]
     internal class FarmData
     {
-        public static readonly FarmData Current = Load();
+        private static FarmData current = Load(null);
+
+        /// <summary>The farm as this process last loaded or saved it.</summary>
+        public static FarmData Current
+        {
+            get { return current; }
+        }
 
         [NonSerialized]
         public object SyncRoot = new object();
@@ -46,6 +52,10 @@ namespace Microsoft.SharePoint
         public System.Collections.Hashtable Properties = new System.Collections.Hashtable();
         public UserProfileServiceData UserProfiles = new UserProfileServiceData();
         public Dictionary<string, string> SecureStore = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The managed metadata service's term stores (null: not created yet).</summary>
+        [OptionalField]
+        public List<TermStoreData> TermStores;
 
         /// <summary>The farm file: SHAREPOINT_FARM_FILE, else sharepoint.farm in the temporary folder.</summary>
         public static string FilePath
@@ -89,14 +99,38 @@ namespace Microsoft.SharePoint
             }
         }
 
-        private static FarmData Load()
+        /// <summary>
+        /// Loads the farm file again when another process (the host, a client program) saved it since this process
+        /// loaded or saved it, as SharePoint's databases show every process the others' changes; true when it did.
+        /// Called where this process has saved its own changes: before a host request or verb, before a client query.
+        /// </summary>
+        public static bool Refresh()
+        {
+            lock (typeof(FarmData))
+            {
+                string path = FilePath;
+                byte[] bytes = System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : null;
+                if (path == current.file && (bytes == null || (current.saved != null && bytes.SequenceEqual(current.saved))))
+                {
+                    return false;
+                }
+
+                current = Load(bytes);
+                return true;
+            }
+        }
+
+        private static FarmData Load(byte[] bytes)
         {
             string path = FilePath;
             FarmData farm = new FarmData();
-            byte[] bytes = null;
-            if (System.IO.File.Exists(path))
+            if (bytes == null && System.IO.File.Exists(path))
             {
                 bytes = System.IO.File.ReadAllBytes(path);
+            }
+
+            if (bytes != null)
+            {
                 using (System.IO.MemoryStream stream = new System.IO.MemoryStream(bytes))
                 {
                     farm = (FarmData)new BinaryFormatter { SurrogateSelector = new PersistedObjectSurrogate() }.Deserialize(stream);
@@ -105,8 +139,12 @@ namespace Microsoft.SharePoint
 
             farm.file = path;
             farm.saved = bytes;
-            AppDomain.CurrentDomain.DomainUnload += (sender, e) => farm.Save();
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => farm.Save();
+            if (current == null)
+            {
+                AppDomain.CurrentDomain.DomainUnload += (sender, e) => current.Save();
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => current.Save();
+            }
+
             return farm;
         }
 
@@ -270,6 +308,22 @@ namespace Microsoft.SharePoint
         public List<WorkflowAssociationData> WorkflowAssociations = new List<WorkflowAssociationData>();
         public List<WorkflowData> Workflows = new List<WorkflowData>();
 
+        /// <summary>The web's SharePoint 2013 workflow definitions (the workflow services store).</summary>
+        [OptionalField]
+        public List<WorkflowDefinitionData> WorkflowDefinitions;
+
+        /// <summary>The web's SharePoint 2013 workflow subscriptions (the workflow services store).</summary>
+        [OptionalField]
+        public List<WorkflowSubscriptionData> WorkflowSubscriptions;
+
+        /// <summary>The web's permission levels (null: its parent web's; a root web gets SharePoint's own when first read).</summary>
+        [OptionalField]
+        public List<RoleDefinitionData> RoleDefinitions;
+
+        /// <summary>The web's own role assignments (null: inherited from the parent web; a root web's are always its own).</summary>
+        [OptionalField]
+        public List<RoleAssignmentData> RoleAssignments;
+
         /// <summary>A new web with SharePoint's own content types.</summary>
         public static WebData Create(string serverRelativeUrl, string title, uint language)
         {
@@ -405,6 +459,10 @@ namespace Microsoft.SharePoint
         /// <summary>The list's event receiver registrations, in the order they were added.</summary>
         [OptionalField]
         public List<EventReceiverData> EventReceivers = new List<EventReceiverData>();
+
+        /// <summary>The list's own role assignments (null: inherited from its web).</summary>
+        [OptionalField]
+        public List<RoleAssignmentData> RoleAssignments;
     }
 
     /// <summary>An event receiver registered on a list: the event, and the receiver's assembly and class.</summary>
@@ -519,6 +577,10 @@ namespace Microsoft.SharePoint
 
         [OptionalField]
         public bool ReadOnly;
+
+        /// <summary>The workflows associated with the content type (null: none yet).</summary>
+        [OptionalField]
+        public List<WorkflowAssociationData> WorkflowAssociations;
     }
 
     [Serializable]
@@ -527,6 +589,36 @@ namespace Microsoft.SharePoint
         public int Id;
         public Guid UniqueId = Guid.NewGuid();
         public Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The item's own role assignments (null: inherited from its list).</summary>
+        [OptionalField]
+        public List<RoleAssignmentData> RoleAssignments;
+    }
+
+    /// <summary>A permission level: its permissions, and the type of SharePoint's own levels (None for others).</summary>
+    [Serializable]
+    internal class RoleDefinitionData
+    {
+        public int Id;
+        public string Name;
+        public string Description = string.Empty;
+        public int Order;
+        public SPBasePermissions BasePermissions;
+        public SPRoleType Type;
+        public bool Hidden;
+    }
+
+    /// <summary>A role assignment: a user or group (by id) and the ids of its permission levels.</summary>
+    [Serializable]
+    internal class RoleAssignmentData
+    {
+        public int PrincipalId;
+        public List<int> RoleDefinitionIds = new List<int>();
+
+        public RoleAssignmentData Copy()
+        {
+            return new RoleAssignmentData { PrincipalId = PrincipalId, RoleDefinitionIds = new List<int>(RoleDefinitionIds) };
+        }
     }
 
     /// <summary>One change of a list item: the change log, and the alert engine's pending event.</summary>
@@ -655,5 +747,118 @@ namespace Microsoft.SharePoint
         public DateTime Created = DateTime.Now;
         public DateTime Modified = DateTime.Now;
         public int Author;
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>A SharePoint 2013 workflow definition of a web: its XAML, settings and properties.</summary>
+    [Serializable]
+    internal class WorkflowDefinitionData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string DisplayName;
+        public string Description;
+        public string Xaml;
+        public string RestrictToType;
+        public string RestrictToScope;
+        public bool Published;
+        public Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public DateTime Created = DateTime.Now;
+        public DateTime Modified = DateTime.Now;
+
+        public WorkflowDefinitionData Copy()
+        {
+            WorkflowDefinitionData copy = (WorkflowDefinitionData)MemberwiseClone();
+            copy.Properties = new Dictionary<string, string>(Properties, StringComparer.OrdinalIgnoreCase);
+            return copy;
+        }
+    }
+
+    /// <summary>A SharePoint 2013 workflow subscription: a definition started on events of a list or of the web.</summary>
+    [Serializable]
+    internal class WorkflowSubscriptionData
+    {
+        public Guid Id;
+        public string Name;
+        public Guid DefinitionId;
+        public Guid EventSourceId;
+        public List<string> EventTypes = new List<string>();
+        public bool Enabled = true;
+        public string StatusFieldName;
+        public Dictionary<string, string> PropertyDefinitions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public DateTime Created = DateTime.Now;
+        public DateTime Modified = DateTime.Now;
+
+        public WorkflowSubscriptionData Copy()
+        {
+            WorkflowSubscriptionData copy = (WorkflowSubscriptionData)MemberwiseClone();
+            copy.EventTypes = new List<string>(EventTypes);
+            copy.PropertyDefinitions = new Dictionary<string, string>(PropertyDefinitions, StringComparer.OrdinalIgnoreCase);
+            return copy;
+        }
+    }
+
+    /// <summary>A term store of the managed metadata service: its languages and groups.</summary>
+    [Serializable]
+    internal class TermStoreData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Name;
+        public int DefaultLanguage = 1033;
+        public List<int> Languages = new List<int> { 1033 };
+        public List<TermGroupData> Groups = new List<TermGroupData>();
+    }
+
+    /// <summary>A group of term sets.</summary>
+    [Serializable]
+    internal class TermGroupData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Name;
+        public string Description = string.Empty;
+        public bool IsSystemGroup;
+        public List<TermSetData> TermSets = new List<TermSetData>();
+    }
+
+    /// <summary>What term sets and terms share: child terms, custom properties and sort order, owner, tagging.</summary>
+    [Serializable]
+    internal class TermSetItemData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Owner = string.Empty;
+        public bool IsAvailableForTagging = true;
+        public string CustomSortOrder;
+        public Dictionary<string, string> CustomProperties = new Dictionary<string, string>();
+        public List<TermData> Terms = new List<TermData>();
+    }
+
+    /// <summary>A term set: its names per language, description, contact, stakeholders and terms.</summary>
+    [Serializable]
+    internal class TermSetData : TermSetItemData
+    {
+        public Dictionary<int, string> Names = new Dictionary<int, string>();
+        public string Description = string.Empty;
+        public string Contact = string.Empty;
+        public bool IsOpenForTermCreation;
+        public List<string> Stakeholders = new List<string>();
+    }
+
+    /// <summary>A term: its labels and descriptions per language, deprecation and child terms.</summary>
+    [Serializable]
+    internal class TermData : TermSetItemData
+    {
+        public List<LabelData> Labels = new List<LabelData>();
+        public Dictionary<int, string> Descriptions = new Dictionary<int, string>();
+        public bool IsDeprecated;
+    }
+
+    /// <summary>A label of a term in a language (one label of each language is the default one).</summary>
+    [Serializable]
+    internal class LabelData
+    {
+        public int Language;
+        public string Value;
+        public bool IsDefaultForLanguage;
     }
 }

@@ -66,10 +66,32 @@ namespace Microsoft.SharePoint
             get { return collection; }
         }
 
-        /// <summary>The content type's workflow associations: none are added to content types here.</summary>
+        /// <summary>The server-relative URL of the web, or of the list's root folder, that the content type belongs to.</summary>
+        public string Scope
+        {
+            get
+            {
+                SPList list = collection.Web.Lists.Cast<SPList>().FirstOrDefault(l => l.Data.ContentTypes.Contains(Data));
+                return list != null ? list.RootFolder.ServerRelativeUrl : collection.Web.ServerRelativeUrl;
+            }
+        }
+
+        /// <summary>The workflows associated with the content type.</summary>
         public Workflow.SPWorkflowAssociationCollection WorkflowAssociations
         {
-            get { return new Workflow.SPWorkflowAssociationCollection(new List<WorkflowAssociationData>(), null, null); }
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations ?? (Data.WorkflowAssociations = new List<WorkflowAssociationData>()), collection.Web, null);
+                }
+            }
+        }
+
+        /// <summary>Deletes the content type from its web or list.</summary>
+        public void Delete()
+        {
+            collection.Remove(Data);
         }
 
         internal SPContentType(ContentTypeData data, SPContentTypeCollection collection)
@@ -203,6 +225,47 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+
+        /// <summary>Removes the content type's data from the collection.</summary>
+        internal void Remove(ContentTypeData data)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                contentTypes.Remove(data);
+            }
+        }
+
+        /// <summary>Adds a content type to the collection: a copy of the given one, with an id under it for a list's collection.</summary>
+        public SPContentType Add(SPContentType contentType)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                var data = new ContentTypeData { Id = contentType.Data.Id, Name = contentType.Data.Name, Fields = contentType.Data.Fields.Select(f => f.Copy()).ToList() };
+                if (contentTypes.Any(c => string.Equals(c.Id, data.Id, StringComparison.OrdinalIgnoreCase)))
+                {
+                    data.Id = data.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant();
+                }
+
+                contentTypes.Add(data);
+                return new SPContentType(data, this);
+            }
+        }
+
+        /// <summary>Creates a content type under the parent (id: the one given, else the parent's with a new GUID).</summary>
+        internal SPContentType Add(string id, string name, SPContentType parent)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                var data = new ContentTypeData
+                {
+                    Id = string.IsNullOrEmpty(id) ? (parent == null ? "0x01" : parent.Data.Id) + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant() : id,
+                    Name = name,
+                    Fields = parent == null ? new List<FieldData>() : parent.Data.Fields.Select(f => f.Copy()).ToList()
+                };
+                contentTypes.Add(data);
+                return new SPContentType(data, this);
+            }
         }
 
         private SPContentType Wrap(ContentTypeData data)

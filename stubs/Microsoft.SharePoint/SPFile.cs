@@ -21,6 +21,11 @@ namespace Microsoft.SharePoint
             Url = url.Trim('/');
         }
 
+        public SPWeb ParentWeb
+        {
+            get { return web; }
+        }
+
         /// <summary>The URL relative to the web.</summary>
         public string Url { get; private set; }
 

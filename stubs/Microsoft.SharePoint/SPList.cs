@@ -199,7 +199,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPList
+    public class SPList : SPSecurableObject
     {
         internal readonly ListData Data;
         private readonly SPWeb web;
@@ -263,6 +263,31 @@ namespace Microsoft.SharePoint
         public SPWeb ParentWeb
         {
             get { return web; }
+        }
+
+        internal override SPSecurableObject SecurableParent
+        {
+            get { return web; }
+        }
+
+        internal override SPWeb SecurableWeb
+        {
+            get { return web; }
+        }
+
+        internal override List<RoleAssignmentData> OwnRoleAssignments
+        {
+            get { return Data.RoleAssignments; }
+            set { Data.RoleAssignments = value; }
+        }
+
+        /// <summary>The list's items inherit from it again.</summary>
+        internal override void ClearSubscopes()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                Data.Items.ForEach(i => i.RoleAssignments = null);
+            }
         }
 
         /// <summary>The server-relative URL of the list's web.</summary>
@@ -761,6 +786,19 @@ namespace Microsoft.SharePoint
         public void Add(string strField)
         {
             Names.Add(strField);
+        }
+
+        public void DeleteAll()
+        {
+            Names.Clear();
+        }
+
+        /// <summary>The internal names of the view's fields.</summary>
+        public System.Collections.Specialized.StringCollection ToStringCollection()
+        {
+            var names = new System.Collections.Specialized.StringCollection();
+            names.AddRange(Names.ToArray());
+            return names;
         }
     }
 

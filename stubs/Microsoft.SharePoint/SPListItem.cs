@@ -9,7 +9,7 @@ using System.Xml.Linq;
 namespace Microsoft.SharePoint
 {
     /// <summary>An item (SharePoint's base of list items).</summary>
-    public abstract class SPItem
+    public abstract class SPItem : SPSecurableObject
     {
         public abstract object this[string fieldName] { get; set; }
     }
@@ -38,6 +38,23 @@ namespace Microsoft.SharePoint
         public SPList ParentList
         {
             get { return list; }
+        }
+
+        internal override SPSecurableObject SecurableParent
+        {
+            get { return list; }
+        }
+
+        internal override SPWeb SecurableWeb
+        {
+            get { return list.ParentWeb; }
+        }
+
+        /// <summary>The item's own assignments (a new item inherits its list's until it is saved).</summary>
+        internal override List<RoleAssignmentData> OwnRoleAssignments
+        {
+            get { return data != null ? data.RoleAssignments : null; }
+            set { data.RoleAssignments = value; }
         }
 
         public Guid UniqueId

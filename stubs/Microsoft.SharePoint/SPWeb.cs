@@ -10,7 +10,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
-    public class SPWeb : IDisposable
+    public class SPWeb : SPSecurableObject, IDisposable
     {
         internal readonly WebData Data;
         private readonly SPSite site;
@@ -422,6 +422,80 @@ namespace Microsoft.SharePoint
 
         public void Dispose()
         {
+        }
+
+        /// <summary>The web above this one (null for the site collection's root web).</summary>
+        public SPWeb ParentWeb
+        {
+            get
+            {
+                if (IsRootWeb)
+                {
+                    return null;
+                }
+
+                WebData parent = site.Data.Webs
+                    .Where(w => w != Data && Data.ServerRelativeUrl.StartsWith(w.ServerRelativeUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(w => w.ServerRelativeUrl.Length)
+                    .FirstOrDefault();
+                return parent == null ? null : new SPWeb(site, parent);
+            }
+        }
+
+        /// <summary>The web's permission levels: its own, else its parent web's (the root web starts with SharePoint's own).</summary>
+        public SPRoleDefinitionCollection RoleDefinitions
+        {
+            get { return new SPRoleDefinitionCollection(this); }
+        }
+
+        internal override SPSecurableObject SecurableParent
+        {
+            get { return ParentWeb; }
+        }
+
+        internal override SPWeb SecurableWeb
+        {
+            get { return this; }
+        }
+
+        /// <summary>The web's own assignments; a root web always has its own (none at first, as a new site collection's).</summary>
+        internal override List<RoleAssignmentData> OwnRoleAssignments
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    if (Data.RoleAssignments == null && IsRootWeb)
+                    {
+                        Data.RoleAssignments = new List<RoleAssignmentData>();
+                    }
+
+                    return Data.RoleAssignments;
+                }
+            }
+
+            set
+            {
+                Data.RoleAssignments = value;
+            }
+        }
+
+        /// <summary>The web's lists and items, and the subwebs that inherit from it, inherit again.</summary>
+        internal override void ClearSubscopes()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                foreach (ListData list in Data.Lists)
+                {
+                    list.RoleAssignments = null;
+                    list.Items.ForEach(i => i.RoleAssignments = null);
+                }
+
+                foreach (SPWeb web in Webs.Where(w => w.Data.RoleAssignments == null))
+                {
+                    web.ClearSubscopes();
+                }
+            }
         }
 
         /// <summary>The fields every list has.</summary>

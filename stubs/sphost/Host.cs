@@ -78,6 +78,7 @@ namespace SPHost
         {
             try
             {
+                FarmData.Refresh();
                 return Verb(words);
             }
             catch (Exception ex)
@@ -128,10 +129,11 @@ namespace SPHost
                 case "webpart":
                 case "web":
                 case "workflow":
+                case "file":
                     return AsUser(() => Lists(words));
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
-                        + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
+                        + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | file add URL PATH | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
                         + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE]"
                         + " | workflow add LIST|- TEMPLATE NAME | workflow start LIST|- ID NAME"
                         + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
@@ -175,6 +177,15 @@ namespace SPHost
                 case "list add":
                     Guid id = web.Lists.Add(words[2], string.Empty, web.ListTemplates[words.Length > 3 ? words[3] : "Custom List"]);
                     return string.Format("list {0} ({1}){2}", words[2], id, Environment.NewLine);
+                case "file add":
+                    string[] path = words[2].Split('/');
+                    for (int depth = 2; depth < path.Length; depth++)
+                    {
+                        web.Folders.Add(string.Join("/", path.Take(depth)));
+                    }
+
+                    SPFile uploaded = web.GetFolder(string.Join("/", path.Take(path.Length - 1))).Files.Add(path.Last(), System.IO.File.ReadAllBytes(words[3]), true);
+                    return string.Format("file {0} added{1}", uploaded.ServerRelativeUrl, Environment.NewLine);
                 case "item add":
                     return Save(web.Lists[words[2]].AddItem(), words.Skip(3));
                 case "item update":
@@ -396,6 +407,7 @@ namespace SPHost
         {
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            listener.Prefixes.Add(string.Format("http://localhost:{0}/", port));
             listener.Start();
             Console.WriteLine("Serving http://127.0.0.1:{0}/ (Ctrl+C stops)", port);
             while (true)
@@ -408,6 +420,7 @@ namespace SPHost
                     body = input.ToArray();
                 }
 
+                FarmData.Refresh();
                 WorkerRequest request = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType, context.Request.Headers["Cookie"]).Process();
                 context.Response.StatusCode = request.Status;
                 foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))

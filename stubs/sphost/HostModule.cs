@@ -17,7 +17,8 @@ namespace SPHost
     /// Loads the modules of web.config's system.webServer/modules in their order, as IIS's integrated pipeline
     /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
     /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
-    /// /_layouts/15/, for every web, every list's New and Edit forms from the form page, and the webs' files.
+    /// /_layouts/15/, for every web, every list's New and Edit forms from the form page, the webs' files, and
+    /// SharePoint's FrontPage RPC (author.dll) and WebPartPages.asmx of every web.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -41,6 +42,14 @@ namespace SPHost
             context.BeginRequest += (sender, e) =>
             {
                 HttpContext http = ((HttpApplication)sender).Context;
+                IHttpHandler service = http.Request.Path.EndsWith(AuthorDllHandler.Path, StringComparison.OrdinalIgnoreCase) ? new AuthorDllHandler()
+                    : http.Request.Path.EndsWith(WebPartPagesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new WebPartPagesService() : null;
+                if (service != null)
+                {
+                    http.RemapHandler(service);
+                    return;
+                }
+
                 XElement mappings = XElement.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "web.config")).Elements("system.web").Elements("urlMappings").FirstOrDefault(m => (string)m.Attribute("enabled") == "true");
                 XElement mapping = mappings == null ? null : mappings.Elements("add").FirstOrDefault(a => string.Equals(VirtualPathUtility.ToAbsolute((string)a.Attribute("url")), http.Request.Path, StringComparison.OrdinalIgnoreCase));
                 if (mapping != null)

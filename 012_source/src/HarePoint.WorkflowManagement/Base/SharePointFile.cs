@@ -9,6 +9,7 @@ namespace HarePoint.WorkflowManagement.Base
     using System.Linq;
     using System.Runtime.Serialization;
     using System.Threading;
+    using HarePoint.WorkflowManagement.Lists.Models;
     using HarePoint.WorkflowManagement.Users;
     using HarePoint.WorkflowMigrator.Common;
     using HarePoint.WorkflowMigrator.Common.ClaimsAuth;
@@ -551,11 +552,12 @@ namespace HarePoint.WorkflowManagement.Base
             // Fill role definition permissions from the source
             foreach (PermissionKind kind in Enum.GetValues(typeof(PermissionKind)))
             {
-                if ((definition.BasePermissions & ((int)kind)) == (int)kind)
+                if (kind != PermissionKind.EmptyMask && kind != PermissionKind.FullMask && (definition.BasePermissions & (1L << ((int)kind - 1))) != 0)
                 {
                     permissions.Set(kind);
                 }
             }
+            parameters.BasePermissions = permissions;
             // Add to the target
 
             _writeContext.Execute(() =>

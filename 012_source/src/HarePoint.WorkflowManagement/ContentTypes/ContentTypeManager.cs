@@ -447,9 +447,9 @@ namespace HarePoint.WorkflowManagement.ContentTypes
                 context.Load(ct);
                 context.Load(ct.FieldLinks);
                 context.Load(ct.Fields);
-                context.Load(ct.Scope);
+                context.Load(ct, c => c.Scope);
 
-                context.Load(ct.WorkflowAssociationCollection, cts => cts.Include(wf => wf.Id));
+                context.Load(ct.WorkflowAssociations, cts => cts.Include(wf => wf.Id));
             });
         }
 

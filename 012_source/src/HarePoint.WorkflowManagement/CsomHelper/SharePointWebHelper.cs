@@ -57,7 +57,7 @@ namespace HarePoint.WorkflowManagement.CsomHelpers
             }
             catch (ServerException ex) when (ex.ServerErrorCode == -2147024894)
             {
-                throw new ItemNotFoundException(
+                throw new Lists.ItemNotFoundException(
                     "Could not find a folder at " + folderServerRelativeUrl + ".",
                     new Uri(_context.Url), ex);
             }

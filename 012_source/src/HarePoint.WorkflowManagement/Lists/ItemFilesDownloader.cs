@@ -393,7 +393,7 @@ namespace HarePoint.WorkflowManagement.Lists
                 throw new ArgumentNullException(nameof(filename));
             }
 
-            if (File.Exists(filename))
+            if (System.IO.File.Exists(filename))
             {
                 switch (this.ExistingAction)
                 {

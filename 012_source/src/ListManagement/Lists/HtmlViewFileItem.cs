@@ -138,7 +138,7 @@ namespace HarePoint.WorkflowManagement.Lists
             {
                 context.Execute(() =>
                 {
-                    View view = vars.TargetList.Views.GetById(createdViewId);
+                    Microsoft.SharePoint.Client.View view = vars.TargetList.Views.GetById(createdViewId);
                     view.Title = ViewTitle;
                     view.Update();
                 });

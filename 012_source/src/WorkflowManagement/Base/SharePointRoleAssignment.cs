@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using HarePoint.WorkflowManagement.Lists.Models;
 
 namespace HarePoint.WorkflowManagement.Base
 {

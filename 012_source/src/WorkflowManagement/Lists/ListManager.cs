@@ -268,6 +268,18 @@ namespace HarePoint.WorkflowManagement.Lists
             context.Load(list, ListProperties);
         }
 
+        /// <summary>
+        /// Queues loading of the list with the collections a migrated list reads lazily: views (with view fields), forms and content types.
+        /// </summary>
+        public static void LoadListLazyCollections(ClientContextEx context, List list)
+        {
+            LoadList(context, list);
+            context.Load(list.Views);
+            context.Load(list.Views, vs => vs.Include(v => v.ViewFields));
+            context.Load(list.Forms);
+            context.Load(list.ContentTypes);
+        }
+
         public static Expression<Func<Microsoft.SharePoint.Client.ListItem, object>>[] GetListItemPropertyExpr(ClientContextEx context)
         {
             Expression<Func<Microsoft.SharePoint.Client.ListItem, object>>[] listItemProperties = new Expression<Func<Microsoft.SharePoint.Client.ListItem, object>>[]

@@ -1,7 +1,7 @@
 namespace FenmeBex.WorkflowManagement.ZipPackage
 {
     using System.IO;
-    using FenmeBex.WorkflowMigrator.Common.Storage;
+    using HarePoint.WorkflowMigrator.Common;
     using Ionic.Zip;
     /// <summary>
     /// ZIP package file storage helper

@@ -16,6 +16,7 @@ using HarePoint.WorkflowMigrator.Common;
 using HarePoint.WorkflowMigrator.Common.ClaimsAuth;
 using HarePoint.SharePoint.SharePointWebServices;
 using SPFile = Microsoft.SharePoint.Client.File;
+using RoleAssignmentCollection = HarePoint.WorkflowManagement.Base.RoleAssignmentCollection;
 using HarePoint.WorkflowManagement.WebServiceWrappers;
 
 namespace HarePoint.WorkflowManagement.Lists

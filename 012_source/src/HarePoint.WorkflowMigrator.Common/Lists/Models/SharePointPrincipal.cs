@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.Serialization;
 
 namespace HarePoint.WorkflowManagement.Lists.Models
 {
     [DebuggerDisplay("DisplayName = {DisplayName}")]
+    [DataContract(Namespace = "")]
     public class SharePointPrincipal : SharePointItemBasic
     {
         public SharePointPrincipal(int id, string loginName, string displayName)
@@ -13,11 +15,14 @@ namespace HarePoint.WorkflowManagement.Lists.Models
             DisplayName = displayName ?? throw new ArgumentNullException("displayName");
         }
 
+        [DataMember]
         public string LoginName { get; set; }
 
+        [DataMember]
         public string DisplayName { get; set; }
     }
 
+    [DataContract(Namespace = "")]
     public class SharePointUser : SharePointPrincipal
     {
         public SharePointUser(int id, string loginName, string displayName, string email)
@@ -26,6 +31,7 @@ namespace HarePoint.WorkflowManagement.Lists.Models
             Email = email ?? throw new ArgumentNullException("email");
         }
 
+        [DataMember]
         public string Email { get; set; }
     }
 }

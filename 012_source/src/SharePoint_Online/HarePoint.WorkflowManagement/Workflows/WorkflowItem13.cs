@@ -937,6 +937,7 @@ namespace HarePoint.WorkflowManagement.Workflows
 		#endregion
 	}
 
+#if false // duplicate of WorkflowItemUploadVariables13 : WorkflowItemUploadVariables (source/.../Workflows), which the upload needs
     /// <summary>
     /// Holds temporary variables used to upload workflow.
     /// </summary>
@@ -949,4 +950,5 @@ namespace HarePoint.WorkflowManagement.Workflows
         public Folder TargetFolder;
         public WorkflowDefinition WorkflowDefinition;
     }
+#endif
 }

@@ -238,24 +238,29 @@ namespace HarePoint.WorkflowManagement
 
 
 
-    public class WorkflowAlreadyExistsException : Exception
+    public class WorkflowAlreadyExistsException : MigrationItemAlreadyExistsException
     {
         public WorkflowAlreadyExistsException()
-            : base()
+            : base(null, null)
         {
 
         }
 
         public WorkflowAlreadyExistsException(string message)
-            : base(message)
+            : base(null, null, message)
         {
 
         }
 
         public WorkflowAlreadyExistsException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, null, message, innerException)
         {
 
+        }
+
+        public WorkflowAlreadyExistsException(MigrationItem item, string title, string message)
+            : base(item, title, message)
+        {
         }
 
     }

@@ -141,7 +141,7 @@ namespace HarePoint.WorkflowManagement.Workflows
                 throw;
             }
             WorkflowActionCollection actionList = new WorkflowActionCollection(doc);
-            WorkflowActionsCount = actionList.Count(a => a.IsBuiltin || BuiltInActions.IsCountableBuiltIn(a.ClassName));
+            WorkflowActionsCount = actionList.Count(a => !a.IsBuiltin || BuiltInActions.IsCountableBuiltIn(a.ClassName));
             HasCustomWorkflowActions = actionList.Any(a => !a.IsBuiltin);
             HasHarePointActions = actionList.Any(a => a.IsHarePoint);
         }

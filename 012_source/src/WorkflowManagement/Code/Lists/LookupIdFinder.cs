@@ -63,7 +63,7 @@ namespace HarePoint.WorkflowManagement.Lists
 			{
 				ViewXml = query.ToString()
 			};
-			ListItemCollection coll = null;
+			Microsoft.SharePoint.Client.ListItemCollection coll = null;
 			try
 			{
 				_context.Execute(() =>

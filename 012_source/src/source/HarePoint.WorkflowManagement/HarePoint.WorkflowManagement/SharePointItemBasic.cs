@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Runtime.Serialization;
 
 namespace HarePoint.WorkflowManagement
 {
     [DebuggerDisplay("Id = {Id}")]
+    [DataContract(Namespace = "")]
     public class SharePointItemBasic
     {
         public SharePointItemBasic(int id)
@@ -10,6 +12,7 @@ namespace HarePoint.WorkflowManagement
             Id = id;
         }
 
+        [DataMember]
         public int Id { get; set; }
     }
 }

@@ -18,6 +18,7 @@ using HarePoint.WorkflowManagement.Columns;
 using HarePoint.WorkflowManagement.ContentTypes;
 using HarePoint.WorkflowManagement.CsomHelpers.Caml;
 using HarePoint.WorkflowManagement.Lists.LegacyServicesV1;
+using HarePoint.WorkflowManagement.Lists.Models;
 using HarePoint.WorkflowManagement.Users;
 using HarePoint.WorkflowManagement.WebServiceWrappers;
 using HarePoint.WorkflowManagement.Workflows;

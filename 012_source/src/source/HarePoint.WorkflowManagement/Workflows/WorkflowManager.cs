@@ -77,7 +77,7 @@ namespace HarePoint.WorkflowManagement.Workflows
                         }
 
                         logger.Info("Deleting workflow folder.");
-                        folder.DeleteObject();
+                        context.Execute(folder.DeleteObject);
                     }
                 }
 
@@ -91,7 +91,7 @@ namespace HarePoint.WorkflowManagement.Workflows
 
         }
 
-        public static WorkflowItemCollection GetWorkflows(ClientContextEx context, Action<int> updateProgress)
+        public static WorkflowItemCollection GetWorkflows(ClientContextEx context, Action<int> updateProgress = null)
         {
             try
             {

@@ -519,7 +519,7 @@ namespace HarePoint.WorkflowManagement.Lists
             }
         }
 
-        private Exception CreateAttachmentFolderAsync(ListItem targetItem)
+        private Exception CreateAttachmentFolderAsync(Microsoft.SharePoint.Client.ListItem targetItem)
         {
             // Create temporary attachment file to create attachment folder, and delete this file right after folder created
             using (var ws = new ListsWebService(options.TargetSiteContext))
@@ -541,13 +541,13 @@ namespace HarePoint.WorkflowManagement.Lists
             return null;
         }
 
-        private Exception CreateAttachmentFolderCsomAsync(ListItem targetItem)
+        private Exception CreateAttachmentFolderCsomAsync(Microsoft.SharePoint.Client.ListItem targetItem)
         {
             Attachment attach = null;
             try
             {
                 // Refresh targetItem attachments
-                ListItem returnItem = null;
+                Microsoft.SharePoint.Client.ListItem returnItem = null;
                 options.TargetSiteContext.Execute(() =>
                 {
                     returnItem = targetItem.ParentList.GetItemById(targetItem.Id);
@@ -592,7 +592,7 @@ namespace HarePoint.WorkflowManagement.Lists
             });
         }
 
-        private void CheckInDocumentFile(ClientContextEx context, ListItem item, DateTime dateCreated, DateTime dateModified, FieldUserValue createdBy, FieldUserValue modifiedBy, string comment, bool isMajor, bool isOverwriteCheckin)
+        private void CheckInDocumentFile(ClientContextEx context, Microsoft.SharePoint.Client.ListItem item, DateTime dateCreated, DateTime dateModified, FieldUserValue createdBy, FieldUserValue modifiedBy, string comment, bool isMajor, bool isOverwriteCheckin)
         {
             bool lockTaken = false;
             try
@@ -609,7 +609,7 @@ namespace HarePoint.WorkflowManagement.Lists
                 }
 
                 List list = null;
-                ListItem listItem = null;
+                Microsoft.SharePoint.Client.ListItem listItem = null;
                 context.Execute(() =>
                 {
                     list = context.Web.Lists.GetById(vars.TargetList.Id);

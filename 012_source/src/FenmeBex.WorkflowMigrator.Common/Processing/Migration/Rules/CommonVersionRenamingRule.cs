@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 
-namespace FenmeBex.WorkflowManagement.Lists
+namespace HarePoint.WorkflowManagement.Lists
 {
     /// <summary>
     /// Handles filenames like {FileName}.vN.M.{Extension}

@@ -1,5 +1,6 @@
 using HarePoint.WorkflowManagement.Base;
 using HarePoint.WorkflowManagement.ContentTypes;
+using HarePoint.WorkflowManagement.Lists.Models;
 using HarePoint.WorkflowMigrator.Common;
 using HarePoint.WorkflowMigrator.Common.ClaimsAuth;
 using System;

@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Linq;
+using HarePoint.WorkflowManagement.ContentTypes;
+using HarePoint.WorkflowManagement.Lists;
+using HarePoint.WorkflowManagement.Workflows;
+using HarePoint.WorkflowManagement.ZipPackage;
+using HarePoint.WorkflowMigrator.Common.ClaimsAuth;
+using Ionic.Zip;
+
+namespace HarePoint.WorkflowManagement.Example
+{
+    /// <summary>
+    /// The library's example: calls each job of the Workflow Migration library on a site, as the migration wizard
+    /// would, and prints what comes back. Run it on the farm the host keeps (SHAREPOINT_FARM_FILE).
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows|export|import|delete URL [ZIP|NAME]";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+
+            try
+            {
+                using (var context = new ClientContextEx(args[1]))
+                {
+                    switch (args[0])
+                    {
+                        case "browse":
+                            Browse(context);
+                            break;
+                        case "workflows":
+                            Workflows(context);
+                            break;
+                        case "export":
+                            Export(context, args[2]);
+                            break;
+                        case "import":
+                            Read(args[2]);
+                            break;
+                        case "delete":
+                            Delete(context, args[2]);
+                            break;
+                        default:
+                            Console.Error.WriteLine(Usage);
+                            return 2;
+                    }
+                }
+
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("{0}: {1}", e.GetType().Name, e.Message);
+                return 1;
+            }
+        }
+
+        /// <summary>The site's subsites, lists, content types and InfoPath forms server version.</summary>
+        private static void Browse(ClientContextEx context)
+        {
+            context.Execute(() => context.Load(context.Web, w => w.Title, w => w.Url));
+            Console.WriteLine("Site: {0} ({1})", context.Web.Title, context.Web.Url);
+            foreach (Subsite subsite in SubsiteManager.GetSubsites(context, context.Web))
+            {
+                Console.WriteLine("Subsite: {0} ({1})", subsite.DisplayName, subsite.Url);
+            }
+
+            foreach (ListItem list in ListManager.GetLists(context))
+            {
+                Console.WriteLine("List: {0}", list.Title);
+            }
+
+            foreach (ContentTypeItem contentType in ContentTypeManager.GetContentTypes(context))
+            {
+                Console.WriteLine("Content type: {0}", contentType.Title);
+            }
+
+            Console.WriteLine("Forms server version: {0}", new FormServerDetector(context).GetVersion());
+        }
+
+        /// <summary>The SharePoint Designer 2010 and 2013 workflows of the site.</summary>
+        private static void Workflows(ClientContextEx context)
+        {
+            foreach (WorkflowItemBase workflow in Found(context))
+            {
+                Console.WriteLine("Workflow: {0} ({1}, {2}, {3} actions, list {4})", workflow.Title, workflow.PlatformName, workflow.WorkflowType, workflow.WorkflowActionsCount, workflow.AssociatedListTitle);
+            }
+        }
+
+        /// <summary>Saves the site's workflows to a ZIP package.</summary>
+        private static void Export(ClientContextEx context, string path)
+        {
+            using (var zip = new ZipOutputStream(path))
+            {
+                Package.WriteItemsStatic(new FenmeBex.WorkflowManagement.ZipPackage.ZipFileStorage(zip), Found(context), new SaveOptions(), Package.WorkflowsFolderName);
+            }
+
+            Read(path);
+        }
+
+        /// <summary>The workflows a ZIP package holds.</summary>
+        private static void Read(string path)
+        {
+            using (ZipFile zip = ZipFile.Read(path))
+            {
+                foreach (WorkflowItemBase workflow in Package.ReadWorfklows(zip).Cast<WorkflowItemBase>().Concat(Package.ReadWorfklows13(zip)))
+                {
+                    Console.WriteLine("Packaged: {0} ({1}, {2} files)", workflow.Title, workflow.PlatformName, workflow.Files.Count);
+                }
+            }
+        }
+
+        /// <summary>Deletes the workflow of that name.</summary>
+        private static void Delete(ClientContextEx context, string name)
+        {
+            WorkflowItemBase workflow = Found(context).FirstOrDefault(w => w.Title == name);
+            if (workflow == null)
+            {
+                throw new FileNotFoundException("No workflow named " + name + ".");
+            }
+
+            workflow.Delete();
+            Console.WriteLine("Deleted: {0}", name);
+        }
+
+        /// <summary>The site's workflows: SharePoint Designer 2010's, then 2013's where the farm has workflow services.</summary>
+        private static WorkflowItemBase[] Found(ClientContextEx context)
+        {
+            var found = WorkflowManager.GetWorkflows(context).Cast<WorkflowItemBase>().ToList();
+            try
+            {
+                WorkflowManager13.ThrowIfNoWorkflowServices(context);
+                found.AddRange(WorkflowManager13.GetWorkflows(context));
+            }
+            catch (NoWorkflowServicesException e)
+            {
+                Console.WriteLine(e.Message);
+            }
+
+            return found.ToArray();
+        }
+    }
+}

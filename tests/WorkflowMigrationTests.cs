@@ -85,6 +85,86 @@ namespace Enterprise.Tests
             }
         }
 
+        [Fact]
+        public void AListsRoleAssignmentsReplaceTheTargetListsWithThePrincipalsFoundThereAndAMissingListIsReported()
+        {
+            using (Site site = new Site())
+            {
+                site.Host.Execute("group", "add", "Buyers");
+                site.Host.Execute("group", "adduser", "Buyers", "CONTOSO\\bob");
+                using (var context = new Microsoft.SharePoint.Client.ClientContext(site.Url))
+                {
+                    Microsoft.SharePoint.Client.List orders = context.Web.Lists.GetByTitle("Orders");
+                    orders.BreakRoleInheritance(false, true);
+                    Microsoft.SharePoint.Client.Web web = context.Web;
+                    Grant(context, orders, web.EnsureUser("CONTOSO\\alice"), Microsoft.SharePoint.Client.RoleType.Contributor);
+                    Grant(context, orders, web.SiteGroups.GetByName("Buyers"), Microsoft.SharePoint.Client.RoleType.Reader);
+                    context.ExecuteQuery();
+                }
+
+                using (var context = new Microsoft.SharePoint.Client.ClientContext(site.Url + "sales/"))
+                {
+                    context.Web.Lists.Add(new Microsoft.SharePoint.Client.ListCreationInformation { Title = "Orders", TemplateType = 100 });
+                    context.ExecuteQuery();
+                }
+
+                string shown = site.Example("permissions", site.Url, "Orders", site.Url + "sales/");
+                Assert.Contains("Permission: alice: Contribute", shown);
+                Assert.Contains("Permission: Buyers: Read", shown);
+                Assert.DoesNotContain("System Account", shown);
+
+                Assert.Contains("List 'Invoices' does not exist", site.Example("permissions", site.Url, "Invoices", site.Url + "sales/"));
+            }
+        }
+
+        [Fact]
+        public void TheCamlQueryPagesThroughTheListByItsRowLimit()
+        {
+            Host host = TestHost.Start();
+            host.Execute("list", "add", "Orders");
+            for (int order = 1; order <= 5; order++)
+            {
+                host.Execute("item", "add", "Orders", "Title=Order " + order);
+            }
+
+            using (var context = new HarePoint.WorkflowMigrator.Common.ClaimsAuth.ClientContextEx("http://localhost/"))
+            {
+                var query = new HarePoint.WorkflowManagement.CsomHelpers.Caml.CamlGetItemsFactory(context.Web.Lists.GetByTitle("Orders"))
+                    .CreateAllItemsQuery(new string[0], HarePoint.WorkflowManagement.CsomHelpers.Caml.CamlQueryScope.RecursiveAll, 2, "ID", "Title");
+                var pages = new System.Collections.Generic.List<string>();
+                while (query.HasMoreItems)
+                {
+                    query.DownloadNextPage();
+                    pages.Add(string.Join(",", query.Items.Select(i => i["Title"])));
+                }
+
+                Assert.Equal(new[] { "Order 1,Order 2", "Order 3,Order 4", "Order 5" }, pages);
+            }
+        }
+
+        [Fact]
+        public void AWorkflowsTypeFollowsItsConfigurationsCategoryAndLibrary()
+        {
+            using (Site site = new Site())
+            {
+                site.Host.Execute("list", "add", "wfpub", "No Code Public Workflows");
+                site.Add("wfpub/Review", "Review", "List;#ContentType");
+                site.Add("Workflows/Clean Up", "Clean Up", "Site");
+                site.Add("Workflows/Draft", "Draft", "Unknown");
+
+                string shown = site.Example("workflows");
+                Assert.Contains("Workflow: Review (SharePoint 2010 Workflow, GloballyReusable,", shown);
+                Assert.Contains("Workflow: Clean Up (SharePoint 2010 Workflow, Site,", shown);
+                Assert.Contains("Workflow: Draft (SharePoint 2010 Workflow, Unknown,", shown);
+            }
+        }
+
+        private static void Grant(Microsoft.SharePoint.Client.ClientContext context, Microsoft.SharePoint.Client.List list, Microsoft.SharePoint.Client.Principal principal, Microsoft.SharePoint.Client.RoleType level)
+        {
+            var bindings = new Microsoft.SharePoint.Client.RoleDefinitionBindingCollection(context) { context.Web.RoleDefinitions.GetByType(level) };
+            list.RoleAssignments.Add(principal, bindings);
+        }
+
         private static bool WithoutWorkflowServices()
         {
             Microsoft.SharePoint.Administration.SPFarm farm = Microsoft.SharePoint.Administration.SPFarm.Local;
@@ -133,6 +213,17 @@ namespace Enterprise.Tests
             }
 
             public Host Host { get; private set; }
+
+            /// <summary>Puts the example's workflow into the folder under another name and category, as SharePoint Designer saves one.</summary>
+            public void Add(string folder, string name, string category)
+            {
+                foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Notify Sales")))
+                {
+                    string copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(file).Replace("Notify Sales", name));
+                    File.WriteAllText(copy, File.ReadAllText(file).Replace("Notify Sales", name).Replace("Category=\"List\"", "Category=\"" + category + "\""));
+                    Host.Execute("file", "add", folder + "/" + Path.GetFileName(copy), copy);
+                }
+            }
 
             /// <summary>The Orders list's id.</summary>
             public string Orders { get; private set; }

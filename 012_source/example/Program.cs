@@ -16,7 +16,7 @@ namespace HarePoint.WorkflowManagement.Example
     /// </summary>
     public static class Program
     {
-        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows|export|import|delete URL [ZIP|NAME]";
+        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows|export|import|delete|permissions URL [ZIP|NAME|LIST TARGETURL]";
 
         public static int Main(string[] args)
         {
@@ -46,6 +46,9 @@ namespace HarePoint.WorkflowManagement.Example
                             break;
                         case "delete":
                             Delete(context, args[2]);
+                            break;
+                        case "permissions":
+                            Permissions(context, args[2], args[3]);
                             break;
                         default:
                             Console.Error.WriteLine(Usage);
@@ -128,6 +131,28 @@ namespace HarePoint.WorkflowManagement.Example
 
             workflow.Delete();
             Console.WriteLine("Deleted: {0}", name);
+        }
+
+        /// <summary>
+        /// Gives the list of that name on the target site the source list's role assignments, their principals found on
+        /// the target by name and their permission levels by name, as a list's migration does.
+        /// </summary>
+        private static void Permissions(ClientContextEx context, string title, string targetUrl)
+        {
+            Microsoft.SharePoint.Client.List list = context.Web.Lists.GetByTitle(title);
+            var definitions = new Base.RoleDefinitionCollection(context);
+            var assignments = new Base.RoleAssignmentCollection(context, list);
+            using (var target = new ClientContextEx(targetUrl))
+            {
+                Microsoft.SharePoint.Client.List targetList = target.Web.Lists.GetByTitle(title);
+                var log = new LogWriter(new HarePoint.WorkflowMigrator.Common.LogFile(Path.Combine(Path.GetTempPath(), "HarePoint.WorkflowManagement.Example.log")));
+                new Base.PermissionUploader(log, target, new Users.UsersResolver(target), definitions).ReplaceRoleAssignments(targetList, assignments);
+                var targetDefinitions = new Base.RoleDefinitionCollection(target);
+                foreach (Base.RoleAssignment assignment in new Base.RoleAssignmentCollection(target, targetList))
+                {
+                    Console.WriteLine("Permission: {0}: {1}", assignment.Member.DisplayName, string.Join(", ", assignment.RoleDefinitionIds.Select(id => targetDefinitions.First(d => d.Id == id).Name)));
+                }
+            }
         }
 
         /// <summary>The site's workflows: SharePoint Designer 2010's, then 2013's where the farm has workflow services.</summary>

@@ -154,6 +154,10 @@ namespace Microsoft.SharePoint.Client
             {
                 value = ResolveServerObject();
             }
+            catch (Exception) when (Context.Running)
+            {
+                throw;
+            }
             catch (Exception)
             {
                 throw new PropertyOrFieldNotInitializedException();

@@ -214,18 +214,30 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>Runs actions in order.</summary>
+        /// <summary>Whether the queue is running: a server error met then is the query's error.</summary>
+        internal bool Running { get; private set; }
+
         internal void Run(IEnumerable<Action> actions)
         {
-            foreach (Action action in actions)
+            bool running = Running;
+            Running = true;
+            try
             {
-                try
+                foreach (Action action in actions)
                 {
-                    action();
+                    try
+                    {
+                        action();
+                    }
+                    finally
+                    {
+                        generation++;
+                    }
                 }
-                finally
-                {
-                    generation++;
-                }
+            }
+            finally
+            {
+                Running = running;
             }
         }
 

@@ -426,7 +426,7 @@ namespace Microsoft.SharePoint
 
             XElement caml = XElement.Parse("<Query>" + (query.Query ?? string.Empty) + "</Query>");
             XElement where = caml.Element("Where");
-            IEnumerable<ItemData> selected = where == null ? items : items.Where(i => Matches(where.Elements().First(), i));
+            IEnumerable<ItemData> selected = where == null || !where.HasElements ? items : items.Where(i => Matches(where.Elements().First(), i));
             foreach (XElement order in caml.Elements("OrderBy").Elements("FieldRef").Reverse())
             {
                 string name = InternalName((string)order.Attribute("Name"));

@@ -8,6 +8,7 @@ using HarePoint.WorkflowManagement.Base;
 using HarePoint.WorkflowManagement.ContentTypes;
 using HarePoint.WorkflowManagement.Lists;
 using HarePoint.WorkflowMigrator.Common;
+using Microsoft.Deployment.Compression.Cab;
 
 namespace HarePoint.WorkflowManagement
 {
@@ -34,61 +35,81 @@ namespace HarePoint.WorkflowManagement
         public static Stream PrepareForUpload(UploadOptions options, FileItem file, string baseUrl, string publishUrl,
             Action<XmlDocument, XmlNamespaceManager> patchData)
         {
-            byte[] template;
-            using (var input = file.GetContentReadStream())
-            using (var memory = new MemoryStream())
-            {
-                input.CopyTo(memory);
-                template = memory.ToArray();
-            }
-
             var absoluteBaseUrl = GetAbsoluteUrl(options, baseUrl).TrimEnd('/') + "/";
             var absolutePublishUrl = publishUrl != null
                 ? GetAbsoluteUrl(options, publishUrl)
                 : absoluteBaseUrl + file.FileName;
 
-            var files = CabinetArchive.Extract(template);
-            var index = files.FindIndex(f => f.Key.Equals(ManifestFileName, StringComparison.OrdinalIgnoreCase));
-            if (index < 0)
+            // Unpacked into a temporary folder (under numbered names) and packed back from it.
+            var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            try
             {
-                throw new InvalidDataException("The form template has no " + ManifestFileName + ": " + file.FileName);
-            }
+                List<string> fileNames;
+                var unpackedNames = new List<string>();
+                using (var template = new MemoryStream())
+                using (var engine = new CabEngine())
+                {
+                    using (var input = file.GetContentReadStream())
+                    {
+                        input.CopyTo(template);
+                    }
+                    fileNames = new List<string>(engine.GetFiles(template));
+                    foreach (var fileName in fileNames)
+                    {
+                        var unpackedName = unpackedNames.Count.ToString();
+                        using (var unpacked = File.Create(Path.Combine(folder, unpackedName)))
+                        using (var content = engine.Unpack(template, fileName))
+                        {
+                            content.CopyTo(unpacked);
+                        }
+                        unpackedNames.Add(unpackedName);
+                    }
+                }
 
-            var manifest = new XmlDocument { PreserveWhitespace = true };
-            using (var reader = new MemoryStream(files[index].Value))
-            {
-                manifest.Load(reader);
-            }
+                var index = fileNames.FindIndex(f => f.Equals(ManifestFileName, StringComparison.OrdinalIgnoreCase));
+                if (index < 0)
+                {
+                    throw new InvalidDataException("The form template has no " + ManifestFileName + ": " + file.FileName);
+                }
 
-            var nsmgr = new XmlNamespaceManager(manifest.NameTable);
-            foreach (var ns in ManifestNamespaces)
-            {
-                nsmgr.AddNamespace(ns.Key, ns.Value);
-            }
+                var manifestPath = Path.Combine(folder, unpackedNames[index]);
+                var manifest = new XmlDocument { PreserveWhitespace = true };
+                manifest.Load(manifestPath);
 
-            var documentClass = manifest.SelectSingleNode("/xsf:xDocumentClass", nsmgr) as XmlElement;
-            if (documentClass != null && documentClass.HasAttribute("publishUrl"))
-            {
-                documentClass.SetAttribute("publishUrl", absolutePublishUrl);
-            }
-            foreach (XmlElement baseUrlNode in manifest.SelectNodes("//xsf2:baseUrl", nsmgr))
-            {
-                baseUrlNode.SetAttribute("relativeUrlBase", absoluteBaseUrl);
-            }
+                var nsmgr = new XmlNamespaceManager(manifest.NameTable);
+                foreach (var ns in ManifestNamespaces)
+                {
+                    nsmgr.AddNamespace(ns.Key, ns.Value);
+                }
 
-            if (patchData != null)
-            {
-                patchData(manifest, nsmgr);
-            }
+                var documentClass = manifest.SelectSingleNode("/xsf:xDocumentClass", nsmgr) as XmlElement;
+                if (documentClass != null && documentClass.HasAttribute("publishUrl"))
+                {
+                    documentClass.SetAttribute("publishUrl", absolutePublishUrl);
+                }
+                foreach (XmlElement baseUrlNode in manifest.SelectNodes("//xsf2:baseUrl", nsmgr))
+                {
+                    baseUrlNode.SetAttribute("relativeUrlBase", absoluteBaseUrl);
+                }
 
-            using (var writer = new MemoryStream())
-            {
-                manifest.Save(writer);
-                files[index] = new KeyValuePair<string, byte[]>(files[index].Key, writer.ToArray());
-            }
+                if (patchData != null)
+                {
+                    patchData(manifest, nsmgr);
+                }
 
-            options.WriteLogFull("Form template {0} has been prepared for {1}.", file.FileName, absolutePublishUrl);
-            return new MemoryStream(CabinetArchive.Create(files), false);
+                manifest.Save(manifestPath);
+
+                var packedPath = Path.Combine(folder, "packed.xsn");
+                new CabInfo(packedPath).PackFiles(folder, unpackedNames, fileNames);
+
+                options.WriteLogFull("Form template {0} has been prepared for {1}.", file.FileName, absolutePublishUrl);
+                return new MemoryStream(File.ReadAllBytes(packedPath), false);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         /// <summary>

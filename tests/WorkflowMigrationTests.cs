@@ -73,6 +73,45 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ExportedWorkflowsArePublishedOnAnotherSiteAndAnExistingOneCancelledRenamedOrOverwritten()
+        {
+            using (Site site = new Site())
+            {
+                site.Publish2013();
+                string package = Path.Combine(Path.GetTempPath(), "workflows-" + site.Port + ".zip");
+                site.Example("export", package);
+                site.Lists("sales/", "Orders");
+                string sales = site.Url + "sales/";
+
+                string shown = site.Example("import", sales, package);
+                Assert.Contains("Imported: Notify Sales as Notify Sales", shown);
+                Assert.Contains("Imported: Approve Order as Approve Order", shown);
+                shown = site.Example("workflows", sales);
+                Assert.Contains("Workflow: Notify Sales (SharePoint 2010 Workflow, List, 3 actions, list Orders)", shown);
+                Assert.Matches("Workflow: Approve Order \\(SharePoint 2013 Workflow, List, [0-9]+ actions, list Orders\\)", shown);
+                Assert.Equal("Notify Sales:Tasks:History", site.Host.Run(SalesAssociation));
+
+                Assert.Contains("Not imported: Approve Order: WorkflowAlreadyExistsException", site.Example("import", sales, package, "Cancel"));
+                shown = site.Example("import", sales, package, "Rename");
+                Assert.Contains("Imported: Notify Sales as Notify Sales1", shown);
+                Assert.Contains("Imported: Approve Order as Approve Order1", shown);
+                Assert.Contains("Imported: Approve Order as Approve Order", site.Example("import", sales, package, "Overwrite"));
+                Assert.Equal(2, Regex.Matches(site.Example("workflows", sales), "Workflow: Approve Order").Count);
+            }
+        }
+
+        /// <summary>The association on the Sales site's Orders list, with its task and history lists.</summary>
+        private static string SalesAssociation()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/sales"))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                var association = web.Lists["Orders"].WorkflowAssociations.Cast<Microsoft.SharePoint.Workflow.SPWorkflowAssociation>().First();
+                return string.Join(":", association.Name, web.Lists.Cast<Microsoft.SharePoint.SPList>().First(l => l.ID == association.TaskListId).Title, web.Lists.Cast<Microsoft.SharePoint.SPList>().First(l => l.ID == association.HistoryListId).Title);
+            }
+        }
+
+        [Fact]
         public void DeletedWorkflowsAreGoneAndAnUnknownOneIsReported()
         {
             using (Site site = new Site())
@@ -102,11 +141,7 @@ namespace Enterprise.Tests
                     context.ExecuteQuery();
                 }
 
-                using (var context = new Microsoft.SharePoint.Client.ClientContext(site.Url + "sales/"))
-                {
-                    context.Web.Lists.Add(new Microsoft.SharePoint.Client.ListCreationInformation { Title = "Orders", TemplateType = 100 });
-                    context.ExecuteQuery();
-                }
+                site.Lists("sales/", "Orders");
 
                 string shown = site.Example("permissions", site.Url, "Orders", site.Url + "sales/");
                 Assert.Contains("Permission: alice: Contribute", shown);
@@ -227,6 +262,20 @@ namespace Enterprise.Tests
 
             /// <summary>The Orders list's id.</summary>
             public string Orders { get; private set; }
+
+            /// <summary>Creates custom lists of those titles in the web (a URL relative to the site), through the client object model.</summary>
+            public void Lists(string web, params string[] titles)
+            {
+                using (var context = new Microsoft.SharePoint.Client.ClientContext(Url + web))
+                {
+                    foreach (string title in titles)
+                    {
+                        context.Web.Lists.Add(new Microsoft.SharePoint.Client.ListCreationInformation { Title = title, TemplateType = 100 });
+                    }
+
+                    context.ExecuteQuery();
+                }
+            }
 
             /// <summary>Publishes a SharePoint 2013 list workflow on Orders, as SharePoint Designer 2013 does, through the client object model.</summary>
             public void Publish2013()

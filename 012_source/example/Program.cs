@@ -16,7 +16,7 @@ namespace HarePoint.WorkflowManagement.Example
     /// </summary>
     public static class Program
     {
-        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows|export|import|delete|permissions URL [ZIP|NAME|LIST TARGETURL]";
+        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows|export|read|import|delete|permissions URL [ZIP [Cancel|Overwrite|Rename]|NAME|LIST TARGETURL]";
 
         public static int Main(string[] args)
         {
@@ -41,8 +41,11 @@ namespace HarePoint.WorkflowManagement.Example
                         case "export":
                             Export(context, args[2]);
                             break;
-                        case "import":
+                        case "read":
                             Read(args[2]);
+                            break;
+                        case "import":
+                            Import(context, args[2], args.Length > 3 ? args[3] : "Cancel");
                             break;
                         case "delete":
                             Delete(context, args[2]);
@@ -120,6 +123,45 @@ namespace HarePoint.WorkflowManagement.Example
             }
         }
 
+        /// <summary>
+        /// Imports and publishes the workflows of a ZIP package on the site, with its default task and history lists,
+        /// each list workflow associated with the site's list of its list's title; one that exists already is handled
+        /// as the option says (Cancel, Overwrite, Rename); one that fails is reported and the others go on.
+        /// </summary>
+        private static void Import(ClientContextEx context, string path, string exists)
+        {
+            var lists = new WorkflowListService(context, Log());
+            Guid tasks = lists.GetDefaultWorkflowTaskList();
+            Guid history = lists.GetDefaultWorkflowHistoryList();
+            using (ZipFile zip = ZipFile.Read(path))
+            {
+                foreach (WorkflowItemBase workflow in Package.ReadWorfklows(zip).Cast<WorkflowItemBase>().Concat(Package.ReadWorfklows13(zip)))
+                {
+                    var options = new WorkflowItemUploadOptions(context, null, tasks, history)
+                    {
+                        AlreadyExistsAction = (MigrationItemAlreadyExists)Enum.Parse(typeof(MigrationItemAlreadyExists), exists, true),
+                        IsDisposeClientContext = false,
+                    };
+                    if (workflow.WorkflowType == WorkflowTemplateType.List)
+                    {
+                        Microsoft.SharePoint.Client.List list = context.Web.Lists.GetByTitle(workflow.AssociatedListTitle);
+                        context.Execute(() => context.Load(list, l => l.Id));
+                        options.AssociatedListId = list.Id;
+                    }
+
+                    try
+                    {
+                        workflow.Upload(options);
+                        Console.WriteLine("Imported: {0} as {1}", workflow.Title, options.WorkflowTitle);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Not imported: {0}: {1}: {2}", workflow.Title, e.GetType().Name, e.Message);
+                    }
+                }
+            }
+        }
+
         /// <summary>Deletes the workflow of that name.</summary>
         private static void Delete(ClientContextEx context, string name)
         {
@@ -145,14 +187,19 @@ namespace HarePoint.WorkflowManagement.Example
             using (var target = new ClientContextEx(targetUrl))
             {
                 Microsoft.SharePoint.Client.List targetList = target.Web.Lists.GetByTitle(title);
-                var log = new LogWriter(new HarePoint.WorkflowMigrator.Common.LogFile(Path.Combine(Path.GetTempPath(), "HarePoint.WorkflowManagement.Example.log")));
-                new Base.PermissionUploader(log, target, new Users.UsersResolver(target), definitions).ReplaceRoleAssignments(targetList, assignments);
+                new Base.PermissionUploader(Log(), target, new Users.UsersResolver(target), definitions).ReplaceRoleAssignments(targetList, assignments);
                 var targetDefinitions = new Base.RoleDefinitionCollection(target);
                 foreach (Base.RoleAssignment assignment in new Base.RoleAssignmentCollection(target, targetList))
                 {
                     Console.WriteLine("Permission: {0}: {1}", assignment.Member.DisplayName, string.Join(", ", assignment.RoleDefinitionIds.Select(id => targetDefinitions.First(d => d.Id == id).Name)));
                 }
             }
+        }
+
+        /// <summary>The example's log, in the temporary folder.</summary>
+        private static LogWriter Log()
+        {
+            return new LogWriter(new HarePoint.WorkflowMigrator.Common.LogFile(Path.Combine(Path.GetTempPath(), "HarePoint.WorkflowManagement.Example.log")));
         }
 
         /// <summary>The site's workflows: SharePoint Designer 2010's, then 2013's where the farm has workflow services.</summary>

@@ -316,6 +316,10 @@ namespace Microsoft.SharePoint
         [OptionalField]
         public List<WorkflowSubscriptionData> WorkflowSubscriptions;
 
+        /// <summary>The web's SharePoint Designer workflow templates: the web-relative URLs of the workflow configuration files published.</summary>
+        [OptionalField]
+        public List<string> WorkflowConfigs;
+
         /// <summary>The web's permission levels (null: its parent web's; a root web gets SharePoint's own when first read).</summary>
         [OptionalField]
         public List<RoleDefinitionData> RoleDefinitions;

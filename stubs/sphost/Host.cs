@@ -70,6 +70,7 @@ namespace SPHost
         /// <summary>Runs a code in the web app domain (for callers in-process, such as tests).</summary>
         public T Run<T>(Func<T> code)
         {
+            FarmData.Refresh();
             return code();
         }
 
@@ -422,6 +423,9 @@ namespace SPHost
 
                 FarmData.Refresh();
                 WorkerRequest request = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType, context.Request.Headers["Cookie"]).Process();
+
+                // Saved before the response goes out, so that a client's next query reads the request's changes.
+                SPFarm.Local.Update();
                 context.Response.StatusCode = request.Status;
                 foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))
                 {
@@ -430,7 +434,6 @@ namespace SPHost
 
                 context.Response.OutputStream.Write(request.Body, 0, request.Body.Length);
                 context.Response.Close();
-                SPFarm.Local.Update();
             }
         }
 

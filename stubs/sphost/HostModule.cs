@@ -18,7 +18,7 @@ namespace SPHost
     /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
     /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
     /// /_layouts/15/, for every web, every list's New and Edit forms from the form page, the webs' files, and
-    /// SharePoint's FrontPage RPC (author.dll) and WebPartPages.asmx of every web.
+    /// SharePoint's FrontPage RPC (author.dll), WebPartPages.asmx and Lists.asmx of every web.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -43,7 +43,8 @@ namespace SPHost
             {
                 HttpContext http = ((HttpApplication)sender).Context;
                 IHttpHandler service = http.Request.Path.EndsWith(AuthorDllHandler.Path, StringComparison.OrdinalIgnoreCase) ? new AuthorDllHandler()
-                    : http.Request.Path.EndsWith(WebPartPagesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new WebPartPagesService() : null;
+                    : http.Request.Path.EndsWith(WebPartPagesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new WebPartPagesService()
+                    : http.Request.Path.EndsWith(ListsService.Path, StringComparison.OrdinalIgnoreCase) ? new ListsService() : null;
                 if (service != null)
                 {
                     http.RemapHandler(service);

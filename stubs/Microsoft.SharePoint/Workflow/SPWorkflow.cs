@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
@@ -148,16 +149,20 @@ namespace Microsoft.SharePoint.Workflow
         }
     }
 
+    /// <summary>The web's templates: those of its features, and the SharePoint Designer workflows published on it.</summary>
     public class SPWorkflowTemplateCollection : IEnumerable<SPWorkflowTemplate>
     {
         private readonly List<SPWorkflowTemplate> templates;
+        private readonly SPWeb web;
 
         internal SPWorkflowTemplateCollection(SPWeb web)
         {
+            this.web = web;
             templates = web.Site.Features.Concat(web.Features)
                 .Where(f => f.Definition != null)
                 .SelectMany(f => f.Definition.Elements("Workflow"))
                 .Select(e => new SPWorkflowTemplate(e))
+                .Concat((web.Data.WorkflowConfigs ?? new List<string>()).ToList().Select(u => Declarative(web.GetFile(u))).Where(t => t != null))
                 .ToList();
         }
 
@@ -184,6 +189,41 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowTemplate GetTemplateByBaseID(Guid baseId)
         {
             return this[baseId];
+        }
+
+        /// <summary>
+        /// Makes the SharePoint Designer workflow of the configuration file (web-relative URL) a template of the web,
+        /// as SharePoint's AssociateWorkflowMarkup does; it stays one while the file is there.
+        /// </summary>
+        internal SPWorkflowTemplate Publish(string configUrl)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                List<string> configs = web.Data.WorkflowConfigs ?? (web.Data.WorkflowConfigs = new List<string>());
+                if (!configs.Contains(configUrl, StringComparer.OrdinalIgnoreCase))
+                {
+                    configs.Add(configUrl);
+                }
+            }
+
+            return Declarative(web.GetFile(configUrl));
+        }
+
+        /// <summary>The template of a workflow configuration file (its Template's BaseID, Name and Description); null where the file is gone.</summary>
+        private static SPWorkflowTemplate Declarative(SPFile config)
+        {
+            if (!config.Exists)
+            {
+                return null;
+            }
+
+            XElement template;
+            using (MemoryStream content = new MemoryStream(config.OpenBinary()))
+            {
+                template = XDocument.Load(content).Root.Element("Template");
+            }
+
+            return new SPWorkflowTemplate(new XElement("Workflow", new XAttribute("Id", new Guid((string)template.Attribute("BaseID"))), template.Attribute("Name"), template.Attribute("Description")));
         }
 
         public IEnumerator<SPWorkflowTemplate> GetEnumerator()
@@ -305,6 +345,16 @@ namespace Microsoft.SharePoint.Workflow
         public Guid HistoryListId
         {
             get { return Data.HistoryListId; }
+        }
+
+        public void SetTaskList(SPList list)
+        {
+            Data.TaskListId = list.ID;
+        }
+
+        public void SetHistoryList(SPList list)
+        {
+            Data.HistoryListId = list.ID;
         }
 
         public bool IsDeclarative

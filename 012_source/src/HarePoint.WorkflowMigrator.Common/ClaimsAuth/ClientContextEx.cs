@@ -206,13 +206,7 @@ namespace HarePoint.WorkflowMigrator.Common.ClaimsAuth
 
             try
             {
-                Microsoft.SharePoint.Client.File file = null;
-                Execute(() =>
-                {
-                    file = web.GetFileByServerRelativeUrl(serverRelativeUrl);
-                    Load(file, f => f.Exists);
-                });
-                return file.Exists;
+                return web.IsFileExist(this, serverRelativeUrl);
             }
             catch (ServerException ex) when (ex.ServerErrorCode == -2147024894)
             {

@@ -100,6 +100,163 @@ namespace Enterprise.Tests
             }
         }
 
+        [Fact]
+        public void AnImportedWorkflowPointsAtTheTargetSitesListsFieldsAndFolderAndWhatTheTargetLacksIsReported()
+        {
+            using (Site site = new Site())
+            {
+                string customers = Site.Id(site.Host.Execute("list", "add", "Customers"));
+                string suppliers = Site.Id(site.Host.Execute("list", "add", "Suppliers"));
+                site.Lists("sales/", "Orders", "Customers");
+                site.Host.Run(Regions);
+                site.Add("Workflows/Update Customer", "Update Customer", "List", Lookup(customers, "Region") + Lookup(suppliers, "Title"));
+                string package = Path.Combine(Path.GetTempPath(), "lookups-" + site.Port + ".zip");
+                site.Example("export", package);
+
+                string shown = site.Example("import", site.Url + "sales/", package);
+                Assert.Contains("Imported: Update Customer as Update Customer", shown);
+                Assert.Contains("Unavailable list: Suppliers", shown);
+                string[] sales = site.Host.Run(SalesLists);
+                string[] files = site.Host.Run(() => WorkflowFiles("http://localhost/sales", "Update Customer"));
+                Assert.Contains(Lookup(sales[0], "Area"), files[0]);
+                Assert.Contains(Lookup(suppliers, "Title"), files[0]);
+                var config = new System.Xml.XmlDocument();
+                config.LoadXml(files[1]);
+                Assert.Equal("Workflows/Update Customer/Update Customer.xoml", config.SelectSingleNode("/WorkflowConfig/Template/@XomlHref").Value);
+                Assert.NotEqual("{5F2C8A61-7E3B-4C1D-9A2E-3B6D0C4E8F11}", config.SelectSingleNode("/WorkflowConfig/Template/@BaseID").Value);
+                Assert.Equal(sales[1], config.SelectSingleNode("/WorkflowConfig/Association/@ListID").Value, true);
+                Assert.Equal(sales[2], config.SelectSingleNode("/WorkflowConfig/Association/@TaskListID").Value, true);
+                Assert.Equal("Workflows/Update Customer/InitiationForm.aspx", config.SelectSingleNode("/WorkflowConfig/Initiation/@URL").Value);
+                Assert.Equal("True", files[2]);
+                Assert.Equal("False", site.Host.Run(() => WorkflowFiles("http://localhost/", "Update Customer"))[2]);
+            }
+        }
+
+        [Fact]
+        public void AnApprovalWorkflowGetsItsTaskContentTypeAndAssociationColumnOnTheTargetSite()
+        {
+            using (Site site = new Site())
+            {
+                site.Add("Workflows/Review Order", "Review Order", "List", sample: "Review Order", contentType: site.Host.Run(ReviewTask));
+                string package = Path.Combine(Path.GetTempPath(), "approval-" + site.Port + ".zip");
+                site.Example("export", package);
+                site.Lists("sales/", "Orders");
+
+                Assert.Contains("Imported: Review Order as Review Order", site.Example("import", site.Url + "sales/", package));
+                string[] made = site.Host.Run(SalesReviewTask);
+                string[] files = site.Host.Run(() => WorkflowFiles("http://localhost/sales", "Review Order"));
+                var config = new System.Xml.XmlDocument();
+                config.LoadXml(files[1]);
+                Assert.Equal(made[0], config.SelectSingleNode("/WorkflowConfig/ContentTypes/ContentType/@ContentTypeID").Value);
+                Assert.Equal(made[1], config.SelectSingleNode("/WorkflowConfig/ContentTypes/ContentType/@Name").Value);
+                Assert.Equal(made[2], config.SelectSingleNode("/WorkflowConfig/Extended/Fields/Field[@Name='ReviewerNote']/@ID").Value, true);
+                Assert.Contains("ContentTypeId=\"" + made[0] + "\"", files[0]);
+                Assert.Equal("True", made[3]);
+            }
+        }
+
+        /// <summary>The site's task content type Review Order Task, on its Tasks list too, as SharePoint Designer makes it.</summary>
+        private static string ReviewTask()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/"))
+            {
+                Microsoft.SharePoint.SPWeb web = site.RootWeb;
+                Microsoft.SharePoint.SPContentType task = web.ContentTypes.Add(new Microsoft.SharePoint.SPContentType(web.AvailableContentTypes["Task"], web.ContentTypes, "Review Order Task"));
+                web.Lists["Tasks"].ContentTypes.Add(task);
+                return task.Id.ToString();
+            }
+        }
+
+        /// <summary>The Sales site's Tasks list's Review Order Task content type (id, name), its ReviewerNote column's id and whether the type has each field once.</summary>
+        private static string[] SalesReviewTask()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/sales"))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                Microsoft.SharePoint.SPContentType task = web.Lists["Tasks"].ContentTypes.Cast<Microsoft.SharePoint.SPContentType>().Single(c => c.Name.StartsWith("Review Order Task", StringComparison.Ordinal));
+                bool once = task.Fields.Cast<Microsoft.SharePoint.SPField>().GroupBy(f => f.InternalName).All(g => g.Count() == 1);
+                return new[] { task.Id.ToString(), task.Name, web.Fields.GetFieldByInternalName("ReviewerNote").Id.ToString("B"), once.ToString() };
+            }
+        }
+
+        [Fact]
+        public void AWorkflowOfTheSameTitleInAnotherFolderIsAnExistingOneAndARenamedOneAvoidsEveryTitleAndFolder()
+        {
+            using (Site site = new Site())
+            {
+                string package = Path.Combine(Path.GetTempPath(), "titles-" + site.Port + ".zip");
+                site.Example("export", package);
+                site.Lists("sales/", "Orders");
+                string sales = site.Url + "sales/";
+                site.Example("import", sales, package);
+                site.Host.Run(RetitledOnSales);
+                site.Add("Workflows/Sales Mail", "Sales Mail", "List");
+                site.Example("export", package);
+
+                string shown = site.Example("import", sales, package);
+                Assert.Contains("Not imported: Sales Mail: WorkflowAlreadyExistsException", shown);
+                Assert.Contains("Not imported: Notify Sales: WorkflowAlreadyExistsException", shown);
+                shown = site.Example("import", sales, package, "Rename");
+                Assert.Contains("Imported: Sales Mail as Sales Mail1", shown);
+                Assert.Contains("Imported: Notify Sales as Notify Sales1", shown);
+            }
+        }
+
+        /// <summary>Renames the Sales site's Notify Sales workflow Sales Mail, as SharePoint Designer does: its folder keeps its name.</summary>
+        private static bool RetitledOnSales()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/sales"))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                Microsoft.SharePoint.SPFile config = web.GetFile("Workflows/Notify Sales/Notify Sales.xoml.wfconfig.xml");
+                config.SaveBinary(System.Text.Encoding.UTF8.GetBytes(System.Text.Encoding.UTF8.GetString(config.OpenBinary()).Replace("Name=\"Notify Sales\"", "Name=\"Sales Mail\"")));
+                return true;
+            }
+        }
+
+        /// <summary>A SharePoint Designer lookup action on a field of a list of the site.</summary>
+        private static string Lookup(string listId, string field)
+        {
+            return "<ns0:LookupActivity ListId=\"{}" + listId.ToUpperInvariant() + "\" FieldName=\"" + field + "\" LookupFunction=\"LookupString\" __Context=\"{ActivityBind ROOT,Path=__context}\" />";
+        }
+
+        /// <summary>Gives the Customers lists a field titled Sales Region: Region on the site, Area on the Sales site.</summary>
+        private static bool Regions()
+        {
+            foreach (string url in new[] { "http://localhost/", "http://localhost/sales" })
+            {
+                using (var site = new Microsoft.SharePoint.SPSite(url))
+                using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+                {
+                    web.Lists["Customers"].Fields.AddFieldAsXml("<Field Name=\"" + (web.IsRootWeb ? "Region" : "Area") + "\" DisplayName=\"Sales Region\" Type=\"Text\" />");
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>The ids of the Sales site's Customers, Orders and Tasks lists.</summary>
+        private static string[] SalesLists()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/sales"))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                return new[] { "Customers", "Orders", "Tasks" }.Select(title => web.Lists[title].ID.ToString("B")).ToArray();
+            }
+        }
+
+        /// <summary>A workflow's markup and configuration in the web's Workflows library, and whether its initiation form is there.</summary>
+        private static string[] WorkflowFiles(string url, string name)
+        {
+            using (var site = new Microsoft.SharePoint.SPSite(url))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                string folder = "Workflows/" + name + "/";
+                Func<string, string> text = file => web.GetFile(folder + file).Exists ? System.Text.Encoding.UTF8.GetString(web.GetFile(folder + file).OpenBinary()) : null;
+                return new[] { text(name + ".xoml"), text(name + ".xoml.wfconfig.xml"), web.GetFile(folder + "InitiationForm.aspx").Exists.ToString() };
+            }
+        }
+
         /// <summary>The association on the Sales site's Orders list, with its task and history lists.</summary>
         private static string SalesAssociation()
         {
@@ -216,23 +373,18 @@ namespace Enterprise.Tests
         private sealed class Site : IDisposable
         {
             private readonly Process server;
+            private readonly string tasks;
+            private readonly string history;
 
             public Site()
             {
                 Host = TestHost.Start();
-                string orders = Orders = Id(Host.Execute("list", "add", "Orders"));
-                string tasks = Id(Host.Execute("list", "add", "Tasks", "Tasks"));
-                string history = Id(Host.Execute("list", "add", "Workflow History", "Workflow History"));
+                Orders = Id(Host.Execute("list", "add", "Orders"));
+                tasks = Id(Host.Execute("list", "add", "Tasks", "Tasks"));
+                history = Id(Host.Execute("list", "add", "Workflow History", "Workflow History"));
                 Host.Execute("list", "add", "Workflows", "No Code Workflows");
                 Host.Execute("web", "add", "sales", "STS#0", "Sales");
-                const string None = "=\"{00000000-0000-0000-0000-000000000000}\"";
-                foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Notify Sales")))
-                {
-                    string text = File.ReadAllText(file).Replace("TaskListID" + None, "TaskListID=\"" + tasks + "\"").Replace("HistoryListID" + None, "HistoryListID=\"" + history + "\"").Replace(" ListID" + None, " ListID=\"" + orders + "\"");
-                    string copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(file));
-                    File.WriteAllText(copy, text);
-                    Host.Execute("file", "add", "Workflows/Notify Sales/" + Path.GetFileName(file), copy);
-                }
+                Add("Workflows/Notify Sales", "Notify Sales", "List");
 
                 var free = new TcpListener(System.Net.IPAddress.Loopback, 0);
                 free.Start();
@@ -249,13 +401,21 @@ namespace Enterprise.Tests
 
             public Host Host { get; private set; }
 
-            /// <summary>Puts the example's workflow into the folder under another name and category, as SharePoint Designer saves one.</summary>
-            public void Add(string folder, string name, string category)
+            /// <summary>
+            /// Puts an example workflow into the folder under another name and category, with more actions, as
+            /// SharePoint Designer saves one: its configuration points at the site's Orders, Tasks and Workflow History,
+            /// its task process at the content type given.
+            /// </summary>
+            public void Add(string folder, string name, string category, string actions = "", string sample = "Notify Sales", string contentType = null)
             {
-                foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Notify Sales")))
+                const string None = "=\"{00000000-0000-0000-0000-000000000000}\"";
+                const string NoContentType = "0x0108000000000000000000000000000000000000";
+                foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sample)))
                 {
-                    string copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(file).Replace("Notify Sales", name));
-                    File.WriteAllText(copy, File.ReadAllText(file).Replace("Notify Sales", name).Replace("Category=\"List\"", "Category=\"" + category + "\""));
+                    string copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(file).Replace(sample, name));
+                    File.WriteAllText(copy, File.ReadAllText(file).Replace(sample, name).Replace("Category=\"List\"", "Category=\"" + category + "\"")
+                        .Replace("TaskListID" + None, "TaskListID=\"" + tasks + "\"").Replace("HistoryListID" + None, "HistoryListID=\"" + history + "\"").Replace(" ListID" + None, " ListID=\"" + Orders + "\"")
+                        .Replace(NoContentType, contentType ?? NoContentType).Replace("</SequenceActivity>", actions + "</SequenceActivity>"));
                     Host.Execute("file", "add", folder + "/" + Path.GetFileName(copy), copy);
                 }
             }
@@ -327,7 +487,7 @@ namespace Enterprise.Tests
                 server.WaitForExit();
             }
 
-            private static string Id(string added)
+            public static string Id(string added)
             {
                 return "{" + Regex.Match(added, "\\(([0-9a-f-]{36})\\)").Groups[1].Value + "}";
             }

@@ -126,7 +126,8 @@ namespace HarePoint.WorkflowManagement.Example
         /// <summary>
         /// Imports and publishes the workflows of a ZIP package on the site, with its default task and history lists,
         /// each list workflow associated with the site's list of its list's title; one that exists already is handled
-        /// as the option says (Cancel, Overwrite, Rename); one that fails is reported and the others go on.
+        /// as the option says (Cancel, Overwrite, Rename); one that fails is reported and the others go on. The lists
+        /// and fields a workflow uses that the site lacks are reported, as the wizard shows them.
         /// </summary>
         private static void Import(ClientContextEx context, string path, string exists)
         {
@@ -153,6 +154,15 @@ namespace HarePoint.WorkflowManagement.Example
                     {
                         workflow.Upload(options);
                         Console.WriteLine("Imported: {0} as {1}", workflow.Title, options.WorkflowTitle);
+                        foreach (WorkflowItemUploadOptions.UnavailableList list in options.UnavailableLists)
+                        {
+                            Console.WriteLine("Unavailable list: {0}", list.Title);
+                        }
+
+                        foreach (WorkflowItemUploadOptions.UnavailableField field in options.UnavailableFields)
+                        {
+                            Console.WriteLine("Unavailable field: {0} of {1}", field.Title ?? field.InternalName, field.ParentListTitle);
+                        }
                     }
                     catch (Exception e)
                     {

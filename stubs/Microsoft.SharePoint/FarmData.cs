@@ -328,6 +328,10 @@ namespace Microsoft.SharePoint
         [OptionalField]
         public List<RoleAssignmentData> RoleAssignments;
 
+        /// <summary>The web's own site columns besides its content types' fields (null: none yet).</summary>
+        [OptionalField]
+        public List<FieldData> Fields;
+
         /// <summary>A new web with SharePoint's own content types.</summary>
         public static WebData Create(string serverRelativeUrl, string title, uint language)
         {
@@ -337,9 +341,24 @@ namespace Microsoft.SharePoint
                 Title = title,
                 Language = language,
                 ContentTypes = FarmData.BaseSite.Element("ContentTypes").Elements("ContentType")
-                    .Select(c => new ContentTypeData { Id = (string)c.Attribute("ID"), Name = (string)c.Attribute("Name"), Fields = c.Elements("Field").Select(FieldData.FromXml).ToList() })
+                    .Select(c => new ContentTypeData { Id = (string)c.Attribute("ID"), Name = (string)c.Attribute("Name"), Fields = c.Elements("Field").Select(BuiltInField).ToList() })
                     .ToList()
             };
+        }
+
+        /// <summary>A field of SharePoint's own content types: one ID for its name in every web, as SharePoint's own fields have.</summary>
+        private static FieldData BuiltInField(XElement field)
+        {
+            FieldData data = FieldData.FromXml(field);
+            if (field.Attribute("ID") == null)
+            {
+                using (MD5 md5 = MD5.Create())
+                {
+                    data.Id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(data.InternalName)));
+                }
+            }
+
+            return data;
         }
 
         /// <summary>

@@ -100,6 +100,20 @@ namespace Microsoft.SharePoint
             this.collection = collection;
         }
 
+        /// <summary>
+        /// A new content type derived from the parent (id: the parent's, "00" and a new GUID; the parent's fields), to
+        /// be added to the collection with its Add.
+        /// </summary>
+        public SPContentType(SPContentType parentContentType, SPContentTypeCollection parentCollection, string name)
+            : this(new ContentTypeData
+            {
+                Id = parentContentType.Data.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant(),
+                Name = name,
+                Fields = parentContentType.Data.Fields.Select(f => f.Copy()).ToList()
+            }, parentCollection)
+        {
+        }
+
         public SPContentTypeId Id
         {
             get { return new SPContentTypeId(Data.Id); }

@@ -179,6 +179,18 @@ namespace Microsoft.SharePoint
             get { return new SPContentTypeCollection(Data.ContentTypes, null, this); }
         }
 
+        /// <summary>The web's own site columns (those added to the web, as Webs.asmx UpdateColumns adds them).</summary>
+        public SPFieldCollection Fields
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return new SPFieldCollection(Data.Fields ?? (Data.Fields = new List<FieldData>()), null);
+                }
+            }
+        }
+
         /// <summary>The content types of this web and of the root web.</summary>
         public SPContentTypeCollection AvailableContentTypes
         {

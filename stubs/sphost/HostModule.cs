@@ -44,7 +44,8 @@ namespace SPHost
                 HttpContext http = ((HttpApplication)sender).Context;
                 IHttpHandler service = http.Request.Path.EndsWith(AuthorDllHandler.Path, StringComparison.OrdinalIgnoreCase) ? new AuthorDllHandler()
                     : http.Request.Path.EndsWith(WebPartPagesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new WebPartPagesService()
-                    : http.Request.Path.EndsWith(ListsService.Path, StringComparison.OrdinalIgnoreCase) ? new ListsService() : null;
+                    : http.Request.Path.EndsWith(ListsService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new ListsService()
+                    : http.Request.Path.EndsWith(WebsService.Path, StringComparison.OrdinalIgnoreCase) ? new WebsService() : null;
                 if (service != null)
                 {
                     http.RemapHandler(service);

@@ -17,8 +17,8 @@ namespace HarePoint.WorkflowMigrator.Common
         public static readonly Guid XsdFeatureId = new Guid("c88c4ff1-dbf5-4649-ad9f-c6c426ebcbf5");
 
         /// <summary>
-        /// Converts a server-relative URL (/sites/a/Lists/b) to a URL relative to the context's site (/Lists/b).
-        /// A URL outside the site is returned unchanged.
+        /// Converts a server-relative URL (/sites/a/Lists/b) to a URL relative to the context's site (Lists/b).
+        /// A URL outside the site is returned unchanged, so it stays server-relative.
         /// </summary>
         public static string ConvertToSiteRelativeUrl(ClientContextEx context, string serverRelativeUrl)
         {
@@ -26,11 +26,10 @@ namespace HarePoint.WorkflowMigrator.Common
             if (serverRelativeUrl == null) throw new ArgumentNullException("serverRelativeUrl");
 
             var sitePath = Uri.UnescapeDataString(new Uri(context.Url).AbsolutePath).TrimEnd('/');
-            if (sitePath.Length > 0
-                && serverRelativeUrl.StartsWith(sitePath, StringComparison.OrdinalIgnoreCase)
+            if (serverRelativeUrl.StartsWith(sitePath, StringComparison.OrdinalIgnoreCase)
                 && (serverRelativeUrl.Length == sitePath.Length || serverRelativeUrl[sitePath.Length] == '/'))
             {
-                return serverRelativeUrl.Substring(sitePath.Length);
+                return serverRelativeUrl.Substring(sitePath.Length).TrimStart('/');
             }
 
             return serverRelativeUrl;

@@ -1,5 +1,5 @@
-// Stand-in for SharePoint's Lists web service (/_vti_bin/Lists.asmx of every web, SOAP 1.1): the operation AddList
-// over the farm's lists. Not the real product.
+// Stand-in for SharePoint's Lists web service (/_vti_bin/Lists.asmx of every web, SOAP 1.1): the operations AddList
+// and CreateContentType over the farm's lists. Not the real product.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -13,51 +13,80 @@ namespace SPHost
     /// Answers SOAP 1.1 posts to Lists.asmx, by the request's body element as ASP.NET's web services route them.
     /// AddList(listName, description, templateID) creates the list from the list template of that type, titled
     /// listName, and answers its schema: the List element with its ID, Title, ServerTemplate and other properties.
+    /// CreateContentType(listName, displayName, parentType, fields, contentTypeProperties, addToView) adds a content
+    /// type to the list (by title or id) derived from the web's available content type parentType, with links to the
+    /// list's fields of fields' FieldRef elements, and answers its id; the stand-in keeps no description of it.
     /// Failures are SharePoint's SOAP faults: the SoapServerException with errorstring and errorcode in the detail.
     /// </summary>
-    public class ListsService : IHttpHandler
+    public class ListsService : SoapService
     {
         /// <summary>The path of the service under a web.</summary>
         public const string Path = "/_vti_bin/Lists.asmx";
 
-        private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private static readonly XNamespace Service = "http://schemas.microsoft.com/sharepoint/soap/";
 
-        public bool IsReusable
+        public ListsService()
+            : base(Path, Service, "AddList", "CreateContentType")
         {
-            get { return true; }
         }
 
-        public void ProcessRequest(HttpContext context)
+        protected override object Invoke(SPWeb web, XElement call)
         {
-            XElement call = XDocument.Load(context.Request.InputStream).Root.Element(Soap + "Body").Elements().First();
-            if (call.Name != Service + "AddList")
+            if (call.Name.LocalName == "CreateContentType")
             {
-                string action = context.Request.Headers["SOAPAction"] ?? call.Name.NamespaceName.TrimEnd('/') + "/" + call.Name.LocalName;
-                WebPartPagesService.Fault(context, "soap:Client", string.Format("Server did not recognize the value of HTTP Header SOAPAction: {0}.", action.Trim('"')), null);
-                return;
+                return CreateContentType(web, (string)call.Element(Service + "listName"), (string)call.Element(Service + "displayName"), (string)call.Element(Service + "parentType"), call.Element(Service + "fields"));
             }
 
-            XElement list;
-            try
+            Guid id = web.Lists.Add((string)call.Element(Service + "listName"), (string)call.Element(Service + "description") ?? string.Empty, (SPListTemplateType)(int)call.Element(Service + "templateID"));
+            return Schema(web.Lists[id]);
+        }
+
+        /// <summary>The list of that title or id, else SharePoint's error for a list that does not exist.</summary>
+        private static SPList FindList(SPWeb web, string listName)
+        {
+            Guid id;
+            SPList list = Guid.TryParse(listName, out id) ? web.Lists.Cast<SPList>().FirstOrDefault(l => l.ID == id) : web.Lists.TryGetList(listName);
+            if (list == null)
             {
-                using (SPSite site = new SPSite(new Uri(context.Request.Url, context.Request.Path.Substring(0, context.Request.Path.Length - Path.Length) + "/").AbsoluteUri))
-                {
-                    SPWeb web = site.OpenWeb();
-                    Guid id = web.Lists.Add((string)call.Element(Service + "listName"), (string)call.Element(Service + "description") ?? string.Empty, (SPListTemplateType)(int)call.Element(Service + "templateID"));
-                    list = Schema(web.Lists[id]);
-                }
-            }
-            catch (Exception ex)
-            {
-                WebPartPagesService.Fault(context, "soap:Server", "Exception of type 'Microsoft.SharePoint.SoapServer.SoapServerException' was thrown.",
-                    new XElement("detail",
-                        new XElement(Service + "errorstring", ex.Message),
-                        new XElement(Service + "errorcode", string.Format("0x{0:X8}", ex.HResult))));
-                return;
+                throw new ListNotFoundException();
             }
 
-            WebPartPagesService.Write(context, new XElement(Service + "AddListResponse", new XElement(Service + "AddListResult", list)));
+            return list;
+        }
+
+        /// <summary>Adds a content type derived from the web's available content type to the list; answers its id.</summary>
+        private static string CreateContentType(SPWeb web, string listName, string displayName, string parentType, XElement fields)
+        {
+            SPList list = FindList(web, listName);
+            SPContentType parent = web.AvailableContentTypes[new SPContentTypeId(parentType)];
+            if (parent == null)
+            {
+                throw new SPException(string.Format("The parent content type specified by content type identifier {0} does not exist.", parentType));
+            }
+
+            if (list.ContentTypes.Any(c => string.Equals(c.Name, displayName, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new SPException(string.Format("A duplicate content type \"{0}\" was found.", displayName));
+            }
+
+            SPContentType added = list.ContentTypes.Add(new SPContentType(parent, list.ContentTypes, displayName));
+            foreach (XElement reference in fields == null ? Enumerable.Empty<XElement>() : fields.Descendants().Where(e => e.Name.LocalName == "FieldRef"))
+            {
+                added.FieldLinks.Add(new SPFieldLink(list.Fields[new Guid((string)reference.Attribute("ID"))]));
+            }
+
+            added.Update();
+            return added.Id.ToString();
+        }
+
+        /// <summary>SharePoint's error for a list name that is neither a list's title nor its id.</summary>
+        private class ListNotFoundException : Exception
+        {
+            public ListNotFoundException()
+                : base("List does not exist.\n\nThe page you selected contains a list that does not exist.  It may have been deleted by another user.")
+            {
+                HResult = unchecked((int)0x82000006);
+            }
         }
 
         /// <summary>The list's schema element, as GetList and AddList answer it (its properties, without its fields).</summary>

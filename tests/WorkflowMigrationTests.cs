@@ -152,6 +152,9 @@ namespace Enterprise.Tests
                 Assert.Equal(made[2], config.SelectSingleNode("/WorkflowConfig/Extended/Fields/Field[@Name='ReviewerNote']/@ID").Value, true);
                 Assert.Contains("ContentTypeId=\"" + made[0] + "\"", files[0]);
                 Assert.Equal("True", made[3]);
+                Assert.Equal(made[1] + ".xsn", made[4]);
+                Assert.Contains("publishUrl=\"" + site.Url + "sales/Workflows/Review Order/" + made[1] + ".xsn\"", made[5]);
+                Assert.Contains("relativeUrlBase=\"" + site.Url + "sales/Workflows/Review Order/\"", made[5]);
             }
         }
 
@@ -167,15 +170,23 @@ namespace Enterprise.Tests
             }
         }
 
-        /// <summary>The Sales site's Tasks list's Review Order Task content type (id, name), its ReviewerNote column's id and whether the type has each field once.</summary>
+        /// <summary>
+        /// The Sales site's Tasks list's Review Order Task content type (id, name), its ReviewerNote column's id, whether
+        /// the type has each field once, and the workflow's task form (name, manifest).
+        /// </summary>
         private static string[] SalesReviewTask()
         {
             using (var site = new Microsoft.SharePoint.SPSite("http://localhost/sales"))
             using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            using (var cabinet = new Microsoft.Deployment.Compression.Cab.CabEngine())
             {
                 Microsoft.SharePoint.SPContentType task = web.Lists["Tasks"].ContentTypes.Cast<Microsoft.SharePoint.SPContentType>().Single(c => c.Name.StartsWith("Review Order Task", StringComparison.Ordinal));
                 bool once = task.Fields.Cast<Microsoft.SharePoint.SPField>().GroupBy(f => f.InternalName).All(g => g.Count() == 1);
-                return new[] { task.Id.ToString(), task.Name, web.Fields.GetFieldByInternalName("ReviewerNote").Id.ToString("B"), once.ToString() };
+                Microsoft.SharePoint.SPFile form = web.GetFolder("Workflows/Review Order").Files.Cast<Microsoft.SharePoint.SPFile>().Single(f => f.Name.EndsWith(".xsn", StringComparison.Ordinal));
+                using (var manifest = new StreamReader(cabinet.Unpack(new MemoryStream(form.OpenBinary()), "manifest.xsf")))
+                {
+                    return new[] { task.Id.ToString(), task.Name, web.Fields.GetFieldByInternalName("ReviewerNote").Id.ToString("B"), once.ToString(), form.Name, manifest.ReadToEnd() };
+                }
             }
         }
 
@@ -413,9 +424,17 @@ namespace Enterprise.Tests
                 foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sample)))
                 {
                     string copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(file).Replace(sample, name));
-                    File.WriteAllText(copy, File.ReadAllText(file).Replace(sample, name).Replace("Category=\"List\"", "Category=\"" + category + "\"")
-                        .Replace("TaskListID" + None, "TaskListID=\"" + tasks + "\"").Replace("HistoryListID" + None, "HistoryListID=\"" + history + "\"").Replace(" ListID" + None, " ListID=\"" + Orders + "\"")
-                        .Replace(NoContentType, contentType ?? NoContentType).Replace("</SequenceActivity>", actions + "</SequenceActivity>"));
+                    if (file.EndsWith(".xsn", StringComparison.Ordinal))
+                    {
+                        File.Copy(file, copy, true);
+                    }
+                    else
+                    {
+                        File.WriteAllText(copy, File.ReadAllText(file).Replace(sample, name).Replace("Category=\"List\"", "Category=\"" + category + "\"")
+                            .Replace("TaskListID" + None, "TaskListID=\"" + tasks + "\"").Replace("HistoryListID" + None, "HistoryListID=\"" + history + "\"").Replace(" ListID" + None, " ListID=\"" + Orders + "\"")
+                            .Replace(NoContentType, contentType ?? NoContentType).Replace("</SequenceActivity>", actions + "</SequenceActivity>"));
+                    }
+
                     Host.Execute("file", "add", folder + "/" + Path.GetFileName(copy), copy);
                 }
             }

@@ -143,15 +143,15 @@ namespace HarePoint.WorkflowManagement.Example
                         AlreadyExistsAction = (MigrationItemAlreadyExists)Enum.Parse(typeof(MigrationItemAlreadyExists), exists, true),
                         IsDisposeClientContext = false,
                     };
-                    if (workflow.WorkflowType == WorkflowTemplateType.List)
-                    {
-                        Microsoft.SharePoint.Client.List list = context.Web.Lists.GetByTitle(workflow.AssociatedListTitle);
-                        context.Execute(() => context.Load(list, l => l.Id));
-                        options.AssociatedListId = list.Id;
-                    }
-
                     try
                     {
+                        if (workflow.WorkflowType == WorkflowTemplateType.List)
+                        {
+                            Microsoft.SharePoint.Client.List list = context.Web.Lists.GetByTitle(workflow.AssociatedListTitle);
+                            context.Execute(() => context.Load(list, l => l.Id));
+                            options.AssociatedListId = list.Id;
+                        }
+
                         workflow.Upload(options);
                         Console.WriteLine("Imported: {0} as {1}", workflow.Title, options.WorkflowTitle);
                         foreach (WorkflowItemUploadOptions.UnavailableList list in options.UnavailableLists)

@@ -55,6 +55,9 @@ namespace SPHost
         /// <summary>The login of the user the next requests come from; null for anonymous.</summary>
         internal static string Login { get; private set; }
 
+        /// <summary>The web whose forms the list verbs use (`web open`): the site's root web unless another is opened.</summary>
+        private static string WebUrl = "http://localhost/";
+
         /// <summary>Starts ASP.NET on the web root and returns the host inside it.</summary>
         public static Host Start(string webRoot)
         {
@@ -135,16 +138,17 @@ namespace SPHost
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | file add URL PATH | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
-                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE]"
+                        + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE] | web open [URL]"
                         + " | workflow add LIST|- TEMPLATE NAME | workflow start LIST|- ID NAME"
                         + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
             }
         }
 
         /// <summary>
-        /// SharePoint's own forms on the site's root web, as the current user: a new list, a new column, an item's
-        /// new, edit and delete forms, "Alert me" on a list, people and groups, the site's property bag, a web
-        /// part added to a page's zone (from the web part gallery: its type, with its default property values), and
+        /// SharePoint's own forms on the site's root web (or the web opened with `web open URL`), as the current user:
+        /// a new list, a new column, an item's new, edit and delete forms, "Alert me" on a list, people and groups, the
+        /// site's property bag, a web part added to a page's zone (from the web part gallery: its type, with its
+        /// default property values), and
         /// "New site" (a subsite from a site template, NAME#CONFIGURATION of the webtemp files), a list's or the web's
         /// (-) "Workflow settings" (adding a template's association, with the task list Tasks and the history list
         /// Workflow History, created where missing) and an item's "Workflows" page (starting one on item ID; a site
@@ -152,9 +156,12 @@ namespace SPHost
         /// </summary>
         private static string Lists(string[] words)
         {
-            SPWeb web = new SPSite("http://localhost/").RootWeb;
+            SPWeb web = new SPSite(WebUrl).OpenWeb();
             switch (words[0] + " " + words[1])
             {
+                case "web open":
+                    WebUrl = new Uri(new Uri("http://localhost/"), words.Length > 2 ? words[2] : "/").AbsoluteUri;
+                    return string.Format("web {0}{1}", new SPSite(WebUrl).OpenWeb().Url, Environment.NewLine);
                 case "workflow add":
                     SPList tasks = web.Lists.TryGetList("Tasks") ?? web.Lists[web.Lists.Add("Tasks", string.Empty, web.ListTemplates["Tasks"])];
                     SPList history = web.Lists.TryGetList("Workflow History") ?? web.Lists[web.Lists.Add("Workflow History", string.Empty, web.ListTemplates["Workflow History"])];

@@ -13,7 +13,7 @@ namespace Enterprise.Tests
     /// Part 012: the Workflow Migration library, called as its example calls it, on a site that the host set up and
     /// serves (`sphost serve`) in a process of its own, as a user runs them.
     /// </summary>
-    public class WorkflowMigrationTests
+    public partial class WorkflowMigrationTests
     {
         [Fact]
         public void BrowsingShowsTheSubsitesListsContentTypesAndFormsServerAndAWrongUrlIsRefused()

@@ -14,9 +14,11 @@ namespace HarePoint.WorkflowManagement.Example
     /// The library's example: calls each job of the Workflow Migration library on a site, as the migration wizard
     /// would, and prints what comes back. Run it on the farm the host keeps (SHAREPOINT_FARM_FILE).
     /// </summary>
-    public static class Program
+    public static partial class Program
     {
-        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows|export|read|import|delete|permissions URL [ZIP [Cancel|Overwrite|Rename]|NAME|LIST TARGETURL]";
+        private const string Usage = "Usage: HarePoint.WorkflowManagement.Example browse|workflows URL | export|read URL ZIP | import URL ZIP [Cancel|Overwrite|Rename] | delete URL NAME | permissions URL LIST TARGETURL"
+            + " | lists URL TITLE[,TITLE...] TARGETURL [Cancel|Merge|Overwrite|Rename] | columns|contenttypes URL [LIST/]NAME[,[LIST/]NAME...] TARGETURL"
+            + " | terms URL GROUP[/TERMSET] TARGETURL [TARGETGROUP] [Cancel|Overwrite|Rename] [KeepIds] | save URL LIBRARY FOLDER [None|Major|MajorAndMinor] [Cancel|Overwrite|Rename] | upload URL LIBRARY FOLDER";
 
         public static int Main(string[] args)
         {
@@ -52,6 +54,24 @@ namespace HarePoint.WorkflowManagement.Example
                             break;
                         case "permissions":
                             Permissions(context, args[2], args[3]);
+                            break;
+                        case "columns":
+                            Columns(context, args[2], args[3]);
+                            break;
+                        case "contenttypes":
+                            ContentTypes(context, args[2], args[3]);
+                            break;
+                        case "lists":
+                            Lists(context, args[2], args[3], args.Length > 4 ? args[4] : "Cancel");
+                            break;
+                        case "terms":
+                            Terms(context, args[2], args[3], args.Skip(4).ToArray());
+                            break;
+                        case "save":
+                            Save(context, args[2], args[3], args.Length > 4 ? args[4] : "None", args.Length > 5 ? args[5] : "Cancel");
+                            break;
+                        case "upload":
+                            Upload(context, args[2], args[3]);
                             break;
                         default:
                             Console.Error.WriteLine(Usage);

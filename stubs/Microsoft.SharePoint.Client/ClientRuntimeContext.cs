@@ -121,7 +121,7 @@ namespace Microsoft.SharePoint.Client
         /// <summary>
         /// Runs the pending actions in order, then clears the queue; a server error is thrown as ServerException. The
         /// farm is read again first where another process (the host) saved it, and saved after, as the server's
-        /// databases keep every request's changes.
+        /// databases keep every request's changes; no other request on the farm runs meanwhile.
         /// </summary>
         public virtual void ExecuteQuery()
         {
@@ -134,14 +134,18 @@ namespace Microsoft.SharePoint.Client
 
             try
             {
-                if (FarmData.Refresh())
+                FarmData.Exclusive(() =>
                 {
-                    OnFarmReloaded();
-                    generation++;
-                }
+                    if (FarmData.Refresh())
+                    {
+                        OnFarmReloaded();
+                        generation++;
+                    }
 
-                Run(actions);
-                FarmData.Current.Save();
+                    Run(actions);
+                    FarmData.Current.Save();
+                    return true;
+                });
             }
             catch (ServerException)
             {

@@ -32,7 +32,11 @@ namespace Microsoft.SharePoint.Client
 
             this.context = context;
             this.condition = condition.Compile();
+            new NullTests(tested).Visit(condition.Body);
         }
+
+        /// <summary>The objects whose ServerObjectIsNull the condition tests: the server resolves them first, as it evaluates the condition.</summary>
+        private readonly List<Func<object>> tested = new List<Func<object>>();
 
         /// <summary>The condition's value when ExecuteQuery reached the scope; null before.</summary>
         public bool? TestResult { get; private set; }
@@ -54,6 +58,15 @@ namespace Microsoft.SharePoint.Client
             bool result;
             try
             {
+                foreach (Func<object> test in tested)
+                {
+                    var target = test() as ClientObject;
+                    if (target != null)
+                    {
+                        target.ResolveForLoad();
+                    }
+                }
+
                 result = condition();
             }
             catch (InvalidOperationException)
@@ -65,6 +78,27 @@ namespace Microsoft.SharePoint.Client
             if (result)
             {
                 context.Run(actions);
+            }
+        }
+
+        /// <summary>Finds the objects whose ServerObjectIsNull an expression reads.</summary>
+        private sealed class NullTests : ExpressionVisitor
+        {
+            private readonly List<Func<object>> found;
+
+            public NullTests(List<Func<object>> found)
+            {
+                this.found = found;
+            }
+
+            protected override Expression VisitMember(MemberExpression node)
+            {
+                if (node.Member.Name == "ServerObjectIsNull" && node.Expression != null)
+                {
+                    found.Add(Expression.Lambda<Func<object>>(Expression.Convert(node.Expression, typeof(object))).Compile());
+                }
+
+                return base.VisitMember(node);
             }
         }
     }

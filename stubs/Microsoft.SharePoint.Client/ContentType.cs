@@ -63,7 +63,8 @@ namespace Microsoft.SharePoint.Client
             {
                 SPContentType contentType = Read<SPContentType>();
                 return "<ContentType ID=\"" + contentType.Id + "\" Name=\"" + System.Security.SecurityElement.Escape(contentType.Name) + "\"><Fields>"
-                    + string.Concat(contentType.Fields.Cast<SPField>().Select(f => f.SchemaXml)) + "</Fields></ContentType>";
+                    + string.Concat(contentType.Fields.Cast<SPField>().Select(f => f.SchemaXml)) + "</Fields>"
+                    + (contentType.XmlDocuments.Count > 0 ? "<XmlDocuments>" + string.Concat(contentType.XmlDocuments.Elements) + "</XmlDocuments>" : string.Empty) + "</ContentType>";
             }
         }
 

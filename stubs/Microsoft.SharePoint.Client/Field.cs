@@ -197,13 +197,31 @@ namespace Microsoft.SharePoint.Client
             return GetByInternalNameOrTitle(title);
         }
 
-        /// <summary>Adds a field from its schema XML.</summary>
+        /// <summary>Where a field added goes, when not to the collection itself (a web's own site columns).</summary>
+        internal Func<SPFieldCollection> AddTo { get; set; }
+
+        /// <summary>Adds a field from its schema XML; one of an id or internal name the collection has is a duplicate.</summary>
         public Field AddFieldAsXml(string schemaXml, bool addToDefaultView, AddFieldOptions options)
         {
             var field = new Field(Context, null);
             AddAction(() =>
             {
-                SPFieldCollection fields = Server<SPFieldCollection>();
+                SPFieldCollection fields = AddTo != null ? AddTo() : Server<SPFieldCollection>();
+                System.Xml.Linq.XElement schema = System.Xml.Linq.XElement.Parse(schemaXml);
+                string added = (string)schema.Attribute("StaticName") ?? (string)schema.Attribute("Name");
+                SPField duplicate = Server<System.Collections.IEnumerable>().Cast<SPField>().FirstOrDefault(f => (schema.Attribute("ID") != null && f.Id == new Guid((string)schema.Attribute("ID"))) || string.Equals(f.InternalName, added, StringComparison.OrdinalIgnoreCase));
+                if (duplicate != null)
+                {
+                    throw new ServerException(string.Format("A duplicate field name \"{0}\" was found.", duplicate.InternalName), -2130575340, "Microsoft.SharePoint.SPException");
+                }
+
+                System.Xml.Linq.XElement formula = schema.Element("Formula");
+                if (formula != null && System.Text.RegularExpressions.Regex.Matches(System.Text.RegularExpressions.Regex.Replace(formula.Value, "\"[^\"]*\"", string.Empty), "\\[([^\\]]+)\\]").Cast<System.Text.RegularExpressions.Match>()
+                    .Any(m => !Server<System.Collections.IEnumerable>().Cast<SPField>().Any(f => string.Equals(f.Title, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase) || string.Equals(f.InternalName, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase))))
+                {
+                    throw new ServerException("The formula refers to a column that does not exist.  Check the formula for spelling mistakes or change the non-existing column to an existing column.", -2146232832, "Microsoft.SharePoint.SPException");
+                }
+
                 string name = fields.AddFieldAsXml(schemaXml);
                 field.SetResolver(() => Find(Server<System.Collections.IEnumerable>(), name));
             });

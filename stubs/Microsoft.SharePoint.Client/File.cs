@@ -25,7 +25,21 @@ namespace Microsoft.SharePoint.Client
 
         public bool Exists
         {
-            get { return Read<SPFile>().Exists; }
+            get { return !GetLocal("Missing", false) && Read<SPFile>().Exists; }
+        }
+
+        /// <summary>A missing file loads as one that does not exist (Exists false), as SharePoint 2013 answers; its other properties stay an error.</summary>
+        internal override void LoadNow(System.Collections.Generic.IList<System.Linq.Expressions.LambdaExpression> retrievals, bool allScalars)
+        {
+            try
+            {
+                base.LoadNow(retrievals, allScalars);
+                SetLocal("Missing", false);
+            }
+            catch (FileNotFoundException)
+            {
+                SetLocal("Missing", true);
+            }
         }
 
         public long Length
@@ -69,7 +83,7 @@ namespace Microsoft.SharePoint.Client
 
         public CheckOutType CheckOutType
         {
-            get { return CheckOutType.None; }
+            get { return (CheckOutType)(int)Read<SPFile>().CheckOutType; }
         }
 
         public User Author
@@ -98,21 +112,19 @@ namespace Microsoft.SharePoint.Client
             return WebParts.LimitedWebPartManager.Of(this, scope);
         }
 
-        /// <summary>Checks the file out (a no-op on the server stand-in, which has no check-outs).</summary>
         public void CheckOut()
         {
-            AddAction(() => Server<SPFile>());
+            AddAction(() => Server<SPFile>().CheckOut());
         }
 
-        /// <summary>Checks the file in (a no-op on the server stand-in, which has no check-outs).</summary>
         public void CheckIn(string comment, CheckinType checkInType)
         {
-            AddAction(() => Server<SPFile>());
+            AddAction(() => Server<SPFile>().CheckIn(comment, (SPCheckinType)(int)checkInType));
         }
 
         public void Publish(string comment)
         {
-            AddAction(() => Server<SPFile>());
+            AddAction(() => Server<SPFile>().Publish(comment));
         }
 
         public void DeleteObject()
@@ -271,7 +283,7 @@ namespace Microsoft.SharePoint.Client
         protected internal override System.Collections.IEnumerable GetServerItems()
         {
             var file = (SPFile)ResolveServerObject();
-            return file == null ? new object[0] : Enumerable.Range(1, file.Versions.Count).Select(i => (object)(i * 512));
+            return file == null ? new object[0] : Enumerable.Range(0, file.Versions.Count).Select(i => (object)file.Versions[i].ID);
         }
 
         protected internal override FileVersion CreateItem(object serverItem)

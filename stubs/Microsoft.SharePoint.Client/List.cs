@@ -91,8 +91,8 @@ namespace Microsoft.SharePoint.Client
 
         public bool EnableMinorVersions
         {
-            get { return GetLocal("EnableMinorVersions", false); }
-            set { SetLocal("EnableMinorVersions", value); }
+            get { return GetValue("EnableMinorVersions", () => Read<SPList>().EnableMinorVersions); }
+            set { SetValue("EnableMinorVersions", value, v => Server<SPList>().EnableMinorVersions = v); }
         }
 
         public bool ForceCheckout
@@ -250,6 +250,21 @@ namespace Microsoft.SharePoint.Client
             AddAction(() =>
             {
                 SPListItem created = Server<SPList>().AddItem();
+                if (parameters != null && parameters.UnderlyingObjectType == FileSystemObjectType.Folder)
+                {
+                    // A folder: made in the list's root folder or the folder given, its item named after it.
+                    SPFolder parent = string.IsNullOrEmpty(parameters.FolderUrl) ? created.ParentList.RootFolder : created.ParentList.ParentWeb.GetFolder(parameters.FolderUrl);
+                    if (parent.SubFolders.Any(f => string.Equals(f.Name, parameters.LeafName, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        throw new SPException(string.Format("A file or folder with the name {0} already exists.", parent.ServerRelativeUrl.TrimEnd('/') + "/" + parameters.LeafName));
+                    }
+
+                    SPFolder folder = parent.SubFolders.Add(parameters.LeafName);
+                    created["FileLeafRef"] = folder.Name;
+                    created["FileDirRef"] = parent.ServerRelativeUrl;
+                    created["FSObjType"] = 1;
+                }
+
                 Guid listId = created.ParentList.ID;
                 int id = -1;
                 item.Bind(() => id > 0 ? Server<SPList>().GetItemById(id) : created);

@@ -33,7 +33,7 @@ namespace Microsoft.SharePoint.Client
             get
             {
                 SPListItem item = Read<SPListItem>();
-                object type = item.Fields.ContainsField("FSObjType") ? item["FSObjType"] : null;
+                object type = item["FSObjType"];
                 if (type != null && Convert.ToString(type).EndsWith("1", StringComparison.Ordinal))
                 {
                     return FileSystemObjectType.Folder;
@@ -67,7 +67,8 @@ namespace Microsoft.SharePoint.Client
                 var values = new Dictionary<string, object>();
                 foreach (SPField field in item.Fields)
                 {
-                    values[field.InternalName] = ToClient(item[field.InternalName]);
+                    object value = item[field.InternalName];
+                    values[field.InternalName] = ToClient(field is SPFieldLookup && value is string && ((string)value).Contains(";#") ? field.GetFieldValue((string)value) : value);
                 }
 
                 foreach (var change in changes)

@@ -335,7 +335,8 @@ namespace Microsoft.SharePoint.Client
         {
             var type = (PageType)serverItem;
             string name = type == PageType.DisplayForm ? "DispForm.aspx" : type == PageType.EditForm ? "EditForm.aspx" : "NewForm.aspx";
-            return new Form(Context, () => ((SPList)ResolveServerObject()).RootFolder.ServerRelativeUrl.TrimEnd('/') + "/" + name, type);
+            // A library keeps its forms in its Forms folder, a list in its root folder.
+            return new Form(Context, () => ((SPList)ResolveServerObject()).RootFolder.ServerRelativeUrl.TrimEnd('/') + (((SPList)ResolveServerObject()).BaseType == SPBaseType.DocumentLibrary ? "/Forms/" : "/") + name, type);
         }
     }
 }

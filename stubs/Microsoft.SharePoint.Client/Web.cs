@@ -75,14 +75,16 @@ namespace Microsoft.SharePoint.Client
             get { return GetChild("ParentWeb", () => new WebInformation(Context, () => { SPWeb web = Read<SPWeb>(); return web.IsRootWeb ? null : web.Site.AllWebs.Cast<SPWeb>().Where(w => web.ServerRelativeUrl.StartsWith(w.ServerRelativeUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)).OrderByDescending(w => w.ServerRelativeUrl.Length).FirstOrDefault(); })); }
         }
 
+        /// <summary>The web's site columns (its own, then its content types' fields); a field added goes to the web's own.</summary>
         public FieldCollection Fields
         {
-            get { return GetChild("Fields", () => new FieldCollection(Context, () => Read<SPWeb>().AvailableContentTypes.Cast<SPContentType>().SelectMany(c => c.Fields.Cast<SPField>()).GroupBy(f => f.Id).Select(g => g.First()).ToList())); }
+            get { return GetChild("Fields", () => new FieldCollection(Context, () => Read<SPWeb>().Fields.Concat(Read<SPWeb>().AvailableContentTypes.Cast<SPContentType>().SelectMany(c => c.Fields.Cast<SPField>())).GroupBy(f => f.Id).Select(g => g.First()).ToList()) { AddTo = () => Read<SPWeb>().Fields }); }
         }
 
+        /// <summary>The site columns of the web and of its site's root web, then its content types' fields.</summary>
         public FieldCollection AvailableFields
         {
-            get { return GetChild("AvailableFields", () => new FieldCollection(Context, () => Read<SPWeb>().AvailableContentTypes.Cast<SPContentType>().SelectMany(c => c.Fields.Cast<SPField>()).GroupBy(f => f.Id).Select(g => g.First()).ToList())); }
+            get { return GetChild("AvailableFields", () => new FieldCollection(Context, () => Read<SPWeb>().Fields.Concat(Read<SPWeb>().Site.RootWeb.Fields).Concat(Read<SPWeb>().AvailableContentTypes.Cast<SPContentType>().SelectMany(c => c.Fields.Cast<SPField>())).GroupBy(f => f.Id).Select(g => g.First()).ToList())); }
         }
 
         public ContentTypeCollection ContentTypes

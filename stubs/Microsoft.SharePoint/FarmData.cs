@@ -17,6 +17,9 @@ namespace Microsoft.SharePoint
     [Serializable]
     internal class FarmData
     {
+        [ThreadStatic]
+        private static int exclusive;
+
         private static FarmData current = Load(null);
 
         /// <summary>The farm as this process last loaded or saved it.</summary>
@@ -104,6 +107,42 @@ namespace Microsoft.SharePoint
         /// loaded or saved it, as SharePoint's databases show every process the others' changes; true when it did.
         /// Called where this process has saved its own changes: before a host request or verb, before a client query.
         /// </summary>
+        /// <summary>
+        /// Runs the code (a request: reading the farm again, changing it, saving it) while no other process or thread
+        /// runs one on the same farm file, as the server's database serializes the writes of its requests.
+        /// </summary>
+        public static T Exclusive<T>(Func<T> code)
+        {
+            if (exclusive > 0)
+            {
+                return code();
+            }
+
+            System.IO.FileStream held = null;
+            while (held == null)
+            {
+                try
+                {
+                    held = new System.IO.FileStream(FilePath + ".lock", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);
+                }
+                catch (System.IO.IOException)
+                {
+                    System.Threading.Thread.Sleep(5);
+                }
+            }
+
+            exclusive++;
+            try
+            {
+                return code();
+            }
+            finally
+            {
+                exclusive--;
+                held.Dispose();
+            }
+        }
+
         public static bool Refresh()
         {
             lock (typeof(FarmData))
@@ -411,6 +450,18 @@ namespace Microsoft.SharePoint
     {
         public Guid UniqueId = Guid.NewGuid();
         public List<byte[]> Versions = new List<byte[]>();
+
+        /// <summary>The ids of Versions (512 * major + minor); farm files without them kept 1.0, 2.0, ...</summary>
+        [OptionalField]
+        public List<int> VersionIds;
+
+        /// <summary>The current version's id; 0 in farm files without it: the major version after the last kept.</summary>
+        [OptionalField]
+        public int Version;
+
+        /// <summary>Whether the file is checked out (its content before the check-out kept as the last version).</summary>
+        [OptionalField]
+        public bool CheckedOut;
         public string Url;
         public byte[] Content;
         public DateTime Created = DateTime.Now;
@@ -468,6 +519,8 @@ namespace Microsoft.SharePoint
         public bool EnableAttachments = true;
         public bool EnableModeration;
         public bool EnableVersioning;
+        [OptionalField]
+        public bool EnableMinorVersions;
         public string ViewQuery;
         public List<string> ViewFields = new List<string>();
         public uint ViewRowLimit;
@@ -539,6 +592,10 @@ namespace Microsoft.SharePoint
         [OptionalField]
         public Dictionary<string, string> Attributes;
 
+        /// <summary>The elements of the field's schema other than its choices and default (Formula, FieldRefs, Customization, ...), as XML.</summary>
+        [OptionalField]
+        public string Elements;
+
         /// <summary>A field of a content type (basesite.xml) or list schema (schema.xml).</summary>
         public static FieldData FromXml(XElement field)
         {
@@ -555,12 +612,22 @@ namespace Microsoft.SharePoint
                 AllowMultipleValues = SPFieldTypeDefinition.BaseTypeName((string)field.Attribute("Type") ?? string.Empty).EndsWith("Multi", StringComparison.Ordinal) || string.Equals((string)field.Attribute("Mult"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 ReadOnly = string.Equals((string)field.Attribute("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 LookupList = (string)field.Attribute("List"),
+                LookupField = (string)field.Attribute("ShowField"),
+                Elements = string.Concat(field.Elements().Where(e => e.Name.LocalName != "CHOICES" && e.Name.LocalName != "Default").Select(e => Plain(e).ToString(SaveOptions.DisableFormatting))),
                 Hidden = string.Equals((string)field.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 Choices = field.Elements(ns + "CHOICES").Elements(ns + "CHOICE").Select(c => c.Value).ToList(),
                 DefaultValue = (string)field.Element(ns + "Default"),
                 ShowInNewForm = field.Attribute("ShowInNewForm") == null ? (bool?)null : string.Equals((string)field.Attribute("ShowInNewForm"), "TRUE", StringComparison.OrdinalIgnoreCase),
                 ShowInEditForm = field.Attribute("ShowInEditForm") == null ? (bool?)null : string.Equals((string)field.Attribute("ShowInEditForm"), "TRUE", StringComparison.OrdinalIgnoreCase)
             };
+        }
+
+        /// <summary>A copy of the element with its elements' and attributes' names in no namespace, as a field's schema is written.</summary>
+        private static XElement Plain(XElement element)
+        {
+            return new XElement(element.Name.LocalName,
+                element.Attributes().Where(a => !a.IsNamespaceDeclaration).Select(a => new XAttribute(a.Name.LocalName, a.Value)),
+                element.Nodes().Select(n => n is XElement ? Plain((XElement)n) : n));
         }
 
         public FieldData Copy()
@@ -604,6 +671,10 @@ namespace Microsoft.SharePoint
         /// <summary>The workflows associated with the content type (null: none yet).</summary>
         [OptionalField]
         public List<WorkflowAssociationData> WorkflowAssociations;
+
+        /// <summary>The XML documents of the content type (each an XmlDocument element with its NamespaceURI; null: none yet).</summary>
+        [OptionalField]
+        public List<string> XmlDocuments;
     }
 
     [Serializable]

@@ -114,9 +114,35 @@ namespace Microsoft.SharePoint
         {
         }
 
+        /// <summary>
+        /// A new content type of the id given (as a feature's definition gives it; the fields of its parent in the
+        /// collection's available content types), to be added to the collection with its Add.
+        /// </summary>
+        public SPContentType(SPContentTypeId contentTypeId, SPContentTypeCollection contentTypes, string name)
+            : this(new ContentTypeData
+            {
+                Id = contentTypeId.ToString(),
+                Name = name,
+                Fields = contentTypes.Available[contentTypeId.Parent] == null ? new List<FieldData>() : contentTypes.Available[contentTypeId.Parent].Data.Fields.Select(f => f.Copy()).ToList()
+            }, contentTypes)
+        {
+        }
+
         public SPContentTypeId Id
         {
             get { return new SPContentTypeId(Data.Id); }
+        }
+
+        /// <summary>The content type's XML documents (custom settings such as a document set's), by namespace.</summary>
+        public SPXmlDocumentCollection XmlDocuments
+        {
+            get
+            {
+                lock (FarmData.Current.SyncRoot)
+                {
+                    return new SPXmlDocumentCollection(Data.XmlDocuments ?? (Data.XmlDocuments = new List<string>()));
+                }
+            }
         }
 
         public string Name
@@ -165,6 +191,65 @@ namespace Microsoft.SharePoint
                 FieldLinks.Added.Clear();
                 Data.ReadOnly = ReadOnly;
             }
+        }
+    }
+
+    /// <summary>
+    /// The XML documents of a content type: each kept as its XmlDocument element (NamespaceURI and the document's root
+    /// element), read as the document's XML text.
+    /// </summary>
+    public class SPXmlDocumentCollection : IEnumerable
+    {
+        private readonly List<string> documents;
+
+        internal SPXmlDocumentCollection(List<string> documents)
+        {
+            this.documents = documents;
+        }
+
+        public int Count
+        {
+            get { return documents.Count; }
+        }
+
+        /// <summary>The document of the namespace, as XML text, or null.</summary>
+        public string this[string namespaceURI]
+        {
+            get
+            {
+                System.Xml.Linq.XElement document = documents.Select(System.Xml.Linq.XElement.Parse).FirstOrDefault(d => (string)d.Attribute("NamespaceURI") == namespaceURI);
+                return document == null ? null : string.Concat(document.Nodes());
+            }
+        }
+
+        /// <summary>Adds the document under its root element's namespace (replacing the one there).</summary>
+        public void Add(System.Xml.XmlDocument xmlDocument)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                Delete(xmlDocument.DocumentElement.NamespaceURI);
+                documents.Add(new System.Xml.Linq.XElement("XmlDocument", new System.Xml.Linq.XAttribute("NamespaceURI", xmlDocument.DocumentElement.NamespaceURI), System.Xml.Linq.XElement.Parse(xmlDocument.DocumentElement.OuterXml)).ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
+            }
+        }
+
+        /// <summary>Deletes the document of the namespace.</summary>
+        public void Delete(string namespaceURI)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                documents.RemoveAll(d => (string)System.Xml.Linq.XElement.Parse(d).Attribute("NamespaceURI") == namespaceURI);
+            }
+        }
+
+        /// <summary>The XmlDocument elements (NamespaceURI and the document), as XML text.</summary>
+        internal IEnumerable<string> Elements
+        {
+            get { return documents.ToList(); }
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return documents.Select(d => string.Concat(System.Xml.Linq.XElement.Parse(d).Nodes())).ToList().GetEnumerator();
         }
     }
 
@@ -255,7 +340,7 @@ namespace Microsoft.SharePoint
         {
             lock (FarmData.Current.SyncRoot)
             {
-                var data = new ContentTypeData { Id = contentType.Data.Id, Name = contentType.Data.Name, Fields = contentType.Data.Fields.Select(f => f.Copy()).ToList() };
+                var data = new ContentTypeData { Id = contentType.Data.Id, Name = contentType.Data.Name, Fields = contentType.Data.Fields.Select(f => f.Copy()).ToList(), XmlDocuments = contentType.Data.XmlDocuments == null ? null : new List<string>(contentType.Data.XmlDocuments) };
                 if (contentTypes.Any(c => string.Equals(c.Id, data.Id, StringComparison.OrdinalIgnoreCase)))
                 {
                     data.Id = data.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant();

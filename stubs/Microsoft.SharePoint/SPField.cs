@@ -83,17 +83,44 @@ namespace Microsoft.SharePoint
             get { return Data.ReadOnly || Data.Type == SPFieldType.Counter || Data.Type == SPFieldType.Calculated; }
         }
 
-        /// <summary>The field's definition as CAML; setting it redefines the field.</summary>
+        /// <summary>
+        /// The field's definition as CAML (its id, names, type, the other attributes and elements of the schema it was
+        /// added with, a lookup's list and shown field, its choices and default); setting it redefines the field.
+        /// </summary>
         public string SchemaXml
         {
             get
             {
-                return new System.Xml.Linq.XElement(
+                System.Xml.Linq.XElement schema = new System.Xml.Linq.XElement(
                     "Field",
                     new System.Xml.Linq.XAttribute("ID", Data.Id.ToString("B")),
                     new System.Xml.Linq.XAttribute("Name", Data.InternalName),
                     new System.Xml.Linq.XAttribute("DisplayName", Data.Title),
-                    new System.Xml.Linq.XAttribute("Type", Data.TypeName ?? Data.Type + (Data.AllowMultipleValues ? "Multi" : string.Empty))).ToString();
+                    new System.Xml.Linq.XAttribute("Type", Data.TypeName ?? Data.Type + (Data.AllowMultipleValues ? "Multi" : string.Empty)));
+                foreach (KeyValuePair<string, string> attribute in (Data.Attributes ?? new Dictionary<string, string>()).Where(a => schema.Attribute(a.Key) == null && a.Key != "xmlns" && System.Xml.XmlConvert.EncodeLocalName(a.Key) == a.Key))
+                {
+                    schema.Add(new System.Xml.Linq.XAttribute(attribute.Key, attribute.Value));
+                }
+
+                schema.SetAttributeValue("StaticName", Data.InternalName);
+                schema.SetAttributeValue("List", Data.LookupList);
+                schema.SetAttributeValue("ShowField", Data.LookupField);
+                if (Data.Choices.Count > 0)
+                {
+                    schema.Add(new System.Xml.Linq.XElement("CHOICES", Data.Choices.Select(c => new System.Xml.Linq.XElement("CHOICE", c))));
+                }
+
+                if (Data.DefaultValue != null)
+                {
+                    schema.Add(new System.Xml.Linq.XElement("Default", Data.DefaultValue));
+                }
+
+                if (!string.IsNullOrEmpty(Data.Elements))
+                {
+                    schema.Add(System.Xml.Linq.XElement.Parse("<Field>" + Data.Elements + "</Field>").Nodes());
+                }
+
+                return schema.ToString();
             }
 
             set
@@ -105,6 +132,8 @@ namespace Microsoft.SharePoint
                 Data.TypeName = parsed.TypeName;
                 Data.AllowMultipleValues = parsed.AllowMultipleValues;
                 Data.ReadOnly = parsed.ReadOnly;
+                Data.Attributes = parsed.Attributes;
+                Data.Elements = parsed.Elements;
             }
         }
 

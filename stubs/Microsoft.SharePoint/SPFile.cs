@@ -206,9 +206,10 @@ namespace Microsoft.SharePoint
             }
 
             string url = Combine(urlOfFile);
+            FileData existing;
             lock (FarmData.Current.SyncRoot)
             {
-                FileData existing = web.Data.Files.FirstOrDefault(f => string.Equals(f.Url, url, StringComparison.OrdinalIgnoreCase));
+                existing = web.Data.Files.FirstOrDefault(f => string.Equals(f.Url, url, StringComparison.OrdinalIgnoreCase));
                 if (existing != null && !overwrite)
                 {
                     throw new SPException(string.Format("A file with the name {0} already exists.", url));
@@ -216,8 +217,7 @@ namespace Microsoft.SharePoint
 
                 if (existing != null)
                 {
-                    existing.Content = content;
-                    existing.Modified = DateTime.Now;
+                    new SPFile(web, url).SaveBinary(content);
                 }
                 else
                 {
@@ -227,7 +227,14 @@ namespace Microsoft.SharePoint
 
             SPFile added = new SPFile(web, url);
             SPList library = folder.Library;
-            if (library != null)
+            if (existing == null && library != null && library.EnableVersioning && library.EnableMinorVersions)
+            {
+                // A new file of a library with minor versions is a draft, 0.1.
+                added.Data.Version = 1;
+            }
+
+            // The library's Forms folder holds its form pages, which are no items of it.
+            if (library != null && !added.Url.StartsWith(library.Data.Url + "/Forms/", StringComparison.OrdinalIgnoreCase))
             {
                 SPListItem item = added.Item ?? library.AddItem();
                 item["FileLeafRef"] = added.Name;
@@ -272,6 +279,14 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>How a checked-out file is checked in.</summary>
+    public enum SPCheckinType
+    {
+        MinorCheckIn = 0,
+        MajorCheckIn = 1,
+        OverwriteCheckIn = 2
+    }
+
     public enum SPFileLevel
     {
         Published = 1,
@@ -285,14 +300,16 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>What a file upload reports back; no virus scanner runs here.</summary>
-    /// <summary>The earlier versions of a file; version ids are 512 for 1.0, 1024 for 2.0, ...</summary>
+    /// <summary>The earlier versions of a file, oldest first; version ids are 512 * major + minor (512 for 1.0, 1 for 0.1).</summary>
     public class SPFileVersionCollection
     {
         private readonly List<byte[]> versions;
+        private readonly List<int> ids;
 
-        internal SPFileVersionCollection(List<byte[]> versions)
+        internal SPFileVersionCollection(List<byte[]> versions, List<int> ids)
         {
             this.versions = versions;
+            this.ids = ids;
         }
 
         public int Count
@@ -300,10 +317,15 @@ namespace Microsoft.SharePoint
             get { return versions.Count; }
         }
 
+        public SPFileVersion this[int index]
+        {
+            get { return new SPFileVersion(ids[index], versions[index]); }
+        }
+
         public SPFileVersion GetVersionFromID(int iVersionId)
         {
-            int index = iVersionId / 512 - 1;
-            return index >= 0 && index < versions.Count ? new SPFileVersion(iVersionId, versions[index]) : null;
+            int index = ids.IndexOf(iVersionId);
+            return index >= 0 ? new SPFileVersion(iVersionId, versions[index]) : null;
         }
     }
 
@@ -318,6 +340,11 @@ namespace Microsoft.SharePoint
         }
 
         public int ID { get; private set; }
+
+        public string VersionLabel
+        {
+            get { return (ID / 512) + "." + (ID % 512); }
+        }
 
         public byte[] OpenBinary()
         {
@@ -392,20 +419,119 @@ namespace Microsoft.SharePoint
             return Data.Content;
         }
 
-        /// <summary>Replaces the file's content; in a library that keeps versions, the old content becomes a version.</summary>
+        /// <summary>
+        /// Replaces the file's content; in a library that keeps versions, the old content becomes a version and the
+        /// new one the next minor version (where the library has minor versions) or major version. A checked-out
+        /// file's content is replaced until check-in makes the version.
+        /// </summary>
         public void SaveBinary(byte[] file)
         {
             lock (FarmData.Current.SyncRoot)
             {
                 SPDocumentLibrary library = DocumentLibrary;
-                if (library != null && library.EnableVersioning)
+                if (library != null && library.EnableVersioning && !Data.CheckedOut)
                 {
-                    Data.Versions.Add(Data.Content);
+                    int version = UIVersion;
+                    KeepVersion();
+                    Data.Version = library.EnableMinorVersions ? version + 1 : (version / 512 + 1) * 512;
                 }
 
                 Data.Content = file;
                 Data.Modified = DateTime.Now;
             }
+        }
+
+        public enum SPCheckOutType
+        {
+            Online = 0,
+            Offline = 1,
+            None = 2
+        }
+
+        /// <summary>Whether the file is checked out (Online) or not (None).</summary>
+        public SPCheckOutType CheckOutType
+        {
+            get { return Data.CheckedOut ? SPCheckOutType.Online : SPCheckOutType.None; }
+        }
+
+        /// <summary>Checks the file out: its content is saved without new versions until check-in.</summary>
+        public void CheckOut()
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (Data.CheckedOut)
+                {
+                    throw new SPException(string.Format("The file \"{0}\" is checked out for editing.", ServerRelativeUrl));
+                }
+
+                SPDocumentLibrary library = DocumentLibrary;
+                if (library != null && library.EnableVersioning)
+                {
+                    KeepVersion();
+                }
+
+                Data.CheckedOut = true;
+            }
+        }
+
+        /// <summary>
+        /// Checks the file in: as a new minor version (a major one where the library has no minor versions), a new
+        /// major version, or over the version it was checked out from.
+        /// </summary>
+        public void CheckIn(string comment, SPCheckinType checkinType)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (!Data.CheckedOut)
+                {
+                    throw new SPException(string.Format("The file \"{0}\" is not checked out.", ServerRelativeUrl));
+                }
+
+                Data.CheckedOut = false;
+                SPDocumentLibrary library = DocumentLibrary;
+                if (library == null || !library.EnableVersioning)
+                {
+                    return;
+                }
+
+                int version = UIVersion;
+                if (checkinType == SPCheckinType.OverwriteCheckIn)
+                {
+                    Data.Versions.RemoveAt(Data.Versions.Count - 1);
+                    Data.VersionIds.RemoveAt(Data.VersionIds.Count - 1);
+                }
+                else
+                {
+                    Data.Version = checkinType == SPCheckinType.MinorCheckIn && library.EnableMinorVersions ? version + 1 : (version / 512 + 1) * 512;
+                }
+            }
+        }
+
+        /// <summary>Publishes the current minor version as the next major version.</summary>
+        public void Publish(string comment)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (UIVersion % 512 != 0)
+                {
+                    Data.Version = (UIVersion / 512 + 1) * 512;
+                }
+            }
+        }
+
+        /// <summary>Keeps the current content as a version of the current version's id.</summary>
+        private void KeepVersion()
+        {
+            int version = UIVersion;
+            List<int> ids = VersionIds;
+            Data.Versions.Add(Data.Content);
+            ids.Add(version);
+            Data.Version = version;
+        }
+
+        private List<int> VersionIds
+        {
+            get { return Data.VersionIds ?? (Data.VersionIds = Enumerable.Range(1, Data.Versions.Count).Select(i => i * 512).ToList()); }
         }
 
         public SPWeb Web
@@ -429,21 +555,21 @@ namespace Microsoft.SharePoint
             get { return Data.UniqueId; }
         }
 
-        /// <summary>The current version: 512 for each major version (1.0 is 512).</summary>
+        /// <summary>The current version: 512 * major + minor (1.0 is 512, 0.1 is 1).</summary>
         public int UIVersion
         {
-            get { return (Data.Versions.Count + 1) * 512; }
+            get { return Data.Version > 0 ? Data.Version : (Data.Versions.Count + 1) * 512; }
         }
 
         public string UIVersionLabel
         {
-            get { return (Data.Versions.Count + 1) + ".0"; }
+            get { return (UIVersion / 512) + "." + (UIVersion % 512); }
         }
 
         /// <summary>The earlier versions of the file.</summary>
         public SPFileVersionCollection Versions
         {
-            get { return new SPFileVersionCollection(Data.Versions); }
+            get { return new SPFileVersionCollection(Data.Versions, VersionIds); }
         }
 
         public SPUser Author

@@ -212,6 +212,7 @@ namespace Microsoft.SharePoint
             EnableAttachments = data.EnableAttachments;
             EnableModeration = data.EnableModeration;
             EnableVersioning = data.EnableVersioning;
+            EnableMinorVersions = data.EnableMinorVersions;
         }
 
         /// <summary>The list object of the data: a document library for libraries.</summary>
@@ -318,6 +319,9 @@ namespace Microsoft.SharePoint
 
         /// <summary>Whether the library keeps the earlier versions of its files; Update saves it.</summary>
         public bool EnableVersioning { get; set; }
+
+        /// <summary>Whether the library's files are saved as minor versions (drafts) until published; Update saves it.</summary>
+        public bool EnableMinorVersions { get; set; }
 
         /// <summary>Whether new and changed items wait for approval (their ModerationInformation).</summary>
         public bool EnableModeration { get; set; }
@@ -499,6 +503,7 @@ namespace Microsoft.SharePoint
                 Data.EnableAttachments = EnableAttachments;
                 Data.EnableModeration = EnableModeration;
                 Data.EnableVersioning = EnableVersioning;
+                Data.EnableMinorVersions = EnableMinorVersions;
             }
         }
 

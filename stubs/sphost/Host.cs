@@ -70,11 +70,18 @@ namespace SPHost
             return null;
         }
 
-        /// <summary>Runs a code in the web app domain (for callers in-process, such as tests).</summary>
+        /// <summary>Runs a code in the web app domain (for callers in-process, such as tests); the farm is saved after it, as after a verb.</summary>
         public T Run<T>(Func<T> code)
         {
-            FarmData.Refresh();
-            return code();
+            try
+            {
+                FarmData.Refresh();
+                return code();
+            }
+            finally
+            {
+                SPFarm.Local.Update();
+            }
         }
 
         /// <summary>Runs one verb with its arguments and returns what it prints.</summary>
@@ -202,7 +209,7 @@ namespace SPHost
                     web.Lists[words[2]].GetItemById(int.Parse(words[3])).Delete();
                     return string.Format("item {0} deleted{1}", words[3], Environment.NewLine);
                 case "field add":
-                    string lookupList = words.Length > 5 ? string.Format(" List=\"{0:B}\"", web.Lists[words[5]].ID) : string.Empty;
+                    string lookupList = words.Length > 5 ? string.Format(" List=\"{0:B}\" ShowField=\"Title\"", web.Lists[words[5]].ID) : string.Empty;
                     web.Lists[words[2]].Fields.AddFieldAsXml(string.Format("<Field Name=\"{0}\" DisplayName=\"{0}\" Type=\"{1}\"{2} />", words[3], words.Length > 4 ? words[4] : "Text", lookupList));
                     return string.Format("field {0} added{1}", words[3], Environment.NewLine);
                 case "group add":
@@ -428,11 +435,15 @@ namespace SPHost
                     body = input.ToArray();
                 }
 
-                FarmData.Refresh();
-                WorkerRequest request = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType, context.Request.Headers["Cookie"]).Process();
-
-                // Saved before the response goes out, so that a client's next query reads the request's changes.
-                SPFarm.Local.Update();
+                // Saved before the response goes out, so that a client's next query reads the request's changes; no
+                // client query runs on the farm meanwhile.
+                WorkerRequest request = FarmData.Exclusive(() =>
+                {
+                    FarmData.Refresh();
+                    WorkerRequest processed = new WorkerRequest(context.Request.HttpMethod, context.Request.Url, body, context.Request.ContentType, context.Request.Headers["Cookie"]).Process();
+                    SPFarm.Local.Update();
+                    return processed;
+                });
                 context.Response.StatusCode = request.Status;
                 foreach (KeyValuePair<string, string> header in request.Headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))
                 {

@@ -45,6 +45,7 @@ namespace SPHost
                 IHttpHandler service = http.Request.Path.EndsWith(AuthorDllHandler.Path, StringComparison.OrdinalIgnoreCase) ? new AuthorDllHandler()
                     : http.Request.Path.EndsWith(WebPartPagesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new WebPartPagesService()
                     : http.Request.Path.EndsWith(ListsService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new ListsService()
+                    : http.Request.Path.EndsWith(FormsServicesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new FormsServicesService()
                     : http.Request.Path.EndsWith(WebsService.Path, StringComparison.OrdinalIgnoreCase) ? new WebsService() : null;
                 if (service != null)
                 {

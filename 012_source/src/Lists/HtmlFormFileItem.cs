@@ -52,15 +52,14 @@ namespace HarePoint.WorkflowManagement.Lists
             LimitedWebPartManager webPartManager = null;
             context.Execute(() =>
             {
-                var scope = new ExceptionHandlingScope(context);
-                using (scope.StartScope())
-                {
-                    using (scope.StartTry())
-                        context.Web.GetFileByServerRelativeUrl(targetFileUrl);
-                    using (scope.StartCatch())
-                        targetList.RootFolder.Files.AddTemplateFile(targetFileUrl, TemplateFileType.FormPage);
-                }
+                formFile = context.Web.GetFileByServerRelativeUrl(targetFileUrl);
+                context.Load(formFile, f => f.Exists);
+            });
+            if (!formFile.Exists)
+                context.Execute(() => targetList.RootFolder.Files.AddTemplateFile(targetFileUrl, TemplateFileType.FormPage));
 
+            context.Execute(() =>
+            {
                 formFile = context.Web.GetFileByServerRelativeUrl(targetFileUrl);
                 webPartManager = formFile.GetLimitedWebPartManager(PersonalizationScope.Shared);
                 context.Load(formFile);

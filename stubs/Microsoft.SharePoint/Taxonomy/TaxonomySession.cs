@@ -149,6 +149,16 @@ namespace Microsoft.SharePoint.Taxonomy
             TermGroupData data = new TermGroupData { Id = groupId, Name = name };
             lock (FarmData.Current.SyncRoot)
             {
+                if (Data.Groups.Any(g => g.Id == groupId))
+                {
+                    throw new TermStoreOperationException("There is already a group with the same id in the term store.");
+                }
+
+                if (Data.Groups.Any(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new TermStoreOperationException("There is already a group with the same name in the term store.");
+                }
+
                 Data.Groups.Add(data);
             }
 
@@ -228,6 +238,16 @@ namespace Microsoft.SharePoint.Taxonomy
             data.Names[lcid] = name;
             lock (FarmData.Current.SyncRoot)
             {
+                if (TermStore.Data.Groups.SelectMany(g => g.TermSets).Any(s => s.Id == newTermSetId))
+                {
+                    throw new TermStoreOperationException("There is already a term set with the same id in the term store.");
+                }
+
+                if (Data.TermSets.Any(s => s.Names.Values.Contains(name, StringComparer.OrdinalIgnoreCase)))
+                {
+                    throw new TermStoreOperationException("There is already a term set with the same name in the group.");
+                }
+
                 Data.TermSets.Add(data);
             }
 
@@ -332,6 +352,16 @@ namespace Microsoft.SharePoint.Taxonomy
             data.Labels.Add(new LabelData { Language = lcid, Value = name, IsDefaultForLanguage = true });
             lock (FarmData.Current.SyncRoot)
             {
+                if (TermStore.Data.Groups.SelectMany(g => g.TermSets).SelectMany(AllTerms).Any(t => t.Id == newTermId))
+                {
+                    throw new TermStoreOperationException("There is already a term with the same id in the term store.");
+                }
+
+                if (ItemData.Terms.Any(t => t.Labels.Any(l => l.Language == lcid && l.IsDefaultForLanguage && string.Equals(l.Value, name, StringComparison.OrdinalIgnoreCase))))
+                {
+                    throw new TermStoreOperationException("There is already a term with the same default label and parent term.");
+                }
+
                 ItemData.Terms.Add(data);
             }
 
@@ -339,6 +369,12 @@ namespace Microsoft.SharePoint.Taxonomy
         }
 
         public abstract void Delete();
+
+        /// <summary>The terms under the item, at every level.</summary>
+        private static IEnumerable<TermData> AllTerms(TermSetItemData item)
+        {
+            return item.Terms.Concat(item.Terms.SelectMany(AllTerms));
+        }
     }
 
     /// <summary>A term set: its names per language, description, contact, stakeholders and terms.</summary>
@@ -589,6 +625,15 @@ namespace Microsoft.SharePoint.Taxonomy
         public bool IsDefaultForLanguage
         {
             get { return Data.IsDefaultForLanguage; }
+        }
+    }
+
+    /// <summary>A change the term store refuses (a name or id already in use).</summary>
+    public class TermStoreOperationException : Exception
+    {
+        public TermStoreOperationException(string message)
+            : base(message)
+        {
         }
     }
 

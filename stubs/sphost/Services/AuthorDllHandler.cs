@@ -97,7 +97,7 @@ namespace SPHost
 
         /// <summary>
         /// The content of the file's version "major.minor" (or "Vmajor.minor"; the current one for an empty version)
-        /// as far as the farm keeps versions (major versions, each saved over the last); null where it has no such version.
+        /// as far as the farm keeps versions; null where it has no such version.
         /// </summary>
         internal static byte[] OpenVersion(SPFile file, string version)
         {
@@ -107,18 +107,18 @@ namespace SPHost
             }
 
             Match number = Regex.Match(version, @"^[Vv]?(\d+)\.(\d+)$");
-            if (!number.Success || number.Groups[2].Value.Trim('0').Length > 0)
+            if (!number.Success)
             {
                 return null;
             }
 
-            int major = int.Parse(number.Groups[1].Value, CultureInfo.InvariantCulture);
-            if (major == file.Versions.Count + 1)
+            int id = int.Parse(number.Groups[1].Value, CultureInfo.InvariantCulture) * 512 + int.Parse(number.Groups[2].Value, CultureInfo.InvariantCulture);
+            if (id == file.UIVersion)
             {
                 return file.OpenBinary();
             }
 
-            SPFileVersion earlier = major > 0 ? file.Versions.GetVersionFromID(major * 512) : null;
+            SPFileVersion earlier = file.Versions.GetVersionFromID(id);
             return earlier == null ? null : earlier.OpenBinary();
         }
 
@@ -179,7 +179,8 @@ namespace SPHost
             {
                 SPWeb target = site.OpenWeb();
                 SPFile file = target.GetFile(web + "/" + name);
-                if (file.Exists && !options.Contains("overwrite") && !(options.Contains("edit") && MetaValue(metaInfo, "vti_timelastmodified") == file.TimeLastModified.ToUniversalTime().ToString(TimeFormat, CultureInfo.InvariantCulture)))
+                // With migrationsemantics the meta-info's times are the ones to keep, not those the client last got.
+                if (file.Exists && !options.Contains("overwrite") && !(options.Contains("edit") && (options.Contains("migrationsemantics") || MetaValue(metaInfo, "vti_timelastmodified") == file.TimeLastModified.ToUniversalTime().ToString(TimeFormat, CultureInfo.InvariantCulture))))
                 {
                     return Status(FileModified, string.Format("The file '{0}' has been modified on {1} since you last retrieved it.", name, file.TimeLastModified));
                 }

@@ -1,5 +1,5 @@
-// Stand-in for SharePoint's Lists web service (/_vti_bin/Lists.asmx of every web, SOAP 1.1): the operations AddList
-// and CreateContentType over the farm's lists. Not the real product.
+// Stand-in for SharePoint's Lists web service (/_vti_bin/Lists.asmx of every web, SOAP 1.1): the operations AddList,
+// CreateContentType, GetAttachmentCollection, AddAttachment and DeleteAttachment over the farm's lists. Not the real product.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -16,6 +16,9 @@ namespace SPHost
     /// CreateContentType(listName, displayName, parentType, fields, contentTypeProperties, addToView) adds a content
     /// type to the list (by title or id) derived from the web's available content type parentType, with links to the
     /// list's fields of fields' FieldRef elements, and answers its id; the stand-in keeps no description of it.
+    /// GetAttachmentCollection(listName, listItemID) answers the item's attachments (Attachments, an Attachment with
+    /// each one's absolute URL); AddAttachment(listName, listItemID, fileName, attachment) attaches the file (base64
+    /// content) and answers its URL; DeleteAttachment(listName, listItemID, url) removes the attachment of that URL.
     /// Failures are SharePoint's SOAP faults: the SoapServerException with errorstring and errorcode in the detail.
     /// </summary>
     public class ListsService : SoapService
@@ -26,7 +29,7 @@ namespace SPHost
         private static readonly XNamespace Service = "http://schemas.microsoft.com/sharepoint/soap/";
 
         public ListsService()
-            : base(Path, Service, "AddList", "CreateContentType")
+            : base(Path, Service, "AddList", "CreateContentType", "GetAttachmentCollection", "AddAttachment", "DeleteAttachment")
         {
         }
 
@@ -35,6 +38,24 @@ namespace SPHost
             if (call.Name.LocalName == "CreateContentType")
             {
                 return CreateContentType(web, (string)call.Element(Service + "listName"), (string)call.Element(Service + "displayName"), (string)call.Element(Service + "parentType"), call.Element(Service + "fields"));
+            }
+
+            if (call.Name.LocalName.EndsWith("Attachment", StringComparison.Ordinal) || call.Name.LocalName == "GetAttachmentCollection")
+            {
+                SPListItem item = FindList(web, (string)call.Element(Service + "listName")).GetItemById((int)call.Element(Service + "listItemID"));
+                switch (call.Name.LocalName)
+                {
+                    case "AddAttachment":
+                        string name = (string)call.Element(Service + "fileName");
+                        item.Attachments.Add(name, Convert.FromBase64String((string)call.Element(Service + "attachment")));
+                        return item.Attachments.UrlPrefix + name;
+                    case "DeleteAttachment":
+                        string url = (string)call.Element(Service + "url");
+                        item.Attachments.DeleteNow(Uri.UnescapeDataString(url.Substring(url.LastIndexOf('/') + 1)));
+                        return string.Empty;
+                    default:
+                        return new XElement(Service + "Attachments", item.Attachments.Select(a => new XElement(Service + "Attachment", item.Attachments.UrlPrefix + a)));
+                }
             }
 
             Guid id = web.Lists.Add((string)call.Element(Service + "listName"), (string)call.Element(Service + "description") ?? string.Empty, (SPListTemplateType)(int)call.Element(Service + "templateID"));

@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's Webs web service (/_vti_bin/Webs.asmx of every web, SOAP 1.1): the operations
-// GetContentTypes, CreateContentType and UpdateColumns over the farm's content types and site columns. Not the real product.
+// GetContentTypes, CreateContentType, UpdateColumns and UpdateContentTypeXmlDocument over the farm's content types and site columns. Not the real product.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,12 +15,14 @@ namespace SPHost
     /// GetContentTypes() answers the web's available content types (its own and those of the webs above it): a
     /// ContentTypes element with a ContentType (Name, ID, Scope: the URL of the web it belongs to) each.
     /// CreateContentType(displayName, parentType, newFields, contentTypeProperties) adds a site content type derived
-    /// from the available content type parentType, with links to the web's fields of newFields' FieldRef elements, and
-    /// answers its id; the stand-in keeps no description or group of a content type. UpdateColumns(newFields,
+    /// from the available content type parentType, with links to the web's fields of newFields' FieldRef elements and
+    /// its resource folder (_cts/NAME), and answers its id; the stand-in keeps no description or group of a content type. UpdateColumns(newFields,
     /// updateFields, deleteFields) adds the site columns of newFields (Fields, a Method with a Field each) to the web
     /// and answers a Results element whose NewFields has a Method per method: its ErrorCode (0x00000000, else the
     /// error with its ErrorText) and the new column's Field schema (with its ID, SourceID and StaticName); updating and
-    /// deleting columns is not done here. Failures are SharePoint's SOAP faults: the SoapServerException with
+    /// deleting columns is not done here. UpdateContentTypeXmlDocument(contentTypeId, newDocument) puts the document
+    /// (a document set's settings, say) into the web's content type's XML documents, replacing the one of its
+    /// namespace, and answers Success. Failures are SharePoint's SOAP faults: the SoapServerException with
     /// errorstring and errorcode in the detail.
     /// </summary>
     public class WebsService : SoapService
@@ -31,7 +33,7 @@ namespace SPHost
         private static readonly XNamespace Service = "http://schemas.microsoft.com/sharepoint/soap/";
 
         public WebsService()
-            : base(Path, Service, "GetContentTypes", "CreateContentType", "UpdateColumns")
+            : base(Path, Service, "GetContentTypes", "CreateContentType", "UpdateColumns", "UpdateContentTypeXmlDocument")
         {
         }
 
@@ -40,6 +42,10 @@ namespace SPHost
             if (call.Name.LocalName == "GetContentTypes")
             {
                 return GetContentTypes(web);
+            }
+            else if (call.Name.LocalName == "UpdateContentTypeXmlDocument")
+            {
+                return UpdateContentTypeXmlDocument(web, (string)call.Element(Service + "contentTypeId"), Content(call, "newDocument"));
             }
             else if (call.Name.LocalName == "CreateContentType")
             {
@@ -81,6 +87,7 @@ namespace SPHost
             }
 
             SPContentType added = web.ContentTypes.Add(new SPContentType(parent, web.ContentTypes, displayName));
+            web.Folders.Add("_cts/" + displayName);
             IEnumerable<XElement> references = newFields == null ? Enumerable.Empty<XElement>() : newFields.Elements().Where(e => e.Name.LocalName == "FieldRef");
             foreach (XElement reference in references)
             {
@@ -96,6 +103,22 @@ namespace SPHost
 
             added.Update();
             return added.Id.ToString();
+        }
+
+        /// <summary>Adds the document to the web's content type's XML documents, replacing the one of its namespace; answers Success.</summary>
+        private static XElement UpdateContentTypeXmlDocument(SPWeb web, string contentTypeId, XElement newDocument)
+        {
+            SPContentType contentType = web.ContentTypes[new SPContentTypeId(contentTypeId)];
+            if (contentType == null)
+            {
+                throw new SPException(string.Format("The content type {0} does not exist.", contentTypeId));
+            }
+
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(newDocument.ToString(SaveOptions.DisableFormatting));
+            contentType.XmlDocuments.Add(document);
+            contentType.Update();
+            return new XElement(Service + "Success");
         }
 
         /// <summary>Adds the columns of newFields' methods to the web; answers each method's outcome.</summary>

@@ -1,4 +1,5 @@
 using HarePoint.WorkflowManagement.Taxonomy;
+using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using System;
 using System.Collections.Generic;
@@ -238,6 +239,7 @@ namespace HarePoint.WorkflowManagement.Taxonomy
             var coll = item.Terms;
             context.Execute(() =>
                 {
+                    context.Load(coll, c => c.IncludeWithDefaultProperties(t => t.Labels));
                 });
             return coll.ToArray().Select(t => new Term(this, t, termSet, parentTerm)).ToArray();
         }

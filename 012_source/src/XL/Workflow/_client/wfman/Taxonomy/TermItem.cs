@@ -103,7 +103,7 @@ namespace HarePoint.WorkflowManagement.Taxonomy
                     break;
 
                 default:
-                    throw new InvalidOperationException("'" + title + "' already exists in '" + parent.Title + "'.");
+                    throw new MigrationItemAlreadyExistsException(null, title, "'" + title + "' already exists in '" + parent.Title + "'.");
             }
         }
 

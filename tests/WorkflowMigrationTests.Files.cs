@@ -60,7 +60,7 @@ namespace Enterprise.Tests
             }
         }
 
-        [Fact(Skip = "Issue 19, in progress: the uploader's threads give a file's versions in a varying order (x.txt at times 1.0, 1.0); not yet found why")]
+        [Fact]
         public void LocalFilesAndFoldersAreUploadedWithTheVersionFilesAsEarlierVersionsAndAnExistingFolderIsReported()
         {
             using (Site site = new Site())

@@ -9,7 +9,7 @@ namespace Enterprise.Tests
     public partial class WorkflowMigrationTests
     {
         [Fact]
-        public void ListsAndALibraryAreCopiedWithTheirItemsFilesAndAttachmentsTheLookupListFirstAndAnExistingOneCancelledOrRenamed()
+        public void ListsAndALibraryAreCopiedWithTheirItemsFileVersionsAttachmentsPermissionsAndViewsTheLookupListFirstAndAnExistingOneCancelledOrRenamed()
         {
             using (Site site = new Site())
             {
@@ -25,10 +25,13 @@ namespace Enterprise.Tests
                 string spec = Path.Combine(Path.GetTempPath(), "Spec-" + site.Port + ".txt");
                 File.WriteAllText(spec, "Specification");
                 site.Host.Execute("file", "add", "Documents/Spec.txt", spec);
+                site.Host.Run(SpecVersionAndBigOrdersView);
                 using (var context = new Microsoft.SharePoint.Client.ClientContext(site.Url))
                 {
-                    var order = context.Web.Lists.GetByTitle("Orders").GetItemById(1);
-                    order.AttachmentFiles.Add(new Microsoft.SharePoint.Client.AttachmentCreationInformation { FileName = "Quote.txt", ContentStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Quote")) });
+                    var orders = context.Web.Lists.GetByTitle("Orders");
+                    orders.GetItemById(1).AttachmentFiles.Add(new Microsoft.SharePoint.Client.AttachmentCreationInformation { FileName = "Quote.txt", ContentStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Quote")) });
+                    orders.BreakRoleInheritance(false, true);
+                    Grant(context, orders, context.Web.EnsureUser("CONTOSO\\alice"), Microsoft.SharePoint.Client.RoleType.Contributor);
                     context.ExecuteQuery();
                 }
 
@@ -38,16 +41,35 @@ namespace Enterprise.Tests
                 Assert.Contains("Copied: Documents as Documents", shown);
                 Assert.True(shown.IndexOf("Copied: Customers as Customers", StringComparison.Ordinal) >= 0
                     && shown.IndexOf("Copied: Customers", StringComparison.Ordinal) < shown.IndexOf("Copied: Orders as Orders", StringComparison.Ordinal), shown);
-                Assert.Equal(new[] { "Order 1:Fabrikam:Quote.txt", "Order 2:Contoso:", "Spec.txt:Specification" }, site.Host.Run(SalesCopies));
+                Assert.Equal(new[] { "Order 1:Fabrikam:Quote.txt", "Order 2:Contoso:", "Permission: alice: Contribute", "Spec.txt:Specification,Spec 2", "View: Big Orders: Title,ID: 30: " + BigOrders }, site.Host.Run(SalesCopies));
 
                 Assert.Contains("Not copied: Customers: MigrationItemAlreadyExistsException", site.Example("lists", site.Url, "Customers", sales));
                 Assert.Contains("Copied: Customers as Customers1", site.Example("lists", site.Url, "Customers", sales, "Rename"));
             }
         }
 
+        private const string BigOrders = "<Where><Gt><FieldRef Name=\"ID\"/><Value Type=\"Counter\">1</Value></Gt></Where>";
+
+        /// <summary>Documents keeping versions, Spec.txt saved again ("Spec 2"); Orders with a view Big Orders besides its default one.</summary>
+        private static bool SpecVersionAndBigOrdersView()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/"))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                Microsoft.SharePoint.SPList documents = web.Lists["Documents"];
+                documents.EnableVersioning = true;
+                documents.Update();
+                web.GetFile("Documents/Spec.txt").SaveBinary(System.Text.Encoding.UTF8.GetBytes("Spec 2"));
+                web.Lists["Orders"].Views.Add("Big Orders", new System.Collections.Specialized.StringCollection { "Title", "ID" }, BigOrders, 30, true);
+            }
+
+            return true;
+        }
+
         /// <summary>
-        /// The Sales site's orders (title, the title of the Sales customer their lookup id points at, attachments) and its
-        /// documents (name, content).
+        /// The Sales site's orders (title, the title of the Sales customer their lookup id points at, attachments), the
+        /// role assignments and views besides the default one of its Orders list, and its documents (name, the contents of
+        /// their versions and the current one).
         /// </summary>
         private static string[] SalesCopies()
         {
@@ -61,8 +83,13 @@ namespace Enterprise.Tests
                     int id = int.Parse(lookup.Substring(0, lookup.IndexOf(";#", StringComparison.Ordinal)));
                     return i.Title + ":" + customers.GetItemById(id).Title + ":" + string.Join(",", i.Attachments.Cast<string>());
                 });
-                var documents = web.Lists["Documents"].Items.Cast<Microsoft.SharePoint.SPListItem>().Select(i => i.File.Name + ":" + System.Text.Encoding.UTF8.GetString(i.File.OpenBinary()));
-                return orders.Concat(documents).OrderBy(s => s).ToArray();
+                var documents = web.Lists["Documents"].Items.Cast<Microsoft.SharePoint.SPListItem>().Select(i => i.File.Name + ":"
+                    + string.Join(",", Enumerable.Range(0, i.File.Versions.Count).Select(v => i.File.Versions[v].OpenBinary()).Concat(new[] { i.File.OpenBinary() }).Select(System.Text.Encoding.UTF8.GetString)));
+                Microsoft.SharePoint.SPList copied = web.Lists["Orders"];
+                var permissions = copied.RoleAssignments.Cast<Microsoft.SharePoint.SPRoleAssignment>()
+                    .Select(a => "Permission: " + a.Member.Name + ": " + string.Join(",", a.RoleDefinitionBindings.Cast<Microsoft.SharePoint.SPRoleDefinition>().Select(d => d.Name)));
+                var views = copied.Views.Where(v => !v.DefaultView).Select(v => "View: " + v.Title + ": " + string.Join(",", v.ViewFields.ToStringCollection().Cast<string>()) + ": " + v.RowLimit + ": " + v.Query);
+                return orders.Concat(documents).Concat(permissions).Concat(views).OrderBy(s => s).ToArray();
             }
         }
     }

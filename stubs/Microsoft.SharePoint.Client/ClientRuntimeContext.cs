@@ -20,6 +20,9 @@ namespace Microsoft.SharePoint.Client
         private readonly Stack<List<Action>> targets = new Stack<List<Action>>();
         private int generation;
 
+        /// <summary>The farm as this context last read it: another context of the process may have read it again since.</summary>
+        private FarmData farm = FarmData.Current;
+
         public ClientRuntimeContext(string webFullUrl)
         {
             if (webFullUrl == null)
@@ -136,8 +139,10 @@ namespace Microsoft.SharePoint.Client
             {
                 FarmData.Exclusive(() =>
                 {
-                    if (FarmData.Refresh())
+                    FarmData.Refresh();
+                    if (farm != FarmData.Current)
                     {
+                        farm = FarmData.Current;
                         OnFarmReloaded();
                         generation++;
                     }

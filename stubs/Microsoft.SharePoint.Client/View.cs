@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint.Client
 {
-    /// <summary>A view of a list, resolved to the server stand-in's SPView (a list's one default view).</summary>
+    /// <summary>A view of a list, resolved to the server stand-in's SPView.</summary>
     public class View : ClientObject
     {
         internal View(ClientRuntimeContext context, Func<object> resolver)
@@ -15,13 +15,13 @@ namespace Microsoft.SharePoint.Client
 
         public Guid Id
         {
-            get { return GetLocal("Id", Guid.Empty); }
+            get { return Read<SPView>().ID; }
         }
 
         public string Title
         {
-            get { return GetLocal("Title", "All Items"); }
-            set { SetLocal("Title", value); }
+            get { return GetValue("Title", () => Read<SPView>().Title); }
+            set { SetValue("Title", value, v => Server<SPView>().Title = v); }
         }
 
         public string ServerRelativeUrl
@@ -49,7 +49,7 @@ namespace Microsoft.SharePoint.Client
 
         public bool DefaultView
         {
-            get { return GetLocal("DefaultView", true); }
+            get { return GetLocal("DefaultView", Read<SPView>().DefaultView); }
             set { SetLocal("DefaultView", value); }
         }
 
@@ -168,11 +168,11 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject()
         {
-            AddAction(() => { throw new ServerException("The default view of a list cannot be deleted.", -2146232832, "Microsoft.SharePoint.SPException"); });
+            AddAction(() => { SPView view = Server<SPView>(); view.ParentList.Views.Delete(view.ID); });
         }
     }
 
-    /// <summary>The views of a list (the server stand-in's list has its default view).</summary>
+    /// <summary>The views of a list.</summary>
     public class ViewCollection : ClientObjectCollection<View>
     {
         internal ViewCollection(ClientRuntimeContext context, Func<object> resolver)
@@ -182,53 +182,46 @@ namespace Microsoft.SharePoint.Client
 
         public View GetByTitle(string strTitle)
         {
-            return new View(Context, () => Server<SPList>().DefaultView);
+            return new View(Context, () => Server<SPList>().Views[strTitle]);
         }
 
         public View GetById(Guid guidId)
         {
-            return new View(Context, () => Server<SPList>().DefaultView);
+            return new View(Context, () => Server<SPList>().Views[guidId]);
         }
 
-        /// <summary>Creates a view: the server stand-in's list keeps one view, which takes the new view's query and fields.</summary>
+        /// <summary>Creates a view with the query, fields and row limit given.</summary>
         public View Add(ViewCreationInformation parameters)
         {
-            var view = new View(Context, () => Server<SPList>().DefaultView);
+            Guid id = Guid.Empty;
             AddAction(() =>
             {
-                SPView server = Server<SPList>().DefaultView;
-                server.Query = parameters.Query ?? server.Query;
-                server.RowLimit = parameters.RowLimit;
-                server.Paged = parameters.Paged;
-                if (parameters.ViewFields != null)
-                {
-                    foreach (string field in parameters.ViewFields)
-                    {
-                        server.ViewFields.Add(field);
-                    }
-                }
-
-                server.Update();
+                var fields = new System.Collections.Specialized.StringCollection();
+                fields.AddRange(parameters.ViewFields ?? new string[0]);
+                id = Server<SPList>().Views.Add(parameters.Title, fields, parameters.Query, parameters.RowLimit, parameters.Paged).ID;
             });
-            view.Title = parameters.Title;
-            return view;
+            return new View(Context, () => Server<SPList>().Views[id]);
         }
 
         protected internal override System.Collections.IEnumerable GetServerItems()
         {
             var list = ResolveServerObject() as SPList;
-            return list == null ? new object[0] : new object[] { list.DefaultView };
+            return list == null ? new object[0] : list.Views.ToArray();
         }
 
         protected internal override View CreateItem(object serverItem)
         {
-            return new View(Context, () => Server<SPList>().DefaultView);
+            Guid id = ((SPView)serverItem).ID;
+            return new View(Context, () => Server<SPList>().Views[id]);
         }
     }
 
-    /// <summary>The fields of a view, by internal name.</summary>
+    /// <summary>The fields of a view, by internal name; Add and RemoveAll change them on the client at once, as CSOM does.</summary>
     public class ViewFieldCollection : ClientObject, IEnumerable<string>
     {
+        /// <summary>The fields as the client changed them (null: as the server has them).</summary>
+        private List<string> changed;
+
         internal ViewFieldCollection(ClientRuntimeContext context, Func<object> resolver)
             : base(context, resolver)
         {
@@ -241,17 +234,20 @@ namespace Microsoft.SharePoint.Client
 
         public void Add(string strField)
         {
+            changed = this.ToList();
+            changed.Add(strField);
             AddAction(() => { SPView view = Server<SPView>(); view.ViewFields.Add(strField); view.Update(); });
         }
 
         public void RemoveAll()
         {
+            changed = new List<string>();
             AddAction(() => { SPView view = Server<SPView>(); view.ViewFields.DeleteAll(); view.Update(); });
         }
 
         public IEnumerator<string> GetEnumerator()
         {
-            return Read<SPView>().ViewFields.ToStringCollection().Cast<string>().GetEnumerator();
+            return (changed ?? Read<SPView>().ViewFields.ToStringCollection().Cast<string>()).ToList().GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

@@ -20,6 +20,8 @@ namespace Microsoft.SharePoint
         [ThreadStatic]
         private static int exclusive;
 
+        private static readonly object ExclusiveRoot = new object();
+
         private static FarmData current = Load(null);
 
         /// <summary>The farm as this process last loaded or saved it.</summary>
@@ -103,11 +105,6 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Loads the farm file again when another process (the host, a client program) saved it since this process
-        /// loaded or saved it, as SharePoint's databases show every process the others' changes; true when it did.
-        /// Called where this process has saved its own changes: before a host request or verb, before a client query.
-        /// </summary>
-        /// <summary>
         /// Runs the code (a request: reading the farm again, changing it, saving it) while no other process or thread
         /// runs one on the same farm file, as the server's database serializes the writes of its requests.
         /// </summary>
@@ -118,31 +115,43 @@ namespace Microsoft.SharePoint
                 return code();
             }
 
-            System.IO.FileStream held = null;
-            while (held == null)
+            // The threads of a process take turns on a lock of their own: closing the lock file in one thread would
+            // release another's lock on it. The processes lock the file's first byte, a lock the system keeps.
+            lock (ExclusiveRoot)
             {
-                try
+                using (System.IO.FileStream held = new System.IO.FileStream(FilePath + ".lock", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
                 {
-                    held = new System.IO.FileStream(FilePath + ".lock", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);
-                }
-                catch (System.IO.IOException)
-                {
-                    System.Threading.Thread.Sleep(5);
-                }
-            }
+                    while (true)
+                    {
+                        try
+                        {
+                            held.Lock(0, 1);
+                            break;
+                        }
+                        catch (System.IO.IOException)
+                        {
+                            System.Threading.Thread.Sleep(5);
+                        }
+                    }
 
-            exclusive++;
-            try
-            {
-                return code();
-            }
-            finally
-            {
-                exclusive--;
-                held.Dispose();
+                    exclusive++;
+                    try
+                    {
+                        return code();
+                    }
+                    finally
+                    {
+                        exclusive--;
+                    }
+                }
             }
         }
 
+        /// <summary>
+        /// Loads the farm file again when another process (the host, a client program) saved it since this process
+        /// loaded or saved it, as SharePoint's databases show every process the others' changes; true when it did.
+        /// Called where this process has saved its own changes: before a host request or verb, before a client query.
+        /// </summary>
         public static bool Refresh()
         {
             lock (typeof(FarmData))
@@ -524,6 +533,13 @@ namespace Microsoft.SharePoint
         public string ViewQuery;
         public List<string> ViewFields = new List<string>();
         public uint ViewRowLimit;
+
+        [OptionalField]
+        public Guid DefaultViewId = Guid.NewGuid();
+
+        /// <summary>The list's views besides its default one (ViewQuery, ViewFields, ViewRowLimit); null: none.</summary>
+        [OptionalField]
+        public List<ViewData> Views;
         public List<WorkflowAssociationData> WorkflowAssociations = new List<WorkflowAssociationData>();
         public List<FieldData> Fields = new List<FieldData>();
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
@@ -539,6 +555,19 @@ namespace Microsoft.SharePoint
         /// <summary>The list's own role assignments (null: inherited from its web).</summary>
         [OptionalField]
         public List<RoleAssignmentData> RoleAssignments;
+    }
+
+    /// <summary>A view of a list besides its default one: its title, page (server-relative), query, fields and row limit.</summary>
+    [Serializable]
+    internal class ViewData
+    {
+        public Guid Id = Guid.NewGuid();
+        public string Title;
+        public string Url;
+        public string Query;
+        public List<string> Fields = new List<string>();
+        public uint RowLimit;
+        public bool Paged;
     }
 
     /// <summary>An event receiver registered on a list: the event, and the receiver's assembly and class.</summary>

@@ -352,6 +352,11 @@ namespace Microsoft.SharePoint
             get { return new SPView(this); }
         }
 
+        public SPViewCollection Views
+        {
+            get { return new SPViewCollection(this); }
+        }
+
         public string DefaultViewUrl
         {
             get { return ServerRelativeUrl + "/AllItems.aspx"; }
@@ -359,7 +364,7 @@ namespace Microsoft.SharePoint
 
         public string DefaultDisplayFormUrl
         {
-            get { return ServerRelativeUrl + "/DispForm.aspx"; }
+            get { return ServerRelativeUrl + (BaseType == SPBaseType.DocumentLibrary ? "/Forms" : string.Empty) + "/DispForm.aspx"; }
         }
 
         public SPFieldCollection Fields
@@ -738,18 +743,38 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
     }
 
-    /// <summary>The list's default view: its page, query, fields and row limit; Update saves them.</summary>
+    /// <summary>A view of the list: its default one (kept on the list) or another; Update saves its title, query, fields and row limit.</summary>
     public class SPView
     {
         private readonly SPList list;
+        private readonly ViewData data;
 
-        internal SPView(SPList list)
+        internal SPView(SPList list, ViewData data = null)
         {
             this.list = list;
-            Url = list.DefaultViewUrl;
-            Query = list.Data.ViewQuery;
-            RowLimit = list.Data.ViewRowLimit;
-            ViewFields = new SPViewFieldCollection(new List<string>(list.Data.ViewFields));
+            this.data = data;
+            ID = data == null ? list.Data.DefaultViewId : data.Id;
+            Title = data == null ? "All Items" : data.Title;
+            Url = data == null ? list.DefaultViewUrl : data.Url;
+            Query = data == null ? list.Data.ViewQuery : data.Query;
+            RowLimit = data == null ? list.Data.ViewRowLimit : data.RowLimit;
+            Paged = data != null && data.Paged;
+            ViewFields = new SPViewFieldCollection(new List<string>(data == null ? list.Data.ViewFields : data.Fields));
+        }
+
+        public Guid ID { get; private set; }
+
+        public SPList ParentList
+        {
+            get { return list; }
+        }
+
+        /// <summary>The view's title (the default view's is All Items).</summary>
+        public string Title { get; set; }
+
+        public bool DefaultView
+        {
+            get { return data == null; }
         }
 
         /// <summary>The view's page, server-relative.</summary>
@@ -767,10 +792,87 @@ namespace Microsoft.SharePoint
         {
             lock (FarmData.Current.SyncRoot)
             {
-                list.Data.ViewQuery = Query;
-                list.Data.ViewRowLimit = RowLimit;
-                list.Data.ViewFields = ViewFields.Names;
+                if (data == null)
+                {
+                    list.Data.ViewQuery = Query;
+                    list.Data.ViewRowLimit = RowLimit;
+                    list.Data.ViewFields = ViewFields.Names;
+                    return;
+                }
+
+                data.Title = Title;
+                data.Query = Query;
+                data.RowLimit = RowLimit;
+                data.Paged = Paged;
+                data.Fields = ViewFields.Names;
             }
+        }
+    }
+
+    /// <summary>The views of a list: its default view, then the others in the order they were added.</summary>
+    public class SPViewCollection : IEnumerable<SPView>
+    {
+        private readonly SPList list;
+
+        internal SPViewCollection(SPList list)
+        {
+            this.list = list;
+        }
+
+        public int Count
+        {
+            get { return this.Count(); }
+        }
+
+        public SPView this[string title]
+        {
+            get { return this.FirstOrDefault(v => string.Equals(v.Title, title, StringComparison.OrdinalIgnoreCase)) ?? Missing(title); }
+        }
+
+        public SPView this[Guid id]
+        {
+            get { return this.FirstOrDefault(v => v.ID == id) ?? Missing(id.ToString("B")); }
+        }
+
+        /// <summary>Adds a view, its page named after its title in the list's folder (a library's Forms folder).</summary>
+        public SPView Add(string strViewName, System.Collections.Specialized.StringCollection strCollViewFields, string strQuery, uint iRowLimit, bool bPaged)
+        {
+            string folder = list.RootFolder.ServerRelativeUrl.TrimEnd('/') + (list.BaseType == SPBaseType.DocumentLibrary ? "/Forms/" : "/");
+            var view = new ViewData { Title = strViewName, Url = folder + strViewName.Replace(" ", string.Empty) + ".aspx", Query = strQuery, RowLimit = iRowLimit, Paged = bPaged };
+            view.Fields.AddRange(strCollViewFields.Cast<string>());
+            lock (FarmData.Current.SyncRoot)
+            {
+                (list.Data.Views ?? (list.Data.Views = new List<ViewData>())).Add(view);
+            }
+
+            return new SPView(list, view);
+        }
+
+        public void Delete(Guid viewId)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                if (list.Data.Views == null || list.Data.Views.RemoveAll(v => v.Id == viewId) == 0)
+                {
+                    throw new SPException(viewId == list.Data.DefaultViewId ? "The default view of a list cannot be deleted." : "The view does not exist.");
+                }
+            }
+        }
+
+        public IEnumerator<SPView> GetEnumerator()
+        {
+            IEnumerable<SPView> others = (list.Data.Views ?? new List<ViewData>()).Select(v => new SPView(list, v));
+            return new[] { new SPView(list) }.Concat(others).ToList().GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        private static SPView Missing(string view)
+        {
+            throw new ArgumentException(string.Format("The view {0} does not exist in the list.", view));
         }
     }
 

@@ -124,6 +124,11 @@ namespace HarePoint.WorkflowManagement.Base
 
         public virtual Stream GetContentReadStream()
         {
+            return GetFileContentReadStream();
+        }
+
+        private Stream GetFileContentReadStream()
+        {
                 if (Item != null)
                 {
                     if (Item.Context != null)
@@ -291,7 +296,7 @@ namespace HarePoint.WorkflowManagement.Base
             catch (Exception ex)
             {
                 logger.Error(ex, "Error getting web part page for file '" + this.FileName + "'. Could not download web part page content from '" + _serverRelativeUrl + "'");
-                return GetContentReadStream();
+                return GetFileContentReadStream();
             }
         }
     }

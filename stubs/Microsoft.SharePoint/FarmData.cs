@@ -149,22 +149,20 @@ namespace Microsoft.SharePoint
 
         /// <summary>
         /// Loads the farm file again when another process (the host, a client program) saved it since this process
-        /// loaded or saved it, as SharePoint's databases show every process the others' changes; true when it did.
-        /// Called where this process has saved its own changes: before a host request or verb, before a client query.
+        /// loaded or saved it, as SharePoint's databases show every process the others' changes (Current is then a new
+        /// object). Called where this process has saved its own changes: before a host request or verb, before a client
+        /// query.
         /// </summary>
-        public static bool Refresh()
+        public static void Refresh()
         {
             lock (typeof(FarmData))
             {
                 string path = FilePath;
                 byte[] bytes = System.IO.File.Exists(path) ? System.IO.File.ReadAllBytes(path) : null;
-                if (path == current.file && (bytes == null || (current.saved != null && bytes.SequenceEqual(current.saved))))
+                if (path != current.file || (bytes != null && (current.saved == null || !bytes.SequenceEqual(current.saved))))
                 {
-                    return false;
+                    current = Load(bytes);
                 }
-
-                current = Load(bytes);
-                return true;
             }
         }
 
@@ -530,16 +528,9 @@ namespace Microsoft.SharePoint
         public bool EnableVersioning;
         [OptionalField]
         public bool EnableMinorVersions;
-        public string ViewQuery;
-        public List<string> ViewFields = new List<string>();
-        public uint ViewRowLimit;
 
-        [OptionalField]
-        public Guid DefaultViewId = Guid.NewGuid();
-
-        /// <summary>The list's views besides its default one (ViewQuery, ViewFields, ViewRowLimit); null: none.</summary>
-        [OptionalField]
-        public List<ViewData> Views;
+        /// <summary>The list's views, its default one first (All Items, its page the list's AllItems.aspx).</summary>
+        public List<ViewData> Views = new List<ViewData> { new ViewData { Title = "All Items" } };
         public List<WorkflowAssociationData> WorkflowAssociations = new List<WorkflowAssociationData>();
         public List<FieldData> Fields = new List<FieldData>();
         public List<ContentTypeData> ContentTypes = new List<ContentTypeData>();
@@ -557,7 +548,7 @@ namespace Microsoft.SharePoint
         public List<RoleAssignmentData> RoleAssignments;
     }
 
-    /// <summary>A view of a list besides its default one: its title, page (server-relative), query, fields and row limit.</summary>
+    /// <summary>A view of a list: its title, page (server-relative; null: the list's AllItems.aspx), query, fields and row limit.</summary>
     [Serializable]
     internal class ViewData
     {

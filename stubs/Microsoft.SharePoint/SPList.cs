@@ -349,7 +349,7 @@ namespace Microsoft.SharePoint
 
         public SPView DefaultView
         {
-            get { return new SPView(this); }
+            get { return new SPView(this, Data.Views[0]); }
         }
 
         public SPViewCollection Views
@@ -743,23 +743,23 @@ namespace Microsoft.SharePoint
         public string Url { get; private set; }
     }
 
-    /// <summary>A view of the list: its default one (kept on the list) or another; Update saves its title, query, fields and row limit.</summary>
+    /// <summary>A view of the list; Update saves its title, query, fields and row limit.</summary>
     public class SPView
     {
         private readonly SPList list;
         private readonly ViewData data;
 
-        internal SPView(SPList list, ViewData data = null)
+        internal SPView(SPList list, ViewData data)
         {
             this.list = list;
             this.data = data;
-            ID = data == null ? list.Data.DefaultViewId : data.Id;
-            Title = data == null ? "All Items" : data.Title;
-            Url = data == null ? list.DefaultViewUrl : data.Url;
-            Query = data == null ? list.Data.ViewQuery : data.Query;
-            RowLimit = data == null ? list.Data.ViewRowLimit : data.RowLimit;
-            Paged = data != null && data.Paged;
-            ViewFields = new SPViewFieldCollection(new List<string>(data == null ? list.Data.ViewFields : data.Fields));
+            ID = data.Id;
+            Title = data.Title;
+            Url = data.Url ?? list.DefaultViewUrl;
+            Query = data.Query;
+            RowLimit = data.RowLimit;
+            Paged = data.Paged;
+            ViewFields = new SPViewFieldCollection(new List<string>(data.Fields));
         }
 
         public Guid ID { get; private set; }
@@ -769,12 +769,11 @@ namespace Microsoft.SharePoint
             get { return list; }
         }
 
-        /// <summary>The view's title (the default view's is All Items).</summary>
         public string Title { get; set; }
 
         public bool DefaultView
         {
-            get { return data == null; }
+            get { return data == list.Data.Views[0]; }
         }
 
         /// <summary>The view's page, server-relative.</summary>
@@ -792,14 +791,6 @@ namespace Microsoft.SharePoint
         {
             lock (FarmData.Current.SyncRoot)
             {
-                if (data == null)
-                {
-                    list.Data.ViewQuery = Query;
-                    list.Data.ViewRowLimit = RowLimit;
-                    list.Data.ViewFields = ViewFields.Names;
-                    return;
-                }
-
                 data.Title = Title;
                 data.Query = Query;
                 data.RowLimit = RowLimit;
@@ -842,7 +833,7 @@ namespace Microsoft.SharePoint
             view.Fields.AddRange(strCollViewFields.Cast<string>());
             lock (FarmData.Current.SyncRoot)
             {
-                (list.Data.Views ?? (list.Data.Views = new List<ViewData>())).Add(view);
+                list.Data.Views.Add(view);
             }
 
             return new SPView(list, view);
@@ -852,17 +843,21 @@ namespace Microsoft.SharePoint
         {
             lock (FarmData.Current.SyncRoot)
             {
-                if (list.Data.Views == null || list.Data.Views.RemoveAll(v => v.Id == viewId) == 0)
+                if (viewId == list.Data.Views[0].Id)
                 {
-                    throw new SPException(viewId == list.Data.DefaultViewId ? "The default view of a list cannot be deleted." : "The view does not exist.");
+                    throw new SPException("The default view of a list cannot be deleted.");
+                }
+
+                if (list.Data.Views.RemoveAll(v => v.Id == viewId) == 0)
+                {
+                    throw new SPException("The view does not exist.");
                 }
             }
         }
 
         public IEnumerator<SPView> GetEnumerator()
         {
-            IEnumerable<SPView> others = (list.Data.Views ?? new List<ViewData>()).Select(v => new SPView(list, v));
-            return new[] { new SPView(list) }.Concat(others).ToList().GetEnumerator();
+            return list.Data.Views.Select(v => new SPView(list, v)).ToList().GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

@@ -79,17 +79,7 @@ namespace SPHost
         private static string CreateContentType(SPWeb web, string listName, string displayName, string parentType, XElement fields)
         {
             SPList list = FindList(web, listName);
-            SPContentType parent = web.AvailableContentTypes[new SPContentTypeId(parentType)];
-            if (parent == null)
-            {
-                throw new SPException(string.Format("The parent content type specified by content type identifier {0} does not exist.", parentType));
-            }
-
-            if (list.ContentTypes.Any(c => string.Equals(c.Name, displayName, StringComparison.OrdinalIgnoreCase)))
-            {
-                throw new SPException(string.Format("A duplicate content type \"{0}\" was found.", displayName));
-            }
-
+            SPContentType parent = WebsService.NewContentTypeParent(web, parentType, list.ContentTypes, displayName);
             SPContentType added = list.ContentTypes.Add(new SPContentType(parent, list.ContentTypes, displayName));
             foreach (XElement reference in fields == null ? Enumerable.Empty<XElement>() : fields.Descendants().Where(e => e.Name.LocalName == "FieldRef"))
             {

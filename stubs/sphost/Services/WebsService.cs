@@ -75,17 +75,7 @@ namespace SPHost
         /// <summary>Adds a site content type derived from the parent, with links to the fields newFields refers to; answers its id.</summary>
         private static string CreateContentType(SPWeb web, string displayName, string parentType, XElement newFields)
         {
-            SPContentType parent = web.AvailableContentTypes[new SPContentTypeId(parentType)];
-            if (parent == null)
-            {
-                throw new SPException(string.Format("The parent content type specified by content type identifier {0} does not exist.", parentType));
-            }
-
-            if (web.AvailableContentTypes.Any(c => string.Equals(c.Name, displayName, StringComparison.OrdinalIgnoreCase)))
-            {
-                throw new SPException(string.Format("A duplicate content type \"{0}\" was found.", displayName));
-            }
-
+            SPContentType parent = NewContentTypeParent(web, parentType, web.AvailableContentTypes, displayName);
             SPContentType added = web.ContentTypes.Add(new SPContentType(parent, web.ContentTypes, displayName));
             web.Folders.Add("_cts/" + displayName);
             IEnumerable<XElement> references = newFields == null ? Enumerable.Empty<XElement>() : newFields.Elements().Where(e => e.Name.LocalName == "FieldRef");
@@ -103,6 +93,26 @@ namespace SPHost
 
             added.Update();
             return added.Id.ToString();
+        }
+
+        /// <summary>
+        /// The web's available content type a new content type (Webs.asmx's or Lists.asmx's CreateContentType) derives
+        /// from; SharePoint's errors for a parent that does not exist and for a name among the content types given.
+        /// </summary>
+        internal static SPContentType NewContentTypeParent(SPWeb web, string parentType, IEnumerable<SPContentType> existing, string displayName)
+        {
+            SPContentType parent = web.AvailableContentTypes[new SPContentTypeId(parentType)];
+            if (parent == null)
+            {
+                throw new SPException(string.Format("The parent content type specified by content type identifier {0} does not exist.", parentType));
+            }
+
+            if (existing.Any(c => string.Equals(c.Name, displayName, StringComparison.OrdinalIgnoreCase)))
+            {
+                throw new SPException(string.Format("A duplicate content type \"{0}\" was found.", displayName));
+            }
+
+            return parent;
         }
 
         /// <summary>Adds the document to the web's content type's XML documents, replacing the one of its namespace; answers Success.</summary>

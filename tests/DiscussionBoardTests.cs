@@ -80,6 +80,7 @@ namespace Enterprise.Tests
         public void BoardViewExplainsWhatIsMissing()
         {
             Host host = TestHost.Start();
+            host.Execute("user", "CONTOSO\\admin");
             string view = "/_layouts/MeldaTo/Pages/View.aspx?viewname=Flat&listid=" + Guid.NewGuid();
             Assert.Contains("HarePoint Discussion Board is not activated on this web.", host.Execute("get", view));
 

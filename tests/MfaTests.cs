@@ -21,6 +21,10 @@ namespace Enterprise.Tests
     {
         private const string Main = "ctl00$PlaceHolderMain$";
         private const string SignIn = Main + "signInControl$";
+        private const string Enable = Main + "enableControl$";
+        private const string Verify = Main + "verifyControl$";
+        private const string SignInPage = "/_forms/default.aspx";
+        private const string PersonalSettings = "/_layouts/JALTEREN/PersonalSettings.aspx";
         private const string Settings = "/_layouts/JALTEREN/MFASettings.aspx";
         private const string Users = "/_layouts/JALTEREN/UserEditor.aspx";
         private const string Alice = "i:0#.f|fbamembers|alice";
@@ -31,6 +35,9 @@ namespace Enterprise.Tests
         {
             Host host = Installed();
             host.Execute("user");
+            Assert.Contains("Location: /_forms/default.aspx?ReturnUrl=", host.Execute("post", Settings, Main + "chkEnabled=on", Main + "factorSettingsState=[\"totp\"]", Main + "cmdSave=OK"));
+            Assert.Equal(string.Empty, host.Run(Factors));
+            Assert.Contains("Location: /_forms/default.aspx?ReturnUrl=", host.Execute("get", PersonalSettings));
             Assert.Contains("Trial version: 30 days left.", host.Execute("get", "/_forms/default.aspx"));
 
             string refused = host.Execute("post", "/_forms/default.aspx", SignIn + "UserName=alice", SignIn + "password=wrong", SignIn + "login=Sign In");
@@ -40,7 +47,7 @@ namespace Enterprise.Tests
             string signedIn = host.Execute("post", "/_forms/default.aspx", SignIn + "UserName=alice", SignIn + "password=Pass1", SignIn + "login=Sign In");
             Assert.Contains("302 Found", signedIn);
             Assert.Contains("Set-Cookie: FedAuth=", signedIn);
-            Assert.Contains("Multi-factor authentication is disabled.", host.Execute("get", "/_layouts/JALTEREN/PersonalSettings.aspx"));
+            Assert.Contains("Multi-factor authentication is disabled.", host.Execute("get", PersonalSettings));
             Assert.Equal(Alice, host.Run(LastProfile));
         }
 
@@ -58,6 +65,7 @@ namespace Enterprise.Tests
             Assert.Contains("value=\"otpauth://totp/HarePoint%20MFA:alice?secret=" + secret + "&amp;issuer=HarePoint%20MFA", enable);
             Assert.Contains("enableControl_emailPanel", enable);
             Assert.DoesNotContain("verifyControlPanel", enable);
+            Assert.DoesNotContain("FedAuth", enable);
 
             host.Run(EnrolAlice);
             host.Execute("user");
@@ -66,6 +74,67 @@ namespace Enterprise.Tests
             string verify = browser.Execute("post", "/_forms/default.aspx", SignIn + "UserName=alice@contoso.com", SignIn + "password=Pass1", SignIn + "login=Sign In");
             Assert.Contains("verifyControl_totpPanel", verify);
             Assert.DoesNotContain("verifyControl_emailPanel", verify);
+            Assert.Contains("Location: /_forms/default.aspx?ReturnUrl=", browser.Execute("get", PersonalSettings));
+        }
+
+        [Fact]
+        public void TheAppFactorIsEnrolledWithTheCodeOfTheKeyShownThenVerifiedAndAWrongCodeIsRefused()
+        {
+            Host host = Installed();
+            SaveSettings(host, "[\"totp\"]", Main + "chkEnabled=on");
+            host.Execute("user");
+            string secret = AliceSignsIn(host).Split(new[] { "enableControl_secretCode\">" }, StringSplitOptions.None)[1].Split('<')[0];
+            string code = new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(secret)).ComputeTotp();
+            string refused = host.Execute("post", SignInPage, Enable + "totpCode=" + ((int.Parse(code) + 1) % 1000000).ToString("D6"), Enable + "totpButton=Verify");
+            Assert.Contains("The code is not correct.", refused);
+            Assert.Contains("enableControl_totpPanel", refused);
+            Assert.Contains("Location: /_forms/default.aspx", host.Execute("post", SignInPage, Enable + "totpCode=" + code, Enable + "totpButton=Verify"));
+            Assert.Contains("Set-Cookie: FedAuth=", host.Execute("get", SignInPage));
+            Assert.Contains("Multi-factor authentication is enabled.", host.Execute("get", PersonalSettings));
+
+            Host browser = Browser();
+            Assert.Contains("verifyControl_totpPanel", AliceSignsIn(browser));
+            browser.Execute("post", SignInPage, Verify + "totpCode=" + new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(secret)).ComputeTotp(), Verify + "totpButton=Verify");
+            Assert.Contains("Set-Cookie: FedAuth=", browser.Execute("get", SignInPage));
+        }
+
+        [Fact]
+        public void AnSmsCodeIsSentOnceInItsIntervalToTheNumberEnrolledAndSignsIn()
+        {
+            string messages = Path.GetTempFileName();
+            int port = FreePort();
+            new SmsGateway(port, messages).Start();
+            Host host = Installed(config => config.Replace("http://127.0.0.1:8099/", "http://127.0.0.1:" + port + "/"));
+            SaveSettings(host, "[\"sms\"]", Main + "chkEnabled=on", Main + "providersDDL=Twilio", Main + "twillioApiKeyTB=AC1", Main + "twillioSecretKeyTB=token", Main + "twillioFromNumberTB=+15005550006", Main + "messagePattern=Code %code%");
+            host.Execute("user");
+            AliceSignsIn(host);
+            Assert.Contains("A code was sent to your phone.", host.Execute("post", SignInPage, Enable + "phoneNumber=+14155550100", Enable + "sendSmsButton=Send code"));
+            Assert.Contains("A code was already sent at", host.Execute("post", SignInPage, Enable + "phoneNumber=+14155550100", Enable + "sendSmsButton=Send code"));
+            Assert.Single(File.ReadAllLines(messages));
+            host.Execute("post", SignInPage, Enable + "smsCode=" + File.ReadAllLines(messages).Last().Split(' ').Last(), Enable + "smsButton=Verify");
+            Assert.Contains("Set-Cookie: FedAuth=", host.Execute("get", SignInPage));
+
+            Host browser = Browser();
+            Assert.Contains("verifyControl_otpPanel", AliceSignsIn(browser));
+            browser.Execute("post", SignInPage, Verify + "sendSmsButton=Send code");
+            Assert.StartsWith("Twilio\t+14155550100\t", File.ReadAllLines(messages).Last());
+            browser.Execute("post", SignInPage, Verify + "smsCode=" + File.ReadAllLines(messages).Last().Split(' ').Last(), Verify + "smsButton=Verify");
+            Assert.Contains("Set-Cookie: FedAuth=", browser.Execute("get", SignInPage));
+        }
+
+        [Fact]
+        public void AnEmailCodeEnrolsTheAddressEnteredAndSignsIn()
+        {
+            Host host = Installed();
+            SaveSettings(host, "[\"email\"]", Main + "chkEnabled=on");
+            host.Execute("user");
+            AliceSignsIn(host);
+            Assert.Contains("A code was sent to your e-mail address.", host.Execute("post", SignInPage, Enable + "emailInput=alice@example.org", Enable + "sendEmailButton=Send code"));
+            string mail = Directory.GetFiles(host.Run(MailFolder), "*.eml").Select(File.ReadAllText).Single();
+            Assert.Contains("to: alice@example.org", mail);
+            host.Execute("post", SignInPage, Enable + "emailCode=" + mail.Split(' ').Last().Trim(), Enable + "emailButton=Verify");
+            Assert.Contains("Set-Cookie: FedAuth=", host.Execute("get", SignInPage));
+            Assert.Equal("True|False||alice@example.org", host.Run(AliceProfile));
         }
 
         [Fact]
@@ -190,6 +259,8 @@ namespace Enterprise.Tests
 
             host.Execute("user", "CONTOSO\\admin");
             host.Execute("get", Users);
+            Assert.DoesNotContain("mfaStatus", host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=quentin", Main + "Button1=Show"));
+            Assert.Null(host.Run(LastProfile));
             string user = host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=alice", Main + "Button1=Show");
             Assert.Contains("mfaStatus\">Disabled<", user);
             Assert.Contains("userEmail\">Undefined<", user);
@@ -249,6 +320,24 @@ namespace Enterprise.Tests
             return host;
         }
 
+        /// <summary>alice signs in with her password on the sign-in page: the page of the stage she is at.</summary>
+        private static string AliceSignsIn(Host host)
+        {
+            host.Execute("get", SignInPage);
+            return host.Execute("post", SignInPage, SignIn + "UserName=alice", SignIn + "password=Pass1", SignIn + "login=Sign In");
+        }
+
+        /// <summary>Another browser, on the same farm.</summary>
+        private static Host Browser()
+        {
+            return Host.Start(Path.GetDirectoryName(Environment.GetEnvironmentVariable("SHAREPOINT_FARM_FILE")));
+        }
+
+        private static string MailFolder()
+        {
+            return Path.Combine(HttpRuntime.AppDomainAppPath, "mail");
+        }
+
         /// <summary>Saves the MFA settings page with the factors (the JSON its script keeps) and the fields given.</summary>
         private static void SaveSettings(Host host, string factors, params string[] fields)
         {
@@ -299,7 +388,7 @@ namespace Enterprise.Tests
 
         private static string LastProfile()
         {
-            return new Microsoft.Office.Server.UserProfiles.UserProfileManager(SPServiceContext.GetContext(Site())).Cast<Microsoft.Office.Server.UserProfiles.UserProfile>().Last()["AccountName"].Value as string;
+            return new Microsoft.Office.Server.UserProfiles.UserProfileManager(SPServiceContext.GetContext(Site())).Cast<Microsoft.Office.Server.UserProfiles.UserProfile>().Select(p => p["AccountName"].Value as string).LastOrDefault();
         }
 
         /// <summary>The zones of the web application where MFA applies (the farm property an administrator sets).</summary>

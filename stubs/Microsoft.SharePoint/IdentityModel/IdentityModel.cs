@@ -144,6 +144,11 @@ namespace Microsoft.SharePoint.IdentityModel.Pages
     /// <summary>The base of a forms sign-in page: anyone may request it.</summary>
     public class IdentityModelSignInPageBase : Microsoft.SharePoint.WebControls.LayoutsPageBase
     {
+        protected override bool AllowAnonymousAccess
+        {
+            get { return true; }
+        }
+
         /// <summary>What the token applies to: the requested site.</summary>
         protected Uri AppliesTo
         {

@@ -14,10 +14,19 @@ namespace Microsoft.SharePoint.WebControls
             get { return false; }
         }
 
-        /// <summary>Denies the page to other users where it requires the site collection's administrator.</summary>
+        /// <summary>Whether anonymous users may open the page: not an application page, whose users sign in first.</summary>
+        protected virtual bool AllowAnonymousAccess
+        {
+            get { return false; }
+        }
+
+        /// <summary>
+        /// Sends anonymous users to sign in (access denied, 401) unless the page allows them, and denies the page to other
+        /// users where it requires the site collection's administrator.
+        /// </summary>
         protected override void OnPreInit(System.EventArgs e)
         {
-            if (RequireSiteAdministrator && !SPContext.Current.Web.UserIsSiteAdmin)
+            if ((!AllowAnonymousAccess && (Context.User == null || !Context.User.Identity.IsAuthenticated)) || (RequireSiteAdministrator && !SPContext.Current.Web.UserIsSiteAdmin))
             {
                 Utilities.SPUtility.HandleAccessDenied(new System.UnauthorizedAccessException());
             }

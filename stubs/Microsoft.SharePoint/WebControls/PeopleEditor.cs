@@ -31,7 +31,7 @@ namespace Microsoft.SharePoint.WebControls
         public Hashtable EntityData { get; set; }
     }
 
-    /// <summary>The base of the pickers: what the user may enter, and the entities entered (here all of them resolved).</summary>
+    /// <summary>The base of the pickers: what the user may enter, and the entities entered (the resolved ones).</summary>
     public class EntityEditor : CompositeControl
     {
         public EntityEditor()
@@ -69,8 +69,8 @@ namespace Microsoft.SharePoint.WebControls
 
     /// <summary>
     /// The people picker in its plain (downlevel) form: a text box of names separated by ';'. A name of a user of the web
-    /// application's forms membership provider resolves to the user's claims login (i:0#.f|PROVIDER|USER); other names
-    /// are taken as they are (Windows logins).
+    /// application's forms membership provider resolves to the user's claims login (i:0#.f|PROVIDER|USER); Windows logins
+    /// (DOMAIN\USER), the site's users and groups resolve as they are; other names stay unresolved.
     /// </summary>
     public class PeopleEditor : EntityEditor
     {
@@ -93,11 +93,10 @@ namespace Microsoft.SharePoint.WebControls
             get
             {
                 SPWeb web = SPContext.Current.Web;
-                bool groups = (SelectionSet ?? string.Empty).Split(',').Any(s => string.Equals(s.Trim(), "SPGroup", StringComparison.OrdinalIgnoreCase));
                 ArrayList entities = new ArrayList();
                 foreach (string account in Accounts.Cast<string>())
                 {
-                    SPGroup group = groups ? web.SiteGroups.FirstOrDefault(g => string.Equals(g.Name, account, StringComparison.OrdinalIgnoreCase)) : null;
+                    SPGroup group = TakesGroups ? web.SiteGroups.FirstOrDefault(g => string.Equals(g.Name, account, StringComparison.OrdinalIgnoreCase)) : null;
                     PickerEntity entity = new PickerEntity { Key = account, Description = account };
                     if (group != null)
                     {
@@ -126,19 +125,30 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
-        /// <summary>The logins of the resolved entities.</summary>
+        /// <summary>
+        /// The logins of the resolved entities: claims and Windows logins, users of the forms provider, the site's users
+        /// and, where the picker takes them, its groups. A name that resolves to none of these is left out.
+        /// </summary>
         public ArrayList Accounts
         {
             get
             {
                 EnsureChildControls();
+                SPWeb web = SPContext.Current.Web;
                 SPFormsAuthenticationProvider forms = SPContext.Current.Site.WebApplication.GetIisSettingsWithFallback(SPUrlZone.Default).FormsClaimsAuthenticationProvider;
                 MembershipProvider provider = forms == null ? null : Membership.Providers[forms.MembershipProvider];
                 return new ArrayList(downlevelTextBox.Text.Split(';').Select(n => n.Trim()).Where(n => n.Length > 0)
                     .Select(n => provider != null && !n.Contains("|") && provider.GetUser(n, false) != null ? "i:0#.f|" + forms.MembershipProvider.ToLowerInvariant() + "|" + provider.GetUser(n, false).UserName : n)
+                    .Where(n => n.Contains("|") || n.Contains("\\") || web.SiteUsers.Any(u => string.Equals(u.LoginName, n, StringComparison.OrdinalIgnoreCase))
+                        || (TakesGroups && web.SiteGroups.Any(g => string.Equals(g.Name, n, StringComparison.OrdinalIgnoreCase))))
                     .Take(MultiSelect ? int.MaxValue : 1)
                     .ToList());
             }
+        }
+
+        private bool TakesGroups
+        {
+            get { return (SelectionSet ?? string.Empty).Split(',').Any(s => string.Equals(s.Trim(), "SPGroup", StringComparison.OrdinalIgnoreCase)); }
         }
 
         /// <summary>The resolved entities' logins, separated by commas; setting it shows those entities.</summary>

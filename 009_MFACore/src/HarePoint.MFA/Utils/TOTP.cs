@@ -44,6 +44,23 @@ namespace HarePoint.MFA.Utils
         }
 
         /// <summary>
+        /// The code of the current step.
+        /// </summary>
+        public string ComputeCode()
+        {
+            return new Totp(key, step).ComputeTotp();
+        }
+
+        /// <summary>
+        /// Whether the code is the current step's or the one before (a code sent or read just before a step ends).
+        /// </summary>
+        public bool VerifyCode(string code)
+        {
+            long matched;
+            return !string.IsNullOrEmpty(code) && new Totp(key, step).VerifyTotp(code.Trim(), out matched, new VerificationWindow(1, 0));
+        }
+
+        /// <summary>
         /// The otpauth:// URL an authenticator app reads from a QR code.
         /// </summary>
         public string GenerateUrl(string login)
@@ -60,6 +77,11 @@ namespace HarePoint.MFA.Utils
         public static string Encode(byte[] data)
         {
             return Base32Encoding.ToString(data);
+        }
+
+        public static byte[] Decode(string text)
+        {
+            return Base32Encoding.ToBytes(text);
         }
     }
 }

@@ -6,7 +6,98 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
     using System.Security;
     using System.Web.UI;
     using System.Web.UI.WebControls;
+    using System;
+    using System.Globalization;
+    using HarePoint.MFA.Layouts.JALTEREN;
+    using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Utilities;
 
     public class CommonControl : UserControl
-    {}
+    {
+        private const string SentCodeTimeKey = "jalteren:sent";
+
+        protected uint Language
+        {
+            get { return (uint)CultureInfo.CurrentUICulture.LCID; }
+        }
+
+        /// <summary>
+        /// Sends the code of the session's SMS or e-mail key, once in the code's interval; the message to show.
+        /// </summary>
+        protected string SendCode(bool sms, string to)
+        {
+            var state = State.Get();
+            var settings = SettingsManager.GetGlobalSettings();
+            var email = settings.EmailSettings;
+            var prefix = sms ? "SMSCode" : "EmailCode";
+            var sent = Session[SentCodeTimeKey] as CachedSentCodeTime ?? new CachedSentCodeTime();
+            var last = sms ? sent.PhoneCode : sent.EmailCode;
+            if (DateTime.UtcNow < last + Interval(sms))
+            {
+                return string.Format(Resources.GetLocalizedString(prefix + "AlreadySentIn", Language), last.ToLocalTime().ToLongTimeString());
+            }
+
+            var code = TOTP.WithCustomInterval((int)Interval(sms).TotalSeconds, sms ? state.OtpSecretKey : state.EmailSecretKey).ComputeCode();
+            try
+            {
+                var accepted = sms
+                    ? new SmsSender(Language).SendSMS(to, code, settings.SMSSettings)
+                    : SPUtility.SendEmail(SPContext.Current.Web, email.IsBodyHtml, !email.IsBodyHtml, to, email.Subject, (email.IsBodyHtml ? email.BodyHtmlPattern : email.BodyTextPattern).Replace("%code%", code));
+                if (!accepted)
+                {
+                    return Resources.GetLocalizedString(prefix + "SendProviderError", Language);
+                }
+            }
+            catch (Exception ex)
+            {
+                return string.Format(Resources.GetLocalizedString(prefix + "SendErrorPattern", Language), ex.Message);
+            }
+
+            if (sms)
+            {
+                sent.PhoneCode = DateTime.UtcNow;
+                state.PhoneNumber = to;
+            }
+            else
+            {
+                sent.EmailCode = DateTime.UtcNow;
+                state.Email = to;
+            }
+
+            Session[SentCodeTimeKey] = sent;
+            return Resources.GetLocalizedString(prefix + "Sent", Language);
+        }
+
+        /// <summary>
+        /// Whether the code is the one sent from the session's SMS or e-mail key.
+        /// </summary>
+        protected bool IsSentCode(bool sms, string code)
+        {
+            var state = State.Get();
+            return TOTP.WithCustomInterval((int)Interval(sms).TotalSeconds, sms ? state.OtpSecretKey : state.EmailSecretKey).VerifyCode(code);
+        }
+
+        /// <summary>
+        /// A right code passes the second factor: what the stage keeps is stored and the page goes on to its approve
+        /// stage. A wrong one is shown as such.
+        /// </summary>
+        protected void Pass(bool right, Label message, Action store)
+        {
+            if (!right)
+            {
+                message.Text = Resources.GetLocalizedString("CodeIsWrong", Language);
+                return;
+            }
+
+            store();
+            State.Get().Approved = true;
+            Response.Redirect(Request.RawUrl);
+        }
+
+        private static TimeSpan Interval(bool sms)
+        {
+            var settings = SettingsManager.GetGlobalSettings();
+            return sms ? settings.SMSSettings.UpdateInterval : settings.EmailSettings.UpdateInterval;
+        }
+    }
 }

@@ -65,6 +65,21 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            var state = State.Get();
+            this.totpButton.Click += (sender, args) => Pass(TOTP.ForAuthApp(state.TotpSecretKey).VerifyCode(this.totpCode.Text), this.codeMessage, () =>
+                SettingsManager.ChangeTotpSecretKey(state.AccountName, Base32.Encode(state.TotpSecretKey)));
+            this.sendSmsButton.Click += (sender, args) => this.codeMessage.Text = SendCode(true, this.phoneNumber.Text.Trim());
+            this.smsButton.Click += (sender, args) => Pass(IsSentCode(true, this.smsCode.Text), this.codeMessage, () =>
+            {
+                SettingsManager.ChangeUserPhone(state.AccountName, state.PhoneNumber);
+                SettingsManager.ChangeOtpSecretKey(state.AccountName, Base32.Encode(state.OtpSecretKey), state.PhoneNumber);
+            });
+            this.sendEmailButton.Click += (sender, args) => this.codeMessage.Text = SendCode(false, this.emailInput.Text.Trim());
+            this.emailButton.Click += (sender, args) => Pass(IsSentCode(false, this.emailCode.Text), this.codeMessage, () =>
+            {
+                SettingsManager.ChangeUserEmail(state.AccountName, state.Email);
+                SettingsManager.ChangeEmailSecretKey(state.AccountName, Base32.Encode(state.EmailSecretKey), state.Email);
+            });
         }
     }
 }

@@ -12,12 +12,30 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
 
         protected Label secretCode;
 
+        protected TextBox totpCode;
+
+        protected Button totpButton;
+
         protected Panel otpPanel;
 
         protected TextBox phoneNumber;
 
+        protected Button sendSmsButton;
+
+        protected TextBox smsCode;
+
+        protected Button smsButton;
+
         protected Panel emailPanel;
 
         protected TextBox emailInput;
+
+        protected Button sendEmailButton;
+
+        protected TextBox emailCode;
+
+        protected Button emailButton;
+
+        protected Label codeMessage;
     }
 }

@@ -15,7 +15,26 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
     {
         protected void Page_Load(object sender, EventArgs e)
         {
+            Func<SecretSettings> secrets = () => SettingsManager.Get(SPContext.Current.Site, State.Get().AccountName).SecretSettings;
+            this.totpButton.Click += (s, args) =>
+            {
+                byte[] key;
+                try
+                {
+                    key = Base32.Decode(SettingsManager.DecryptSecretSettings(secrets().TOTP, Language));
+                }
+                catch (Exception ex)
+                {
+                    this.codeMessage.Text = ex.Message;
+                    return;
+                }
 
+                Pass(TOTP.ForAuthApp(key).VerifyCode(this.totpCode.Text), this.codeMessage, () => { });
+            };
+            this.sendSmsButton.Click += (s, args) => this.codeMessage.Text = SendCode(true, secrets().OTP.PhoneNumber);
+            this.smsButton.Click += (s, args) => Pass(IsSentCode(true, this.smsCode.Text), this.codeMessage, () => { });
+            this.sendEmailButton.Click += (s, args) => this.codeMessage.Text = SendCode(false, secrets().Email.Email);
+            this.emailButton.Click += (s, args) => Pass(IsSentCode(false, this.emailCode.Text), this.codeMessage, () => { });
         }
 
         protected override void OnPreRender(EventArgs e)

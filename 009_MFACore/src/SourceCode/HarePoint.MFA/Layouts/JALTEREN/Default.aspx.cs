@@ -349,7 +349,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                 state.EmailSecretKey = TOTP.WithCustomInterval(updateEmailInterval).getPrivateKey();
                 state.Token = token;
 
-                this.EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.WriteSessionCookie, false);
+                this.EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.NoCookie, false);
                 var site = SPContext.Current.Site;
                 var userSettings = SettingsManager.Get(site, state.AccountName);
                 var activeZones = GetActiveUrlZones(site);
@@ -435,7 +435,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                 return "login";
             if (!state.Approved)
             {
-                EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.WriteSessionCookie, false);
+                EstablishSessionWithLoginPass(state.Login, state.Password, SPSessionTokenWriteType.NoCookie, false);
                 var site = SPContext.Current.Site;
                 var userSettings = SettingsManager.Get(site, state.AccountName);
                 if (userSettings.NeedUpdate)

@@ -103,7 +103,7 @@ namespace Enterprise.Tests
             Assert.Contains("HUC-1234-TYPO key is invalid and was not accepted.", page);
             Assert.Equal("CONTOSO\\Administrator|DispayNameStartWithValue|Alphabetical;True", host.Run(SavedLogin));
 
-            Assert.DoesNotContain("The application pool account is local", host.Execute("get", SettingsPage));
+            Assert.Contains("visibility:hidden;color:Red;\">The application pool account is local", host.Execute("get", SettingsPage));
             page = host.Execute("post", SettingsPage, Main + "txtAdminPassword=AC0B0D26", Main + "Source=radioInclideBoth", Main + "txtContainers=contoso.local/Sales; contoso.local/Nowhere", Main + "txtLDAPFilter=(department=Sales)", Main + "cmdSave=Save");
             Assert.Contains("Canonical name contoso.local/Nowhere is invalid.", page);
             Assert.Equal("ou=sales,dc=contoso,dc=local|(department=Sales)|Both", host.Run(SavedSources));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using HarePoint.WorkflowMonitor;
@@ -76,8 +77,14 @@ namespace Enterprise.Tests
             host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
             string page = host.Execute("get", Admin + "WFMLogManager.aspx");
             Assert.Contains("1 items were added to HarePoint_WorkflowMonitor_Graph_Minutely.", page);
-            Assert.Contains("1 items were added to HarePoint_WorkflowMonitor_Graph_Daily.", page);
+            Assert.Contains("0 items were added to HarePoint_WorkflowMonitor_Graph_Hourly.", page);
+            Assert.Contains("0 items were added to HarePoint_WorkflowMonitor_Graph_Daily.", page);
             Assert.Equal("Approve completed 1 canceled 1 error 1 total 3", host.Run(MinutelyRows));
+
+            host.Execute("post", Admin + "WFMLogManager.aspx", "__EVENTTARGET=" + Main + "Button1");
+            host.Execute("post", Admin + "WFMLogManager.aspx", "__EVENTTARGET=" + Main + "CancelButton");
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
+            Assert.Contains("Vsos:off", host.Run(Jobs));
 
             host.Execute("post", Admin + "WFMLogManager.aspx", "__EVENTTARGET=" + Main + "StopJobButton");
             Assert.Equal("Graph_Daily:off,Graph_Hourly:off,Graph_Minutely:off,Notification:on,Vsos:off", host.Run(Jobs));
@@ -105,15 +112,17 @@ namespace Enterprise.Tests
         public void TheSettingsPageSumsTheLogsAgainInANewTimeZoneReportsAMistypedKeyAndClearsTheLogs()
         {
             Host host = Welcomed(true);
+            host.Run(TwoDaysAgo);
 
-            host.Execute("get", Admin + "wfmsetting.aspx");
+            Assert.Contains("ctl00_PlaceHolderMain_RangeValidator1.controltovalidate = \"ctl00_PlaceHolderMain_LogLimitMinutly\"", host.Execute("get", Admin + "wfmsetting.aspx"));
             string page = host.Execute("post", Admin + "wfmsetting.aspx", "__EVENTTARGET=" + Main + "cmdSave", Main + "ddlTimeZone=10", Main + "txtLicenseKeys=WFM-1234-TYPO", Main + "LogLimitMinutly=4000");
-            Assert.Contains("Key WFM-1234-TYPO is invalid.", page);
+            Assert.Contains(">Key WFM-1234-TYPO is invalid.<", page);
+            Assert.Contains("The time zone has changed", page);
             Assert.Contains("<option selected=\"selected\" value=\"10\">", page);
             Assert.Contains("value=\"4000\"", page);
             Assert.Contains("Summing the hourly and daily logs again.", host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos") + host.Execute("get", Admin + "WFMLogManager.aspx"));
             TimeZoneInfo newYork = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
-            Assert.Equal(TimeZoneInfo.ConvertTimeToUtc(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, newYork).Date, newYork).ToString("s"), host.Run(FirstDaily).ToString("s"));
+            Assert.Equal(TimeZoneInfo.ConvertTimeToUtc(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddDays(-2), newYork).Date, newYork).ToString("s"), host.Run(FirstDaily).ToString("s"));
 
             host.Execute("get", Admin + "wfmsetting.aspx");
             host.Execute("post", Admin + "wfmsetting.aspx", "__EVENTTARGET=" + Main + "ClearLogsButton");
@@ -160,6 +169,20 @@ namespace Enterprise.Tests
             chosen = host.Execute("post", Admin + "WFMChart.aspx", Main + "CascadingDropDown1=" + host.Run(ContentWebApplication) + ":::SharePoint - localhost", Main + "ddlPeriodView=Daily", "__EVENTTARGET=" + Main + "bRefresh");
             Assert.DoesNotContain("There is no data for the period.", chosen);
             Assert.Contains("Set-Cookie: userFiltersGraph=ddlWebApp=" + host.Run(ContentWebApplication), chosen);
+
+            string[] ids = host.Run(SiteWebAndDocs).Split('|');
+            Assert.Contains("<value>" + ids[1] + "</value>", host.Execute("post", Lookup(chosen, "ddlWeb", "method"), "knownCategoryValues=SiteCol:" + ids[0] + ";", "category=Web"));
+            Assert.Contains("<value>Approve</value>", host.Execute("post", Lookup(chosen, "ddlAssoc", "method"), "knownCategoryValues=Web:" + ids[1] + ";WFL:1;" + Lookup(chosen, "ddlList", "category") + ":" + ids[2] + ";", "category=Assoc"));
+            string[] filters = { Main + "CascadingDropDown2=" + ids[0] + ":::http://localhost", Main + "CascadingDropDown3=" + ids[1] + ":::Home", Main + "CascadingDropDown6=1:::List workflow", Main + "CascadingDropDown4=" + ids[2] + ":::Docs", Main + "ddlPeriodView=Daily", "__EVENTTARGET=" + Main + "bRefresh" };
+            Assert.DoesNotContain("There is no data for the period.", host.Execute(new[] { "post", Admin + "WFMChart.aspx", Main + "CascadingDropDown5=Approve:::Approve" }.Concat(filters).ToArray()));
+            Assert.Contains("There is no data for the period.", host.Execute(new[] { "post", Admin + "WFMChart.aspx", Main + "CascadingDropDown5=Review:::Review" }.Concat(filters).ToArray()));
+        }
+
+        /// <summary>The cascading list's method (with the service's path) or category, as the page's script has it.</summary>
+        private static string Lookup(string page, string target, string field)
+        {
+            Match script = Regex.Match(page, "target: 'ctl00_PlaceHolderMain_" + target + "'.*?category: '(\\w+)'.*?path: '([^']+)', method: '(\\w+)'");
+            return field == "category" ? script.Groups[1].Value : script.Groups[2].Value + "/" + script.Groups[3].Value;
         }
 
         [Fact]
@@ -261,6 +284,11 @@ namespace Enterprise.Tests
             Assert.Contains("302 Found", host.Execute("post", association, "__EVENTTARGET=" + Main + "autoCleanupButton", Main + "autoCleanupDays=14"));
             Assert.Contains("AutoCleanupValue\">14", host.Execute("get", association));
             Assert.Matches("<title>\\s*Workflow association\\s*</title>", host.Execute("get", association.Replace("?WorkflowAsscocID=", "?X=")));
+
+            host.Execute("workflow", "add", "Docs", "Approval - SharePoint 2010", "ItemReview", "Item");
+            host.Execute("workflow", "start", "Docs", "1", "ItemReview");
+            string onContentType = HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(host.Execute("get", Admin + "WFMInformTemplate.aspx?WorkflowTempID=8ad4d8f0-93a7-4941-9657-cf3706f00409&" + host.Run(SiteAndWeb).Split('&')[0] + "&WebID=" + Guid.Empty), "/_admin/HarePoint/WFMInformAssoc.aspx\\?[^<\"']*Content=Item&amp;WFType=\\d").Value);
+            Assert.Contains("contentTypeField\">Item<", host.Execute("get", onContentType));
         }
 
         [Fact]
@@ -439,6 +467,24 @@ namespace Enterprise.Tests
         {
             SPSite site = new SPSite("http://localhost/");
             return string.Format("SiteColID={0}&WebID={1}", site.ID, site.RootWeb.ID);
+        }
+
+        private static string SiteWebAndDocs()
+        {
+            SPWeb web = new SPSite("http://localhost/").RootWeb;
+            return string.Join("|", web.Site.ID, web.ID, web.Lists["Docs"].ID);
+        }
+
+        /// <summary>The minutely log's rows moved two days back: workflows that ended in a day that has ended.</summary>
+        private static string TwoDaysAgo()
+        {
+            foreach (SPListItem item in Log("HarePoint_WorkflowMonitor_Graph_Minutely").Items)
+            {
+                item["Time"] = ((DateTime)item["Time"]).AddDays(-2);
+                item.Update();
+            }
+
+            return null;
         }
 
         private static string DeleteTasks()

@@ -83,7 +83,8 @@ namespace Microsoft.SharePoint
             {
                 lock (FarmData.Current.SyncRoot)
                 {
-                    return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations ?? (Data.WorkflowAssociations = new List<WorkflowAssociationData>()), collection.Web, null);
+                    SPList list = collection.Web.Lists.Cast<SPList>().FirstOrDefault(l => l.Data.ContentTypes.Contains(Data));
+                    return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations ?? (Data.WorkflowAssociations = new List<WorkflowAssociationData>()), collection.Web, list, this);
                 }
             }
         }

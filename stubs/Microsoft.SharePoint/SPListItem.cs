@@ -40,6 +40,12 @@ namespace Microsoft.SharePoint
             get { return list; }
         }
 
+        /// <summary>The list's content type of the item's content type id.</summary>
+        public SPContentType ContentType
+        {
+            get { return list.ContentTypes[new SPContentTypeId(Convert.ToString(this["ContentTypeId"]))]; }
+        }
+
         internal override SPSecurableObject SecurableParent
         {
             get { return list; }

@@ -146,7 +146,7 @@ namespace SPHost
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | file add URL PATH | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
                         + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE] | web open [URL]"
-                        + " | workflow add LIST|- TEMPLATE NAME | workflow start LIST|- ID NAME"
+                        + " | workflow add LIST|- TEMPLATE NAME [CONTENTTYPE] | workflow start LIST|- ID NAME"
                         + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
             }
         }
@@ -156,10 +156,10 @@ namespace SPHost
         /// a new list, a new column, an item's new, edit and delete forms, "Alert me" on a list, people and groups, the
         /// site's property bag, a web part added to a page's zone (from the web part gallery: its type, with its
         /// default property values), and
-        /// "New site" (a subsite from a site template, NAME#CONFIGURATION of the webtemp files), a list's or the web's
-        /// (-) "Workflow settings" (adding a template's association, with the task list Tasks and the history list
-        /// Workflow History, created where missing) and an item's "Workflows" page (starting one on item ID; a site
-        /// workflow with -).
+        /// "New site" (a subsite from a site template, NAME#CONFIGURATION of the webtemp files), a list's, a list content
+        /// type's or the web's (-) "Workflow settings" (adding a template's association, with the task list Tasks and the history list
+        /// Workflow History, created where missing) and an item's "Workflows" page (starting one of the list's or the
+        /// item's content type's on item ID; a site workflow with -).
         /// </summary>
         private static string Lists(string[] words)
         {
@@ -180,11 +180,15 @@ namespace SPHost
 
                     Microsoft.SharePoint.Workflow.SPWorkflowAssociation association = words[2] == "-"
                         ? web.WorkflowAssociations.Add(Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateWebAssociation(template, words[4], tasks, history))
+                        : words.Length > 5
+                        ? web.Lists[words[2]].ContentTypes[words[5]].WorkflowAssociations.Add(Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateListContentTypeAssociation(template, words[4], tasks, history))
                         : web.Lists[words[2]].WorkflowAssociations.Add(Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateListAssociation(template, words[4], tasks, history));
                     return string.Format("workflow association {0} ({1}){2}", association.Name, association.Id, Environment.NewLine);
                 case "workflow start":
-                    Microsoft.SharePoint.Workflow.SPWorkflowAssociationCollection associations = words[2] == "-" ? web.WorkflowAssociations : web.Lists[words[2]].WorkflowAssociations;
-                    Microsoft.SharePoint.Workflow.SPWorkflow workflow = web.Site.WorkflowManager.StartWorkflow(words[2] == "-" ? null : web.Lists[words[2]].GetItemById(int.Parse(words[3])), associations.GetAssociationByName(words[4], System.Globalization.CultureInfo.CurrentCulture), string.Empty);
+                    SPListItem item = words[2] == "-" ? null : web.Lists[words[2]].GetItemById(int.Parse(words[3]));
+                    Microsoft.SharePoint.Workflow.SPWorkflowAssociation started = (item == null ? web.WorkflowAssociations : item.ParentList.WorkflowAssociations).GetAssociationByName(words[4], System.Globalization.CultureInfo.CurrentCulture)
+                        ?? item.ContentType.WorkflowAssociations.GetAssociationByName(words[4], System.Globalization.CultureInfo.CurrentCulture);
+                    Microsoft.SharePoint.Workflow.SPWorkflow workflow = web.Site.WorkflowManager.StartWorkflow(item, started, string.Empty);
                     return string.Format("workflow {0} {1}{2}", workflow.InstanceId, workflow.InternalState, Environment.NewLine);
                 case "web add":
                     SPWeb created = web.Webs.Add(words[2], words.Length > 4 ? words[4] : words[2], string.Empty, web.Language, words[3], false, false);

@@ -116,6 +116,8 @@ namespace SPHost
                     return cookie;
                 case HeaderHost:
                     return url.Authority;
+                case HeaderUserAgent:
+                    return "Mozilla/5.0 (X11; Linux x86_64; rv:128.0) Gecko/20100101 Firefox/128.0";
                 default:
                     return null;
             }

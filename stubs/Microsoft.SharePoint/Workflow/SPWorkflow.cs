@@ -254,6 +254,11 @@ namespace Microsoft.SharePoint.Workflow
             return new SPWorkflowAssociation(New(template, name, taskList, historyList), historyList.ParentWeb, null);
         }
 
+        public static SPWorkflowAssociation CreateListContentTypeAssociation(SPWorkflowTemplate template, string name, SPList taskList, SPList historyList)
+        {
+            return new SPWorkflowAssociation(New(template, name, taskList, historyList), historyList.ParentWeb, null);
+        }
+
         public static SPWorkflowAssociation CreateWebAssociation(SPWorkflowTemplate template, string name, SPList taskList, SPList historyList)
         {
             return new SPWorkflowAssociation(New(template, name, taskList, historyList), historyList.ParentWeb, null);
@@ -371,11 +376,8 @@ namespace Microsoft.SharePoint.Workflow
 
         public SPList ParentList { get; internal set; }
 
-        /// <summary>Associations here are on lists and webs, not on content types.</summary>
-        public SPContentType ParentContentType
-        {
-            get { return null; }
-        }
+        /// <summary>The content type the association is on (its "Workflow settings"); null for a list's or a web's.</summary>
+        public SPContentType ParentContentType { get; internal set; }
 
         public Guid SiteId
         {
@@ -417,12 +419,14 @@ namespace Microsoft.SharePoint.Workflow
         private readonly List<WorkflowAssociationData> associations;
         private readonly SPWeb web;
         private readonly SPList list;
+        private readonly SPContentType contentType;
 
-        internal SPWorkflowAssociationCollection(List<WorkflowAssociationData> associations, SPWeb web, SPList list)
+        internal SPWorkflowAssociationCollection(List<WorkflowAssociationData> associations, SPWeb web, SPList list, SPContentType contentType = null)
         {
             this.associations = associations;
             this.web = web;
             this.list = list;
+            this.contentType = contentType;
         }
 
         public int Count
@@ -458,6 +462,7 @@ namespace Microsoft.SharePoint.Workflow
             }
 
             association.ParentList = list;
+            association.ParentContentType = contentType;
             return association;
         }
 
@@ -495,7 +500,7 @@ namespace Microsoft.SharePoint.Workflow
 
         private SPWorkflowAssociation Wrap(WorkflowAssociationData data)
         {
-            return data == null ? null : new SPWorkflowAssociation(data, web, list);
+            return data == null ? null : new SPWorkflowAssociation(data, web, list) { ParentContentType = contentType };
         }
     }
 
@@ -613,7 +618,11 @@ namespace Microsoft.SharePoint.Workflow
 
         public SPWorkflowAssociation ParentAssociation
         {
-            get { return (ParentList != null ? ParentList.WorkflowAssociations : web.WorkflowAssociations)[Data.AssociationId]; }
+            get
+            {
+                return ParentList == null ? web.WorkflowAssociations[Data.AssociationId] : ParentList.WorkflowAssociations[Data.AssociationId]
+                    ?? ParentList.ContentTypes.Cast<SPContentType>().Select(c => c.WorkflowAssociations[Data.AssociationId]).FirstOrDefault(a => a != null);
+            }
         }
 
         public Guid TaskListId

@@ -24,11 +24,11 @@
             <asp:TableCell ID="TableCell5" runat="server"><asp:DropDownList ID="ddlSiteCol" runat="server" />
                 <ajax:CascadingDropDown ID="CascadingDropDown2" runat="server" TargetControlID="ddlSiteCol" ParentControlID="ddlWebApp" Category="SiteCol" PromptText="All site collections" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetSiteCol" /></asp:TableCell>
             <asp:TableCell ID="TableCell6" runat="server"><asp:DropDownList ID="ddlWeb" runat="server" />
-                <ajax:CascadingDropDown ID="CascadingDropDown3" runat="server" TargetControlID="ddlWeb" ParentControlID="ddlSiteCol" Category="Web" PromptText="All webs" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetWeb" /></asp:TableCell>
+                <ajax:CascadingDropDown ID="CascadingDropDown3" runat="server" TargetControlID="ddlWeb" ParentControlID="ddlSiteCol" Category="Web" PromptText="All webs" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetAllWeb" /></asp:TableCell>
             <asp:TableCell ID="TableCell10" runat="server"><asp:DropDownList ID="ddlWFL" runat="server" />
                 <ajax:CascadingDropDown ID="CascadingDropDown6" runat="server" TargetControlID="ddlWFL" ParentControlID="ddlWeb" Category="WFL" PromptText="All workflows" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetWFL" /></asp:TableCell>
             <asp:TableCell ID="TableCell11" runat="server"><asp:DropDownList ID="ddlList" runat="server" />
-                <ajax:CascadingDropDown ID="CascadingDropDown4" runat="server" TargetControlID="ddlList" ParentControlID="ddlWFL" Category="List" PromptText="All lists" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetWFLPost" /></asp:TableCell>
+                <ajax:CascadingDropDown ID="CascadingDropDown4" runat="server" TargetControlID="ddlList" ParentControlID="ddlWFL" Category="WFLPost" PromptText="All lists" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetWFLPost" /></asp:TableCell>
             <asp:TableCell ID="TableCell12" runat="server"><asp:DropDownList ID="ddlAssoc" runat="server" />
                 <ajax:CascadingDropDown ID="CascadingDropDown5" runat="server" TargetControlID="ddlAssoc" ParentControlID="ddlList" Category="Assoc" PromptText="All associations" ServicePath="/_layouts/15/HarePoint/CascadingDropDownService.asmx" ServiceMethod="GetAssoc" /></asp:TableCell>
             <asp:TableCell ID="TableCell111" runat="server"><asp:Image ID="Image1" runat="server" ImageUrl="/_layouts/images/WorkflowMonitor/Charts.png" /></asp:TableCell>

@@ -63,6 +63,7 @@ namespace HarePoint.WorkflowMonitor.Actions
         {
             if (!true.Equals(Properties["run"]))
             {
+                Finish(true);
                 return;
             }
 
@@ -268,12 +269,13 @@ namespace HarePoint.WorkflowMonitor.Actions
         }
 
         /// <summary>
-        /// The counters summed by the period the rounding gives
+        /// The counters summed by the period the rounding gives, of the periods that have ended: the current one is the
+        /// hourly and daily jobs' to add when it ends
         /// </summary>
         private static Dictionary<DateTime, Dictionary<Guid, StatusCounter>> Sum(Dictionary<DateTime, Dictionary<Guid, StatusCounter>> counters, Func<DateTime, DateTime> round)
         {
             var sums = new Dictionary<DateTime, Dictionary<Guid, StatusCounter>>();
-            foreach (var time in counters)
+            foreach (var time in counters.Where(c => round(c.Key) < round(DateTime.UtcNow)))
             {
                 foreach (var association in time.Value)
                 {

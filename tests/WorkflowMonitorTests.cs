@@ -292,6 +292,22 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void TheTemplatePageTogglesTheActivityDetailsOfASharePointDesignerWorkflow()
+        {
+            Host host = Welcomed(false);
+            host.Execute("list", "add", "Workflows", "Document Library");
+            foreach (string file in new[] { "Notify Sales.xoml", "Notify Sales.xoml.wfconfig.xml" })
+            {
+                host.Execute("file", "add", "Workflows/Notify Sales/" + file, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Notify Sales", file));
+            }
+
+            string page = Admin + "WFMInformTemplate.aspx?WorkflowTempID=5f2c8a61-7e3b-4c1d-9a2e-3b6d0c4e8f11&" + host.Run(SiteAndWeb).Split('&')[0] + "&WebID=" + host.Run(SiteAndWeb).Split('=').Last();
+            Assert.Contains("activityDetalsField\">False<", host.Execute("get", page));
+            Assert.Contains("activityDetalsField\">True<", host.Execute("post", page, "__EVENTTARGET=" + Main + "activityDetalsButton"));
+            Assert.Contains("activityDetalsField\">False<", host.Execute("post", page, "__EVENTTARGET=" + Main + "activityDetalsButton"));
+        }
+
+        [Fact]
         public void TheCascadingLookupsAnswerWithTheFarmsWebApplicationsAndSites()
         {
             Host host = Monitored();

@@ -209,7 +209,7 @@ namespace Microsoft.SharePoint.Workflow
             return Declarative(web.GetFile(configUrl));
         }
 
-        /// <summary>The template of a workflow configuration file (its Template's BaseID, Name and Description); null where the file is gone.</summary>
+        /// <summary>The template of a workflow configuration file (its Template's attributes); null where the file is gone.</summary>
         private static SPWorkflowTemplate Declarative(SPFile config)
         {
             if (!config.Exists)
@@ -217,13 +217,13 @@ namespace Microsoft.SharePoint.Workflow
                 return null;
             }
 
-            XElement template;
+            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
             using (MemoryStream content = new MemoryStream(config.OpenBinary()))
             {
-                template = XDocument.Load(content).Root.Element("Template");
+                document.Load(content);
             }
 
-            return new SPWorkflowTemplate(new XElement("Workflow", new XAttribute("Id", new Guid((string)template.Attribute("BaseID"))), template.Attribute("Name"), template.Attribute("Description")));
+            return SPWorkflowNoCodeSupport.CreateWorkflowTemplate(config.Web, SPWorkflowNoCodeSupport.WorkflowNameFromConfig(config.Web, document), document, null, DateTime.UtcNow);
         }
 
         public IEnumerator<SPWorkflowTemplate> GetEnumerator()
@@ -712,6 +712,16 @@ namespace Microsoft.SharePoint.Workflow
     {
         internal SPWorkflowManager()
         {
+        }
+
+        /// <summary>Publishes the no-code template of the configuration (SPWorkflowNoCodeSupport.ConfigNameEncoding's name) on its web.</summary>
+        internal static void AddNoCodeTemplate(string config, SPWorkflowTemplate template)
+        {
+            string[] name = config.Split('|');
+            using (SPSite site = new SPSite(name[0]))
+            {
+                site.OpenWeb().WorkflowTemplates.Publish(name[1]);
+            }
         }
 
         /// <summary>

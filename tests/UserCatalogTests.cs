@@ -194,6 +194,10 @@ namespace Enterprise.Tests
             Assert.Contains("width:22%", host.Execute("get", "/default.aspx"));
 
             pane = host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + id);
+            host.Execute("post", "/default.aspx?MSOTlPn_SelectedWpId=" + id, Input(pane, "txtBox") + "=60000", Select(pane, "in") + "=px", "ctl00$PlaceHolderMain$MSOTlPn_OK=OK");
+            Assert.Contains("width:22%", host.Execute("get", "/default.aspx"));
+
+            pane = host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + id);
             host.Execute("post", "/default.aspx?MSOTlPn_SelectedWpId=" + id, Input(pane, "txtBox") + "=300", Select(pane, "in") + "=px", "ctl00$PlaceHolderMain$MSOTlPn_OK=OK");
             Assert.Contains("width:300px", host.Execute("get", "/default.aspx"));
         }

@@ -136,10 +136,13 @@ namespace Microsoft.SharePoint.WebPartPages
             Controls.Add(toolPane);
         }
 
-        /// <summary>Applies the editor parts to the web part and saves its properties; the tool pane closes.</summary>
+        /// <summary>
+        /// Applies the editor parts to the web part and saves its properties; the tool pane closes. While a validator of
+        /// the pane fails, nothing is applied and the pane stays open.
+        /// </summary>
         private void Apply()
         {
-            if (editorParts.All(part => part.ApplyChanges()))
+            if (Page.IsValid && editorParts.All(part => part.ApplyChanges()))
             {
                 toolParts.ForEach(part => part.ApplyChanges());
                 lock (FarmData.Current.SyncRoot)

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Web;
 using HarePoint.UserCatalog;
@@ -126,7 +129,21 @@ namespace Enterprise.Tests
 
             string photo = host.Execute("get", "/_layouts/HarepointUserCatalog/GetImage.ashx?dn=" + HttpUtility.UrlEncode("CN=Alice Smith,OU=Sales,DC=contoso,DC=local"));
             Assert.Contains("Content-Type: image/jpeg", photo);
-            Assert.DoesNotContain("image/jpeg", host.Execute("get", "/_layouts/HarepointUserCatalog/GetImage.ashx?dn=" + HttpUtility.UrlEncode("CN=Bob Jones,OU=Engineering,DC=contoso,DC=local")));
+
+            // Bob has no photo: the handler answers SharePoint's placeholder, which it fetches from its own site, served by `sphost serve`.
+            TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using (Process server = Process.Start(new ProcessStartInfo("mono", "sphost.exe serve " + port) { WorkingDirectory = Path.GetDirectoryName(Environment.GetEnvironmentVariable("SHAREPOINT_FARM_FILE")), UseShellExecute = false, RedirectStandardOutput = true }))
+            using (WebClient browser = new WebClient())
+            {
+                server.StandardOutput.ReadLine();
+                byte[] placeholder = browser.DownloadData("http://127.0.0.1:" + port + "/_layouts/HarepointUserCatalog/GetImage.ashx?dn=" + HttpUtility.UrlEncode("CN=Bob Jones,OU=Engineering,DC=contoso,DC=local"));
+                server.Kill();
+                Assert.Equal("image/gif", browser.ResponseHeaders["Content-Type"]);
+                Assert.Equal("GIF89a", System.Text.Encoding.ASCII.GetString(placeholder, 0, 6));
+            }
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using System.Net;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Security;
@@ -432,6 +433,29 @@ namespace SPHost
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
+                ThreadPool.QueueUserWorkItem(state => Answer(context));
+            }
+        }
+
+        /// <summary>
+        /// Answers one request, as IIS does beside the others: a file of the web root (not a page or service) as it is,
+        /// anything else through ASP.NET with the farm to itself; a request that fails is answered 500.
+        /// </summary>
+        private static void Answer(HttpListenerContext context)
+        {
+            try
+            {
+                string path = context.Request.Url.AbsolutePath;
+                string file = Path.Combine(HttpRuntime.AppDomainAppPath, Regex.Replace(path, "^/_layouts/(?!15/)", "/_layouts/15/", RegexOptions.IgnoreCase).TrimStart('/'));
+                if (!new[] { ".aspx", ".ascx", ".asmx", ".ashx", ".axd", ".svc", ".master", ".config", "" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase) && File.Exists(file))
+                {
+                    byte[] content = File.ReadAllBytes(file);
+                    context.Response.ContentType = MimeMapping.GetMimeMapping(file);
+                    context.Response.OutputStream.Write(content, 0, content.Length);
+                    context.Response.Close();
+                    return;
+                }
+
                 byte[] body;
                 using (MemoryStream input = new MemoryStream())
                 {
@@ -456,6 +480,19 @@ namespace SPHost
 
                 context.Response.OutputStream.Write(request.Body, 0, request.Body.Length);
                 context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("{0} {1}: {2}", context.Request.HttpMethod, context.Request.Url, ex.Message);
+                try
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
+                catch (Exception)
+                {
+                    context.Response.Abort();
+                }
             }
         }
 

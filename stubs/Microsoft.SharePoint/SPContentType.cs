@@ -71,9 +71,15 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPList list = collection.Web.Lists.Cast<SPList>().FirstOrDefault(l => l.Data.ContentTypes.Contains(Data));
+                SPList list = ParentList;
                 return list != null ? list.RootFolder.ServerRelativeUrl : collection.Web.ServerRelativeUrl;
             }
+        }
+
+        /// <summary>The list the content type belongs to; null for a web's.</summary>
+        private SPList ParentList
+        {
+            get { return collection.Web.Lists.Cast<SPList>().FirstOrDefault(l => l.Data.ContentTypes.Contains(Data)); }
         }
 
         /// <summary>The workflows associated with the content type.</summary>
@@ -83,8 +89,7 @@ namespace Microsoft.SharePoint
             {
                 lock (FarmData.Current.SyncRoot)
                 {
-                    SPList list = collection.Web.Lists.Cast<SPList>().FirstOrDefault(l => l.Data.ContentTypes.Contains(Data));
-                    return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations ?? (Data.WorkflowAssociations = new List<WorkflowAssociationData>()), collection.Web, list, this);
+                    return new Workflow.SPWorkflowAssociationCollection(Data.WorkflowAssociations ?? (Data.WorkflowAssociations = new List<WorkflowAssociationData>()), collection.Web, ParentList, this);
                 }
             }
         }

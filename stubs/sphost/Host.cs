@@ -446,8 +446,9 @@ namespace SPHost
             try
             {
                 string path = context.Request.Url.AbsolutePath;
-                string file = Path.Combine(HttpRuntime.AppDomainAppPath, Regex.Replace(path, "^/_layouts/(?!15/)", "/_layouts/15/", RegexOptions.IgnoreCase).TrimStart('/'));
-                if (!new[] { ".aspx", ".ascx", ".asmx", ".ashx", ".axd", ".svc", ".master", ".config", "" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase) && File.Exists(file))
+                string file = Path.Combine(HttpRuntime.AppDomainAppPath, HostModule.LayoutsPath(path).TrimStart('/'));
+                string extension = Path.GetExtension(path);
+                if (!HostModule.PageExtensions.Concat(new[] { ".config" }).Contains(extension, StringComparer.OrdinalIgnoreCase) && File.Exists(file))
                 {
                     byte[] content = File.ReadAllBytes(file);
                     context.Response.ContentType = MimeMapping.GetMimeMapping(file);

@@ -61,10 +61,7 @@ namespace SPHost
                 }
 
                 string path = IsListForm(http.Request) ? "/TEMPLATE/Pages/form.aspx" : WebRootPath(http.Request);
-                if (path.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("/_layouts/15/", StringComparison.OrdinalIgnoreCase))
-                {
-                    path = "/_layouts/15/" + path.Substring("/_layouts/".Length);
-                }
+                path = LayoutsPath(path);
 
                 if (path != http.Request.Path)
                 {
@@ -82,6 +79,17 @@ namespace SPHost
                     ((HttpApplication)sender).Context.User = new GenericPrincipal(new GenericIdentity(Host.Login, "NTLM"), new string[0]);
                 }
             };
+        }
+
+        /// <summary>The extensions of what ASP.NET answers itself (pages, controls, services, handlers); a path without one too.</summary>
+        internal static readonly string[] PageExtensions = { string.Empty, ".aspx", ".ascx", ".asmx", ".ashx", ".axd", ".svc", ".master" };
+
+        /// <summary>/_layouts/ is SharePoint 2013's /_layouts/15/ folder of the web root.</summary>
+        internal static string LayoutsPath(string path)
+        {
+            return path.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("/_layouts/15/", StringComparison.OrdinalIgnoreCase)
+                ? "/_layouts/15/" + path.Substring("/_layouts/".Length)
+                : path;
         }
 
         /// <summary>
@@ -126,7 +134,7 @@ namespace SPHost
         {
             HttpContext http = application.Context;
             string extension = VirtualPathUtility.GetExtension(http.Request.Path) ?? string.Empty;
-            if (extension.Length == 0 || new[] { ".aspx", ".ascx", ".asmx", ".ashx", ".axd", ".svc", ".master" }.Contains(extension, StringComparer.OrdinalIgnoreCase)
+            if (PageExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase)
                 || File.Exists(http.Request.PhysicalPath) || SPWebApplication.FindSite(http.Request.Url.AbsoluteUri) == null)
             {
                 return;

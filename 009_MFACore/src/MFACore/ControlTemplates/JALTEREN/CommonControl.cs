@@ -32,12 +32,12 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
             var prefix = sms ? "SMSCode" : "EmailCode";
             var sent = Session[SentCodeTimeKey] as CachedSentCodeTime ?? new CachedSentCodeTime();
             var last = sms ? sent.PhoneCode : sent.EmailCode;
-            if (DateTime.UtcNow < last + Interval(sms))
+            if (DateTime.UtcNow < last + Interval(sms, settings))
             {
                 return string.Format(Resources.GetLocalizedString(prefix + "AlreadySentIn", Language), last.ToLocalTime().ToLongTimeString());
             }
 
-            var code = TOTP.WithCustomInterval((int)Interval(sms).TotalSeconds, sms ? state.OtpSecretKey : state.EmailSecretKey).ComputeCode();
+            var code = SessionCode(sms, settings).ComputeCode();
             try
             {
                 var accepted = sms
@@ -73,8 +73,7 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
         /// </summary>
         protected bool IsSentCode(bool sms, string code)
         {
-            var state = State.Get();
-            return TOTP.WithCustomInterval((int)Interval(sms).TotalSeconds, sms ? state.OtpSecretKey : state.EmailSecretKey).VerifyCode(code);
+            return SessionCode(sms, SettingsManager.GetGlobalSettings()).VerifyCode(code);
         }
 
         /// <summary>
@@ -94,9 +93,15 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
             Response.Redirect(Request.RawUrl);
         }
 
-        private static TimeSpan Interval(bool sms)
+        /// <summary>The session's SMS or e-mail key, with that factor's code interval.</summary>
+        private static TOTP SessionCode(bool sms, GlobalSettings settings)
         {
-            var settings = SettingsManager.GetGlobalSettings();
+            var state = State.Get();
+            return TOTP.WithCustomInterval((int)Interval(sms, settings).TotalSeconds, sms ? state.OtpSecretKey : state.EmailSecretKey);
+        }
+
+        private static TimeSpan Interval(bool sms, GlobalSettings settings)
+        {
             return sms ? settings.SMSSettings.UpdateInterval : settings.EmailSettings.UpdateInterval;
         }
     }

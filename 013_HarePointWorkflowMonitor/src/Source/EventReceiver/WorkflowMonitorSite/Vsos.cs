@@ -275,7 +275,8 @@ namespace HarePoint.WorkflowMonitor.Actions
         private static Dictionary<DateTime, Dictionary<Guid, StatusCounter>> Sum(Dictionary<DateTime, Dictionary<Guid, StatusCounter>> counters, Func<DateTime, DateTime> round)
         {
             var sums = new Dictionary<DateTime, Dictionary<Guid, StatusCounter>>();
-            foreach (var time in counters.Where(c => round(c.Key) < round(DateTime.UtcNow)))
+            DateTime current = round(DateTime.UtcNow);
+            foreach (var time in counters.Where(c => round(c.Key) < current))
             {
                 foreach (var association in time.Value)
                 {

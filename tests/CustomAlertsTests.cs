@@ -69,9 +69,9 @@ namespace Enterprise.Tests
             Assert.Equal(2, mails.Length);
             Assert.Contains("subject: Item is added: Hello", mails[0]);
             Assert.Contains("from: =?UTF-8?B?" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Team Site")) + "?=<sharepoint@localhost>", mails[0]);
-            Assert.Contains("<DIV>Hello in Announcements by alice: First</DIV>", mails[0]);
+            Assert.Contains("<DIV>Hello in Announcements by Alice Smith: First</DIV>", mails[0]);
             Assert.Contains("subject: Item is modified: Hello again", mails[1]);
-            Assert.Contains("<DIV>Hello again in Announcements by alice: First (was Hello)</DIV>", mails[1]);
+            Assert.Contains("<DIV>Hello again in Announcements by Alice Smith: First (was Hello)</DIV>", mails[1]);
         }
 
         [Fact]
@@ -107,9 +107,9 @@ namespace Enterprise.Tests
 
             string[] mails = host.Run(Mails);
             Assert.Contains("subject: Announcements - Plain", mails[0]);
-            Assert.Contains("<b>Plain</b> was added by alice", mails[0]);
+            Assert.Contains("<b>Plain</b> was added by Alice Smith", mails[0]);
             Assert.Contains("subject: Announcements - Still plain", mails[1]);
-            Assert.Contains("<b>Still plain</b> was changed by alice", mails[1]);
+            Assert.Contains("<b>Still plain</b> was changed by Alice Smith", mails[1]);
         }
 
         [Fact]

@@ -158,7 +158,7 @@ namespace Enterprise.Tests
             string bob = host.Execute("group", "adduser", "Members", "CONTOSO\\bob").Split('(', ')')[1];
             string users = host.Execute("get", services + "DiscussionBoardClient.svc/GetUserItems?ids=[1," + bob + "]");
             Assert.Contains("\"id\":1,\"login\":\"SHAREPOINT\\\\system\"", users);
-            Assert.Contains("{\"__type\":\"User:#HarePoint.DiscussionBoard\",\"email\":\"bob@contoso.local\",\"id\":" + bob + ",\"login\":\"CONTOSO\\\\bob\",\"name\":\"bob\",\"url\":\"http:\\/\\/localhost\\/_layouts\\/15\\/userdisp.aspx?ID=" + bob + "\"}]}", users);
+            Assert.Contains("{\"__type\":\"User:#HarePoint.DiscussionBoard\",\"email\":\"bob@contoso.local\",\"id\":" + bob + ",\"login\":\"CONTOSO\\\\bob\",\"name\":\"Bob Jones\",\"url\":\"http:\\/\\/localhost\\/_layouts\\/15\\/userdisp.aspx?ID=" + bob + "\"}]}", users);
             Assert.EndsWith("{\"d\":true}", host.Execute("post", services + "DiscussionBoardClient.svc/IsEmailServerSet").TrimEnd());
 
             string unknown = host.Execute("get", services + "DiscussionBoardClient.svc/GetUserItem?id=99");

@@ -90,7 +90,20 @@ namespace Enterprise.Tests
 
             Assert.Contains("cannot be added, changed or deleted", host.Run(AddAColumn));
             Assert.Equal("1", host.Run(AddASearchItem));
-            Assert.Equal("General=AD:Mobile,AD:Telephone", host.Run(ChooseGeneralByLookup).Split(';')[0]);
+        }
+
+        [Fact]
+        public void TheLayoutListsFormSavesThePropertiesChosenInItsLookup()
+        {
+            Host host = Activated();
+            string form = host.Execute("get", LayoutForm);
+            Assert.DoesNotContain("UserProperies$", form);
+
+            string lookup = Select(form, "\\d+;#AD:Fax");
+            Func<string, string> option = id => Regex.Match(form, "value=\"(\\d+;#" + id + ")\"").Groups[1].Value;
+            host.Execute("post", LayoutForm, Fields + "PropertyGroupName$Text=Phones", lookup + "=" + option("AD:Mobile"), lookup + "=" + option("AD:Fax"), Main + "Save=Save");
+
+            Assert.EndsWith("Phones=AD:Mobile,AD:Fax", host.Run(Layout));
         }
 
         [Fact]
@@ -147,14 +160,15 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void TheCatalogShowsTheSitesGroupsAndTheDirectorysUsersAndAUsersDetails()
+        public void TheCatalogShowsTheSitesGroupsWithTheirMembersDirectoryDetailsAndTheDirectorysUsers()
         {
             Host host = Catalog();
 
             string page = host.Execute("get", "/default.aspx");
             Assert.Contains("Trial mode: 30 days left.", page);
-            Assert.Equal("Non-SharePoint Users,Administrator,Alice Smith,Bob Jones,Carol Brown,dns-DC1,SharePoint Farm,Sales,alice,bob", string.Join(",", Nodes(page).Select(n => n.Item2)));
+            Assert.Equal("Non-SharePoint Users,Administrator,Carol Brown,dns-DC1,SharePoint Farm,Sales,Alice Smith,Bob Jones", string.Join(",", Nodes(page).Select(n => n.Item2)));
 
+            // Sales' member, matched to the directory's user by SID.
             page = host.Execute("post", "/default.aspx", "__EVENTTARGET=" + Tree(page), "__EVENTARGUMENT=FOCUS|" + Key(page, "Alice Smith"));
             Assert.Contains("Sales Manager", page);
             Assert.Contains("555-0101", page);
@@ -171,7 +185,7 @@ namespace Enterprise.Tests
             page = host.Execute("post", "/default.aspx", "__EVENTTARGET=" + list, list + "=idOrganization");
             Assert.Contains("Sales", string.Join(",", Nodes(page).Select(n => n.Item2)));
             page = host.Execute("post", "/default.aspx", "__EVENTTARGET=" + list, list + "=idAlphabetical");
-            Assert.Equal("admin,Administrator,alice,Alice Smith,bob,Bob Jones,Carol Brown,dns-DC1,SharePoint Farm", string.Join(",", Nodes(page).Select(n => n.Item2)));
+            Assert.Equal("admin,Administrator,Alice Smith,Bob Jones,Carol Brown,dns-DC1,SharePoint Farm", string.Join(",", Nodes(page).Select(n => n.Item2)));
 
             Assert.Equal("Bob Jones", Search(host, page, "Jones"));
         }
@@ -183,7 +197,7 @@ namespace Enterprise.Tests
             host.Execute("get", SettingsPage);
             host.Execute("post", SettingsPage, Main + "txtAdminPassword=AC0B0D26", Main + "Search=rdbBeginning", Main + "cmdSave=Save");
 
-            Assert.Equal("Non-SharePoint Users,Bob Jones", Search(host, host.Execute("get", "/default.aspx"), "Bob"));
+            Assert.Equal("Sales,Bob Jones", Search(host, host.Execute("get", "/default.aspx"), "Bob"));
             Assert.Equal(string.Empty, Search(host, host.Execute("get", "/default.aspx"), "ones"));
         }
 
@@ -217,6 +231,17 @@ namespace Enterprise.Tests
             pane = host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + id);
             host.Execute("post", "/default.aspx?MSOTlPn_SelectedWpId=" + id, Input(pane, "txtBox") + "=300", Select(pane, "in") + "=px", "ctl00$PlaceHolderMain$MSOTlPn_OK=OK");
             Assert.Contains("width:300px", host.Execute("get", "/default.aspx"));
+        }
+
+        [Fact]
+        public void AThemeOfTheSitesGalleryChosenOnTheSettingsPageColoursTheCatalog()
+        {
+            Host host = Catalog();
+            Assert.DoesNotContain("background-color:#8FBF9F", host.Execute("get", "/default.aspx"));
+
+            Assert.Contains("value=\"/_catalogs/theme/Plain.thmx\" groupcolor=\"#8FBF9F\" rowcolor=\"#E8EEF4\">Plain<", host.Execute("get", SettingsPage));
+            host.Execute("post", SettingsPage, Main + "txtAdminPassword=AC0B0D26", Main + "drdTheme=/_catalogs/theme/Plain.thmx", Main + "cmdSave=Save");
+            Assert.Contains("background-color:#8FBF9F", host.Execute("get", "/default.aspx"));
         }
 
         /// <summary>Searches the catalog on the home page as its search box does (an asynchronous postback of the tree); the nodes found.</summary>
@@ -366,22 +391,6 @@ namespace Enterprise.Tests
         }
 
         /// <summary>Chooses the General group's properties in its lookup, as SharePoint's form of the layout list does.</summary>
-        private static string ChooseGeneralByLookup()
-        {
-            SPWeb web = Root();
-            SPList properties = web.Lists["Harepoint User Catalog Property List"];
-            SPFieldLookupValueCollection chosen = new SPFieldLookupValueCollection();
-            foreach (string id in new[] { "AD:Mobile", "AD:Telephone" })
-            {
-                chosen.Add(new SPFieldLookupValue(properties.Items.Cast<SPListItem>().Single(i => (string)i["PropertyInternalID"] == id).ID, id));
-            }
-
-            SPListItem general = web.Lists["UserCatalog User Properties Layout"].Items[0];
-            general["User Properties List"] = chosen;
-            general.Update();
-            return Layout();
-        }
-
         private static string SavedLogin()
         {
             string credentials = Setting("AdminCredentials");

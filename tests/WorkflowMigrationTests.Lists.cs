@@ -41,7 +41,7 @@ namespace Enterprise.Tests
                 Assert.Contains("Copied: Documents as Documents", shown);
                 Assert.True(shown.IndexOf("Copied: Customers as Customers", StringComparison.Ordinal) >= 0
                     && shown.IndexOf("Copied: Customers", StringComparison.Ordinal) < shown.IndexOf("Copied: Orders as Orders", StringComparison.Ordinal), shown);
-                Assert.Equal(new[] { "Order 1:Fabrikam:Quote.txt", "Order 2:Contoso:", "Permission: alice: Contribute", "Spec.txt:Specification,Spec 2", "View: Big Orders: Title,ID: 30: " + BigOrders }, site.Host.Run(SalesCopies));
+                Assert.Equal(new[] { "Order 1:Fabrikam:Quote.txt", "Order 2:Contoso:", "Permission: Alice Smith: Contribute", "Spec.txt:Specification,Spec 2", "View: Big Orders: Title,ID: 30: " + BigOrders }, site.Host.Run(SalesCopies));
 
                 Assert.Contains("Not copied: Customers: MigrationItemAlreadyExistsException", site.Example("lists", site.Url, "Customers", sales));
                 Assert.Contains("Copied: Customers as Customers1", site.Example("lists", site.Url, "Customers", sales, "Rename"));

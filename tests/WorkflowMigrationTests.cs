@@ -312,7 +312,7 @@ namespace Enterprise.Tests
                 site.Lists("sales/", "Orders");
 
                 string shown = site.Example("permissions", site.Url, "Orders", site.Url + "sales/");
-                Assert.Contains("Permission: alice: Contribute", shown);
+                Assert.Contains("Permission: Alice Smith: Contribute", shown);
                 Assert.Contains("Permission: Buyers: Read", shown);
                 Assert.DoesNotContain("System Account", shown);
 

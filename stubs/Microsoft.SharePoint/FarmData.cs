@@ -3,10 +3,13 @@
 // stand-in loads (named by the environment variable SHAREPOINT_FARM_FILE). Not the real product.
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices;
+using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Web.Hosting;
 using System.Xml.Linq;
@@ -317,10 +320,51 @@ namespace Microsoft.SharePoint
             {
                 string[] parts = login.ToLowerInvariant().Split('\\', '|');
                 user = new UserData { Id = ++LastPrincipalId, LoginName = login, Name = login.Split('\\', '|').Last(), Sid = SidOf(login), Email = parts[parts.Length - 1] + "@" + (parts.Length > 1 ? parts[parts.Length - 2] : "localhost") + ".local" };
+                FromDirectory(user);
                 Users.Add(user);
             }
 
             return user;
+        }
+
+        // A Windows login of the computer's domain (DOMAIN\\name, its NetBIOS name the first label of its DNS name, as by
+        // default) is resolved through the directory, as the farm account: the user's SID, display name and e-mail there.
+        // Other logins, a user the directory does not have, or no domain to reach keep the values made up for them.
+        private static void FromDirectory(UserData user)
+        {
+            string[] account = user.LoginName.Substring(user.LoginName.LastIndexOf('|') + 1).Split('\\');
+            Domain domain;
+            try
+            {
+                domain = account.Length == 2 ? Domain.GetComputerDomain() : null;
+            }
+            catch (ActiveDirectoryObjectNotFoundException)
+            {
+                return;
+            }
+            catch (ActiveDirectoryServerDownException)
+            {
+                return;
+            }
+
+            if (domain == null || !string.Equals(account[0], domain.Name.Split('.')[0], StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            using (DirectoryEntry root = domain.GetDirectoryEntry())
+            using (DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=user)(sAMAccountName=" + account[1] + "))", new[] { "objectSid", "displayName", "mail" }))
+            {
+                SearchResult result = searcher.FindOne();
+                if (result == null)
+                {
+                    return;
+                }
+
+                user.Sid = new SecurityIdentifier((byte[])result.Properties["objectSid"][0], 0).Value;
+                user.Name = result.Properties.Contains("displayName") ? (string)result.Properties["displayName"][0] : user.Name;
+                user.Email = result.Properties.Contains("mail") ? (string)result.Properties["mail"][0] : user.Email;
+            }
         }
 
         // A stable Windows-style SID for a login name.

@@ -2,8 +2,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
 
 namespace Microsoft.SharePoint
 {
@@ -42,6 +44,10 @@ namespace Microsoft.SharePoint
                 rootWeb.WebTemplate = webTemplate;
                 // The team site's home page: its markup is the web root's default.aspx (ghosted), its web parts are kept here.
                 rootWeb.Files.Add(new FileData { Url = "default.aspx" });
+                // The theme gallery, with the themes of the web root's TEMPLATE/THEMES.
+                rootWeb.Folders.AddRange(new[] { "_catalogs", ThmxTheme.Gallery });
+                rootWeb.Files.AddRange(Directory.GetFiles(Path.Combine(FarmData.SetupPath, "TEMPLATE", "THEMES"), "*.thmx")
+                    .Select(f => new FileData { Url = ThmxTheme.Gallery + "/" + Path.GetFileName(f), Content = File.ReadAllBytes(f) }));
                 site.Webs.Add(rootWeb);
                 site.EnsureUser(ownerLogin);
                 site.OwnerLogin = ownerLogin;

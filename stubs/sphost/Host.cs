@@ -292,6 +292,9 @@ namespace SPHost
             if (fields != null)
             {
                 Dictionary<string, string> form = FormValues(address.PathAndQuery == lastPath ? lastPage : string.Empty);
+                // A field given again adds a value, as the options chosen in a list of several choices are posted.
+                List<KeyValuePair<string, string>> again = new List<KeyValuePair<string, string>>();
+                HashSet<string> given = new HashSet<string>();
                 foreach (string field in fields)
                 {
                     int split = field.IndexOf('=');
@@ -301,15 +304,24 @@ namespace SPHost
                         continue;
                     }
 
-                    form[field.Substring(0, split)] = field.Substring(split + 1);
+                    string name = field.Substring(0, split);
+                    if (given.Add(name))
+                    {
+                        form[name] = field.Substring(split + 1);
+                    }
+                    else
+                    {
+                        again.Add(new KeyValuePair<string, string>(name, field.Substring(split + 1)));
+                    }
                 }
 
-                body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+                List<KeyValuePair<string, string>> values = form.Concat(again).ToList();
+                body = Encoding.UTF8.GetBytes(string.Join("&", values.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
                 if (form.Values.Any(v => v.StartsWith("@")))
                 {
                     string boundary = Guid.NewGuid().ToString("N");
                     contentType = "multipart/form-data; boundary=" + boundary;
-                    body = Multipart(form, boundary);
+                    body = Multipart(values, boundary);
                 }
             }
 
@@ -396,7 +408,7 @@ namespace SPHost
         }
 
         /// <summary>A multipart/form-data body of the fields; a value @PATH is the file at PATH.</summary>
-        private static byte[] Multipart(Dictionary<string, string> form, string boundary)
+        private static byte[] Multipart(IEnumerable<KeyValuePair<string, string>> form, string boundary)
         {
             using (MemoryStream body = new MemoryStream())
             {

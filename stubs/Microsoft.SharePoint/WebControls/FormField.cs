@@ -34,7 +34,9 @@ namespace Microsoft.SharePoint.WebControls
                 EnsureChildControls();
                 TextBox text = input as TextBox;
                 ListControl choice = input as ListControl;
-                return text != null ? text.Text : choice != null ? choice.SelectedValue : SPContext.Current.ListItem[FieldName];
+                return text != null ? text.Text
+                    : choice is ListBox ? string.Join(";#", choice.Items.Cast<ListItem>().Where(i => i.Selected).Select(i => i.Value).ToArray())
+                    : choice != null ? choice.SelectedValue : SPContext.Current.ListItem[FieldName];
             }
 
             set
@@ -71,12 +73,38 @@ namespace Microsoft.SharePoint.WebControls
                 choice.Select(Convert.ToString(value));
                 input = choice;
             }
+            else if (field.Type == SPFieldType.Lookup)
+            {
+                input = LookupChoice((SPFieldLookup)field, value);
+            }
             else
             {
                 input = new TextBox { ID = "Text", Text = Convert.ToString(value), TextMode = field.Type == SPFieldType.Note ? TextBoxMode.MultiLine : TextBoxMode.SingleLine };
             }
 
             Controls.Add(input);
+        }
+
+        /// <summary>
+        /// A lookup's choice of the looked-up list's items, each shown by its looked-up field, its value "ID;#value":
+        /// a drop-down with an empty choice first, or, for several values, a list of several choices.
+        /// </summary>
+        private static ListControl LookupChoice(SPFieldLookup field, object value)
+        {
+            ListControl choice = field.AllowMultipleValues ? new ListBox { ID = "Lookup", SelectionMode = ListSelectionMode.Multiple } : (ListControl)new DropDownList { ID = "Lookup" };
+            if (!field.AllowMultipleValues)
+            {
+                choice.Items.Add(new ListItem(string.Empty, string.Empty));
+            }
+
+            int[] chosen = new SPFieldLookupValueCollection(Convert.ToString(value)).Select(v => v.LookupId).ToArray();
+            foreach (SPListItem option in SPContext.Current.ListItem.Web.Lists[new Guid(field.LookupList)].Items)
+            {
+                string shown = Convert.ToString(option[field.LookupField]);
+                choice.Items.Add(new ListItem(shown, new SPFieldLookupValue(option.ID, shown).ToString()) { Selected = chosen.Contains(option.ID) });
+            }
+
+            return choice;
         }
 
         /// <summary>A choice list that also keeps a value the page's script offered beyond the field's choices.</summary>

@@ -76,8 +76,8 @@ namespace Enterprise.Tests
                 File.WriteAllText(Path.Combine(local, "sub", "x.txt"), "x");
 
                 string uploaded = site.Example("upload", "Docs", local);
-                Assert.Equal(new[] { "File: /Docs/notes.v1.0.txt (1.0)", "File: /Docs/report.txt (4.0, 1.0, 2.0, 3.0)", "Folder: /Docs/sub", "File: /Docs/sub/x.txt (1.0)" }, Lines(uploaded));
-                Assert.Equal(new[] { "v1", "v2", "current", "current" }, site.Host.Run(ReportVersions));
+                Assert.Equal(new[] { "File: /Docs/notes.v1.0.txt (1.0)", "File: /Docs/report.txt (3.0, 1.0, 2.0)", "Folder: /Docs/sub", "File: /Docs/sub/x.txt (1.0)" }, Lines(uploaded));
+                Assert.Equal(new[] { "v1", "v2", "current" }, site.Host.Run(ReportVersions));
 
                 string again = site.Example("upload", "Docs", local);
                 Assert.Contains("Message: The following items could not be copied:" + Environment.NewLine + "/Docs/sub", again);

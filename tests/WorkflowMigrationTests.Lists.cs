@@ -25,6 +25,7 @@ namespace Enterprise.Tests
                 string spec = Path.Combine(Path.GetTempPath(), "Spec-" + site.Port + ".txt");
                 File.WriteAllText(spec, "Specification");
                 site.Host.Execute("file", "add", "Documents/Spec.txt", spec);
+                site.Host.Execute("file", "add", "Documents/Old/Spec 1.txt", spec);
                 site.Host.Run(SpecVersionAndBigOrdersView);
                 using (var context = new Microsoft.SharePoint.Client.ClientContext(site.Url))
                 {
@@ -41,7 +42,7 @@ namespace Enterprise.Tests
                 Assert.Contains("Copied: Documents as Documents", shown);
                 Assert.True(shown.IndexOf("Copied: Customers as Customers", StringComparison.Ordinal) >= 0
                     && shown.IndexOf("Copied: Customers", StringComparison.Ordinal) < shown.IndexOf("Copied: Orders as Orders", StringComparison.Ordinal), shown);
-                Assert.Equal(new[] { "Order 1:Fabrikam:Quote.txt", "Order 2:Contoso:", "Permission: Alice Smith: Contribute", "Spec.txt:Specification,Spec 2", "View: Big Orders: Title,ID: 30: " + BigOrders }, site.Host.Run(SalesCopies));
+                Assert.Equal(new[] { "Content types: Item", "Order 1:Fabrikam:Quote.txt", "Order 2:Contoso:", "Permission: Alice Smith: Contribute", "Spec 1.txt:Specification", "Spec.txt:Specification,Spec 2", "View: Big Orders: Title,ID: 30: " + BigOrders }, site.Host.Run(SalesCopies));
 
                 Assert.Contains("Not copied: Customers: MigrationItemAlreadyExistsException", site.Example("lists", site.Url, "Customers", sales));
                 Assert.Contains("Copied: Customers as Customers1", site.Example("lists", site.Url, "Customers", sales, "Rename"));
@@ -68,8 +69,8 @@ namespace Enterprise.Tests
 
         /// <summary>
         /// The Sales site's orders (title, the title of the Sales customer their lookup id points at, attachments), the
-        /// role assignments and views besides the default one of its Orders list, and its documents (name, the contents of
-        /// their versions and the current one).
+        /// role assignments and views besides the default one of its Orders list, its documents (name, the contents of
+        /// their versions and the current one) and the content types of its Customers list.
         /// </summary>
         private static string[] SalesCopies()
         {
@@ -83,13 +84,14 @@ namespace Enterprise.Tests
                     int id = int.Parse(lookup.Substring(0, lookup.IndexOf(";#", StringComparison.Ordinal)));
                     return i.Title + ":" + customers.GetItemById(id).Title + ":" + string.Join(",", i.Attachments.Cast<string>());
                 });
-                var documents = web.Lists["Documents"].Items.Cast<Microsoft.SharePoint.SPListItem>().Select(i => i.File.Name + ":"
+                var documents = web.Lists["Documents"].Items.Cast<Microsoft.SharePoint.SPListItem>().Where(i => Convert.ToString(i["FSObjType"]) != "1").Select(i => i.File.Name + ":"
                     + string.Join(",", Enumerable.Range(0, i.File.Versions.Count).Select(v => i.File.Versions[v].OpenBinary()).Concat(new[] { i.File.OpenBinary() }).Select(System.Text.Encoding.UTF8.GetString)));
                 Microsoft.SharePoint.SPList copied = web.Lists["Orders"];
                 var permissions = copied.RoleAssignments.Cast<Microsoft.SharePoint.SPRoleAssignment>()
                     .Select(a => "Permission: " + a.Member.Name + ": " + string.Join(",", a.RoleDefinitionBindings.Cast<Microsoft.SharePoint.SPRoleDefinition>().Select(d => d.Name)));
                 var views = copied.Views.Where(v => !v.DefaultView).Select(v => "View: " + v.Title + ": " + string.Join(",", v.ViewFields.ToStringCollection().Cast<string>()) + ": " + v.RowLimit + ": " + v.Query);
-                return orders.Concat(documents).Concat(permissions).Concat(views).OrderBy(s => s).ToArray();
+                var contentTypes = new[] { "Content types: " + string.Join(",", customers.ContentTypes.Cast<Microsoft.SharePoint.SPContentType>().Select(c => c.Name)) };
+                return orders.Concat(documents).Concat(permissions).Concat(views).Concat(contentTypes).OrderBy(s => s).ToArray();
             }
         }
     }

@@ -22,6 +22,7 @@ namespace Enterprise.Tests
             {
                 string shown = site.Example("browse");
                 Assert.Contains("Subsite: Sales (http://127.0.0.1:" + site.Port + "/sales)", shown);
+                Assert.DoesNotContain("Subsite: Team Site", shown);
                 Assert.Contains("List: Orders", shown);
                 Assert.Contains("Content type: Task", shown);
                 Assert.Contains("Forms server version: 15", shown);
@@ -45,7 +46,7 @@ namespace Enterprise.Tests
             using (Site site = new Site())
             {
                 site.Publish2013();
-                Assert.Matches("Workflow: Approve Order \\(SharePoint 2013 Workflow, List, [0-9]+ actions, list Orders\\)", site.Example("workflows"));
+                Assert.Contains("Workflow: Approve Order (SharePoint 2013 Workflow, List, 1 actions, list Orders)", site.Example("workflows"));
 
                 site.Host.Run(WithoutWorkflowServices);
                 string shown = site.Example("workflows");
@@ -88,7 +89,7 @@ namespace Enterprise.Tests
                 Assert.Contains("Imported: Approve Order as Approve Order", shown);
                 shown = site.Example("workflows", sales);
                 Assert.Contains("Workflow: Notify Sales (SharePoint 2010 Workflow, List, 3 actions, list Orders)", shown);
-                Assert.Matches("Workflow: Approve Order \\(SharePoint 2013 Workflow, List, [0-9]+ actions, list Orders\\)", shown);
+                Assert.Contains("Workflow: Approve Order (SharePoint 2013 Workflow, List, 1 actions, list Orders)", shown);
                 Assert.Equal("Notify Sales:Tasks:History", site.Host.Run(SalesAssociation));
 
                 Assert.Contains("Not imported: Approve Order: WorkflowAlreadyExistsException", site.Example("import", sales, package, "Cancel"));
@@ -292,6 +293,15 @@ namespace Enterprise.Tests
             }
         }
 
+        private static bool SalesCustomersHaveTheirOwnPermissions()
+        {
+            using (var site = new Microsoft.SharePoint.SPSite("http://localhost/sales"))
+            using (Microsoft.SharePoint.SPWeb web = site.OpenWeb())
+            {
+                return web.Lists["Customers"].HasUniqueRoleAssignments;
+            }
+        }
+
         [Fact]
         public void AListsRoleAssignmentsReplaceTheTargetListsWithThePrincipalsFoundThereAndAMissingListIsReported()
         {
@@ -317,6 +327,12 @@ namespace Enterprise.Tests
                 Assert.DoesNotContain("System Account", shown);
 
                 Assert.Contains("List 'Invoices' does not exist", site.Example("permissions", site.Url, "Invoices", site.Url + "sales/"));
+
+                // A list that inherits its permissions leaves the target's as they are.
+                site.Lists(string.Empty, "Customers");
+                site.Lists("sales/", "Customers");
+                site.Example("permissions", site.Url, "Customers", site.Url + "sales/");
+                Assert.False(site.Host.Run(SalesCustomersHaveTheirOwnPermissions));
             }
         }
 

@@ -207,17 +207,23 @@ namespace HarePoint.WorkflowManagement.Example
 
         /// <summary>
         /// Gives the list of that name on the target site the source list's role assignments, their principals found on
-        /// the target by name and their permission levels by name, as a list's migration does.
+        /// the target by name and their permission levels by name, as a list's migration does: only where the source list
+        /// has permissions of its own.
         /// </summary>
         private static void Permissions(ClientContextEx context, string title, string targetUrl)
         {
             Microsoft.SharePoint.Client.List list = context.Web.Lists.GetByTitle(title);
+            context.Execute(() => context.Load(list, l => l.HasUniqueRoleAssignments));
             var definitions = new Base.RoleDefinitionCollection(context);
             var assignments = new Base.RoleAssignmentCollection(context, list);
             using (var target = new ClientContextEx(targetUrl))
             {
                 Microsoft.SharePoint.Client.List targetList = target.Web.Lists.GetByTitle(title);
-                new Base.PermissionUploader(Log(), target, new Users.UsersResolver(target), definitions).ReplaceRoleAssignments(targetList, assignments);
+                if (list.HasUniqueRoleAssignments)
+                {
+                    new Base.PermissionUploader(Log(), target, new Users.UsersResolver(target), definitions).ReplaceRoleAssignments(targetList, assignments);
+                }
+
                 var targetDefinitions = new Base.RoleDefinitionCollection(target);
                 foreach (Base.RoleAssignment assignment in new Base.RoleAssignmentCollection(target, targetList))
                 {

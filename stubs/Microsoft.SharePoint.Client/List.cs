@@ -252,7 +252,7 @@ namespace Microsoft.SharePoint.Client
                 SPListItem created = Server<SPList>().AddItem();
                 if (parameters != null && parameters.UnderlyingObjectType == FileSystemObjectType.Folder)
                 {
-                    // A folder: made in the list's root folder or the folder given, its item named after it.
+                    // A folder: made in the list's root folder or the folder given, its item (a library's made with it) named after it.
                     SPFolder parent = string.IsNullOrEmpty(parameters.FolderUrl) ? created.ParentList.RootFolder : created.ParentList.ParentWeb.GetFolder(parameters.FolderUrl);
                     if (parent.SubFolders.Any(f => string.Equals(f.Name, parameters.LeafName, StringComparison.OrdinalIgnoreCase)))
                     {
@@ -260,6 +260,7 @@ namespace Microsoft.SharePoint.Client
                     }
 
                     SPFolder folder = parent.SubFolders.Add(parameters.LeafName);
+                    created = folder.Item ?? created;
                     created["FileLeafRef"] = folder.Name;
                     created["FileDirRef"] = parent.ServerRelativeUrl;
                     created["FSObjType"] = 1;

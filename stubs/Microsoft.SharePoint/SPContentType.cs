@@ -341,11 +341,19 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>Adds a content type to the collection: a copy of the given one, with an id under it for a list's collection.</summary>
+        /// <summary>
+        /// Adds a content type to the collection: a copy of the given one, with an id under it for a list's collection; one
+        /// whose name the collection already has is refused.
+        /// </summary>
         public SPContentType Add(SPContentType contentType)
         {
             lock (FarmData.Current.SyncRoot)
             {
+                if (contentTypes.Any(c => string.Equals(c.Name, contentType.Data.Name, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new SPException(string.Format("A duplicate content type \"{0}\" was found.", contentType.Data.Name));
+                }
+
                 var data = new ContentTypeData { Id = contentType.Data.Id, Name = contentType.Data.Name, Fields = contentType.Data.Fields.Select(f => f.Copy()).ToList(), XmlDocuments = contentType.Data.XmlDocuments == null ? null : new List<string>(contentType.Data.XmlDocuments) };
                 if (contentTypes.Any(c => string.Equals(c.Id, data.Id, StringComparison.OrdinalIgnoreCase)))
                 {

@@ -61,6 +61,16 @@ namespace Microsoft.SharePoint
             get { return new SPFileCollection(web, this); }
         }
 
+        /// <summary>The folder's item in its library, or null (a list's root folder, a folder outside libraries).</summary>
+        public SPListItem Item
+        {
+            get
+            {
+                SPList library = Library;
+                return library == null ? null : library.Items.FirstOrDefault(i => string.Equals(Convert.ToString(i["FileRef"]), ServerRelativeUrl, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
         public SPFolderCollection SubFolders
         {
             get { return new SPFolderCollection(web, this); }
@@ -82,6 +92,12 @@ namespace Microsoft.SharePoint
             foreach (SPFile file in Files)
             {
                 file.Delete();
+            }
+
+            SPListItem item = Item;
+            if (item != null)
+            {
+                item.Delete();
             }
 
             lock (FarmData.Current.SyncRoot)
@@ -131,12 +147,25 @@ namespace Microsoft.SharePoint
             }
 
             SPFolder folder = new SPFolder(web, url);
+            bool made = false;
             lock (FarmData.Current.SyncRoot)
             {
                 if (!folder.Exists)
                 {
                     web.Data.Folders.Add(folder.Url);
+                    made = true;
                 }
+            }
+
+            // In a library the folder has its item too (not the library's Forms folder, which holds its form pages).
+            SPList library = folder.Library;
+            if (made && library != null && !(folder.Url + "/").StartsWith(library.Data.Url + "/Forms/", StringComparison.OrdinalIgnoreCase))
+            {
+                SPListItem item = library.AddItem();
+                item["FileLeafRef"] = folder.Name;
+                item["FileDirRef"] = folder.ParentFolder.ServerRelativeUrl;
+                item["FSObjType"] = 1;
+                item.Update();
             }
 
             return folder;

@@ -68,7 +68,7 @@ namespace Microsoft.SharePoint
 
             string prefix = parent.ServerRelativeUrl.TrimEnd('/') + "/";
             return parent.Site.Data.Webs
-                .Where(w => w.ServerRelativeUrl.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && w.ServerRelativeUrl.IndexOf('/', prefix.Length) < 0)
+                .Where(w => w.ServerRelativeUrl.Length > prefix.Length && w.ServerRelativeUrl.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && w.ServerRelativeUrl.IndexOf('/', prefix.Length) < 0)
                 .Select(w => new SPWeb(parent.Site, w))
                 .ToList()
                 .GetEnumerator();

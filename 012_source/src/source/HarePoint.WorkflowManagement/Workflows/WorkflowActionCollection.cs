@@ -15,6 +15,7 @@ namespace HarePoint.WorkflowManagement.Workflows
     {
         private const string ClrNamespacePrefix = "clr-namespace:";
         private const string WorkflowXamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml/workflow";
+        private const string SharePointActivitiesNamespace = "http://schemas.microsoft.com/workflow/2012/07/xaml/activities";
 
         private readonly List<WorkflowAction> _actions = new List<WorkflowAction>();
 
@@ -72,7 +73,8 @@ namespace HarePoint.WorkflowManagement.Workflows
 
         /// <summary>
         /// Every activity element of the markup (not property elements such as "ns0:Foo.Bar"): elements of a
-        /// "clr-namespace:Namespace;Assembly=Name, Version=..." namespace and of the workflow XAML namespace.
+        /// "clr-namespace:Namespace;Assembly=Name, Version=..." namespace, of the workflow XAML namespace and of SharePoint
+        /// 2013's activities namespace.
         /// </summary>
         private void ReadMarkup(XmlDocument doc)
         {
@@ -95,6 +97,10 @@ namespace HarePoint.WorkflowManagement.Workflows
                 else if (ns == WorkflowXamlNamespace)
                 {
                     _actions.Add(new WorkflowAction("System.Workflow.Activities." + element.LocalName, "System.Workflow.Activities"));
+                }
+                else if (ns == SharePointActivitiesNamespace)
+                {
+                    _actions.Add(new WorkflowAction("Microsoft.SharePoint.WorkflowServices.Activities." + element.LocalName, "Microsoft.SharePoint.WorkflowServices.Activities"));
                 }
             }
         }

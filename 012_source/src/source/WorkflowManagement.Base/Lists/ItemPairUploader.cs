@@ -392,7 +392,7 @@ namespace HarePoint.WorkflowManagement.Lists
             {
                 if (options.IsCopyFileVersions && sourceList.EnableVersioning && enableVersioning)
                 {
-                    foreach (var fileVersion in item.Source.FileVersionHistory)
+                    foreach (var fileVersion in item.Source.FileVersionHistory.Where(v => !v.IsCurrentVersion))
                     {
                         FileCheckout(context, item.Target.File);
 

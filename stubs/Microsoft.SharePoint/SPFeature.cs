@@ -181,7 +181,44 @@ namespace Microsoft.SharePoint
                     // SharePoint provisions the element's list where it is not there yet; deactivation leaves it.
                     if (web.Lists.TryGetList((string)instance.Attribute("Title")) == null)
                     {
-                        web.Lists.Add((string)instance.Attribute("Title"), (string)instance.Attribute("Description") ?? string.Empty, web.ListTemplates.First(t => t.Type == (int)instance.Attribute("TemplateType")));
+                        SPList list = web.Lists[web.Lists.Add((string)instance.Attribute("Title"), (string)instance.Attribute("Description") ?? string.Empty, web.ListTemplates.First(t => t.Type == (int)instance.Attribute("TemplateType")))];
+                        list.EnableVersioning = string.Equals((string)instance.Attribute("VersioningEnabled"), "TRUE", StringComparison.OrdinalIgnoreCase);
+                        list.Update();
+                    }
+                }
+
+                // Its site columns and content types (with the columns they reference, by ID), where the web has none of
+                // that name or ID yet, and its content types' bindings to the web's lists.
+                foreach (XElement field in web == null ? Enumerable.Empty<XElement>() : definition.Elements("Field"))
+                {
+                    if (web.Fields.TryGetFieldByStaticName((string)field.Attribute("Name")) == null)
+                    {
+                        web.Fields.AddFieldAsXml(field.ToString());
+                    }
+                }
+
+                foreach (XElement type in web == null ? Enumerable.Empty<XElement>() : definition.Elements("ContentType"))
+                {
+                    SPContentTypeId id = new SPContentTypeId((string)type.Attribute("ID"));
+                    if (web.ContentTypes[id] == null)
+                    {
+                        SPContentType created = web.ContentTypes.Add(new SPContentType(id, web.ContentTypes, (string)type.Attribute("Name")));
+                        foreach (XElement fieldRef in type.Descendants(type.Name.Namespace + "FieldRef"))
+                        {
+                            created.FieldLinks.Add(new SPFieldLink(web.Fields[new Guid((string)fieldRef.Attribute("ID"))]));
+                        }
+
+                        created.Update();
+                    }
+                }
+
+                foreach (XElement binding in web == null ? Enumerable.Empty<XElement>() : definition.Elements("ContentTypeBinding"))
+                {
+                    SPList list = web.GetList(web.ServerRelativeUrl.TrimEnd('/') + "/" + (string)binding.Attribute("ListUrl"));
+                    SPContentType bound = web.ContentTypes[new SPContentTypeId((string)binding.Attribute("ContentTypeId"))];
+                    if (list.ContentTypes.Cast<SPContentType>().All(c => c.Name != bound.Name))
+                    {
+                        list.ContentTypes.Add(bound);
                     }
                 }
 

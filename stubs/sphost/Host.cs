@@ -143,12 +143,14 @@ namespace SPHost
                 case "workflow":
                 case "file":
                     return AsUser(() => Lists(words));
+                case "termstore":
+                    return AsUser(() => TermStore(words));
                 default:
                     return "Verbs: run FILE | serve [PORT] | get URL | post URL name=value... | user [LOGIN] | stsadm -o OPERATION ... | timer [JOBNAME] | alerts"
                         + " | list add TITLE [TEMPLATE] | field add LIST NAME [TYPE [LOOKUPLIST]] | file add URL PATH | item add LIST Field=Value... | item update LIST ID Field=Value... | item delete LIST ID"
                         + " | alert LIST [Immediate|Daily|Weekly] | group add NAME | group adduser GROUP LOGIN | property set KEY VALUE | webpart add PAGE TYPE [ZONE] | web add URL TEMPLATE [TITLE] | web open [URL]"
                         + " | workflow add LIST|- TEMPLATE NAME [CONTENTTYPE] | workflow start LIST|- ID NAME"
-                        + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY" + Environment.NewLine;
+                        + " | membership add LOGIN PASSWORD [EMAIL] | securestore set APPID KEY | termstore group NAME | termstore import GROUP CSVPATH" + Environment.NewLine;
             }
         }
 
@@ -238,6 +240,42 @@ namespace SPHost
                     web.CurrentUser.Alerts.Add(list, SPEventType.All, frequency);
                     return string.Format("alert on {0} ({1}) for {2}{3}", list.Title, frequency, web.CurrentUser.LoginName, Environment.NewLine);
             }
+        }
+
+        /// <summary>
+        /// The Term Store Management Tool on the farm's term store: "New Group", and "Import Term Set" into a group from a
+        /// CSV file of SharePoint's import format (Term Set Name, Term Set Description, LCID, Available for Tagging, Term
+        /// Description, Level 1 Term ... Level 7 Term; the term set's name and description on the first row, a term a row
+        /// under the terms named before it).
+        /// </summary>
+        private static string TermStore(string[] words)
+        {
+            Microsoft.SharePoint.Taxonomy.TermStore store = new Microsoft.SharePoint.Taxonomy.TaxonomySession(new SPSite(WebUrl)).DefaultSiteCollectionTermStore;
+            if (words[1] == "group")
+            {
+                Microsoft.SharePoint.Taxonomy.Group created = store.CreateGroup(words[2]);
+                store.CommitAll();
+                return string.Format("term group {0} ({1}){2}", created.Name, created.Id, Environment.NewLine);
+            }
+
+            Microsoft.SharePoint.Taxonomy.Group group = store.Groups.First(g => g.Name == words[2]);
+            string[][] rows = File.ReadAllLines(words[3]).Skip(1).Where(l => l.Trim().Length > 0)
+                .Select(l => Regex.Matches(l, "(?<=^|,)(\"(?:[^\"]|\"\")*\"|[^,]*)").Cast<Match>().Select(m => m.Groups[1].Value.Trim('"').Replace("\"\"", "\"")).ToArray()).ToArray();
+            Microsoft.SharePoint.Taxonomy.TermSet set = group.CreateTermSet(rows[0][0], store.DefaultLanguage);
+            set.Description = rows[0][1];
+            foreach (string[] row in rows)
+            {
+                Microsoft.SharePoint.Taxonomy.TermSetItem parent = set;
+                for (int level = 5; level < row.Length && row[level].Length > 0; level++)
+                {
+                    parent = parent.Terms.FirstOrDefault(t => t.Name == row[level]) ?? parent.CreateTerm(row[level], store.DefaultLanguage);
+                }
+
+                parent.IsAvailableForTagging = !string.Equals(row[3], "False", StringComparison.OrdinalIgnoreCase);
+            }
+
+            store.CommitAll();
+            return string.Format("term set {0} ({1}) in {2}{3}", set.Name, set.Id, group.Name, Environment.NewLine);
         }
 
         private static string Save(SPListItem item, IEnumerable<string> fields)
@@ -557,6 +595,11 @@ namespace SPHost
                         }
 
                         SPFarm.Local.FeatureDefinitions.Remove(installed.Id, options.ContainsKey("force"));
+                        break;
+                    case "createsite":
+                        string title;
+                        options.TryGetValue("title", out title);
+                        SPWebService.ContentService.WebApplications.First().Sites.Add(Option(options, "url"), title ?? string.Empty, string.Empty, 1033, options.ContainsKey("sitetemplate") ? options["sitetemplate"] : "STS#0", Option(options, "ownerlogin"), options.ContainsKey("ownername") ? options["ownername"] : string.Empty, Option(options, "owneremail"));
                         break;
                     case "siteowner":
                         new SPSite(Option(options, "url")).SetOwner(Option(options, "ownerlogin"));

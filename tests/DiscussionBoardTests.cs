@@ -160,11 +160,18 @@ namespace Enterprise.Tests
             Assert.Contains("\"id\":1,\"login\":\"SHAREPOINT\\\\system\"", users);
             Assert.Contains("{\"__type\":\"User:#HarePoint.DiscussionBoard\",\"email\":\"bob@contoso.local\",\"id\":" + bob + ",\"login\":\"CONTOSO\\\\bob\",\"name\":\"Bob Jones\",\"url\":\"http:\\/\\/localhost\\/_layouts\\/15\\/userdisp.aspx?ID=" + bob + "\"}]}", users);
             Assert.EndsWith("{\"d\":true}", host.Execute("post", services + "DiscussionBoardClient.svc/IsEmailServerSet").TrimEnd());
+            host.Execute("stsadm", "-o", "email", "-outsmtpserver", string.Empty, "-fromaddress", "sharepoint@localhost", "-replytoaddress", "sharepoint@localhost");
+            Assert.EndsWith("{\"d\":false}", host.Execute("post", services + "DiscussionBoardClient.svc/IsEmailServerSet").TrimEnd());
 
             string unknown = host.Execute("get", services + "DiscussionBoardClient.svc/GetUserItem?id=99");
             Assert.StartsWith("500", unknown);
             Assert.Contains("jsonerror: true", unknown);
             Assert.EndsWith("{\"ExceptionType\":\"Microsoft.SharePoint.SPException\",\"Message\":\"User cannot be found.\"}", unknown.TrimEnd());
+
+            // A subsite's board calls its own web's services.
+            host.Execute("web", "add", "team", "STS#0", "Team");
+            host.Execute("stsadm", "-o", "activatefeature", "-name", "HarePoint.DiscussionBoard_Feature1", "-url", "http://localhost/team");
+            Assert.EndsWith("\"webUrl\":\"http:\\/\\/localhost\\/team\"}", host.Execute("get", "/team" + services + "DiscussionBoard.svc/GetDestinationUrl").TrimEnd());
         }
 
         /// <summary>Adds the board's web part to the home page, as from the web part gallery; returns its ID.</summary>
@@ -211,19 +218,20 @@ namespace Enterprise.Tests
             return (string)RootWeb().AllProperties["ee039948-c512-4433-a0f7-b9d468733e02"];
         }
 
-        /// <summary>What the board's client keeps in the web: a folder of attachments with a subfolder.</summary>
+        /// <summary>What the board's client keeps in the web: a folder of attachments with a subfolder, and a file in its library.</summary>
         private static bool StoreAttachments()
         {
             SPFolder folder = RootWeb().Folders.Add("MeldaTo");
             folder.Files.Add("a.png", new byte[] { 1 });
             folder.SubFolders.Add("2014").Files.Add("b.png", new byte[] { 2 });
+            RootWeb().Lists["MeldaToAttachStore"].RootFolder.Files.Add("client.txt", new byte[] { 3 });
             return true;
         }
 
         private static string AttachmentStores()
         {
             SPWeb web = RootWeb();
-            return (web.GetFolder("MeldaTo").Exists || web.GetFile("MeldaTo/2014/b.png").Exists ? "MeldaTo" : string.Empty) + "|" + (web.Lists.TryGetList("MeldaToAttachStore") != null ? "MeldaToAttachStore" : string.Empty);
+            return (web.GetFolder("MeldaTo").Exists || web.GetFile("MeldaTo/2014/b.png").Exists ? "MeldaTo" : string.Empty) + "|" + (web.Lists.TryGetList("MeldaToAttachStore") != null || web.GetFile("MeldaToAttachStore/client.txt").Exists ? "MeldaToAttachStore" : string.Empty);
         }
     }
 }

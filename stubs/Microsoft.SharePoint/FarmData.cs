@@ -273,6 +273,15 @@ namespace Microsoft.SharePoint
         public Guid Id = Guid.NewGuid();
         public string Name = "SharePoint - localhost";
         public string OutboundMailSenderAddress = "sharepoint@localhost";
+
+        /// <summary>The outgoing e-mail settings' server (stsadm -o email): empty for none; null, as in farm files from before, the host's mail folder.</summary>
+        [OptionalField]
+        public string OutboundMailServer;
+
+        /// <summary>The outgoing e-mail settings' reply-to address; null: the sender's.</summary>
+        [OptionalField]
+        public string OutboundMailReplyToAddress;
+
         public List<FeatureData> Features = new List<FeatureData>();
         public List<SiteData> Sites = new List<SiteData>();
         public List<SPWebConfigModification> WebConfigModifications = new List<SPWebConfigModification>();

@@ -519,9 +519,12 @@ namespace Microsoft.SharePoint
                 throw new SPException("This list cannot be deleted.");
             }
 
+            // Its folders and files go with it.
             lock (FarmData.Current.SyncRoot)
             {
                 web.Data.Lists.Remove(Data);
+                web.Data.Files.RemoveAll(f => f.Url.StartsWith(Data.Url + "/", StringComparison.OrdinalIgnoreCase));
+                web.Data.Folders.RemoveAll(f => string.Equals(f, Data.Url, StringComparison.OrdinalIgnoreCase) || f.StartsWith(Data.Url + "/", StringComparison.OrdinalIgnoreCase));
             }
         }
 

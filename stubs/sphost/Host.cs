@@ -596,6 +596,11 @@ namespace SPHost
 
                         SPFarm.Local.FeatureDefinitions.Remove(installed.Id, options.ContainsKey("force"));
                         break;
+                    case "email":
+                        string server;
+                        options.TryGetValue("outsmtpserver", out server);
+                        SPWebService.ContentService.WebApplications.First().UpdateMailSettings(server ?? string.Empty, Option(options, "fromaddress"), Option(options, "replytoaddress"));
+                        break;
                     case "createsite":
                         string title;
                         options.TryGetValue("title", out title);

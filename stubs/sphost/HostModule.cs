@@ -94,18 +94,26 @@ namespace SPHost
 
         /// <summary>
         /// The path in the web root: a subweb's (or another site collection's) /_layouts/ and home page are the web
-        /// root's, as SharePoint serves them for every web.
+        /// root's, as SharePoint serves them for every web (its /_vti_bin/ too, where WorkerRequest asks for a WCF
+        /// service's; the host's own web services find the web by the path).
         /// </summary>
         private static string WebRootPath(HttpRequest request)
         {
-            string path = request.Path;
-            SiteData site = SPWebApplication.FindSite(request.Url.AbsoluteUri);
+            string path = WebRootPath(request.Url, request.Path);
+            return path.StartsWith("/_vti_bin/", StringComparison.OrdinalIgnoreCase) ? request.Path : path;
+        }
+
+        /// <summary>The path in the web root of the URL's path, /_vti_bin/ included.</summary>
+        internal static string WebRootPath(Uri url, string path)
+        {
+            SiteData site = SPWebApplication.FindSite(url.AbsoluteUri);
             WebData web = site == null ? null : site.Webs
                 .Where(w => w.ServerRelativeUrl != "/" && SPWebApplication.IsUnder(path, w.ServerRelativeUrl))
                 .OrderByDescending(w => w.ServerRelativeUrl.Length)
                 .FirstOrDefault();
             string rest = web == null ? path : path.Substring(web.ServerRelativeUrl.TrimEnd('/').Length);
-            return rest.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) || string.Equals(rest, "/default.aspx", StringComparison.OrdinalIgnoreCase) ? rest : path;
+            return rest.StartsWith("/_layouts/", StringComparison.OrdinalIgnoreCase) || rest.StartsWith("/_vti_bin/", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(rest, "/default.aspx", StringComparison.OrdinalIgnoreCase) ? rest : path;
         }
 
         /// <summary>

@@ -18,6 +18,7 @@ namespace SPHost
         private readonly string method;
         private readonly Uri url;
         private readonly byte[] body;
+        private readonly string path;
         private readonly string contentType;
         private readonly string cookie;
         private readonly ManualResetEvent ended = new ManualResetEvent(false);
@@ -28,6 +29,9 @@ namespace SPHost
         {
             this.method = method;
             this.url = url;
+            // A subweb's WCF service is the web root's (/team/_vti_bin/x.svc/M is /_vti_bin/x.svc/M, which the service's
+            // endpoint answers); the raw URL keeps the web whose context it runs in.
+            path = url.AbsolutePath.IndexOf(".svc", StringComparison.OrdinalIgnoreCase) > 0 ? HostModule.WebRootPath(url, url.AbsolutePath) : url.AbsolutePath;
             this.body = body ?? new byte[0];
             this.contentType = contentType;
             this.cookie = cookie;
@@ -69,19 +73,19 @@ namespace SPHost
 
         public override string GetUriPath()
         {
-            return url.AbsolutePath;
+            return path;
         }
 
         /// <summary>The path up to a service's .svc or .asmx; the rest (/Operation) is the path info, as IIS splits it.</summary>
         public override string GetFilePath()
         {
-            Match service = Regex.Match(url.AbsolutePath, @"\.(svc|asmx)/", RegexOptions.IgnoreCase);
-            return service.Success ? url.AbsolutePath.Substring(0, service.Index + service.Length - 1) : url.AbsolutePath;
+            Match service = Regex.Match(path, @"\.(svc|asmx)/", RegexOptions.IgnoreCase);
+            return service.Success ? path.Substring(0, service.Index + service.Length - 1) : path;
         }
 
         public override string GetPathInfo()
         {
-            return url.AbsolutePath.Substring(GetFilePath().Length);
+            return path.Substring(GetFilePath().Length);
         }
 
         public override string GetRawUrl()

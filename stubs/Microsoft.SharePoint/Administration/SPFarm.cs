@@ -445,13 +445,24 @@ namespace Microsoft.SharePoint.Administration
 
         public string OutboundMailReplyToAddress
         {
-            get { return Data.OutboundMailSenderAddress; }
+            get { return Data.OutboundMailReplyToAddress ?? Data.OutboundMailSenderAddress; }
         }
 
-        /// <summary>The outgoing e-mail server: set where the web application has a sender address.</summary>
+        /// <summary>The outgoing e-mail server: set where the web application has a sender address and its settings name a server.</summary>
         public SPOutboundMailServiceInstance OutboundMailServiceInstance
         {
-            get { return string.IsNullOrEmpty(Data.OutboundMailSenderAddress) ? null : new SPOutboundMailServiceInstance(); }
+            get { return string.IsNullOrEmpty(Data.OutboundMailSenderAddress) || Data.OutboundMailServer == string.Empty ? null : new SPOutboundMailServiceInstance(); }
+        }
+
+        /// <summary>Sets the outgoing e-mail settings: the server (empty for none), the sender and reply-to addresses.</summary>
+        internal void UpdateMailSettings(string server, string from, string replyTo)
+        {
+            lock (FarmData.Current.SyncRoot)
+            {
+                Data.OutboundMailServer = server;
+                Data.OutboundMailSenderAddress = from;
+                Data.OutboundMailReplyToAddress = replyTo;
+            }
         }
 
         public SPJobDefinitionCollection JobDefinitions

@@ -59,6 +59,7 @@ namespace Enterprise.Tests
             Assert.Equal("Demo signature|Best regards,<br/>tech1, HelpDesk;Demo signature|Best regards,<br/>tech2, HelpDesk", host.Run(Signatures));
             Assert.Equal("High and Urgent requests|Rules for high and urgent requests.;Medium requests|If Priority of request is equal", host.Run(SlaRules));
             Assert.Equal("HarePoint.SharePoint.HelpDesk.WebPart.MLClientWebPart|http://localhost/Support.aspx", host.Run(SupportPage));
+            Assert.Matches("^200 OK[\\s\\S]*<title>\\s*Support\\s*</title>[\\s\\S]*<div id=\"ctl00_PlaceHolderMain_g_", host.Execute("get", "/Support.aspx"));
 
             Assert.Contains("Deactivate: done.", Activate(host, "Deactivate"));
             Assert.Contains("Error: Demo data cannot be deployed: the Requests list already has requests.", Activate(host, "Activate"));

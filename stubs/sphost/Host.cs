@@ -40,6 +40,7 @@ namespace SPHost
                 string facade = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", new System.Reflection.AssemblyName(e.Name).Name + ".dll");
                 return File.Exists(facade) ? System.Reflection.Assembly.LoadFrom(facade) : null;
             };
+            HostingEnvironment.RegisterVirtualPathProvider(new WebPageProvider());
             SPSiteCollection sites = SPWebService.ContentService.WebApplications.First().Sites;
             if (sites.Count == 0)
             {

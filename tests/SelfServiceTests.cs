@@ -33,9 +33,10 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void ANewTabKeepsItsPropertiesAsTextAndTheListsKeepTheirColumns()
+        public void ANewTabKeepsItsPropertiesAsTextTheListsKeepTheirColumnsAndTheFormShowsAPropertyOnTwoTabs()
         {
-            Host host = Activated();
+            string part;
+            Host host = Form(out part);
 
             string form = host.Execute("get", TabForm);
             Assert.Contains(">Mobile<", form);
@@ -44,6 +45,10 @@ namespace Enterprise.Tests
 
             Assert.EndsWith("|Phones=Mobile", host.Run(Tabs));
             Assert.Contains("cannot be added, changed or deleted", host.Run(AddAColumn));
+
+            // Mobile, with its other values, is on a default tab and on Phones.
+            host.Execute("user", "CONTOSO\\carol");
+            Assert.StartsWith("200", host.Execute("get", "/default.aspx"));
         }
 
         [Fact]
@@ -105,11 +110,15 @@ namespace Enterprise.Tests
                 Assert.Contains("return attributesAreValid();", page);
 
                 string tabs = "ctl00$PlaceHolderMain$" + part + "$ctl00$tabsControl0$";
-                page = host.Execute("post", "/default.aspx", tabs + "tab0editor_ActiveDirectory_telephoneNumber_child=555-0199", tabs + "editorOther_ActiveDirectory_telephoneNumber$newValue=555-0111",
-                    tabs + "tab0editor_ActiveDirectory_physicalDeliveryOfficeName_child=Room 12", tabs + "tab1editor_ActiveDirectory_streetAddress_child=", tabs + "tab2editor_ActiveDirectory_info_child=", "ctl00$PlaceHolderMain$" + part + "$ctl00$cmdSave=Save");
+                page = host.Execute("post", "/default.aspx", tabs + "tab0editor_ActiveDirectory_telephoneNumber_child=555-0199", tabs + "tab0editorOther_ActiveDirectory_telephoneNumber$newValue=555-0111",
+                    tabs + "tab0editor_ActiveDirectory_physicalDeliveryOfficeName_child=Room 12", "ctl00$PlaceHolderMain$" + part + "$ctl00$cmdSave=Save");
                 Assert.Contains("The changes have been saved.", page);
                 Assert.Equal("555-0199|555-0111|Room 12", host.Run(CarolInDirectory));
                 Assert.Equal("Office:Room 12,Other Telephone:555-0111,Telephone:555-0199", host.Run(LoggedChanges));
+
+                // A date set through the host's item form stays a date.
+                host.Execute("item", "update", "HarePoint Active Directory Self Service Log List", "1", "Created=2026-12-01 10:00:00");
+                Assert.Equal("2026-12-01 10:00", host.Run(FirstLogCreated));
             }
             finally
             {
@@ -144,8 +153,7 @@ namespace Enterprise.Tests
                 Assert.DoesNotContain("<option value=\"\">", page.Substring(page.IndexOf("employeeType$list")));
 
                 string tabs = form + "tabsControl1$";
-                page = host.Execute("post", "/default.aspx", tabs + "tab4editor_ActiveDirectory_employeeType$list=Part-time", tabs + "tab4editor_ActiveDirectory_msTSExpireDate=2027-01-15",
-                    tabs + "tab1editor_ActiveDirectory_streetAddress_child=", tabs + "tab2editor_ActiveDirectory_info_child=", form + "cmdSave=Save");
+                page = host.Execute("post", "/default.aspx", tabs + "tab4editor_ActiveDirectory_employeeType$list=Part-time", tabs + "tab4editor_ActiveDirectory_msTSExpireDate=2027-01-15", form + "cmdSave=Save");
                 Assert.Contains("The changes have been saved.", page);
                 Assert.Equal("Part-time|20270115000000.0Z", host.Run(CarolsEmployment));
                 Assert.Equal("Employee type:Part-time", host.Run(LoggedChanges).Split(',').First());
@@ -391,6 +399,11 @@ namespace Enterprise.Tests
         private static string MailFolder()
         {
             return System.IO.Path.Combine(System.Web.HttpRuntime.AppDomainAppPath, "mail");
+        }
+
+        private static string FirstLogCreated()
+        {
+            return ((System.DateTime)Root().Lists["HarePoint Active Directory Self Service Log List"].GetItemById(1)["Created"]).ToString("yyyy-MM-dd HH:mm");
         }
 
         private static string LoggedChanges()

@@ -283,8 +283,12 @@ namespace SPHost
         {
             foreach (string field in fields)
             {
+                // As SharePoint's form, a date, number or yes/no value is converted to its field's type.
                 int split = field.IndexOf('=');
-                item[field.Substring(0, split)] = field.Substring(split + 1);
+                string name = field.Substring(0, split), value = field.Substring(split + 1);
+                SPField typed = item.Fields.ContainsField(name) ? item.Fields.GetField(name) : null;
+                bool converted = typed != null && value.Length > 0 && new[] { SPFieldType.DateTime, SPFieldType.Number, SPFieldType.Integer, SPFieldType.Boolean }.Contains(typed.Type);
+                item[name] = converted ? typed.GetFieldValue(value) : value;
             }
 
             item.Update();

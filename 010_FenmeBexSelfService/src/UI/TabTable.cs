@@ -109,7 +109,7 @@ namespace HarePoint.SelfService.UI
 					};
 					MultiValuePropertyControl editorMultiValue = new MultiValuePropertyControl()
 					{
-						ID = property.AdditionalPropertyEditorControlID,
+						ID = string.Concat(this.ID, property.AdditionalPropertyEditorControlID),
 						CssClass = "selfservice-btn-other ms-standardheader",
 						LinkTitle = string.Concat(Globals.GetLocalizedString("AdditionalPropertyDisplayNamePrefix"), "..."),
 						EditorTitle = string.Format(CultureInfo.CurrentCulture, "{0} {1}", new object[] { Globals.GetLocalizedString("AdditionalPropertyDisplayNamePrefix"), property.DisplayName }),
@@ -218,7 +218,7 @@ namespace HarePoint.SelfService.UI
 				{
 					continue;
 				}
-				MultiValuePropertyControl other = base.FindControl(property.AdditionalPropertyEditorControlID) as MultiValuePropertyControl;
+				MultiValuePropertyControl other = base.FindControl(string.Concat(this.ID, property.AdditionalPropertyEditorControlID)) as MultiValuePropertyControl;
 				if (other == null)
 				{
 					continue;
@@ -322,7 +322,7 @@ namespace HarePoint.SelfService.UI
 					return p.AdditionalProperty != null;
 				}).Apply<string>((Property p) =>
 				{
-					return p.AdditionalPropertyEditorControlID;
+					return string.Concat(this.ID, p.AdditionalPropertyEditorControlID);
 				}).Apply<Control>((string id) =>
 				{
 					return this.FindControl(id);

@@ -116,6 +116,15 @@ namespace HarePoint.Web.UI
             base.CreateChildControls();
         }
 
+        /// <summary>Renders the editor unindented: a text area holds only its value (Mono's writer indents the line the value starts on).</summary>
+        protected override void RenderContents(HtmlTextWriter writer)
+        {
+            int indent = writer.Indent;
+            writer.Indent = 0;
+            base.RenderContents(writer);
+            writer.Indent = indent;
+        }
+
         #region Private
 
         private static BaseValidator CreateAndInitValidator(BaseValidation validation)

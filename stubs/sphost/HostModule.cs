@@ -142,22 +142,12 @@ namespace SPHost
         {
             HttpContext http = application.Context;
             string extension = VirtualPathUtility.GetExtension(http.Request.Path) ?? string.Empty;
-            if (PageExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase)
-                || File.Exists(http.Request.PhysicalPath) || SPWebApplication.FindSite(http.Request.Url.AbsoluteUri) == null)
+            if (PageExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase) || File.Exists(http.Request.PhysicalPath))
             {
                 return;
             }
 
-            byte[] content = null;
-            SPSecurity.RunWithElevatedPrivileges(() =>
-            {
-                using (SPSite site = new SPSite(http.Request.Url.AbsoluteUri))
-                using (SPWeb web = site.OpenWeb())
-                {
-                    SPFile file = web.GetFile(http.Request.Path);
-                    content = file.Exists ? file.OpenBinary() : null;
-                }
-            });
+            byte[] content = WebFile(http.Request.Url.AbsoluteUri, http.Request.Path);
             if (content == null)
             {
                 return;
@@ -166,6 +156,27 @@ namespace SPHost
             http.Response.ContentType = MimeMapping.GetMimeMapping(http.Request.Path);
             http.Response.BinaryWrite(content);
             application.CompleteRequest();
+        }
+
+        /// <summary>The content of the file at the path in the web of the URL (read as the system account), or null.</summary>
+        internal static byte[] WebFile(string url, string path)
+        {
+            if (SPWebApplication.FindSite(url) == null)
+            {
+                return null;
+            }
+
+            byte[] content = null;
+            SPSecurity.RunWithElevatedPrivileges(() =>
+            {
+                using (SPSite site = new SPSite(url))
+                using (SPWeb web = site.OpenWeb())
+                {
+                    SPFile file = web.GetFile(path);
+                    content = file.Exists ? file.OpenBinary() : null;
+                }
+            });
+            return content;
         }
 
         public void Dispose()

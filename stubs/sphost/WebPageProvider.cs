@@ -9,8 +9,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Caching;
 using System.Web.Hosting;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 
 namespace SPHost
 {
@@ -37,22 +35,7 @@ namespace SPHost
         private static byte[] Stored(string virtualPath)
         {
             string url = "http://localhost" + VirtualPathUtility.ToAbsolute(virtualPath);
-            if (!string.Equals(VirtualPathUtility.GetExtension(virtualPath), ".aspx", StringComparison.OrdinalIgnoreCase) || SPWebApplication.FindSite(url) == null)
-            {
-                return null;
-            }
-
-            byte[] content = null;
-            SPSecurity.RunWithElevatedPrivileges(() =>
-            {
-                using (SPSite site = new SPSite(url))
-                using (SPWeb web = site.OpenWeb())
-                {
-                    SPFile file = web.GetFile(url);
-                    content = file.Exists ? file.OpenBinary() : null;
-                }
-            });
-            return content;
+            return string.Equals(VirtualPathUtility.GetExtension(virtualPath), ".aspx", StringComparison.OrdinalIgnoreCase) ? HostModule.WebFile(url, url) : null;
         }
 
         private sealed class StoredPage : VirtualFile

@@ -106,8 +106,15 @@ namespace Enterprise.Tests
             Assert.Contains("BtnApproveArticle.Click", host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1"));
             Assert.Contains("302 Found", host.Execute("post", Layouts + "Article.aspx?HkbArticleID=1", "__EVENTTARGET=HkbApproveArticle", "__EVENTARGUMENT=1"));
             Assert.Contains("<h1>VPN</h1>", host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1"));
+
+            // The editor's edit of the approved article waits for approval again.
+            host.Execute("user", "CONTOSO\\editor");
+            host.Execute("get", Layouts + "ArticleEdit.aspx?HkbArticleID=1");
+            host.Execute("post", Layouts + "ArticleEdit.aspx?HkbArticleID=1", Edit + "textTitle=VPN client", Edit + "buttonSave=Save");
+            host.Execute("user", "CONTOSO\\admin");
+            Assert.Contains("<h1>VPN client [Moderation Status: Pending]</h1>", host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1"));
             host.Execute("post", Layouts + "Article.aspx?HkbArticleID=1", "__EVENTTARGET=HkbRejectArticle", "__EVENTARGUMENT=1");
-            Assert.Contains("<h1>VPN [Moderation Status: Denied]</h1>", host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1"));
+            Assert.Contains("<h1>VPN client [Moderation Status: Denied]</h1>", host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1"));
 
             Assert.Contains("Location: http://localhost/_layouts/15/HarePoint/KnowledgeBase/Articles.aspx?HkbCategoryID=1", host.Execute("post", Layouts + "Article.aspx?HkbArticleID=1", "__EVENTTARGET=HkbDeleteArticle", "__EVENTARGUMENT=1"));
             Assert.Equal("0|0", host.Run(() => Web().Lists["HKBArticle"].ItemCount + "|" + Web().Lists["HKBAttachment"].ItemCount));
@@ -118,6 +125,7 @@ namespace Enterprise.Tests
         {
             Host host = KnowledgeBase();
             NewArticle(host, "VPN", "-1", string.Empty);
+            Approve(host, 1);
             Comment(host, "CONTOSO\\reader", "Works fine", "4");
             Comment(host, "CONTOSO\\other", "Too short", "2");
             Comment(host, "CONTOSO\\third", string.Empty, "0");
@@ -145,6 +153,9 @@ namespace Enterprise.Tests
             Host host = KnowledgeBase(config => config.Replace("<network port=\"2525\" />", "<network port=\"" + port + "\" />"));
             NewArticle(host, "VPN", "-1", string.Empty);
 
+            // A new process of the web application, as after the web.config change, runs with the part's modules.
+            host = Host.Start(Path.GetDirectoryName(Environment.GetEnvironmentVariable("SHAREPOINT_FARM_FILE")));
+            host.Execute("user", "CONTOSO\\editor");
             string page = host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1");
             Assert.Contains("HkbPrintArticle(s, e)", page);
             Assert.Contains("class=\"ml-print-tag\"", page);
@@ -152,7 +163,7 @@ namespace Enterprise.Tests
             Assert.Contains("Content-Type: application/pdf", pdf);
             Assert.Contains("Content-Disposition: attachment;filename=\"VPN.pdf\"", pdf);
             Assert.Contains("%PDF-", pdf);
-            Assert.Contains("%%EOF", pdf);
+            Assert.EndsWith("%%EOF", pdf.TrimEnd());
 
             host.Execute("get", Layouts + "Article.aspx?HkbArticleID=1");
             host.Execute("post", Layouts + "Article.aspx?HkbArticleID=1", "__CALLBACKID=" + Details + "ctl17$callbackPanelArticleInfo", "__CALLBACKPARAM=sendArticleEmail:bob@contoso.local;carol@contoso.local");
@@ -284,6 +295,10 @@ namespace Enterprise.Tests
             NewArticle(host, "VPN", "-1", string.Empty);
             NewArticle(host, "Proxy", "-1", string.Empty);
             NewArticle(host, "Printer", "-1", string.Empty);
+            Approve(host, 1);
+            Approve(host, 2);
+            Approve(host, 3);
+            NewArticle(host, "Draft", "-1", string.Empty);
             Comment(host, "CONTOSO\\reader", "Good", "2");
             Comment(host, "CONTOSO\\reader", "Better", "5", 2);
 
@@ -292,6 +307,10 @@ namespace Enterprise.Tests
             browser.Execute("get", Layouts + "Article.aspx?HkbArticleID=3");
             browser.Execute("get", Layouts + "Article.aspx?HkbArticleID=3");
             Thread.Sleep(2500);
+
+            // The draft waits for approval: its author's and the approvers' only, the reader neither opens it nor sees it added.
+            Assert.DoesNotContain("<h1>Draft", browser.Execute("get", Layouts + "Article.aspx?HkbArticleID=4"));
+            Assert.DoesNotContain("Draft", browser.Execute("get", Layouts + "Categories.aspx"));
 
             browser.Execute("user", "CONTOSO\\editor");
             string home = browser.Execute("get", Layouts + "Categories.aspx");

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -124,6 +125,20 @@ namespace Enterprise.Tests
             browser.Execute("get", Layouts + "rss.aspx?HkbArticleID=1");
             Thread.Sleep(2500);
             Assert.Equal("1|2", browser.Run(Views));
+
+            // The host's program, as its users run it, ends once its page is answered: the module's thread is stopped with the web application.
+            using (Process sphost = Process.Start(new ProcessStartInfo("mono", "sphost.exe get /default.aspx") { WorkingDirectory = Path.GetDirectoryName(Environment.GetEnvironmentVariable("SHAREPOINT_FARM_FILE")), UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                System.Threading.Tasks.Task<string> output = sphost.StandardOutput.ReadToEndAsync();
+                bool ended = sphost.WaitForExit(60000);
+                if (!ended)
+                {
+                    sphost.Kill();
+                }
+
+                Assert.True(ended);
+                Assert.Contains("200 OK", output.Result);
+            }
         }
 
         [Fact]
@@ -221,10 +236,14 @@ namespace Enterprise.Tests
         public void UnapprovedArticlesShowToTheirAuthorWithMyPagesAndToManagers()
         {
             Host host = Installed(true);
+            host.Execute("user", "CONTOSO\\bob");
             host.Execute("item", "add", "HKBArticle", "Title=VPN draft");
+            host.Execute("user", "CONTOSO\\admin");
             host.Execute("get", Layouts + "Settings.aspx");
-            host.Execute("post", Layouts + "Settings.aspx", Main + "roleMyPages=CONTOSO\\admin; CONTOSO\\bob", Main + "roleManager=CONTOSO\\carol", Main + "save=Save");
-            Assert.Equal("VPN draft [Moderation Status: Pending]|||VPN draft [Moderation Status: Pending]", host.Run(() =>
+            host.Execute("post", Layouts + "Settings.aspx", Main + "roleMyPages=CONTOSO\\admin; CONTOSO\\bob", Main + "roleManager=CONTOSO\\admin; CONTOSO\\carol", Main + "save=Save");
+
+            // SharePoint shows the pending article only to its author and to those who may approve (the site's administrator), not to carol.
+            Assert.Equal("VPN draft [Moderation Status: Pending]|VPN draft [Moderation Status: Pending]||", host.Run(() =>
                 string.Join("|", new[] { "CONTOSO\\admin", "CONTOSO\\bob", null, "CONTOSO\\carol" }.Select(login => Search("vpn", login)))));
         }
 

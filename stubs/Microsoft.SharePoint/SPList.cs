@@ -395,7 +395,7 @@ namespace Microsoft.SharePoint
                 item = Data.Items.FirstOrDefault(i => i.Id == id);
             }
 
-            if (item == null)
+            if (item == null || !Visible()(item))
             {
                 throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
             }
@@ -411,7 +411,7 @@ namespace Microsoft.SharePoint
                 item = Data.Items.FirstOrDefault(i => i.UniqueId == uniqueId);
             }
 
-            if (item == null)
+            if (item == null || !Visible()(item))
             {
                 throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
             }
@@ -428,9 +428,10 @@ namespace Microsoft.SharePoint
         public SPListItemCollection GetItems(SPQuery query)
         {
             List<ItemData> items;
+            Func<ItemData, bool> visible = Visible();
             lock (FarmData.Current.SyncRoot)
             {
-                items = Data.Items.ToList();
+                items = Data.Items.Where(visible).ToList();
             }
 
             XElement caml = XElement.Parse("<Query>" + (query.Query ?? string.Empty) + "</Query>");
@@ -451,6 +452,22 @@ namespace Microsoft.SharePoint
             }
 
             return new SPListItemCollection(selected.Select(i => new SPListItem(this, Project(i, query))).ToList(), this);
+        }
+
+        /// <summary>
+        /// Which items the current user sees: in a list with content approval, an item not approved shows only to its
+        /// author and to those who may approve items (the system account, as code without a request runs, too).
+        /// </summary>
+        private Func<ItemData, bool> Visible()
+        {
+            SPUser user = Data.EnableModeration ? web.CurrentUser : null;
+            if (!Data.EnableModeration || web.DoesUserHavePermissions(SPBasePermissions.ApproveItems) || (user != null && user.ID == web.Site.SystemAccount.ID))
+            {
+                return i => true;
+            }
+
+            return i => new SPModerationInformation(i.Values).Status == SPModerationStatusType.Approved
+                || (user != null && Convert.ToString(Value(i.Values, "Author")).StartsWith(user.ID + ";#", StringComparison.Ordinal));
         }
 
         /// <summary>The items the view's query selects.</summary>

@@ -222,6 +222,11 @@ namespace Microsoft.SharePoint
 
                     list.Data.Items.Add(data);
                 }
+                else if (list.Data.EnableModeration && !system && Equals(SPList.Value(old, SPModerationInformation.StatusField), SPList.Value(values, SPModerationInformation.StatusField)))
+                {
+                    // An edit that does not approve or reject waits for approval again.
+                    values[SPModerationInformation.StatusField] = (int)SPModerationStatusType.Pending;
+                }
 
                 foreach (KeyValuePair<string, object> stamp in new Dictionary<string, object> { { "Modified", now }, { "Editor", author } })
                 {

@@ -67,6 +67,12 @@ namespace SPHost
             return (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", webRoot);
         }
 
+        /// <summary>Ends the web application as IIS does on shutdown: its modules are disposed and its app domain unloaded.</summary>
+        public void Stop()
+        {
+            HostingEnvironment.InitiateShutdown();
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;

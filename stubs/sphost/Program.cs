@@ -9,6 +9,7 @@ namespace SPHost
         {
             Host host = Host.Start(AppDomain.CurrentDomain.BaseDirectory);
             Console.Write(host.Execute(args));
+            host.Stop();
             return 0;
         }
     }

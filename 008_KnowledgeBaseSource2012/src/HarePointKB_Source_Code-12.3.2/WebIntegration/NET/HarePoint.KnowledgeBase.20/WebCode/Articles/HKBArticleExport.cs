@@ -103,6 +103,8 @@ namespace HarePoint.KnowledgeBase.WebControls
             response.AppendHeader("Content-Disposition",
                 String.Format("{0};filename=\"{1}.{2}\"", "attachment", fileName, exportType));
             response.BinaryWrite(stream.ToArray());
+            response.Buffer = true;
+            response.SuppressContent = true;
             HttpContext.Current.ApplicationInstance.CompleteRequest();
             try
             {

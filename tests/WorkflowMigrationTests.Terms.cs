@@ -20,20 +20,48 @@ namespace Enterprise.Tests
             {
                 Guid[] seeded = SeedTerms(site.Url);
 
-                string shown = site.Example("terms", site.Url, "Products", site.Url + "sales/");
-                Assert.Contains("Copied: Products as Products1", shown);
-                Assert.Matches("Term group: Products1 \\([0-9a-f-]{36}; What we sell\\)", shown);
-                Assert.Matches("Term set: Products1/Colors \\([0-9a-f-]{36}; owner CONTOSO\\\\alice; stakeholders CONTOSO\\\\bob; contact paint@contoso.local; open; Source=Catalog\\)", shown);
-                Assert.Matches(
-                    "Term: Products1/Colors/Green \\([0-9a-f-]{36}; 1033: Green; deprecated\\)\\s+"
-                    + "Term: Products1/Colors/Blue \\([0-9a-f-]{36}; 1033: Blue; not for tagging\\)\\s+"
-                    + "Term: Products1/Colors/Red \\([0-9a-f-]{36}; 1033: Red, Crimson; 1031: Rot; description Like fire; Hex=#FF0000\\)\\s+"
-                    + "Term: Products1/Colors/Red/Dark Red \\([0-9a-f-]{36}; 1033: Dark Red\\)", shown);
-                Assert.Matches("Term set: Products1/Sizes \\([0-9a-f-]{36}; owner ; stakeholders ; contact ; closed\\)\\s+Term: Products1/Sizes/Small", shown);
-                foreach (Guid id in seeded)
+                AssertProductsCopied(site.Example("terms", site.Url, "Products", site.Url + "sales/"), seeded);
+            }
+        }
+
+        [Fact]
+        public void OnAFarmPresentingSharePoint2010TheTermsAreCopiedThroughItsTaxonomyJsonServiceAndTermStoreManagementPage()
+        {
+            using (Site site = new Site())
+            {
+                Guid[] seeded = SeedTerms(site.Url);
+                Environment.SetEnvironmentVariable("SHAREPOINT_VERSION", "14");
+                try
                 {
-                    Assert.DoesNotContain(id.ToString(), shown);
+                    AssertProductsCopied(site.Example("terms", site.Url, "Products", site.Url + "sales/"), seeded);
+
+                    // The term set of the same name there is deleted through the tool, and the copy takes its place.
+                    string shown = site.Example("terms", site.Url, "Products/Sizes", site.Url + "sales/", "Products1", "Overwrite");
+                    Assert.Contains("Copied: Products/Sizes as Products1/Sizes", shown);
+                    Assert.Single(Regex.Matches(shown, "Term set: Products1/Sizes "));
                 }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("SHAREPOINT_VERSION", null);
+                }
+            }
+        }
+
+        /// <summary>The copy of SeedTerms' group as the terms job prints it: a free name, new ids, all that the source had.</summary>
+        private static void AssertProductsCopied(string shown, Guid[] seeded)
+        {
+            Assert.Contains("Copied: Products as Products1", shown);
+            Assert.Matches("Term group: Products1 \\([0-9a-f-]{36}; What we sell\\)", shown);
+            Assert.Matches("Term set: Products1/Colors \\([0-9a-f-]{36}; owner CONTOSO\\\\alice; stakeholders CONTOSO\\\\bob; contact paint@contoso.local; open; Source=Catalog\\)", shown);
+            Assert.Matches(
+                "Term: Products1/Colors/Green \\([0-9a-f-]{36}; 1033: Green; deprecated\\)\\s+"
+                + "Term: Products1/Colors/Blue \\([0-9a-f-]{36}; 1033: Blue; not for tagging\\)\\s+"
+                + "Term: Products1/Colors/Red \\([0-9a-f-]{36}; 1033: Red, Crimson; 1031: Rot; description Like fire; Hex=#FF0000\\)\\s+"
+                + "Term: Products1/Colors/Red/Dark Red \\([0-9a-f-]{36}; 1033: Dark Red\\)", shown);
+            Assert.Matches("Term set: Products1/Sizes \\([0-9a-f-]{36}; owner ; stakeholders ; contact ; closed\\)\\s+Term: Products1/Sizes/Small", shown);
+            foreach (Guid id in seeded)
+            {
+                Assert.DoesNotContain(id.ToString(), shown);
             }
         }
 

@@ -18,7 +18,8 @@ namespace SPHost
     /// does; applies web.config's url mappings as they stand now (as a recycled application would); gives each
     /// request the user set by the host's `user` verb (Windows authentication's part), and serves /_layouts/ from
     /// /_layouts/15/, for every web, every list's New and Edit forms from the form page, the webs' files, and
-    /// SharePoint's FrontPage RPC (author.dll), WebPartPages.asmx and Lists.asmx of every web.
+    /// SharePoint's FrontPage RPC (author.dll), WebPartPages.asmx and Lists.asmx of every web, and SharePoint 2010's
+    /// taxonomy JSON service and Term Store Management Tool.
     /// </summary>
     public class HostModule : IHttpModule
     {
@@ -46,6 +47,8 @@ namespace SPHost
                     : http.Request.Path.EndsWith(WebPartPagesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new WebPartPagesService()
                     : http.Request.Path.EndsWith(ListsService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new ListsService()
                     : http.Request.Path.EndsWith(FormsServicesService.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new FormsServicesService()
+                    : http.Request.Path.EndsWith(TermStoreManagerPage.Path, StringComparison.OrdinalIgnoreCase) ? (IHttpHandler)new TermStoreManagerPage()
+                    : http.Request.Path.IndexOf(TaxonomyInternalService.Path + "/", StringComparison.OrdinalIgnoreCase) >= 0 ? (IHttpHandler)new TaxonomyInternalService()
                     : http.Request.Path.EndsWith(WebsService.Path, StringComparison.OrdinalIgnoreCase) ? new WebsService() : null;
                 if (service != null)
                 {

@@ -30,9 +30,10 @@ namespace Microsoft.SharePoint.Administration
             return Find<T>();
         }
 
+        /// <summary>SharePoint 2013's version; SharePoint 2010's where the setting SHAREPOINT_VERSION is 14 (a farm presenting version 14).</summary>
         public Version BuildVersion
         {
-            get { return new Version(15, 0, 4569, 1000); }
+            get { return Environment.GetEnvironmentVariable("SHAREPOINT_VERSION") == "14" ? new Version(14, 0, 7015, 1000) : new Version(15, 0, 4569, 1000); }
         }
 
         public SPFeatureDefinitionCollection FeatureDefinitions

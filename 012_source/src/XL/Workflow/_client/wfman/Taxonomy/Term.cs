@@ -54,6 +54,17 @@ namespace HarePoint.WorkflowManagement.Taxonomy
             }
         }
 
+        internal Term(TaxonomyService service, TaxonomyServiceJson.ResponseContent content, TermSet termSet, Term parent)
+            : base(service, content, termSet.TermStore)
+        {
+            Parent = (TermItem)parent ?? termSet;
+            TermSet = termSet;
+            IsDeprecated = content.IsDeprecated;
+            IsAvailableForTagging = content.IsAvailableForTagging;
+            _hasChildren = content.ChildrenCount > 0;
+            Labels = content.Labels;
+        }
+
         /// <summary>
         /// Creates a new Term
         /// </summary>

@@ -460,8 +460,13 @@ namespace Microsoft.SharePoint
         /// </summary>
         private Func<ItemData, bool> Visible()
         {
-            SPUser user = Data.EnableModeration ? web.CurrentUser : null;
-            if (!Data.EnableModeration || web.DoesUserHavePermissions(SPBasePermissions.ApproveItems) || (user != null && user.ID == web.Site.SystemAccount.ID))
+            if (!Data.EnableModeration || web.DoesUserHavePermissions(SPBasePermissions.ApproveItems))
+            {
+                return i => true;
+            }
+
+            SPUser user = web.CurrentUser;
+            if (user != null && user.ID == web.Site.SystemAccount.ID)
             {
                 return i => true;
             }

@@ -175,6 +175,12 @@ namespace Microsoft.SharePoint.Taxonomy
             return Groups.SelectMany(g => g.TermSets).FirstOrDefault(s => s.Id == termSetId);
         }
 
+        /// <summary>The term of the id, at any level of any term set; null if the store has none.</summary>
+        public Term GetTerm(Guid termId)
+        {
+            return Groups.SelectMany(g => g.TermSets).SelectMany(s => s.AllTerms()).FirstOrDefault(t => t.Id == termId);
+        }
+
         /// <summary>The store's changes are kept as they are made: committing has nothing left to do.</summary>
         public void CommitAll()
         {
@@ -352,7 +358,7 @@ namespace Microsoft.SharePoint.Taxonomy
             data.Labels.Add(new LabelData { Language = lcid, Value = name, IsDefaultForLanguage = true });
             lock (FarmData.Current.SyncRoot)
             {
-                if (TermStore.Data.Groups.SelectMany(g => g.TermSets).SelectMany(AllTerms).Any(t => t.Id == newTermId))
+                if (TermStore.GetTerm(newTermId) != null)
                 {
                     throw new TermStoreOperationException("There is already a term with the same id in the term store.");
                 }
@@ -371,9 +377,9 @@ namespace Microsoft.SharePoint.Taxonomy
         public abstract void Delete();
 
         /// <summary>The terms under the item, at every level.</summary>
-        private static IEnumerable<TermData> AllTerms(TermSetItemData item)
+        internal IEnumerable<Term> AllTerms()
         {
-            return item.Terms.Concat(item.Terms.SelectMany(AllTerms));
+            return Terms.SelectMany(t => new[] { t }.Concat(t.AllTerms()));
         }
     }
 

@@ -50,7 +50,7 @@ namespace SPHost
             object result;
             try
             {
-                using (SPSite site = new SPSite(new Uri(context.Request.Url, context.Request.Path.Substring(0, context.Request.Path.Length - path.Length) + "/").AbsoluteUri))
+                using (SPSite site = OpenSite(context.Request, path))
                 {
                     result = Invoke(site.OpenWeb(), call);
                 }
@@ -65,6 +65,12 @@ namespace SPHost
             }
 
             Write(context, new XElement(service + (call.Name.LocalName + "Response"), new XElement(service + (call.Name.LocalName + "Result"), result)));
+        }
+
+        /// <summary>The site of the web whose URL the request's path has before the service's path.</summary>
+        internal static SPSite OpenSite(HttpRequest request, string servicePath)
+        {
+            return new SPSite(new Uri(request.Url, request.Path.Substring(0, request.Path.IndexOf(servicePath, StringComparison.OrdinalIgnoreCase)) + "/").AbsoluteUri);
         }
 
         /// <summary>Runs the operation (the call's element, its parameters its child elements) on the web; answers its result.</summary>

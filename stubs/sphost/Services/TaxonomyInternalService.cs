@@ -42,7 +42,7 @@ namespace SPHost
             try
             {
                 Dictionary<string, object> arguments = json.Deserialize<Dictionary<string, object>>(new StreamReader(context.Request.InputStream).ReadToEnd()) ?? new Dictionary<string, object>();
-                using (SPSite site = new SPSite(new Uri(context.Request.Url, path.Substring(0, at) + "/").AbsoluteUri))
+                using (SPSite site = SoapService.OpenSite(context.Request, Path))
                 {
                     object items = Invoke(new TaxonomySession(site), path.Substring(at + Path.Length).Trim('/'), arguments);
                     context.Response.Write(json.Serialize(new Dictionary<string, object> { { "d", items } }));
@@ -72,7 +72,7 @@ namespace SPHost
                 case "GetChildTermsInTermSet":
                     return store.GetTermSet(new Guid((string)arguments["termSetId"])).Terms.Select(Item);
                 case "GetChildTermsInTerm":
-                    return TermStoreManagerPage.FindTerm(store, new Guid((string)arguments["termId"])).Terms.Select(Item);
+                    return store.GetTerm(new Guid((string)arguments["termId"])).Terms.Select(Item);
                 default:
                     throw new ArgumentException("Unknown web method " + method + ".");
             }
@@ -169,8 +169,7 @@ namespace SPHost
 
             try
             {
-                string path = context.Request.Path;
-                using (SPSite site = new SPSite(new Uri(context.Request.Url, path.Substring(0, path.Length - Path.Length) + "/").AbsoluteUri))
+                using (SPSite site = SoapService.OpenSite(context.Request, Path))
                 {
                     Run(new TaxonomySession(site), name => context.Request.Form[Prefix + name] ?? string.Empty, context.Request.Form["__EVENTARGUMENT"] ?? string.Empty);
                 }
@@ -188,11 +187,11 @@ namespace SPHost
         {
             TermStore store = Store(session, field("sharedAppId"));
             int type = int.Parse(field("selectedTaxItemType"), CultureInfo.InvariantCulture);
-            Dictionary<string, object> other = command.StartsWith("New:", StringComparison.Ordinal) && field("otherSubmitData").Length > 0
-                ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(field("otherSubmitData"))
-                : new Dictionary<string, object>();
             if (command.StartsWith("New:", StringComparison.Ordinal))
             {
+                Dictionary<string, object> other = field("otherSubmitData").Length > 0
+                    ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(field("otherSubmitData"))
+                    : new Dictionary<string, object>();
                 Guid id = new Guid(field("selectedTaxItemGuid"));
                 Guid parent = new Guid(command.Substring("New:".Length));
                 int lcid = field("workingLanguage").Length > 0 ? int.Parse(field("workingLanguage"), CultureInfo.InvariantCulture) : store.WorkingLanguage;
@@ -217,7 +216,7 @@ namespace SPHost
                 }
                 else
                 {
-                    TermSetItem under = (TermSetItem)store.GetTermSet(parent) ?? FindTerm(store, parent);
+                    TermSetItem under = (TermSetItem)store.GetTermSet(parent) ?? store.GetTerm(parent);
                     Term term = under.CreateTerm(field("termDefaultLabel"), lcid, id);
                     if (field("termDescription").Length > 0)
                     {
@@ -248,7 +247,7 @@ namespace SPHost
             }
 
             Guid selected = type == 1 ? store.Id : new Guid(field("selectedTaxItemGuid"));
-            TermSetItem item = type == 3 ? store.GetTermSet(selected) : type == 4 ? (TermSetItem)FindTerm(store, selected) : null;
+            TermSetItem item = type == 3 ? store.GetTermSet(selected) : type == 4 ? (TermSetItem)store.GetTerm(selected) : null;
             switch (command)
             {
                 case "Delete":
@@ -293,14 +292,6 @@ namespace SPHost
         {
             Guid storeId = new Guid(id);
             return session.TermStores.First(s => s.Id == storeId);
-        }
-
-        /// <summary>The store's term of the id, at any depth of any term set.</summary>
-        internal static Term FindTerm(TermStore store, Guid id)
-        {
-            Func<TermSetItem, IEnumerable<Term>> all = null;
-            all = parent => parent.Terms.SelectMany(t => new[] { t }.Concat(all(t)));
-            return store.Groups.SelectMany(g => g.TermSets).SelectMany(all).First(t => t.Id == id);
         }
     }
 }

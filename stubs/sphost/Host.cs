@@ -60,17 +60,45 @@ namespace SPHost
         /// <summary>The web whose forms the list verbs use (`web open`): the site's root web unless another is opened.</summary>
         private static string WebUrl = "http://localhost/";
 
-        /// <summary>Starts ASP.NET on the web root and returns the host inside it.</summary>
+        /// <summary>The end of the web application's id in this host process (and of its assemblies' shadow copies' folder).</summary>
+        private static readonly string ProcessSuffix = "-sphost" + System.Diagnostics.Process.GetCurrentProcess().Id;
+
+        /// <summary>
+        /// Starts ASP.NET on the web root and returns the host inside it. Each host process compiles the pages and
+        /// shadow-copies the assemblies into folders of its own (ASP.NET names them after the application's id, and a
+        /// new application of the same id clears them); the shadow copies of host processes that have ended without
+        /// Stop (a `serve` stopped) go.
+        /// </summary>
         public static Host Start(string webRoot)
         {
             Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+            Environment.SetEnvironmentVariable("__MONO_DOMAIN_ID_SUFFIX", ProcessSuffix);
+            foreach (string folder in Directory.GetDirectories(Path.GetTempPath(), Environment.UserName + "-temp-aspnet-*").SelectMany(d => Directory.GetDirectories(d, "*-sphost*")))
+            {
+                if (!Directory.Exists("/proc/" + folder.Substring(folder.LastIndexOf("-sphost") + "-sphost".Length)))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+
             return (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", webRoot);
         }
 
-        /// <summary>Ends the web application as IIS does on shutdown: its modules are disposed and its app domain unloaded.</summary>
+        /// <summary>The folders of the pages this web application compiled and of its assemblies' shadow copies.</summary>
+        public string[] TemporaryFiles
+        {
+            get { return new[] { HttpRuntime.CodegenDir, Path.Combine(AppDomain.CurrentDomain.SetupInformation.CachePath, AppDomain.CurrentDomain.SetupInformation.ApplicationName) }; }
+        }
+
+        /// <summary>
+        /// Ends the web application as IIS does on shutdown: its modules are disposed and its app domain unloaded. The
+        /// call returns when the unload ends it (AppDomainUnloadedException), so that the process does not exit while
+        /// the domain is half unloaded.
+        /// </summary>
         public void Stop()
         {
             HostingEnvironment.InitiateShutdown();
+            Thread.Sleep(Timeout.Infinite);
         }
 
         public override object InitializeLifetimeService()

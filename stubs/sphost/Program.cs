@@ -9,7 +9,21 @@ namespace SPHost
         {
             Host host = Host.Start(AppDomain.CurrentDomain.BaseDirectory);
             Console.Write(host.Execute(args));
-            host.Stop();
+            string[] temporaryFiles = host.TemporaryFiles;
+            try
+            {
+                host.Stop();
+            }
+            catch (AppDomainUnloadedException)
+            {
+                // The web application has ended.
+            }
+
+            foreach (string folder in temporaryFiles)
+            {
+                System.IO.Directory.Delete(folder, true);
+            }
+
             return 0;
         }
     }

@@ -104,6 +104,14 @@ namespace Enterprise.Tests
             host.Execute("post", LayoutForm, Fields + "PropertyGroupName$Text=Phones", lookup + "=" + option("AD:Mobile"), lookup + "=" + option("AD:Fax"), Main + "Save=Save");
 
             Assert.EndsWith("Phones=AD:Mobile,AD:Fax", host.Run(Layout));
+
+            // A form saved as it stands posts every option chosen in the lookup, and none where none is chosen.
+            host.Execute("get", "/Lists/UserCatalogUserPropertiesLayout/EditForm.aspx?ID=2");
+            host.Execute("post", "/Lists/UserCatalogUserPropertiesLayout/EditForm.aspx?ID=2", Main + "Save=Save");
+            host.Execute("get", LayoutForm);
+            host.Execute("post", LayoutForm, Fields + "PropertyGroupName$Text=Other", Main + "Save=Save");
+            Assert.Contains("Telephones=AD:Mobile,AD:Fax,AD:Telephone;", host.Run(Layout));
+            Assert.EndsWith("Phones=AD:Mobile,AD:Fax;Other=", host.Run(Layout));
         }
 
         [Fact]

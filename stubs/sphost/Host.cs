@@ -368,9 +368,8 @@ namespace SPHost
             Uri address = new Uri(new Uri("http://localhost/"), url);
             if (fields != null)
             {
-                Dictionary<string, string> form = FormValues(address.PathAndQuery == lastPath ? lastPage : string.Empty);
+                Dictionary<string, string[]> form = FormValues(address.PathAndQuery == lastPath ? lastPage : string.Empty);
                 // A field given again adds a value, as the options chosen in a list of several choices are posted.
-                List<KeyValuePair<string, string>> again = new List<KeyValuePair<string, string>>();
                 HashSet<string> given = new HashSet<string>();
                 foreach (string field in fields)
                 {
@@ -382,19 +381,12 @@ namespace SPHost
                     }
 
                     string name = field.Substring(0, split);
-                    if (given.Add(name))
-                    {
-                        form[name] = field.Substring(split + 1);
-                    }
-                    else
-                    {
-                        again.Add(new KeyValuePair<string, string>(name, field.Substring(split + 1)));
-                    }
+                    form[name] = (given.Add(name) ? new string[0] : form[name]).Concat(new[] { field.Substring(split + 1) }).ToArray();
                 }
 
-                List<KeyValuePair<string, string>> values = form.Concat(again).ToList();
+                List<KeyValuePair<string, string>> values = form.SelectMany(f => f.Value.Select(v => new KeyValuePair<string, string>(f.Key, v))).ToList();
                 body = Encoding.UTF8.GetBytes(string.Join("&", values.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
-                if (form.Values.Any(v => v.StartsWith("@")))
+                if (values.Any(v => v.Value.StartsWith("@")))
                 {
                     string boundary = Guid.NewGuid().ToString("N");
                     contentType = "multipart/form-data; boundary=" + boundary;
@@ -452,32 +444,36 @@ namespace SPHost
             }
         }
 
-        /// <summary>The values a browser submits with the page's form, buttons left out.</summary>
-        private static Dictionary<string, string> FormValues(string page)
+        /// <summary>
+        /// The values a browser submits with the page's form, buttons left out: a list's selected option (its first when
+        /// none is), a list of several choices' selected options (none when none is).
+        /// </summary>
+        private static Dictionary<string, string[]> FormValues(string page)
         {
-            Dictionary<string, string> form = new Dictionary<string, string>();
+            Dictionary<string, string[]> form = new Dictionary<string, string[]>();
             foreach (Match input in Regex.Matches(page, "<input[^>]*>", RegexOptions.IgnoreCase))
             {
                 string type = (Attribute(input.Value, "type") ?? "text").ToLowerInvariant();
                 string name = Attribute(input.Value, "name");
                 if (name != null && !form.ContainsKey(name) && (new[] { "hidden", "text", "password" }.Contains(type) || (new[] { "checkbox", "radio" }.Contains(type) && Regex.IsMatch(input.Value, "\\bchecked\\b"))))
                 {
-                    form[name] = Attribute(input.Value, "value") ?? (type == "checkbox" || type == "radio" ? "on" : string.Empty);
+                    form[name] = new[] { Attribute(input.Value, "value") ?? (type == "checkbox" || type == "radio" ? "on" : string.Empty) };
                 }
             }
 
             foreach (Match area in Regex.Matches(page, "<textarea[^>]*>(.*?)</textarea>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
-                form[Attribute(area.Value, "name")] = HttpUtility.HtmlDecode(Regex.Replace(area.Groups[1].Value, "^\\r?\\n", string.Empty));
+                form[Attribute(area.Value, "name")] = new[] { HttpUtility.HtmlDecode(Regex.Replace(area.Groups[1].Value, "^\\r?\\n", string.Empty)) };
             }
 
-            foreach (Match select in Regex.Matches(page, "<select[^>]*>(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            foreach (Match select in Regex.Matches(page, "(<select[^>]*>)(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
-                MatchCollection options = Regex.Matches(select.Groups[1].Value, "<option[^>]*>", RegexOptions.IgnoreCase);
-                Match selected = options.Cast<Match>().FirstOrDefault(o => Regex.IsMatch(o.Value, "\\bselected\\b")) ?? options.Cast<Match>().FirstOrDefault();
-                if (selected != null && Attribute(select.Value, "name") != null)
+                Match[] options = Regex.Matches(select.Groups[2].Value, "<option[^>]*>", RegexOptions.IgnoreCase).Cast<Match>().ToArray();
+                bool multiple = Regex.IsMatch(select.Groups[1].Value, "\\bmultiple\\b");
+                Match[] selected = options.Where(o => Regex.IsMatch(o.Value, "\\bselected\\b")).ToArray();
+                if (Attribute(select.Value, "name") != null)
                 {
-                    form[Attribute(select.Value, "name")] = Attribute(selected.Value, "value");
+                    form[Attribute(select.Value, "name")] = (multiple ? selected : selected.Concat(options).Take(1)).Select(o => Attribute(o.Value, "value")).ToArray();
                 }
             }
 

@@ -341,7 +341,27 @@ namespace Microsoft.SharePoint
         // Other logins, a user the directory does not have, or no domain to reach keep the values made up for them.
         private static void FromDirectory(UserData user)
         {
-            string[] account = user.LoginName.Substring(user.LoginName.LastIndexOf('|') + 1).Split('\\');
+            bool ofDomain;
+            ResultPropertyCollection properties = DirectoryUser(user.LoginName, out ofDomain);
+            if (properties == null)
+            {
+                return;
+            }
+
+            user.Sid = new SecurityIdentifier((byte[])properties["objectSid"][0], 0).Value;
+            user.Name = properties.Contains("displayName") ? (string)properties["displayName"][0] : user.Name;
+            user.Email = properties.Contains("mail") ? (string)properties["mail"][0] : user.Email;
+        }
+
+        /// <summary>
+        /// The properties (objectSid, displayName, mail) of the directory's user of a Windows login (or Windows claim) of the computer's
+        /// domain, or null; <paramref name="ofDomain"/> tells whether the login is of that domain (false for other
+        /// logins, or no domain to reach).
+        /// </summary>
+        internal static ResultPropertyCollection DirectoryUser(string login, out bool ofDomain)
+        {
+            ofDomain = false;
+            string[] account = login.Substring(login.LastIndexOf('|') + 1).Split('\\');
             Domain domain;
             try
             {
@@ -349,30 +369,24 @@ namespace Microsoft.SharePoint
             }
             catch (ActiveDirectoryObjectNotFoundException)
             {
-                return;
+                return null;
             }
             catch (ActiveDirectoryServerDownException)
             {
-                return;
+                return null;
             }
 
             if (domain == null || !string.Equals(account[0], domain.Name.Split('.')[0], StringComparison.OrdinalIgnoreCase))
             {
-                return;
+                return null;
             }
 
+            ofDomain = true;
             using (DirectoryEntry root = domain.GetDirectoryEntry())
             using (DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=user)(sAMAccountName=" + account[1] + "))", new[] { "objectSid", "displayName", "mail" }))
             {
                 SearchResult result = searcher.FindOne();
-                if (result == null)
-                {
-                    return;
-                }
-
-                user.Sid = new SecurityIdentifier((byte[])result.Properties["objectSid"][0], 0).Value;
-                user.Name = result.Properties.Contains("displayName") ? (string)result.Properties["displayName"][0] : user.Name;
-                user.Email = result.Properties.Contains("mail") ? (string)result.Properties["mail"][0] : user.Email;
+                return result == null ? null : result.Properties;
             }
         }
 

@@ -69,8 +69,9 @@ namespace Microsoft.SharePoint.WebControls
 
     /// <summary>
     /// The people picker in its plain (downlevel) form: a text box of names separated by ';'. A name of a user of the web
-    /// application's forms membership provider resolves to the user's claims login (i:0#.f|PROVIDER|USER); Windows logins
-    /// (DOMAIN\USER), the site's users and groups resolve as they are; other names stay unresolved.
+    /// application's forms membership provider resolves to the user's claims login (i:0#.f|PROVIDER|USER), as does that
+    /// claim; Windows logins (DOMAIN\USER; of the directory's domain where the directory has the user), other claims, the
+    /// site's users and groups resolve as they are; other names stay unresolved.
     /// </summary>
     public class PeopleEditor : EntityEditor
     {
@@ -126,7 +127,8 @@ namespace Microsoft.SharePoint.WebControls
         }
 
         /// <summary>
-        /// The logins of the resolved entities: claims and Windows logins, users of the forms provider, the site's users
+        /// The logins of the resolved entities: users of the forms provider (by name or forms claim), Windows logins (and
+        /// claims) of the directory's domain that the directory has, other claims and Windows logins, the site's users
         /// and, where the picker takes them, its groups. A name that resolves to none of these is left out.
         /// </summary>
         public ArrayList Accounts
@@ -139,11 +141,20 @@ namespace Microsoft.SharePoint.WebControls
                 MembershipProvider provider = forms == null ? null : Membership.Providers[forms.MembershipProvider];
                 return new ArrayList(downlevelTextBox.Text.Split(';').Select(n => n.Trim()).Where(n => n.Length > 0)
                     .Select(n => provider != null && !n.Contains("|") && provider.GetUser(n, false) != null ? "i:0#.f|" + forms.MembershipProvider.ToLowerInvariant() + "|" + provider.GetUser(n, false).UserName : n)
-                    .Where(n => n.Contains("|") || n.Contains("\\") || web.SiteUsers.Any(u => string.Equals(u.LoginName, n, StringComparison.OrdinalIgnoreCase))
-                        || (TakesGroups && web.SiteGroups.Any(g => string.Equals(g.Name, n, StringComparison.OrdinalIgnoreCase))))
+                    .Where(n => n.StartsWith("i:0#.f|") ? provider != null && n.Split('|').Length == 3 && string.Equals(n.Split('|')[1], forms.MembershipProvider, StringComparison.OrdinalIgnoreCase) && provider.GetUser(n.Split('|')[2], false) != null
+                        : n.Contains("\\") ? OfDirectory(n)
+                        : n.Contains("|") || web.SiteUsers.Any(u => string.Equals(u.LoginName, n, StringComparison.OrdinalIgnoreCase))
+                            || (TakesGroups && web.SiteGroups.Any(g => string.Equals(g.Name, n, StringComparison.OrdinalIgnoreCase))))
                     .Take(MultiSelect ? int.MaxValue : 1)
                     .ToList());
             }
+        }
+
+        /// <summary>Whether a Windows login (or claim) resolves: one of the directory's domain if the directory has the user, any other.</summary>
+        private static bool OfDirectory(string login)
+        {
+            bool ofDomain;
+            return SiteData.DirectoryUser(login, out ofDomain) != null || !ofDomain;
         }
 
         private bool TakesGroups

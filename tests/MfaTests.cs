@@ -37,18 +37,26 @@ namespace Enterprise.Tests
             host.Execute("user");
             Assert.Contains("Location: /_forms/default.aspx?ReturnUrl=", host.Execute("post", Settings, Main + "chkEnabled=on", Main + "factorSettingsState=[\"totp\"]", Main + "cmdSave=OK"));
             Assert.Equal(string.Empty, host.Run(Factors));
-            Assert.Contains("Location: /_forms/default.aspx?ReturnUrl=", host.Execute("get", PersonalSettings));
-            Assert.Contains("Trial version: 30 days left.", host.Execute("get", "/_forms/default.aspx"));
 
-            string refused = host.Execute("post", "/_forms/default.aspx", SignIn + "UserName=alice", SignIn + "password=wrong", SignIn + "login=Sign In");
+            // A browser of the web application started after the activation, where ASP.NET maps the sign-in page itself;
+            // it posts to the page's form action, as a browser does.
+            Host browser = Browser();
+            string signInUrl = System.Text.RegularExpressions.Regex.Match(browser.Execute("get", PersonalSettings), "Location: (\\S+)").Groups[1].Value;
+            Assert.Equal(SignInPage + "?ReturnUrl=" + HttpUtility.UrlEncode(PersonalSettings), signInUrl);
+            string page = browser.Execute("get", signInUrl);
+            Assert.Contains("Trial version: 30 days left.", page);
+            string action = new Uri(new Uri("http://localhost" + signInUrl), HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(page, "<form[^>]* action=\"([^\"]*)\"").Groups[1].Value)).PathAndQuery;
+            browser.Execute("get", action);
+
+            string refused = browser.Execute("post", action, SignIn + "UserName=alice", SignIn + "password=wrong", SignIn + "login=Sign In");
             Assert.Contains("The server could not sign you in.", refused);
             Assert.DoesNotContain("FedAuth", refused);
 
-            string signedIn = host.Execute("post", "/_forms/default.aspx", SignIn + "UserName=alice", SignIn + "password=Pass1", SignIn + "login=Sign In");
-            Assert.Contains("302 Found", signedIn);
+            string signedIn = browser.Execute("post", action, SignIn + "UserName=alice", SignIn + "password=Pass1", SignIn + "login=Sign In");
+            Assert.Contains("Location: " + PersonalSettings, signedIn);
             Assert.Contains("Set-Cookie: FedAuth=", signedIn);
-            Assert.Contains("Multi-factor authentication is disabled.", host.Execute("get", PersonalSettings));
-            Assert.Equal(Alice, host.Run(LastProfile));
+            Assert.Contains("Multi-factor authentication is disabled.", browser.Execute("get", PersonalSettings));
+            Assert.Equal(Alice, browser.Run(LastProfile));
         }
 
         [Fact]

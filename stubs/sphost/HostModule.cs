@@ -56,11 +56,14 @@ namespace SPHost
                     return;
                 }
 
+                // The mappings are matched on the URL requested and keep its query string, as ASP.NET's do (Mono's own, of
+                // web.config as the application started, has rewritten the path by now and dropped the query string).
+                string requested = http.Request.RawUrl.Split('?')[0], query = http.Request.RawUrl.Substring(requested.Length);
                 XElement mappings = XElement.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "web.config")).Elements("system.web").Elements("urlMappings").FirstOrDefault(m => (string)m.Attribute("enabled") == "true");
-                XElement mapping = mappings == null ? null : mappings.Elements("add").FirstOrDefault(a => string.Equals(VirtualPathUtility.ToAbsolute((string)a.Attribute("url")), http.Request.Path, StringComparison.OrdinalIgnoreCase));
+                XElement mapping = mappings == null ? null : mappings.Elements("add").FirstOrDefault(a => string.Equals(VirtualPathUtility.ToAbsolute((string)a.Attribute("url")), requested, StringComparison.OrdinalIgnoreCase));
                 if (mapping != null)
                 {
-                    http.RewritePath(VirtualPathUtility.ToAbsolute((string)mapping.Attribute("mappedUrl")));
+                    http.RewritePath(VirtualPathUtility.ToAbsolute((string)mapping.Attribute("mappedUrl")) + query);
                 }
 
                 string path = IsListForm(http.Request) ? "/TEMPLATE/Pages/form.aspx" : WebRootPath(http.Request);

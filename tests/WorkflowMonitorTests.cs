@@ -74,6 +74,7 @@ namespace Enterprise.Tests
             Assert.Contains("Welcome to HarePoint Workflow Monitor.", host.Execute("get", Admin + "WFMLogManager.aspx"));
             host.Execute("post", Admin + "WFMLogManager.aspx", Main + "OkB=OK");
             Assert.Equal("Graph_Daily:on,Graph_Hourly:on,Graph_Minutely:on,Notification:on,Vsos:on", host.Run(Jobs));
+            WaitForTheNextMinute();
             host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
             string page = host.Execute("get", Admin + "WFMLogManager.aspx");
             Assert.Contains("1 items were added to HarePoint_WorkflowMonitor_Graph_Minutely.", page);
@@ -88,6 +89,29 @@ namespace Enterprise.Tests
 
             host.Execute("post", Admin + "WFMLogManager.aspx", "__EVENTTARGET=" + Main + "StopJobButton");
             Assert.Equal("Graph_Daily:off,Graph_Hourly:off,Graph_Minutely:off,Notification:on,Vsos:off", host.Run(Jobs));
+        }
+
+        [Fact]
+        public void AWorkflowEndingLaterInTheRebuildsMinuteIsCountedByTheMinutelyJob()
+        {
+            Host host = Monitored();
+            if (DateTime.UtcNow.Second > 40)
+            {
+                WaitForTheNextMinute();
+            }
+
+            // Workflows that end (faulting: no task list) before and after the history's rebuild, in its minute.
+            host.Execute("item", "add", "Docs", "Title=Four");
+            host.Execute("workflow", "start", "Docs", "4", "Approve");
+            host.Execute("get", Admin + "WFMLogManager.aspx");
+            host.Execute("post", Admin + "WFMLogManager.aspx", Main + "OkB=OK");
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
+            host.Execute("item", "add", "Docs", "Title=Five");
+            host.Execute("workflow", "start", "Docs", "5", "Approve");
+
+            WaitForTheNextMinute();
+            host.Execute("timer", "HarePoint_WorkflowMonitor_Graph_Minutely");
+            Assert.Equal(5, host.Run(() => Log("HarePoint_WorkflowMonitor_Graph_Minutely").Items.Cast<SPListItem>().Sum(i => (int)(double)i["Total"])));
         }
 
         [Fact]
@@ -380,6 +404,12 @@ namespace Enterprise.Tests
             Host host = Monitored();
             host.Execute("get", Admin + "WFMLogManager.aspx");
             host.Execute("post", Admin + "WFMLogManager.aspx", Main + "RadioButtonList1=" + (buildTheHistory ? "Build the log history now" : "Later"), Main + "RadioButtonList2=Later", Main + "OkB=OK");
+            if (buildTheHistory)
+            {
+                // The history holds the minutes that have ended.
+                WaitForTheNextMinute();
+            }
+
             host.Execute("timer", "HarePoint_WorkflowMonitor_Vsos");
             return host;
         }

@@ -178,7 +178,7 @@ namespace HarePoint.WorkflowMonitor.Actions
                 }
             }
 
-            AddRows(minutely, Before(minutely, counters), vsosLog, id, "KolM", log, zone);
+            AddRows(minutely, Before(minutely, Sum(counters, time => WebHelper.Floor(time, TimeSpan.FromMinutes(1)))), vsosLog, id, "KolM", log, zone);
             AddRows(hourly, Before(hourly, Sum(counters, time => time.RoundUtcLocal(zone, TimeSpan.FromHours(1)))), vsosLog, id, "KolH", log, zone);
             AddRows(daily, Before(daily, Sum(counters, time => time.RoundUtcLocal(zone, TimeSpan.FromDays(1)))), vsosLog, id, "KolD", log, zone);
             return WebHelper.VsosStatus.Succeeded;
@@ -270,7 +270,7 @@ namespace HarePoint.WorkflowMonitor.Actions
 
         /// <summary>
         /// The counters summed by the period the rounding gives, of the periods that have ended: the current one is the
-        /// hourly and daily jobs' to add when it ends
+        /// minutely, hourly and daily jobs' to add when it ends
         /// </summary>
         private static Dictionary<DateTime, Dictionary<Guid, StatusCounter>> Sum(Dictionary<DateTime, Dictionary<Guid, StatusCounter>> counters, Func<DateTime, DateTime> round)
         {

@@ -57,6 +57,7 @@ namespace Enterprise.Tests
                 "Term: Products1/Colors/Green \\([0-9a-f-]{36}; 1033: Green; deprecated\\)\\s+"
                 + "Term: Products1/Colors/Blue \\([0-9a-f-]{36}; 1033: Blue; not for tagging\\)\\s+"
                 + "Term: Products1/Colors/Red \\([0-9a-f-]{36}; 1033: Red, Crimson; 1031: Rot; description Like fire; Hex=#FF0000\\)\\s+"
+                + "Term: Products1/Colors/Red/Light Red \\([0-9a-f-]{36}; 1033: Light Red\\)\\s+"
                 + "Term: Products1/Colors/Red/Dark Red \\([0-9a-f-]{36}; 1033: Dark Red\\)", shown);
             Assert.Matches("Term set: Products1/Sizes \\([0-9a-f-]{36}; owner ; stakeholders ; contact ; closed\\)\\s+Term: Products1/Sizes/Small", shown);
             foreach (Guid id in seeded)
@@ -104,13 +105,13 @@ namespace Enterprise.Tests
         /// <summary>
         /// Makes the group Products in the site's term store, through the client object model: the term set Colors
         /// (owner, a stakeholder and one that no one is, contact, custom property, open; terms Red with a German
-        /// label, a synonym, a description, a custom property and a child term, Blue not for tagging, Green
-        /// deprecated, in the custom order Green, Blue, Red) and the term set Sizes (Small, Large). Returns the ids
-        /// it gave.
+        /// label, a synonym, a description, a custom property and child terms in the custom order Light Red, Dark Red,
+        /// Blue not for tagging, Green deprecated, in the custom order Green, Blue, Red) and the term set Sizes (Small,
+        /// Large). Returns the ids it gave.
         /// </summary>
         private static Guid[] SeedTerms(string url)
         {
-            Guid[] ids = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
+            Guid[] ids = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
             using (var context = new ClientContext(url))
             {
                 TermStore store = TaxonomySession.GetTaxonomySession(context).GetDefaultSiteCollectionTermStore();
@@ -130,6 +131,8 @@ namespace Enterprise.Tests
                 red.SetDescription("Like fire", 1033);
                 red.SetCustomProperty("Hex", "#FF0000");
                 red.CreateTerm("Dark Red", 1033, ids[3]);
+                red.CreateTerm("Light Red", 1033, ids[9]);
+                red.CustomSortOrder = ids[9] + ":" + ids[3];
                 colors.CreateTerm("Blue", 1033, ids[4]).IsAvailableForTagging = false;
                 colors.CreateTerm("Green", 1033, ids[5]).Deprecate(true);
                 colors.CustomSortOrder = ids[5] + ":" + ids[4] + ":" + ids[2];

@@ -116,7 +116,10 @@ namespace Enterprise.Tests
             SaveSettings(host, "[\"sms\"]", Main + "chkEnabled=on", Main + "providersDDL=Twilio", Main + "twillioApiKeyTB=AC1", Main + "twillioSecretKeyTB=token", Main + "twillioFromNumberTB=+15005550006", Main + "messagePattern=Code %code%");
             host.Execute("user");
             AliceSignsIn(host);
-            Assert.Contains("A code was sent to your phone.", host.Execute("post", SignInPage, Enable + "phoneNumber=+14155550100", Enable + "sendSmsButton=Send code"));
+            Assert.Contains("Enter a mobile number.", host.Execute("post", SignInPage, Enable + "phoneNumber=", Enable + "sendSmsButton=Send code"));
+            Assert.Contains("The phone number is not valid: ", host.Execute("post", SignInPage, Enable + "phoneNumber=555", Enable + "sendSmsButton=Send code"));
+            Assert.Empty(File.ReadAllLines(messages));
+            Assert.Contains("A code was sent to your phone.", host.Execute("post", SignInPage, Enable + "phoneNumber=+1 415 555 0100", Enable + "sendSmsButton=Send code"));
             Assert.Contains("A code was already sent at", host.Execute("post", SignInPage, Enable + "phoneNumber=+14155550100", Enable + "sendSmsButton=Send code"));
             Assert.Single(File.ReadAllLines(messages));
             host.Execute("post", SignInPage, Enable + "smsCode=" + File.ReadAllLines(messages).Last().Split(' ').Last(), Enable + "smsButton=Verify");
@@ -137,6 +140,8 @@ namespace Enterprise.Tests
             SaveSettings(host, "[\"email\"]", Main + "chkEnabled=on");
             host.Execute("user");
             AliceSignsIn(host);
+            Assert.Contains("The code could not be sent by e-mail: alice at example", host.Execute("post", SignInPage, Enable + "emailInput=alice at example", Enable + "sendEmailButton=Send code"));
+            Assert.False(Directory.Exists(host.Run(MailFolder)));
             Assert.Contains("A code was sent to your e-mail address.", host.Execute("post", SignInPage, Enable + "emailInput=alice@example.org", Enable + "sendEmailButton=Send code"));
             string mail = Directory.GetFiles(host.Run(MailFolder), "*.eml").Select(File.ReadAllText).Single();
             Assert.Contains("to: alice@example.org", mail);

@@ -90,7 +90,7 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                 {
                     try
                     {
-                        string str = this.ValidateAndConvertToE164(this.changeValue.Value);
+                        string str = Utils.ContactValidator.ValidateAndConvertToE164(this.changeValue.Value, Language);
                         SettingsManager.ChangeUserPhone(userLoginName, str);
                     }
                     catch
@@ -98,39 +98,10 @@ namespace HarePoint.MFA.Layouts.JALTEREN
                         // ignored
                     }
                 }
-                else  if (this.changeValueType.Value == "1" && this.IsValidEmail(this.changeValue.Value))
+                else  if (this.changeValueType.Value == "1" && Utils.ContactValidator.IsValidEmail(this.changeValue.Value))
                     SettingsManager.ChangeUserEmail(userLoginName, this.changeValue.Value);
             }
             this.UpdateUserStatus();
-        }
-
-        private string ValidateAndConvertToE164(string phone)
-        {
-            try
-            {
-                PhoneNumberUtil instance = PhoneNumberUtil.GetInstance();
-                PhoneNumber phoneNumber = instance.Parse(phone, null);
-                if (!instance.IsValidNumber(phoneNumber))
-                    throw new Exception(string.Format(Utils.Resources.GetLocalizedString("PhoneNumberInvalid", Language), phone));
-                return instance.Format(phoneNumber, PhoneNumberFormat.E164);
-            }
-            catch (Exception ex)
-            {
-                throw new Exception(string.Format(Utils.Resources.GetLocalizedString("PhoneNumberInvalidFormat", Language), ex.Message));
-            }
-        }
-
-        private bool IsValidEmail(string email)
-        {
-            try
-            {
-                var emailAddress = new MailAddress(email);
-                return emailAddress.Address == email;
-            }
-            catch
-            {
-                return false;
-            }
         }
 
         protected void resolveButton_Click(object sender, EventArgs e)

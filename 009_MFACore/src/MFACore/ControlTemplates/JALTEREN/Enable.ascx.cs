@@ -68,13 +68,36 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
             var state = State.Get();
             this.totpButton.Click += (sender, args) => Pass(TOTP.ForAuthApp(state.TotpSecretKey).VerifyCode(this.totpCode.Text), this.codeMessage, () =>
                 SettingsManager.ChangeTotpSecretKey(state.AccountName, Base32.Encode(state.TotpSecretKey)));
-            this.sendSmsButton.Click += (sender, args) => this.codeMessage.Text = SendCode(true, this.phoneNumber.Text.Trim());
+            this.sendSmsButton.Click += (sender, args) =>
+            {
+                // The number is checked as the user administration page checks it, and sent to and kept in E.164.
+                string number = this.phoneNumber.Text.Trim();
+                if (number.Length == 0)
+                {
+                    this.codeMessage.Text = Resources.GetLocalizedString("MobileNumberEmpty", Language);
+                    return;
+                }
+
+                try
+                {
+                    number = ContactValidator.ValidateAndConvertToE164(number, Language);
+                }
+                catch (Exception ex)
+                {
+                    this.codeMessage.Text = ex.Message;
+                    return;
+                }
+
+                this.codeMessage.Text = SendCode(true, number);
+            };
             this.smsButton.Click += (sender, args) => Pass(IsSentCode(true, this.smsCode.Text), this.codeMessage, () =>
             {
                 SettingsManager.ChangeUserPhone(state.AccountName, state.PhoneNumber);
                 SettingsManager.ChangeOtpSecretKey(state.AccountName, Base32.Encode(state.OtpSecretKey), state.PhoneNumber);
             });
-            this.sendEmailButton.Click += (sender, args) => this.codeMessage.Text = SendCode(false, this.emailInput.Text.Trim());
+            this.sendEmailButton.Click += (sender, args) => this.codeMessage.Text = ContactValidator.IsValidEmail(this.emailInput.Text.Trim())
+                ? SendCode(false, this.emailInput.Text.Trim())
+                : string.Format(Resources.GetLocalizedString("EmailCodeSendErrorPattern", Language), this.emailInput.Text.Trim());
             this.emailButton.Click += (sender, args) => Pass(IsSentCode(false, this.emailCode.Text), this.codeMessage, () =>
             {
                 SettingsManager.ChangeUserEmail(state.AccountName, state.Email);

@@ -60,8 +60,11 @@ namespace SPHost
         /// <summary>The web whose forms the list verbs use (`web open`): the site's root web unless another is opened.</summary>
         private static string WebUrl = "http://localhost/";
 
+        /// <summary>What a host process's web application id ends with, before its process id.</summary>
+        private const string ProcessMark = "-sphost";
+
         /// <summary>The end of the web application's id in this host process (and of its assemblies' shadow copies' folder).</summary>
-        private static readonly string ProcessSuffix = "-sphost" + System.Diagnostics.Process.GetCurrentProcess().Id;
+        private static readonly string ProcessSuffix = ProcessMark + System.Diagnostics.Process.GetCurrentProcess().Id;
 
         /// <summary>
         /// Starts ASP.NET on the web root and returns the host inside it. Each host process compiles the pages and
@@ -73,9 +76,9 @@ namespace SPHost
         {
             Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             Environment.SetEnvironmentVariable("__MONO_DOMAIN_ID_SUFFIX", ProcessSuffix);
-            foreach (string folder in Directory.GetDirectories(Path.GetTempPath(), Environment.UserName + "-temp-aspnet-*").SelectMany(d => Directory.GetDirectories(d, "*-sphost*")))
+            foreach (string folder in Directory.GetDirectories(Path.GetTempPath(), Environment.UserName + "-temp-aspnet-*").SelectMany(d => Directory.GetDirectories(d, "*" + ProcessMark + "*")))
             {
-                if (!Directory.Exists("/proc/" + folder.Substring(folder.LastIndexOf("-sphost") + "-sphost".Length)))
+                if (!Directory.Exists("/proc/" + folder.Substring(folder.LastIndexOf(ProcessMark) + ProcessMark.Length)))
                 {
                     Directory.Delete(folder, true);
                 }

@@ -141,13 +141,20 @@ namespace Microsoft.SharePoint.WebControls
                 MembershipProvider provider = forms == null ? null : Membership.Providers[forms.MembershipProvider];
                 return new ArrayList(downlevelTextBox.Text.Split(';').Select(n => n.Trim()).Where(n => n.Length > 0)
                     .Select(n => provider != null && !n.Contains("|") && provider.GetUser(n, false) != null ? "i:0#.f|" + forms.MembershipProvider.ToLowerInvariant() + "|" + provider.GetUser(n, false).UserName : n)
-                    .Where(n => n.StartsWith("i:0#.f|") ? provider != null && n.Split('|').Length == 3 && string.Equals(n.Split('|')[1], forms.MembershipProvider, StringComparison.OrdinalIgnoreCase) && provider.GetUser(n.Split('|')[2], false) != null
+                    .Where(n => n.StartsWith("i:0#.f|") ? OfProvider(n, forms, provider)
                         : n.Contains("\\") ? OfDirectory(n)
                         : n.Contains("|") || web.SiteUsers.Any(u => string.Equals(u.LoginName, n, StringComparison.OrdinalIgnoreCase))
                             || (TakesGroups && web.SiteGroups.Any(g => string.Equals(g.Name, n, StringComparison.OrdinalIgnoreCase))))
                     .Take(MultiSelect ? int.MaxValue : 1)
                     .ToList());
             }
+        }
+
+        /// <summary>Whether a forms claim (i:0#.f|PROVIDER|USER) resolves: one of the web application's provider that has the user.</summary>
+        private static bool OfProvider(string claim, SPFormsAuthenticationProvider forms, MembershipProvider provider)
+        {
+            string[] parts = claim.Split('|');
+            return provider != null && parts.Length == 3 && string.Equals(parts[1], forms.MembershipProvider, StringComparison.OrdinalIgnoreCase) && provider.GetUser(parts[2], false) != null;
         }
 
         /// <summary>Whether a Windows login (or claim) resolves: one of the directory's domain if the directory has the user, any other.</summary>

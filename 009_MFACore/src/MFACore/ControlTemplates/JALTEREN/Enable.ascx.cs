@@ -95,9 +95,13 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
                 SettingsManager.ChangeUserPhone(state.AccountName, state.PhoneNumber);
                 SettingsManager.ChangeOtpSecretKey(state.AccountName, Base32.Encode(state.OtpSecretKey), state.PhoneNumber);
             });
-            this.sendEmailButton.Click += (sender, args) => this.codeMessage.Text = ContactValidator.IsValidEmail(this.emailInput.Text.Trim())
-                ? SendCode(false, this.emailInput.Text.Trim())
-                : string.Format(Resources.GetLocalizedString("EmailCodeSendErrorPattern", Language), this.emailInput.Text.Trim());
+            this.sendEmailButton.Click += (sender, args) =>
+            {
+                string address = this.emailInput.Text.Trim();
+                this.codeMessage.Text = ContactValidator.IsValidEmail(address)
+                    ? SendCode(false, address)
+                    : string.Format(Resources.GetLocalizedString("EmailCodeSendErrorPattern", Language), address);
+            };
             this.emailButton.Click += (sender, args) => Pass(IsSentCode(false, this.emailCode.Text), this.codeMessage, () =>
             {
                 SettingsManager.ChangeUserEmail(state.AccountName, state.Email);

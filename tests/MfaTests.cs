@@ -275,6 +275,7 @@ namespace Enterprise.Tests
             Assert.DoesNotContain("mfaStatus", host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=quentin", Main + "Button1=Show"));
             Assert.DoesNotContain("mfaStatus", host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=i:0#.f|fbamembers|quentin", Main + "Button1=Show"));
             Assert.DoesNotContain("mfaStatus", host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=CONTOSO\\quentin", Main + "Button1=Show"));
+            Assert.DoesNotContain("mfaStatus", host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=CONTOSO\\*", Main + "Button1=Show"));
             Assert.Null(host.Run(LastProfile));
             string user = host.Execute("post", Users, Main + "spPeoplePicker$downlevelTextBox=alice", Main + "Button1=Show");
             Assert.Contains("mfaStatus\">Disabled<", user);

@@ -116,6 +116,11 @@ namespace Enterprise.Tests
                 Assert.Equal("555-0199|555-0111|Room 12", host.Run(CarolInDirectory));
                 Assert.Equal("Office:Room 12,Other Telephone:555-0111,Telephone:555-0199", host.Run(LoggedChanges));
 
+                // Remove with no other value chosen removes none.
+                host.Execute("post", "/default.aspx", tabs + "tab0editorOther_ActiveDirectory_telephoneNumber$remove=Remove");
+                host.Execute("post", "/default.aspx", "ctl00$PlaceHolderMain$" + part + "$ctl00$cmdSave=Save");
+                Assert.Equal("555-0199|555-0111|Room 12", host.Run(CarolInDirectory));
+
                 // A date set through the host's item form stays a date.
                 host.Execute("item", "update", "HarePoint Active Directory Self Service Log List", "1", "Created=2026-12-01 10:00:00");
                 Assert.Equal("2026-12-01 10:00", host.Run(FirstLogCreated));
@@ -222,6 +227,22 @@ namespace Enterprise.Tests
             host.Execute("group", "adduser", "Members", "CONTOSO\\carol");
 
             Assert.Equal("alice:110,bob:100,carol:011", host.Run(Filtered));
+        }
+
+        [Fact]
+        public void TheSettingsPageKeepsADirectoryGroupInTheUserFilterWhoseMembersGetTheirForm()
+        {
+            string part;
+            Host host = Form(out part);
+            host.Execute("get", Settings);
+            host.Execute("post", Settings, Main + "Filter=radioIncludeFilter", Main + "usersEditor$downlevelTextBox=CONTOSO\\Support; CONTOSO\\nobody", Main + "cmdSave=Save");
+            Assert.Contains("<Account>CONTOSO\\Support</Account>", host.Run(SavedSettings));
+            Assert.DoesNotContain("nobody", host.Run(SavedSettings));
+
+            host.Execute("user", "CONTOSO\\alice");
+            Assert.Contains("value=\"Alice\"", host.Execute("get", "/default.aspx"));
+            host.Execute("user", "CONTOSO\\carol");
+            Assert.DoesNotContain("value=\"Carol\"", host.Execute("get", "/default.aspx"));
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Hosting;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
@@ -354,11 +355,12 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// The properties (objectSid, displayName, mail) of the directory's user of a Windows login (or Windows claim) of the computer's
-        /// domain, or null; <paramref name="ofDomain"/> tells whether the login is of that domain (false for other
-        /// logins, or no domain to reach).
+        /// The properties (objectSid, displayName, mail) of the directory's user (or, <paramref name="orGroup"/>, group) of a
+        /// Windows login (or Windows claim) of the computer's domain, or null; <paramref name="ofDomain"/> tells whether
+        /// the login is of that domain (false for other logins, or no domain to reach). The name is matched as it is
+        /// (its filter characters escaped, RFC 4515).
         /// </summary>
-        internal static ResultPropertyCollection DirectoryUser(string login, out bool ofDomain)
+        internal static ResultPropertyCollection DirectoryUser(string login, out bool ofDomain, bool orGroup = false)
         {
             ofDomain = false;
             string[] account = login.Substring(login.LastIndexOf('|') + 1).Split('\\');
@@ -382,8 +384,10 @@ namespace Microsoft.SharePoint
             }
 
             ofDomain = true;
+            string objectClass = orGroup ? "(|(objectClass=user)(objectClass=group))" : "(objectClass=user)";
+            string name = Regex.Replace(account[1], "[\\\\*()\0]", c => "\\" + ((int)c.Value[0]).ToString("x2"));
             using (DirectoryEntry root = domain.GetDirectoryEntry())
-            using (DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=user)(sAMAccountName=" + account[1] + "))", new[] { "objectSid", "displayName", "mail" }))
+            using (DirectorySearcher searcher = new DirectorySearcher(root, "(&" + objectClass + "(sAMAccountName=" + name + "))", new[] { "objectSid", "displayName", "mail" }))
             {
                 SearchResult result = searcher.FindOne();
                 return result == null ? null : result.Properties;

@@ -70,8 +70,9 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>
     /// The people picker in its plain (downlevel) form: a text box of names separated by ';'. A name of a user of the web
     /// application's forms membership provider resolves to the user's claims login (i:0#.f|PROVIDER|USER), as does that
-    /// claim; Windows logins (DOMAIN\USER; of the directory's domain where the directory has the user), other claims, the
-    /// site's users and groups resolve as they are; other names stay unresolved.
+    /// claim; Windows logins (DOMAIN\USER; of the directory's domain where the directory has the user, or the group where
+    /// the picker takes security groups), other claims, the site's users and groups resolve as they are; other names stay
+    /// unresolved.
     /// </summary>
     public class PeopleEditor : EntityEditor
     {
@@ -97,7 +98,7 @@ namespace Microsoft.SharePoint.WebControls
                 ArrayList entities = new ArrayList();
                 foreach (string account in Accounts.Cast<string>())
                 {
-                    SPGroup group = TakesGroups ? web.SiteGroups.FirstOrDefault(g => string.Equals(g.Name, account, StringComparison.OrdinalIgnoreCase)) : null;
+                    SPGroup group = Takes("SPGroup") ? web.SiteGroups.FirstOrDefault(g => string.Equals(g.Name, account, StringComparison.OrdinalIgnoreCase)) : null;
                     PickerEntity entity = new PickerEntity { Key = account, Description = account };
                     if (group != null)
                     {
@@ -128,8 +129,8 @@ namespace Microsoft.SharePoint.WebControls
 
         /// <summary>
         /// The logins of the resolved entities: users of the forms provider (by name or forms claim), Windows logins (and
-        /// claims) of the directory's domain that the directory has, other claims and Windows logins, the site's users
-        /// and, where the picker takes them, its groups. A name that resolves to none of these is left out.
+        /// claims) of the directory's domain that the directory has (users, and groups where the picker takes SecGroup),
+        /// other claims and Windows logins, the site's users and, where the picker takes them, its groups. A name that resolves to none of these is left out.
         /// </summary>
         public ArrayList Accounts
         {
@@ -142,9 +143,9 @@ namespace Microsoft.SharePoint.WebControls
                 return new ArrayList(downlevelTextBox.Text.Split(';').Select(n => n.Trim()).Where(n => n.Length > 0)
                     .Select(n => provider != null && !n.Contains("|") && provider.GetUser(n, false) != null ? "i:0#.f|" + forms.MembershipProvider.ToLowerInvariant() + "|" + provider.GetUser(n, false).UserName : n)
                     .Where(n => n.StartsWith("i:0#.f|") ? OfProvider(n, forms, provider)
-                        : n.Contains("\\") ? OfDirectory(n)
+                        : n.Contains("\\") ? OfDirectory(n, Takes("SecGroup"))
                         : n.Contains("|") || web.SiteUsers.Any(u => string.Equals(u.LoginName, n, StringComparison.OrdinalIgnoreCase))
-                            || (TakesGroups && web.SiteGroups.Any(g => string.Equals(g.Name, n, StringComparison.OrdinalIgnoreCase))))
+                            || (Takes("SPGroup") && web.SiteGroups.Any(g => string.Equals(g.Name, n, StringComparison.OrdinalIgnoreCase))))
                     .Take(MultiSelect ? int.MaxValue : 1)
                     .ToList());
             }
@@ -157,16 +158,17 @@ namespace Microsoft.SharePoint.WebControls
             return provider != null && parts.Length == 3 && string.Equals(parts[1], forms.MembershipProvider, StringComparison.OrdinalIgnoreCase) && provider.GetUser(parts[2], false) != null;
         }
 
-        /// <summary>Whether a Windows login (or claim) resolves: one of the directory's domain if the directory has the user, any other.</summary>
-        private static bool OfDirectory(string login)
+        /// <summary>Whether a Windows login (or claim) resolves: one of the directory's domain if the directory has the user (or, <paramref name="orGroup"/>, group), any other.</summary>
+        private static bool OfDirectory(string login, bool orGroup)
         {
             bool ofDomain;
-            return SiteData.DirectoryUser(login, out ofDomain) != null || !ofDomain;
+            return SiteData.DirectoryUser(login, out ofDomain, orGroup) != null || !ofDomain;
         }
 
-        private bool TakesGroups
+        /// <summary>Whether the selection set takes the entities of a kind (User, SecGroup, DL, SPGroup).</summary>
+        private bool Takes(string kind)
         {
-            get { return (SelectionSet ?? string.Empty).Split(',').Any(s => string.Equals(s.Trim(), "SPGroup", StringComparison.OrdinalIgnoreCase)); }
+            return (SelectionSet ?? string.Empty).Split(',').Any(s => string.Equals(s.Trim(), kind, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>The resolved entities' logins, separated by commas; setting it shows those entities.</summary>

@@ -23,30 +23,12 @@ namespace Enterprise.Tests
             for (int round = 0; round < 5; round++)
             {
                 Process[] runs = Enumerable.Range(0, 4).Select(i => Sphost("get /default.aspx")).ToArray();
-                foreach (Process run in runs)
-                {
-                    using (run)
-                    {
-                        System.Threading.Tasks.Task<string> output = run.StandardOutput.ReadToEndAsync();
-                        System.Threading.Tasks.Task<string> errors = run.StandardError.ReadToEndAsync();
-                        bool ended = run.WaitForExit(60000);
-                        if (!ended)
-                        {
-                            run.Kill();
-                        }
-
-                        Assert.True(ended);
-                        Assert.Equal(0, run.ExitCode);
-                        Assert.StartsWith("200 OK", output.Result);
-                        Assert.EndsWith("</html>", output.Result.TrimEnd());
-                        Assert.Equal(string.Empty, errors.Result);
-                    }
-                }
+                AssertAnswered(runs);
             }
         }
 
         [Fact]
-        public void AServingHostGoesOnCompilingPagesAfterAnotherHostProcessRanOnItsWebRoot()
+        public void AServingHostGoesOnCompilingPagesAfterAnotherHostProcessRanOnItsWebRootAndHostsStartedTogetherAfterItsStopAnswer()
         {
             TestHost.Start();
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -77,6 +59,34 @@ namespace Enterprise.Tests
                 }
 
                 Assert.Contains("<form", page);
+                server.WaitForExit();
+            }
+
+            // The stopped server left its folders; hosts starting together each delete them or find them gone.
+            AssertAnswered(Enumerable.Range(0, 4).Select(i => Sphost("get /default.aspx")).ToArray());
+        }
+
+        /// <summary>Waits for each run of the host's program: it must exit 0 with its page and nothing on stderr.</summary>
+        private static void AssertAnswered(Process[] runs)
+        {
+            foreach (Process run in runs)
+            {
+                using (run)
+                {
+                    System.Threading.Tasks.Task<string> output = run.StandardOutput.ReadToEndAsync();
+                    System.Threading.Tasks.Task<string> errors = run.StandardError.ReadToEndAsync();
+                    bool ended = run.WaitForExit(60000);
+                    if (!ended)
+                    {
+                        run.Kill();
+                    }
+
+                    Assert.True(ended);
+                    Assert.Equal(0, run.ExitCode);
+                    Assert.StartsWith("200 OK", output.Result);
+                    Assert.EndsWith("</html>", output.Result.TrimEnd());
+                    Assert.Equal(string.Empty, errors.Result);
+                }
             }
         }
 

@@ -78,9 +78,16 @@ namespace SPHost
             Environment.SetEnvironmentVariable("__MONO_DOMAIN_ID_SUFFIX", ProcessSuffix);
             foreach (string folder in Directory.GetDirectories(Path.GetTempPath(), Environment.UserName + "-temp-aspnet-*").SelectMany(d => Directory.GetDirectories(d, "*" + ProcessMark + "*")))
             {
-                if (!Directory.Exists("/proc/" + folder.Substring(folder.LastIndexOf(ProcessMark) + ProcessMark.Length)))
+                try
                 {
-                    Directory.Delete(folder, true);
+                    if (!Directory.Exists("/proc/" + folder.Substring(folder.LastIndexOf(ProcessMark) + ProcessMark.Length)))
+                    {
+                        Directory.Delete(folder, true);
+                    }
+                }
+                catch (DirectoryNotFoundException)
+                {
+                    // Another host starting beside this one deleted it.
                 }
             }
 
@@ -448,8 +455,8 @@ namespace SPHost
         }
 
         /// <summary>
-        /// The values a browser submits with the page's form, buttons left out: a list's selected option (its first when
-        /// none is), a list of several choices' selected options (none when none is).
+        /// The values a browser submits with the page's form, buttons left out: a drop-down list's selected option (its
+        /// first when none is), a list box's or a list of several choices' selected options (none when none is).
         /// </summary>
         private static Dictionary<string, string[]> FormValues(string page)
         {
@@ -472,11 +479,12 @@ namespace SPHost
             foreach (Match select in Regex.Matches(page, "(<select[^>]*>)(.*?)</select>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 Match[] options = Regex.Matches(select.Groups[2].Value, "<option[^>]*>", RegexOptions.IgnoreCase).Cast<Match>().ToArray();
-                bool multiple = Regex.IsMatch(select.Groups[1].Value, "\\bmultiple\\b");
+                int size;
+                bool listBox = Regex.IsMatch(select.Groups[1].Value, "\\bmultiple\\b") || (int.TryParse(Attribute(select.Groups[1].Value, "size"), out size) && size > 1);
                 Match[] selected = options.Where(o => Regex.IsMatch(o.Value, "\\bselected\\b")).ToArray();
                 if (Attribute(select.Value, "name") != null)
                 {
-                    form[Attribute(select.Value, "name")] = (multiple ? selected : selected.Concat(options).Take(1)).Select(o => Attribute(o.Value, "value")).ToArray();
+                    form[Attribute(select.Value, "name")] = (listBox ? selected : selected.Concat(options).Take(1)).Select(o => Attribute(o.Value, "value")).ToArray();
                 }
             }
 

@@ -130,7 +130,8 @@ namespace Microsoft.SharePoint.WebControls
         /// <summary>
         /// The logins of the resolved entities: users of the forms provider (by name or forms claim), Windows logins (and
         /// claims) of the directory's domain that the directory has (users, and groups where the picker takes SecGroup),
-        /// other claims and Windows logins, the site's users and, where the picker takes them, its groups. A name that resolves to none of these is left out.
+        /// other claims and Windows logins, the site's users and, where the picker takes them, its groups. A name that
+        /// resolves to none of these is left out.
         /// </summary>
         public ArrayList Accounts
         {

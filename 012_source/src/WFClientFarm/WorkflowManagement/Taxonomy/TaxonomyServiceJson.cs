@@ -203,8 +203,8 @@ namespace HarePoint.WorkflowManagement.Taxonomy
             if (order.Length == 0)
                 return;
 
-            // The target's children as the service has them now: a term read when it was made knows of none.
             target.InvalidateChildren();
+            // The target's children as the service has them now: a term read when it was made knows of none.
             var targetChildren = target is Term ? GetTerms((Term)target) : GetTerms((TermSet)target);
             var targetOrder = order
                 .Select(g => sourceChildren.FirstOrDefault(c => c.Id == g))

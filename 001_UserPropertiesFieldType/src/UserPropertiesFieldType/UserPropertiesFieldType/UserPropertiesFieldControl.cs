@@ -40,7 +40,7 @@ namespace Harepoint.UserCatalog.UserPropertiesFieldType
             // filtering possible choice values owing to PropertyType (Active Directory/SharePoint)
             if (Field.Title == "Property Name" && ControlMode == SPControlMode.New)
             {
-                if (ListItem["PropertyType"].ToString() == "Active Directory")
+                if (Convert.ToString(ListItem["PropertyType"]) == "Active Directory")
                 {
                     SPFieldChoice choiceField = this.Field as SPFieldChoice;
                     for (int i = 0; i < choiceField.Choices.Count; i++)
@@ -52,7 +52,7 @@ namespace Harepoint.UserCatalog.UserPropertiesFieldType
                         }
                     }
                 }
-                else if (ListItem["PropertyType"].ToString() == "SharePoint")
+                else if (Convert.ToString(ListItem["PropertyType"]) == "SharePoint")
                 {
                     SPFieldChoice choiceField = this.Field as SPFieldChoice;
                     for (int i = 0; i < choiceField.Choices.Count; i++)

@@ -33,9 +33,21 @@ namespace Harepoint.UserCatalog.Fields
             }
         }
 
+        private bool _updating;
+
         public override void OnUpdated()
         {
-            this.Update();
+            if (_updating)
+                return;
+            _updating = true;
+            try
+            {
+                this.Update();
+            }
+            finally
+            {
+                _updating = false;
+            }
         }
     }
 }

@@ -90,7 +90,7 @@ namespace HarePoint.UserCatalog.OnlineStatus
 
                     using (SPSite ssite = new SPSite(SPContext.Current.Site.ID))
                     {
-                        using (SPWeb sweb = ssite.OpenWeb(SPContext.Current.Web.ID))
+                        using (SPWeb sweb = ssite.OpenWeb(SPContext.Current.Site.RootWeb.ID))
                         {
 
                             sweb.AllowUnsafeUpdates = true;

@@ -165,7 +165,7 @@ namespace ValtaLia
                 SPFile aspxFile = Web.GetFile("Support.aspx");
                 if (!aspxFile.Exists)
                 {
-                    Web.RootFolder.Files.Add("Support.aspx", file);
+                    aspxFile = Web.RootFolder.Files.Add("Support.aspx", file);
                 }
 
                 if (DateTime.Compare(aspxFile.TimeCreated.AddMinutes(5), aspxFile.TimeLastModified) <= 0)
@@ -530,10 +530,7 @@ namespace ValtaLia
                                 return;
                             }
                         }
-                        else
-                        {
-                            listItem[field.Id] = field.GetFieldValue(fieldValue);
-                        }
+                        listItem[field.Id] = field.GetFieldValue(fieldValue);
                     }
                 }
             }

@@ -122,6 +122,7 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
                     if (arps[2] != "Digest")
                     {
                         AlertTemplate templatesFindByTemplateNameGetAlertTemplateByType = templatesFindByTemplateName.GetAlertTemplateByType(arps[2]);
+                        if (templatesFindByTemplateNameGetAlertTemplateByType == null) return;
                         if(!string.IsNullOrEmpty(templatesFindByTemplateNameGetAlertTemplateByType.newXml) && templatesFindByTemplateNameGetAlertTemplateByType.newXml!="<DIV></DIV>" && templatesFindByTemplateNameGetAlertTemplateByType.newXml !="<DIV>&nbsp;</DIV>")
                         {
                             resultPR = "All";

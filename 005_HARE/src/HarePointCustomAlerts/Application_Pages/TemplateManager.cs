@@ -53,11 +53,11 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
             CurrWeb.AllowUnsafeUpdates = true;
             if (CurrWeb.AllProperties.ContainsKey("TemplateTempValue"))
             {
-                CurrWeb.SetProperty("TemplateTempValue", field_TemplateXml.Value.ToString());
+                CurrWeb.SetProperty("TemplateTempValue", Convert.ToString(field_TemplateXml.Value));
             }
             else
             {
-                CurrWeb.AddProperty("TemplateTempValue", field_TemplateXml.Value.ToString());
+                CurrWeb.AddProperty("TemplateTempValue", Convert.ToString(field_TemplateXml.Value));
             }
             
             CurrWeb.Update();
@@ -130,7 +130,7 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
             {
                 if (mArgs[0] == "LS")
                 {
-                    AlertTemplate alertTemplate = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(field_TemplateXml.Value.ToString());
+                    AlertTemplate alertTemplate = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(Convert.ToString(field_TemplateXml.Value));
 
                     resultPR = alertTemplate.Subject;
                 }
@@ -142,7 +142,7 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
 
                     CustomAlertTemplate templat = templates.FindByTemplateName(mArgs[1]);
                     AlertTemplate alertTemplate = templat.GetAlertTemplateByType(mArgs[2]);
-                    resultPR = alertTemplate.Subject;
+                    resultPR = alertTemplate == null ? "" : alertTemplate.Subject;
                 }
                 else if (mArgs[0] == "Preview")
                 {
@@ -188,7 +188,7 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
                 else if (mArgs[0] == "PreviewL")
                 {
 
-                    AlertTemplate alertTemplate = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(field_TemplateXml.Value.ToString());
+                    AlertTemplate alertTemplate = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(Convert.ToString(field_TemplateXml.Value));
 
                     String ProcAlerTemplate = GetAlertPreviewString(alertTemplate);
                     MacrosFields mf = new MacrosFields(ProcAlerTemplate);

@@ -142,6 +142,7 @@ namespace HarePoint.CustomAlerts.Lib
                         Globals.LogULS.WriteInformation(String.Format("EventData != _items."));
                         List<Dictionary<String, String>> tst = new List<Dictionary<string, string>>();
                         for (Int32 i = 0; i < Params.eventData.Length; i++)
+                        {
                             foreach (Dictionary<String, String> tstItem in _items)
                             {
                                 if (tstItem.ContainsKey("EventTime") && Params.eventData[i].eventTime.ToString().Equals(tstItem["EventTime"]))
@@ -150,6 +151,9 @@ namespace HarePoint.CustomAlerts.Lib
                                     break;
                                 }
                             }
+                            if (tst.Count == i)
+                                tst.Add(new Dictionary<String, String>());
+                        }
                         _items = tst;
                         while (_Params.eventData.Length > _items.Count)
                             _items.Add(new Dictionary<String, String>());

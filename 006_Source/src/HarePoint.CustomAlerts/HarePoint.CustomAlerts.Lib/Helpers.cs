@@ -210,7 +210,8 @@ namespace HarePoint.CustomAlerts.Lib
                             object imageFieldValue = Convert.ChangeType(obj, typeImageFieldValue);
                             object imageUrl = imageFieldValue.GetType().GetProperty("ImageUrl").GetValue(imageFieldValue, null);
                             string imageUrlValue = (string)imageUrl;
-                            cvalue = cvalue.Replace(imageUrlValue, CombineUrl(listItem.Web.Url, imageUrlValue));
+                            if (!string.IsNullOrEmpty(imageUrlValue))
+                                cvalue = cvalue.Replace(imageUrlValue, CombineUrl(listItem.Web.Url, imageUrlValue));
                             value = cvalue;
                             fieldProcessed = true;
                         }
@@ -225,8 +226,10 @@ namespace HarePoint.CustomAlerts.Lib
                             string cvalue = linkFieldValue.ToString();
                             string iconUrl = (string)linkFieldValue.GetType().GetProperty("IconUrl").GetValue(linkFieldValue, null);
                             string navigateUrl = (string)linkFieldValue.GetType().GetProperty("NavigateUrl").GetValue(linkFieldValue, null);
-                            cvalue = cvalue.Replace(iconUrl, CombineUrl(listItem.Web.Url, iconUrl));
-                            cvalue = cvalue.Replace(navigateUrl, CombineUrl(listItem.Web.Url, navigateUrl));
+                            if (!string.IsNullOrEmpty(iconUrl))
+                                cvalue = cvalue.Replace(iconUrl, CombineUrl(listItem.Web.Url, iconUrl));
+                            if (!string.IsNullOrEmpty(navigateUrl))
+                                cvalue = cvalue.Replace(navigateUrl, CombineUrl(listItem.Web.Url, navigateUrl));
                             value = cvalue;
                             fieldProcessed = true;                            
                         }
@@ -412,19 +415,19 @@ namespace HarePoint.CustomAlerts.Lib
                             int DictionaryItemID = Convert.ToInt32(reader["ItemId"]);
                             dictionary.SafeDictionaryAdd("ItemId", DictionaryItemID.ToString());
 
-                            string DictionaryItemFullUrl = Web.Url + "/" + list.DefaultDisplayFormUrl + "?ID=" + DictionaryItemID.ToString();
+                            string DictionaryItemFullUrl = CombineUrl(Web.Url, list.DefaultDisplayFormUrl) + "?ID=" + DictionaryItemID.ToString();
                             dictionary.SafeDictionaryAdd("ItemFullUrl", DictionaryItemFullUrl);
 
                             dictionary.SafeDictionaryAdd("ItemName", reader["ItemName"] as string);
                             dictionary.SafeDictionaryAdd("ModifiedBy", reader["ModifiedBy"] as string);
-                            if (reader["EventTime"] != null)
+                            if (!(reader["EventTime"] is DBNull))
                             {
                                 DateTime localItemEventTime = Convert.ToDateTime(reader["EventTime"]);
 
                                 dictionary.SafeDictionaryAdd("EventTime", localItemEventTime.ToString());
                             }
 
-                            if (reader["TimeLastModified"] != null)
+                            if (!(reader["TimeLastModified"] is DBNull))
                             {
                                 DateTime localItemTimeLastModified = Convert.ToDateTime(reader["TimeLastModified"]);
                                 localItemTimeLastModified = localItemTimeLastModified.ToLocalTime();
@@ -568,19 +571,19 @@ namespace HarePoint.CustomAlerts.Lib
                                 int DictionaryItemID = Convert.ToInt32(reader["ItemId"]);
                                 dictionary.SafeDictionaryAdd("ItemId", DictionaryItemID.ToString());
 
-                                string DictionaryItemFullUrl = Web.Url + "/" + list.DefaultDisplayFormUrl + "?ID=" + DictionaryItemID.ToString();
+                                string DictionaryItemFullUrl = CombineUrl(Web.Url, list.DefaultDisplayFormUrl) + "?ID=" + DictionaryItemID.ToString();
                                 dictionary.SafeDictionaryAdd("ItemFullUrl", DictionaryItemFullUrl);
 
                                 dictionary.SafeDictionaryAdd("ItemName", reader["ItemName"] as string);
                                 dictionary.SafeDictionaryAdd("ModifiedBy", reader["ModifiedBy"] as string);
-                                if (reader["EventTime"] != null)
+                                if (!(reader["EventTime"] is DBNull))
                                 {
                                     DateTime localItemEventTime = Convert.ToDateTime(reader["EventTime"]);
 
                                     dictionary.SafeDictionaryAdd("EventTime", localItemEventTime.ToString());
                                 }
 
-                                if (reader["TimeLastModified"] != null)
+                                if (!(reader["TimeLastModified"] is DBNull))
                                 {
                                     DateTime localItemTimeLastModified = Convert.ToDateTime(reader["TimeLastModified"]);
                                     localItemTimeLastModified = localItemTimeLastModified.ToLocalTime();

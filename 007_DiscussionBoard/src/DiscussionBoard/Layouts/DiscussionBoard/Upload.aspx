@@ -9,6 +9,7 @@
         <input type="file" id="InputFile" runat="server" />
         <asp:CustomValidator ID="InputFileValidator" runat="server" ControlToValidate="InputFile" ValidateEmptyText="true" OnServerValidate="ValidateFile" Text="Choose a file with a legal name." />
     </p>
+    <p><asp:CheckBox ID="OverwriteSingle" runat="server" Checked="true" Text="Overwrite existing files" /></p>
     <p><asp:TextBox ID="CheckInComment" runat="server" TextMode="MultiLine" /></p>
     <asp:Button ID="btnOK" runat="server" Text="OK" OnClick="OnSubmit" />
 </asp:Content>

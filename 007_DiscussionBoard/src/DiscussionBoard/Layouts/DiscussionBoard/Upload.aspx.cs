@@ -362,7 +362,7 @@ namespace HarePoint.DiscussionBoard.Layouts.HarePoint.DiscussionBoard
                                 {
                                     relativeFolder = relativeFolder + "/" + sfolder;
                                 }
-                                folder = SPContext.Current.Web.GetFolder(Path.Combine(listFolder, relativeFolder));
+                                folder = SPContext.Current.Web.GetFolder(listFolder + "/" + relativeFolder);
                                 if (!folder.Exists)
                                 {
                                     folder.ParentFolder.SubFolders.Add(folder.Url);
@@ -436,7 +436,7 @@ namespace HarePoint.DiscussionBoard.Layouts.HarePoint.DiscussionBoard
             string urlFile = this.CurrentFolderServerRelativeUrl + "/" + leafName;
             SPFile file;
             SPFileCollectionAddParameters parameters = new SPFileCollectionAddParameters();
-            file = CurrentFolder.Files.Add(leafName, fileToUpload.InputStream, true);
+            file = CurrentFolder.Files.Add(leafName, fileToUpload.InputStream, requestFile != null || OverwriteSingle.Checked);
             checkStatus = SPVirusCheckStatus.Clean;
             virusMessage = parameters.OutVirusCheckMessage;
             return file;

@@ -91,7 +91,7 @@ namespace HarePoint.KnowledgeBase.Utils
 			Boolean inWebPartVal = GetInWebPartValue(page, inWebPart);
 
 			// Use base64 encoding to correctly pass tags with special characters.
-			String tagEncoded = Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(tag));
+			String tagEncoded = HttpUtility.UrlEncode(Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(tag)));
 
 			if (inWebPartVal)
 			{
@@ -817,7 +817,7 @@ namespace HarePoint.KnowledgeBase.Utils
 				return String.Empty;
 			}
 
-			String webUrl64Parameter = Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(web.Url));
+			String webUrl64Parameter = HttpUtility.UrlEncode(Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(web.Url)));
 			String webUrl64Args = String.Format("&{0}={1}", "HkbWebUrl", webUrl64Parameter);
 
 			return webUrl64Args;

@@ -86,7 +86,7 @@ namespace HarePoint.KnowledgeBase.WebControls {
 
             // article title
             string articleTitle = HKBArticleInfoCollection.GetArticleTitleWithModerationStatus(item);
-            WebControlUtils.GetTableCell(titleTable, 0, 0).Controls.Add(new LiteralControl(string.Format("<h1>{0}</h1>", articleTitle)));
+            WebControlUtils.GetTableCell(titleTable, 0, 0).Controls.Add(new LiteralControl(string.Format("<h1>{0}</h1>", HttpUtility.HtmlEncode(articleTitle))));
 
             // category reference
             WebControlUtils.GetTableCell(titleTable, 1, 0).Controls.Add(new LiteralControl(ResourceUtils.GetLocalizedString("StrCategory") + ":&nbsp;" + GetCategoryUrl(item)));
@@ -204,7 +204,7 @@ namespace HarePoint.KnowledgeBase.WebControls {
                 SPFieldLookupValue lookup = new SPFieldLookupValue(categoryFieldValue.ToString());
                 categoryId = lookup.LookupId;
                 string url = HarePoint.KnowledgeBase.Utils.UrlUtils.CreateArticlesUrl(this.Page, this.KbWeb, lookup.LookupId, this.InWebPart);
-                string title = lookup.LookupValue;
+                string title = HttpUtility.HtmlEncode(lookup.LookupValue);
                 html = string.Format("<a href=\"{0}\">{1}</a>", url, title);
             }
 
@@ -218,7 +218,7 @@ namespace HarePoint.KnowledgeBase.WebControls {
 
             foreach (HKBTagInfo tag in tags) {
                 string url = HarePoint.KnowledgeBase.Utils.UrlUtils.CreateArticlesUrlByTag(this.Page, this.KbWeb, tag.Tag, this.InWebPart);
-                sb.AppendFormat("<a href=\"{0}\">{1}</a>; ", url, tag.Tag);
+                sb.AppendFormat("<a href=\"{0}\">{1}</a>; ", url, HttpUtility.HtmlEncode(tag.Tag));
             }
 
             return sb.ToString();

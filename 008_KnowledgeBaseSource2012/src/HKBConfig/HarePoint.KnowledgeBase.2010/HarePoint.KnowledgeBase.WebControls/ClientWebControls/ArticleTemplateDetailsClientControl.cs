@@ -62,7 +62,7 @@ namespace HarePoint.KnowledgeBase.WebControls
             WebControlUtils.GetTableCell(mainTable, 0, 0).Style.Add(HtmlTextWriterStyle.VerticalAlign, "top");
 
             string propertyContent = item["Title"] == null ? string.Empty : item["Title"].ToString();
-            WebControlUtils.GetTableCell(headerTable, 0, 0).Controls.Add(new LiteralControl(string.Format(@"<h1>{0}</h1>", propertyContent)));
+            WebControlUtils.GetTableCell(headerTable, 0, 0).Controls.Add(new LiteralControl(string.Format(@"<h1>{0}</h1>", HttpUtility.HtmlEncode(propertyContent))));
             WebControlUtils.GetTableCell(headerTable, 1, 0).Controls.Add(new LiteralControl(ResourceUtils.GetLocalizedString("StrCategory") + ":&nbsp;" + GetCategoryUrl(item)));
             WebControlUtils.GetTableCell(headerTable, 2, 0).Controls.Add(new LiteralControl(ResourceUtils.GetLocalizedString("StrTags") + ":&nbsp;" + GetTags(item)));
 
@@ -132,7 +132,7 @@ namespace HarePoint.KnowledgeBase.WebControls
                 SPFieldLookupValue category = new SPFieldLookupValue(fieldValue.ToString());
                 string url = UrlUtils.CreateArticlesUrl(this.Page, this.KbWeb, category.LookupId, this.InWebPart);
 
-                string displayName = category.LookupValue;
+                string displayName = HttpUtility.HtmlEncode(category.LookupValue);
                 categoryUrl = string.Format(@"<a href=""{0}"">{1}</a>", url, displayName);
             }
 
@@ -148,7 +148,7 @@ namespace HarePoint.KnowledgeBase.WebControls
             foreach (HKBTagInfo tag in tags)
             {
                 string tagUrl = UrlUtils.CreateArticlesUrlByTag(this.Page, KbWeb, tag.Tag, InWebPart);
-                tagLinks.AppendFormat(@"<a href=""{0}"">{1}</a>; ", tagUrl, tag.Tag);
+                tagLinks.AppendFormat(@"<a href=""{0}"">{1}</a>; ", HttpUtility.HtmlAttributeEncode(tagUrl), HttpUtility.HtmlEncode(tag.Tag));
             }
 
             return tagLinks.ToString();

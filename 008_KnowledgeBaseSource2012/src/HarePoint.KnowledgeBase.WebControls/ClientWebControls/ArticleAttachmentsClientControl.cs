@@ -92,7 +92,7 @@ namespace HarePoint.KnowledgeBase.WebControls
 <a 
     href=""{0}"" 
     target=""_blank""
-    >&nbsp;{1}&nbsp;</a>", attachment.Url, attachment.FriendlyName)
+    >&nbsp;{1}&nbsp;</a>", HttpUtility.HtmlAttributeEncode(attachment.Url), HttpUtility.HtmlEncode(attachment.FriendlyName))
     );
             
             divContainerOfAttachment.Controls.Add(lnkAttachment);

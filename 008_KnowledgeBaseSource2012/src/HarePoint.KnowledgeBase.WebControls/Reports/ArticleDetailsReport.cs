@@ -110,6 +110,8 @@ namespace HarePoint.KnowledgeBase.WebControls
 							string imageUrl = substitutionAnchor;
 
 							imageUrl = SPUtility.GetFullUrl(kbWeb.Site, imageUrl);
+							if (Uri.Compare(new Uri(imageUrl), new Uri(kbWeb.Site.Url), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+								continue;
 
 							string base64Image = EncodeImageInBase64(imageUrl);
 							html = html.Replace(substitutionAnchor, base64Image);

@@ -101,7 +101,7 @@ namespace HarePoint.KnowledgeBase.WebControls
                 panel.Controls.Add(grid);
 
                 headerControl = new LiteralControl(
-                    string.Format("<h1>{0}</h1>", title)                        
+                    string.Format("<h1>{0}</h1>", SPHttpUtility.HtmlEncode(title))                        
                     );
 
                 WebControlUtils.GetTableCell(table, 0, 0).Controls.Add(headerControl);

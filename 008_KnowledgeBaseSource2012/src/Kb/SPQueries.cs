@@ -142,17 +142,17 @@ namespace HarePoint.KnowledgeBase.Data
                 return false;
             SPFieldUserValue authorUserValue = new SPFieldUserValue(kbWeb, articleInfo.Author);
             SPUser articleAuthorUser = authorUserValue.User;
-            if (kbWeb.CurrentUser.ID == articleAuthorUser.ID)
+            if (articleAuthorUser != null && kbWeb.CurrentUser.ID == articleAuthorUser.ID)
             {
                 // current user id the author
-                if (kbConfig.UserRoles.IsUserInRole(kbWeb.CurrentUser.ID, HKBUserRoles.UserRole.Manager) ||
-                    kbConfig.UserRoles.IsUserInRole(kbWeb.CurrentUser.ID, HKBUserRoles.UserRole.MyPages))
+                if (kbConfig.UserRoles.IsUserInRole(kbWeb.CurrentUser, HKBUserRoles.UserRole.Manager) ||
+                    kbConfig.UserRoles.IsUserInRole(kbWeb.CurrentUser, HKBUserRoles.UserRole.MyPages))
                     return true; // can see
             }
             else
             {
                 // current user is not the author - show only for Manager
-                if (kbConfig.UserRoles.IsUserInRole(kbWeb.CurrentUser.ID, HKBUserRoles.UserRole.Manager))
+                if (kbConfig.UserRoles.IsUserInRole(kbWeb.CurrentUser, HKBUserRoles.UserRole.Manager))
                     return true; // can see
             }
             return false;

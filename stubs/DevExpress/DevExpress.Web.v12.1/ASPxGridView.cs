@@ -5,7 +5,7 @@
 // rows with the group summaries, a command column gives selection check boxes and custom buttons. Pager, sort, filter
 // and grid commands post back ("PN2", "SO1", "HF1|criteria", "FC", "CB3|button", "CCparameter"). Grouping, sorting,
 // filters, the selection (by KeyFieldName), the settings and group summaries are kept in view state; a DataSource
-// given without DataBind is read when the rows are first needed.
+// given without DataBind is read when the rows are first needed; a grid given none raises DataBinding for it then.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -33,6 +33,7 @@ namespace DevExpress.Web.ASPxGridView
         private readonly Dictionary<GridViewColumn, Control> headers = new Dictionary<GridViewColumn, Control>();
         private object dataSource;
         private bool dataBound;
+        private bool dataRequested;
         private List<int> visibleRows;
         private bool rowsCreated;
         private bool showFilterControl;
@@ -170,6 +171,12 @@ namespace DevExpress.Web.ASPxGridView
         {
             get
             {
+                if (!dataBound && dataSource == null && !dataRequested)
+                {
+                    dataRequested = true;
+                    OnDataBinding(EventArgs.Empty);
+                }
+
                 if (!dataBound && dataSource != null)
                 {
                     BindData();

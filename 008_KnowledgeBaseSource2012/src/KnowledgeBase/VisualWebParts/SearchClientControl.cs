@@ -40,6 +40,7 @@ namespace HarePoint.KnowledgeBase.WebControls
             grid.Settings.ShowPreview = true;
             grid.Settings.ShowColumnHeaders = false;
             grid.Visible = false;
+            grid.DataBinding += grid_DataBinding;
 
             Controls.Add(textQuery);
             Controls.Add(buttonSearch);
@@ -56,11 +57,19 @@ namespace HarePoint.KnowledgeBase.WebControls
                 return;
             }
 
+            ViewState["SearchQuery"] = textQuery.Text;
             HKBArticleInfoCollection found = (HKBArticleInfoCollection)new ArticleSearcher(LocalConfig).SearchItems(KbWeb, textQuery.Text);
             message.Text = string.Format("{0} articles found.", found.Count);
             grid.DataSource = found;
             grid.DataBind();
             grid.Visible = found.Count > 0;
+        }
+
+        private void grid_DataBinding(object sender, EventArgs e)
+        {
+            string query = ViewState["SearchQuery"] as string;
+            if (grid.DataSource == null && !string.IsNullOrWhiteSpace(query))
+                grid.DataSource = new ArticleSearcher(LocalConfig).SearchItems(KbWeb, query);
         }
 
         protected override void OnPreRender(EventArgs e)

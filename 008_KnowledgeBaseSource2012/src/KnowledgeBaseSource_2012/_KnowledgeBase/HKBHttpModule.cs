@@ -237,6 +237,7 @@ namespace HarePoint.KnowledgeBase.Http
             while (threadQueueWorkerRunning)
             {
                 bool lockTaken = false;
+                List<ViewStatInfo> batch = new List<ViewStatInfo>();
 
                 try
                 {
@@ -250,10 +251,7 @@ namespace HarePoint.KnowledgeBase.Http
                         if (queueStats.Count == 0) break;
 
                         // достать объект события из очереди
-                        ViewStatInfo item = queueStats.Dequeue();
-
-                        // обработать событие просмотра
-                        ProcessItemSync(item);
+                        batch.Add(queueStats.Dequeue());
                     }
                 }
                 finally
@@ -261,6 +259,9 @@ namespace HarePoint.KnowledgeBase.Http
                     // освобождение очереди
                     if (lockTaken) Monitor.Exit(queueStats);
                 }
+
+                // обработать события просмотра
+                foreach (ViewStatInfo item in batch) ProcessItemSync(item);
 
                 // приостановка процессора
                 Thread.Sleep(1000);
@@ -323,6 +324,10 @@ namespace HarePoint.KnowledgeBase.Http
             // если не получилось получить контекст, то выйти
             if (context == null) return;
 
+            // контейнер рабочего сайта
+            SPSite site = null;
+            // рабочий сайт
+            SPWeb web = null;
 
             try
             {
@@ -330,10 +335,6 @@ namespace HarePoint.KnowledgeBase.Http
                 SPList list = null;
                 // получение адреса рабочего сайта
                 string webUrl = item.WebUrl;
-                // контейнер рабочего сайта
-                SPSite site = null;
-                // рабочий сайт
-                SPWeb web = null;
 
 
                 // если получен динамический адрес для проявления HTTP-модуля
@@ -429,19 +430,20 @@ namespace HarePoint.KnowledgeBase.Http
 
                 // восстановление небезопасного режима, если он был изменен
                 if (needUnsafeUpdates) web.AllowUnsafeUpdates = AllowUnsafeUpdatesDefault;
-
-
-                // если получены новые объекты 
-                if (!string.IsNullOrEmpty(webUrl))
-                {
-                    // уничтожить объекты доступа
-                    site.Dispose();
-                    web.Dispose();
-                }
             }
             catch (Exception ex)
             {
                 HKBLog.WriteException(ex, "Unable to add view stats info");
+            }
+            finally
+            {
+                // если получены новые объекты 
+                if (site != null)
+                {
+                    // уничтожить объекты доступа
+                    if (web != null) web.Dispose();
+                    site.Dispose();
+                }
             }
         }
 
@@ -481,6 +483,7 @@ namespace HarePoint.KnowledgeBase.Http
                 UserName = userName;
                 Anonymous = anonymous;
                 Context = SPContext.GetContext(httpContext);
+                if (string.IsNullOrEmpty(WebUrl) && Context != null && Context.Web != null) WebUrl = Context.Web.Url;
             }
         }
         #endregion

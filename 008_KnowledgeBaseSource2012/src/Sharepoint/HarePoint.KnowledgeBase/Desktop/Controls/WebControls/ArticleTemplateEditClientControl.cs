@@ -121,7 +121,8 @@ namespace HarePoint.KnowledgeBase.WebControls
         private void buttonSave_Click(object sender, EventArgs e)
         {
             SaveData();
-            CommitPopupDialog();
+            if (savedArticleTemplateId != -1)
+                CommitPopupDialog();
         }
         #endregion
 

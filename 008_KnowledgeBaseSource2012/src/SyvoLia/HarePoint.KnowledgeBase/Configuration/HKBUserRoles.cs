@@ -144,7 +144,14 @@ namespace HarePoint.KnowledgeBase.Configuration
             if (user == null)
                 return false;
 
-            return this.IsUserInRole(user.ID, role);
+            if (this.IsUserInRole(user.ID, role))
+                return true;
+
+            foreach (SPGroup group in user.Groups)
+                if (this.IsUserInRole(group.ID, role))
+                    return true;
+
+            return false;
         }
 
         public bool IsCurrentUserInRole(UserRole role)

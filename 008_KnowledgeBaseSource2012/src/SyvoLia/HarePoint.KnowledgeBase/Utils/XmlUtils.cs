@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;
@@ -9,6 +10,27 @@ namespace HarePoint.KnowledgeBase.Utils
 {
     public static class XmlUtils
     {
+        private static readonly Dictionary<string, XmlSerializer> serializerCache = new Dictionary<string, XmlSerializer>();
+        private static readonly object serializerCacheLock = new object();
+
+        private static XmlSerializer GetSerializer(Type type, Type[] extraTypes)
+        {
+            StringBuilder key = new StringBuilder(type.AssemblyQualifiedName);
+            foreach (Type t in extraTypes)
+                key.Append('|').Append(t == null ? string.Empty : t.AssemblyQualifiedName);
+            string k = key.ToString();
+            lock (serializerCacheLock)
+            {
+                XmlSerializer s;
+                if (!serializerCache.TryGetValue(k, out s))
+                {
+                    s = new XmlSerializer(type, extraTypes);
+                    serializerCache[k] = s;
+                }
+                return s;
+            }
+        }
+
        /// <summary>
        /// Кодирует имя тэга XML в формат допустимых названий. Символы, недопустимые для XML, заменяются последовательностями _xnnnn_, в которых nnnn - код недопустимого символа.
        /// </summary>
@@ -79,7 +101,7 @@ namespace HarePoint.KnowledgeBase.Utils
             if (extraTypes == null)
                 x = new XmlSerializer(typeof(T));
             else
-                x = new XmlSerializer(typeof(T), extraTypes);
+                x = GetSerializer(typeof(T), extraTypes);
 
             using (MemoryStream ms = new MemoryStream())
             {
@@ -122,7 +144,7 @@ namespace HarePoint.KnowledgeBase.Utils
             if (extraTypes == null)
                 x = new XmlSerializer(typeof(T));
             else
-                x = new XmlSerializer(typeof(T), extraTypes);
+                x = GetSerializer(typeof(T), extraTypes);
 
             using (MemoryStream ms = new MemoryStream())
             {

@@ -11,8 +11,8 @@ namespace HarePoint.KnowledgeBase.DevExpressUtils.Templates
             GridViewDataRowTemplateContainer templateContainer = (GridViewDataRowTemplateContainer)container;
 
             var dataRow = templateContainer.Grid.GetRow(templateContainer.VisibleIndex);
-            Type type = dataRow.GetType();
-            var properties = type.GetProperties();
+            Type type = dataRow != null ? dataRow.GetType() : null;
+            var properties = type != null ? type.GetProperties() : null;
 
             System.Web.UI.HtmlControls.HtmlGenericControl wrapperDiv = new System.Web.UI.HtmlControls.HtmlGenericControl("div");
 

@@ -39,8 +39,11 @@ namespace HarePoint.MFA.Model
                     }
                     break;
                 default:
-                    if (Tokens.ContainsKey(id))
-                        return Tokens[id];
+                    lock (TokensLock)
+                    {
+                        if (Tokens.ContainsKey(id))
+                            return Tokens[id];
+                    }
                     break;
             }
             return data;
@@ -56,18 +59,23 @@ namespace HarePoint.MFA.Model
                     break;
 
                 default:
-                    if (!Tokens.ContainsKey(id))
+                    lock (TokensLock)
                     {
-                        Tokens.Add(id, userData);
-                    }
-                    else
-                    {
-                        Tokens[id] = userData;
+                        if (!Tokens.ContainsKey(id))
+                        {
+                            Tokens.Add(id, userData);
+                        }
+                        else
+                        {
+                            Tokens[id] = userData;
+                        }
                     }
                     break;
             }
         }
 
         public static IDictionary<Guid, UserData> Tokens = new Dictionary<Guid, UserData>();
+
+        private static readonly object TokensLock = new object();
     }
 }

@@ -288,7 +288,8 @@ namespace HarePoint.SelfService.PropertyFactories
                                 .Cast<SPListItem>()
                                 .Select(item => new { item, value = item[prop.FieldId] })
                                 .Where(a => a.value != null)
-                                .Select(a => a.value.ToString());
+                                .Select(a => a.value.ToString())
+                                .ToList();
                         }
                     }
                 });

@@ -170,7 +170,7 @@ namespace HarePoint.SelfService.PropertyTypes
             {
                 return Maybe<object>.ToMaybe(editor.GetType().GetProperty("Text").GetValue(editor, null))
                                     .Cast<string>()
-                                    .Apply(str => str.Split(';'))
+                                    .Apply(str => str.Split(';').Select(s => s.Trim()))
                                     .Apply(ss => ss.Select(s => s.IndexOf('|') == -1 ? s : s.Substring(0, s.IndexOf('|'))))
                                     .Apply(ss => ss.Select(s => new TextPropertyValue(s)))
                                     .Apply(vs => new MultiValuedPropertyValue<TextPropertyValue>(vs, v => v.DoCastToTextPropertyValue()))

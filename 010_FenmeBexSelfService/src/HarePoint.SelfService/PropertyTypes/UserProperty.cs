@@ -142,7 +142,7 @@ namespace HarePoint.SelfService.PropertyTypes
                 return new UserPropertyValue(control.ResolvedEntities.Cast<PickerEntity>().Select(entity => new
                 {
                     entity,
-                    isGroup = entity.EntityData.Contains("PrincipalType") && string.Equals(entity.EntityData["PrincipalType"].ToString(), "DistributionList", StringComparison.OrdinalIgnoreCase)
+                    isGroup = entity.EntityData.Contains("PrincipalType") && string.Equals(entity.EntityData["PrincipalType"].ToString(), "SharePointGroup", StringComparison.OrdinalIgnoreCase)
                 })
                                                                                       .Select(a => a.isGroup ? (SPPrincipal)SPContext.Current.Web.SiteGroups.TryGetByName(a.entity.Description)
                                                                                                              : SPContext.Current.Web.SafeEnsureUser(a.entity.Key)));

@@ -139,12 +139,28 @@ namespace HarePoint.Web.UI
 
         public override BaseValidator CreateValidator()
         {
+            if (Minimum == double.MinValue || Maximum == double.MaxValue)
+            {
+                var compare = new CompareValidator { Type = ValidationDataType.Double, ErrorMessage = ErrorMessage, Operator = ValidationCompareOperator.DataTypeCheck };
+                if (Minimum != double.MinValue)
+                {
+                    compare.Operator = ValidationCompareOperator.GreaterThanEqual;
+                    compare.ValueToCompare = Minimum.ToString("F", CultureInfo.CurrentCulture);
+                }
+                else if (Maximum != double.MaxValue)
+                {
+                    compare.Operator = ValidationCompareOperator.LessThanEqual;
+                    compare.ValueToCompare = Maximum.ToString("F", CultureInfo.CurrentCulture);
+                }
+                return compare;
+            }
+
             return new RangeValidator
                        {
                            Type = ValidationDataType.Double,
                            ErrorMessage = ErrorMessage,
-                           MinimumValue = Minimum == double.MinValue ? "" : Minimum.ToString("F", CultureInfo.CurrentCulture),
-                           MaximumValue = Maximum == double.MaxValue ? "" : Maximum.ToString("F", CultureInfo.CurrentCulture)
+                           MinimumValue = Minimum.ToString("F", CultureInfo.CurrentCulture),
+                           MaximumValue = Maximum.ToString("F", CultureInfo.CurrentCulture)
                        };
         }
 

@@ -266,7 +266,7 @@ namespace HarePoint.Web.UI
                 _boxesPanel = new Panel { ID = "boxes", CssClass = "selfservice-choice-boxes" };
                 if (_rows > 1)
                 {
-                    _boxesPanel.Height = Unit.Parse(string.Format(CultureInfo.InvariantCulture, "{0}em", _rows * 1.6));
+                    _boxesPanel.Height = Unit.Parse(string.Format(CultureInfo.InvariantCulture, "{0}em", _rows * 1.6), CultureInfo.InvariantCulture);
                     _boxesPanel.Style["overflow-y"] = "auto";
                 }
                 foreach (var choice in choices)

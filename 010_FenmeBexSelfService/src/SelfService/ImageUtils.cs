@@ -62,22 +62,25 @@ namespace HarePoint.SelfService
 	public static class ImageUtils
 	{
 		private static Dictionary<string, ImageCodecInfo> encoders;
+		private static readonly object encodersLock = new object();
 
 		private static Dictionary<string, ImageCodecInfo> Encoders
 		{
 			get {
-				if (encoders == null) {
-					encoders = new Dictionary<string, ImageCodecInfo>();
-				}
-
-				if (encoders.Count == 0) {
-					foreach (ImageCodecInfo encoder in ImageCodecInfo.GetImageEncoders()) {
-						encoders.Add(encoder.MimeType.ToUpperInvariant(), encoder);
+				lock (encodersLock) {
+					if (encoders == null) {
+						encoders = new Dictionary<string, ImageCodecInfo>();
 					}
-				}
 
-				return
-					encoders;
+					if (encoders.Count == 0) {
+						foreach (ImageCodecInfo encoder in ImageCodecInfo.GetImageEncoders()) {
+							encoders.Add(encoder.MimeType.ToUpperInvariant(), encoder);
+						}
+					}
+
+					return
+						encoders;
+				}
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.DirectoryServices;
 using System.Globalization;
 using System.Linq;
@@ -95,7 +96,18 @@ namespace HarePoint.SelfService
             if (spUser == null)
                 return false;
 
-            bool matches = (Accounts ?? new List<string>()).Any(account => Matches(account, spUser, adUser));
+            bool matches = (Accounts ?? new List<string>()).Any(account =>
+                {
+                    try
+                    {
+                        return Matches(account, spUser, adUser);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.TraceError("Checking the account {0} failed: {1}", account, ex);
+                        return FilterType != UserFilterType.Include;
+                    }
+                });
             return FilterType == UserFilterType.Include ? matches : !matches;
         }
 
@@ -158,7 +170,7 @@ namespace HarePoint.SelfService
             }
             catch
             {
-                return false;
+                throw;
             }
         }
 

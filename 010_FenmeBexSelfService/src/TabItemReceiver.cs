@@ -33,7 +33,7 @@ namespace HarePoint.SelfService
 					{
 						SPListItem item = tabsList.GetItemById(properties.ListItemId);
 						SPFieldLookupValueCollection lookupProperties = (SPFieldLookupValueCollection)item[Constants.LookupPropertiesFieldId];
-						string joined = string.Join("; ", (from x in lookupProperties
+						string joined = string.Join("; ", (from x in (lookupProperties ?? new SPFieldLookupValueCollection())
 						select x.LookupValue).ToArray<string>());
 						if (joined != (string)item["TextProperties"])
 						{

@@ -674,8 +674,11 @@ namespace HarePoint.SelfService.PropertyStorages
             /// <param name="user">User.</param>
             public override void Unregister(User user)
             {
+                lock (_userEntries)
+                {
                 ClearUserCache(_userEntries, user);
                 ClearUserCache(_domainEntries, user);
+                }
             }
 
             /// <summary>
@@ -685,6 +688,8 @@ namespace HarePoint.SelfService.PropertyStorages
             /// <returns>Domain entry.</returns>
             private DirectoryEntry GetDomainEntry(User user)
             {
+                lock (_userEntries)
+                {
                 if (!_domainEntries.ContainsKey(user.ID) || _domainEntries[user.ID] == null)
                 {
                     DirectoryEntry entry = null;
@@ -712,6 +717,7 @@ namespace HarePoint.SelfService.PropertyStorages
                 }
 
                 return _domainEntries[user.ID];
+                }
             }
 
             /// <summary>
@@ -721,6 +727,8 @@ namespace HarePoint.SelfService.PropertyStorages
             /// <returns>User entry.</returns>
             private DirectoryEntry GetUserEntry(User user)
             {
+                lock (_userEntries)
+                {
                 if (!_userEntries.ContainsKey(user.ID) || _userEntries[user.ID] == null)
                 {
                     DirectoryEntry domainEntry = GetDomainEntry(user);
@@ -762,6 +770,7 @@ namespace HarePoint.SelfService.PropertyStorages
                         _userEntries[user.ID] = user.UserEntry;
                 }
                 return _userEntries[user.ID];
+                }
             }
 
             /// <summary>
@@ -863,7 +872,8 @@ namespace HarePoint.SelfService.PropertyStorages
                 }
                 catch
                 {
-                    ClearUserCache(_userEntries, user);
+                    lock (_userEntries)
+                        ClearUserCache(_userEntries, user);
                     throw;
                 }
             }
@@ -1219,7 +1229,8 @@ namespace HarePoint.SelfService.PropertyStorages
             /// <param name="user">User.</param>
             public override void Unregister(User user)
             {
-                _userItems.Remove(user.ID);
+                lock (_userItems)
+                    _userItems.Remove(user.ID);
             }
 
             #endregion
@@ -1228,7 +1239,10 @@ namespace HarePoint.SelfService.PropertyStorages
 
             private static SPListItem GetUserItem(User user)
             {
-                if (!_userItems.ContainsKey(user.ID) || _userItems[user.ID] == null)
+                lock (_userItems)
+                {
+                SPListItem cachedItem;
+                if (!_userItems.TryGetValue(user.ID, out cachedItem) || cachedItem == null || Microsoft.SharePoint.SPContext.Current == null || cachedItem.Web != Microsoft.SharePoint.SPContext.Current.Web)
                 {
                     try
                     {
@@ -1243,6 +1257,7 @@ namespace HarePoint.SelfService.PropertyStorages
                 }
 
                 return _userItems[user.ID];
+                }
             }
 
             protected override object GetPropertyValueHelper(User user, string propertyName)

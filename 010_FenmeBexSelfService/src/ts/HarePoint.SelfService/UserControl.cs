@@ -433,6 +433,7 @@ namespace HarePoint.SelfService
         private Credentials RestoreCredentials()
         {
             if (ViewState["credentials"] == null) return null;
+            Page.RegisterRequiresViewStateEncryption();
 
             var xmlCred = ViewState["credentials"].ToString();
 
@@ -542,6 +543,7 @@ namespace HarePoint.SelfService
             var serializer = new XmlSerializer(typeof(Credentials));
             using (var writer = XmlWriter.Create(sb))
                 serializer.Serialize(writer, cred);
+            Page.RegisterRequiresViewStateEncryption();
             ViewState["credentials"] = sb.ToString();
         }
 

@@ -50,7 +50,7 @@ namespace HarePoint.UserCatalog
 		SPListItem editorItem = layoutList.GetItemById(properties.ListItemId);
 		SPFieldLookupValueCollection propertyValues = (SPFieldLookupValueCollection)editorItem["User Properties List"];
 		List<string> shorts = new List<string>();
-		foreach (SPFieldLookupValue value in propertyValues)
+		foreach (SPFieldLookupValue value in propertyValues ?? new SPFieldLookupValueCollection())
 		{
 		    shorts.Add(value.LookupValue);
 		}

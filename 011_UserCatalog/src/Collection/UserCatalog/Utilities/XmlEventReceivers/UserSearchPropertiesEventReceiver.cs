@@ -24,6 +24,7 @@ namespace HarePoint.UserCatalog
                 SPFieldLookupValueCollection propertyValues = (SPFieldLookupValueCollection)editorItem["User Search Properties List"];
 
                 List<string> shorts = new List<string>();
+                if (propertyValues != null)
                 foreach (SPFieldLookupValue value in propertyValues)
                 {
                     shorts.Add(value.LookupValue);

@@ -82,18 +82,20 @@ namespace HarePoint.UserCatalog
         /// <summary>Cracks each name from formatOffered (canonical name or SID) to formatDesired (distinguished name).</summary>
         public static DS_NAME_RESULT_ITEM[] HandleDsCrackNames(IntPtr hDS, DS_NAME_FLAGS flags, DS_NAME_FORMAT formatOffered, DS_NAME_FORMAT formatDesired, string[] names)
         {
-            DirectorySearcher searcher = Forest.GetCurrentForest().FindGlobalCatalog().GetDirectorySearcher();
-            searcher.PropertiesToLoad.Add("distinguishedName");
-            return names.Select(name =>
+            using (DirectorySearcher searcher = Forest.GetCurrentForest().FindGlobalCatalog().GetDirectorySearcher())
             {
-                string dn = formatDesired != DS_NAME_FORMAT.DS_FQDN_1779_NAME ? null
-                    : formatOffered == DS_NAME_FORMAT.DS_CANONICAL_NAME ? CanonicalToDN(searcher, name)
-                    : formatOffered == DS_NAME_FORMAT.DS_SID_OR_SID_HISTORY_NAME ? FindDN(searcher, string.Format("(objectSid={0})", name))
-                    : null;
-                return dn == null
-                    ? new DS_NAME_RESULT_ITEM { status = DS_NAME_ERROR.DS_NAME_ERROR_NOT_FOUND }
-                    : new DS_NAME_RESULT_ITEM { status = DS_NAME_ERROR.DS_NAME_NO_ERROR, pDomain = DomainOf(dn), pName = dn };
-            }).ToArray();
+                searcher.PropertiesToLoad.Add("distinguishedName");
+                return names.Select(name =>
+                {
+                    string dn = formatDesired != DS_NAME_FORMAT.DS_FQDN_1779_NAME ? null
+                        : formatOffered == DS_NAME_FORMAT.DS_CANONICAL_NAME ? CanonicalToDN(searcher, name)
+                        : formatOffered == DS_NAME_FORMAT.DS_SID_OR_SID_HISTORY_NAME ? FindDN(searcher, string.Format("(objectSid={0})", name))
+                        : null;
+                    return dn == null
+                        ? new DS_NAME_RESULT_ITEM { status = DS_NAME_ERROR.DS_NAME_ERROR_NOT_FOUND }
+                        : new DS_NAME_RESULT_ITEM { status = DS_NAME_ERROR.DS_NAME_NO_ERROR, pDomain = DomainOf(dn), pName = dn };
+                }).ToArray();
+            }
         }
 
         /// <summary>"contoso.local/Sales/Team" is DC=contoso,DC=local, then each container or unit named in turn under it.</summary>
@@ -110,9 +112,12 @@ namespace HarePoint.UserCatalog
             {
                 string parent = dn;
                 searcher.Filter = string.Format("(name={0})", part.Replace("(", "\\28").Replace(")", "\\29").Replace("*", "\\2a"));
-                dn = searcher.FindAll().Cast<SearchResult>()
-                    .Select(r => r.Properties["distinguishedName"][0].ToString())
-                    .FirstOrDefault(d => d.EndsWith("," + parent, StringComparison.OrdinalIgnoreCase) && d.IndexOf(',') == d.Length - parent.Length - 1);
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    dn = results.Cast<SearchResult>()
+                        .Select(r => r.Properties["distinguishedName"][0].ToString())
+                        .FirstOrDefault(d => d.EndsWith("," + parent, StringComparison.OrdinalIgnoreCase) && d.IndexOf(',') == d.Length - parent.Length - 1);
+                }
                 if (dn == null)
                 {
                     return null;

@@ -20,6 +20,14 @@ namespace HarePoint.UserCatalog
         protected usercatalogDS(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            DataTable plain = Tables["Users"];
+            if (plain != null && !(plain is UsersDataTable))
+            {
+                UsersDataTable users = new UsersDataTable();
+                Tables.Remove(plain);
+                users.Merge(plain);
+                Tables.Add(users);
+            }
         }
 
         public UsersDataTable Users

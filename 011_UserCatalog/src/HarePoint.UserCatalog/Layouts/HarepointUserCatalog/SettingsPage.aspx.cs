@@ -116,8 +116,12 @@ namespace HarePoint.UserCatalog.Layouts.HarepointUserCatalog
 
                 if (sptheme != null)
                 {
-                    drdTheme.ClearSelection();
-                    drdTheme.Items.FindByText(sptheme.Name).Selected = true;
+                    li = drdTheme.Items.FindByText(sptheme.Name);
+                    if (li != null)
+                    {
+                        drdTheme.ClearSelection();
+                        li.Selected = true;
+                    }
                 }
 
                 if (!String.IsNullOrEmpty(settings.Theme))

@@ -64,6 +64,7 @@ namespace HarePoint.UserCatalog
         private Credentials FindCredentials()
         {
             foreach (SPSite SPS in this.WebApplication.Sites)
+            using (SPS)
             {
                 SPWeb webRoot = SPS.RootWeb;
                 string credentialsPropName = String.Format("{0}_AdminCredentials", "b6630ad8-4b25-4e37-a557-cf30c3e9209a");
@@ -79,6 +80,7 @@ namespace HarePoint.UserCatalog
         {
             List<string> filterList = new List<string>();
             foreach (SPSite SPS in this.WebApplication.Sites)
+            using (SPS)
             {
                 SPWeb webRoot = SPS.RootWeb;
                 string filterPropName = String.Format("{0}_LDAPFilter", "b6630ad8-4b25-4e37-a557-cf30c3e9209a");
@@ -101,6 +103,7 @@ namespace HarePoint.UserCatalog
         private bool IsDebugModeActivated()
         {
             foreach (SPSite SPS in this.WebApplication.Sites)
+            using (SPS)
             {
                 SPWeb webRoot = SPS.RootWeb;
                 string debugModePropertyName = String.Format("{0}_DebugMode", "b6630ad8-4b25-4e37-a557-cf30c3e9209a");

@@ -12,6 +12,7 @@ namespace HarePoint.UserCatalog
             XmlUserDetails xmlud = new XmlUserDetails(xmldata);
 
             foreach (SPSite site in spWebApp.Sites)
+            using (site)
             {
                 SPWeb spWeb = site.RootWeb;
                 SPUserCollection users = spWeb.AllUsers;

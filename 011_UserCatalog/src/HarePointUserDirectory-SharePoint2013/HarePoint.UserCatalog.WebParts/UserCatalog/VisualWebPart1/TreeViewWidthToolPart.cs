@@ -97,6 +97,7 @@ namespace HarePoint.UserCatalog {
             labelWarning.ColumnSpan = 2; 
 
             labelWarning.Controls.Add(regexintCheck);
+            labelWarning.Controls.Add(requiredValidator);
 
             TableRow labelWarningRow =  new TableRow();
 

@@ -389,12 +389,16 @@ namespace HarePoint.UserCatalog
                                     CacheResults = true, Asynchronous = true, 
                                     Filter = string.Format("(&(objectClass=user)(objectCategory=person)(!(userAccountControl:1.2.840.113556.1.4.803:=2)){0})", _LDAPFilter )
                                 };
+                                using (de)
+                                using (ds)
+                                {
 
                                 ds.PropertiesToLoad.Add("distinguishedName");
                                 ds.PropertiesToLoad.Add("cn");
                                 ds.PropertiesToLoad.Add("objectSid");
                                 ds.PropertiesToLoad.Add("displayName");
-                                SearchResultCollection results = ds.FindAll();
+                                using (SearchResultCollection results = ds.FindAll())
+                                {
 
                                 if (_unreachabledns.Contains(_ADcontainers[i]))
                                 {
@@ -413,6 +417,8 @@ namespace HarePoint.UserCatalog
                                         string dn = DN.ToLowerInvariant();
                                         _dtcurrent.AddUsersRow(0, Name, false, ssid, dn, _groupid, "User", "~/_layouts/images/HarePointUserCatalog/usericon16bw.png", CN);
                                     }
+                                }
+                                }
                                 }
                             }
                             catch (ActiveDirectoryOperationException)
@@ -481,12 +487,13 @@ namespace HarePoint.UserCatalog
                     {
 
                         _domain = System.DirectoryServices.ActiveDirectory.Forest.GetCurrentForest().RootDomain;
-                        _domain.GetDirectoryEntry();
+                        _domain.GetDirectoryEntry().Dispose();
 
                         Forest currentForest = Forest.GetCurrentForest();
                         GlobalCatalog gc = currentForest.FindGlobalCatalog();
 
-                        DirectorySearcher searcher = gc.GetDirectorySearcher();
+                        using (DirectorySearcher searcher = gc.GetDirectorySearcher())
+                        {
 
 
                         if (currentForest.Domains.Count > 1)
@@ -505,7 +512,8 @@ namespace HarePoint.UserCatalog
                             searcher.PropertiesToLoad.Add("cn");
                             searcher.PropertiesToLoad.Add("objectSid");
                             searcher.PropertiesToLoad.Add("displayName");
-                            SearchResultCollection results = searcher.FindAll();
+                            using (SearchResultCollection results = searcher.FindAll())
+                            {
                             if (_activeusers == null)
                             {
                                 AddUserDataIntFromResults(HasMultiplyDomains, results, false);
@@ -514,7 +522,9 @@ namespace HarePoint.UserCatalog
                             {
                                 AddUserDataIntFromResults(HasMultiplyDomains, results, true);
                             }
+                            }
                                                            
+                        }
                         }
                     }
 
@@ -534,14 +544,14 @@ namespace HarePoint.UserCatalog
                     }
                     catch (ActiveDirectoryObjectNotFoundException ex2)
                     {
-                        if (!_unreachabledns.Contains(GetDNFromDomainName(_domain.Name)))
+                        if (_domain != null && !_unreachabledns.Contains(GetDNFromDomainName(_domain.Name)))
                         {
                             _unreachabledns.Add(GetDNFromDomainName(_domain.Name));
                         }
                     }
                     catch (System.Exception)
                     {
-                        if (!_unreachabledns.Contains(GetDNFromDomainName(_domain.Name)))
+                        if (_domain != null && !_unreachabledns.Contains(GetDNFromDomainName(_domain.Name)))
                         {
                             _unreachabledns.Add(GetDNFromDomainName(_domain.Name));
                         }
@@ -588,18 +598,24 @@ namespace HarePoint.UserCatalog
                                     Filter = string.Format("(&(objectClass=user)(objectCategory=person)(!(userAccountControl:1.2.840.113556.1.4.803:=2)){0})", _LDAPFilter)
 
                                 };
+                                using (de)
+                                using (ds)
+                                {
 
                                 ds.PropertiesToLoad.Add("distinguishedName");
                                 ds.PropertiesToLoad.Add("objectSid");
                                 ds.PropertiesToLoad.Add("displayName");
                                 ds.PropertiesToLoad.Add("cn");
-                                SearchResultCollection results = ds.FindAll();
+                                using (SearchResultCollection results = ds.FindAll())
+                                {
 
                                 if (_unreachabledns.Contains(_ADcontainers[i]))
                                 {
                                     _unreachabledns.Remove(_ADcontainers[i]);
                                 }
                                 AddUserDataIntFromResults(HasMultiplyDomains, results,false);
+                                }
+                                }
                             }
                         }
                         catch (ActiveDirectoryOperationException)
@@ -684,7 +700,9 @@ namespace HarePoint.UserCatalog
                             {
                                 DN = dsres[0].pName;
                                 SetOnlineStatusAndAdd(HasMultiplyDomains, FeatureActive, newusers[j], DN, "", "");
+                                Wrappers.DsUnBind(ref handle);
                                 j--;
+                                break;
                             }
                             Wrappers.DsUnBind(ref handle);
                         }
@@ -716,9 +734,9 @@ namespace HarePoint.UserCatalog
                         }
                         catch (System.Exception)
                         {
-                            if (!_unreachabledns.Contains(_ADcontainers[t]))
+                            if (!_unreachabledns.Contains(GetDNFromDomainName(trusteddomanin[t])))
                             {
-                                _unreachabledns.Add(_ADcontainers[t]);
+                                _unreachabledns.Add(GetDNFromDomainName(trusteddomanin[t]));
                             }
                             continue;
                         }
@@ -959,6 +977,7 @@ namespace HarePoint.UserCatalog
         {
             for (int i = 0; i < SPUsers.Count; i++)
             {
+                if (string.IsNullOrEmpty(SPUsers[i].Sid)) continue;
                 SecurityIdentifier s = new SecurityIdentifier(SPUsers[i].Sid);
                 if (s.AccountDomainSid != null)
                 {

@@ -205,7 +205,13 @@ namespace HarePoint.UserCatalog.Features.Feature1
             //this bit is important!!!!  This is to track your change, and be able to remove it safely later.
             modification2.Owner = "HarePoint.UserCatalog";
 
-            webapplication.WebConfigModifications.Clear();
+            for (int i = webapplication.WebConfigModifications.Count - 1; i >= 0; i--)
+            {
+                if (webapplication.WebConfigModifications[i].Owner == modification.Owner)
+                {
+                    webapplication.WebConfigModifications.RemoveAt(i);
+                }
+            }
 
             if (IsInstall)
             {
@@ -215,17 +221,13 @@ namespace HarePoint.UserCatalog.Features.Feature1
             else
             {
                 int count = webapplication.WebConfigModifications.Count;
-                for (int i = 0; i < count; i++)
+                for (int i = count - 1; i >= 0; i--)
                 {
-                    if (modification.Name == webapplication.WebConfigModifications[count].Name)
+                    if ((modification.Name == webapplication.WebConfigModifications[i].Name
+                        || modification2.Name == webapplication.WebConfigModifications[i].Name)
+                        && modification.Owner == webapplication.WebConfigModifications[i].Owner)
                     {
-                        webapplication.WebConfigModifications.RemoveAt(count);
-                        count--;
-                    }
-                    if (modification2.Name == webapplication.WebConfigModifications[count].Name)
-                    {
-                        webapplication.WebConfigModifications.RemoveAt(count);
-                        count--;
+                        webapplication.WebConfigModifications.RemoveAt(i);
                     }
                 }
             }

@@ -35,7 +35,7 @@ namespace HarePoint.UserCatalog
 
                         if (_de == null)
                         {
-                            var s = _sr.Properties[PropertyName];
+                            propertyValue = _sr.GetDirectoryEntry().Properties[PropertyName];
                             CodeBlock++;
                         }
                         else
@@ -66,7 +66,7 @@ namespace HarePoint.UserCatalog
                                     var p = (IADsLargeInteger)propertyValue[0];
                                     CodeBlock = 150;
                                     long highpart = p.HighPart;
-                                    long lowpart = p.LowPart;
+                                    long lowpart = (uint)p.LowPart;
                                     long adjustprop = highpart * (long)Math.Pow(2, 32) + lowpart;
 
                                     DateTime dt = DateTime.MaxValue;
@@ -93,31 +93,39 @@ namespace HarePoint.UserCatalog
                                 }
                                 if ((val.IndexOf("CN=", StringComparison.InvariantCultureIgnoreCase) > -1) && (val.IndexOf("DC=", StringComparison.InvariantCultureIgnoreCase) > -1))
                                 {
-                                    try
+                                    PropertyValueCollection dnValues = propertyValue;
+                                    string names = "";
+                                    for (int j = 0; j < dnValues.Count; j++)
                                     {
-                                        _pde = Helpers.GetDirectoryEntryByDN(val,_userAD);
-                                    }
-                                    catch (Exception dnex)
-                                    {
-                                        throw new UserCatalogException(dnex.Message);
-                                    }
-                                    propertyValue = _pde.Properties["displayName"];
-                                    CodeBlock++;
-                                    if (propertyValue.Count > 0)
-                                    {
+                                        string name = dnValues[j].ToString();
+                                        try
+                                        {
+                                            _pde = Helpers.GetDirectoryEntryByDN(name,_userAD);
+                                        }
+                                        catch (Exception dnex)
+                                        {
+                                            throw new UserCatalogException(dnex.Message);
+                                        }
+                                        propertyValue = _pde.Properties["displayName"];
                                         CodeBlock++;
-                                        val = propertyValue.Value.ToString();
-                                    }
-                                    if (string.IsNullOrEmpty(val))
-                                    {
-                                        propertyValue = _pde.Properties["cn"];
-                                        CodeBlock++;
-                                        if(propertyValue.Count>0)
+                                        if (propertyValue.Count > 0)
                                         {
                                             CodeBlock++;
-                                            val = propertyValue.Value.ToString();
+                                            name = propertyValue.Value.ToString();
                                         }
+                                        if (string.IsNullOrEmpty(name))
+                                        {
+                                            propertyValue = _pde.Properties["cn"];
+                                            CodeBlock++;
+                                            if(propertyValue.Count>0)
+                                            {
+                                                CodeBlock++;
+                                                name = propertyValue.Value.ToString();
+                                            }
+                                        }
+                                        names += (j == 0) ? name : string.Format("; {0}", name);
                                     }
+                                    val = names;
                                 }
                                 return val;
                             }

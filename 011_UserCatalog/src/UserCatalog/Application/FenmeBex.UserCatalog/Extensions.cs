@@ -16,7 +16,7 @@ namespace HarePoint.UserCatalog
 
         public static string InsertBefore(this string s, Predicate<char> pred, string pat, int from)
         {
-            StringBuilder sb = new StringBuilder(s.Substring(0, from));
+            StringBuilder sb = new StringBuilder(s.Substring(0, Math.Min(from, s.Length)));
             for (int n = s.Length, i = from; i < n; i++)
             {
                 if (pred(s[i]))

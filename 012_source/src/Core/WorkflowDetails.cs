@@ -415,6 +415,13 @@ namespace HarePoint.WorkflowManagement
 			TimeCreated = TimeCreated.ToLocalTime();
 		}
 
+		[System.Runtime.Serialization.OnSerialized]
+		private void OnSerialized(System.Runtime.Serialization.StreamingContext context)
+		{
+			TimeLastModified = TimeLastModified.ToUniversalTime();
+			TimeCreated = TimeCreated.ToUniversalTime();
+		}
+
 		[System.Runtime.Serialization.OnDeserialized]
 		private void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
 		{

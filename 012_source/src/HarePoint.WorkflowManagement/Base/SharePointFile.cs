@@ -464,7 +464,7 @@ namespace HarePoint.WorkflowManagement.Base
             ret = _targetWebDefinitions.FirstOrDefault(d => d.Name.Equals(definition.Name, StringComparison.OrdinalIgnoreCase));
 
             // If not, we'll use the built-in definition of the same type
-            if (ret == null)
+            if (ret == null && definition.RoleTypeKind != RoleType.None)
                 ret = _targetWebDefinitions.FirstOrDefault(d => ((int)d.RoleTypeKind) == ((int)definition.RoleTypeKind));
 
             if (ret != null)

@@ -7,7 +7,7 @@ namespace HarePoint.WorkflowManagement.Lists
 	/// <summary>
 	/// Serializable collection of list items.
 	/// </summary>
-	[DataContract(Namespace = "")]
+	[CollectionDataContract(Namespace = "")]
 	public class ItemCollection : List<Item>
 	{
 		/// <summary>

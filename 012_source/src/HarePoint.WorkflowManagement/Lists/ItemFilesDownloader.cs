@@ -405,7 +405,7 @@ namespace HarePoint.WorkflowManagement.Lists
 
                     case MigrationItemAlreadyExists.OverwriteIfNewer:
                         FileInfo dest = new FileInfo(filename);
-                        if (dest.LastAccessTime >= file.Modified)
+                        if (dest.LastWriteTime >= file.Modified)
                         {
                             return;
                         }
@@ -421,6 +421,7 @@ namespace HarePoint.WorkflowManagement.Lists
             this._semaphore.Wait();
             if (this._asyncException != null)
             {
+                this._semaphore.Release();
                 throw this._asyncException;
             }
 

@@ -24,7 +24,7 @@ namespace HarePoint.WorkflowManagement
             result = Regex.Replace(result, @"\[\!([^\]]+?)\]", @"[^$1]", RegexOptions.Singleline);
             result = Regex.Replace(result, @"(?<!\\)\?", @".{1}", RegexOptions.Singleline);
 			result = Regex.Replace(result, @"(?<!\\)\*", @".*?", RegexOptions.Singleline);
-			result = Regex.Replace(result, @"(?<!\\)\#", @"[0-9]{1}", RegexOptions.Singleline);
+			result = Regex.Replace(result, @"(?<!\\)\#", @"[0123456789]{1}", RegexOptions.Singleline);
 			result = Regex.Replace(result, @"(?<!\\)([\!\$\+\-\(\)\,\|\&\'\=])", @"\$1", RegexOptions.Singleline);
             return new Regex($"^{result}$", rx_opt);
         }

@@ -273,8 +273,8 @@ namespace HarePoint.WorkflowManagement
                                 XmlDocument fieldRefsXml = new XmlDocument(); fieldRefsXml.LoadXml("<Fields xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"></Fields>");
 
                                 XmlDocument attributesXml = new XmlDocument();
-                                attributesXml.LoadXml(string.Format("<ContentType Title=\"{0}\" Description=\"{1}\" xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\" />", ctName,
-                                        ct.Description));
+                                attributesXml.LoadXml(string.Format("<ContentType Title=\"{0}\" Description=\"{1}\" xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\" />", System.Security.SecurityElement.Escape(ctName),
+                                        System.Security.SecurityElement.Escape(ct.Description)));
                                 ctId = webs.CreateContentType(ctName, parentCtId, fieldRefsXml, attributesXml);
 
                                 WriteLogFull("Site content type was created: name={0}, id={1}.", ctName, ctId);
@@ -293,8 +293,8 @@ namespace HarePoint.WorkflowManagement
                                 XmlDocument fieldRefsXml = new XmlDocument(); fieldRefsXml.LoadXml("<Fields xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\"></Fields>");
 
                                 XmlDocument attributesXml = new XmlDocument();
-                                attributesXml.LoadXml(string.Format("<ContentType Title=\"{0}\" Description=\"{1}\" xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\" />", ctName,
-                                        ct.Description));
+                                attributesXml.LoadXml(string.Format("<ContentType Title=\"{0}\" Description=\"{1}\" xmlns=\"http://schemas.microsoft.com/sharepoint/soap/\" />", System.Security.SecurityElement.Escape(ctName),
+                                        System.Security.SecurityElement.Escape(ct.Description)));
 
                                 ctId = lists.CreateContentType(taskListId.ToString("B").ToUpper(), ctName, ctId, fieldRefsXml, attributesXml, string.Empty);
 

@@ -55,6 +55,10 @@ namespace HarePoint.WorkflowMigrator.Common
             if (context == null) throw new ArgumentNullException("context");
 
             var siteRelativeUrl = ConvertToSiteRelativeUrl(context, serverRelativeUrl ?? string.Empty);
+            if (siteRelativeUrl.StartsWith("/", StringComparison.Ordinal))
+            {
+                return GetAbsoluteUrl(context, siteRelativeUrl);
+            }
             return context.Url.TrimEnd('/') + "/" + siteRelativeUrl.TrimStart('/');
         }
 

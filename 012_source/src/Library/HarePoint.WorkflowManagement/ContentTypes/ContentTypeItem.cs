@@ -698,7 +698,7 @@ namespace HarePoint.WorkflowManagement.ContentTypes
 
                 if (stack.Count == 1)
                 {
-                    options.ParentContentTypeId = found.Id.ToString();
+                    options.ParentContentTypeId = lastCreated.Id.ToString();
                 }
 
                 if (stack.Count == 0)

@@ -109,7 +109,7 @@ namespace HarePoint.WorkflowManagement.CsomHelpers.Caml
             else
             {
                 Func<ListItem, bool> acceptItem =
-                    li => folderServerRelativeUrl.Any(folderUrl => ((string)li["FileRef"]).StartsWith(folderUrl));
+                    li => folderServerRelativeUrl.Any(folderUrl => ((string)li["FileRef"]).StartsWith(folderUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase));
         
                 if (!viewSettings.ViewFields.Contains("FileRef"))
                 {
@@ -160,7 +160,7 @@ namespace HarePoint.WorkflowManagement.CsomHelpers.Caml
             var viewSettings = new ViewSettings { Scope = scope, RowLimit = rowLimit };
             viewSettings.ViewFields.AddRange(viewFields);
 
-            var getItems = new CamlGetItems(_list, camlWhere, viewSettings);
+            var getItems = new CamlGetItems(_list, camlWhere, viewSettings) { FolderServerRelativeUrl = folderServerRelativeUrl };
                 
             return getItems;
         }

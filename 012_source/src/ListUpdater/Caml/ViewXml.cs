@@ -107,7 +107,7 @@ namespace HarePoint.WorkflowManagement.CsomHelpers.Caml
             }
 
             var queryString = viewElement.Element("Query")?.ToString();
-            Query = !string.IsNullOrWhiteSpace(queryString) ? new StringCamlWhere(queryString) : new StringCamlWhere();
+            Query = !string.IsNullOrWhiteSpace(queryString) && viewElement.Element("Query").Element("Where") != null ? new StringCamlWhere(queryString) : new StringCamlWhere();
 
             Settings = new ViewSettings();
             Settings.RowLimit = int.Parse(viewElement.Element("RowLimit")?.Value ?? "0");

@@ -160,7 +160,11 @@ namespace HarePoint.WorkflowManagement
 				}
 			}
 
-			Folder.DeleteObject();
+			lock (_clientContext)
+			{
+				Folder.DeleteObject();
+				_clientContext.ExecuteQuery();
+			}
 		}
 
 		/// <summary>

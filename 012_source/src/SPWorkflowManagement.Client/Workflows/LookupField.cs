@@ -38,7 +38,7 @@ namespace HarePoint.WorkflowManagement.Workflows
             var hash = 19;
             if (this.InternalName != null)
             {
-                hash = (hash * 13) + this.InternalName.GetHashCode();
+                hash = (hash * 13) + StringComparer.OrdinalIgnoreCase.GetHashCode(this.InternalName);
             }
             hash = (hash * 13) + this.ParentListId.GetHashCode();
             return hash;

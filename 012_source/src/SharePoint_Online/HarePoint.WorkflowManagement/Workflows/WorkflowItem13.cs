@@ -481,7 +481,7 @@ namespace HarePoint.WorkflowManagement.Workflows
 			}
 
 			// Process other files
-			item.LoadFromZip(zip, $"{foldername.TrimEnd('/')}/{item.Title}");
+			item.LoadFromZip(zip, $"{foldername.TrimEnd('/')}/{StringUtils.RemoveInvalidFilenameChars(item.Title)}");
 
 			return item;
 		}
@@ -801,6 +801,7 @@ namespace HarePoint.WorkflowManagement.Workflows
 					case WorkflowTemplateType.Site:
 						ws = CreateSubscription(options, vars);
 						vars.WorkflowSubscriptionService.PublishSubscription(ws);
+						context.Load(ws);
 						break;
 					case WorkflowTemplateType.Reusable:
 						foreach (var listId in options.SubscriptionListIds)

@@ -160,8 +160,12 @@ namespace HarePoint.WorkflowManagement
             var fields = new List<WorkflowContentTypeField>();
             for (int i = 0; i < contentType.FieldLinks.Count; i++)
             {
-                var field = contentType.Fields[i];
                 var fieldLink = contentType.FieldLinks[i];
+                var field = contentType.Fields.FirstOrDefault(f => f.Id == fieldLink.Id);
+                if (field == null)
+                {
+                    continue;
+                }
                 fieldLinks.Add(new WorkflowContentTypeFieldLink(fieldLink));
                 fields.Add(new WorkflowContentTypeField(field));
             }

@@ -53,7 +53,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                         if (package.ContentType != null)
                         {
                             SoapFormatter contentTypeFormatter = new SoapFormatter();
-                            using (MemoryStream contentTypeStream = new MemoryStream())
+                            MemoryStream contentTypeStream = new MemoryStream();
                             {
                                 disposables.Add(contentTypeStream);
                                 contentTypeFormatter.Serialize(contentTypeStream, package.ContentType);
@@ -65,7 +65,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                         if (package.ApprovalContentTypes != null)
                         {
                             SoapFormatter contentTypeFormatter = new SoapFormatter();
-                            using (MemoryStream contentTypeStream = new MemoryStream())
+                            MemoryStream contentTypeStream = new MemoryStream();
                             {
                                 disposables.Add(contentTypeStream);
                                 contentTypeFormatter.Serialize(contentTypeStream, package.ApprovalContentTypes.ToArray());
@@ -77,7 +77,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                         if(package.AssociationColumns.Length > 0)
                         {
                             SoapFormatter columnFormatter = new SoapFormatter();
-                            using (MemoryStream columnStream = new MemoryStream())
+                            MemoryStream columnStream = new MemoryStream();
                             {
                                 disposables.Add(columnStream);
                                 columnFormatter.Serialize(columnStream, package.AssociationColumns);
@@ -90,7 +90,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                         if (package.Lists.Count > 0)
                         {
                             SoapFormatter listFormatter = new SoapFormatter();
-                            using (MemoryStream listStream = new MemoryStream())
+                            MemoryStream listStream = new MemoryStream();
                             {
                                 disposables.Add(listStream);
                                 var listInfos = new List<SerializedListInfo>();
@@ -121,7 +121,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                         if (package.Fields.Count > 0)
                         {
                             SoapFormatter fieldFormatter = new SoapFormatter();
-                            using (MemoryStream fieldStream = new MemoryStream())
+                            MemoryStream fieldStream = new MemoryStream();
                             {
                                 disposables.Add(fieldStream);
                                 var fieldInfos = new List<SerializedFieldInfo>();

@@ -389,7 +389,7 @@ namespace HarePoint.WorkflowManagement.Workflows
             get
             {
                 StringBuilder xomlUrl = new StringBuilder();
-                xomlUrl.Append(Context.Url.TrimEnd('/'));
+                xomlUrl.Append(new Uri(Context.Url).GetLeftPart(UriPartial.Authority));
                 xomlUrl.Append('/');
                 xomlUrl.Append(OnlineFolderSiteRelativeUrl.Trim(new char[] { '/' }));
                 xomlUrl.Append('/');

@@ -37,9 +37,13 @@ namespace HarePoint.WorkflowManagement.Lists
 			Scope = (int)view.Scope;
 			StyleId = view.StyleId;
 			ViewData = view.ViewData;
-			if (view.IsPropertyAvailable("JSLink") && view.IsObjectPropertyInstantiated("JSLink"))
+			if (view.IsPropertyAvailable("JSLink"))
 			{
 				JSLink = view.JSLink;
+			}
+			if (view.IsPropertyAvailable("Aggregations"))
+			{
+				Aggregations = view.Aggregations;
 			}
 
 			ViewType = view.ViewType;
@@ -257,7 +261,7 @@ namespace HarePoint.WorkflowManagement.Lists
 			view.MobileView = MobileView;
 			view.ViewQuery = ViewQuery;
 			view.ViewData = ViewData;
-			if (view.IsPropertyAvailable("JSLink") && view.IsObjectPropertyInstantiated("JSLink"))
+			if (!string.IsNullOrEmpty(JSLink))
 			{
 				view.JSLink = JSLink;
 			}

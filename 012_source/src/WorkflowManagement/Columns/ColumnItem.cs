@@ -116,7 +116,7 @@ namespace HarePoint.WorkflowManagement.Columns
             if (context == null) { throw new ArgumentNullException("context"); }
             if (field == null) { throw new ArgumentNullException("field"); }
 
-            if (!field.IsPropertyAvailable("SchemaXml") || field.IsPropertyAvailable("TypeAsString"))
+            if (!field.IsPropertyAvailable("SchemaXml") || !field.IsPropertyAvailable("TypeAsString"))
             {
                 context.Execute(() => context.Load(field));
             }

@@ -114,10 +114,15 @@ namespace HarePoint.WorkflowManagement.Legacy
 
             for (int i = 0; i < contentType.FieldLinks.Count; i++)
             {
-                Field f = contentType.Fields[i];
                 FieldLink fl = contentType.FieldLinks[i];
 
                 flinks.Add(new WorkflowContentTypeFieldLink(fl));
+            }
+
+            for (int i = 0; i < contentType.Fields.Count; i++)
+            {
+                Field f = contentType.Fields[i];
+
                 fields.Add(new WorkflowContentTypeField(f));
             }
 

@@ -333,7 +333,7 @@ namespace HarePoint.WorkflowManagement.Lists
                             {
                                 context.Load(fieldsArray[i + offset]);
                             }
-                            using (scopes[i].StartFinally())
+                            using (scopes[i].StartCatch())
                             {
                             }
                         }

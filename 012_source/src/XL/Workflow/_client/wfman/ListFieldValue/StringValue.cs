@@ -3,6 +3,7 @@ using Microsoft.SharePoint.Client;
 
 namespace HarePoint.WorkflowManagement.ListFieldValues
 {
+    [DataContract(Namespace = "")]
     public class StringValue : FieldValue
     {
         public StringValue(string v)

@@ -345,6 +345,8 @@ namespace HarePoint.WorkflowManagement.Taxonomy
         {
             _terms = null;
             _customSortOrder = null;
+            _guidCache = null;
+            _nameCache = null;
         }
 
         private void UpdateSortOrder(TermSet targetTermSet)

@@ -837,14 +837,18 @@ namespace HarePoint.WorkflowManagement.Lists
                     DocumentTemplate = null;
             }
 
+            var missingTemplates = new List<FileItem>();
             foreach (var file in ContentTypeDocumentTemplates)
             {
                 var entry = zip[Path.Combine(folder, file.FileName)];
                 if (entry != null)
                     file.OnLoadFromZip(this, entry);
                 else
-                    DocumentTemplate = null;
+                    missingTemplates.Add(file);
             }
+
+            if (missingTemplates.Count > 0)
+                _contentTypeDocumentTemplates = ContentTypeDocumentTemplates.Except(missingTemplates).ToArray();
 
             var contentTypes = new Stack<ContentTypeItem>(ContentTypes);
             while (contentTypes.Count > 0)
@@ -1515,7 +1519,7 @@ namespace HarePoint.WorkflowManagement.Lists
             if (IsSurvey)
                 using (var service = new ListsWebService(options.TargetSiteContext))
                 {
-                    service.UpdateSurvey(Title, Description, ShowUser, AllowMultiResponses);
+                    service.UpdateSurvey(options.NewListTitle, Description, ShowUser, AllowMultiResponses);
                 }
 
             lock (options.ListRenameMapping)
@@ -2176,7 +2180,7 @@ namespace HarePoint.WorkflowManagement.Lists
             if (IsSurvey)
                 using (var service = new ListsWebService(options.TargetSiteContext))
                 {
-                    service.UpdateSurvey(Title, Description, ShowUser, true);
+                    service.UpdateSurvey(options.NewListTitle, Description, ShowUser, true);
                 }
             
             var source = LegacyListServiceFactory.Create(this);

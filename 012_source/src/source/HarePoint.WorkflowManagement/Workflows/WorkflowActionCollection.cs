@@ -89,7 +89,7 @@ namespace HarePoint.WorkflowManagement.Workflows
                 if (ns.StartsWith(ClrNamespacePrefix, StringComparison.Ordinal))
                 {
                     var parts = ns.Substring(ClrNamespacePrefix.Length).Split(new[] { ';' }, 2);
-                    var assembly = parts.Length > 1 && parts[1].StartsWith("Assembly=", StringComparison.Ordinal)
+                    var assembly = parts.Length > 1 && parts[1].StartsWith("Assembly=", StringComparison.OrdinalIgnoreCase)
                         ? parts[1].Substring("Assembly=".Length)
                         : string.Empty;
                     _actions.Add(new WorkflowAction(parts[0] + "." + element.LocalName, GetSimpleName(assembly)));

@@ -81,7 +81,10 @@ namespace HarePoint.WorkflowManagement.Workflows
                 reference.FieldAttribute.Value = newFieldName;
                 if (newListId != listId)
                 {
-                    reference.ListAttribute.Value = "{}" + newListId.ToString("B").ToUpper();
+                    reference.ListAttribute.Value = newListId == Guid.Empty
+                        ? "{ActivityBind " + Document.DocumentElement.GetAttribute("Name", "http://schemas.microsoft.com/winfx/2006/xaml")
+                            + ",Path=" + CurrentListBinding + "}"
+                        : "{}" + newListId.ToString("B").ToUpper();
                 }
             }
         }

@@ -203,10 +203,10 @@ namespace Microsoft.SharePoint.WorkflowServices
             return data;
         }
 
-        // The user as the store writes it: id;#login,#display name,#email.
+        // The user as the store writes it: id;#PrincipalAccountType.User,#login,#display name,#email.
         private static string Contributor(SPUser user)
         {
-            return string.Format("{0};#{1},#{2},#{3}", user.ID, user.LoginName, user.Name, user.Email);
+            return string.Format("{0};#PrincipalAccountType.User,#{1},#{2},#{3}", user.ID, user.LoginName, user.Name, user.Email);
         }
     }
 

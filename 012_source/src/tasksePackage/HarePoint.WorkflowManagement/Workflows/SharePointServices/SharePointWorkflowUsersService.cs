@@ -56,9 +56,9 @@ namespace HarePoint.WorkflowManagement.Workflows
                 throw new Exception("The specified user id string has invalid format: " + workflowUserIdString);
             }
 
-            var loginName = contributorParts[0];
-            var displayName = contributorParts.Length > 1 ? contributorParts[1] : string.Empty;
-            var email = contributorParts.Length > 2 ? contributorParts[2] : string.Empty;
+            var loginName = contributorParts.Length > 1 ? contributorParts[1] : contributorParts[0];
+            var displayName = contributorParts.Length > 2 ? contributorParts[2] : string.Empty;
+            var email = contributorParts.Length > 3 ? contributorParts[3] : string.Empty;
 
             var loginNameParts = loginName.Split(new[] { ";#" }, StringSplitOptions.None);
 
@@ -72,7 +72,7 @@ namespace HarePoint.WorkflowManagement.Workflows
                 }
             }
 
-            return new WorkflowContributor(displayName, loginName, email);
+            return new WorkflowContributor(loginName, displayName, email);
         }
     }
 }

@@ -191,7 +191,7 @@ namespace HarePoint.WorkflowMonitor.ControlTemplates.WorkflowMonitor
                             }
                             else
                             {
-                                script.Append("statusDetails = new ActivityDetails('" + ad.Name + "','" + ad.Status + "','" + ad.ShapeId + "'); \n");
+                                script.Append("statusDetails = new ActivityDetails('" + SPHttpUtility.EcmaScriptStringLiteralEncode(ad.Name) + "','" + ad.Status + "','" + SPHttpUtility.EcmaScriptStringLiteralEncode(ad.ShapeId) + "'); \n");
                                 script.Append("wfActivityDetails[" + statusCount + "] = statusDetails; \n");
                                 statusCount++;
                             }
@@ -243,13 +243,13 @@ namespace HarePoint.WorkflowMonitor.ControlTemplates.WorkflowMonitor
                             script.Append("taskSequence[");
                             script.Append(taskCount);
                             script.Append("] = new TaskDetails('");
-                            script.Append(taskName);
+                            script.Append(SPHttpUtility.EcmaScriptStringLiteralEncode(taskName));
                             script.Append("',' ");
                             script.Append("','");
                             script.Append(SPHttpUtility.HtmlEncode(Regex.Escape(assignedTo)));
                             script.Append("','");
                             string statusLiteral = xtr.GetAttribute("Status");
-                            script.Append(statusLiteral);
+                            script.Append(SPHttpUtility.EcmaScriptStringLiteralEncode(statusLiteral));
                             script.Append("'); \n");
                             taskCount++;
                             xtr.Read();
@@ -269,11 +269,11 @@ namespace HarePoint.WorkflowMonitor.ControlTemplates.WorkflowMonitor
             script.Append("officeTaskDetails[");
             script.Append(officeTaskCount);
             script.Append("] = new OfficeTaskActivityDetails('");
-            script.Append(ad.Name);
+            script.Append(SPHttpUtility.EcmaScriptStringLiteralEncode(ad.Name));
             script.Append("','");
             script.Append(ad.Status);
             script.Append("','");
-            script.Append(ad.ShapeId);
+            script.Append(SPHttpUtility.EcmaScriptStringLiteralEncode(ad.ShapeId));
             script.Append("',approvalLines); \n");
         }
 

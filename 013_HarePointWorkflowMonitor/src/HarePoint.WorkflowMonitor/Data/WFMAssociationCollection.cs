@@ -231,7 +231,8 @@ namespace HarePoint.WorkflowMonitor
                         row.SetField<Guid>("List", tblValueListId);
                         
                         DataTable tblAuthors = ds.Tables["Authors"];
-                        String tblValueAuthor = wa.ParentWeb.SiteUsers.GetByID(wa.Author).Name;
+                        String tblValueAuthor = "";
+                        try { tblValueAuthor = wa.ParentWeb.SiteUsers.GetByID(wa.Author).Name; } catch (SPException) { }
                         if (!tblAuthors.Rows.Contains(tblValueAuthor))
                         {
                             DataRow tblRow = tblAuthors.NewRow();

@@ -126,7 +126,7 @@ namespace HarePoint.WorkflowMonitor
                     this.TemplateType = WFMWorkflowTemplateType.Feature;
                     this.ListId = Guid.Empty;
                     this.WebId = Guid.Empty;
-                    using (SPSite feSite = feature.Parent as SPSite)
+                    SPSite feSite = feature.Parent as SPSite ?? ((SPWeb)feature.Parent).Site;
                     {
                         this.SiteCollId = feSite.ID;
                         this.SiteCollName = feSite.Url.Replace("http://", string.Empty).Replace("https://", string.Empty);
@@ -302,11 +302,11 @@ namespace HarePoint.WorkflowMonitor
         {
             get
             {
-               using(SPSite site = new SPSite(this.SiteCollId))
+               SPSite site = new SPSite(this.SiteCollId);
                 {
                     if (this.WebId != Guid.Empty)
                     {
-                        using (SPWeb web = site.AllWebs[this.WebId])
+                        SPWeb web = site.AllWebs[this.WebId];
                         {
                             return web.GetFile(this.FileConfigID);
                         }
@@ -395,6 +395,11 @@ namespace HarePoint.WorkflowMonitor
         public int GetHashCode(WFMWorkflowTemplate template)
         {
             return template.ID.GetHashCode();
+        }
+
+        public override int GetHashCode()
+        {
+            return this.ID.GetHashCode();
         }
 
         #endregion

@@ -118,7 +118,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                 int m = itm["User"].ToString().IndexOf(';');
 
                 int id = int.Parse((itm["User"]).ToString().Substring(0, m));
-                row["User"] = itm.Web.SiteUsers.GetByID(id).Name;
+                try { row["User"] = itm.Web.SiteUsers.GetByID(id).Name; } catch (SPException) { row["User"] = itm["User"].ToString().Substring(m + 2); }
 
                 row["Description"] = itm["Description"];
                 row["Outcome"] = itm["Outcome"];
@@ -204,9 +204,9 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
             StateField.Text = wf.InternalState.ToString();
             WAField.Text = wf.ParentWeb.Site.WebApplication.DisplayName;
             SCField.Text = wf.ParentWeb.Site.Url.Replace("http://", string.Empty);
-            WField.Text = string.Format("<a href='{0}'> {1} </a>", wf.ParentWeb.Url, wf.ParentWeb.Title);
-            LField.Text = wf.ParentList != null ? string.Format("<a href='{0}'> {1} </a>", wf.ParentWeb.Site.Url + wf.ParentList.DefaultViewUrl, wf.ParentList.Title) : "";
-            DescField.Text = wf.ParentAssociation.Description;
+            WField.Text = string.Format("<a href='{0}'> {1} </a>", wf.ParentWeb.Url, HttpUtility.HtmlEncode(wf.ParentWeb.Title));
+            LField.Text = wf.ParentList != null ? string.Format("<a href='{0}'> {1} </a>", wf.ParentWeb.Site.Url + wf.ParentList.DefaultViewUrl, HttpUtility.HtmlEncode(wf.ParentList.Title)) : "";
+            DescField.Text = HttpUtility.HtmlEncode(wf.ParentAssociation.Description);
             ItemField.Text = WebHelper.GetLinkItem(wf.ParentItem, true);
             AssociationField.Text = WebHelper.GetLinkAssociation(WebHelper.GetAssociation(wf));
 
@@ -273,6 +273,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
         {
             SPWorkflow wf;
             SPWorkflowCollection wfc = null;
+            bool cancelled = false;
             SPSecurity.CodeToRunElevated elev = delegate()
             {
                 using (SPSite site = new SPSite(scId))
@@ -287,6 +288,14 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         {
                             wfc = web.Workflows;
                         }
+
+                        wf = wfc[instId];
+
+                        if ((wf.InternalState & SPWorkflowState.Running) == SPWorkflowState.Running)
+                        {
+                            SPWorkflowManager.CancelWorkflow(wf);
+                            cancelled = true;
+                        }
                     }
                 }
             };
@@ -294,14 +303,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
             {
                 SPSecurity.RunWithElevatedPrivileges(elev);
 
-                wf = wfc[instId];
-
-                if ((wf.InternalState & SPWorkflowState.Running) == SPWorkflowState.Running)
-                {
-                    SPWorkflowManager.CancelWorkflow(wf);
-                    return false;
-                }
-                return true;
+                return !cancelled;
             }
             catch
             {

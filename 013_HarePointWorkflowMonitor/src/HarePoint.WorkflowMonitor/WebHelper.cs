@@ -700,6 +700,7 @@ namespace HarePoint.WorkflowMonitor
 
                                         var thread = new Thread(threadStart);
                                         thread.Start();
+                                        thread.Join();
                                         SPAdministrationWebApplication.Local.Properties["CorrectionError"] = true;
                                         SPAdministrationWebApplication.Local.Update();
                                     }
@@ -853,6 +854,7 @@ namespace HarePoint.WorkflowMonitor
 
                                         var thread = new Thread(threadStart);
                                         thread.Start();
+                                        thread.Join();
                                     }
                                     return true;
 
@@ -1323,7 +1325,7 @@ namespace HarePoint.WorkflowMonitor
                 else
                 {
                     const string val = @"{0}?ID={1}";
-                    var url = item.Web.Site.Url + item.ParentList.DefaultDisplayFormUrl;
+                    var url = item.Web.Site.MakeFullUrl(item.ParentList.DefaultDisplayFormUrl);
                     s = string.Format(val, url, item.ID);
                 }
             }

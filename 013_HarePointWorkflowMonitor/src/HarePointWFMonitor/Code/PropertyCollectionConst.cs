@@ -96,7 +96,7 @@ namespace HarePoint.WorkflowMonitor
                     SaveLicensingInfo(new LicenseInfo())));
             }
             
-            if (force || !this.Exist(PARAM_NAMETIMEZONE))
+            if (force || !result.Exist(PARAM_NAMETIMEZONE))
             {
                 result.Add(new Property(PARAM_NAMETIMEZONE,tzIndex.ToString()));
             }

@@ -9,6 +9,7 @@ namespace HarePoint.WorkflowMonitor
 {
     static class FilterData
     {
+        [ThreadStatic]
         static DataSet ds;
 
         static public DataSet GetFilterData()

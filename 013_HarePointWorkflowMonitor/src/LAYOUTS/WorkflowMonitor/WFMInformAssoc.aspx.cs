@@ -343,6 +343,56 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
             actionsField.Text = showActions;
         }
 
+        private void UpdateAssociation()
+        {
+            SPSecurity.RunWithElevatedPrivileges(delegate()
+            {
+                using (SPSite site = new SPSite(new Guid(Request.QueryString[1])))
+                {
+                    using (SPWeb web = site.OpenWeb(new Guid(Request.QueryString[2])))
+                    {
+                        SPWorkflowAssociationCollection col = null;
+                        switch ((WorkflowAssociationType)Int32.Parse(Request.QueryString[5]))
+                        {
+                            case WorkflowAssociationType.List:
+                                col = web.Lists[new Guid(Request.QueryString[3])].WorkflowAssociations;
+                                break;
+                            case WorkflowAssociationType.ListContent:
+                                col = web.Lists[new Guid(Request.QueryString[3])].ContentTypes[Request.QueryString[4]].WorkflowAssociations;
+                                break;
+                            case WorkflowAssociationType.Web:
+                                col = web.WorkflowAssociations;
+                                break;
+                            case WorkflowAssociationType.WebContent:
+                                col = web.ContentTypes[Request.QueryString[4]].WorkflowAssociations;
+                                break;
+                        }
+                        SPWorkflowAssociation fresh = col[wfa.Id];
+                        if (fresh.AutoStartCreate != wfa.AutoStartCreate)
+                        {
+                            if (fresh.BaseTemplate != null)
+                            {
+                                fresh.BaseTemplate.AutoStartCreate = true;
+                            }
+                            fresh.AutoStartCreate = wfa.AutoStartCreate;
+                        }
+                        if (fresh.AutoStartChange != wfa.AutoStartChange)
+                        {
+                            if (fresh.BaseTemplate != null)
+                            {
+                                fresh.BaseTemplate.AutoStartChange = true;
+                            }
+                            fresh.AutoStartChange = wfa.AutoStartChange;
+                        }
+                        fresh.AutoCleanupDays = wfa.AutoCleanupDays;
+                        col.Update(fresh);
+                        wfaCol = col;
+                        wfa = fresh;
+                    }
+                }
+            });
+        }
+
         protected void StartCreateButton_Click(object sender, EventArgs e)
         {
             if (wfa != null)
@@ -356,7 +406,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                 wfa.AutoStartCreate = !wfa.AutoStartCreate;
 
 
-                wfaCol.Update(wfa);
+                UpdateAssociation();
 
                 if (startCreate == wfa.AutoStartCreate)
                 {
@@ -382,7 +432,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                 }
                 wfa.AutoStartChange = !startChange;
 
-                wfaCol.Update(wfa);
+                UpdateAssociation();
 
                 if (startChange == wfa.AutoStartChange)
                 {
@@ -412,7 +462,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     && RequiredFieldValidatorACD.IsValid)
                 {
                     wfa.AutoCleanupDays = Int32.Parse(autoCleanupDays.Text);
-                    wfaCol.Update(wfa);
+                    UpdateAssociation();
                     this.Page.Response.Redirect(this.Page.Request.RawUrl);
                 }
             }

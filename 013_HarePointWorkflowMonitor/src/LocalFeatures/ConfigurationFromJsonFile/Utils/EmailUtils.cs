@@ -94,7 +94,7 @@ namespace HarePoint.WorkflowMonitor
         {
             EmailSettings emailSettings = new EmailSettings();
             emailSettings.Subject = string.Format("Chart from {0} to {1}", chartImage.After.ToShortDateString(), chartImage.Before.ToShortDateString());
-            emailSettings.Message = string.Format("It is chart with workflow activity from {0} to {1}. You can go to the <a href='{2}/_admin/HarePoint/WFMChart.aspx'> chart page </a> and to use filters. <br/> <img src='{3}'/>", chartImage.After.ToShortDateString(), chartImage.Before.ToShortDateString(), web.Url, chartImage.Name);
+            emailSettings.Message = string.Format("It is chart with workflow activity from {0} to {1}. You can go to the <a href='{2}/_admin/HarePoint/WFMChart.aspx'> chart page </a> and to use filters. <br/> <img src='cid:{3}'/>", chartImage.After.ToShortDateString(), chartImage.Before.ToShortDateString(), web.Url, chartImage.Name);
             emailSettings.SendMessageInHTML = true;
 
             List<Attachment> attach = new List<Attachment>()
@@ -121,6 +121,7 @@ namespace HarePoint.WorkflowMonitor
             ct.Name = chartImage.Name;
             memoryStream.Position = 0;
             var item = new Attachment(memoryStream, ct);
+            item.ContentId = chartImage.Name;
             return item;
         }
 

@@ -399,6 +399,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint
                     }
 
                     parentNodeWebApp.ChildNodes.Add(node);
+                    site.Dispose();
                 }
                     #endregion Make subsites
                 parentNode.ChildNodes.Add(parentNodeWebApp);
@@ -447,6 +448,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint
                     }
                 }
                 parentNodeWebAppCA.ChildNodes.Add(nodeCA);
+                site.Dispose();
             }
             
             #endregion Make subsites

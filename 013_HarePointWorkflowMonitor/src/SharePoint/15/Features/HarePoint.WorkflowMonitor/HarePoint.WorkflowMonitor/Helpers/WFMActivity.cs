@@ -42,6 +42,7 @@ namespace HarePoint.WorkflowMonitor
         /// </summary>
         List<WFMActivity> ChildActivityes { get; set; }
 
+        [ThreadStatic]
         static Dictionary<string, SPWorkflowActivityDetails> details;
 
         SPWorkflowActivityStatus status;
@@ -158,7 +159,7 @@ namespace HarePoint.WorkflowMonitor
                         sb.Append(child.GetExecActionsRecursive(level + 1));
                     }
                 if (!string.IsNullOrEmpty(Information))
-                    sb = GetSpace(level).Append(string.Format("{0}{1}", Information, cond) +
+                    sb = GetSpace(level).Append(string.Format("{0}{1}", System.Security.SecurityElement.Escape(Information), cond) +
                                                 "<br/>" + sb);
             }
             return sb;
@@ -173,7 +174,7 @@ namespace HarePoint.WorkflowMonitor
                     sb.Append(child.GetActionsRecursive(level + 1));
                 }
             if (!string.IsNullOrEmpty(Information))
-                sb = GetSpace(level).Append(Information + "<br/>" + sb);
+                sb = GetSpace(level).Append(System.Security.SecurityElement.Escape(Information) + "<br/>" + sb);
             return sb;
         }
 
@@ -294,7 +295,7 @@ namespace HarePoint.WorkflowMonitor
         /// <param name="status"></param>
         private static void ChangeFileActivitiesDetails(SPFile file, bool status)
         {
-            using (SPWeb web = file.Web)
+            SPWeb web = file.Web;
             {
                 SPList lib = file.ParentFolder.DocumentLibrary;
 

@@ -148,8 +148,8 @@ namespace HarePoint.WorkflowMonitor
                                   "<SetVar Name=\"urn:schemas-microsoft-com:office:office#Completed\">{12}</SetVar>" +
                                   "<SetVar Name=\"urn:schemas-microsoft-com:office:office#Canceled\">{13}</SetVar>" +
                                   "<SetVar Name=\"urn:schemas-microsoft-com:office:office#Total\">{14}</SetVar></Method>",
-                                      string.Format("Method{0}", ++countImport), importList.ID, "Save", "New", SPUtility.CreateISO8601DateTimeFromSystemDateTime(record.TimeGroup), i.IDa,
-                                      WebHelper.WithoutVersion(i.WFName), i.ListID, i.WebID, i.SiteColID, i.WebAppID, i.ErrorOccurred,
+                                      string.Format("Method{0}", ++countImport), importList.ID, "Save", "New", SPUtility.CreateISO8601DateTimeFromSystemDateTime(record.TimeGroup), System.Security.SecurityElement.Escape(i.IDa),
+                                      System.Security.SecurityElement.Escape(WebHelper.WithoutVersion(i.WFName)), System.Security.SecurityElement.Escape(i.ListID), System.Security.SecurityElement.Escape(i.WebID), System.Security.SecurityElement.Escape(i.SiteColID), System.Security.SecurityElement.Escape(i.WebAppID), i.ErrorOccurred,
                                       i.Completed, i.Canceled, i.Total));
 
                         string batchServiceFrom = string.Format("<?xml version=\"1.0\" encoding=\"UTF-8\"?><ows:Batch OnError=\"Return\">{0}</ows:Batch>", t1.ToString());
@@ -159,7 +159,7 @@ namespace HarePoint.WorkflowMonitor
                     importList.Update();
                 }
             }
-            catch { }
+            catch { throw; }
             finally
             {
                 importList.ParentWeb.AllowUnsafeUpdates = AllowUnsafeUpdates;

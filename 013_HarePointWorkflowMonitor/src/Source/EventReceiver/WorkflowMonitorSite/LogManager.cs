@@ -69,7 +69,7 @@ namespace HarePoint.WorkflowMonitor
                 if (listStore.ItemCount > 0)
                     dt = (DateTime)WebHelper.GetLastItemView(listStore)["Time"];
                 else
-                    dt = DateTime.Now.Subtract(new TimeSpan(2 * spanRound.Ticks));
+                    dt = DateTime.UtcNow.Subtract(new TimeSpan(2 * spanRound.Ticks));
  
                 return DateTime.SpecifyKind(WebHelper.Floor(dt, spanRound), DateTimeKind.Utc);
             }
@@ -259,6 +259,7 @@ namespace HarePoint.WorkflowMonitor
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 finally
                 {

@@ -150,20 +150,29 @@ namespace HarePoint.WorkflowMonitor.Actions
 
             Write(vsosLog, id, "Phase", HPWFMMain.LMMPhaseGetLists, 10, log);
             List<SPWeb> webs = MonitoredWebs();
-            if (Canceled)
+            Dictionary<DateTime, Dictionary<Guid, StatusCounter>> counters;
+            try
             {
-                return WebHelper.VsosStatus.Canceled;
+                if (Canceled)
+                {
+                    return WebHelper.VsosStatus.Canceled;
+                }
+
+                Write(vsosLog, id, "Phase", HPWFMMain.LMMPhaseGetData, 30, log);
+                List<KeyValuePair<SPWeb, SPWorkflow>> workflows = webs.SelectMany(w => w.Lists.Cast<SPList>().SelectMany(l => new SPWorkflowCollection(l).Cast<SPWorkflow>()).Concat(new SPWorkflowCollection(w).Cast<SPWorkflow>()).Select(wf => new KeyValuePair<SPWeb, SPWorkflow>(w, wf))).ToList();
+                if (Canceled)
+                {
+                    return WebHelper.VsosStatus.Canceled;
+                }
+
+                Write(vsosLog, id, "Phase", HPWFMMain.LMMPhaseGroupData, 50, log);
+                counters = Count(workflows);
+            }
+            finally
+            {
+                ReleaseWebs(webs);
             }
 
-            Write(vsosLog, id, "Phase", HPWFMMain.LMMPhaseGetData, 30, log);
-            List<KeyValuePair<SPWeb, SPWorkflow>> workflows = webs.SelectMany(w => w.Lists.Cast<SPList>().SelectMany(l => new SPWorkflowCollection(l).Cast<SPWorkflow>()).Concat(new SPWorkflowCollection(w).Cast<SPWorkflow>()).Select(wf => new KeyValuePair<SPWeb, SPWorkflow>(w, wf))).ToList();
-            if (Canceled)
-            {
-                return WebHelper.VsosStatus.Canceled;
-            }
-
-            Write(vsosLog, id, "Phase", HPWFMMain.LMMPhaseGroupData, 50, log);
-            Dictionary<DateTime, Dictionary<Guid, StatusCounter>> counters = Count(workflows);
             if (Canceled)
             {
                 return WebHelper.VsosStatus.Canceled;
@@ -207,11 +216,29 @@ namespace HarePoint.WorkflowMonitor.Actions
                         {
                             webs.AddRange(site.AllWebs.Cast<SPWeb>());
                         }
+                        else
+                        {
+                            site.Dispose();
+                        }
                     }
                 }
             }
 
             return webs;
+        }
+
+        private static void ReleaseWebs(List<SPWeb> webs)
+        {
+            List<SPSite> sites = webs.Select(w => w.Site).Distinct().ToList();
+            foreach (SPWeb web in webs)
+            {
+                web.Dispose();
+            }
+
+            foreach (SPSite site in sites)
+            {
+                site.Dispose();
+            }
         }
 
         /// <summary>

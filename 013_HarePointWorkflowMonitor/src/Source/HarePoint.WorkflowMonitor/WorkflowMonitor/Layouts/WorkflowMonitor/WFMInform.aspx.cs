@@ -171,15 +171,15 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
 
         private void FillInform(WFMWorkflowTemplate template)
         {
-            authorField.Text = template.UserCreated;
+            authorField.Text = SPHttpUtility.HtmlEncode(template.UserCreated);
             createdField.Text = template.TimeCreated.ToString();
-            modifiedByField.Text = template.UserModified;
+            modifiedByField.Text = SPHttpUtility.HtmlEncode(template.UserModified);
             modifiedField.Text = template.TimeModified.ToString();
-            descField.Text = template.Description;
+            descField.Text = SPHttpUtility.HtmlEncode(template.Description);
             WAField.Text = template.WebAppName;
             SCField.Text = template.SiteCollName;
-            WField.Text = template.WebName;
-            LField.Text = template.ListName;
+            WField.Text = SPHttpUtility.HtmlEncode(template.WebName);
+            LField.Text = SPHttpUtility.HtmlEncode(template.ListName);
             isPublishField.Text = template.IsPublish.ToString();
             wfTypeField.Text = template.TemplateType.ToString();
             activityDetalsField.Text = template.ActivityDetails.ToString();

@@ -93,11 +93,14 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     {
                         if (createdFrom <= wf.ParentAssociation.Created && wf.ParentAssociation.Created <= createdTo)
                         {
-                            if (String.IsNullOrEmpty(initiator) || ((SPPrincipal)wf.AuthorUser).Name.ToUpper().Contains(initiator.ToUpper()))
+                            if (String.IsNullOrEmpty(initiator) || (wf.AuthorUser != null && ((SPPrincipal)wf.AuthorUser).Name.ToUpper().Contains(initiator.ToUpper())))
                             {
                                 if (String.IsNullOrEmpty(name) || (wf.ParentAssociation.Name.ToUpper().Contains(name.ToUpper())))
                                 {
-                                    if (String.IsNullOrEmpty(author) || ((SPPrincipal)wf.ParentAssociation.ParentWeb.SiteUsers.GetByID(wf.ParentAssociation.Author)).Name.ToUpper().Contains(author.ToUpper()))
+                                    String authorName = "";
+                                    if (!String.IsNullOrEmpty(author))
+                                        try { authorName = ((SPPrincipal)wf.ParentAssociation.ParentWeb.SiteUsers.GetByID(wf.ParentAssociation.Author)).Name; } catch (SPException) { }
+                                    if (String.IsNullOrEmpty(author) || authorName.ToUpper().Contains(author.ToUpper()))
                                         return true;
                                 }
                             }
@@ -704,17 +707,18 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     // loop through all the web applications
                     SPSecurity.RunWithElevatedPrivileges(delegate()
                     {
+                        List<IDisposable> scanned = new List<IDisposable>();
                         foreach (SPWebApplication webApp in webApps)
                         {
                             // loop through all of the Site Collections in WebApplications
                             foreach (SPSite site in webApp.Sites)
                             {
                                 // loop through all of the Webs in their Site collections
-                                using (site)
+                                scanned.Add(site);
                                 {
                                     foreach (SPWeb web in site.AllWebs)
                                     {
-                                        using (web)
+                                        scanned.Add(web);
                                         {
                                             // add all web by site collection
                                             lwf.AddRange(AddWFWithWeb(web));
@@ -728,9 +732,11 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         foreach (SPSite site in CA.Sites)
                         {
                             // loop through all of the Webs in their Site collections
+                            scanned.Add(site);
                             {
                                 foreach (SPWeb web in site.AllWebs)
                                 {
+                                    scanned.Add(web);
                                     // add all web by site collection
                                     lwf.AddRange(AddWFWithWeb(web));
                                 }
@@ -738,6 +744,8 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         }
 
                         PopulateDB(ds, lwf);
+
+                        for (int i = scanned.Count - 1; i >= 0; i--) scanned[i].Dispose();
                     });
 
                     ViewState["bd"] = SaveData(ds);
@@ -1305,6 +1313,8 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
         private bool CancelWF(Guid instId, Guid scId, Guid wId, Guid lId, out SPWorkflow wf)
         {
             SPWorkflowCollection wfc = null;
+            SPWorkflow found = null;
+            bool result = true;
             wf = null;
             try
             {
@@ -1322,26 +1332,26 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         {
                             wfc = web.Workflows;
                         }
+                        if (wfc != null)
+                        {
+                            found = wfc[instId];
+                            if (found != null)
+                            {
+                                if ((found.InternalState & SPWorkflowState.Running) == SPWorkflowState.Running)
+                                {
+                                    SPWorkflowManager.CancelWorkflow(found);
+                                    result = false;
+                                }
+                            }
+                        }
                     }
                 });
-                if (wfc != null)
-                {
-                    wf = wfc[instId];
-                    if (wf != null)
-                    {
-                        if ((wf.InternalState & SPWorkflowState.Running) == SPWorkflowState.Running)
-                        {
-                            SPWorkflowManager.CancelWorkflow(wf);
-                            return false;
-                        }
-                        else
-                            return true;
-                    }
-                }
-                return true;
+                wf = found;
+                return result;
             }
             catch
             {
+                wf = found;
                 return true;
             }
         }

@@ -429,6 +429,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
     }
 
     private void Action() {
+      List<IDisposable> opened = new List<IDisposable>();
       try {
         PropertyCollectionConst pc = new PropertyCollectionConst().GetSaveProperty();
         if (pc.Licensing.Licensed) {
@@ -447,10 +448,12 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
               }
             }
             foreach (SPSite site in webApp.Sites) {
-              using (site) {
+              opened.Add(site);
+              {
                 if (String.IsNullOrEmpty(sc) || sc == site.ID.ToString()) {
                   foreach (SPWeb web in site.AllWebs) {
-                    using (web) {
+                    opened.Add(web);
+                    {
                       if (String.IsNullOrEmpty(w) || w == web.ID.ToString()) {
                         lwf.AddRange(AddWFWithWeb(web));
                       }
@@ -463,6 +466,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
           
           if (String.IsNullOrEmpty(wa) || wa == CA.Id.ToString()) {
             foreach (SPSite site in CA.Sites) {
+              opened.Add(site);
               SPUserToken token = site.SystemAccount.UserToken;
               if (!String.IsNullOrEmpty(sc)) {
                 if (sc != site.ID.ToString()) {
@@ -470,6 +474,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
                 }
               }
               foreach (SPWeb web in site.AllWebs) {
+                opened.Add(web);
                 if (!String.IsNullOrEmpty(w)) {
                   if (w != web.ID.ToString()) {
                     continue;
@@ -499,6 +504,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
         while(x.InnerException != null) { x = x.InnerException; }
         LoggingService.LogError("Error", x.Message, x.StackTrace);
       } finally {
+        for (int d = opened.Count - 1; d >= 0; d--) { opened[d].Dispose(); }
         sborFlag.Value = false.ToString();
         sborActiveFlag.Value = true.ToString();
       }
@@ -939,21 +945,21 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
 
     private bool CancelWF(Guid instId, Guid scId, Guid wId, Guid lId, out Microsoft.SharePoint.Workflow.SPWorkflow wf) {
       SPWorkflowCollection wfc = null;
+      SPSite site = null;
+      SPWeb web = null;
       wf = null;
       try {
         SPSecurity.RunWithElevatedPrivileges(delegate() {
-          using (SPSite site = new SPSite(scId)) {
-            using (SPWeb web = site.OpenWeb(wId)) {
-              if (lId != Guid.Empty) {
-                SPList list = web.Lists[lId];
-                if (list != null) {
-                  wfc = new SPWorkflowCollection(list);
-                }
-              }
-              else {
-                wfc = web.Workflows;
-              }
+          site = new SPSite(scId);
+          web = site.OpenWeb(wId);
+          if (lId != Guid.Empty) {
+            SPList list = web.Lists[lId];
+            if (list != null) {
+              wfc = new SPWorkflowCollection(list);
             }
+          }
+          else {
+            wfc = web.Workflows;
           }
         });
         if (null != wfc) {
@@ -972,6 +978,10 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
       }
       catch {
         return true;
+      }
+      finally {
+        if (web != null) { web.Dispose(); }
+        if (site != null) { site.Dispose(); }
       }
     }
 

@@ -163,26 +163,26 @@ namespace HarePoint.WorkflowMonitor
 							SPList reportList;
 							SPList reportListH;
 							SPList reportListD;
+							DataTable dt = CreateDBData();
 							using (SPSite site = SPAdministrationWebApplication.Local.Sites[0])
 							{
 								reportList = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Minutely");
 								reportListH = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Hourly");
 								reportListD = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Daily");
+								if (reportList.ItemCount>0)
+									dt.Merge(reportList.Items.GetDataTable());
+								if (reportListH.ItemCount>0)
+									dt.Merge(reportListH.Items.GetDataTable());
+								if (reportListD.ItemCount>0)
+									dt.Merge(reportListD.Items.GetDataTable());
 							}
-							DataTable dt = CreateDBData();
-							if (reportList.ItemCount>0)
-								dt.Merge(reportList.Items.GetDataTable());
-							if (reportListH.ItemCount>0)
-								dt.Merge(reportListH.Items.GetDataTable());
-							if (reportListD.ItemCount>0)
-								dt.Merge(reportListD.Items.GetDataTable());
 							var rows = dt.AsEnumerable();
 							var filteredRows = rows.Where(record => string.Equals(record.Field<string>("WebId"), tempWeb.ID.ToString()));
 							var selectedRow = filteredRows.Where(record => record.Field<string>("ListID") != Guid.Empty.ToString()).Select(
 								record => record.Field<string>("ListID")).Distinct();
 							foreach (var selectListId in selectedRow.ToArray())
 							{
-								SPList tmpList = tempWeb.Lists[new Guid(selectListId)];
+								SPList tmpList = tempWeb.Lists.Cast<SPList>().FirstOrDefault(l => l.ID == new Guid(selectListId));
 								if (tmpList != null)
 								{
 									values.Add(new CascadingDropDownNameValue(tmpList.Title, selectListId));
@@ -219,19 +219,19 @@ namespace HarePoint.WorkflowMonitor
 					SPList reportList;
 					SPList reportListH;
 					SPList reportListD;
+					DataTable dt = CreateDBData();
 					using (SPSite site = SPAdministrationWebApplication.Local.Sites[0])
 					{
 						reportList = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Minutely");
 						reportListH = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Hourly");
 						reportListD = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Daily");
+						if (reportList.ItemCount > 0)
+							dt.Merge(reportList.Items.GetDataTable());
+						if (reportListH.ItemCount > 0)
+							dt.Merge(reportListH.Items.GetDataTable());
+						if (reportListD.ItemCount > 0)
+							dt.Merge(reportListD.Items.GetDataTable());
 					}
-					DataTable dt = CreateDBData();
-					if (reportList.ItemCount > 0)
-						dt.Merge(reportList.Items.GetDataTable());
-					if (reportListH.ItemCount > 0)
-						dt.Merge(reportListH.Items.GetDataTable());
-					if (reportListD.ItemCount > 0)
-						dt.Merge(reportListD.Items.GetDataTable());
 					var assoc = dt.AsEnumerable().Where(item => item.Field<string>("ListID") == kv["WFLPost"]).Select(item => new { AssocName = WebHelper.WithoutVersion(item.Field<string>("WFName")), AssocId = WebHelper.WithoutVersion(item.Field<string>("WFName")) }).Distinct();
 					foreach (var asocv in assoc)
 					{
@@ -247,19 +247,19 @@ namespace HarePoint.WorkflowMonitor
 							SPList reportList;
 							SPList reportListH;
 							SPList reportListD;
+							DataTable dt = CreateDBData();
 							using (SPSite site = SPAdministrationWebApplication.Local.Sites[0])
 							{
 								reportList = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Minutely");
 								reportListH = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Hourly");
 								reportListD = WebHelper.GetReportList(site.RootWeb, "HarePoint_WorkflowMonitor_Graph_Daily");
+								if (reportList.ItemCount > 0)
+									dt.Merge(reportList.Items.GetDataTable());
+								if (reportListH.ItemCount > 0)
+									dt.Merge(reportListH.Items.GetDataTable());
+								if (reportListD.ItemCount > 0)
+									dt.Merge(reportListD.Items.GetDataTable());
 							}
-							DataTable dt = CreateDBData();
-							if (reportList.ItemCount > 0)
-								dt.Merge(reportList.Items.GetDataTable());
-							if (reportListH.ItemCount > 0)
-								dt.Merge(reportListH.Items.GetDataTable());
-							if (reportListD.ItemCount > 0)
-								dt.Merge(reportListD.Items.GetDataTable());
 							var assoc = dt.AsEnumerable().Where(item => ((item.Field<string>("WebID") == kv["Web"]) && (item.Field<string>("ListID") == Guid.Empty.ToString()))).Select(item => new { AssocName = WebHelper.WithoutVersion(item.Field<string>("WFName")), AssocId = WebHelper.WithoutVersion(item.Field<string>("WFName")) }).Distinct();
 							foreach (var asocv in assoc)
 							{

@@ -93,7 +93,11 @@ namespace HarePoint.WorkflowMonitor
             using (MemoryStream strm = new MemoryStream())
             {
                 chart.ExportToImage(strm, ImageFormat.Jpeg);
-                image = Bitmap.FromStream(strm);
+                strm.Position = 0;
+                using (Image tmp = Bitmap.FromStream(strm))
+                {
+                    image = new Bitmap(tmp);
+                }
             }
         }
 

@@ -279,11 +279,11 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
             row.Cells.Add(new TableCell { Text = zone.UTCToLocalTime(list.LastItemModifiedDate).ToString(), CssClass = "ms-vb2" });
 
             var cell = new TableCell { CssClass = "ms-vb2" };
-            cell.Controls.Add(new Label { Text = WebHelper.ScheduleDescription(job) });
+            cell.Controls.Add(new Label { Text = job != null ? WebHelper.ScheduleDescription(job) : HttpContext.GetGlobalResourceObject("HPWFMPage", "NoneString").ToString() });
             row.Cells.Add(cell);
 
             cell = new TableCell { CssClass = "ms-vb2" };
-            cell.Controls.Add(new Label { Text = job.IsDisabled ? HttpContext.GetGlobalResourceObject("HPWFMPage", "DisabledString").ToString() : HttpContext.GetGlobalResourceObject("HPWFMPage", "EnabledString").ToString() });
+            cell.Controls.Add(new Label { Text = (job == null || job.IsDisabled) ? HttpContext.GetGlobalResourceObject("HPWFMPage", "DisabledString").ToString() : HttpContext.GetGlobalResourceObject("HPWFMPage", "EnabledString").ToString() });
             row.Cells.Add(cell);
 
             return row;

@@ -221,6 +221,7 @@ namespace HarePoint.WorkflowMonitor
             }
             catch
             {
+                throw;
             }
             finally
             {

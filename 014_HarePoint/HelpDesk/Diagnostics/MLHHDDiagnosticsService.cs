@@ -12,6 +12,10 @@ namespace HarePoint.SharePoint.HelpDesk.Diagnostics
     {
         public const string AreaName = "HarePoint HelpDesk";
 
+        public MLHHDDiagnosticsService()
+        {
+        }
+
         public MLHHDDiagnosticsService(string name, SPFarm farm)
             : base(name, farm)
         {

@@ -131,11 +131,14 @@ namespace LorvoDor
             }
             else
             {
+                urlToFileName.Clear();
                 string[] existedResources = Directory.GetFiles(MLResModificatonsHelpers.mainFolderPath);
                 foreach (string resourse in existedResources)
                 {
                     string fileName = Path.GetFileName(resourse);
                     string url = MLResModificatonsHelpers.SiteUrlFromFileName(fileName);
+                    if (urlToFileName.ContainsKey(url))
+                        url = url + " (" + fileName + ")";
 
                     urlToFileName[url] = fileName;
                     commonBox.Items.Add(url);
@@ -470,7 +473,7 @@ namespace LorvoDor
         public void RetractAll()
         {
             DialogResult result = MessageBox.Show("Delete all existing files?", "Sure?", MessageBoxButtons.YesNo);
-            if (result == DialogResult.Yes)
+            if (result == DialogResult.Yes && Directory.Exists(MLResModificatonsHelpers.mainFolderPath))
             {
                 string[] existedResources = Directory.GetFiles(MLResModificatonsHelpers.mainFolderPath);
                 foreach (string resourse in existedResources)
@@ -488,11 +491,9 @@ namespace LorvoDor
             var stream = new System.IO.MemoryStream();
             using (ResXResourceWriter writer = new ResXResourceWriter(stream))
             {
-                for (int i = 0; i < resourcesDataGrid.Rows.Count; i++)
+                foreach (KeyValuePair<string, string> line in resxDict)
                 {
-                    var key = (string)resourcesDataGrid.Rows[i].Cells[0].Value;
-                    var value = (string)resourcesDataGrid.Rows[i].Cells[1].Value;
-                    writer.AddResource(key, value);
+                    writer.AddResource(line.Key, line.Value);
                 }
             }
 

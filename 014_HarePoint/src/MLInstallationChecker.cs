@@ -726,6 +726,9 @@ namespace LorvoDor
                     () => { return CheckFeatureDefinitions(farm, featureDesc.Key); },
                     newRow);
 
+                if (newRow[CommonStrings.InstallTblStatus].ToString() == CommonStrings.InstallFail)
+                    firstRowError = true;
+
                 retval.Rows.Add(newRow);
             }
 

@@ -83,7 +83,7 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
             {
                 if (arps[0] == "LS")
                 {
-                    AlertTemplate Template = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(field_TemplateXml.Value.ToString());
+                    AlertTemplate Template = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(Convert.ToString(field_TemplateXml.Value));
                     resultPR = Template.Subject;
                 }
                 else if (arps[0] == "Preview")
@@ -113,7 +113,7 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
                 }
                 else if (arps[0] == "PreviewL")
                 {
-                    AlertTemplate nTemplate = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(field_TemplateXml.Value.ToString());
+                    AlertTemplate nTemplate = XmlSerilizeUtility.XmlStr2Obj<AlertTemplate>(Convert.ToString(field_TemplateXml.Value));
                     string buffer = GetAlertPreviewString(nTemplate);
                     MacrosFields macrosFields = new MacrosFields(buffer);
                     if (nTemplate.AlertType == "Immediate") resultPR = macrosFields.ProcessMacrosFiledsPreviewI();

@@ -216,7 +216,7 @@ namespace HarePoint.KnowledgeBase.WebControls
                 HKBArticleTemplateInfo rowInfo = row as HKBArticleTemplateInfo;
                 if (rowInfo == null)
                 {
-                    HKBLog.WriteTrace(TraceSeverity.High, "Invalid row type in {0}. Real type {1}. Expected type: {2}", GetType(), row.GetType(), typeof(HKBArticleTemplateInfo));
+                    HKBLog.WriteTrace(TraceSeverity.High, "Invalid row type in {0}. Real type {1}. Expected type: {2}", GetType(), row == null ? null : row.GetType(), typeof(HKBArticleTemplateInfo));
                     return;
                 }
 

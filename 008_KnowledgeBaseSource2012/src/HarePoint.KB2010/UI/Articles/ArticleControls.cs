@@ -146,7 +146,7 @@ namespace HarePoint.KnowledgeBase.WebControls
                 WebControlUtils.GetTableCell(titleTable, 0, 0).Controls.Add(new LiteralControl("<img src=\"/_layouts" + Globals.NewHivePrefix + "/images/HarePoint/KnowledgeBase/Comment16x16.png\" alt=\"comment\" height=\"16\" width=\"16\">"));
                 WebControlUtils.GetTableCell(titleTable, 0, 0).Width = "18px";
                 WebControlUtils.GetTableCell(titleTable, 0, 1).Controls.Add(new LiteralControl(string.Format("<h3>{0}</h3>",
-                    item["Title"].ToString())));
+                    HttpUtility.HtmlEncode(item["Title"].ToString()))));
 
                 WebControlUtils.GetTableCell(titleTable, 1, 1).Controls.Add(new LiteralControl(string.Format("{0} ({1})",
                     author.LookupValue,

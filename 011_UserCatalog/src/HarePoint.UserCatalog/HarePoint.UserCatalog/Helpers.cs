@@ -52,7 +52,8 @@ namespace HarePoint.UserCatalog
             try
             {
                 string root = "DC=" + Forest.GetCurrentForest().RootDomain.Name.Replace(".", ",DC=");
-                using (DirectorySearcher searcher = new DirectorySearcher(GetDirectoryEntryByDN(root, credentials), string.Format("(objectSid={0})", sid), new[] { "distinguishedName" }))
+                using (DirectoryEntry rootEntry = GetDirectoryEntryByDN(root, credentials))
+                using (DirectorySearcher searcher = new DirectorySearcher(rootEntry, string.Format("(objectSid={0})", sid), new[] { "distinguishedName" }))
                 {
                     SearchResult result = searcher.FindOne();
                     return result == null ? string.Empty : result.Properties["distinguishedName"][0].ToString();

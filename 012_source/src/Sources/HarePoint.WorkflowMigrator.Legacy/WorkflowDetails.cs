@@ -260,6 +260,13 @@ namespace HarePoint.WorkflowManagement.Legacy
             TimeCreated = TimeCreated.ToLocalTime();
         }
 
+        [OnSerialized]
+        private void OnSerialized(StreamingContext context)
+        {
+            TimeLastModified = TimeLastModified.ToUniversalTime();
+            TimeCreated = TimeCreated.ToUniversalTime();
+        }
+
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)
         {

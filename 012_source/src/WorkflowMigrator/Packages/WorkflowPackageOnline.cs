@@ -150,7 +150,11 @@ namespace HarePoint.WorkflowManagement.Legacy
                 }
             }
 
-            this.Folder.DeleteObject();
+            lock (_clientContext)
+            {
+                this.Folder.DeleteObject();
+                _clientContext.ExecuteQuery();
+            }
         }
 
         public override IEnumerable<WorkflowPackageFile> GetFiles()

@@ -270,7 +270,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
         public override int GetHashCode()
         {
-            return parentListId.GetHashCode() ^ (internalName != null ? internalName.GetHashCode() : 0);
+            return parentListId.GetHashCode() ^ (internalName != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(internalName) : 0);
         }
     }
 }

@@ -394,7 +394,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                             foreach (SPSite siteCol in CA.Sites)
                             {
                               if (!string.IsNullOrEmpty(sc)) 
-                                if(sc != siteCol.ID.ToString()) continue;
+                                if(sc != siteCol.ID.ToString()) { siteCol.Dispose(); continue; }
 
                                 templateCol.FillGlobalTemplateWithSite(siteCol);
                                 templateCol.FillFeatureTemplateWithSite(siteCol);
@@ -402,12 +402,14 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                                 foreach (SPWeb web in siteCol.AllWebs)
                                 {
                                     if (!string.IsNullOrEmpty(w)) 
-                                        if (w != web.ID.ToString()) continue;
+                                        if (w != web.ID.ToString()) { web.Dispose(); continue; }
 
                                     templateCol.FillTemplateWithWeb(web);
+                                    web.Dispose();
                                 }
 
                                 templateCol.FillAssociationCountWithSite(siteCol);
+                                siteCol.Dispose();
                             }
                         }
 

@@ -55,6 +55,7 @@ namespace Enterprise.Tests
             Assert.Equal(
                 "The printer does not print|user1|Open|False;New laptop for the sales team|user1|Resolved|True;Password reset|user1|Completed|True",
                 host.Run(Requests));
+            Assert.Equal("Nothing comes out of the printer on the second floor.", host.Run(() => (string)Web().TryGetList("Lists/HHDRequests").Items[0]["RequestDescription"]));
             Assert.Equal("New laptop for the sales team|Hello user1,<br/>The laptop is ordered and will arrive on Monday.<br/>Regards,<br/>tech", host.Run(FirstComment).Replace("tech1", "tech").Replace("tech2", "tech"));
             Assert.Equal("Demo signature|Best regards,<br/>tech1, HelpDesk;Demo signature|Best regards,<br/>tech2, HelpDesk", host.Run(Signatures));
             Assert.Equal("High and Urgent requests|Rules for high and urgent requests.;Medium requests|If Priority of request is equal", host.Run(SlaRules));

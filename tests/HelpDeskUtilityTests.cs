@@ -70,6 +70,9 @@ namespace Enterprise.Tests
             Assert.Contains("<value>Geändert</value>", File.ReadAllText(Path.Combine(folder, "custom.resx")));
             Assert.Equal(new[] { "custom.resx" }, Directory.GetFiles(folder).Select(Path.GetFileName).ToArray());
 
+            Utility("tab resourcesTab", "click changeBtn", "select commonBox custom.resx", "click okBtn", "text searchTextBox DemoPackT", "click deployRes");
+            Assert.Contains("<value>Geändert</value>", File.ReadAllText(Path.Combine(folder, "custom.resx")));
+
             Utility("tab resourcesTab", "click retractAllRes");
             Assert.Empty(Directory.GetFiles(folder));
         }

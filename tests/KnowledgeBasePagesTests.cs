@@ -203,6 +203,14 @@ namespace Enterprise.Tests
             Assert.Contains("&lt;p&gt;Steps:&lt;/p&gt;", host.Execute("get", Layouts + "ArticleNew.aspx?HkbArticleNewSrcIdParam=1"));
             host.Execute("post", Layouts + "ArticleNew.aspx?HkbArticleNewSrcIdParam=1", Edit + "textTitle=Proxy", Edit + "buttonSave=Save");
             Assert.Equal("Proxy||;howto;|<p>Steps:</p>", host.Run(() => Article(3)));
+
+            host.Execute("user", "CONTOSO\\admin");
+            host.Execute("group", "add", "KBEditors");
+            host.Execute("group", "adduser", "KBEditors", "CONTOSO\\bob");
+            host.Execute("get", Layouts + "Settings.aspx");
+            host.Execute("post", Layouts + "Settings.aspx", Main + "roleEditor=CONTOSO\\editor;KBEditors", Main + "save=Save");
+            host.Execute("user", "CONTOSO\\bob");
+            Assert.StartsWith("200 OK", host.Execute("get", Layouts + "ArticleNew.aspx"));
         }
 
         [Fact]

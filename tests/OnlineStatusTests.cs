@@ -45,11 +45,15 @@ namespace Enterprise.Tests
                 host.Execute("get", "/default.aspx");
             }
 
+            host.Execute("web", "add", "team", "STS#0", "Team");
+            host.Execute("user", "CONTOSO\\carol");
+            Assert.StartsWith("200 OK", host.Execute("get", "/team/default.aspx"));
+
             host.Execute("user");
             host.Execute("get", "/default.aspx");
 
             List<UserLogItem> log = XmlSerializerutils<List<UserLogItem>>.GetObject(host.Run(ActivityLog));
-            Assert.Equal(2, log.Count);
+            Assert.Equal(3, log.Count);
             Assert.All(log, item => Assert.StartsWith("S-1-5-21-", item.UserSID));
             Assert.NotEqual(log[0].UserSID, log[1].UserSID);
             Assert.True(log[0].LastActivity <= log[1].LastActivity);

@@ -146,9 +146,12 @@ namespace Enterprise.Tests
                 host.Execute("post", editor, Main + "txtDisplayName=Employee type", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=employeeType(Text)", Main + "listEditorType=Choice", Main + "chkRequired=on", Main + "txtPredefinedValues=Full-time;Part-time", Main + "cmdSave=Save");
                 host.Execute("get", editor);
                 host.Execute("post", editor, Main + "txtDisplayName=Expires", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=msTSExpireDate(DateTime)", Main + "listEditorType=DateTime", Main + "cmdSave=Save");
+                host.Execute("get", editor);
+                host.Execute("post", editor, Main + "txtDisplayName=Employee number", Main + "listStorage=ActiveDirectory", Main + "hiddenSelectedProperty=employeeNumber(Text)", Main + "listEditorType=Number", Main + "cmdSave=Save");
                 host.Execute("get", TabForm);
                 host.Execute("post", TabForm, Lookup + "available=" + host.Run(EmployeeTypeId), Lookup + "add=Add");
                 host.Execute("post", TabForm, Lookup + "available=" + host.Run(ExpiresId), Lookup + "add=Add");
+                host.Execute("post", TabForm, Lookup + "available=" + host.Run(() => Root().Lists["HarePoint Active Directory Self Service Property List"].Items.Cast<SPListItem>().Single(i => (string)i["Title"] == "Employee number").ID), Lookup + "add=Add");
                 host.Execute("post", TabForm, "ctl00$PlaceHolderMain$Fields$Title$Text=Employment", "ctl00$PlaceHolderMain$Save=Save");
 
                 string form = "ctl00$PlaceHolderMain$" + part + "$ctl00$";

@@ -43,7 +43,9 @@ namespace Enterprise.Tests
             Assert.DoesNotContain("DevExpress.Web.v9.2", host.Run(WebConfig));
             Assert.Contains("Harepoint User Catalog Property List", host.Run(ConfigurationLists));
 
+            host.Execute("stsadm", "-o", "activatefeature", "-name", "HarePoint.MFA_Activation", "-url", "http://localhost/");
             host.Execute("stsadm", "-o", "activatefeature", "-name", Feature, "-url", "http://localhost/");
+            Assert.Contains("mappedUrl=\"~/_layouts/JALTEREN/Default.aspx\"", host.Run(WebConfig));
             host.Execute("property", "set", "harepoint_installer_removedata_HUC", "remove");
             host.Execute("stsadm", "-o", "deactivatefeature", "-name", Feature, "-url", "http://localhost/");
             Assert.Equal(string.Empty, host.Run(ConfigurationLists));
@@ -234,6 +236,10 @@ namespace Enterprise.Tests
 
             pane = host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + id);
             host.Execute("post", "/default.aspx?MSOTlPn_SelectedWpId=" + id, Input(pane, "txtBox") + "=60000", Select(pane, "in") + "=px", "ctl00$PlaceHolderMain$MSOTlPn_OK=OK");
+            Assert.Contains("width:22%", host.Execute("get", "/default.aspx"));
+
+            pane = host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + id);
+            host.Execute("post", "/default.aspx?MSOTlPn_SelectedWpId=" + id, Input(pane, "txtBox") + "=", Select(pane, "in") + "=px", "ctl00$PlaceHolderMain$MSOTlPn_OK=OK");
             Assert.Contains("width:22%", host.Execute("get", "/default.aspx"));
 
             pane = host.Execute("get", "/default.aspx?MSOTlPn_SelectedWpId=" + id);

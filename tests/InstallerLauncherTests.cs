@@ -32,7 +32,7 @@ namespace Enterprise.Tests
             string log;
             string[] windows = RunLauncher(dir => File.Delete(Path.Combine(dir, "Microsoft.SharePoint.dll")), out log);
 
-            Assert.Equal(new[] { Resources.StrError + ": " + string.Format(Resources.StrErrorUnhandledException, "installation.log", Environment.NewLine, "The Microsoft SfenmeBex is not found on the computer where installation has been started or the version of SfenmeBex is not supported.") }, windows);
+            Assert.Equal(new[] { Resources.StrError + ": " + string.Format(Resources.StrErrorUnhandledException, "installation.log", Environment.NewLine, "The Microsoft SharePoint is not found on the computer where installation has been started or the version of SharePoint is not supported.") }, windows);
             Assert.Contains("[Error] Unable to start application.", log);
             Assert.DoesNotContain("Loading assembly", log);
         }

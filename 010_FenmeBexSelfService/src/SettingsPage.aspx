@@ -41,7 +41,7 @@
         Update: <asp:DropDownList ID="lstUpdatePhotos" runat="server">
             <asp:ListItem Value="all" Text="every storage" />
             <asp:ListItem Value="Active Directory" Text="Active Directory" />
-            <asp:ListItem Value="SfenmeBex" Text="SharePoint" />
+            <asp:ListItem Value="SharePoint" Text="SharePoint" />
             <asp:ListItem Value="User Profile Service" Text="User Profile Service" />
         </asp:DropDownList></p>
     <p><asp:CheckBox ID="chkAllowUsersChangePhotoSize" runat="server" Text="Users may make their photo smaller" /></p>

@@ -3,7 +3,7 @@ namespace HarePoint.SelfService.PropertyStorages
     public static class StorageConverter
     {
         private const string ActiveDirectory = "Active Directory";
-        private const string SfenmeBex = "SfenmeBex";
+        private const string SharePoint = "SharePoint";
         private const string UserProfileService = "User Profile Service";
 
         public static string ToFriendlyName(this StorageType storage)
@@ -13,7 +13,7 @@ namespace HarePoint.SelfService.PropertyStorages
                 case StorageType.ActiveDirectory:
                     return ActiveDirectory;
                 case StorageType.SharePoint:
-                    return SfenmeBex;
+                    return SharePoint;
                 case StorageType.UserProfileService:
                     return UserProfileService;
                 default:
@@ -27,7 +27,7 @@ namespace HarePoint.SelfService.PropertyStorages
             {
                 case ActiveDirectory:
                     return StorageType.ActiveDirectory;
-                case SfenmeBex:
+                case SharePoint:
                     return StorageType.SharePoint;
                 case UserProfileService:
                     return StorageType.UserProfileService;

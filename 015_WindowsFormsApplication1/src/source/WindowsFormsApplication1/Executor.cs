@@ -25,10 +25,10 @@ namespace FenmeBex.Installer.Executor
             public const string PreparationStarted = "Preparation Started.";
             public const string CoreAssembly = "Core assembly: {0} (version {1}).";
             public const string DetectionSPVersion = "Detection of the installed SP version...";
-            public const string FoundInstalledSP = "Found installed SfenmeBex. Generation: {0}. Edition: {1}.";
-            public const string UnableToDetermineSPVersionError = "Unable to determine the version of the SfenmeBex. (error was occured).";
-            public const string UnableToDetermineSPVersionUnknown = "The Microsoft SfenmeBex is not found on the computer where installation has been started or the version of SfenmeBex is not supported.";
-            public const string UnknownSPGeneration = "Unknown SfenmeBex generation: {0}.";
+            public const string FoundInstalledSP = "Found installed SharePoint. Generation: {0}. Edition: {1}.";
+            public const string UnableToDetermineSPVersionError = "Unable to determine the version of the SharePoint. (error was occured).";
+            public const string UnableToDetermineSPVersionUnknown = "The Microsoft SharePoint is not found on the computer where installation has been started or the version of SharePoint is not supported.";
+            public const string UnknownSPGeneration = "Unknown SharePoint generation: {0}.";
             public const string LoadingAssembly = "Loading assembly {0}...";
             public const string SearchingIAppFormCreator = "Assembly {0} (version {1}) has been loaded. Searching IAppFormCreator interface...";
             public const string TryCreateMainForm = "Try to create main form using creator type {0}...";
@@ -90,9 +90,9 @@ namespace FenmeBex.Installer.Executor
         }
 
         /// <summary>
-        /// Gets installed SfenmeBex generation.
+        /// Gets installed SharePoint generation.
         /// </summary>
-        /// <returns>InstalledSfenmeBex generation.</returns>
+        /// <returns>Installed SharePoint generation.</returns>
         private SPGeneration GetInstalledSPGeneration()
         {
             Log.Write(LogLevel.Debug, StringConstants.DetectionSPVersion);
@@ -121,7 +121,7 @@ namespace FenmeBex.Installer.Executor
         /// <summary>
         /// Returns main form.
         /// </summary>
-        /// <param name="generation">SfenmeBex generation.</param>
+        /// <param name="generation">SharePoint generation.</param>
         /// <returns>Main form.</returns>
         [SPGenerationDependent(DependsOnSP2007: true,
                                DependsOnSP2010: true,

@@ -30,7 +30,7 @@ namespace HarePoint.UserCatalog.OnlineStatus
                     if (user != null)
                     {
 
-                        GetLastUserAQctivityDictionary();
+                        GetLastUserActivityDictionary();
 
                         var qu =
                             _lastactivitydictionary.Where(
@@ -62,7 +62,7 @@ namespace HarePoint.UserCatalog.OnlineStatus
 
 
 
-        private void GetLastUserAQctivityDictionary()
+        private void GetLastUserActivityDictionary()
         {
             SPWeb web = SPContext.Current.Site.RootWeb;
             if (web.Properties.ContainsKey(lastactivitylog))

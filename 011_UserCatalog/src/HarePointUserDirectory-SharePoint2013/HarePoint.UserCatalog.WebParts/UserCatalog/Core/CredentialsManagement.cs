@@ -111,13 +111,13 @@ namespace HarePoint.UserCatalog
             }
         }
 
-        public UserAdmin(string LoginNmae, string Password)
+        public UserAdmin(string LoginName, string Password)
         {
-            _LoginName = LoginNmae;
+            _LoginName = LoginName;
             _Password = Password;
 
             //ckech if has attribute of domin info like name\login
-            ParseLogin(LoginNmae, out _domain, out _UserName);
+            ParseLogin(LoginName, out _domain, out _UserName);
         }
 
         public bool HasAccessToActiveDirectory()

@@ -401,7 +401,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                 bool limitExceedFlag = ViewState["limitExceedFlag"] == null ? false : (bool)ViewState["limitExceedFlag"];
                 if (limitExceedFlag)
                 {
-                    limitExceed.AddStatus("Warning", string.Format("Limit in {0} was exceed", 10000), SPPageStatusColor.Red);
+                    limitExceed.AddStatus("Warning", string.Format("Limit in {0} was exceed", Globals.MaxRecordQuery), SPPageStatusColor.Red);
                 }
             }
             catch (Exception ex)
@@ -975,7 +975,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     if (PropertyReaderWriter.GetStop(new Guid(sborId.Value))) break;
                 }
 
-                if (idxSbor >= 10000)
+                if (idxSbor >= Globals.MaxRecordQuery)
                 {
                     ViewState["limitExceedFlag"] = true;
                     break;

@@ -145,7 +145,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     this.grid.Settings.EnableFilterControlPopupMenuScrolling = true;
 
                     prop = new PropertyCollectionConst().GetSaveProperty();
-                    this.grid.SettingsPager.PageSize = 50;
+                    this.grid.SettingsPager.PageSize = Globals.CountPageWorkflows;
                     this.grid.SettingsPager.RenderMode = DevExpress.Web.ASPxClasses.ControlRenderMode.Lightweight;
                     this.grid.SettingsPager.Summary.Visible = false;
                     this.grid.SettingsBehavior.AllowDragDrop = true;
@@ -169,7 +169,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     var limitExceedFlag = (this.ViewState["limitExceedFlag"] is bool) ? (bool)this.ViewState["limitExceedFlag"] : false;
 
                     if (limitExceedFlag == true) 
-                        this.limitExceed.AddStatus("Warning", string.Format("Limit in {0} was exceed", 10000), SPPageStatusColor.Red);
+                        this.limitExceed.AddStatus("Warning", string.Format("Limit in {0} was exceed", Globals.MaxRecordWorkflows), SPPageStatusColor.Red);
             }
             catch (Exception ex)
             {
@@ -352,7 +352,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                     var sc = CascadingDropDown2.SelectedValue.Split(new char[] { ':' }).First();
                     var w = CascadingDropDown3.SelectedValue.Split(new char[] { ':' }).First();
 
-                    var templateCol = new WFMWorkflowTemplateCollection((WFMWorkflowTemplateType)Enum.Parse(typeof(WFMWorkflowTemplateType), this.filterWFTTypes.SelectedValue), 10000);
+                    var templateCol = new WFMWorkflowTemplateCollection((WFMWorkflowTemplateType)Enum.Parse(typeof(WFMWorkflowTemplateType), this.filterWFTTypes.SelectedValue), Globals.MaxRecordWorkflows);
 
                     PropertyReaderWriter.Create(new Guid(sborId.Value));
 

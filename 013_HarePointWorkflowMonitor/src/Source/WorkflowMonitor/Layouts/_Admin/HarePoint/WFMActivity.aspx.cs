@@ -176,7 +176,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
           grid.Settings.EnableFilterControlPopupMenuScrolling = true;
 
           var pc = new PropertyCollectionConst().GetSaveProperty();
-          grid.SettingsPager.PageSize = 50;
+          grid.SettingsPager.PageSize = Globals.CountPageActivity;
           grid.SettingsPager.RenderMode = DevExpress.Web.ASPxClasses.ControlRenderMode.Lightweight;
           grid.SettingsPager.Summary.Visible = false;
           grid.SettingsBehavior.AllowDragDrop = true;
@@ -219,7 +219,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
 
         bool limit = (ViewState["limitExceedFlag"] is bool ? (bool)ViewState["limitExceedFlag"] : false);
         if (limit) {
-          limitExceed.AddStatus("Warning", String.Format("Limit in {0} was exceed", 10000), SPPageStatusColor.Red);
+          limitExceed.AddStatus("Warning", String.Format("Limit in {0} was exceed", Globals.MaxRecordActivity), SPPageStatusColor.Red);
         }
 
         } catch (Exception ex) {
@@ -682,8 +682,8 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
 
     private void PopulateDB(DataSet ds, IEnumerable<SPWorkflow> lwf) {
       var pc = new PropertyCollectionConst().GetSaveProperty();
-      ViewState["limitExceedFlag"] = (lwf.Count() > 10000);
-      lwf = lwf.Take(10000);
+      ViewState["limitExceedFlag"] = (lwf.Count() > Globals.MaxRecordActivity);
+      lwf = lwf.Take(Globals.MaxRecordActivity);
       int i = 0;
       DateTime now = DateTime.UtcNow;
       PropertyReaderWriter.Create(new Guid(sborId.Value), PropertyReaderWriter.TypeValue.ValueWithPercantage, lwf.Count());

@@ -254,7 +254,7 @@ namespace HarePoint.SelfService.Layouts
                                                          : UserFilterType.Exclude);
                 settings.AdminFilter = new UserFilter(adminsEditor.ResolvedEntities.Cast<PickerEntity>());
 
-                settings.OnChangeWorkflowName = lstWorkflow.SelectedIndex == 0 ? (string)null : lstWorkflow.SelectedValue;
+                settings.OnChangeWorkflowName = lstWorkflow.SelectedIndex == 0 ? null : lstWorkflow.SelectedValue;
 
                 SaveLogsSettings();
                 SaveLicenseKeys();

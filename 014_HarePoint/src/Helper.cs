@@ -70,8 +70,7 @@ namespace LorvoDor
             //Adds a closing line after the last row.
             sb.AppendFormat("{0}{1}", headerRowLine, Environment.NewLine);
 
-            string final = sb.ToString();
-            return final;
+            return sb.ToString();
             
         }
 

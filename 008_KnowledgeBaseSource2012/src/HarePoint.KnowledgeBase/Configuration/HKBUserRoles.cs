@@ -135,8 +135,7 @@ namespace HarePoint.KnowledgeBase.Configuration
             if (rg == null)
                 return false;
 
-            bool inRole = rg.Contains(userId);
-            return inRole;
+            return rg.Contains(userId);
         }
 
         public bool IsUserInRole(SPUser user, UserRole role)

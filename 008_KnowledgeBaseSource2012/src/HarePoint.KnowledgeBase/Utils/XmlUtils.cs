@@ -109,8 +109,7 @@ namespace HarePoint.KnowledgeBase.Utils
                 ms.Seek(0, SeekOrigin.Begin);
                 using (StreamReader sr = new StreamReader(ms))
                 {
-                    string retValue = sr.ReadToEnd();
-                    return retValue;
+                    return sr.ReadToEnd();
                 }
             }
         }

@@ -855,7 +855,7 @@ namespace HarePoint.SelfService.PropertyFactories
                     prop.AllowADGroups = field.SelectionMode == SPFieldUserSelectionMode.PeopleAndGroups;
                     prop.AllowSPGroups = field.SelectionMode == SPFieldUserSelectionMode.PeopleAndGroups;
                     var group = field.SelectionGroup == 0 ? null : SPContext.Current.Web.SiteGroups.TryGetByID(field.SelectionGroup);
-                    prop.SelectionGroup = group == null ? (string)null : group.Name;
+                    prop.SelectionGroup = group == null ? null : group.Name;
                 }
 
                 return prop;

@@ -140,6 +140,13 @@ namespace HarePoint.SelfService
         /// <summary>The workflow started when a user's properties change; null for none.</summary>
         public string OnChangeWorkflowName { get; set; }
 
+        /// <summary>Whether the user is a Self Service administrator: one the AdminFilter takes.</summary>
+        public bool IsAdmin(SPUser user)
+        {
+            using (var adUser = new User(user.LoginName, user.Sid, AdminCredentials))
+                return AdminFilter.Filter(user, adUser);
+        }
+
         /// <summary>
         /// The settings of the site collection; null where none are stored.
         /// </summary>

@@ -118,14 +118,6 @@ namespace HarePoint.SelfService.Layouts
             }
         }
 
-        // The Self Service administrators (the settings' AdminFilter) edit other users' values, the photo among them.
-        private bool IsSelfServiceAdmin(SPUser currentUser)
-        {
-            var settings = AppSettings.Restore(siteUrl);
-            using (var adUser = new User(currentUser.LoginName, currentUser.Sid, settings.AdminCredentials))
-                return settings.AdminFilter.Filter(currentUser, adUser);
-        }
-
         protected void Page_Load(object sender, EventArgs e)
         {
             siteUrl = SPContext.Current.Site.Url;
@@ -139,7 +131,7 @@ namespace HarePoint.SelfService.Layouts
                 using (var spWeb = spSite.OpenWeb(webRelativeUrl))
                 {
                     spUser = spWeb.SiteUsers[userLoginName];
-                    if (currentUser == null || (spUser.ID != currentUser.ID && !currentUser.IsSiteAdmin && !IsSelfServiceAdmin(currentUser)))
+                    if (currentUser == null || (spUser.ID != currentUser.ID && !currentUser.IsSiteAdmin && !AppSettings.Restore(siteUrl).IsAdmin(currentUser)))
                         throw new UnauthorizedAccessException();
 
                     if (!IsPostBack)

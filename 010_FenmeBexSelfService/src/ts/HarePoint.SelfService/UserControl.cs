@@ -82,13 +82,7 @@ namespace HarePoint.SelfService
             get
             {
                 if (isAdminCache == null)
-                {
-                    using (var currentUser = new User(SPContext.Current.Web.CurrentUser.LoginName, SPContext.Current.Web.CurrentUser.Sid,
-                                                      Settings.AdminCredentials))
-                    {
-                        isAdminCache = Settings.AdminFilter.Filter(SPContext.Current.Web.CurrentUser, currentUser);
-                    }
-                }
+                    isAdminCache = Settings.IsAdmin(SPContext.Current.Web.CurrentUser);
                 return isAdminCache.Value;
             }
         }

@@ -46,6 +46,30 @@ namespace Enterprise.Tests
 
                 Assert.Contains("Not copied: Customers: MigrationItemAlreadyExistsException", site.Example("lists", site.Url, "Customers", sales));
                 Assert.Contains("Copied: Customers as Customers1", site.Example("lists", site.Url, "Customers", sales, "Rename"));
+
+                // Merged into the copy, which has the folder Partners already: that one item fails, and each of the
+                // others is created once.
+                AddFolder(site.Url, "Partners");
+                AddFolder(sales, "Partners");
+                site.Host.Execute("item", "add", "Customers", "Title=Adatum");
+                Assert.Contains("could not be copied:\n/Lists/Customers/Partners", site.Example("lists", site.Url, "Customers", sales, "Merge"));
+                using (var context = new Microsoft.SharePoint.Client.ClientContext(sales))
+                {
+                    var items = context.Web.Lists.GetByTitle("Customers").GetItems(Microsoft.SharePoint.Client.CamlQuery.CreateAllItemsQuery());
+                    context.Load(items);
+                    context.ExecuteQuery();
+                    Assert.Equal("Adatum,Contoso,Contoso,Fabrikam,Fabrikam", string.Join(",", items.ToArray().Where(i => i.FileSystemObjectType != Microsoft.SharePoint.Client.FileSystemObjectType.Folder).Select(i => i["Title"]).OrderBy(t => t)));
+                }
+            }
+        }
+
+        /// <summary>Adds a folder to the Customers list of the web at the URL, as its New Folder command does.</summary>
+        private static void AddFolder(string url, string name)
+        {
+            using (var context = new Microsoft.SharePoint.Client.ClientContext(url))
+            {
+                context.Web.Lists.GetByTitle("Customers").AddItem(new Microsoft.SharePoint.Client.ListItemCreationInformation { UnderlyingObjectType = Microsoft.SharePoint.Client.FileSystemObjectType.Folder, LeafName = name }).Update();
+                context.ExecuteQuery();
             }
         }
 

@@ -111,14 +111,14 @@ namespace Microsoft.SharePoint
             get { return list.BaseType == SPBaseType.DocumentLibrary ? Convert.ToString(this["FileLeafRef"]) : Title; }
         }
 
-        /// <summary>The item's URL relative to the web: a document's file, or the item's own.</summary>
+        /// <summary>The item's URL relative to the web: a document's file, a folder's own, or the item's own.</summary>
         public string Url
         {
             get
             {
                 string folder = Convert.ToString(this["FileDirRef"]);
-                return list.BaseType == SPBaseType.DocumentLibrary && folder.Length > 0
-                    ? list.ParentWeb.WebRelativeUrl(folder + "/" + Name)
+                return (list.BaseType == SPBaseType.DocumentLibrary || Convert.ToInt32(this["FSObjType"]) == 1) && folder.Length > 0
+                    ? list.ParentWeb.WebRelativeUrl(folder + "/" + this["FileLeafRef"])
                     : list.Data.Url + "/" + ID + "_.000";
             }
         }

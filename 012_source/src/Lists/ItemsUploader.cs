@@ -109,14 +109,46 @@ namespace HarePoint.WorkflowManagement.Lists
         {
             var context = _options.TargetSiteContext;
             var pairs = new List<ItemUploadPair>();
+            var scopes = new List<ExceptionHandlingScope>();
             try
             {
                 context.Execute(() =>
                 {
                     pairs.Clear();
+                    scopes.Clear();
                     foreach (var item in items)
-                        pairs.Add(new ItemUploadPair { Source = item, Target = CreateTargetItem(context, item) });
+                    {
+                        // Each item in a scope of its own: the server goes on past one it refuses, so that the others
+                        // are created once (a failed request keeps the items created before the failure).
+                        var scope = new ExceptionHandlingScope(context);
+                        Microsoft.SharePoint.Client.ListItem target;
+                        using (scope.StartScope())
+                        {
+                            using (scope.StartTry())
+                            {
+                                target = CreateTargetItem(context, item);
+                            }
+
+                            using (scope.StartCatch())
+                            {
+                            }
+                        }
+
+                        scopes.Add(scope);
+                        pairs.Add(new ItemUploadPair { Source = item, Target = target });
+                    }
                 });
+
+                for (var i = 0; i < scopes.Count; i++)
+                {
+                    if (!scopes[i].HasException)
+                        continue;
+
+                    _options.WriteLogError("Could not create item {0} (SourceId={1}): {2}", items[i].FileRef, items[i].Id, scopes[i].ErrorMessage);
+                    _failedItems.Add(items[i].FileRef);
+                }
+
+                pairs = pairs.Where((pair, i) => !scopes[i].HasException).ToList();
             }
             catch (ServerException ex)
             {

@@ -102,6 +102,14 @@ namespace Enterprise.Tests
 
             Host browser = Browser();
             Assert.Contains("verifyControl_totpPanel", AliceSignsIn(browser));
+            for (int wrong = 1; wrong < 5; wrong++)
+            {
+                Assert.Contains("The code is not correct.", browser.Execute("post", SignInPage, Verify + "totpCode=000000", Verify + "totpButton=Verify"));
+            }
+
+            Assert.Contains("Location: /_forms/default.aspx", browser.Execute("post", SignInPage, Verify + "totpCode=000000", Verify + "totpButton=Verify"));
+            Assert.DoesNotContain("verifyControl_totpPanel", browser.Execute("get", SignInPage));
+            Assert.Contains("verifyControl_totpPanel", AliceSignsIn(browser));
             browser.Execute("post", SignInPage, Verify + "totpCode=" + new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(secret)).ComputeTotp(), Verify + "totpButton=Verify");
             Assert.Contains("Set-Cookie: FedAuth=", browser.Execute("get", SignInPage));
         }

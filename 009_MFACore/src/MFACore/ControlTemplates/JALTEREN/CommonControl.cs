@@ -15,6 +15,8 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
     public class CommonControl : UserControl
     {
         private const string SentCodeTimeKey = "jalteren:sent";
+        private const string WrongCodesKey = "jalteren:wrong";
+        private const int MaxWrongCodes = 5;
 
         protected uint Language
         {
@@ -78,16 +80,27 @@ namespace HarePoint.MFA.ControlTemplates.JALTEREN
 
         /// <summary>
         /// A right code passes the second factor: what the stage keeps is stored and the page goes on to its approve
-        /// stage. A wrong one is shown as such.
+        /// stage. A wrong one is shown as such; after too many the sign-in starts again, with new keys.
         /// </summary>
         protected void Pass(bool right, Label message, Action store)
         {
             if (!right)
             {
+                var wrong = (Session[WrongCodesKey] as int? ?? 0) + 1;
+                if (wrong >= MaxWrongCodes)
+                {
+                    Session.Remove(WrongCodesKey);
+                    State.Set(new UserData());
+                    Response.Redirect(Request.RawUrl);
+                    return;
+                }
+
+                Session[WrongCodesKey] = wrong;
                 message.Text = Resources.GetLocalizedString("CodeIsWrong", Language);
                 return;
             }
 
+            Session.Remove(WrongCodesKey);
             store();
             State.Get().Approved = true;
             Response.Redirect(Request.RawUrl);

@@ -50,7 +50,8 @@ namespace HarePoint.CustomAlerts.LAYOUTS.HarePointCustomAlerts
         {
             SPWeb CurrWeb = SPContext.Current.Web;
             bool bPrev = CurrWeb.AllowUnsafeUpdates;
-            CurrWeb.AllowUnsafeUpdates = true;
+            // A post back's value is the posted one: SharePoint checks its form digest.
+            CurrWeb.AllowUnsafeUpdates = !Page.IsPostBack || bPrev;
             if (CurrWeb.AllProperties.ContainsKey("TemplateTempValue"))
             {
                 CurrWeb.SetProperty("TemplateTempValue", Convert.ToString(field_TemplateXml.Value));

@@ -329,6 +329,10 @@ namespace Enterprise.Tests
             Assert.Contains("activityDetalsField\">False<", host.Execute("get", page));
             Assert.Contains("activityDetalsField\">True<", host.Execute("post", page, "__EVENTTARGET=" + Main + "activityDetalsButton"));
             Assert.Contains("activityDetalsField\">False<", host.Execute("post", page, "__EVENTTARGET=" + Main + "activityDetalsButton"));
+            host.Run(XomlDeleted);
+            string failed = host.Execute("post", page, "__EVENTTARGET=" + Main + "activityDetalsButton");
+            Assert.Contains("activityDetalsField\">False<", failed);
+            Assert.Contains("activityDetalsError", failed);
         }
 
         [Fact]
@@ -513,6 +517,13 @@ namespace Enterprise.Tests
         {
             SPSite site = new SPSite("http://localhost/");
             return string.Format("SiteColID={0}&WebID={1}", site.ID, site.RootWeb.ID);
+        }
+
+        /// <summary>The workflow's markup deleted from the Workflows library, its configuration left.</summary>
+        private static bool XomlDeleted()
+        {
+            new SPSite("http://localhost/").RootWeb.GetFile("Workflows/Notify Sales/Notify Sales.xoml").Delete();
+            return true;
         }
 
         private static string SiteWebAndDocs()

@@ -356,7 +356,6 @@ namespace HarePoint.WorkflowMonitor
                             }
                         }
                     }
-                    catch { }
                     finally
                     {
                         web.AllowUnsafeUpdates = authorAU;

@@ -1277,7 +1277,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                 {
                     DataRow row = dt.Rows.Find(key);
                     SPWorkflow wf;
-                    while (!CancelWF(row.Field<Guid>("Id"), row.Field<Guid>("SiteCol"), row.Field<Guid>("Web"), row.Field<Guid>("List"), out wf)) ;
+                    for (int pass = 1; !CancelWF(row.Field<Guid>("Id"), row.Field<Guid>("SiteCol"), row.Field<Guid>("Web"), row.Field<Guid>("List"), out wf) && pass < 2; pass++) ;
                     if (wf != null)
                         UpdateRow(wf, ref ds);
                     else
@@ -1432,7 +1432,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         {
                             DataSet ds = RestoreData(ViewState["bd"]);
                             SPWorkflow wf;
-                            while (!CancelWF(row.Row.Field<Guid>("Id"), row.Row.Field<Guid>("SiteCol"), row.Row.Field<Guid>("Web"), row.Row.Field<Guid>("List"), out wf)) ;
+                            for (int pass = 1; !CancelWF(row.Row.Field<Guid>("Id"), row.Row.Field<Guid>("SiteCol"), row.Row.Field<Guid>("Web"), row.Row.Field<Guid>("List"), out wf) && pass < 2; pass++) ;
                             if (wf != null)
                                 UpdateRow(wf, ref ds);
                             else

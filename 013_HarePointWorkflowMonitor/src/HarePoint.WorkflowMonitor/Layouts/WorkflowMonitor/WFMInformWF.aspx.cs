@@ -260,7 +260,7 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         SPWorkflow wf = null;
                         if (TryGetWF(new Guid(Request.QueryString[0]), web, out wf))
                         {
-                            while (!CancelWF(wf.InstanceId, site.ID, web.ID, wf.ListId)) ;
+                            for (int pass = 1; !CancelWF(wf.InstanceId, site.ID, web.ID, wf.ListId) && pass < 2; pass++) ;
 
                             Response.Redirect(Request.RawUrl);
                         }

@@ -921,7 +921,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
         foreach (Object sobj in selectList) {
           DataRow row = dataTable.Rows.Find(sobj);
           Microsoft.SharePoint.Workflow.SPWorkflow wf;
-          do {} while (!CancelWF(row.Field<Guid>("Id"), row.Field<Guid>("SiteCol"), row.Field<Guid>("Web"), row.Field<Guid>("List"), out wf));
+          for (int pass = 1; !CancelWF(row.Field<Guid>("Id"), row.Field<Guid>("SiteCol"), row.Field<Guid>("Web"), row.Field<Guid>("List"), out wf) && pass < 2; pass++) {}
           if (null != wf) {
             UpdateRow(wf, ref ds);
           }
@@ -1043,7 +1043,7 @@ namespace HarePoint.WorkflowMonitor.Admin.HarePoint {
           if (ViewState["bd"] != null) {
             ds = RestoreData(ViewState["bd"]);
             Microsoft.SharePoint.Workflow.SPWorkflow wf;
-            do {} while (!CancelWF(row.Row.Field<Guid>("Id"), row.Row.Field<Guid>("SiteCol"), row.Row.Field<Guid>("Web"), row.Row.Field<Guid>("List"), out wf));
+            for (int pass = 1; !CancelWF(row.Row.Field<Guid>("Id"), row.Row.Field<Guid>("SiteCol"), row.Row.Field<Guid>("Web"), row.Row.Field<Guid>("List"), out wf) && pass < 2; pass++) {}
             if (null != wf) {
               UpdateRow(wf, ref ds);
             }

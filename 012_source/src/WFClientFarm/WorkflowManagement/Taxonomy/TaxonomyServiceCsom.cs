@@ -251,6 +251,7 @@ namespace HarePoint.WorkflowManagement.Taxonomy
             {
                 targetStore.AddLanguage(lcid);
             }
+            targetStore.DefaultLanguage = store.DefaultLanguage;
             foreach (var lcid in targetStore.Languages.ToArray())
             {
                 if (!store.Languages.Contains(lcid))
@@ -258,7 +259,6 @@ namespace HarePoint.WorkflowManagement.Taxonomy
                     targetStore.DeleteLanguage(lcid);
                 }
             }
-            targetStore.DefaultLanguage = store.DefaultLanguage;
             targetStore.CommitAll();
             context.Execute(() =>
             {

@@ -43,13 +43,14 @@ namespace HarePoint.WorkflowManagement.Legacy
             _clientContext.Load(_web);
             _clientContext.Load(_web.CurrentUser);
             _clientContext.ExecuteQuery();
-            Refresh();
             WorkflowPackages = new WorkflowPackageOnline[0];
+            Refresh();
         }
 
         public void Connect(string url)
         {
             Url = url;
+            WorkflowPackages = new WorkflowPackageOnline[0];
 
             if (_clientContext != null)
             {
@@ -87,7 +88,6 @@ namespace HarePoint.WorkflowManagement.Legacy
             _clientContext.Load(_web);
             _clientContext.Load(_web.CurrentUser);
             _clientContext.ExecuteQuery();
-            WorkflowPackages = new WorkflowPackageOnline[0];
         }
 
         private ClientContextEx ConfigureClientContextExCookies(string url)

@@ -394,6 +394,7 @@ namespace HarePoint.WorkflowManagement.Lists
                 {
                     var serializer = new JsonSerializer();
                     serializer.TypeNameHandling = TypeNameHandling.Auto;
+                    serializer.SerializationBinder = new ItemsSerializationBinder();
                     serializer.TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
                     serializer.ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor;
 
@@ -2360,6 +2361,22 @@ namespace HarePoint.WorkflowManagement.Lists
             public void Add(HarePoint.WorkflowManagement.Columns.ColumnItem columnItem, ExceptionHandlingScope scope)
             {
                 Add(new CreateColumnScope() { ColumnItem = columnItem, Scope = scope });
+            }
+        }
+
+        /// <summary>
+        /// Binds the type names in a package's items only to the types that SaveItems writes there: this library's own
+        /// (the item, its files, versions, role assignments and field values) and the field values' dictionary.
+        /// </summary>
+        private sealed class ItemsSerializationBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (type.Assembly == typeof(Item).Assembly && !type.IsGenericType || type == typeof(Dictionary<string, object>))
+                    return type;
+
+                throw new JsonSerializationException("A package's items may not hold the type " + typeName + ".");
             }
         }
     }

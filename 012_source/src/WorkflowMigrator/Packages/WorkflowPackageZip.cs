@@ -49,7 +49,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
                 using (var zipStream = wfAssocEntry.OpenReader())
                 {
-                    SoapFormatter sf = new SoapFormatter();
+                    SoapFormatter sf = new SoapFormatter { Binder = new WorkflowPackageBinder() };
                     var contentTypes = (WorkflowContentTypeField[])sf.Deserialize(zipStream);
                     _associationColumns.AddRange(contentTypes);
                 }
@@ -73,7 +73,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
                 using (var zipStream = ctEntry.OpenReader())
                 {
-                    SoapFormatter sf = new SoapFormatter();
+                    SoapFormatter sf = new SoapFormatter { Binder = new WorkflowPackageBinder() };
                     _contentType = (WorkflowContentType)sf.Deserialize(zipStream);
 
                     return _contentType;
@@ -98,7 +98,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
                 using (var zipStream = fieldsEntry.OpenReader())
                 {
-                    SoapFormatter sf = new SoapFormatter();
+                    SoapFormatter sf = new SoapFormatter { Binder = new WorkflowPackageBinder() };
                     SerializedFieldInfo[] fields = (SerializedFieldInfo[])sf.Deserialize(zipStream);
 
                     foreach (SerializedFieldInfo field in fields)
@@ -127,7 +127,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
                 using (var zipStream = listsEntry.OpenReader())
                 {
-                    SoapFormatter sf = new SoapFormatter();
+                    SoapFormatter sf = new SoapFormatter { Binder = new WorkflowPackageBinder() };
                     SerializedListInfo[] lists = (SerializedListInfo[])sf.Deserialize(zipStream);
 
                     foreach (SerializedListInfo list in lists)
@@ -174,7 +174,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
             using (CrcCalculatorStream zipStream = details.OpenReader())
             {
-                SoapFormatter sf = new SoapFormatter();
+                SoapFormatter sf = new SoapFormatter { Binder = new WorkflowPackageBinder() };
                 Details = (WorkflowDetails)sf.Deserialize(zipStream);
             }
         }
@@ -213,7 +213,7 @@ namespace HarePoint.WorkflowManagement.Legacy
 
                 using (var zipStream = ctEntry.OpenReader())
                 {
-                    SoapFormatter sf = new SoapFormatter();
+                    SoapFormatter sf = new SoapFormatter { Binder = new WorkflowPackageBinder() };
                     _approvalContentTypes = (WorkflowContentType[])sf.Deserialize(zipStream);
 
                     foreach (WorkflowContentType ctype in _approvalContentTypes)
@@ -271,6 +271,33 @@ namespace HarePoint.WorkflowManagement.Legacy
         public override int GetHashCode()
         {
             return parentListId.GetHashCode() ^ (internalName != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(internalName) : 0);
+        }
+    }
+
+    /// <summary>
+    /// Binds the type names of a package's entries only to the types that a package holds (SoapFormatter would
+    /// otherwise create any serializable type that an entry names).
+    /// </summary>
+    internal sealed class WorkflowPackageBinder : System.Runtime.Serialization.SerializationBinder
+    {
+        private static readonly Type[] PackageTypes =
+        {
+            typeof(WorkflowDetails), typeof(WorkflowContributor), typeof(WorkflowTemplateType), typeof(WorkflowContentType),
+            typeof(WorkflowContentTypeField), typeof(WorkflowContentTypeFieldLink), typeof(SerializedListInfo),
+            typeof(SerializedFieldInfo), typeof(Guid), typeof(DateTime), typeof(string)
+        };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            foreach (Type type in PackageTypes)
+            {
+                if (typeName == type.FullName)
+                    return type;
+                if (typeName == type.FullName + "[]")
+                    return type.MakeArrayType();
+            }
+
+            throw new System.Runtime.Serialization.SerializationException("A workflow package may not hold the type " + typeName + ".");
         }
     }
 }

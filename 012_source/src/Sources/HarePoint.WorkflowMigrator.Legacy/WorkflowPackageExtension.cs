@@ -18,7 +18,7 @@ namespace HarePoint.WorkflowManagement.Legacy
             {
                 using (ZipFile zip = new ZipFile())
                 {
-                    XomlFileParser xomlFile = null;
+                    var xomlFields = new List<XomlField>();
 
                     // want to make sure that the added package files are saved to the zip archive first
                     foreach (var packageFile in package.GetFiles())
@@ -33,7 +33,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                             {
                                 var xomlDoc = new XmlDocument();
                                 xomlDoc.Load(file);
-                                xomlFile = new XomlFileParser(xomlDoc, XomlFileParser.FieldScanMode.All);
+                                xomlFields.AddRange(new XomlFileParser(xomlDoc, XomlFileParser.FieldScanMode.All).GetFields());
                             }
                             catch { }
                             file.Position = 0; // reset so the zip archive is correctly saved
@@ -95,7 +95,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                                 disposables.Add(listStream);
                                 var listInfos = new List<SerializedListInfo>();
 
-                                foreach (var listGuidOnly in xomlFile.GetFields())
+                                foreach (var listGuidOnly in xomlFields)
                                 {
                                     if (package.Lists.ContainsKey(listGuidOnly.ParentListId))
                                     {
@@ -126,7 +126,7 @@ namespace HarePoint.WorkflowManagement.Legacy
                                 disposables.Add(fieldStream);
                                 var fieldInfos = new List<SerializedFieldInfo>();
 
-                                foreach (var fieldInfo in xomlFile.GetFields())
+                                foreach (var fieldInfo in xomlFields)
                                 {
                                     var listGuid = fieldInfo.ParentListId != Guid.Empty ? fieldInfo.ParentListId : package.Details.AssociatedListId;
                                     if (package.Fields.ContainsKey(fieldInfo.InternalName, listGuid))

@@ -159,7 +159,6 @@ namespace HarePoint.WorkflowMonitor
                     importList.Update();
                 }
             }
-            catch { throw; }
             finally
             {
                 importList.ParentWeb.AllowUnsafeUpdates = AllowUnsafeUpdates;

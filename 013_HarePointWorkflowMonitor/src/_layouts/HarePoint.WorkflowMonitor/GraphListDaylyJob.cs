@@ -219,10 +219,6 @@ namespace HarePoint.WorkflowMonitor
                     importList.Update();
                 }
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 importList.ParentWeb.AllowUnsafeUpdates = _allowUnsafeUpdates;

@@ -257,10 +257,6 @@ namespace HarePoint.WorkflowMonitor
                     }
                     List.Update();
                 }
-                catch (Exception)
-                {
-                    throw;
-                }
                 finally
                 {
                     List.ParentWeb.AllowUnsafeUpdates = origSetting;

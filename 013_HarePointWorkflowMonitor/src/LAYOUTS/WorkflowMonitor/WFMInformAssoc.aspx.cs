@@ -114,26 +114,8 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                         using (SPWeb web = site.OpenWeb(new Guid(Request.QueryString[2])))
                         {
                             WorkflowAssociationType wat = (WorkflowAssociationType)Int32.Parse(Request.QueryString[5]);
-                            SPList list = null;
-                            switch (wat)
-                            {
-                                case WorkflowAssociationType.List:
-                                    list = web.Lists[new Guid(Request.QueryString[3])];
-                                    wfaCol = list.WorkflowAssociations;
-                                    break;
-                                case WorkflowAssociationType.ListContent:
-                                    list = web.Lists[new Guid(Request.QueryString[3])];
-                                    SPContentType ListCT = list.ContentTypes[Request.QueryString[4]];
-                                    wfaCol = ListCT.WorkflowAssociations;
-                                    break;
-                                case WorkflowAssociationType.Web:
-                                    wfaCol = web.WorkflowAssociations;
-                                    break;
-                                case WorkflowAssociationType.WebContent:
-                                    SPContentType WebCT = web.ContentTypes[Request.QueryString[4]];
-                                    wfaCol = WebCT.WorkflowAssociations;
-                                    break;
-                            }
+                            SPList list;
+                            wfaCol = GetAssociations(web, wat, out list);
 
                             wfa = wfaCol[new Guid(Request.QueryString[0])];
 
@@ -343,6 +325,29 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
             actionsField.Text = showActions;
         }
 
+        /// <summary>
+        /// The workflow associations of the page's list, list content type, web or web content type; the list, if any.
+        /// </summary>
+        private SPWorkflowAssociationCollection GetAssociations(SPWeb web, WorkflowAssociationType wat, out SPList list)
+        {
+            list = null;
+            switch (wat)
+            {
+                case WorkflowAssociationType.List:
+                    list = web.Lists[new Guid(Request.QueryString[3])];
+                    return list.WorkflowAssociations;
+                case WorkflowAssociationType.ListContent:
+                    list = web.Lists[new Guid(Request.QueryString[3])];
+                    return list.ContentTypes[Request.QueryString[4]].WorkflowAssociations;
+                case WorkflowAssociationType.Web:
+                    return web.WorkflowAssociations;
+                case WorkflowAssociationType.WebContent:
+                    return web.ContentTypes[Request.QueryString[4]].WorkflowAssociations;
+            }
+
+            return null;
+        }
+
         private void UpdateAssociation()
         {
             SPSecurity.RunWithElevatedPrivileges(delegate()
@@ -351,22 +356,8 @@ namespace HarePoint.WorkflowMonitor.Layouts.WorkflowMonitor
                 {
                     using (SPWeb web = site.OpenWeb(new Guid(Request.QueryString[2])))
                     {
-                        SPWorkflowAssociationCollection col = null;
-                        switch ((WorkflowAssociationType)Int32.Parse(Request.QueryString[5]))
-                        {
-                            case WorkflowAssociationType.List:
-                                col = web.Lists[new Guid(Request.QueryString[3])].WorkflowAssociations;
-                                break;
-                            case WorkflowAssociationType.ListContent:
-                                col = web.Lists[new Guid(Request.QueryString[3])].ContentTypes[Request.QueryString[4]].WorkflowAssociations;
-                                break;
-                            case WorkflowAssociationType.Web:
-                                col = web.WorkflowAssociations;
-                                break;
-                            case WorkflowAssociationType.WebContent:
-                                col = web.ContentTypes[Request.QueryString[4]].WorkflowAssociations;
-                                break;
-                        }
+                        SPList list;
+                        SPWorkflowAssociationCollection col = GetAssociations(web, (WorkflowAssociationType)Int32.Parse(Request.QueryString[5]), out list);
                         SPWorkflowAssociation fresh = col[wfa.Id];
                         if (fresh.AutoStartCreate != wfa.AutoStartCreate)
                         {
